@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using cz.belletix.db;
 
 namespace cz.belletix.ISRCorporateBase
 {

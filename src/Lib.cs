@@ -7,6 +7,7 @@ using System.Web;
 using System.Web.UI.WebControls;
 
 using cz.belletix.db;
+using ParameterCollection = cz.belletix.db.ParameterCollection;
 
 namespace cz.belletix.ISRCorporateBase
 {

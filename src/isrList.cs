@@ -4,8 +4,6 @@ using cz.belletix.db;
 using System.Web;
 using System.Web.Caching;
 using System.Data;
-using cz.belletix.Jamesbase;
-using cz.belletix.Utils;
 
 namespace cz.belletix.ISRCorporateBase
 {

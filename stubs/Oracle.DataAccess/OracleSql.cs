@@ -1,0 +1,253 @@
+// Part of the stand-in for Oracle's ODP.NET provider: turns the Oracle SQL that the project sends
+// into the SQL that MariaDB runs in its Oracle mode, where the two differ, and reads output values
+// back the way Oracle's provider hands them over.
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using MySqlConnector;
+
+namespace Oracle.DataAccess.Client
+{
+    internal static class OracleSql
+    {
+        private const RegexOptions Opt = RegexOptions.IgnoreCase | RegexOptions.Singleline;
+
+        /// <summary>What runs on MariaDB, and which parameters it fills after the run.</summary>
+        internal class Plan
+        {
+            public string Sql;
+            /// <summary>Parameters filled from the one row that RETURNING gives, in order.</summary>
+            public List<string> Returning;
+            /// <summary>Output parameters of a procedure, read back as session variables.</summary>
+            public List<OracleParameter> Outputs;
+            /// <summary>Ref-cursor parameters of a procedure, filled from its result sets in order.</summary>
+            public List<OracleParameter> Cursors;
+
+            public bool ReadsOutput { get { return Returning != null || Outputs != null; } }
+
+            public int ReadOutput(MySqlDataReader aReader, OracleParameterCollection aParameters)
+            {
+                List<DataTable> lResults = new List<DataTable>();
+                do
+                {
+                    if (aReader.FieldCount == 0) continue;
+                    DataTable lTable = new DataTable();
+                    OracleDataReader.Fill(lTable, new OracleDataReader(aReader));
+                    lResults.Add(lTable);
+                } while (aReader.NextResult());
+
+                if (Returning != null)
+                {
+                    DataRow lRow = lResults.Count > 0 && lResults[0].Rows.Count > 0 ? lResults[0].Rows[0] : null;
+                    for (int i = 0; i < Returning.Count; i++)
+                        aParameters[Returning[i]].Value = lRow == null ? DBNull.Value : lRow[i];
+                    return lResults.Count > 0 ? lResults[0].Rows.Count : 0;
+                }
+
+                if (Outputs.Count > 0)
+                {
+                    DataRow lRow = lResults[lResults.Count - 1].Rows[0];
+                    lResults.RemoveAt(lResults.Count - 1);
+                    for (int i = 0; i < Outputs.Count; i++)
+                        Outputs[i].Value = lRow[i];
+                }
+                for (int i = 0; i < Cursors.Count && i < lResults.Count; i++)
+                    Cursors[i].Value = lResults[i];
+                return -1;
+            }
+        }
+
+        internal static Plan PlanText(string aSql, OracleParameterCollection aParameters)
+        {
+            Plan lPlan = new Plan();
+            string lSql = aSql;
+            if (Regex.IsMatch(lSql, @"\bCONNECT\s+BY\b", Opt))
+                lSql = ConnectBy(lSql);
+
+            Match lReturning = Regex.Match(lSql, @"\s+RETURNING\s+(.+?)\s+INTO\s+(:\w+(?:\s*,\s*:\w+)*)\s*;?\s*$", Opt);
+            if (lReturning.Success)
+            {
+                lPlan.Returning = lReturning.Groups[2].Value.Split(',').Select(s => s.Trim().TrimStart(':')).ToList();
+                lSql = lSql.Substring(0, lReturning.Index) + " RETURNING " + lReturning.Groups[1].Value;
+            }
+            lPlan.Sql = Binds(lSql);
+            return lPlan;
+        }
+
+        /// <summary>A stored procedure runs as CALL with its parameters in the order they were
+        /// added; ref cursors are the result sets the procedure selects.</summary>
+        internal static Plan PlanProcedure(string aName, OracleParameterCollection aParameters)
+        {
+            Plan lPlan = new Plan { Outputs = new List<OracleParameter>(), Cursors = new List<OracleParameter>() };
+            List<string> lArgs = new List<string>();
+            foreach (OracleParameter lPar in aParameters)
+            {
+                if (lPar.OracleDbType == OracleDbType.RefCursor)
+                    lPlan.Cursors.Add(lPar);
+                else if (lPar.Direction == ParameterDirection.Input)
+                    lArgs.Add("@" + lPar.ParameterName);
+                else
+                {
+                    lPlan.Outputs.Add(lPar);
+                    lArgs.Add("@o_" + lPar.ParameterName);
+                }
+            }
+            StringBuilder lSql = new StringBuilder();
+            foreach (OracleParameter lPar in lPlan.Outputs)
+                if (lPar.Direction == ParameterDirection.InputOutput)
+                    lSql.Append("SET @o_" + lPar.ParameterName + " = @" + lPar.ParameterName + "; ");
+            lSql.Append("CALL " + aName + "(" + string.Join(", ", lArgs) + ")");
+            if (lPlan.Outputs.Count > 0)
+                lSql.Append("; SELECT " + string.Join(", ", lPlan.Outputs.Select(p => "@o_" + p.ParameterName)));
+            lPlan.Sql = lSql.ToString();
+            return lPlan;
+        }
+
+        /// <summary>Oracle names an unquoted column in upper case, and an unaliased SEQ.NEXTVAL
+        /// just NEXTVAL.</summary>
+        internal static string ColumnName(string aName)
+        {
+            Match lQualified = Regex.Match(aName, @"^\w+\.(\w+)$");
+            if (lQualified.Success)
+                aName = lQualified.Groups[1].Value;
+            return aName.ToUpperInvariant();
+        }
+
+        /// <summary>Applies the change to the SQL outside its string literals, quoted names and
+        /// comments.</summary>
+        internal static string OutsideLiterals(string aSql, Func<string, string> aChange)
+        {
+            StringBuilder lResult = new StringBuilder();
+            int lStart = 0, i = 0;
+            while (i < aSql.Length)
+            {
+                char c = aSql[i];
+                int lEnd = -1;
+                if (c == '\'' || c == '"')
+                {
+                    lEnd = i + 1;
+                    while (lEnd < aSql.Length && !(aSql[lEnd] == c && (lEnd + 1 >= aSql.Length || aSql[lEnd + 1] != c)))
+                        lEnd += aSql[lEnd] == c ? 2 : 1;
+                    lEnd++;
+                }
+                else if (c == '-' && i + 1 < aSql.Length && aSql[i + 1] == '-')
+                {
+                    lEnd = aSql.IndexOf('\n', i);
+                    if (lEnd < 0) lEnd = aSql.Length;
+                }
+                else if (c == '/' && i + 1 < aSql.Length && aSql[i + 1] == '*')
+                {
+                    lEnd = aSql.IndexOf("*/", i + 2, StringComparison.Ordinal);
+                    lEnd = lEnd < 0 ? aSql.Length : lEnd + 2;
+                }
+                if (lEnd < 0) { i++; continue; }
+                lEnd = Math.Min(lEnd, aSql.Length);
+                lResult.Append(aChange(aSql.Substring(lStart, i - lStart))).Append(aSql, i, lEnd - i);
+                lStart = i = lEnd;
+            }
+            return lResult.Append(aChange(aSql.Substring(lStart))).ToString();
+        }
+
+        /// <summary>Oracle's ':NAME' binds become MySqlConnector's '@NAME'.</summary>
+        internal static string Binds(string aSql)
+        {
+            return OutsideLiterals(aSql, s => Regex.Replace(s, @"(?<![:\w]):([A-Za-z_]\w*)", "@$1"));
+        }
+
+        /// <summary>Rewrites each "SELECT ... FROM T [alias] [WHERE w] START WITH s CONNECT BY
+        /// PRIOR x = y" block (clauses in either order) as a recursive query with the same rows,
+        /// in the same order for a chain; LEVEL becomes the depth column LVL_.</summary>
+        internal static string ConnectBy(string aSql)
+        {
+            string lSql = aSql;
+            Match lConnect;
+            while ((lConnect = Regex.Match(lSql, @"\bCONNECT\s+BY\s", Opt)).Success)
+            {
+                int[] lDepth = Depths(lSql);
+                int lPos = lConnect.Index, d = lDepth[lPos];
+                int lBegin = -1;
+                for (int i = lPos; i >= 0; i--)
+                {
+                    if (lDepth[i] < d) break;
+                    if (lDepth[i] == d && Regex.IsMatch(lSql.Substring(i, Math.Min(7, lSql.Length - i)), @"^SELECT\b", RegexOptions.IgnoreCase)
+                        && (i == 0 || !char.IsLetterOrDigit(lSql[i - 1]) && lSql[i - 1] != '_'))
+                        lBegin = i;
+                    if (lBegin >= 0) break;
+                }
+                int lEnd = lSql.Length;
+                for (int i = lPos; i < lSql.Length; i++)
+                {
+                    if (lDepth[i] < d || lSql[i] == ')' && lDepth[i] == d) { lEnd = i; break; }
+                    if (lDepth[i] == d && (i == 0 || !char.IsLetterOrDigit(lSql[i - 1]) && lSql[i - 1] != '_'))
+                    {
+                        Match lStop = Regex.Match(lSql.Substring(i), @"^(UNION|ORDER\s+BY|MINUS|INTERSECT)\b", RegexOptions.IgnoreCase);
+                        if (lStop.Success) { lEnd = i; break; }
+                    }
+                }
+                string lBlock = lSql.Substring(lBegin, lEnd - lBegin);
+                string lTail = lSql.Substring(lEnd);
+                lSql = lSql.Substring(0, lBegin) + RecursiveBlock(lBlock, d == 0 && lTail.Trim().Length == 0) + lTail;
+            }
+            return Regex.Replace(lSql, @"\bLEVEL\b", "LVL_", RegexOptions.IgnoreCase);
+        }
+
+        /// <summary>The parenthesis depth of each character; a parenthesis counts as inside.</summary>
+        private static int[] Depths(string aSql)
+        {
+            int[] lDepth = new int[aSql.Length];
+            int d = 0;
+            bool lQuoted = false;
+            for (int i = 0; i < aSql.Length; i++)
+            {
+                char c = aSql[i];
+                if (c == '\'') lQuoted = !lQuoted;
+                if (!lQuoted && c == '(') d++;
+                lDepth[i] = d;
+                if (!lQuoted && c == ')') d--;
+            }
+            return lDepth;
+        }
+
+        private static string RecursiveBlock(string aBlock, bool aOrder)
+        {
+            Match lHead = Regex.Match(aBlock, @"^SELECT\s+(.*?)\s+FROM\s+(\w+)(?:\s+(?!WHERE\b|START\b|CONNECT\b)(\w+))?\s+(.*)$", Opt);
+            if (!lHead.Success)
+                throw new NotSupportedException("CONNECT BY form not supported: " + aBlock);
+            string lColumns = lHead.Groups[1].Value, lTable = lHead.Groups[2].Value;
+            string lAlias = lHead.Groups[3].Success ? lHead.Groups[3].Value : lTable;
+            string lRest = lHead.Groups[4].Value;
+
+            MatchCollection lClauses = Regex.Matches(lRest, @"\b(WHERE|START\s+WITH|CONNECT\s+BY)\b", Opt);
+            string lWhere = null, lStart = null, lConnect = null;
+            for (int i = 0; i < lClauses.Count; i++)
+            {
+                int lFrom = lClauses[i].Index + lClauses[i].Length;
+                int lTo = i + 1 < lClauses.Count ? lClauses[i + 1].Index : lRest.Length;
+                string lText = lRest.Substring(lFrom, lTo - lFrom).Trim();
+                string lKey = lClauses[i].Value.ToUpperInvariant();
+                if (lKey == "WHERE") lWhere = lText;
+                else if (lKey.StartsWith("START")) lStart = lText;
+                else lConnect = lText;
+            }
+            string lPrefix = Regex.Escape(lAlias) + @"\.";
+            Match lPrior = Regex.Match(lConnect, @"^PRIOR\s+(?:" + lPrefix + @")?(\w+)\s*=\s*(?:" + lPrefix + @")?(\w+)$", Opt);
+            string lParentColumn, lChildColumn;
+            if (lPrior.Success) { lParentColumn = lPrior.Groups[1].Value; lChildColumn = lPrior.Groups[2].Value; }
+            else
+            {
+                lPrior = Regex.Match(lConnect, @"^(?:" + lPrefix + @")?(\w+)\s*=\s*PRIOR\s+(?:" + lPrefix + @")?(\w+)$", Opt);
+                if (!lPrior.Success)
+                    throw new NotSupportedException("CONNECT BY condition not supported: " + lConnect);
+                lParentColumn = lPrior.Groups[2].Value; lChildColumn = lPrior.Groups[1].Value;
+            }
+            string lStartCondition = Regex.Replace(lStart, @"\b" + lPrefix, "T_.", RegexOptions.IgnoreCase);
+
+            return "SELECT " + lColumns + " FROM (WITH RECURSIVE CB_ AS (SELECT T_.*, 1 AS LVL_ FROM " + lTable + " T_ WHERE " + lStartCondition
+                + " UNION ALL SELECT T_.*, CB_.LVL_ + 1 FROM " + lTable + " T_ JOIN CB_ ON T_." + lChildColumn + " = CB_." + lParentColumn
+                + ") SELECT * FROM CB_) " + lAlias + (lWhere != null ? " WHERE " + lWhere : string.Empty) + (aOrder ? " ORDER BY LVL_" : " ");
+        }
+    }
+}

@@ -1,0 +1,71 @@
+using System;
+using System.Data;
+using System.Linq;
+using Xunit;
+
+namespace cz.belletix.ISRCorporateBase.Tests
+{
+    public class isrListTests : HostTest
+    {
+        [Fact]
+        public void CachedLookupsAndAllowedChecks()
+        {
+            long lId = NewId();
+            Sql("INSERT INTO RM_LANGUAGETEXT (OBJECTTYPE, ID0, CODELANGUAGE, VALUE, VALIDFROM, VALIDTO) VALUES ('DOCTYPE', @P0, 'ENG', 'Limit overview', @P1, @P2)", lId, DateTime.Now.AddDays(-1), Lib.sMaxDate);
+            Assert.Equal("Limit overview", isrList.GetLanguageText(Db, "DOCTYPE", lId, "ENG"));
+            Assert.Equal(string.Empty, isrList.GetLanguageText(Db, "DOCTYPE", lId, "CZ"));
+            Assert.Contains("ENG", isrList.GetLanguages(Db).Select().Select(r => (string)r["CODE"]));
+
+            Sql("INSERT INTO ID_PRODUCTCOVENANTCOND (IDPRODUCTCOVENANTCOND, IDCOVENANTTYPE, IDLISTPRODUCTTYPE, IDLISTPRODUCT, DISALLOWED, VALIDFROM, VALIDTO) VALUES (@P0, 11, 22, @P0, 'Y', @P1, @P2)", lId, DateTime.Now.AddDays(-1), Lib.sMaxDate);
+            Sql("INSERT INTO ID_PRODUCTCOLLATERALCOND (IDPRODUCTCOLLATERALCOND, IDCOLLATERALTYPE, IDLISTPRODUCTTYPE, IDLISTPRODUCT, IDLISTSUBLIMIT, DISALLOWED, VALIDFROM, VALIDTO) VALUES (@P0, 11, 22, @P0, 33, 'Y', @P1, @P2)", lId, DateTime.Now.AddDays(-1), Lib.sMaxDate);
+            HttpCacheClear("DisallowedCovenants", "DisallowedCollaterals");
+            Assert.False(isrList.IsCovenantAllowed(Db, 11, lId, 22));
+            Assert.True(isrList.IsCovenantAllowed(Db, 12, lId, 22));
+            Assert.False(isrList.IsCollateralAllowed(Db, 11, lId, 22, null));
+            Assert.False(isrList.IsCollateralAllowed(Db, 11, lId, 22, 33L));
+            Assert.True(isrList.IsCollateralAllowed(Db, 11, lId, 22, 34L));
+        }
+
+        [Fact]
+        public void GoLiveDatesAndCountryRating()
+        {
+            Sql("UPDATE RM_RCBPARAM SET DVALUE = @P0 WHERE CODE = 'SIEBEL_GO_LIVE'", new DateTime(2019, 4, 1));
+            HttpCacheClear("DateSiebelGoLive");
+            Assert.Equal(new DateTime(2019, 4, 1), isrList.GetDateSiebelGoLive(Db));
+
+            Sql("INSERT INTO ID_COUNTRYRATING (CODE, RATING, VALIDFROM, VALIDTO) VALUES ('SK', 'A+', @P0, @P1)", DateTime.Now.AddDays(-1), Lib.sMaxDate);
+            Assert.Equal("A+", isrList.GetCountryRating(Db, "SK"));
+            Assert.Equal(string.Empty, isrList.GetCountryRating(Db, "XX"));
+        }
+
+        [Fact]
+        public void ListDropDownsGetTheirEmptyRow()
+        {
+            Sql("INSERT INTO RM_LIST (IDLIST, IDLISTGROUP, CODE, NAME, ORDERNUM, VALIDFROM, VALIDTO) VALUES (@P0, (SELECT IDLISTGROUP FROM RM_LISTGROUP WHERE CODE = 'CorpNWU'), 'NWU1', 'PAM 1', 1, @P1, @P2)", NewId(), DateTime.Now.AddDays(-1), Lib.sMaxDate);
+            HttpCacheClear("Cache_CorpNWU_CZ");
+            DataTable lUnits = isrList.PAMUnitWithEmpty(Db, "CZ");
+            Assert.Equal(-1L, Convert.ToInt64(lUnits.Rows[0]["IDLIST"]));
+            Assert.Equal("NWU1", lUnits.Rows[1]["CODE"]);
+        }
+
+        [Fact]
+        public void FixedChoicesAndBands()
+        {
+            Assert.Equal(new[] { "N", "Y", "X" }, isrList.GetNoYesTableWithNotRelevant("ENG").Select().Select(r => (string)r["CODE"]));
+            Assert.Equal("NULL", isrList.GetYesNoTableWithEmpty("CZ").Rows[0]["CODE"]);
+            Assert.Equal("Nerelevantní", isrList.GetYesNoValue("X", "CZ"));
+            Assert.Equal("Y", isrList.GetYesNoValue("Y", "DE"));
+            Assert.Equal(new[] { "0", "1", "2" }, isrList.GetNumberingTable(2, true).Select().Select(r => (string)r["TEXT"]));
+            Assert.Equal("5,0", isrList.GetRatingCollateral(4.99));
+            Assert.Equal("4,5", isrList.GetRatingCollateral(5));
+            Assert.Equal("1,0", isrList.GetRatingCollateral(95));
+            Assert.Equal(string.Empty, isrList.GetRatingCollateral("x"));
+        }
+
+        private static void HttpCacheClear(params string[] aKeys)
+        {
+            foreach (string lKey in aKeys)
+                System.Web.HttpContext.Current.Cache.Remove(lKey);
+        }
+    }
+}
