@@ -128,6 +128,19 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.Null(Lib.ToValidDate("2024-12-31"));
             Assert.Null(Lib.ToValidDecimal("abc"));
 
+            using (Oracle.DataAccess.Client.OracleCommand lCommand = isor.Frame.Db.GetConnection().CreateCommand())
+            {
+                lCommand.CommandText = "SELECT 1, 2, NULL, 'x' FROM DUAL";
+                using (Oracle.DataAccess.Client.OracleDataReader lReader = lCommand.ExecuteReader())
+                {
+                    lReader.Read();
+                    Assert.True(lReader.GetValueOrDefault<bool>(0));
+                    Assert.False(lReader.GetValueOrDefault<bool>(1));
+                    Assert.Null(lReader.GetValueOrDefault<bool?>(2));
+                    Assert.Equal("x", lReader.GetValueOrDefault<string>(3));
+                }
+            }
+
             DataTable lPartners = new DataTable();
             lPartners.Columns.Add("IDPARTNER", typeof(long));
             lPartners.Columns.Add("PARTNER");
