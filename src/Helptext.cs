@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using rb_utils;
 
 namespace cz.belletix.ISRCorporateBase {
     public class OtazkyRadek {

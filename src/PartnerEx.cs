@@ -1,8 +1,5 @@
 namespace cz.belletix.ISRCorporateBase {
-	using JamesBase;
-	using RB.Isor.Common.Data;
 	using RB.Isor.Common.Services;
-	using RB.Isor.KartaZajisteni.Data;
 
 	/// <summary>
 	/// Holds a client together with the ids and display names of the staff, region and industry

@@ -1,5 +1,3 @@
-using RB.Isor.Common.Data;
-using RB.Isor.KartaZajisteni.Data;
 using System;
 
 namespace cz.belletix.ISRCorporateBase

@@ -3,7 +3,6 @@ using System;
 using System.Data;
 using JamesBase;
 using cz.belletix.ISRCorporateBase.TypedDataSets;
-using RB.Isor.Common.Services;
 
 namespace cz.belletix.ISRCorporateBase
 {

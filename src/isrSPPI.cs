@@ -5,11 +5,8 @@ using System.Linq;
 using System.Reflection;
 using cz.belletix.db;
 using System.Web;
-using RB.Isor.KartaZajisteni.Bll;
 using cz.belletix.ISRBase;
 using log4net;
-using RB.Isor.Common.Bll;
-using RB.Isor.Common.Data;
 
 namespace cz.belletix.ISRCorporateBase
 {
