@@ -7,7 +7,7 @@ using cz.belletix.workflow.workflowbase;
 
 namespace cz.belletix.ISRCorporateBase
 {
-    public class isrEssApprovalFolder : isrFolder
+    public partial class isrEssApprovalFolder : isrFolder
     {
         /// <summary>
         /// Returns all possible next steps for <paramref name="activeStep"/> and current <paramref name="action"/> and <paramref name="authority"/>

@@ -552,7 +552,6 @@ namespace cz.belletix.ISRCorporateBase
 				throw new Exception(ex.Message, ex);
 			}
 		}
-		private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 	}
 
 	/// <summary>

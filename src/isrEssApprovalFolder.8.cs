@@ -29,7 +29,6 @@ namespace cz.belletix.ISRCorporateBase
 	/// </summary>
 	public partial class isrEssApprovalFolder : isrFolder
 	{
-		private static readonly log4net.ILog log = log4net.LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 		
 		/// <summary>
 		/// Jednotlive analyzy z minulosti pro pridani do seznamu analyz k aktualnimu zasadnimu listu

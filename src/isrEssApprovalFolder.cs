@@ -15,7 +15,7 @@ using WorkFlowBase;
 
 namespace cz.belletix.ISRCorporateBase
 {
-	public class isrEssApprovalFolder : isrFolder
+	public partial class isrEssApprovalFolder : isrFolder
 	{
 		public const string PROCESSTEMPLATECODE = "PRTE/001";
 		public const string SUBPROCESSCODE_LEVEL2 = "PRTE/001/02";

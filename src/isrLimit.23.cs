@@ -22,15 +22,8 @@ namespace cz.belletix.ISRCorporateBase
     /// Credit limit document item. Static helpers maintain attribute groups, their partner links
     /// and the shift records that show reviewers what later approval rounds added or removed.
     /// </summary>
-    public class isrLimit : isrDocumentItem
+    public partial class isrLimit : isrDocumentItem
     {
-        /// <summary>
-        /// Shift relation types stored with a shift record. 11 marks an added relation and 12 a
-        /// removed one.
-        /// </summary>
-        public const long SHIFTRELTYPE_ADDED = 11;
-        public const long SHIFTRELTYPE_REMOVED = 12;
-
         /// <summary>
         /// Prida vazbu skupina - partner
         /// </summary>

@@ -40,7 +40,7 @@ namespace cz.belletix.ISRCorporateBase
     /// <summary>
     /// Wrapper tridy pro metody limitu
     /// </summary>
-    public class isrLimit : isrDocumentItem
+    public partial class isrLimit : isrDocumentItem
     {
 
         /// <summary>
