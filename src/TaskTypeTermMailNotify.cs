@@ -155,7 +155,7 @@ namespace cz.belletix.ISRCorporateBase
             // SendTo is the one-line list text: the single recipient's description, or "Více
             // příjemců" when there are two or more. With no recipients, both SendTo and
             // SendToDetail are empty.
-            pravidlo.SendTo = table.Rows.Count == 1 ? sendToDetail : "Více příjemců";
+            pravidlo.SendTo = table.Rows.Count <= 1 ? sendToDetail : "Více příjemců";
         }
 
         public static TaskTypeTermMailNotify GetDetail(DBLib aDb, long aId)
