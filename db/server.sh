@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Starts the private MariaDB server that stands in for Oracle (Oracle mode, 127.0.0.1, the port
-# given) unless it runs already, and loads db/isr into database ISR and db/wf into WF afresh.
+# given) unless it runs already, and loads db/oracle.sql with db/isr into database ISR and with db/wf
+# into WF afresh.
 # Touches no system configuration: data, socket and log live in out/mariadb.
 # usage: db/server.sh PORT
 set -euo pipefail
@@ -34,6 +35,6 @@ CREATE USER IF NOT EXISTS 'isr'@'127.0.0.1' IDENTIFIED BY 'isr';
 GRANT ALL ON ISR.* TO 'isr'@'127.0.0.1';
 GRANT ALL ON WF.* TO 'isr'@'127.0.0.1';
 SQL
-for f in "$here"/isr/*.sql; do "${client[@]}" ISR <"$f"; done
-for f in "$here"/wf/*.sql; do "${client[@]}" WF <"$f"; done
+for f in "$here"/oracle.sql "$here"/isr/*.sql; do "${client[@]}" ISR <"$f"; done
+for f in "$here"/oracle.sql "$here"/wf/*.sql; do "${client[@]}" WF <"$f"; done
 echo "MariaDB (Oracle mode) on 127.0.0.1:$port: ISR and WF loaded"
