@@ -250,15 +250,13 @@ namespace cz.belletix.ISRCorporateBase
                 DataTable dt = new DataTable();
                 ParameterCollection pc = new ParameterCollection(DB);
                 string mSqlString = "SELECT FVALUE FROM RM_RCBPARAM WHERE CODE = 'NEST_RANK'";
-                // The value is read through the long-result helper and then cast to decimal, and
-                // it is written back through AddLong.
-                return (decimal)DB.GetLongResult(mSqlString, pc);
+                return DB.GetDecimalResult(mSqlString, pc);
             }
             set
             {
                 ParameterCollection pc = new ParameterCollection(DB);
                 string mSqlString = "UPDATE RM_RCBPARAM SET FVALUE = @VAL WHERE CODE = 'NEST_RANK'";
-                pc.AddLong("VAL", Convert.ToDecimal(value));
+                pc.AddDecimal("VAL", Convert.ToDecimal(value));
                 DB.ExecuteNonQuery(mSqlString, pc);
             }
         }
@@ -283,6 +281,7 @@ namespace cz.belletix.ISRCorporateBase
         public isrNest(DBLib aDB, long aID, string aLanguage) : base(aDB, aID)
         {
             mLanguage = aLanguage;
+            Load(aID);
         }
 
         /// <summary>
@@ -502,7 +501,7 @@ namespace cz.belletix.ISRCorporateBase
                 {
                     mSqlString = "UPDATE ID_NESTUSER " +
                                     "SET VALIDTO = @BEFORSEC, LASTLYEDITEDBY = @U, LASTLYEDITEDAT = @NOW " +
-                                    "WHERE IDUSER = @IDNUSER AND IDNEST = @IDNEST";
+                                    "WHERE IDUSER = @IDNUSER AND IDNEST = @IDNEST AND @NOW BETWEEN VALIDFROM AND VALIDTO";
 
                     foreach (DataRow dr in aRemovedUsers.Rows)
                     {

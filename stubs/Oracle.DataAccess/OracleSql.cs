@@ -67,7 +67,7 @@ namespace Oracle.DataAccess.Client
             if (Regex.IsMatch(lSql, @"\bCONNECT\s+BY\b", Opt))
                 lSql = ConnectBy(lSql);
 
-            Match lReturning = Regex.Match(lSql, @"\s+RETURNING\s+(.+?)\s+INTO\s+(:\w+(?:\s*,\s*:\w+)*)\s*;?\s*$", Opt);
+            Match lReturning = Regex.Match(lSql, @"(?:\s+|(?<=\)))RETURNING\s+(.+?)\s+INTO\s+(:\w+(?:\s*,\s*:\w+)*)\s*;?\s*$", Opt);
             if (lReturning.Success)
             {
                 lPlan.Returning = lReturning.Groups[2].Value.Split(',').Select(s => s.Trim().TrimStart(':')).ToList();
