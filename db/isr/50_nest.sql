@@ -81,14 +81,3 @@ INSERT INTO ID_NESTUSERTYPE (IDNESTUSERTYPE, CODE, NAME) VALUES (3, 'CA', 'Credi
 
 -- The global nest ranking parameter (isrNest.GlobalNestRankingParameter), not yet set.
 INSERT INTO RM_RCBPARAM (CODE, NAME) VALUES ('NEST_RANK', 'Global nest ranking parameter');
-
--- Oracle's TO_DATE(text, format) for the format elements YYYY, MM, DD, HH24, MI, SS.
-DELIMITER $$
-CREATE FUNCTION IF NOT EXISTS TO_DATE(aText VARCHAR2, aFormat VARCHAR2) RETURN DATE
-AS
-BEGIN
-  RETURN STR_TO_DATE(aText, REPLACE(REPLACE(REPLACE(REPLACE(REPLACE(REPLACE(UPPER(aFormat),
-    'YYYY', '%Y'), 'MM', '%m'), 'DD', '%d'), 'HH24', '%H'), 'MI', '%i'), 'SS', '%s'));
-END;
-$$
-DELIMITER ;
