@@ -168,7 +168,7 @@ namespace cz.belletix.ISRCorporateBase {
         public HelptextRadek(DataRow dr) {
             // Only the key goes through Convert.ToInt64, which throws on DBNull; null text columns
             // become "" through ToString.
-            IdHelptext = Convert.ToInt64(dr["IDSPPIQUESTION"]);
+            IdHelptext = Convert.ToInt64(dr["IDHELPTEXT"]);
             Code = dr["CODE"].ToString();
             Helptext = dr["HELPTEXT"].ToString();
             Modify = dr["Modify"].ToString();

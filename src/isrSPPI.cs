@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Linq;
 using System.Reflection;
 using cz.belletix.db;
 using System.Web;
@@ -218,11 +217,8 @@ namespace cz.belletix.ISRCorporateBase
                         lParams = new ParameterCollection(aDb);
                         lParams.AddLong("IDQ", dr["IDSPPIQUESTION"].ToString());
                         lParams.AddDateTime("NOW", lNow);
-                        // lTable is reused across loop iterations and FillDataTable is called
-                        // again on it, so the row read here may be left from an earlier question
-                        // if the table is not cleared by the fill; Rows[0] is taken as the current
-                        // version.
-                        aDb.FillDataTable(lTable, lSql, lParams);
+                        // A fresh table per question, so Rows[0] is this question's current version.
+                        lTable = aDb.GetDataTable(lSql, lParams);
 
                         // Reset per row so a brand-new question (no current version found) is
                         // inserted as version 1 with clone-from 0.
@@ -458,7 +454,7 @@ namespace cz.belletix.ISRCorporateBase
                         lParams = new ParameterCollection(aDb);
                         lParams.AddLong("IDP", dr["IDSPPIPRODUCT"].ToString());
                         lParams.AddDateTime("NOW", lNow);
-                        aDb.FillDataTable(lTable, lSql, lParams);
+                        lTable = aDb.GetDataTable(lSql, lParams);
 
                         // A product with no currently valid version is skipped, so this method
                         // never creates new products.
@@ -700,7 +696,7 @@ namespace cz.belletix.ISRCorporateBase
                         lParams = new ParameterCollection(aDb);
                         lParams.AddLong("IDRT", dr["IDSPPIREQUESTTYPE"].ToString());
                         lParams.AddDateTime("NOW", lNow);
-                        aDb.FillDataTable(lTable, lSql, lParams);
+                        lTable = aDb.GetDataTable(lSql, lParams);
 
                         if (lTable.Rows.Count > 0)
                         {
@@ -889,7 +885,7 @@ namespace cz.belletix.ISRCorporateBase
                         lParams = new ParameterCollection(aDb);
                         lParams.AddLong("IDH", dr["IDHELPTEXT"].ToString());
                         lParams.AddDateTime("NOW", lNow);
-                        aDb.FillDataTable(lTable, lSql, lParams);
+                        lTable = aDb.GetDataTable(lSql, lParams);
 
                         if (lTable.Rows.Count > 0)
                         {
