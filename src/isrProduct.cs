@@ -1,7 +1,6 @@
 namespace cz.belletix.ISRCorporateBase {
 	using System;
 	using System.Data;
-	using JamesBase;
 	using cz.belletix.db;
 
 	/// <summary>

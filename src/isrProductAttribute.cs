@@ -428,6 +428,7 @@ namespace cz.belletix.ISRCorporateBase
 
             DS = new tdsIsrProductAttribute();
             DB.FillDataTable(DS.tblIsrProductAttribute, mSqlString, param);
+            jmsObject.ReplaceDBNulls(DS);
 
             // Any row count other than exactly one leaves the object unloaded with id 0, so a
             // later Save would insert a new attribute.
@@ -496,6 +497,7 @@ namespace cz.belletix.ISRCorporateBase
 
             DS = new tdsIsrProductAttribute();
             DB.FillDataTable(DS.tblIsrProductAttribute, mSqlString, param);
+            jmsObject.ReplaceDBNulls(DS);
 
             if (DS.tblIsrProductAttribute.Rows.Count == 1)
             {
