@@ -31,7 +31,7 @@ namespace cz.belletix.ISRCorporateBase
 		private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
 		/// <summary>
-		/// Lists one row per limit, sublimit and partner for limits in the TORTELIX section. It
+		/// Lists one row per limit, sublimit and partner for limits in the RBCZ section. It
 		/// leaves out deleted items (state 4), category-6 products and limits that have a relation.
 		/// When a rate date is given, it converts amounts to CZK, splits the limit value across
 		/// partner rows and adds thousand-rounded *_T columns whose parts add back up to the
@@ -57,7 +57,7 @@ namespace cz.belletix.ISRCorporateBase
 									AND ((PCL.IDPRODUCTCATEGORY IS NULL AND CLR.IDCORPSUBLIMIT IS NULL) OR S.IDCORPSUBLIMIT = CLR.IDCORPSUBLIMIT))
 				WHERE DI.IDDOCUMENT = @ID AND DI.IDDOCUMENTITEMSTATETYPE <> 4
 				AND PCG.IDPRODUCTCATEGORYTYPE IS NULL AND CP.IDLIMITRELATION IS NULL
-				AND (SELECT STRINGVALUE FROM ID_VALUE WHERE IDDOCUMENTITEM = DI.IDDOCUMENTITEM AND @NOW BETWEEN VALIDFROM AND VALIDTO AND IDPROPERTY = (SELECT IDPROPERTY FROM ID_PROPERTY WHERE CODE = 'LIMITSECTION')) = 'TORTELIX'
+				AND (SELECT STRINGVALUE FROM ID_VALUE WHERE IDDOCUMENTITEM = DI.IDDOCUMENTITEM AND @NOW BETWEEN VALIDFROM AND VALIDTO AND IDPROPERTY = (SELECT IDPROPERTY FROM ID_PROPERTY WHERE CODE = 'LIMITSECTION')) = 'RBCZ'
 				ORDER BY DI.ORDERNUM, DI.IDDOCUMENTITEM, S.ORDERNUM, PARTNERNAME";
 
 			ParameterCollection pc = new ParameterCollection(db);
@@ -1145,7 +1145,7 @@ namespace cz.belletix.ISRCorporateBase
 
 				vStage = "ARL";
 
-				isrCap.CountTortelixArl(db, idDocument, user, false);
+				isrCap.CountRbczArl(db, idDocument, user, false);
 
 				db.CommitTransaction();
 			}
@@ -1180,7 +1180,7 @@ namespace cz.belletix.ISRCorporateBase
 			pcNew.AddLong("IDD", idDocument);
 			db.ExecuteNonQuery(vQuery, pcNew);
 
-			vQuery = @"UPDATE ID_ARL SET NEWARL_AUT = NULL WHERE IDDOCUMENT = @ID AND SECTION = 'TORTELIX'";
+			vQuery = @"UPDATE ID_ARL SET NEWARL_AUT = NULL WHERE IDDOCUMENT = @ID AND SECTION = 'RBCZ'";
 			pcNew = new ParameterCollection(db);
 			pcNew.AddLong("ID", idDocument);
 			db.ExecuteNonQuery(vQuery, pcNew);
@@ -1195,7 +1195,7 @@ namespace cz.belletix.ISRCorporateBase
 
 		/// <summary>
 		/// True when there is nothing left to compute: either the document has no valid
-		/// collaterals, or every TORTELIX limit in scope has a WCV_CZK.
+		/// collaterals, or every RBCZ limit in scope has a WCV_CZK.
 		/// </summary>
 		public static bool IsCalculatedWcvUnsecured(DBLib db, long idDocument)
 		{
@@ -1210,7 +1210,7 @@ namespace cz.belletix.ISRCorporateBase
 			vQuery = @"SELECT COUNT(1) FROM ID_CORPLIMITPROPERTY CP JOIN RM_DOCUMENTITEM DI ON DI.IDDOCUMENTITEM = CP.IDDOCUMENTITEM
 					WHERE DI.IDDOCUMENTITEMSTATETYPE <> 4 AND DI.IDDOCUMENT = @IDD AND CP.WCV_CZK IS NULL AND CP.IDLIMITRELATION IS NULL
 					AND CP.IDPRODUCT NOT IN (SELECT IDPRODUCT FROM ID_PRODUCTCATEGORY WHERE IDPRODUCTCATEGORYTYPE = 6 AND @NOW BETWEEN VALIDFROM AND VALIDTO)
-					AND (SELECT STRINGVALUE FROM ID_VALUE WHERE IDDOCUMENTITEM = DI.IDDOCUMENTITEM AND @NOW BETWEEN VALIDFROM AND VALIDTO AND IDPROPERTY = (SELECT IDPROPERTY FROM ID_PROPERTY WHERE CODE = 'LIMITSECTION')) = 'TORTELIX'";
+					AND (SELECT STRINGVALUE FROM ID_VALUE WHERE IDDOCUMENTITEM = DI.IDDOCUMENTITEM AND @NOW BETWEEN VALIDFROM AND VALIDTO AND IDPROPERTY = (SELECT IDPROPERTY FROM ID_PROPERTY WHERE CODE = 'LIMITSECTION')) = 'RBCZ'";
 			paramCol = new ParameterCollection(db);
 			paramCol.AddLong("IDD", idDocument);
 			paramCol.AddDateTime("NOW", System.DateTime.Now);

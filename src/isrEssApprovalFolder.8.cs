@@ -15,7 +15,6 @@ using cz.belletix.isor.integration.ess;
 using cz.belletix.isor.integration.ess.isoreapi;
 using log4net;
 using cz.belletix.isor.Parameters.Impl;
-using Utils = cz.belletix.ISRCorporateBase.Utils;
 
 using HC = cz.belletix.isor.Frame.HTMLControls.HTMLControls;
 using RB.Isor.CreditAnalysis.Bll;

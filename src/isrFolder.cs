@@ -34,6 +34,23 @@ namespace cz.belletix.ISRCorporateBase
 		/// Alpha".
 		/// </summary>
 		public static readonly string NamePrefix = "CORP - ";
+
+		/// <summary>
+		/// Folder state types by their id (RM_FOLDERSTATETYPE.IDFOLDERSTATETYPE).
+		/// </summary>
+		public enum eStateType : long
+		{
+			INPROCESS = 2
+		}
+
+		/// <summary>
+		/// Folder roles by the user group that holds them in RM_FOLDERROLEUSER; the risk manager
+		/// works an analysis as its analyst.
+		/// </summary>
+		public enum eFolderRole : long
+		{
+			RM = isrRcbAnalysisFolder.USERROLE_ANA
+		}
 		
 		#region protected parameters
 		/// <summary>

@@ -9,7 +9,6 @@ using JamesBase;
 using RM;
 using Frame;
 using BaseObjects;
-using cz.belletix.ISRCorporateBase.Admin;
 using cz.belletix.ISRCorporateBase.TypedDataSets;
 using RB.Isor.Common.Lists;
 using ManageShared;

@@ -298,12 +298,12 @@ namespace cz.belletix.ISRCorporateBase
 			switch (idDTy)
 			{
 				case 100800:
-					this.RecountSummaryLimit(DB, aIdDocument, LimitSection, SUMMARY_LIMITTYPE_INTERNAL, null, aDateForRate);
-					this.RecountSummaryLimit(DB, aIdDocument, LimitSection, SUMMARY_LIMITTYPE_FX, null, aDateForRate);
+					RecountSummaryLimit(DB, aIdDocument, LimitSection, SUMMARY_LIMITTYPE_INTERNAL, null, aDateForRate);
+					RecountSummaryLimit(DB, aIdDocument, LimitSection, SUMMARY_LIMITTYPE_FX, null, aDateForRate);
 					break;
 				case 100802:
-					this.RecountSummaryLimit(DB, aIdDocument, LimitSection, SUMMARY_LIMITTYPE_INTERNAL, IdNWU, aDateForRate);
-					this.RecountSummaryLimit(DB, aIdDocument, LimitSection, SUMMARY_LIMITTYPE_FX, IdNWU, aDateForRate);
+					RecountSummaryLimit(DB, aIdDocument, LimitSection, SUMMARY_LIMITTYPE_INTERNAL, IdNWU, aDateForRate);
+					RecountSummaryLimit(DB, aIdDocument, LimitSection, SUMMARY_LIMITTYPE_FX, IdNWU, aDateForRate);
 					break;
 				case 100801:
 					// Inside the group sections only internal and FX limits feed the risk summary;
@@ -313,20 +313,20 @@ namespace cz.belletix.ISRCorporateBase
 					{
 						if (LimitTypeCode == SUMMARY_LIMITTYPE_INTERNAL || LimitTypeCode == SUMMARY_LIMITTYPE_FX)
 						{
-							this.RecountSummaryLimit(DB, aIdDocument, LimitSection, SUMMARY_LIMITTYPE_RISK, null, aDateForRate);
+							RecountSummaryLimit(DB, aIdDocument, LimitSection, SUMMARY_LIMITTYPE_RISK, null, aDateForRate);
 						}
 					}
 					else
 					{
-						this.RecountSummaryLimit(DB, aIdDocument, LimitSection, SUMMARY_LIMITTYPE_RISK, null, aDateForRate);
-						this.RecountSummaryLimit(DB, aIdDocument, LIMITSECTION_RZBG, LimitTypeCode, null, aDateForRate);
-						this.RecountSummaryLimit(DB, aIdDocument, LIMITSECTION_RBIG, LimitTypeCode, null, aDateForRate);
+						RecountSummaryLimit(DB, aIdDocument, LimitSection, SUMMARY_LIMITTYPE_RISK, null, aDateForRate);
+						RecountSummaryLimit(DB, aIdDocument, LIMITSECTION_RZBG, LimitTypeCode, null, aDateForRate);
+						RecountSummaryLimit(DB, aIdDocument, LIMITSECTION_RBIG, LimitTypeCode, null, aDateForRate);
 					}
 					break;
 				case 100803:
-					this.RecountSummaryLimit(DB, aIdDocument, LimitSection, SUMMARY_LIMITTYPE_RISK, IdNWU, aDateForRate);
-					this.RecountSummaryLimit(DB, aIdDocument, LIMITSECTION_RZBG, LimitTypeCode, null, aDateForRate);
-					this.RecountSummaryLimit(DB, aIdDocument, LIMITSECTION_RBIG, LimitTypeCode, null, aDateForRate);
+					RecountSummaryLimit(DB, aIdDocument, LimitSection, SUMMARY_LIMITTYPE_RISK, IdNWU, aDateForRate);
+					RecountSummaryLimit(DB, aIdDocument, LIMITSECTION_RZBG, LimitTypeCode, null, aDateForRate);
+					RecountSummaryLimit(DB, aIdDocument, LIMITSECTION_RBIG, LimitTypeCode, null, aDateForRate);
 					break;
 				default:
 					break;

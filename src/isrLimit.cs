@@ -5,7 +5,6 @@ using JamesBase;
 using cz.belletix.db;
 
 using cz.belletix.ISRCorporateBase.TypedDataSets;
-using cz.belletix.ISRCorporateBase.Common.Data.DRcopy;
 
 
 
@@ -55,6 +54,28 @@ namespace cz.belletix.ISRCorporateBase
         public const long SHIFTTYPE_RISC = 3;
         public const long SHIFTRELTYPE_ADDED = 11;
         public const long SHIFTRELTYPE_REMOVED = 12;
+
+        /// <summary>
+        /// Shift types (ID_SHIFT*.IDSHIFTTYPE): a big shift between approval procedures, a small
+        /// one of the business side and a withdraw one of step group SGTE/005.
+        /// </summary>
+        public enum LIMIT_SHIFT_TYPE : long
+        {
+            BIG = SHIFTTYPE_BIG,
+            SMALL = SHIFTTYPE_ACC,
+            WITHDRAW = SHIFTTYPE_RISC
+        }
+
+        /// <summary>
+        /// The shift type whose records a hand-over clears: passing to risk clears the risk side's
+        /// shifts, which the business side has seen; returning to business clears the business
+        /// side's shifts, which the risk side has seen.
+        /// </summary>
+        public enum eShiftReqStatus : long
+        {
+            shiftReqStatus_carCalculate = SHIFTTYPE_ACC,
+            shiftReqStatus_FineiLimitConfirmed = SHIFTTYPE_RISC
+        }
 
         public const string VALUETYPE_BOOL = "B";
         public const string VALUETYPE_STRING = "S";
