@@ -1,4 +1,3 @@
-using cz.belletix.db;
 using System;
 
 namespace cz.belletix.ISRCorporateBase

@@ -549,9 +549,9 @@ namespace cz.belletix.ISRCorporateBase
                 return true;
             }
 
-            // The stored state is the baseline for every diff below. It is matched on code as
-            // given, case-sensitive, while a new comment is filed under the upper-cased code.
-            var checklistLoad = GetChecklistAnswers(db, checklistComment.IdFolder, checklistComment.IdApprovalProcedure, idStep).FirstOrDefault(x => x.Group == code);
+            // The stored state is the baseline for every diff below. It is matched on the
+            // upper-cased code, under which a new comment is filed.
+            var checklistLoad = GetChecklistAnswers(db, checklistComment.IdFolder, checklistComment.IdApprovalProcedure, idStep).FirstOrDefault(x => x.Group == code.ToUpper());
             ParameterCollection parameter;
 
             log.DebugFormat("SaveChecklist idFolder:{0}, idProcess:{1}, group:{2}, onlyText:{3}", checklistComment.IdFolder, checklistComment.IdApprovalProcedure, checklistComment.Group, onlyText);

@@ -69,7 +69,7 @@ namespace cz.belletix.db
             return lValue == DBNull.Value ? null : lValue;
         }
 
-        public void FillDataTable(DataTable aTable, string aSql, ParameterCollection aParameters)
+        public void FillDataTable(DataTable aTable, string aSql, ParameterCollection aParameters = null)
         {
             using (OracleCommand lCommand = CreateCommand(aSql, aParameters, CommandType.Text))
             using (OracleDataReader lReader = lCommand.ExecuteReader())
@@ -91,7 +91,7 @@ namespace cz.belletix.db
         }
 
         /// <summary>The first column of the first row as text; null for no row or NULL.</summary>
-        public string GetResult(string aSql, ParameterCollection aParameters)
+        public string GetResult(string aSql, ParameterCollection aParameters = null)
         {
             object lValue = GetScalar(aSql, aParameters);
             return lValue == null ? null : Convert.ToString(lValue);
