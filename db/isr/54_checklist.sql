@@ -109,15 +109,3 @@ CREATE SEQUENCE ID_CHECKLISTCOMMENTHISTORY_SEQ START WITH 100000;
 -- The shared checklist group, which GetChecklistAnswersCheck names by its code beside the
 -- caller's own.
 INSERT INTO ID_CHECKLISTGROUP (IDCHECKLISTGROUP, CODE, NAME) VALUES (1, 'S+R', 'S+R');
-
--- Oracle's TO_DATE(text, format), which MariaDB 10.11 lacks: the format elements YYYY, MM, DD,
--- HH24, MI and SS turned into STR_TO_DATE's.
-DELIMITER $$
-CREATE FUNCTION IF NOT EXISTS TO_DATE(aText VARCHAR2, aFormat VARCHAR2) RETURN DATE
-AS
-BEGIN
-  RETURN STR_TO_DATE(aText, REPLACE(REPLACE(REPLACE(REPLACE(REPLACE(REPLACE(UPPER(aFormat),
-    'YYYY', '%Y'), 'MM', '%m'), 'DD', '%d'), 'HH24', '%H'), 'MI', '%i'), 'SS', '%s'));
-END;
-$$
-DELIMITER ;
