@@ -4,7 +4,6 @@ using System.Data;
 using System.Linq;
 
 using cz.belletix.db;
-using System.Web;
 
 namespace cz.belletix.ISRCorporateBase
 {

@@ -1,4 +1,3 @@
-using Oracle.DataAccess.Client;
 using System;
 using System.Collections.Generic;
 using System.Data;
