@@ -1,24 +1,23 @@
 -- Oracle functions that MariaDB's Oracle mode lacks, loaded into both databases (ISR and WF)
 -- before their own files.
 
--- Oracle's TO_DATE(text, format), which MariaDB 10.11 lacks: the usual format elements
--- (YYYY, YY, MM, MON, DD, HH24, HH, MI, SS) turned into STR_TO_DATE's.
 DELIMITER $$
 
+-- Oracle's TO_DATE(text, format) for the format elements the SQL uses (DD, MM, YYYY, YY, HH24,
+-- HH, MI, SS, in any case); any run of separators matches any other.
 CREATE FUNCTION TO_DATE(aText VARCHAR2, aFormat VARCHAR2) RETURN DATE AS
   lFormat VARCHAR2(200);
 BEGIN
   lFormat := UPPER(aFormat);
   lFormat := REPLACE(lFormat, 'YYYY', '%Y');
-  lFormat := REPLACE(lFormat, 'YY', '%y');
   lFormat := REPLACE(lFormat, 'HH24', '%H');
   lFormat := REPLACE(lFormat, 'HH', '%h');
-  lFormat := REPLACE(lFormat, 'MON', '%b');
-  lFormat := REPLACE(lFormat, 'MM', '%m');
   lFormat := REPLACE(lFormat, 'MI', '%i');
-  lFormat := REPLACE(lFormat, 'DD', '%d');
   lFormat := REPLACE(lFormat, 'SS', '%s');
-  RETURN STR_TO_DATE(aText, lFormat);
+  lFormat := REPLACE(lFormat, 'MM', '%m');
+  lFormat := REPLACE(lFormat, 'DD', '%d');
+  lFormat := REPLACE(lFormat, 'YY', '%y');
+  RETURN STR_TO_DATE(REGEXP_REPLACE(aText, '[^0-9A-Za-z]+', ' '), REGEXP_REPLACE(lFormat, '[^%0-9A-Za-z]+', ' '));
 END$$
 
 DELIMITER ;

@@ -1,25 +1,8 @@
--- ISR database: Oracle's TO_DATE (MariaDB 10.11 lacks it), the product template package
--- ID_ProductTemplate_pkg and the Siebel package rm_siebel_pkg. A SELECT INTO that finds no row
--- raises an error here as Oracle's NO_DATA_FOUND does (MariaDB only warns).
+-- ISR database: the product template package ID_ProductTemplate_pkg and the Siebel package
+-- rm_siebel_pkg. A SELECT INTO that finds no row raises an error here as Oracle's NO_DATA_FOUND
+-- does (MariaDB only warns).
 
 DELIMITER $$
-
--- Oracle's TO_DATE(text, format) for the format elements the SQL uses (DD, MM, YYYY, YY, HH24,
--- HH, MI, SS, in any case); any run of separators matches any other.
-CREATE OR REPLACE FUNCTION TO_DATE(aText VARCHAR2, aFormat VARCHAR2) RETURN DATE AS
-  lFormat VARCHAR2(200);
-BEGIN
-  lFormat := UPPER(aFormat);
-  lFormat := REPLACE(lFormat, 'YYYY', '%Y');
-  lFormat := REPLACE(lFormat, 'HH24', '%H');
-  lFormat := REPLACE(lFormat, 'HH', '%h');
-  lFormat := REPLACE(lFormat, 'MI', '%i');
-  lFormat := REPLACE(lFormat, 'SS', '%s');
-  lFormat := REPLACE(lFormat, 'MM', '%m');
-  lFormat := REPLACE(lFormat, 'DD', '%d');
-  lFormat := REPLACE(lFormat, 'YY', '%y');
-  RETURN STR_TO_DATE(REGEXP_REPLACE(aText, '[^0-9A-Za-z]+', ' '), REGEXP_REPLACE(lFormat, '[^%0-9A-Za-z]+', ' '));
-END$$
 
 CREATE PACKAGE ID_ProductTemplate_pkg AS
   PROCEDURE FillLimitByTemplate(aIdTemplate NUMBER, aIdDocumentItem NUMBER, aNow DATE, aUser VARCHAR2);
