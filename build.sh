@@ -22,8 +22,13 @@ case "${1:-test}" in
   test)
     packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
     set +e
-    mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Debug/net48/ISRCorporateBase.Tests.dll | tee out/tests.log
-    status=${PIPESTATUS[0]}
+    for try in 1 2; do
+      mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Debug/net48/ISRCorporateBase.Tests.dll | tee out/tests.log
+      status=${PIPESTATUS[0]}
+      # Mono 6.8 now and then dies of a signal while loading types; such a run is run again once.
+      [ "$status" -lt 128 ] && break
+      echo "The test runner died (exit $status); running the tests again."
+    done
     set -e
     # The closing line in the plain form: N passed, N failed.
     sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' out/tests.log |
