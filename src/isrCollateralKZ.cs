@@ -611,7 +611,7 @@ namespace cz.belletix.ISRCorporateBase
 
                                     if (zaj.BankovniZaruka.CastkaLimituVystavujiciBanky != null)
                                     {
-                                        val = val + ", částka limitu: " + Utils.Format.NumberToString(zaj.BankovniZaruka.CastkaLimituVystavujiciBanky.Value);
+                                        val = val + ", částka limitu: " + isor.Utils.Format.NumberToString(zaj.BankovniZaruka.CastkaLimituVystavujiciBanky.Value);
                                     }
 
                                     hash.Add(r["COLUMNNAME"].ToString(), val);
@@ -842,7 +842,7 @@ namespace cz.belletix.ISRCorporateBase
                                     {
                                         // Unlike the bank-guarantee text, the limit is followed by
                                         // the limit currency code.
-                                        val = val + ", částka limitu: " + Utils.Format.NumberToString(zaj.StatniZaruka.CastkaLimituStatemPodporovaneInstituce.Value) + " " + zaj.StatniZaruka.MenaLimituStatamPodporovaneInstituce_Kod;
+                                        val = val + ", částka limitu: " + isor.Utils.Format.NumberToString(zaj.StatniZaruka.CastkaLimituStatemPodporovaneInstituce.Value) + " " + zaj.StatniZaruka.MenaLimituStatamPodporovaneInstituce_Kod;
                                     }
 
                                     hash.Add(r["COLUMNNAME"].ToString(), val);
@@ -938,7 +938,7 @@ namespace cz.belletix.ISRCorporateBase
                                                 // parcel. Two such items give "právo stavby do
                                                 // <date1> na pozemku p.č. 3, <date2> na pozemku p.č.
                                                 // 4".
-                                                pravo = pravo + ", " + Utils.Format.DateToStringShortSafe(np.PravoStavbyDo.Value) + " na pozemku p.č. " + np.CisloParcely;
+                                                pravo = pravo + ", " + isor.Utils.Format.DateToStringShortSafe(np.PravoStavbyDo.Value) + " na pozemku p.č. " + np.CisloParcely;
                                             }
                                         }
                                         if (!string.IsNullOrEmpty(cpe))
@@ -1056,7 +1056,7 @@ namespace cz.belletix.ISRCorporateBase
                                 {
                                     if (zaj.FinancniZajisteniCennePapiry.NominalniHodnotaJedneAkcie.HasValue)
                                     {
-                                        hash.Add(r["COLUMNNAME"].ToString(), Utils.Format.NumberToString(zaj.FinancniZajisteniCennePapiry.NominalniHodnotaJedneAkcie.Value));
+                                        hash.Add(r["COLUMNNAME"].ToString(), isor.Utils.Format.NumberToString(zaj.FinancniZajisteniCennePapiry.NominalniHodnotaJedneAkcie.Value));
                                     }
                                     if (!string.IsNullOrEmpty(zaj.FinancniZajisteniCennePapiry.Mena))
                                     {
