@@ -10,7 +10,6 @@ using cz.belletix.ISRCommon;
 using log4net;
 using RB.Isor.Common.Data;
 using RB.Isor.Common.Services;
-using RB.Isor.ESS.Integration;
 
 namespace cz.belletix.ISRCorporateBase
 {

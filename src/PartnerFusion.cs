@@ -1,4 +1,3 @@
-using RB.Isor.ESS.Integration;
 using System;
 using System.Data;
 using cz.belletix.ISRCorporateBase;

@@ -14,8 +14,6 @@ using RB.Isor.KartaZajisteni.Bll;
 using RB.Isor.Common.Services;
 using RB.Isor.Common.Services.Data;
 using RB.Isor.Common.Lists;
-using RB.Isor.ESS.Integration;
-using RB.Isor.Integration.ESB;
 
 
 namespace cz.belletix.ISRCorporateBase

@@ -5,7 +5,6 @@ using System.Data;
 using cz.belletix.db;
 using cz.belletix.isor.Frame;
 using RB.Isor.Common.Services;
-using RB.Isor.Integration.Common;
 using RB.Isor.Common.Data;
 
 namespace cz.belletix.ISRCorporateBase

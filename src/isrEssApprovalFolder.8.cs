@@ -17,7 +17,6 @@ using log4net;
 using cz.belletix.isor.Parameters.Impl;
 
 using HC = cz.belletix.isor.Frame.HTMLControls.HTMLControls;
-using RB.Isor.CreditAnalysis.Bll;
 using RB.Isor.Common.Services;
 using RB.Isor.Common.Lists;
 

@@ -7,8 +7,6 @@ using cz.belletix.db;
 using cz.belletix.ISRCorporateCommon;
 using JamesBase;
 using log4net;
-using RB.Isor.CreditAnalysis.Bll.Interfaces;
-using RB.Isor.Integration.Common.Models;
 
 namespace cz.belletix.ISRCorporateBase
 {

@@ -9,7 +9,6 @@ using cz.belletix.utils;
 using RB.Isor.Common.Lists;
 using RB.Isor.Common.Data;
 
-using RB.Isor.ESS.Integration;
 
 using System.Data;
 using cz.belletix.csol.exceptions;

@@ -13,7 +13,6 @@ using cz.belletix.isor.MessageOuput;
 using cz.belletix.ISRCorp;
 using System.Linq;
 using cz.belletix.isor.Common.Data.DataModel;
-using cz.belletix.isor.CreditAnalysis;
 using cz.belletix.isor.Common.Data;
 using cz.belletix.isor.Common.Lists.ListsData;
 using cz.belletix.isor.KZ.Bll;

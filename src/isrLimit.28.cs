@@ -2,7 +2,6 @@ using cz.belletix.db;
 using cz.belletix.ecm2;
 using cz.belletix.ecm2.bl;
 using cz.belletix.isor.Utils;
-using RB.Isor.CreditAnalysis.Bll;
 using RB.Isor.Common.Lists;
 using RB.Isor.KartaZajisteni.Bll;
 using System;

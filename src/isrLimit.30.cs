@@ -20,12 +20,8 @@ using cz.belletix.ISR_CREDITANALYSISBase;
 using cz.belletix.conn.Frame;
 using RB.Isor.Common.Data;
 using RB.Isor.Common.Services;
-using RB.Isor.CreditAnalysis.Bll;
 using RB.Isor.KartaZajisteni.Bll;
 using RB.Isor.KartaZajisteni.Data;
-using RB.Isor.ESS.Integration;
-using RB.Isor.Integration.ESB;
-using RB.Isor.Integration.Common;
 using RB.Isor.Common.IsorWcfServices;
 using RB.Isor.Common.Lists;
 

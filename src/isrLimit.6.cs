@@ -5,7 +5,6 @@ using System.Data;
 
 using cz.belletix.db;
 using cz.belletix.RM;
-using cz.belletix.ISRCreditAnalysis;
 using cz.belletix.isor.Utils;
 
 namespace cz.belletix.ISRCorporateBase

@@ -6,12 +6,7 @@ using System.Collections;
 using cz.belletix.usuport;
 using cz.belletix.tortelix.workflow.wfbase;
 using cz.belletix.tortelix.ISOR.KartaZajisteni.Data;
-using RB.Isor.CreditAnalysis.Bll;
-using RB.Isor.CreditAnalysis.Rtf;
-using RB.Isor.ESS.Integration;
-using RB.Isor.Integration.ESB.Data;
 using Frame;
-using RB.Isor.CreditAnalysis.Rtf.Data;
 using cz.belletix.usuport.Isor;
 using RB.Isor.Common.Services;
 
