@@ -76,6 +76,11 @@ namespace cz.belletix.db
                 OracleDataReader.Fill(aTable, lReader);
         }
 
+        public void FillDataTable(DataTable aTable, string aSql)
+        {
+            FillDataTable(aTable, aSql, null);
+        }
+
         public DataTable GetDataTable(string aSql, ParameterCollection aParameters)
         {
             DataTable lTable = new DataTable();
@@ -90,11 +95,21 @@ namespace cz.belletix.db
             return lValue == null ? long.MinValue : Convert.ToInt64(lValue);
         }
 
+        public long GetLongResult(string aSql)
+        {
+            return GetLongResult(aSql, null);
+        }
+
         /// <summary>The first column of the first row as text; null for no row or NULL.</summary>
         public string GetResult(string aSql, ParameterCollection aParameters)
         {
             object lValue = GetScalar(aSql, aParameters);
             return lValue == null ? null : Convert.ToString(lValue);
+        }
+
+        public string GetResult(string aSql)
+        {
+            return GetResult(aSql, null);
         }
 
         /// <summary>The first column of the first row; -1 for no row or NULL.</summary>
