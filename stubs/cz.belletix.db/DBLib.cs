@@ -76,11 +76,6 @@ namespace cz.belletix.db
                 OracleDataReader.Fill(aTable, lReader);
         }
 
-        public void FillDataTable(DataTable aTable, string aSql)
-        {
-            FillDataTable(aTable, aSql, null);
-        }
-
         public DataTable GetDataTable(string aSql, ParameterCollection aParameters)
         {
             DataTable lTable = new DataTable();
@@ -89,15 +84,10 @@ namespace cz.belletix.db
         }
 
         /// <summary>The first column of the first row; long.MinValue for no row or NULL.</summary>
-        public long GetLongResult(string aSql, ParameterCollection aParameters)
+        public long GetLongResult(string aSql, ParameterCollection aParameters = null)
         {
             object lValue = GetScalar(aSql, aParameters);
             return lValue == null ? long.MinValue : Convert.ToInt64(lValue);
-        }
-
-        public long GetLongResult(string aSql)
-        {
-            return GetLongResult(aSql, null);
         }
 
         /// <summary>The first column of the first row as text; null for no row or NULL.</summary>
@@ -105,11 +95,6 @@ namespace cz.belletix.db
         {
             object lValue = GetScalar(aSql, aParameters);
             return lValue == null ? null : Convert.ToString(lValue);
-        }
-
-        public string GetResult(string aSql)
-        {
-            return GetResult(aSql, null);
         }
 
         /// <summary>The first column of the first row; -1 for no row or NULL.</summary>
