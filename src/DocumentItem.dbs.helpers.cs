@@ -1,15 +1,3 @@
-using DBLib;
-using cz.belletix.ISRCommon.Bll;
-using CTS = cz.belletix.Isor.Common.Services.ConfigService;
-using cz.belletix.ISRCommon.Data;
-using cz.belletix.ISRCorporateDataLayer.Data;
-using cz.belletix.Isor.Common.Services;
-using cz.belletix.Isor.Common.Services.Resource;
-using cz.belletix.ISRCorporateBase.Properties;
-using cz.belletix.ISRCommon;
-using log4net;
-using RB.Isor.Common.Data;
-using RB.Isor.Common.Services;
 
 namespace cz.belletix.ISRCorporateBase
 {

@@ -19,7 +19,6 @@ using RB.Isor.Common.Lists;
 namespace cz.belletix.ISRCorporateBase
 {
     using RM;
-    using cz.belletix.isor;
     using cz.belletix.db;
     using System.Runtime.InteropServices;
 

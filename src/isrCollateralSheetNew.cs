@@ -5,10 +5,8 @@ using System.Linq;
 using System.Data;
 using System.Reflection;
 
-using cz.belletix.isor;
 using cz.belletix.isor.Frame;
 using cz.belletix.isor.Utils;
-using cz.belletix.isor.Xml;
 
 using cz.belletix.db;
 using Oracle.DataAccess.Client;

@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Globalization;
 using cz.belletix.db;
-using cz.belletix.ISREngine;
 using cz.belletix.ISRCorporateBase;
 
 namespace cz.belletix.ISRCorporateBase

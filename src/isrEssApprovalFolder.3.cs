@@ -4,7 +4,7 @@ using System.Data;
 using System.Linq;
 
 using cz.belletix.db;
-using cz.belletix.isor;
+using Frame = cz.belletix.isor.Frame;
 using cz.belletix.isor.Frame;
 using cz.belletix.isor.Utils;
 using cz.belletix.workflow.workflowbase;

@@ -10,13 +10,8 @@ using System.Text.RegularExpressions;
 
 using cz.belletix.db;
 using cz.belletix.isor.Frame;
-using cz.belletix.isor.integration;
-using cz.belletix.isor.integration.ess;
-using cz.belletix.isor.integration.ess.isoreapi;
 using log4net;
-using cz.belletix.isor.Parameters.Impl;
 
-using HC = cz.belletix.isor.Frame.HTMLControls.HTMLControls;
 using RB.Isor.Common.Services;
 using RB.Isor.Common.Lists;
 

@@ -9,7 +9,6 @@ using JamesBase;
 using cz.belletix.ISRCorporateBase.TypedDataSets;
 using cz.belletix.isor.Frame;
 using cz.belletix.db;
-using cz.belletix.LMBase.BS;
 using cz.belletix.workflow.workflowbase;
 using log4net;
 using RM;

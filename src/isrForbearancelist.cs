@@ -4,8 +4,6 @@ using System.Data;
 using System.Linq;
 using System.Reflection;
 using cz.belletix.db;
-using cz.belletix.ISRCorporateCommon;
-using JamesBase;
 using log4net;
 
 namespace cz.belletix.ISRCorporateBase

@@ -2,19 +2,13 @@ using System;
 using System.Collections.Generic;
 
 using cz.belletix.db;
-using cz.belletix.structs;
-using cz.belletix.structs.filter;
-using cz.belletix.utils;
 
 using RB.Isor.Common.Lists;
 using RB.Isor.Common.Data;
 
 
 using System.Data;
-using cz.belletix.csol.exceptions;
-using cz.belletix.csol.utils;
 using cz.belletix.workflow.generic;
-using cz.belletix.csol.data;
 
 
 namespace cz.belletix.ISRCorporateBase {

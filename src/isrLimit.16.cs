@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using cz.belletix.db;
-using cz.belletix.isor;
+using Frame = cz.belletix.isor.Frame;
 
 namespace cz.belletix.ISRCorporateBase
 {

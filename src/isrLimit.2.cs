@@ -5,13 +5,9 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
-using JamesBase;
 using RM;
-using Frame;
-using BaseObjects;
 using cz.belletix.ISRCorporateBase.TypedDataSets;
 using RB.Isor.Common.Lists;
-using ManageShared;
 using RB.Isor.KartaZajisteni.Bll;
 using ParameterCollection = cz.belletix.db.ParameterCollection;
 

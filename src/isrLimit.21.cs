@@ -3,11 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 
 using cz.belletix.db;
-using cz.belletix.Classes;
-using cz.belletix.Collections;
-using cz.belletix.wfl.Controls;
-using cz.belletix.ISRRatingBase;
-using cz.belletix.GeneralClasses;
 using System.Runtime.CompilerServices;
 namespace cz.belletix.ISRCorporateBase
 {

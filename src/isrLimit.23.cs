@@ -3,18 +3,8 @@ using System.Data;
 using System.Linq;
 
 using cz.belletix.db;
-using cz.belletix.isor.Domains.Data;
-using cz.belletix.isor.Domains.Services;
-using cz.belletix.isor.KartaZajisteni.Data;
-using cz.belletix.KartaZajisteni.Bll.Domains.Entities.LimitCorporate;
-using cz.belletix.Workflow.Repository.Domains.Entities;
 using NORSATIX.Isor.Common.Services;
-using cz.belletix.WorkFlowBase;
-using cz.belletix.isor.Common.Lists;
 using cz.belletix.isor.Frame;
-using CasConstants = cz.belletix.isor.Common.Constants;
-using CasLib = cz.belletix.isor.Common.Library;
-using cz.belletix.ISRCore.Db;
 
 namespace cz.belletix.ISRCorporateBase
 {

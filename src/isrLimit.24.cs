@@ -1,21 +1,8 @@
 using System;
 using System.Data;
 using cz.belletix.db;
-using cz.belletix.CTPlugins;
 using cz.belletix.isor.Frame;
-using cz.belletix.isor.Frame.WebFrame;
-using cz.belletix.isor.Frame.WorkFlow;
-using cz.belletix.isor.corp.banking;
-using cz.belletix.isor.WorkFlow;
-using cz.belletix.isor.ISA.CorporateDocument;
-using cz.belletix.Logger;
-using cz.belletix.isor.MessageOuput;
-using cz.belletix.ISRCorp;
 using System.Linq;
-using cz.belletix.isor.Common.Data.DataModel;
-using cz.belletix.isor.Common.Data;
-using cz.belletix.isor.Common.Lists.ListsData;
-using cz.belletix.isor.KZ.Bll;
 
 namespace cz.belletix.ISRCorporateBase
 {

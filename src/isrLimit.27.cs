@@ -1,9 +1,7 @@
 using System;
 using cz.belletix.db;
 using System.Data;
-using cz.belletix.Xml;
 using System.Linq;
-using cz.belletix.isor.Utils.Security;
 
 namespace cz.belletix.ISRCorporateBase
 {

@@ -1,6 +1,4 @@
 using cz.belletix.db;
-using cz.belletix.ecm2;
-using cz.belletix.ecm2.bl;
 using cz.belletix.isor.Utils;
 using RB.Isor.Common.Lists;
 using RB.Isor.KartaZajisteni.Bll;

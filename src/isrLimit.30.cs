@@ -4,20 +4,10 @@ using System.Reflection;
 using System.Collections.Generic;
 using cz.belletix.db;
 using log4net;
-using cz.belletix.db.attributes;
 using System.Web;
 using System.Data.SqlTypes;
 using cz.belletix.isor.Utils;
-using cz.belletix.isor.BaseObjects;
 using cz.belletix.isor.Frame;
-using cz.belletix.WorkFlowLib;
-using cz.belletix.ISR_CORPORATEBASE;
-using cz.belletix.isor.Component.WorkflowLib;
-using cz.belletix.JamesLib;
-using cz.belletix.IMITBase;
-using cz.belletix.RiskModuleBase;
-using cz.belletix.ISR_CREDITANALYSISBase;
-using cz.belletix.conn.Frame;
 using RB.Isor.Common.Data;
 using RB.Isor.Common.Services;
 using RB.Isor.KartaZajisteni.Bll;
@@ -31,7 +21,6 @@ using RB.Isor.Common.Lists;
 
 namespace cz.belletix.ISRCorporateBase
 {
-    using cz.belletix.sao;
 
     /// <summary>
     /// Wrapper tridy pro metody limitu

@@ -4,7 +4,6 @@ using System.Text.RegularExpressions;
 using System.Data;
 
 using cz.belletix.db;
-using cz.belletix.RM;
 using cz.belletix.isor.Utils;
 
 namespace cz.belletix.ISRCorporateBase

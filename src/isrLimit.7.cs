@@ -2,10 +2,6 @@ using System;
 using System.Linq;
 using System.Data;
 
-using cz.belletix.dbutils;
-using cz.belletix.dbutils.oracleutils;
-using cz.belletix.db;
-using cz.belletix.Array;
 
 using RB.Isor.Common.Lists;
 

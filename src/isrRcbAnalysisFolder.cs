@@ -8,7 +8,6 @@ using System.Reflection;
 using log4net;
 using cz.belletix.db;
 using cz.belletix.workflow.workflowbase;
-using cz.belletix.isor.utils;
 using cz.belletix.isor.Utils;
 
 using RB.Isor.Common.Services;

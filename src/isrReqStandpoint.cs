@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 using System.Data;
-using cz.belletix.Utils;
 using cz.belletix.db;
 using log4net;
 

@@ -3,11 +3,6 @@ using System.Text;
 using cz.belletix.db;
 using System.Data;
 using System.Collections;
-using cz.belletix.usuport;
-using cz.belletix.tortelix.workflow.wfbase;
-using cz.belletix.tortelix.ISOR.KartaZajisteni.Data;
-using Frame;
-using cz.belletix.usuport.Isor;
 using RB.Isor.Common.Services;
 
 namespace cz.belletix.ISRCorporateBase

@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Web;
 using JamesBase;
-using Utils;
 using cz.belletix.db;
 using RB.Isor.Common.Services;
 
