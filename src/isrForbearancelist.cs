@@ -4,11 +4,7 @@ using System.Data;
 using System.Linq;
 using System.Reflection;
 using cz.belletix.db;
-using cz.belletix.ISRCorporateCommon;
-using JamesBase;
 using log4net;
-using RB.Isor.CreditAnalysis.Bll.Interfaces;
-using RB.Isor.Integration.Common.Models;
 
 namespace cz.belletix.ISRCorporateBase
 {
