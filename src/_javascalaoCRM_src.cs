@@ -10,7 +10,6 @@ using System.Xml.Serialization;
 using cz.belletix.db;
 
 using RB.Isor.Integration.ESB.SAL_00011;
-using RB.Isor.Common.IsorWcfServices;
 using RB.Isor.Integration.Common;
 using RB.Isor.ESS.Integration;
 using RB.Isor.Common.Services;

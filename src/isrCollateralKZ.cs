@@ -11,9 +11,6 @@ using RB.Isor.KartaZajisteni.Data.Common;
 using RB.Isor.KartaZajisteni.Data.Enums;
 using RB.Isor.KartaZajisteni.Data.Requests;
 using RB.Isor.KartaZajisteni.Bll;
-using RB.Isor.Common.Services;
-using RB.Isor.Common.Services.Data;
-using RB.Isor.Common.Lists;
 
 
 namespace cz.belletix.ISRCorporateBase

@@ -14,11 +14,8 @@ using Oracle.DataAccess.Client;
 using RB.Isor.KartaZajisteni;
 using RB.Isor.KartaZajisteni.Data;
 using RB.Isor.KartaZajisteni.Bll;
-using RB.Isor.Common;
-using RB.Isor.Common.Data;
 using RB.Isor.Common.Lists;
 using RB.Isor.KartaZajisteni.Data.Common;
-using RB.Isor.Common.Model;
 using RM;
 using log4net;
 

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using cz.belletix.db;
 using cz.belletix.isor.Frame;
 using cz.belletix.isor.Utils;
-using RB.Isor.Common.Data;
 using RB.Isor.Common.Services;
 using RB.Isor.KartaZajisteni.Bll;
 using cz.belletix.workflow.workflowbase;

@@ -6,7 +6,6 @@ using cz.belletix.db;
 using cz.belletix.workflow.workflowbase;
 using RM;
 using log4net;
-using RB.Isor.Common.IsorWcfServices;
 using RB.Isor.Common.Lists;
 using log4net.Core;
 

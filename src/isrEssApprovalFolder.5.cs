@@ -125,7 +125,7 @@ namespace cz.belletix.ISRCorporateBase
             // Everything from here to the commit runs in one transaction on aDb only; writes done
             // through aWfDb or by workflow calls are not rolled back with it.
             bool lIsTra = aDb.BeginTransaction();
-            List<NORSATIX.Isor.Common.Services.Partner> moveOutPartners = new List<NORSATIX.Isor.Common.Services.Partner>();
+            List<RB.Isor.Common.Services.Partner> moveOutPartners = new List<RB.Isor.Common.Services.Partner>();
             try
             {
                 //aktualizace atributu FIRSTINBUSINESS
@@ -168,7 +168,7 @@ namespace cz.belletix.ISRCorporateBase
                 //Vytvoření nové skupiny LMGroup
                 long lIdFolderLMGroup = CreateLMGroup(aDb, aGroupName, aGroupCode, aGroupId, aIdFolder, lIdNewMain, UserIdentity.Current.ShortName);
 
-                NORSATIX.Isor.Common.Services.Partner partner;
+                RB.Isor.Common.Services.Partner partner;
 
                 // Every borrower row is added to the new group; a member reported back as a
                 // partner is collected in moveOutPartners.

@@ -8,9 +8,7 @@ using cz.belletix.isor.Utils;
 using cz.belletix.isor.Frame;
 using log4net;
 using RB.Isor.KartaZajisteni.Data;
-using RB.Isor.Common.Data;
 using RB.Isor.Common.Lists;
-using RB.Isor.Common.Services;
 
 namespace cz.belletix.ISRCorporateBase
 {

@@ -3,7 +3,6 @@ using System.Data;
 using cz.belletix.db;
 using cz.belletix.isor.Frame;
 using RM;
-using RB.Isor.Common.Data;
 using System.Collections.Generic;
 
 namespace cz.belletix.ISRCorporateBase {

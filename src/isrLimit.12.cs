@@ -3,8 +3,6 @@ using System.Collections.Generic;
 
 using cz.belletix.db;
 
-using RB.Isor.Common.Lists;
-using RB.Isor.Common.Data;
 
 
 using System.Data;

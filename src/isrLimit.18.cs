@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 
 using cz.belletix.db;
-using RB.Isor.Common.Lists;
 
 namespace cz.belletix.ISRCorporateBase {
 	public partial class isrLimit : isrDocumentItem {

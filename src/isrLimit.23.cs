@@ -3,7 +3,6 @@ using System.Data;
 using System.Linq;
 
 using cz.belletix.db;
-using NORSATIX.Isor.Common.Services;
 using cz.belletix.isor.Frame;
 
 namespace cz.belletix.ISRCorporateBase

@@ -8,11 +8,9 @@ using System.Web;
 using System.Data.SqlTypes;
 using cz.belletix.isor.Utils;
 using cz.belletix.isor.Frame;
-using RB.Isor.Common.Data;
 using RB.Isor.Common.Services;
 using RB.Isor.KartaZajisteni.Bll;
 using RB.Isor.KartaZajisteni.Data;
-using RB.Isor.Common.IsorWcfServices;
 using RB.Isor.Common.Lists;
 
 /// <summary>

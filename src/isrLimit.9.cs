@@ -9,8 +9,6 @@ using cz.belletix.db;
 using System.Runtime.Remoting.Messaging;
 using cz.belletix.isor.Frame;
 
-using RB.Isor.Common.Services;
-using RB.Isor.Common.Type;
 
 namespace cz.belletix.ISRCorporateBase
 {

@@ -9,7 +9,6 @@ using cz.belletix.ISRCorporateBase.TypedDataSets;
 
 
 using System.Data;
-using RB.Isor.Common.Data;
 using System.Xml.Xsl;
 using System.Linq;
 

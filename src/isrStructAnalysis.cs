@@ -3,7 +3,6 @@ using System.Text;
 using cz.belletix.db;
 using System.Data;
 using System.Collections;
-using RB.Isor.Common.Services;
 
 namespace cz.belletix.ISRCorporateBase
 {

@@ -4,10 +4,6 @@
 // the RB spelling.
 namespace NORSATIX.Isor.Common.Services
 {
-    public class Partner : RB.Isor.Common.Services.Partner
-    {
-    }
-
     public class SubjectDirectory : RB.Isor.Common.Services.SubjectDirectory
     {
     }
