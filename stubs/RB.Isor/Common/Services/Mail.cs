@@ -3,6 +3,7 @@
 // pickup folder named by the host's appSetting "MailPickupDirectory" (sender: appSetting
 // "MailFrom"). A failure comes back in the out parameter, not as an exception.
 using System;
+using System.IO;
 using System.Configuration;
 using System.Net.Mail;
 using cz.belletix.db;
@@ -28,7 +29,8 @@ namespace RB.Isor.Common.Services
                 using (SmtpClient lClient = new SmtpClient())
                 {
                     lClient.DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory;
-                    lClient.PickupDirectoryLocation = lPickup;
+                    // A relative folder is taken from the host's base directory.
+                    lClient.PickupDirectoryLocation = Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, lPickup)).FullName;
                     lClient.Send(lMessage);
                 }
             }
