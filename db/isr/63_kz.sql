@@ -40,7 +40,7 @@ CREATE SEQUENCE KZ_ZAJISTENI_SEQ START WITH 1000;
 -- A link of a card version to a limit (IDLIMITU: the limit's document item) and its debtor,
 -- written for a process (IDPROCESU/KODPROCESU: the folder or document). A link is valid until
 -- PLATNOSTDO; removing it ends it. A new card version copies the links, PREDCHOZIID naming the
--- link copied.
+-- link copied. IDPLACE: the place (source application) the link was recorded from.
 CREATE TABLE KZ_LIMITDLUZNIK (
   IDLIMITDLUZNIK NUMBER(18) PRIMARY KEY,
   IDZAJISTENI NUMBER(18) NOT NULL,
@@ -63,6 +63,7 @@ CREATE TABLE KZ_LIMITDLUZNIK (
   LIMITUIDESS NUMBER(18),
   SUBLIMITIDESS NUMBER(18),
   SUBLIMITUIDESS NUMBER(18),
+  IDPLACE NUMBER(18),
   PLATNOSTOD DATE,
   PLATNOSTDO DATE,
   ZMENENO DATE,

@@ -4,12 +4,14 @@
 // and the register's code list of tasks (Ciselniky).
 using System;
 using System.Collections.Generic;
+using cz.belletix.isor.BaseObjects;
 
 namespace RB.Isor.KartaZajisteni.Data
 {
-    /// <summary>Base of the register's entities: the row id.</summary>
+    /// <summary>Base of the register's entities: the row id (and, from baseObject, the place the
+    /// entity was recorded from).</summary>
     [Serializable]
-    public class ZakladniEntita
+    public class ZakladniEntita : baseObject
     {
         /// <summary>The row id; 0 for an entity not yet stored.</summary>
         public long Id { get; set; }

@@ -150,11 +150,11 @@ namespace RB.Isor.KartaZajisteni.Bll
             aDb.ExecuteNonQuery("UPDATE KZ_ZAJISTENI SET AKTUALNI = 'N', ZMENENO = @NOW, ZMENIL = @U WHERE IDZAJISTENI = @ID", lPars);
             aDb.ExecuteNonQuery(@"INSERT INTO KZ_LIMITDLUZNIK (IDLIMITDLUZNIK, IDZAJISTENI, PREDCHOZIID, IDLIMITU, IDPARTNER, IDPROCESU,
                                     KODPROCESU, LIMITNAZEVPRODUKTU, LIMITIDPRODUKTU, STAVLIMITU, HODNOTACZK, HODNOTAEUR, HRLCZK, HRLEUR,
-                                    CASTKA, MENAKOD, MATURITA, LIMITIDESS, LIMITUIDESS, SUBLIMITIDESS, SUBLIMITUIDESS, PLATNOSTOD, PLATNOSTDO,
+                                    CASTKA, MENAKOD, MATURITA, LIMITIDESS, LIMITUIDESS, SUBLIMITIDESS, SUBLIMITUIDESS, IDPLACE, PLATNOSTOD, PLATNOSTDO,
                                     ZMENENO, ZMENIL)
                                   SELECT KZ_LIMITDLUZNIK_SEQ.NEXTVAL, @NEWID, IDLIMITDLUZNIK, IDLIMITU, IDPARTNER, IDPROCESU,
                                     KODPROCESU, LIMITNAZEVPRODUKTU, LIMITIDPRODUKTU, STAVLIMITU, HODNOTACZK, HODNOTAEUR, HRLCZK, HRLEUR,
-                                    CASTKA, MENAKOD, MATURITA, LIMITIDESS, LIMITUIDESS, SUBLIMITIDESS, SUBLIMITUIDESS, PLATNOSTOD, PLATNOSTDO,
+                                    CASTKA, MENAKOD, MATURITA, LIMITIDESS, LIMITUIDESS, SUBLIMITIDESS, SUBLIMITUIDESS, IDPLACE, PLATNOSTOD, PLATNOSTDO,
                                     @NOW, @U
                                   FROM KZ_LIMITDLUZNIK WHERE IDZAJISTENI = @ID ORDER BY IDLIMITDLUZNIK", lPars);
             return lNewId;
@@ -285,6 +285,7 @@ namespace RB.Isor.KartaZajisteni.Bll
                 lPars.AddLong("LIMITUIDESS", lLd.LimitUidEss);
                 lPars.AddLong("SUBLIMITIDESS", lLd.SublimitIdEss);
                 lPars.AddLong("SUBLIMITUIDESS", lLd.SublimitUidEss);
+                lPars.AddLong("IDPLACE", lLd.IdPlace);
                 lPars.AddDateTime("OD", lLd.PlatnostOd);
                 lPars.AddDateTime("DO", lLd.PlatnostDo);
                 lPars.AddDateTime("NOW", DateTime.Now);
@@ -297,7 +298,7 @@ namespace RB.Isor.KartaZajisteni.Bll
                                                 STAVLIMITU = @STAV, HODNOTACZK = @HODNOTACZK, HODNOTAEUR = @HODNOTAEUR, HRLCZK = @HRLCZK,
                                                 HRLEUR = @HRLEUR, CASTKA = @CASTKA, MENAKOD = @MENA, MATURITA = @MATURITA,
                                                 LIMITIDESS = @LIMITIDESS, LIMITUIDESS = @LIMITUIDESS, SUBLIMITIDESS = @SUBLIMITIDESS,
-                                                SUBLIMITUIDESS = @SUBLIMITUIDESS, PLATNOSTOD = @OD, PLATNOSTDO = @DO, ZMENENO = @NOW, ZMENIL = @U
+                                                SUBLIMITUIDESS = @SUBLIMITUIDESS, IDPLACE = @IDPLACE, PLATNOSTOD = @OD, PLATNOSTDO = @DO, ZMENENO = @NOW, ZMENIL = @U
                                               WHERE IDZAJISTENI = @ID AND (IDLIMITDLUZNIK = @IDL OR PREDCHOZIID = @IDL)", lPars) == 0)
                         throw new Exception(string.Format("Vazba {0} nepatří k zajištění {1}.", lLd.Id, aIdZajisteni));
                 }
@@ -305,11 +306,11 @@ namespace RB.Isor.KartaZajisteni.Bll
                 {
                     aDb.ExecuteNonQuery(@"INSERT INTO KZ_LIMITDLUZNIK (IDLIMITDLUZNIK, IDZAJISTENI, IDLIMITU, IDPARTNER, IDPROCESU, KODPROCESU,
                                             LIMITNAZEVPRODUKTU, LIMITIDPRODUKTU, STAVLIMITU, HODNOTACZK, HODNOTAEUR, HRLCZK, HRLEUR, CASTKA,
-                                            MENAKOD, MATURITA, LIMITIDESS, LIMITUIDESS, SUBLIMITIDESS, SUBLIMITUIDESS, PLATNOSTOD, PLATNOSTDO,
+                                            MENAKOD, MATURITA, LIMITIDESS, LIMITUIDESS, SUBLIMITIDESS, SUBLIMITUIDESS, IDPLACE, PLATNOSTOD, PLATNOSTDO,
                                             ZMENENO, ZMENIL)
                                           VALUES (KZ_LIMITDLUZNIK_SEQ.NEXTVAL, @ID, @IDLIMITU, @IDPARTNER, @IDPROCESU, @KODPROCESU,
                                             @NAZEV, @IDPRODUKTU, @STAV, @HODNOTACZK, @HODNOTAEUR, @HRLCZK, @HRLEUR, @CASTKA,
-                                            @MENA, @MATURITA, @LIMITIDESS, @LIMITUIDESS, @SUBLIMITIDESS, @SUBLIMITUIDESS, @OD, @DO,
+                                            @MENA, @MATURITA, @LIMITIDESS, @LIMITUIDESS, @SUBLIMITIDESS, @SUBLIMITUIDESS, @IDPLACE, @OD, @DO,
                                             @NOW, @U)", lPars);
                 }
             }
