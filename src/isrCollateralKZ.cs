@@ -8,8 +8,6 @@ using System.Web;
 using System.Web.Caching;
 
 using RB.Isor.KartaZajisteni.Data.Common;
-using RB.Isor.KartaZajisteni.Data.Enums;
-using RB.Isor.KartaZajisteni.Data.Requests;
 using RB.Isor.KartaZajisteni.Bll;
 
 

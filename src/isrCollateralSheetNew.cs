@@ -11,7 +11,6 @@ using cz.belletix.isor.Utils;
 using cz.belletix.db;
 using Oracle.DataAccess.Client;
 
-using RB.Isor.KartaZajisteni;
 using RB.Isor.KartaZajisteni.Data;
 using RB.Isor.KartaZajisteni.Bll;
 using RB.Isor.Common.Lists;

@@ -7,7 +7,6 @@ using cz.belletix.db;
 using cz.belletix.isor.Frame;
 using cz.belletix.isor.Utils;
 using RB.Isor.Common.Services;
-using RB.Isor.KartaZajisteni.Bll;
 using cz.belletix.workflow.workflowbase;
 
 namespace cz.belletix.ISRCorporateBase

@@ -7,7 +7,6 @@ using cz.belletix.db;
 using cz.belletix.isor.Utils;
 using cz.belletix.isor.Frame;
 using log4net;
-using RB.Isor.KartaZajisteni.Data;
 using RB.Isor.Common.Lists;
 
 namespace cz.belletix.ISRCorporateBase

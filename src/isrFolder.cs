@@ -12,7 +12,6 @@ using cz.belletix.db;
 using cz.belletix.workflow.workflowbase;
 using log4net;
 using RM;
-using RB.Isor.KartaZajisteni.Bll;
 
 namespace cz.belletix.ISRCorporateBase
 {

@@ -7,7 +7,6 @@ using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 using RM;
 using cz.belletix.ISRCorporateBase.TypedDataSets;
-using RB.Isor.KartaZajisteni.Bll;
 using ParameterCollection = cz.belletix.db.ParameterCollection;
 
 namespace cz.belletix.ISRCorporateBase

@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Text;
 using cz.belletix.db;
-using RB.Isor.KartaZajisteni.Bll;
 
 namespace cz.belletix.ISRCorporateBase
 {

@@ -1,7 +1,6 @@
 using cz.belletix.db;
 using cz.belletix.isor.Utils;
 using RB.Isor.Common.Lists;
-using RB.Isor.KartaZajisteni.Bll;
 using System;
 using System.Collections;
 using System.Data;

@@ -9,8 +9,6 @@ using System.Data.SqlTypes;
 using cz.belletix.isor.Utils;
 using cz.belletix.isor.Frame;
 using RB.Isor.Common.Services;
-using RB.Isor.KartaZajisteni.Bll;
-using RB.Isor.KartaZajisteni.Data;
 using RB.Isor.Common.Lists;
 
 /// <summary>

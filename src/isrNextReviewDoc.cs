@@ -4,7 +4,6 @@ using System;
 using System.Data;
 using System.Linq;
 using RB.Isor.Common.Lists;
-using RB.Isor.KartaZajisteni.Data;
 using cz.belletix.ISRCorporateBase.TypedDataSets;
 
 namespace cz.belletix.ISRCorporateBase
