@@ -1,10 +1,8 @@
-using RB.Isor.ESS.Integration;
 using System;
 using System.Data;
 using cz.belletix.ISRCorporateBase;
 using cz.belletix.db;
 using cz.belletix.isor.Frame;
-using Frame.BaseObjects;
 using RM;
 using RB.Isor.Common.Services;
 

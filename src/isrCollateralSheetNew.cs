@@ -5,10 +5,8 @@ using System.Linq;
 using System.Data;
 using System.Reflection;
 
-using cz.belletix.isor;
 using cz.belletix.isor.Frame;
 using cz.belletix.isor.Utils;
-using cz.belletix.isor.Xml;
 
 using cz.belletix.db;
 using Oracle.DataAccess.Client;
@@ -16,11 +14,8 @@ using Oracle.DataAccess.Client;
 using RB.Isor.KartaZajisteni;
 using RB.Isor.KartaZajisteni.Data;
 using RB.Isor.KartaZajisteni.Bll;
-using RB.Isor.Common;
-using RB.Isor.Common.Data;
 using RB.Isor.Common.Lists;
 using RB.Isor.KartaZajisteni.Data.Common;
-using RB.Isor.Common.Model;
 using RM;
 using log4net;
 

@@ -9,11 +9,9 @@ using JamesBase;
 using cz.belletix.ISRCorporateBase.TypedDataSets;
 using cz.belletix.isor.Frame;
 using cz.belletix.db;
-using cz.belletix.LMBase.BS;
 using cz.belletix.workflow.workflowbase;
 using log4net;
 using RM;
-using RB.Isor.Common.Services;
 using RB.Isor.KartaZajisteni.Bll;
 
 namespace cz.belletix.ISRCorporateBase
