@@ -10,43 +10,54 @@ using System.Collections.Generic;
 using System.Data;
 using cz.belletix.isor.Frame;
 using Oracle.DataAccess.Client;
+using RB.Isor.Common.Lists;
 
 namespace RM
 {
     public static class CollEvidSheetsDb
     {
         /// <summary>The ESS limits of the ESS limit document that the partner is a borrower of
-        /// (ID_CORPLIMITPARTNERREL type 1), each limit followed by its sublimits. A limit row has
-        /// its NEWCZK and NEWEUR amounts (CURRVALUE is NEWCZK, as src reads it for the limit's own
-        /// currency); a sublimit row has its NEW amount as CURRVALUE and the limit's NEWCZK and
-        /// NEWEUR shared out by the NEW amounts of the limit's sublimits.</summary>
+        /// (ID_CORPLIMITPARTNERREL type 1): a limit with valid sublimits by one row per sublimit,
+        /// any other limit by one row. CURRVALUE is the amount in the row's currency (a limit's
+        /// NEWCZK value, as src reads it for the limit's own currency; a sublimit's NEW), VALUECZK
+        /// and VALUEEUR the amount converted at today's rates (RB.Isor.Common.Lists.CurrencyRate).</summary>
         public static DataTable GetEssCorpLimitsByDocument(OracleConnection aConnection, int aIdDocument, int aIdPartner)
         {
-            const string lValues = "LEFT JOIN ID_VALUE NCZK ON (NCZK.IDDOCUMENTITEM = DI.IDDOCUMENTITEM AND :NOW BETWEEN NCZK.VALIDFROM AND NCZK.VALIDTO " +
-                "  AND NCZK.IDPROPERTY = (SELECT IDPROPERTY FROM ID_PROPERTY WHERE CODE = 'NEWCZK')) " +
-                "LEFT JOIN ID_VALUE NEUR ON (NEUR.IDDOCUMENTITEM = DI.IDDOCUMENTITEM AND :NOW BETWEEN NEUR.VALIDFROM AND NEUR.VALIDTO " +
-                "  AND NEUR.IDPROPERTY = (SELECT IDPROPERTY FROM ID_PROPERTY WHERE CODE = 'NEWEUR')) ";
             const string lItems = "WHERE DI.IDDOCUMENT = :IDDOC AND NVL(DI.IDDOCUMENTITEMSTATETYPE, 0) <> " +
                 "  (SELECT IDDOCUMENTITEMSTATETYPE FROM RM_DOCUMENTITEMSTATETYPE WHERE CODE = 'CANCELED') ";
             const string lBorrower = "SELECT 1 FROM ID_CORPLIMITPARTNERREL R WHERE R.IDDOCUMENTITEM = DI.IDDOCUMENTITEM AND R.IDPARTNER = :IDP " +
                 "  AND R.IDCORPLIMITPARTNERRELTYPE = 1 AND :NOW BETWEEN R.VALIDFROM AND R.VALIDTO ";
             string lSql = "SELECT * FROM (" +
                 "SELECT DI.IDDOCUMENTITEM, NULL IDCORPSUBLIMIT, DI.ORDERNUM ITEMORDER, 0 SUBORDER, P.NAME PRODUCT, NULL SUBLIMITNAME, CP.IDPRODUCT, " +
-                "  C.CODE CURRENCY, NCZK.NUMERICVALUE CURRVALUE, NCZK.NUMERICVALUE VALUECZK, NEUR.NUMERICVALUE VALUEEUR " +
+                "  CP.IDLIMITCURRENCY IDCURRENCY, C.CODE CURRENCY, NCZK.NUMERICVALUE CURRVALUE " +
                 "FROM RM_DOCUMENTITEM DI JOIN ID_CORPLIMITPROPERTY CP ON (CP.IDDOCUMENTITEM = DI.IDDOCUMENTITEM) " +
-                "LEFT JOIN RM_LIST P ON (P.IDLIST = CP.IDPRODUCT) LEFT JOIN RM_CURRENCY C ON (C.IDCURRENCY = CP.IDLIMITCURRENCY) " + lValues +
+                "LEFT JOIN RM_LIST P ON (P.IDLIST = CP.IDPRODUCT) LEFT JOIN RM_CURRENCY C ON (C.IDCURRENCY = CP.IDLIMITCURRENCY) " +
+                "LEFT JOIN ID_VALUE NCZK ON (NCZK.IDDOCUMENTITEM = DI.IDDOCUMENTITEM AND :NOW BETWEEN NCZK.VALIDFROM AND NCZK.VALIDTO " +
+                "  AND NCZK.IDPROPERTY = (SELECT IDPROPERTY FROM ID_PROPERTY WHERE CODE = 'NEWCZK')) " +
                 lItems + "AND EXISTS (" + lBorrower + ") " +
+                "AND NOT EXISTS (SELECT 1 FROM ID_CORPSUBLIMIT S0 WHERE S0.IDDOCUMENTITEM = DI.IDDOCUMENTITEM AND :NOW BETWEEN S0.VALIDFROM AND S0.VALIDTO) " +
                 "UNION ALL " +
-                "SELECT DI.IDDOCUMENTITEM, S.IDCORPSUBLIMIT, DI.ORDERNUM, NVL(S.ORDERNUM, 0) + 1, P.NAME, SP.NAME, CP.IDPRODUCT, " +
-                "  SC.CODE, S.NEW, NCZK.NUMERICVALUE * S.NEW / NULLIF(T.TOTAL, 0), NEUR.NUMERICVALUE * S.NEW / NULLIF(T.TOTAL, 0) " +
+                "SELECT DI.IDDOCUMENTITEM, S.IDCORPSUBLIMIT, DI.ORDERNUM, NVL(S.ORDERNUM, 0) + 1, P.NAME, SP.NAME, CP.IDPRODUCT, S.IDCURRENCY, SC.CODE, S.NEW " +
                 "FROM RM_DOCUMENTITEM DI JOIN ID_CORPLIMITPROPERTY CP ON (CP.IDDOCUMENTITEM = DI.IDDOCUMENTITEM) " +
                 "JOIN ID_CORPSUBLIMIT S ON (S.IDDOCUMENTITEM = DI.IDDOCUMENTITEM AND :NOW BETWEEN S.VALIDFROM AND S.VALIDTO) " +
-                "JOIN (SELECT IDDOCUMENTITEM, SUM(NEW) TOTAL FROM ID_CORPSUBLIMIT WHERE :NOW BETWEEN VALIDFROM AND VALIDTO GROUP BY IDDOCUMENTITEM) T ON (T.IDDOCUMENTITEM = DI.IDDOCUMENTITEM) " +
                 "LEFT JOIN RM_LIST P ON (P.IDLIST = CP.IDPRODUCT) LEFT JOIN RM_LIST SP ON (SP.IDLIST = S.IDSUBLIMITPRODUCT) " +
-                "LEFT JOIN RM_CURRENCY SC ON (SC.IDCURRENCY = S.IDCURRENCY) " + lValues +
+                "LEFT JOIN RM_CURRENCY SC ON (SC.IDCURRENCY = S.IDCURRENCY) " +
                 lItems + "AND EXISTS (" + lBorrower + "AND (R.IDCORPSUBLIMIT IS NULL OR R.IDCORPSUBLIMIT = S.IDCORPSUBLIMIT))" +
                 ") X ORDER BY ITEMORDER, IDDOCUMENTITEM, SUBORDER";
-            return RmSql.Table(aConnection, lSql, "NOW", DateTime.Now, "IDDOC", aIdDocument, "IDP", aIdPartner);
+            DateTime lNow = DateTime.Now;
+            DataTable lTable = RmSql.Table(aConnection, lSql, "NOW", lNow, "IDDOC", aIdDocument, "IDP", aIdPartner);
+            lTable.Columns.Add("VALUECZK", typeof(decimal));
+            lTable.Columns.Add("VALUEEUR", typeof(decimal));
+            foreach (DataRow lRow in lTable.Rows)
+            {
+                if (lRow["CURRVALUE"] == DBNull.Value || lRow["IDCURRENCY"] == DBNull.Value)
+                    continue;
+                decimal lAmount = Convert.ToDecimal(lRow["CURRVALUE"]);
+                long lIdCurrency = Convert.ToInt64(lRow["IDCURRENCY"]);
+                lRow["VALUECZK"] = CurrencyRate.GetAmountInCZK(Db.GetConnectionDB(), lAmount, lIdCurrency, lNow);
+                lRow["VALUEEUR"] = CurrencyRate.GetAmountInEUR(Db.GetConnectionDB(), lAmount, lIdCurrency, lNow);
+            }
+            return lTable;
         }
 
         /// <summary>Takes the ESS limits over into the limit document as its items; returns for
@@ -208,7 +219,8 @@ namespace RM
         /// [collateral row][limit row] in CZK or EUR. A collateral's realizable value (VALUE in CZK
         /// less DISCOUNT per cent) is shared out among its related limits in proportion to what of
         /// each is still uncovered (ValueCZK), collaterals in row order; an EUR amount is the CZK
-        /// amount at the limit's own ValueEUR/ValueCZK ratio.</summary>
+        /// amount at the limit's own ValueEUR/ValueCZK ratio (the EUR rate it was taken over
+        /// at).</summary>
         public static object[][] CalculateSheet(DataTable aCollaterals, DataTable aLimits, bool[][] aRelations, string aCurrency)
         {
             if (aCurrency != "CZK" && aCurrency != "EUR")

@@ -1,14 +1,15 @@
 // Stand-in for the web application's task data layer (RM.TaskDb, RM.TaskStepAction,
 // RM.LCActionResult): tasks (RM_TASK) generated through RM_Task_pkg (db/isr/87_rm_pkg.sql), which
 // opens the first step of the task type's lifecycle for the author and moves the task on to its
-// solver; the notification of a step's owner by mail (System.Net.Mail with the host's
-// system.net/mailSettings, e.g. a pickup folder).
+// solver; the notification of a step's owner by mail (RB.Isor.Common.Services.Mail).
 using System;
 using System.Data;
-using System.Net.Mail;
+using System.Diagnostics;
 using System.Web;
+using cz.belletix.isor.Frame;
 using cz.belletix.isor.Utils;
 using Oracle.DataAccess.Client;
+using RB.Isor.Common.Services;
 
 namespace RM
 {
@@ -88,29 +89,26 @@ namespace RM
 
     public static class TaskStepAction
     {
-        /// <summary>Tells the owner of the task's step by mail that the task came to him by the
-        /// action, with a link to the task when the request is known; nothing is sent when the
-        /// step is not the task's or its owner has no e-mail address.</summary>
+        /// <summary>Tells the owner of the task's step by mail (RB.Isor.Common.Services.Mail)
+        /// that the task came to him by the action, with a link to the task when the request is
+        /// known; nothing is sent when the step is not the task's, and a failed delivery is
+        /// written to the trace.</summary>
         public static void SendMailNotifyInfo(int aIdTask, int aIdStep, string aActionCode)
         {
-            DataTable lTable = RmSql.Table(cz.belletix.isor.Frame.Db.GetConnection(), "SELECT T.NAME TASKNAME, TT.NAME TASKTYPE, ST.NAME STEPNAME, U.EMAIL " +
+            DataTable lTable = RmSql.Table(Db.GetConnection(), "SELECT T.NAME TASKNAME, TT.NAME TASKTYPE, ST.NAME STEPNAME, S.IDUSEROWNER " +
                 "FROM RM_TASKSTEP S JOIN RM_TASK T ON (T.IDTASK = S.IDTASK) JOIN RM_TASKTYPE TT ON (TT.IDTASKTYPE = T.IDTASKTYPE) " +
-                "JOIN RM_TTSTEPTEMPLATE ST ON (ST.IDTTSTEPTEMPLATE = S.IDTTSTEPTEMPLATE) JOIN RM_USER U ON (U.IDUSER = S.IDUSEROWNER) " +
-                "WHERE S.IDTASKSTEP = :IDS AND S.IDTASK = :IDT", "IDS", aIdStep, "IDT", aIdTask);
-            if (lTable.Rows.Count == 0 || lTable.Rows[0]["EMAIL"] == DBNull.Value)
+                "JOIN RM_TTSTEPTEMPLATE ST ON (ST.IDTTSTEPTEMPLATE = S.IDTTSTEPTEMPLATE) WHERE S.IDTASKSTEP = :IDS AND S.IDTASK = :IDT",
+                "IDS", aIdStep, "IDT", aIdTask);
+            if (lTable.Rows.Count == 0 || lTable.Rows[0]["IDUSEROWNER"] == DBNull.Value)
                 return;
             DataRow lRow = lTable.Rows[0];
             string lBody = string.Format("Úkol {0} ({1}) vám byl akcí {2} předán do kroku {3}.", lRow["TASKNAME"], lRow["TASKTYPE"], aActionCode, lRow["STEPNAME"]);
             if (HttpContext.Current != null)
                 lBody += "\n\n" + Util.GetServerAppUrl() + "app/MainFrame.aspx?PgUrl=Rcb/TaskDetailView.ascx&IdTab=KU&IdTask=" + aIdTask;
-            using (MailMessage lMessage = new MailMessage())
-            using (SmtpClient lClient = new SmtpClient())
-            {
-                lMessage.To.Add(lRow["EMAIL"].ToString());
-                lMessage.Subject = "Úkol " + lRow["TASKTYPE"] + ": " + lRow["STEPNAME"];
-                lMessage.Body = lBody;
-                lClient.Send(lMessage);
-            }
+            Exception lError;
+            Mail.SendEmail(Db.GetConnectionDB(), "Úkol " + lRow["TASKTYPE"] + ": " + lRow["STEPNAME"], lBody, Convert.ToInt64(lRow["IDUSEROWNER"]), out lError);
+            if (lError != null)
+                Trace.TraceError("Task " + aIdTask + ", step " + aIdStep + ": the notification was not sent: " + lError.Message);
         }
     }
 }
