@@ -12,8 +12,6 @@ namespace RM
     /// <summary>Folder types by their id (RM_FOLDERTYPE.IDFOLDERTYPE).</summary>
     public enum FolderType
     {
-        ApprovalFileCorp = 1,
-        AnalysisFileCorp = 2,
         CollateralSheet = 3
     }
 
@@ -38,7 +36,7 @@ namespace RM
 
         public string Name { get; set; }
 
-        public string Note { get; set; }
+        private string Note { get; set; }
 
         public int IdFolderType { get; set; }
 

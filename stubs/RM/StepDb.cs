@@ -30,11 +30,7 @@ namespace RM
             mIdStep = aIdStep;
         }
 
-        public int IdStep { get { return mIdStep; } }
-
         public string StepTypeCode { get; private set; }
-
-        public string Name { get; private set; }
 
         public long IdStepOwner { get; set; }
 
@@ -44,7 +40,7 @@ namespace RM
         /// <summary>Loads the step; throws when there is no such step.</summary>
         public void GetStep(OracleConnection aConnection)
         {
-            DataTable lTable = RmSql.Table(aConnection, "SELECT S.IDFOLDER, S.NAME, S.IDSTEPOWNER, S.CLOSED, ST.CODE STEPTYPECODE, ST.IDFOLDERTYPE, ST.ORDERNUM, ST.CANBECLOSED " +
+            DataTable lTable = RmSql.Table(aConnection, "SELECT S.IDFOLDER, S.IDSTEPOWNER, S.CLOSED, ST.CODE STEPTYPECODE, ST.IDFOLDERTYPE, ST.ORDERNUM, ST.CANBECLOSED " +
                 "FROM RM_STEP S JOIN RM_STEPTYPE ST ON (ST.IDSTEPTYPE = S.IDSTEPTYPE) WHERE S.IDSTEP = :ID", "ID", mIdStep);
             if (lTable.Rows.Count == 0)
                 throw new Exception("Step " + mIdStep + " not found.");
@@ -54,7 +50,6 @@ namespace RM
             mOrderNum = lRow["ORDERNUM"] == DBNull.Value ? 0 : Convert.ToInt32(lRow["ORDERNUM"]);
             mIsClosed = lRow["CLOSED"] != DBNull.Value;
             StepTypeCode = lRow["STEPTYPECODE"].ToString();
-            Name = lRow["NAME"].ToString();
             IdStepOwner = lRow["IDSTEPOWNER"] == DBNull.Value ? 0 : Convert.ToInt64(lRow["IDSTEPOWNER"]);
             CanBeClosed = !mIsClosed && lRow["CANBECLOSED"].ToString() == "Y" ? "Y" : "N";
         }
