@@ -3,7 +3,6 @@ using System.Data;
 using cz.belletix.ISRCorporateBase;
 using cz.belletix.db;
 using cz.belletix.isor.Frame;
-using RM;
 using RB.Isor.Common.Services;
 
 namespace cz.belletix.ISRCorporateBase

@@ -13,7 +13,6 @@ using RB.Isor.KartaZajisteni.Bll;
 
 namespace cz.belletix.ISRCorporateBase
 {
-    using RM;
     using cz.belletix.db;
     using System.Runtime.InteropServices;
 

@@ -9,7 +9,6 @@ using cz.belletix.isor.Frame;
 using cz.belletix.isor.Utils;
 using cz.belletix.workflow.workflowbase;
 using RM;
-using SistersDataLib;
 
 namespace cz.belletix.ISRCorporateBase
 {

@@ -4,7 +4,6 @@ using System.Data;
 using System;
 using cz.belletix.db;
 using cz.belletix.workflow.workflowbase;
-using RM;
 using log4net;
 using RB.Isor.Common.Lists;
 using log4net.Core;

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using cz.belletix.isor.Frame;
-using RM;
 using System.Linq;
 using isr = NORSATIX.Isor.Common.Services;
 

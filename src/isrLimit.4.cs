@@ -1,5 +1,4 @@
 using cz.belletix.db;
-using RM;
 using System;
 using System.Collections.Generic;
 using System.Data;
