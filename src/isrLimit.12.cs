@@ -6,7 +6,6 @@ using cz.belletix.db;
 
 
 using System.Data;
-using cz.belletix.workflow.generic;
 
 
 namespace cz.belletix.ISRCorporateBase {
