@@ -73,8 +73,43 @@ namespace Oracle.DataAccess.Client
                 lPlan.Returning = lReturning.Groups[2].Value.Split(',').Select(s => s.Trim().TrimStart(':')).ToList();
                 lSql = lSql.Substring(0, lReturning.Index) + " RETURNING " + lReturning.Groups[1].Value;
             }
-            lPlan.Sql = Binds(lSql);
+            lPlan.Sql = Binds(DefaultArguments(lSql));
             return lPlan;
+        }
+
+        /// <summary>Stored functions whose trailing parameters Oracle declares with defaults, and
+        /// those defaults (null for a parameter without one); MariaDB's functions have none.</summary>
+        private static readonly Dictionary<string, string[]> sDefaultArguments = new Dictionary<string, string[]>
+        {
+            // The workflow database's GetObjectStateCode(aId, aDate DEFAULT SYSDATE).
+            { "GetObjectStateCode", new string[] { null, "SYSDATE" } },
+        };
+
+        /// <summary>A call of such a function that leaves trailing arguments off gets their
+        /// defaults written out, as Oracle fills them.</summary>
+        internal static string DefaultArguments(string aSql)
+        {
+            foreach (KeyValuePair<string, string[]> lFunction in sDefaultArguments)
+            {
+                Regex lCall = new Regex(@"\b" + Regex.Escape(lFunction.Key) + @"\s*\(", Opt);
+                for (Match lMatch = lCall.Match(aSql); lMatch.Success; lMatch = lCall.Match(aSql, lMatch.Index + lMatch.Length))
+                {
+                    int lDepth = 0, lArguments = 1, i = lMatch.Index + lMatch.Length;
+                    bool lQuoted = false;
+                    for (; i < aSql.Length; i++)
+                    {
+                        char c = aSql[i];
+                        if (c == '\'') lQuoted = !lQuoted;
+                        else if (lQuoted) continue;
+                        else if (c == '(') lDepth++;
+                        else if (c == ')' && lDepth-- == 0) break;
+                        else if (c == ',' && lDepth == 0) lArguments++;
+                    }
+                    if (i < aSql.Length && lArguments < lFunction.Value.Length)
+                        aSql = aSql.Insert(i, string.Concat(lFunction.Value.Skip(lArguments).Select(d => ", " + d)));
+                }
+            }
+            return aSql;
         }
 
         /// <summary>A stored procedure runs as CALL with its parameters in the order they were
