@@ -217,7 +217,7 @@ namespace cz.belletix.ISRCorporateBase
 				isrFolder.SetFolderUser(DB, mID, aIdUserLevelII, "OWNER", true, aUser);
 
 				//CHECK WF RESULT
-				if (lResult != StepActionResult.None)
+				if (lResult != StepActionResult.Success)
 				{
 					throw new Exception("OpenStep has result: " + lResult.ToString());
 				}
@@ -261,7 +261,7 @@ namespace cz.belletix.ISRCorporateBase
 			}
 
 			// The StepActionResult is returned as its numeric value. Because any other result
-			// throws, a normal return always carries the value of None.
+			// throws, a normal return always carries the value of Success.
 			return Convert.ToInt64(lResult);
 		}
 

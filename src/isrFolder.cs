@@ -1202,11 +1202,11 @@ namespace cz.belletix.ISRCorporateBase
 
 					Hashtable htActions = new Hashtable();
 					// CLOSE is applied to the active step of every folder that GetFolderIds
-					// returns. Any result other than OK aborts and rolls back all of them.
+					// returns. Any result other than Success aborts and rolls back all of them.
 					eResult = wfUtils.ActStep(aWfDb, info.IdExternalProcedure, actStepTmplCode, "CLOSE", htActions, aIdUser, true, true);
 
 					//vrátí špatný kód
-					if (eResult != StepActionResult.OK)
+					if (eResult != StepActionResult.Success)
 					{
 						throw new Exception();
 					}
@@ -1541,7 +1541,7 @@ namespace cz.belletix.ISRCorporateBase
 					eResult = wfUtils.ActStep(mWfDB, info.IdExternalProcedure, actStepTmplCode, "NEXT", htActions, aIdUser, true, setOwner);
 
 					//vrátí śpatný kód
-					if (eResult != StepActionResult.OK)
+					if (eResult != StepActionResult.Success)
 					{
 						throw new Exception("wfUtils.ActStep failed with return code " + eResult.ToString());
 					}
@@ -1686,7 +1686,7 @@ namespace cz.belletix.ISRCorporateBase
 				htActions.Add(wfActionAttributeType.RuleDescriptions, rulesDesc);
 
 				eResult = wfUtils.ActStep(mWfDB, info.IdExternalProcedure, actStepTmplCode, "BACK", htActions, aIdUser, true, true);
-				if (eResult != StepActionResult.OK)
+				if (eResult != StepActionResult.Success)
 				{
 					throw new Exception();
 				}
@@ -1780,7 +1780,7 @@ namespace cz.belletix.ISRCorporateBase
 					eResult = wfUtils.ActStep(mWfDB, info.IdExternalProcedure, actStepTmplCode, "BACK", htActions, aIdUser, true, true);
 
 					//vrátí špatný kód
-					if (eResult != StepActionResult.OK)
+					if (eResult != StepActionResult.Success)
 					{
 						throw new Exception();
 					}
@@ -2769,7 +2769,7 @@ namespace cz.belletix.ISRCorporateBase
 					// convert to a long.
 					long[] ids = { Convert.ToInt64(aIdNextStepOwner) };
 					StepActionResult sar = step.OpenStep(aIdUser, ids, true);
-					if (sar != StepActionResult.OK)
+					if (sar != StepActionResult.Success)
 					{
 						throw new Exception("Cannot open step");
 					}

@@ -1032,7 +1032,7 @@ namespace cz.belletix.ISRCorporateBase
 					// transactions.
 					StepActionResult openResult = step.OpenStep(aIdUser, ownerIds, true); 
 
-					if (openResult != StepActionResult.OK)
+					if (openResult != StepActionResult.Success)
 					{
 						throw new Exception("Cannot open first step");
 					}
