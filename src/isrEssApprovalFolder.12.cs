@@ -2,7 +2,6 @@ using RM;
 using System;
 using cz.belletix.db;
 using cz.belletix.isor.Frame;
-using cz.belletix.isor.WorkFlowBase;
 using cz.belletix.workflow.workflowbase;
 using System.Data;
 using System.Xml;

@@ -11,7 +11,6 @@ using RB.Isor.KartaZajisteni.Data;
 using RB.Isor.Common.Data;
 using RB.Isor.Common.Lists;
 using RB.Isor.Common.Services;
-using WorkFlowBase;
 
 namespace cz.belletix.ISRCorporateBase
 {

@@ -14,7 +14,6 @@ using RB.Isor.ESS.Integration;
 using System.Data;
 using cz.belletix.csol.exceptions;
 using cz.belletix.csol.utils;
-using cz.belletix.workflow.generic;
 using cz.belletix.csol.data;
 
 

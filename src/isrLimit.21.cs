@@ -5,7 +5,6 @@ using System.Data;
 using cz.belletix.db;
 using cz.belletix.Classes;
 using cz.belletix.Collections;
-using cz.belletix.wfl.Controls;
 using cz.belletix.ISRRatingBase;
 using cz.belletix.GeneralClasses;
 using System.Runtime.CompilerServices;

@@ -4,7 +4,6 @@ using cz.belletix.db;
 using System.Data;
 using System.Collections;
 using cz.belletix.usuport;
-using cz.belletix.tortelix.workflow.wfbase;
 using cz.belletix.tortelix.ISOR.KartaZajisteni.Data;
 using RB.Isor.CreditAnalysis.Bll;
 using RB.Isor.CreditAnalysis.Rtf;
