@@ -794,7 +794,7 @@ namespace cz.belletix.ISRCorporateBase
                   DataRow[] select = existingPartners.Select("IDPARTNER = " + row["IDPARTNER"]);
                   if (select.Length == 0 && !string.IsNullOrEmpty(row["IDPARTNER"].ToString()))
                   {
-                    pars2 = new ParameterCollection(DB);
+                    ParameterCollection pars2 = new ParameterCollection(DB);
                     pars2.AddLong("IDDI", result);
                     pars2.AddLong("IDP", row["IDPARTNER"]);
                     pars2.AddString("U", aUserName);
@@ -860,7 +860,7 @@ namespace cz.belletix.ISRCorporateBase
                   DataRow[] select = mPartners.Select("IDPARTNER = " + row["IDPARTNER"]);
                   if (select.Length == 0)
                   {
-                    pars2 = new ParameterCollection(DB);
+                    ParameterCollection pars2 = new ParameterCollection(DB);
                     pars2.AddLong("IDDI", result);
                     pars2.AddLong("IDP", row["IDPARTNER"]);
                     pars2.AddString("U", aUserName);
