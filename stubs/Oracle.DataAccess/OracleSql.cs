@@ -73,8 +73,29 @@ namespace Oracle.DataAccess.Client
                 lPlan.Returning = lReturning.Groups[2].Value.Split(',').Select(s => s.Trim().TrimStart(':')).ToList();
                 lSql = lSql.Substring(0, lReturning.Index) + " RETURNING " + lReturning.Groups[1].Value;
             }
-            lPlan.Sql = Binds(DefaultArguments(lSql));
+            lPlan.Sql = Binds(NumberToChar(DefaultArguments(lSql)));
             return lPlan;
+        }
+
+        /// <summary>Oracle's one-argument TO_CHAR also takes a number, which MariaDB's does not:
+        /// such a call becomes CONCAT of the one argument, the same text.</summary>
+        internal static string NumberToChar(string aSql)
+        {
+            StringBuilder lResult = new StringBuilder(aSql);
+            foreach (Match lCall in Regex.Matches(aSql, @"\bTO_CHAR\s*\(", RegexOptions.IgnoreCase))
+            {
+                int lDepth = 0, i = lCall.Index + lCall.Length;
+                bool lOneArgument = true;
+                for (; i < aSql.Length && lDepth >= 0; i++)
+                {
+                    if (aSql[i] == '(') lDepth++;
+                    else if (aSql[i] == ')') lDepth--;
+                    else if (aSql[i] == ',' && lDepth == 0) lOneArgument = false;
+                }
+                if (lOneArgument)
+                    lResult.Remove(lCall.Index, 7).Insert(lCall.Index, "CONCAT ");
+            }
+            return lResult.ToString();
         }
 
         /// <summary>Stored functions whose trailing parameters Oracle declares with defaults, and
@@ -186,10 +207,12 @@ namespace Oracle.DataAccess.Client
             return lResult.Append(aChange(aSql.Substring(lStart))).ToString();
         }
 
-        /// <summary>Oracle's ':NAME' binds become MySqlConnector's '@NAME'.</summary>
+        /// <summary>Oracle's ':NAME' binds become MySqlConnector's '@NAME'; a name that MariaDB
+        /// reserves and Oracle does not (LIMIT) is quoted, as Oracle SQL only uses it as a name.</summary>
         internal static string Binds(string aSql)
         {
-            return OutsideLiterals(aSql, s => Regex.Replace(s, @"(?<![:\w]):([A-Za-z_]\w*)", "@$1"));
+            return OutsideLiterals(aSql, s => Regex.Replace(Regex.Replace(s, @"(?<![:\w]):([A-Za-z_]\w*)", "@$1"),
+                @"(?<![\w.@])LIMIT\b", "\"LIMIT\"", RegexOptions.IgnoreCase));
         }
 
         /// <summary>Rewrites each "SELECT ... FROM T [alias] [WHERE w] START WITH s CONNECT BY
