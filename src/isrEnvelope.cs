@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Data;
 using cz.belletix.db;
 using cz.belletix.isor.Frame;
@@ -165,14 +164,13 @@ namespace cz.belletix.ISRCorporateBase
                 {
                     // The folder is already in the envelope. The existing membership id is
                     // returned negated so callers can tell "already present" (negative) from
-                    // "newly inserted" (positive). This return skips the commit, so a transaction
-                    // opened here is not committed on this path.
-                    return idFolderInEnvelope * -1;
+                    // "newly inserted" (positive).
+                    idFolderInEnvelope = idFolderInEnvelope * -1;
                 }
 
 
-                // The commit runs only on the insert path, and only when this call opened the
-                // transaction. An outer caller's transaction is left for that caller to finish.
+                // The commit runs only when this call opened the transaction. An outer caller's
+                // transaction is left for that caller to finish.
                 if (localTransaction)
                 {
                     aDb.CommitTransaction();
@@ -779,6 +777,7 @@ namespace cz.belletix.ISRCorporateBase
                     pc.AddLong("IDFS", Convert.ToInt64(dr["IDFILESTORE"].ToString()));
                     pc.AddLong("IDDOC", aIdDocumentNew);
                     pc.AddDateTime("NOW", DateTime.Now);
+                    dtAtt.Clear();
                     aDb.FillDataTable(dtAtt, sql, pc);
                     if (dtAtt.Rows.Count > 0)
                     {
