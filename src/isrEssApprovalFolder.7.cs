@@ -82,9 +82,10 @@ namespace cz.belletix.ISRCorporateBase
             /// <summary>
             /// Brings the folder's economic group in line with the subject directory. Members new
             /// in the directory are added as unfinanced. Financed members that have left are
-            /// flagged OUTFROMGROUP and set to N in the DB. Unfinanced members that have left are
-            /// dropped from the table and set to N. Both out tables are filled before the try
-            /// block, so callers get them even when false is returned.
+            /// flagged OUTFROMGROUP and marked out of the group in the DB. Unfinanced members that
+            /// have left are dropped from the table and marked out of the group in the DB. Both
+            /// out tables are filled before the try block, so callers get them even when false is
+            /// returned.
             /// </summary>
             static public bool ActualizeLMGroup(DBLib aDb, long aIdFolder, long aIdUser, string aUser, out DataTable aFinancedPartners, out DataTable aUnfinancedPartners, out string aErrorMsg, bool updateName = true)
             {
@@ -192,7 +193,7 @@ namespace cz.belletix.ISRCorporateBase
                         }
 
                         // Rows stay in the tables and are only marked or edited, as the note below
-                        // says. Any partner no longer in the group has its DB membership set to N
+                        // says. Any partner no longer in the group is marked out of it in the DB
                         // at once.
                         fase = "14";
 

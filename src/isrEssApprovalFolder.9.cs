@@ -55,7 +55,7 @@ namespace cz.belletix.ISRCorporateBase
 		{
 			string sqlCommand = "UPDATE ID_LMGROUPMEMBER SET OUTFROMGROUP = @OUTGR, LASTLYEDITEDBY = @U, LASTLYEDITEDAT = @NOW WHERE IDPARTNER = @IDP AND IDLMGROUP = @IDG";
 			ParameterCollection sqlParams = new ParameterCollection(aDb);
-			sqlParams.AddString("OUTGR", aIsInGroup ? "Y" : "N");
+			sqlParams.AddString("OUTGR", aIsInGroup ? "N" : "Y");
 			sqlParams.AddLong("IDP", aIdPartner);
 			sqlParams.AddLong("IDG", aIdLMGroup);
 			sqlParams.AddString("U", aUser);

@@ -74,7 +74,35 @@ namespace Oracle.DataAccess.Client
                 lSql = lSql.Substring(0, lReturning.Index) + " RETURNING " + lReturning.Groups[1].Value;
             }
             lPlan.Sql = Binds(NumberToChar(DefaultArguments(lSql)));
+            if (Regex.IsMatch(lSql, @"^\s*(BEGIN|DECLARE)\b", Opt))
+                AnonymousBlock(lPlan, aParameters);
             return lPlan;
+        }
+
+        /// <summary>An anonymous PL/SQL block (MariaDB runs it in its Oracle mode): its output
+        /// binds become session variables, assigned with SET where the block assigns them
+        /// (':X := v'), and are read back after the block.</summary>
+        private static void AnonymousBlock(Plan aPlan, OracleParameterCollection aParameters)
+        {
+            aPlan.Outputs = new List<OracleParameter>();
+            aPlan.Cursors = new List<OracleParameter>();
+            StringBuilder lSet = new StringBuilder();
+            foreach (OracleParameter lPar in aParameters)
+            {
+                if (lPar.Direction == ParameterDirection.Input || lPar.OracleDbType == OracleDbType.RefCursor)
+                    continue;
+                aPlan.Outputs.Add(lPar);
+                string lName = Regex.Escape(lPar.ParameterName);
+                aPlan.Sql = OutsideLiterals(aPlan.Sql, s => Regex.Replace(Regex.Replace(s,
+                    @"(?<![\w@])@" + lName + @"(?=\s*:=)", "SET @o_" + lPar.ParameterName, RegexOptions.IgnoreCase),
+                    @"(?<![\w@])@" + lName + @"\b", "@o_" + lPar.ParameterName, RegexOptions.IgnoreCase));
+                if (lPar.Direction == ParameterDirection.InputOutput)
+                    lSet.Append("SET @o_" + lPar.ParameterName + " = @" + lPar.ParameterName + "; ");
+            }
+            if (aPlan.Outputs.Count > 0)
+                aPlan.Sql = lSet + aPlan.Sql.TrimEnd().TrimEnd(';') + "; SELECT " + string.Join(", ", aPlan.Outputs.Select(p => "@o_" + p.ParameterName));
+            else
+                aPlan.Outputs = null;
         }
 
         /// <summary>Oracle's one-argument TO_CHAR also takes a number, which MariaDB's does not:
