@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.Data;
 using System.IO;
 using System.Web;
 using cz.belletix.db;
@@ -10,10 +11,15 @@ namespace Example
 {
     /// <summary>
     /// The web application's part, and no more: opens the ISR and WF databases named in App.config,
-    /// does the ASP.NET host's part, signs a user in and runs a job of the library end to end.
+    /// does the ASP.NET host's part, signs a user in and runs a job of the library end to end: a
+    /// credit folder with its documents, a limit with an amount, a currency and a partner in the
+    /// folder's limit overview, saved and loaded back.
     /// </summary>
     internal static class Program
     {
+        private const long IdUser = 1;
+        private const long IdPartner = 500;
+
         private static int Main()
         {
             AppDomain lDomain = AppDomain.CurrentDomain;
@@ -28,37 +34,60 @@ namespace Example
             using (DBLib lDb = new DBLib(lSettings["ISR"].ConnectionString))
             using (DBLib lWfDb = new DBLib(lSettings["WF"].ConnectionString))
             {
-                UserIdentity.Current = new UserIdentity { IdUser = 1, ShortName = "novak", Name = "Jan Novák" };
+                AddSampleData(lDb);
+                UserIdentity.Current = new UserIdentity { IdUser = (int)IdUser, ShortName = "novak", Name = "Jan Novák" };
                 Console.WriteLine("Signed in: " + UserIdentity.Current.Name + ", server " + Lib.GetServerAppUrl());
 
-                // A new document number, as a folder or document code is made.
-                string lCode = "DOC/" + DateTime.Now.ToString("yyyy/MM") + "/";
-                long lNumber = Lib.GetSequenceNextVal(lDb, lCode);
-                Console.WriteLine("Document code: " + lCode + string.Format("{0:000000}", lNumber));
+                // The folder, its first approval procedure and the documents its first step needs.
+                isrEssApprovalFolder lFolder = new isrEssApprovalFolder(lDb, lWfDb, "CZ");
+                long lIdApprovalProcedure;
+                long lIdFolder = lFolder.Create(IdPartner, isrEssApprovalFolder.PROCESSTEMPLATECODE, IdUser, UserIdentity.Current.ShortName, out lIdApprovalProcedure);
+                lFolder = new isrEssApprovalFolder(lDb, lWfDb, lIdFolder, "CZ");
+                Console.WriteLine("Folder " + lFolder.Code + " (" + lFolder.StateCode + "), procedure " + lIdApprovalProcedure
+                    + ", step " + isrFolder.GetActiveStepTemplateCode(lDb, lWfDb, lIdFolder));
+                foreach (DataRow lRow in isrFolder.GetFolderDocuments(lDb, lIdFolder, false).Rows)
+                    Console.WriteLine("  document " + lRow["CODE"] + " " + lRow["TYPECODE"] + " (" + lRow["STATECODE"] + ")");
 
-                // The document's new limit amount in EUR, stored as a time-valid property and read back.
-                long lIdDocument = 1000 + lNumber;
-                isrValue lValue = new isrValue(lDb);
-                lValue.SetIdProperty("NEWEUR");
-                lValue.IdDocument = lIdDocument;
-                lValue.DR.NUMERICVALUE = 2500000.50m;
-                long lIdValue = lValue.Save();
-                if (lIdValue <= 0)
+                // A limit in the folder's limit overview, as the limit page saves it.
+                long lIdOverview = isrFolder.GetFolderDocumentId(lDb, lIdFolder, false, "C_OLI/001");
+                isrLimit lLimit = new isrLimit(lDb, lWfDb, "CZ");
+                lLimit.IdDocument = lIdOverview;
+                lLimit.IdDocumentItemType = 100800;
+                lLimit.LimitSection = isrLimit.LIMITSECTION_RBCZ;
+                lLimit.LimitName = "Kontokorent";
+                lLimit.IdLimitCurrency = 2;
+                lLimit.New = 1500000m;
+                lLimit.New_EUR = 1500000m;
+                DataTable lPartners = new DataTable();
+                lPartners.Columns.Add("IDPARTNER", typeof(long));
+                lPartners.Rows.Add(IdPartner);
+                lLimit.Partners = lPartners;
+                DataTable lNone = new DataTable();
+                long lIdLimit = lLimit.Save(lNone, lNone, lNone, null, null, null, false, IdUser, UserIdentity.Current.ShortName, DateTime.Now);
+                if (lIdLimit <= 0)
                 {
-                    Console.WriteLine("Saving the value failed: " + lIdValue);
+                    Console.WriteLine("Saving the limit failed: " + lIdLimit);
                     return 1;
                 }
 
-                isrValue lLoaded = new isrValue(lDb);
-                lLoaded.Load(lIdDocument, "NEWEUR", isrValue.DocumentObjectType);
-                Console.WriteLine("Document " + lIdDocument + ": NEWEUR = " + lLoaded.DR.NUMERICVALUE + " (value " + lLoaded.ID + ", valid from " + lLoaded.DR.VALIDFROM + " to " + lLoaded.DR.VALIDTO.ToShortDateString() + ")");
-
-                Console.Write("Languages:");
-                foreach (System.Data.DataRow lRow in isrList.GetLanguages(lDb).Rows)
-                    Console.Write(" " + lRow["CODE"] + " (" + lRow["NAME"] + ")");
-                Console.WriteLine();
+                isrLimit lLoaded = new isrLimit(lDb, lWfDb, lIdLimit, "CZ");
+                Console.WriteLine("Limit " + lLoaded.Code + " '" + lLoaded.LimitName + "': " + lLoaded.New.ToString("N0") + " " + lLoaded.LimitCurrency
+                    + ", section " + lLoaded.LimitSection + ", state " + lLoaded.DocumentItemStateCode);
+                foreach (DataRow lRow in lLoaded.Partners.Rows)
+                    Console.WriteLine("  partner " + lRow["PARTNERNAME"] + " (" + lRow["PARTNERIDENT"] + ")");
             }
             return 0;
+        }
+
+        /// <summary>
+        /// The signed-in user and the client, as the bank's directories hold them; added once.
+        /// </summary>
+        private static void AddSampleData(DBLib aDb)
+        {
+            if (aDb.GetLongResult("SELECT COUNT(1) FROM RM_USER WHERE IDUSER = " + IdUser) == 0)
+                aDb.ExecuteNonQuery("INSERT INTO RM_USER (IDUSER, NAME, FIRSTNAME, SURNAME, SHORTNAME) VALUES (" + IdUser + ", 'Jan Novák', 'Jan', 'Novák', 'novak')", null);
+            if (aDb.GetLongResult("SELECT COUNT(1) FROM RM_PARTNER WHERE IDPARTNER = " + IdPartner) == 0)
+                aDb.ExecuteNonQuery("INSERT INTO RM_PARTNER (IDPARTNER, IDPARTNERTYPE, NAME, IDENTNUMBER) VALUES (" + IdPartner + ", 1, 'Alfa a.s.', '12345678')", null);
         }
     }
 }
