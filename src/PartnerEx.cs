@@ -1,5 +1,4 @@
 namespace cz.belletix.ISRCorporateBase {
-	using RB.Isor.Common.Services;
 
 	/// <summary>
 	/// Holds a client together with the ids and display names of the staff, region and industry

@@ -4,9 +4,7 @@ using System.Data;
 using System;
 using cz.belletix.db;
 using cz.belletix.workflow.workflowbase;
-using log4net;
 using RB.Isor.Common.Lists;
-using log4net.Core;
 
 namespace cz.belletix.ISRCorporateBase
 {

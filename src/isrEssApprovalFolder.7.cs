@@ -7,7 +7,6 @@ using cz.belletix.isor.Utils;
 using cz.belletix.isor.Frame;
 using RM;
 using RB.Isor.Common.Services;
-using log4net;
 
 namespace cz.belletix.ISRCorporateBase
 {

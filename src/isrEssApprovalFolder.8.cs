@@ -10,7 +10,6 @@ using System.Text.RegularExpressions;
 
 using cz.belletix.db;
 using cz.belletix.isor.Frame;
-using log4net;
 
 using RB.Isor.Common.Services;
 using RB.Isor.Common.Lists;

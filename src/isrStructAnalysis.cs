@@ -6,7 +6,6 @@ using System.Collections;
 
 namespace cz.belletix.ISRCorporateBase
 {
-    using cz.belletix.ISRCorporateBase.TypedDataSets;
 
     /// <summary>
     /// Třída mající za úkol sdružit veškeré metody tykající se strukturované analýzy (RFC)
