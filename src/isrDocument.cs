@@ -457,11 +457,11 @@ namespace cz.belletix.ISRCorporateBase
 		{
 			string code = DocumentTypeCode;
 			int i = code.IndexOf('/');
-			if(i != 0)
-				code = code.Substring(1,i-1);
+			if(i != -1)
+				code = code.Substring(0,i);
 			// Prefix is the type code cut at the first '/', then year and month (month not
 			// zero-padded), then a six-digit counter. For "C_OLI/001" in March this gives
-			// "_OLI/<year>/3/000042", because Substring starts at index 1.
+			// "C_OLI/<year>/3/000042".
 			code = code + "/" + aNow.Year + "/" + aNow.Month + "/";
 			code = code + string.Format("{0:000000}", Lib.GetSequenceNextVal(DB, code));
 			return code;
@@ -981,13 +981,13 @@ namespace cz.belletix.ISRCorporateBase
 			if (idStep != 0)
 			{
 				// k aktivnímu stepu najdu následující state-dokumentu
-				mSqlString = "SELECT IDDOCUMENTSTATETYPE FROM RM_STEPOUTPUT WHERE IDDOCUMENT = @ID AND IDSTEP = @STEP AND IDDOCUMENTSTATETYPE IS NOT NULL";
+				mSqlString = "SELECT DST.CODE FROM RM_STEPOUTPUT SO JOIN RM_DOCUMENTSTATETYPE DST ON (SO.IDDOCUMENTSTATETYPE = DST.IDDOCUMENTSTATETYPE) WHERE SO.IDDOCUMENT = @ID AND SO.IDSTEP = @STEP";
 				cz.belletix.db.ParameterCollection pars = new cz.belletix.db.ParameterCollection(DB);
 				pars.AddLong("ID", this.ID);
 				pars.AddLong("STEP", idStep);
 				DataTable dt = new DataTable();
 				DB.FillDataTable(dt, mSqlString, pars);
-				string dts = Convert.ToString(dt.Rows[0]["IDDOCUMENTSTATETYPE"]);
+				string dts = Convert.ToString(dt.Rows[0]["CODE"]);
 				// no a ted nastavim dokument do tohoto stavu
 				this.SetDocState(dts, aIdUser, aUser, true);
 				return true;
@@ -1052,7 +1052,7 @@ namespace cz.belletix.ISRCorporateBase
 				"AND ( SELECT COUNT(1) " +
 					"FROM RM_DOCUMENTITEM DI " +
 					"JOIN RM_DOCUMENTITEMEX DIEX ON (DI.IDDOCUMENTITEM = DIEX.IDDOCUMENTITEM) " +
-					"JOIN RM_DOCUMENTITEMTYPE DIT ON (DI.IDDOCUMENTTYPE = DIT.IDDOCUMENTTYPE) " +
+					"JOIN RM_DOCUMENTITEMTYPE DIT ON (DI.IDDOCUMENTITEMTYPE = DIT.IDDOCUMENTITEMTYPE) " +
 					"WHERE DI.IDDOCUMENT = D.IDDOCUMENT " +
 					"AND DIEX.STOPPEDFROM IS NOT NULL AND DIEX.STOPPEDTO IS NULL " +
 					"AND DIT.CODE = 'WADOI' " +
@@ -1092,7 +1092,7 @@ namespace cz.belletix.ISRCorporateBase
 		private bool SetCanApproveDocument(long aIdUser)
 		{
 			// 2007-05-03: Přidán stav IN_PROCESS kterého se využívá u vlastností
-			if(this.DocumentStateCode != "INPROCESS" && this.DocumentStateCode.Substring(1,4) != "AUTH")  // 2015-10-21: Rozsireni na vicera user tokenu napriklad Sjednocene AUTH
+			if(this.DocumentStateCode != "INPROCESS" && this.DocumentStateCode.Substring(0,4) != "AUTH")  // 2015-10-21: Rozsireni na vicera user tokenu napriklad Sjednocene AUTH
 				// Z těchto stavů dokumentu nelze schvalovat
 				return false;
             mSqlString = "SELECT COUNT(1) FROM RM_DOCINFOLDER DIF JOIN RM_FOLDER F ON (DIF.IDFOLDER = F.IDFOLDER) JOIN RM_FOLDERSTATETYPE FST ON (F.IDFOLDERSTATETYPE = FST.IDFOLDERSTATETYPE) WHERE DIF.IDDOCUMENT = @ID AND @NOW BETWEEN DIF.VALIDFROM AND DIF.VALIDTO AND FST.CODE = 'CLOSED'";
@@ -1139,7 +1139,7 @@ namespace cz.belletix.ISRCorporateBase
 			pars.AddLong("STEP", idActiveStep);
 			pars.AddDateTime("NOW", System.DateTime.Now);
 			long idOwner = this.DB.GetLongResult(mSqlString, pars);
-			if(aIdUser != idOwner || Lib.AreUsersInSameTeam(DB, aIdUser, idOwner))
+			if(aIdUser != idOwner && !Lib.AreUsersInSameTeam(DB, aIdUser, idOwner))
 				return false;
 			
 			// a pro jistotu provedu vyber predepsanych kroku, kam by se nalo dostat
@@ -1208,7 +1208,7 @@ namespace cz.belletix.ISRCorporateBase
 				"AND ( SELECT COUNT(1) " +
 					"FROM RM_DOCUMENTITEM DI " +
 					"JOIN RM_DOCUMENTITEMEX DIEX ON (DI.IDDOCUMENTITEM = DIEX.IDDOCUMENTITEM) " +
-					"JOIN RM_DOCUMENTITEMTYPE DIT ON (DI.IDDOCUMENTTYPE = DIT.IDDOCUMENTTYPE) " +
+					"JOIN RM_DOCUMENTITEMTYPE DIT ON (DI.IDDOCUMENTITEMTYPE = DIT.IDDOCUMENTITEMTYPE) " +
 					"WHERE DI.IDDOCUMENT = D.IDDOCUMENT " +
 					"AND DIEX.STOPPEDFROM IS NOT NULL AND DIEX.STOPPEDTO IS NULL " +
 					"AND DIT.CODE = 'WADOI' " +
@@ -1292,7 +1292,7 @@ namespace cz.belletix.ISRCorporateBase
 				pars.AddLong("ID", mID);
 				pars.AddDateTime("NOW", System.DateTime.Now);
 				long ret = DB.GetLongResult(mSqlString, pars);
-				return ret;
+				return (ret == long.MinValue) ? 0 : ret;
 			}
 			catch(Exception)
 			{
