@@ -4,6 +4,11 @@ using System.Data;
 using cz.belletix.isor.Frame;
 using Xunit;
 
+// The library keeps the signed-in user in one static (UserIdentity.Current) and the tests share
+// one database whose counters and workflow rows the jobs lock, so the test classes run one after
+// another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace cz.belletix.ISRCorporateBase.Tests
 {
     /// <summary>

@@ -1,7 +1,8 @@
--- ISR database: RM_Corporate_pkg, the routines of the corporate folder that src's SQL calls and
--- no other file holds: whether a procedure has a completed checklist, and the copy of a limit
--- overview with its limits that a clone of the document makes (the document and its items are
--- copied by isrDocument and isrDocumentItem; these copy what hangs on them).
+-- ISR database: RM_Corporate_pkg, the corporate package's routines that src's SQL calls: whether a
+-- procedure has a completed checklist, and what a clone of a document copies beside the document
+-- and its items (isrDocument, isrDocumentItem): an item's extension row (CloneDocumentItemEx, of
+-- the documents part), what hangs on a limit overview and on each of its limits. One package is
+-- made in one file, so every part's routines of it stand here.
 
 DELIMITER $$
 
@@ -35,7 +36,8 @@ CREATE PACKAGE BODY RM_Corporate_pkg AS
       || ' FROM ' || aTable || ' WHERE ' || aKey || ' = ?' USING aIdNew, aIdOld;
   END;
 
-  -- The extension row of a document item.
+  -- The copy of a document item takes over the extension row of the item it was copied from,
+  -- every column but the key.
   PROCEDURE CloneDocumentItemEx(aIdDocumentItemNew NUMBER, aIdDocumentItemOld NUMBER) AS
   BEGIN
     CopyRow('RM_DOCUMENTITEMEX', 'IDDOCUMENTITEM', aIdDocumentItemNew, aIdDocumentItemOld);
