@@ -374,9 +374,17 @@ namespace cz.belletix.ISRCorporateBase.Tests
             long lAp, lId = NewFolder(out lAp);
             long lLimits = isrFolder.GetFolderDocumentId(Db, lId, false, "C_OLI/001");
             Folder(lId).CloseProcess(WfDb, mAm, "am", true);
+            // The approval attributes name a NACE code that has expired since and maps to none.
+            long lNace = NewId();
+            Sql("INSERT INTO RM_LISTGROUP (IDLISTGROUP, CODE) VALUES (@P0, @P1)", lNace, "NACE" + lNace);
+            Sql("INSERT INTO RM_LIST (IDLIST, IDLISTGROUP, CODE, NAME, VALIDFROM, VALIDTO) VALUES (@P0, @P0, '01.11', 'Pěstování obilovin', @P1, @P1)", lNace, DateTime.Now.AddDays(-2));
+            Sql("INSERT INTO ID_VALUE (IDVALUE, IDPROPERTY, IDDOCUMENT, NUMERICVALUE, VALIDFROM, VALIDTO) VALUES (@P0, 29, @P1, @P2, @P3, @P4)", NewId(), isrFolder.GetFolderDocumentId(Db, lId, false, "C_APPATR/001"), lNace, DateTime.Now.AddDays(-1), Lib.sMaxDate);
 
             bool lLargeCorporate;
-            long lRound = isrEssApprovalFolder.ReCreateProcedure(Db, WfDb, lId, mPartner, "PRTE/001", mAm, "am", null, out lLargeCorporate);
+            Dictionary<string, object[]> lAlerts = new Dictionary<string, object[]>();
+            long lRound = isrEssApprovalFolder.ReCreateProcedure(Db, WfDb, lId, mPartner, "PRTE/001", mAm, "am", lAlerts, out lLargeCorporate);
+            Assert.Equal("Pěstování obilovin", Assert.Single(lAlerts["ApprovalAttributes_Alert_NACEConvert_NA"]));
+            Assert.Null(new isrApprovalAttributeDoc(Db, isrFolder.GetFolderDocumentId(Db, lId, false, "C_APPATR/001")).IdIndustryGroup);
             Assert.False(lLargeCorporate);
             Assert.Equal(lRound, isrEssApprovalFolder.GetLatestIdMainApprovalProcedure(Db, lId));
             Assert.Equal(lAp, isrEssApprovalFolder.GetPreviousIdMainApprovalProcedure(Db, lId, lRound));
@@ -488,6 +496,10 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.Equal(new object[] { "#1", "#2" }, Array.ConvertAll(lFinanced.Select(), r => r["PARTNERNUM"]));
             Assert.Equal("#1", isrEssApprovalFolder.GetPartnerNumsForExport(Db, lAp)[lOther.ToString()]);
             Assert.Empty(isrEssApprovalFolder.GetAPUnFinancedPartnersFromGroup(Db, lId).Rows);
+            // A partner who shares no limit nor track record leaves the financed ones.
+            Assert.True(Folder(lId).RemovePartnerSubFolder(lOther, mAm, "am", DateTime.Now));
+            Assert.Equal(1, isrEssApprovalFolder.GetLMGroupMembersCount(Db, lId, lAp));
+            isrEssApprovalFolder.EditLMGroupMemberFinanced(Db, lId, lOther, true, mAm, "am");
             // Each financed partner has a review in the folder's next-review document.
             Assert.Equal(2, Count("RM_DOCUMENTITEM WHERE IDDOCUMENTITEMTYPE = 100301 AND IDDOCUMENT = @P0", isrFolder.GetFolderDocumentId(Db, lId, false, "C_NRD/001")));
 
@@ -513,7 +525,25 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.Equal(0, Folder(lId).MoveOnNextStep(mRisk, mHead, "head", out lError));
             Sql("INSERT INTO ID_CHECKLISTCOMMENT (IDCHECKLISTCOMMENT, IDFOLDER, IDAPPROVALPROCEDURE, IDCHECKLISTGROUP, ISCOMPLETE) VALUES (@P0, @P1, @P2, 0, 1)", NewId(), lId, lAp);
 
-            DataRow lRound = Assert.Single(isrEssApprovalFolder.GetMainApprovalProcedures(Db, lId, "CZ").Select());
+            // The procedure's gravity is the strongest of its limits' that stand.
+            long lLimits = isrFolder.GetFolderDocumentId(Db, lId, false, "C_OLI/001");
+            long[] lGravities = { 81022, 81021, 81023 }, lItems = { NewId(), NewId(), NewId() };
+            for (int i = 0; i < lGravities.Length; i++)
+            {
+                long lLimit = lItems[i];
+                Sql("INSERT INTO RM_DOCUMENTITEM (IDDOCUMENTITEM, IDDOCUMENT, IDDOCUMENTITEMTYPE, IDDOCUMENTITEMSTATETYPE) VALUES (@P0, @P1, 100800, @P2)", lLimit, lLimits, i == 1 ? 4 : 1);
+                Sql("INSERT INTO ID_CORPLIMITPROPERTY (IDDOCUMENTITEM, IDGRAVITY, IDPRODUCT) VALUES (@P0, @P1, @P0)", lLimit, lGravities[i]);
+                // Only the withdrawn limit's product has a substitute: no limit is on old conditions.
+                if (i == 1)
+                    Sql("INSERT INTO ID_PRODUCTSUBST (IDPRODUCTOLD, IDPRODUCTNEW, IDPRODUCTSUBSTTYPE, VALIDFROM, VALIDTO) VALUES (@P0, 1, 1, @P1, @P2)", lLimit, DateTime.Now.AddDays(-1), Lib.sMaxDate);
+            }
+            Assert.False(isrEssApprovalFolder.ExistAnyLimitWithOldConditions(Db, lLimits));
+            Sql("INSERT INTO ID_PRODUCTSUBST (IDPRODUCTOLD, IDPRODUCTNEW, IDPRODUCTSUBSTTYPE, VALIDFROM, VALIDTO) VALUES (@P0, 1, 1, @P1, @P2)", lItems[2], DateTime.Now.AddDays(-1), Lib.sMaxDate);
+            Assert.True(isrEssApprovalFolder.ExistAnyLimitWithOldConditions(Db, lLimits));
+            isrEssApprovalFolder.SetProcessGravity(Db, lId, lLimits);
+            DataRow lRound = Assert.Single(isrEssApprovalFolder.GetMainApprovalProcedures(Db, lId, "ENG").Select());
+            Assert.Equal("Minor change", lRound["GRAVITY"]);
+            Assert.Equal(1L, Convert.ToInt64(lRound["INDENT"]));
             Assert.Equal("Y", lRound["CHECKLIST"]);
             Assert.True(isrEssApprovalFolder.ExistChecklistInProcedure(Db, lAp));
 
@@ -529,6 +559,11 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.Equal(mHead, isrEssApprovalFolder.GetLastSalesStepOwnerID(Db, WfDb, lId, lAp));
             Assert.Equal("ST/001/04", isrEssApprovalFolder.GetFolderLastBackStep(Db, WfDb, lId, lAp));
             Assert.Equal("SGTE/005", isrFolder.GetActiveStepGroupTemplateCode(Db, WfDb, lId));
+
+            // An export of the procedure waits for its generator, seen by the requester's team.
+            isrEssApprovalFolder.SaveExportRequest(Db, lId, lAp, "UAF", "PDF", mMate);
+            Assert.Equal("Čeká na generování", Assert.Single(isrEssApprovalFolder.GetGeneratedExports(Db, lId, lAp, mAm).Select())["STATENAME"]);
+            Assert.Empty(isrEssApprovalFolder.GetGeneratedExports(Db, lId, lAp, mHead).Rows);
 
             List<StepInfo> lBack = isrEssApprovalFolder.GetClosedStepsForActions(Db, WfDb, lId, false, "ST/001/04");
             Assert.Equal(new[] { "ST/001/01", "ST/001/02", "ST/001/03" }, lBack.ConvertAll(s => s.StepTemplateCode).ToArray());
