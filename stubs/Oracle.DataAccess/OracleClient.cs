@@ -265,7 +265,8 @@ namespace Oracle.DataAccess.Client
         public override DateTime GetDateTime(int i) { return mReader.GetDateTime(i); }
         public override decimal GetDecimal(int i) { return Convert.ToDecimal(mReader.GetValue(i)); }
         public override double GetDouble(int i) { return mReader.GetDouble(i); }
-        public override Type GetFieldType(int i) { return mReader.GetFieldType(i); }
+        /// <summary>An integer column (a literal, a count) is a NUMBER, as Oracle gives it.</summary>
+        public override Type GetFieldType(int i) { return IsInteger(mReader.GetFieldType(i)) ? typeof(decimal) : mReader.GetFieldType(i); }
         public override float GetFloat(int i) { return mReader.GetFloat(i); }
         public override Guid GetGuid(int i) { return mReader.GetGuid(i); }
         public override short GetInt16(int i) { return mReader.GetInt16(i); }
@@ -277,7 +278,14 @@ namespace Oracle.DataAccess.Client
         public override object GetValue(int i)
         {
             object lValue = mReader.GetValue(i);
+            if (lValue != null && IsInteger(lValue.GetType())) return Convert.ToDecimal(lValue);
             return lValue is decimal ? (decimal)lValue / 1.000000000000000000000000000000000m : lValue;
+        }
+
+        private static bool IsInteger(Type aType)
+        {
+            return aType == typeof(long) || aType == typeof(int) || aType == typeof(short) || aType == typeof(sbyte)
+                || aType == typeof(ulong) || aType == typeof(uint) || aType == typeof(ushort) || aType == typeof(byte);
         }
 
         public override int GetValues(object[] v)

@@ -208,11 +208,12 @@ namespace Oracle.DataAccess.Client
         }
 
         /// <summary>Oracle's ':NAME' binds become MySqlConnector's '@NAME'; a name that MariaDB
-        /// reserves and Oracle does not (LIMIT) is quoted, as Oracle SQL only uses it as a name.</summary>
+        /// reserves and Oracle does not (LIMIT, SSL, OVER where no window follows) is quoted, as Oracle
+        /// SQL only uses it as a name there.</summary>
         internal static string Binds(string aSql)
         {
             return OutsideLiterals(aSql, s => Regex.Replace(Regex.Replace(s, @"(?<![:\w]):([A-Za-z_]\w*)", "@$1"),
-                @"(?<![\w.@])LIMIT\b", "\"LIMIT\"", RegexOptions.IgnoreCase));
+                @"(?<![\w.@])(LIMIT\b|SSL\b|OVER\b(?!\s*\())", "\"$1\"", RegexOptions.IgnoreCase));
         }
 
         /// <summary>Rewrites each "SELECT ... FROM T [alias] [WHERE w] START WITH s CONNECT BY
