@@ -302,7 +302,7 @@ namespace cz.belletix.ISRCorporateBase
                     sql = @"INSERT INTO ID_CORPLIMITPARTNERCOVENANT (IDCORPLIMITPARTNERCOVENANT, IDCORPLIMITCOVENANT, IDPARTNER, 
                                  NAME, IDOPERATOR, VALUE, IDUNIT, IDCURRENCY, DESCRIPTION, IDCHECKFREQ, CHECKDATE, 
                                  CHECKFREQDESCR, SHORTCUT, VALIDFROM, VALIDTO, CREATEDBY, CREATEDAT) 
-                                 VALUES (ID_CORPLIMITPARTNERCOV_SEQ.NEXTVAL, @IDCOV, @IDP, @N, @IDO, @VAL, @IDU, @IDCURR, 
+                                 VALUES (@IDCPC, @IDCOV, @IDP, @N, @IDO, @VAL, @IDU, @IDCURR, 
                                         @DESCR, @IDCF, @CD,  @CFDESC, @SHORT, @NOW, @MAXDATE, @U, @NOW)";
                 }
 
@@ -344,10 +344,12 @@ namespace cz.belletix.ISRCorporateBase
                 {
                     sql = sql.Replace("@CFDESC", "NULL");
                 }
-                // @MAXDATE appears only in the INSERT text, so it is bound only for the INSERT.
+                // @MAXDATE and the new row's id appear only in the INSERT text, so they are bound
+                // only for the INSERT.
                 if (sql.StartsWith("INSERT"))
                 {
                     pars.AddDateTime("MAXDATE", Lib.sMaxDate);
+                    pars.AddLong("IDCPC", idCorpLimitPartnerCovenant);
                 }
                 pars.AddString("U", aUser);
                 pars.AddDateTime("NOW", DateTime.Now);
@@ -417,11 +419,11 @@ namespace cz.belletix.ISRCorporateBase
                             // An existing NAME shift whose original value is empty means the
                             // partner covenant was created within this shift. In that case no
                             // per-field history is recorded for that shift type.
-                            essCurrentApproval = (essCurrentApproval && (dtShiftPartnerCovenant.Select("COLUMNNAME = 'NAME' AND ORIGINALSVALUE = '' AND IDSHIFTTYPE = 1").Length == 0));
+                            essCurrentApproval = (essCurrentApproval && (dtShiftPartnerCovenant.Select("COLUMNNAME = 'NAME' AND ISNULL(ORIGINALSVALUE, '') = '' AND IDSHIFTTYPE = 1").Length == 0));
                         }
                         if (essBuggyBusiness)
                         {
-                            essBuggyBusiness = (essBuggyBusiness && (dtShiftPartnerCovenant.Select("COLUMNNAME = 'NAME' AND ORIGINALSVALUE = '' AND IDSHIFTTYPE = " + shiftIdType.ToString()).Length == 0));
+                            essBuggyBusiness = (essBuggyBusiness && (dtShiftPartnerCovenant.Select("COLUMNNAME = 'NAME' AND ISNULL(ORIGINALSVALUE, '') = '' AND IDSHIFTTYPE = " + shiftIdType.ToString()).Length == 0));
                         }
                         if (essCurrentApproval || essBuggyBusiness)
                         {
