@@ -122,5 +122,95 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.Equal(600000m, lStored.Single(v => v.ObjectType == WcvObjectType.PARTNER).WcvCzk);
             Assert.True(isrCollateralSheetNew.IsCalculatedWcvUnsecured(Db, c.Doc));
         }
+        [Fact]
+        public void SheetIsWrittenToTheRegisterComparedAndTheTaskGenerated()
+        {
+            Case c = NewCase("Gama a.s.");
+            // The previous approval procedure with its approved limit overview: the same limit,
+            // the same card at a lower value, and a second card dropped since.
+            long lPrevAp = NewId(), lPrevDoc = NewId(), lCard2 = NewId();
+            NewProcedure(c, lPrevAp, lPrevDoc, DateTime.Now.AddDays(-30));
+            Sql("INSERT INTO ID_APPROVEDDOCUMENT (IDAPPROVEDDOCUMENT, IDFOLDER, IDAPPROVALPROCEDURE, IDDOCUMENT, IDDOCUMENTTYPE) VALUES (@P0, @P1, @P2, @P3, 5601)", NewId(), c.Folder, lPrevAp, lPrevDoc);
+            long lPrevLimit = NewLimit(c, lPrevDoc, c.LimitUid, 1000000m);
+            Relate(NewCollateral(lPrevDoc, null, c.Code, c.Card, 700000m, 10m), lPrevLimit);
+            Sql("INSERT INTO KZ_ZAJISTENI (IDZAJISTENI, KODZAJISTENI, STAVZAJISTENIKOD, TYPZAJISTENI_KOD, NAZEV) VALUES (@P0, @P1, 'O', '10101', 'Zástava budovy')", lCard2, "KZ" + lCard2);
+            Relate(NewCollateral(lPrevDoc, null, "KZ" + lCard2, lCard2, 2000000m, 30m), lPrevLimit);
+            foreach (long lCard in new[] { c.Card, lCard2 })
+                Sql("INSERT INTO KZ_LIMITDLUZNIK (IDLIMITDLUZNIK, IDZAJISTENI, IDLIMITU, IDPARTNER, PLATNOSTOD, PLATNOSTDO) VALUES (@P0, @P1, @P2, @P3, @P4, @P5)", NewId(), lCard, lPrevLimit, c.Partner, sFrom, sTo);
+            Sql("INSERT INTO ID_CORPLIMITCOLLPARTNERREL (IDCORPLIMITCOLLPARTNERREL, IDCORPLIMITCOLLATERAL, IDPARTNER, IDDOCUMENTITEM, VALUE, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, 650000, @P4, @P5)", NewId(), c.Collateral, c.Partner, c.Limit, sFrom, sTo);
+
+            Assert.True(isrCollateralSheetNew.IsNewCollSheet(Db, c.Doc));
+            isrCollateralSheet.WriteCsToKzAndGenerateCollateralTask(Db, WfDb, cz.belletix.isor.Frame.Db.GetConnection(), c.Ap, c.Folder, true, "CZ");
+
+            DataTable lCard1 = Db.GetDataTable("SELECT Z.VERZE, Z.STAVZAJISTENIKOD, Z.AKTUALIZUJEID, Z.DRAWINGLIMIT, L.IDLIMITU, L.HRLCZK, L.KODPROCESU FROM KZ_ZAJISTENI Z JOIN KZ_LIMITDLUZNIK L ON L.IDZAJISTENI = Z.IDZAJISTENI " +
+                "WHERE Z.KODZAJISTENI = '" + c.Code + "' AND Z.AKTUALNI = 'Y' AND L.PLATNOSTDO > SYSDATE ORDER BY L.IDLIMITDLUZNIK", null);
+            Assert.Equal(2, lCard1.Rows.Count);
+            Assert.Equal("O", lCard1.Rows[0]["STAVZAJISTENIKOD"]);
+            Assert.Equal(2L, Convert.ToInt64(lCard1.Rows[0]["VERZE"]));
+            Assert.Equal(DBNull.Value, lCard1.Rows[0]["AKTUALIZUJEID"]);
+            Assert.Equal("Y", lCard1.Rows[0]["DRAWINGLIMIT"]);
+            Assert.Equal(c.Limit, Convert.ToInt64(lCard1.Rows[1]["IDLIMITU"]));
+            Assert.Equal(650000m, lCard1.Rows[1]["HRLCZK"]);
+            Assert.Equal("Kontokorent", lCard1.Rows[1]["KODPROCESU"]);
+            // The dropped card loses its link to the previous limit.
+            Assert.Equal(0L, Db.GetLongResult("SELECT COUNT(1) FROM KZ_ZAJISTENI Z JOIN KZ_LIMITDLUZNIK L ON L.IDZAJISTENI = Z.IDZAJISTENI WHERE Z.KODZAJISTENI = 'KZ" + lCard2 + "' AND Z.AKTUALNI = 'Y' AND L.PLATNOSTDO > SYSDATE", null));
+
+            // Only the collateral's value changed against the previous sheet, so a full (not
+            // review-only) task is generated for the financed partner.
+            CollSheetChangedObjects lChanged = isrCollateralSheetNew.GetCsChangedObjects(Db, c.Doc).Single();
+            Assert.Equal(ChangedObjectType.COLLATERAL, lChanged.ObjectType);
+            Assert.Equal(c.Collateral, lChanged.IdCollateral);
+            Assert.Equal("N", Db.GetResult("SELECT T.REVIEWONLY FROM RM_TASK T JOIN RM_TASKTYPE TT ON TT.IDTASKTYPE = T.IDTASKTYPE WHERE TT.CODE = 'SETCOLLATERAL_AUT' AND T.IDPARTNER = " + c.Partner + " AND T.IDFOLDER = " + c.Folder, null));
+        }
+        [Fact]
+        public void SheetIsCheckedAgainstTheRegister()
+        {
+            Case c = NewCase("Delta a.s.");
+            Sql("UPDATE RM_DOCUMENTEX SET IDCURRENCYMISMATCH = (SELECT MAX(IDCURRENCYMISMATCH) FROM RM_CURRENCYMISMATCH WHERE SYSDATE BETWEEN VALIDFROM AND VALIDTO) WHERE IDDOCUMENT = @P0", c.Doc);
+            DataTable lColls = isrCollateralSheetNew.GetDocumentCollaterals(Db, c.Doc);
+            Assert.Equal(string.Empty, isrCollateralSheet.CheckCollateralsConnectedToKZ(lColls));
+            Assert.True(isrCollateralSheet.CheckActualVersionsKZ(Db, lColls, c.Doc, "CZ"));
+            Assert.Equal(string.Empty, isrCollateralSheet.CheckKZLocks(Db, lColls, "CZ"));
+
+            // A collateral not yet in the register; the card gets a newer version being updated
+            // by another user.
+            Sql("INSERT INTO ID_CORPLIMITCOLLATERAL (IDCORPLIMITCOLLATERAL, IDDOCUMENT, NAME, IDCOLLATERALTYPE, ITEMORDER, VALIDFROM, VALIDTO) VALUES (@P0, @P1, 'Zástava pohledávek', 87006, 2, @P2, @P3)", NewId(), c.Doc, sFrom, sTo);
+            Sql("UPDATE KZ_ZAJISTENI SET AKTUALNI = 'N' WHERE IDZAJISTENI = @P0", c.Card);
+            Sql("INSERT INTO KZ_ZAJISTENI (IDZAJISTENI, KODZAJISTENI, VERZE, PREDCHOZIID, STAVZAJISTENIKOD, NAZEV, AKTUALIZUJEID, HISTORIEULOHAID) VALUES (@P0, @P1, 2, @P2, 'A', 'Ručení jednatele', @P3, 1)", NewId(), c.Code, c.Card, c.User + 1);
+            lColls = isrCollateralSheetNew.GetDocumentCollaterals(Db, c.Doc);
+            Assert.Equal("\r\nZástava pohledávek", isrCollateralSheet.CheckCollateralsConnectedToKZ(lColls));
+            Assert.False(isrCollateralSheet.CheckActualVersionsKZ(Db, lColls, c.Doc, "CZ"));
+            Assert.Equal("\r\nRučení jednatele - " + c.Code, isrCollateralSheet.CheckKZLocks(Db, lColls, "CZ"));
+
+            // The card dropped from the sheet since the previous approval is still locked.
+            long lPrevAp = NewId(), lPrevDoc = NewId();
+            NewProcedure(c, lPrevAp, lPrevDoc, DateTime.Now.AddDays(-30));
+            Sql("INSERT INTO ID_APPROVEDDOCUMENT (IDAPPROVEDDOCUMENT, IDFOLDER, IDAPPROVALPROCEDURE, IDDOCUMENT, IDDOCUMENTTYPE) VALUES (@P0, @P1, @P2, @P3, 5601)", NewId(), c.Folder, lPrevAp, lPrevDoc);
+            NewCollateral(lPrevDoc, null, c.Code, c.Card, 800000m, 10m);
+            Sql("UPDATE ID_CORPLIMITCOLLATERAL SET KODZAJISTENI = NULL, IDZAJISTENI = NULL WHERE IDCORPLIMITCOLLATERAL = @P0", c.Collateral);
+            lColls = isrCollateralSheetNew.GetDocumentCollaterals(Db, c.Doc);
+            Assert.Equal("\r\nRučení jednatele - " + c.Code, isrCollateralSheet.CheckDeletedKZLocks(Db, c.Folder, c.Ap, lColls, "CZ"));
+        }
+
+        [Fact]
+        public void CollateralTaskCountsWhenOpenOrFulfilledWithinTheInterval()
+        {
+            Case c = NewCase("Epsilon s.r.o.");
+            Assert.False(isrCollateralSheet.ExistsCollateralTask(Db, c.Partner));
+            long lTask = NewId();
+            Sql("INSERT INTO RM_TASK (IDTASK, IDTASKTYPE, IDTASKSTATETYPE, IDPARTNER, NAME) VALUES (@P0, 6101, 2, @P1, 'Nastavení zajištění')", lTask, c.Partner);
+            Sql("INSERT INTO RM_TASKFULFILLTERM (IDTASKFULFILLTERM, IDTASK, FULFILLMENTDATE, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4)", NewId(), lTask, DateTime.Now.AddDays(-40), sFrom, sTo);
+            // RCB_TASK_INTERVAL is 30 days.
+            Assert.False(isrCollateralSheet.ExistsCollateralTask(Db, c.Partner));
+            Sql("UPDATE RM_TASKFULFILLTERM SET FULFILLMENTDATE = @P0 WHERE IDTASK = @P1", DateTime.Now.AddDays(-10), lTask);
+            Assert.True(isrCollateralSheet.ExistsCollateralTask(Db, c.Partner));
+
+            // An unchanged sheet gets a review-only task only for a partner without a recent one.
+            isrCollateralSheetNew.GenerateSetCollateralTask(Db, c.Folder, c.Ap, c.User, false);
+            Assert.Equal(1L, Db.GetLongResult("SELECT COUNT(1) FROM RM_TASK WHERE IDPARTNER = " + c.Partner, null));
+            Sql("UPDATE RM_TASKFULFILLTERM SET FULFILLMENTDATE = @P0 WHERE IDTASK = @P1", DateTime.Now.AddDays(-40), lTask);
+            isrCollateralSheetNew.GenerateSetCollateralTask(Db, c.Folder, c.Ap, c.User, false);
+            Assert.Equal("Y", Db.GetResult("SELECT REVIEWONLY FROM RM_TASK WHERE IDPARTNER = " + c.Partner + " AND IDTASK <> " + lTask, null));
+        }
     }
 }

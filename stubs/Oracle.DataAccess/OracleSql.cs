@@ -73,8 +73,33 @@ namespace Oracle.DataAccess.Client
                 lPlan.Returning = lReturning.Groups[2].Value.Split(',').Select(s => s.Trim().TrimStart(':')).ToList();
                 lSql = lSql.Substring(0, lReturning.Index) + " RETURNING " + lReturning.Groups[1].Value;
             }
-            lPlan.Sql = Binds(NumberToChar(DefaultArguments(lSql)));
+            lPlan.Sql = Binds(NumberToChar(DefaultArguments(DateArithmetic(lSql, aParameters))));
             return lPlan;
+        }
+
+        /// <summary>Oracle adds a number of days to a date, or subtracts it: a date bind followed
+        /// by + or - and a number or a bracketed expression becomes MariaDB's INTERVAL ... DAY
+        /// (MariaDB would take the date for a number).</summary>
+        internal static string DateArithmetic(string aSql, OracleParameterCollection aParameters)
+        {
+            if (aParameters == null)
+                return aSql;
+            foreach (OracleParameter lPar in aParameters)
+            {
+                if (lPar.OracleDbType != OracleDbType.Date && lPar.OracleDbType != OracleDbType.TimeStamp)
+                    continue;
+                Regex lUse = new Regex(@"(?<![:\w]):" + Regex.Escape(lPar.ParameterName) + @"\b\s*([+-])\s*(\d+(?:\.\d+)?|\()", Opt);
+                for (Match lMatch = lUse.Match(aSql); lMatch.Success; lMatch = lUse.Match(aSql, lMatch.Index + 1))
+                {
+                    int lEnd = lMatch.Index + lMatch.Length;
+                    if (lMatch.Groups[2].Value == "(")
+                        for (int lDepth = 1; lEnd < aSql.Length && lDepth > 0; lEnd++)
+                            lDepth += aSql[lEnd] == '(' ? 1 : aSql[lEnd] == ')' ? -1 : 0;
+                    string lDays = aSql.Substring(lMatch.Groups[2].Index, lEnd - lMatch.Groups[2].Index);
+                    aSql = aSql.Substring(0, lMatch.Index) + "(:" + lPar.ParameterName + " " + lMatch.Groups[1].Value + " INTERVAL " + lDays + " DAY)" + aSql.Substring(lEnd);
+                }
+            }
+            return aSql;
         }
 
         /// <summary>Oracle's one-argument TO_CHAR also takes a number, which MariaDB's does not:
