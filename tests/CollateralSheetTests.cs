@@ -212,5 +212,40 @@ namespace cz.belletix.ISRCorporateBase.Tests
             isrCollateralSheetNew.GenerateSetCollateralTask(Db, c.Folder, c.Ap, c.User, false);
             Assert.Equal("Y", Db.GetResult("SELECT REVIEWONLY FROM RM_TASK WHERE IDPARTNER = " + c.Partner + " AND IDTASK <> " + lTask, null));
         }
+        [Fact]
+        public void RegisterCardMapsOntoCollateralTypesAndAttributes()
+        {
+            Assert.Equal("C_TC_COL02,C_TC_COL05", isrCollateralKZ.GetListCodeByKZ(Db, "10202"));
+            Assert.Equal("C_TC_COL23", isrCollateralKZ.GetListCodeByKZ(Db, "99999"));
+            Assert.Equal(new[] { "C_TC_COL02", "C_TC_COL05" }, isrCollateralKZ.GetListTypesByKZ(Db, "10202", "CZ").Rows.Cast<DataRow>().Select(r => r["CODE"].ToString()));
+            Assert.Equal("Other collateral", isrCollateralKZ.GetListTypesByKZ(Db, "99999", "ENG").Rows[0]["NAME"]);
+
+            List<string> lReduced;
+            string lDefault;
+            Assert.True(isrCollateralKZ.ReduceListByKZ(Db, "10201", 87002, out lReduced, out lDefault));
+            Assert.Equal(new[] { "87011", "87012" }, lReduced);
+            Assert.Equal("87011", lDefault);
+            Assert.False(isrCollateralKZ.ReduceListByKZ(Db, "10201", 87004, out lReduced, out lDefault));
+
+            // A guarantee card as the register hands it out: guarantor, foreign law, maximum
+            // obligation, amount and two descriptions.
+            var lCard = new RB.Isor.KartaZajisteni.Data.Common.ZajisteniSerializable
+            {
+                KodZajisteni = "KZ-R1", TypZajisteni_Kod = "10201", Popis = "Ručení", Popis2 = "Ručení jednatele za kontokorent", NcvEUR = 1000m,
+                Ruceni = new RB.Isor.KartaZajisteni.Data.Common.RuceniSerializable { RucitelId = 4711, Pravo_Kod = "ZAHR", LimitZavazkuRucitele_Kod = "MAX", Castka = 250000m }
+            };
+            Hashtable lAttributes = isrCollateralKZ.FillCollateralAttributes(Db, 87003, lCard);
+            Assert.Equal(4711L, lAttributes["SUBJECT2"]);
+            Assert.Equal(87012L, lAttributes["IDLIST1"]);
+            Assert.Equal(87023L, lAttributes["IDLIST3"]);
+            Assert.Equal(250000m, lAttributes["AMOUNT1"]);
+            Assert.Equal("Ručení jednatele za kontokorent", lAttributes["NOTE"]);
+
+            // Values in CZK: the CZK value as it is, else the EUR value at the rate.
+            Assert.Equal(25500m, isrCollateralKZ.GetCollateralValueFromKZ(lCard, 25.5m));
+            lCard.NcvCZK = 0m;
+            Assert.Equal(0m, isrCollateralKZ.GetCollateralValueFromKZ(lCard, 25.5m));
+            Assert.Equal(DBNull.Value, isrCollateralKZ.GetCollateralHRLFromKZ(lCard, 25.5m));
+        }
     }
 }
