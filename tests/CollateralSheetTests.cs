@@ -26,7 +26,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
 
         private Case NewCase(string aPartnerName)
         {
-            Case c = new Case { User = (int)(NewId() % 2000000000), Partner = NewId() % 2000000000, Folder = NewId(), Ap = NewId(), Doc = NewId(), Nrd = NewId(), Card = NewId() };
+            Case c = new Case { User = (int)(NewId() % 2000000000), Partner = NewId() % 2000000000, Folder = NewId(), Ap = NewId(), Doc = NewId() % 2000000000, Nrd = NewId(), Card = NewId() };
             c.Code = "KZ" + c.Card;
             UserIdentity.Current = new UserIdentity { IdUser = c.User, ShortName = "novak", Name = "Jan Novák" };
             Sql("INSERT INTO RM_USER (IDUSER, NAME, FIRSTNAME, SURNAME) VALUES (@P0, 'Jan Novák', 'Jan', 'Novák')", c.User);
@@ -246,6 +246,33 @@ namespace cz.belletix.ISRCorporateBase.Tests
             lCard.NcvCZK = 0m;
             Assert.Equal(0m, isrCollateralKZ.GetCollateralValueFromKZ(lCard, 25.5m));
             Assert.Equal(DBNull.Value, isrCollateralKZ.GetCollateralHRLFromKZ(lCard, 25.5m));
+        }
+        [Fact]
+        public void CollateralSheetFolderIsCreatedWithItsContent()
+        {
+            Case c = NewCase("Zeta a.s.");
+            int lFolder = isrCollateralSheet.CreateCSFolder(Db, (int)c.Partner, c.Ap, 0);
+
+            DataTable lColls = isrCollateralSheetNew.GetDocumentCollaterals(Db, c.Doc);
+            Hashtable lLimits = new Hashtable { { c.Collateral, new ArrayList { c.Limit } } };
+            Hashtable lSublimits = new Hashtable { { c.Collateral, new ArrayList() } };
+            isrCollateralSheet.CreateCSFolderContent(lFolder, (int)c.Partner, (int)c.Doc, lColls.Select(), lLimits, lSublimits);
+
+            DataRow lSheet = isrCollateralSheet.GetCollateralSheetFolder(Db, c.Partner, c.Ap);
+            Assert.Equal((long)lFolder, Convert.ToInt64(lSheet["IDFOLDER"]));
+            // 800 000 less 10 % covers 72 % of the limit.
+            Assert.Equal(28m, lSheet["EZ_UNCOVEREDRISK"]);
+            DataTable lItems = Db.GetDataTable("SELECT DT.CODE, X.IDESSCORPLIMIT, X.IDCORPLIMITCOLLATERAL, X.VALUECZK FROM RM_DOCINFOLDER DF JOIN RM_DOCUMENT D ON D.IDDOCUMENT = DF.IDDOCUMENT " +
+                "JOIN RM_DOCUMENTTYPE DT ON DT.IDDOCUMENTTYPE = D.IDDOCUMENTTYPE JOIN RM_DOCUMENTITEM DI ON DI.IDDOCUMENT = D.IDDOCUMENT JOIN RM_DOCUMENTITEMEX X ON X.IDDOCUMENTITEM = DI.IDDOCUMENTITEM " +
+                "WHERE DF.IDFOLDER = " + lFolder + " ORDER BY DT.CODE", null);
+            Assert.Equal(2, lItems.Rows.Count);
+            Assert.Equal(c.Collateral, Convert.ToInt64(lItems.Rows[0]["IDCORPLIMITCOLLATERAL"]));
+            Assert.Equal(c.Limit, Convert.ToInt64(lItems.Rows[1]["IDESSCORPLIMIT"]));
+            Assert.Equal(1000000m, lItems.Rows[1]["VALUECZK"]);
+
+            Assert.False(isrCollateralSheet.GetOtherCollateralSheetFolders(Db, (int)c.Partner, c.Folder));
+            isrCollateralSheet.CancelCollateralSheetFoldersForAP(Db, c.Ap);
+            Assert.Null(isrCollateralSheet.GetCollateralSheetFolder(Db, c.Partner, c.Ap));
         }
     }
 }

@@ -3,7 +3,7 @@
 // collateral document (PAEC/001), a limit document (PAEC/002) and a sheet document (PAEC/003).
 // Their items are RM_DOCUMENTITEM rows with an RM_DOCUMENTITEMEX row: a limit item names the ESS
 // limit item and sublimit it was taken from with the amounts taken over, a collateral item carries
-// the collateral's data, the sheet item carries the result. RM_LIMITCOLLATERALREL relates
+// the collateral's data; the sheet document's RM_DOCUMENTEX row carries the result. RM_LIMITCOLLATERALREL relates
 // collateral items to limit items.
 using System;
 using System.Collections.Generic;
@@ -275,16 +275,13 @@ namespace RM
         }
 
         /// <summary>Writes the uncovered risk (per cent) and the rating into the sheet document's
-        /// result item, which is made when missing.</summary>
+        /// extension row (EZ_UNCOVEREDRISK, EZ_COLLATERALRATING), which is made when missing.</summary>
         public static void SaveCollateralSheetResult(OracleConnection aConnection, int aIdDocumentSheet, double aUncoveredRisk, string aRating)
         {
-            object lIdItem = RmSql.Scalar(aConnection, "SELECT MIN(IDDOCUMENTITEM) FROM RM_DOCUMENTITEM WHERE IDDOCUMENT = :ID " +
-                "AND NVL(IDDOCUMENTITEMSTATETYPE, 0) <> (SELECT IDDOCUMENTITEMSTATETYPE FROM RM_DOCUMENTITEMSTATETYPE WHERE CODE = 'CANCELED')", "ID", aIdDocumentSheet);
-            if (lIdItem == null)
-                NewItem(aConnection, aIdDocumentSheet, "Karta zajištění", "UNCOVEREDRISK", aUncoveredRisk, "COLLRATING", aRating);
-            else
-                RmSql.Execute(aConnection, "UPDATE RM_DOCUMENTITEMEX SET UNCOVEREDRISK = :RISK, COLLRATING = :RATING WHERE IDDOCUMENTITEM = :ID",
-                    "RISK", aUncoveredRisk, "RATING", aRating, "ID", Convert.ToInt64(lIdItem));
+            if (RmSql.Execute(aConnection, "UPDATE RM_DOCUMENTEX SET EZ_UNCOVEREDRISK = :RISK, EZ_COLLATERALRATING = :RATING WHERE IDDOCUMENT = :ID",
+                "RISK", aUncoveredRisk, "RATING", aRating, "ID", aIdDocumentSheet) == 0)
+                RmSql.Execute(aConnection, "INSERT INTO RM_DOCUMENTEX (IDDOCUMENT, EZ_UNCOVEREDRISK, EZ_COLLATERALRATING) VALUES (:ID, :RISK, :RATING)",
+                    "ID", aIdDocumentSheet, "RISK", aUncoveredRisk, "RATING", aRating);
         }
 
         internal static double Amount(object aValue)
