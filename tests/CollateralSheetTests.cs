@@ -110,6 +110,12 @@ namespace cz.belletix.ISRCorporateBase.Tests
             DataRow lColl = isrCollateralSheetNew.GetDocumentCollaterals(Db, c.Doc).Rows[0];
             Assert.Equal(900m, lColl["EXPECTEDVALUE_T"]);
             Assert.Equal(20m, lColl["DISCOUNT"]);
+            DataRow lPrint = isrCollateralSheetNew.GetPartnerCollateralForPrint(Db, c.Doc, c.Partner, "CZK", "CZ").Rows.Cast<DataRow>().Single();
+            Assert.Equal("Kontokorent", lPrint["COLL_ACCOUNTS"]);
+            Assert.Equal("Ručení jednatele", lPrint["DESCRIPTION"]);
+            Assert.Equal(720000m, lPrint["ARV"]);
+            Assert.Equal(600000m, lPrint["WGV"]);
+            Assert.Equal("Kontokorent", isrCollateralSheetNew.GetCollateralLimitsForPrint(cz.belletix.isor.Frame.Db.GetConnection(), c.Collateral, "ENG").Rows[0]["LIMITNAME"]);
 
             var lWcv = new List<CollSheetWcvUnsecured>
             {

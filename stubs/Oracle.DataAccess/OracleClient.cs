@@ -265,7 +265,13 @@ namespace Oracle.DataAccess.Client
         public override DateTime GetDateTime(int i) { return mReader.GetDateTime(i); }
         public override decimal GetDecimal(int i) { return Convert.ToDecimal(mReader.GetValue(i)); }
         public override double GetDouble(int i) { return mReader.GetDouble(i); }
-        public override Type GetFieldType(int i) { return mReader.GetFieldType(i); }
+        /// <summary>A column that holds only NULL (Oracle's NULL AS X, text there) comes from
+        /// MariaDB as BINARY(0); it is read as text.</summary>
+        public override Type GetFieldType(int i)
+        {
+            Type lType = mReader.GetFieldType(i);
+            return lType == typeof(byte[]) && mReader.GetColumnSchema()[i].ColumnSize == 0 ? typeof(string) : lType;
+        }
         public override float GetFloat(int i) { return mReader.GetFloat(i); }
         public override Guid GetGuid(int i) { return mReader.GetGuid(i); }
         public override short GetInt16(int i) { return mReader.GetInt16(i); }
