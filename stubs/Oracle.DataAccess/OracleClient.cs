@@ -265,8 +265,15 @@ namespace Oracle.DataAccess.Client
         public override DateTime GetDateTime(int i) { return mReader.GetDateTime(i); }
         public override decimal GetDecimal(int i) { return Convert.ToDecimal(mReader.GetValue(i)); }
         public override double GetDouble(int i) { return mReader.GetDouble(i); }
-        /// <summary>An integer column (a literal, a count) is a NUMBER, as Oracle gives it.</summary>
-        public override Type GetFieldType(int i) { return IsInteger(mReader.GetFieldType(i)) ? typeof(decimal) : mReader.GetFieldType(i); }
+        /// <summary>An integer column (a literal, a count) is a NUMBER, as Oracle gives it; a column
+        /// that holds only NULL (Oracle's NULL AS X, text there) comes from MariaDB as BINARY(0)
+        /// and is read as text.</summary>
+        public override Type GetFieldType(int i)
+        {
+            Type lType = mReader.GetFieldType(i);
+            if (IsInteger(lType)) return typeof(decimal);
+            return lType == typeof(byte[]) && mReader.GetColumnSchema()[i].ColumnSize == 0 ? typeof(string) : lType;
+        }
         public override float GetFloat(int i) { return mReader.GetFloat(i); }
         public override Guid GetGuid(int i) { return mReader.GetGuid(i); }
         public override short GetInt16(int i) { return mReader.GetInt16(i); }
