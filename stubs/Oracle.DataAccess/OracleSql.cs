@@ -104,6 +104,9 @@ namespace Oracle.DataAccess.Client
         {
             // The workflow database's GetObjectStateCode(aId, aDate DEFAULT SYSDATE).
             { "GetObjectStateCode", new string[] { null, "SYSDATE" } },
+            // Oracle's REPLACE(aText, aSearch) removes aSearch; MariaDB's Oracle mode reads a NULL
+            // replacement as empty text.
+            { "REPLACE", new string[] { null, null, "NULL" } },
         };
 
         /// <summary>A call of such a function that leaves trailing arguments off gets their

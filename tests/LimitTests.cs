@@ -1,0 +1,336 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Net;
+using cz.belletix.isor.Frame;
+using Xunit;
+
+namespace cz.belletix.ISRCorporateBase.Tests
+{
+    public class LimitTests : HostTest
+    {
+        private static readonly DateTime sYesterday = DateTime.Now.AddDays(-1);
+
+        public LimitTests()
+        {
+            UserIdentity.Current = new UserIdentity { IdUser = 1, ShortName = "tester", Name = "Tester" };
+        }
+
+        private long Partner(string aName)
+        {
+            long lId = NewId();
+            Sql("INSERT INTO RM_PARTNER (IDPARTNER, IDPARTNERTYPE, NAME, IDENTNUMBER) VALUES (@P0, 1, @P1, @P2)", lId, aName, lId.ToString());
+            return lId;
+        }
+
+        private long Item(string aGroupCode, string aCode, string aName)
+        {
+            long lId = NewId();
+            Sql("INSERT INTO RM_LIST (IDLIST, IDLISTGROUP, CODE, NAME, NAMEENG, ORDERNUM, VALIDFROM, VALIDTO) VALUES (@P0, (SELECT IDLISTGROUP FROM RM_LISTGROUP WHERE CODE = @P1), @P2, @P3, @P4, 1, @P5, @P6)",
+                lId, aGroupCode, aCode, aName, aName + " en", sYesterday, Lib.sMaxDate);
+            return lId;
+        }
+
+        /// <summary>A credit folder of the partner with its limit overview document (C_OLI/001) and
+        /// aProcedures approval procedures; the second one starts the big shift.</summary>
+        private long Overview(long aPartner, int aProcedures)
+        {
+            long lFolder = NewId(), lDoc = NewId();
+            Sql("INSERT INTO RM_FOLDER (IDFOLDER, IDFOLDERTYPE, IDFOLDERSTATETYPE, CODE) VALUES (@P0, 1, 2, @P1)", lFolder, "AF/" + lFolder);
+            Sql("INSERT INTO RM_DOCUMENT (IDDOCUMENT, IDDOCUMENTTYPE, IDDOCUMENTSTATETYPE, IDPARTNER, CODE) VALUES (@P0, 5601, 3, @P1, @P2)", lDoc, aPartner, "OLI/" + lDoc);
+            Sql("INSERT INTO RM_DOCINFOLDER (IDDOCINFOLDER, IDFOLDER, IDDOCUMENT, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4)", NewId(), lFolder, lDoc, sYesterday, Lib.sMaxDate);
+            Sql("INSERT INTO ID_VALUE (IDVALUE, IDPROPERTY, IDFOLDER, BOOLEANVALUE, VALIDFROM, VALIDTO) VALUES (@P0, (SELECT IDPROPERTY FROM ID_PROPERTY WHERE CODE = 'FIRSTINBUSINESS'), @P1, 'Y', @P2, @P3)", NewId(), lFolder, sYesterday, Lib.sMaxDate);
+            for (int i = 0; i < aProcedures; i++)
+                Sql("INSERT INTO RM_APPROVALPROCEDURE (IDAPPROVALPROCEDURE, IDFOLDER, IDAPPROVALPROCEDURETYPE, CREATEDAT) VALUES (@P0, @P1, 11101, @P2)", NewId(), lFolder, sYesterday.AddHours(i));
+            return lDoc;
+        }
+
+        /// <summary>A new limit in the overview as the limit page fills it.</summary>
+        private isrLimit NewLimit(long aDoc, long aProduct, params long[] aPartners)
+        {
+            isrLimit lLimit = new isrLimit(Db, WfDb, "CZ");
+            lLimit.IdDocument = aDoc;
+            lLimit.IdDocumentItemType = isrLimit.LIMIT_IDDITYPE_STANDARD;
+            lLimit.LimitSection = isrLimit.LIMITSECTION_RBCZ;
+            lLimit.LimitName = "Kontokorent";
+            lLimit.IdProduct = aProduct;
+            lLimit.IdLimitCurrency = 2;
+            lLimit.New = 1000000m;
+            lLimit.New_EUR = 1000000m;
+            DataTable lPartners = new DataTable();
+            lPartners.Columns.Add("IDPARTNER", typeof(long));
+            foreach (long lPartner in aPartners)
+                lPartners.Rows.Add(lPartner);
+            lLimit.Partners = lPartners;
+            return lLimit;
+        }
+
+        /// <summary>Saves the limit as the limit page does, with empty grids.</summary>
+        private long Save(isrLimit aLimit)
+        {
+            return aLimit.Save(new DataTable(), new DataTable(), new DataTable(), null, null, null, false, 1, "tester", DateTime.Now);
+        }
+
+        [Fact]
+        public void LimitSavedWithItsTermsLoadsBack()
+        {
+            long lAlfa = Partner("Alfa a.s."), lBeta = Partner("Beta s.r.o.");
+            long lDoc = Overview(lAlfa, 1);
+            long lProduct = Item("C_TC_PRODUCT", "P" + NewId(), "Rámec");
+            long lDrawing = Item("C_TC_PRODUCT", "D" + NewId(), "Úvěr");
+            Sql("INSERT INTO ID_PRODUCTCATEGORY (IDPRODUCTCATEGORY, IDPRODUCT, IDPRODUCTCATEGORYTYPE, VALIDFROM, VALIDTO) VALUES (@P0, @P1, 1, @P2, @P3)", NewId(), lProduct, sYesterday, Lib.sMaxDate);
+            long lDeviation = Item("C_LENDPOL", "DEV" + NewId(), "Odchylka");
+            long lFlag = Item("FBR", "FL" + NewId(), "Úleva");
+
+            isrLimit lLimit = NewLimit(lDoc, lProduct, lAlfa, lBeta);
+            lLimit.IdLendingPolicy = Lib.GetIdListByCode(Db, "C_LENDPOL", "C_LENDPOL_03", "CZ");
+            lLimit.IdForbearance = Lib.GetIdListByCode(Db, "FBR_YESNO", "FBR_Y", "CZ");
+            lLimit.IdRequestTypes = new List<long> { 123901 };
+
+            // The page's grids start from the tables the library gives for an unsaved limit.
+            DataTable lDeviations = isrLimit.GetLendingPolicyDeviations(Db, 0, "CZ");
+            lDeviations.Rows.Add(-1, lDeviation, "Odchylka", "Popis", "Důvod", "N", DBNull.Value);
+            DataTable lFlags = isrLimit.GetForbearanceFlags(Db, 0, "CZ");
+            lFlags.Rows.Add(-1, lFlag, "Úleva", "FL", "N");
+            DataTable lSigned = isrLimit.GetSignedPartners(Db, 0);
+            DataRow lSign = lSigned.NewRow();
+            lSign["IDPARTNER"] = lBeta;
+            lSigned.Rows.Add(lSign);
+            DataTable lSublimits = isrLimit.GetDrawingProducts(Db, 0, "CZ");
+            DataRow lSub = lSublimits.NewRow();
+            lSub["CODE"] = "P1";
+            lSub["IDSUBLIMITPRODUCT"] = lDrawing;
+            lSub["ORDERNUM"] = 1;
+            lSub["NAME"] = "Čerpání";
+            lSub["IDCURRENCY"] = 2;
+            lSub["NEW"] = 400000m;
+            lSublimits.Rows.Add(lSub);
+            DataTable lRels = isrLimit.GetDrawingPartnerRels(Db, 0);
+            DataRow lRel = lRels.NewRow();
+            lRel["IDPARTNER"] = lAlfa;
+            lRel["SUBLIMITCODE"] = "P1";
+            lRels.Rows.Add(lRel);
+
+            long lId = lLimit.Save(lDeviations, lFlags, lSigned, lSublimits, lRels, null, false, 1, "tester", DateTime.Now);
+
+            isrLimit lBack = new isrLimit(Db, WfDb, lId, "CZ");
+            Assert.Equal("Kontokorent", lBack.LimitName);
+            Assert.Equal(1000000m, lBack.New);
+            Assert.Equal("EUR", lBack.LimitCurrency);
+            Assert.Equal(new[] { "Alfa a.s.", "Beta s.r.o." }, lBack.Partners.Select().Select(r => r["PARTNERNAME"].ToString()));
+            Assert.Equal("Nový limit", lBack.RequestType);
+            Assert.Equal("Popis", isrLimit.GetLendingPolicyDeviations(Db, lId, "CZ").Rows[0]["DESCRIPTION"]);
+            Assert.Equal(lFlag, Convert.ToInt64(isrLimit.GetForbearanceFlags(Db, lId, "CZ").Rows[0]["IDLISTFBR"]));
+            Assert.Equal(lBeta, Convert.ToInt64(isrLimit.GetSignedPartners(Db, lId).Rows[0]["IDPARTNER"]));
+            DataTable lDrawings = isrLimit.GetDrawingProducts(Db, lId, "CZ");
+            Assert.Equal(400000m, Convert.ToDecimal(lDrawings.Rows[0]["NEW"]));
+            Assert.Equal(lAlfa, Convert.ToInt64(isrLimit.GetSublimitDrawings(Db, Convert.ToInt64(lDrawings.Rows[0]["IDCORPSUBLIMIT"])).Rows[0]["IDPARTNER"]));
+        }
+    
+        /// <summary>A limit's own attribute group types have ids below 10000.</summary>
+        private static long sGroupType = 1000 + DateTime.Now.Ticks / 10000000 % 800 * 10;
+
+        /// <summary>An attribute group type with one list attribute (values of aListCode).</summary>
+        private long[] AttrTypes(string aListCode)
+        {
+            long lGroupType = System.Threading.Interlocked.Increment(ref sGroupType), lAttrType = NewId();
+            Sql("INSERT INTO ID_LIMATTRGROUPTYPE (IDLIMATTRGROUPTYPE, IDSUPERGROUP, GROUPNAMECZ, GROUPNAMEENG, ORDERNUM, VALIDFROM, VALIDTO) VALUES (@P0, NULL, 'Zajištění', 'Security', @P0, @P1, @P2)",
+                lGroupType, sYesterday, Lib.sMaxDate);
+            Sql("INSERT INTO ID_LIMATTRIBUTETYPE (IDLIMATTRIBUTETYPE, IDLIMATTRGROUPTYPE, NAMECZ, NAMEENG, VALUETYPE, LISTGROUPCODE, ORDERNUM, VALIDFROM, VALIDTO) VALUES (@P0, @P1, 'Druh', 'Kind', 'LIST', @P2, 1, @P3, @P4)",
+                lAttrType, lGroupType, aListCode, sYesterday, Lib.sMaxDate);
+            return new[] { lGroupType, lAttrType };
+        }
+
+        [Fact]
+        public void AttributeChangesInANewProcedureAreShown()
+        {
+            long lAlfa = Partner("Alfa a.s.");
+            long lDoc = Overview(lAlfa, 1);
+            long lProduct = Item("C_TC_PRODUCT", "P" + NewId(), "Úvěr");
+            long lId = Save(NewLimit(lDoc, lProduct, lAlfa));
+            string lListCode = "C_TC_T" + NewId();
+            Sql("INSERT INTO RM_LISTGROUP (IDLISTGROUP, CODE) VALUES (@P0, @P1)", NewId(), lListCode);
+            long lMortgage = Item(lListCode, "M", "Zástava"), lGuarantee = Item(lListCode, "G", "Ručení");
+            long[] lTypes = AttrTypes(lListCode);
+
+            // In the first procedure the group and its value are simply there.
+            string lLog;
+            long lGroup = isrLimit.AddAttrGroup(Db, WfDb, lTypes[0], lId, "tester", out lLog);
+            isrLimit.AddAttrGroupPartnerRel(Db, WfDb, lGroup, lAlfa, lId, null, false, "tester", out lLog);
+            isrLimit.SaveAttribute(Db, WfDb, lId, lGroup, lTypes[1], lMortgage, "Zástava", "tester", false);
+            DataRow lAttr = isrLimit.GetGroupAttributes(Db, lGroup, false, "CZ").Rows[0];
+            Assert.Equal("Zástava", lAttr["VALUE"]);
+            Assert.Equal("", isrLimit.GetAttributeShiftString(Db, lAttr["IDCORPLIMITATTRIBUTE"], "LIST", lListCode, 1, "CZ"));
+
+            // A new approval procedure: the change keeps the value the first procedure approved,
+            // a group added now is marked new.
+            Sql("INSERT INTO RM_APPROVALPROCEDURE (IDAPPROVALPROCEDURE, IDFOLDER, IDAPPROVALPROCEDURETYPE, CREATEDAT) VALUES (@P0, (SELECT IDFOLDER FROM RM_DOCINFOLDER WHERE IDDOCUMENT = @P1), 11101, @P2)", NewId(), lDoc, DateTime.Now.AddMinutes(-1));
+            isrLimit.SaveAttribute(Db, WfDb, lId, lGroup, lTypes[1], lGuarantee, "Ručení", "tester", false);
+            Assert.Equal("<img src=\"../images/cs-cz/i_changebig.gif\" title=\"Velká změna - původní hodnota: Zástava\" />",
+                WebUtility.HtmlDecode(isrLimit.GetAttributeShiftString(Db, lAttr["IDCORPLIMITATTRIBUTE"], "LIST", lListCode, 1, "CZ")));
+            long lNewGroup = isrLimit.AddAttrGroup(Db, WfDb, lTypes[0], lId, "tester", out lLog);
+            Assert.Contains("i_changebig.gif", isrLimit.GetAttrGroupShiftString(Db, lNewGroup, 1));
+
+            // Back to the approved value, and the added group removed again: nothing is left to show.
+            isrLimit.SaveAttribute(Db, WfDb, lId, lGroup, lTypes[1], lMortgage, "Zástava", "tester", false);
+            isrLimit.RemoveAttrGroup(Db, WfDb, lNewGroup, lId, "tester");
+            Assert.Equal("", isrLimit.GetAttributeShiftString(Db, lAttr["IDCORPLIMITATTRIBUTE"], "LIST", lListCode, 1, "CZ"));
+            Assert.Equal("", isrLimit.GetAttrGroupShiftString(Db, lNewGroup, 1));
+        }
+    
+        [Fact]
+        public void CollateralsAndCovenantsOfALimit()
+        {
+            long lAlfa = Partner("Alfa a.s."), lBeta = Partner("Beta s.r.o.");
+            long lDoc = Overview(lAlfa, 1);
+            long lProduct = Item("C_TC_PRODUCT", "P" + NewId(), "Úvěr");
+            long lId = Save(NewLimit(lDoc, lProduct, lAlfa, lBeta));
+
+            // The collateral page saves a new collateral of the overview and binds it to the limit.
+            Hashtable lAttributes = new Hashtable { { "NAME", "Hala Kladno" }, { "IDCOLLATERALTYPE", 85071L }, { "VALUE", 2500000m }, { "DISCOUNT", 30m } };
+            long lColl = isrLimit.SaveCollateralDetail(Db, WfDb, lDoc, null, lAttributes, "tester");
+            isrLimit.AddDocumentCollLimitRel(Db, WfDb, lColl, lId, 0, "tester");
+            DataTable lCollaterals = isrLimit.GetLimitCollateralsTbl(Db, lId);
+            Assert.Equal("Hala Kladno", lCollaterals.Rows[0]["COLLATERALNAME"]);
+            Assert.Equal("C_TC_COL01", lCollaterals.Rows[0]["COLLTYPECODE"]);
+            Assert.Equal(lDoc + "0001", lCollaterals.Rows[0]["CODE"]);
+            lAttributes["VALUE"] = 2000000m;
+            isrLimit.SaveCollateralDetail(Db, WfDb, lDoc, lColl, lAttributes, "tester");
+            Assert.Equal(2000000m, Convert.ToDecimal(isrLimit.GetCollateralDetail(Db, lColl).Rows[0]["VALUE"]));
+
+            // What part of the collateral falls to each partner.
+            isrLimit.SaveCorpLimitCollPartnerValue(Db, lColl, lAlfa, 1500000m, "tester");
+            isrLimit.SaveCorpLimitCollPartnerValue(Db, lColl, lBeta, 500000m, "tester");
+            isrLimit.SaveCorpLimitCollPartnerValue(Db, lColl, lBeta, 400000m, "tester");
+            DataTable lValues = isrLimit.GetDocumentCollateralPartnerValues(Db, lDoc);
+            Assert.Equal(new[] { 1500000m, 400000m }, new[] { lAlfa, lBeta }.Select(p => Convert.ToDecimal(lValues.Select("IDPARTNER = " + p).Single()["VALUE"])));
+
+            // A covenant of the overview binds the limit's partner; the partner's detail makes its
+            // shortcut.
+            long lCov = isrLimit.AddCovenant(Db, WfDb, lDoc, 85031, "tester");
+            Assert.Null(isrLimit.AddCovenantPartnerRel(Db, WfDb, lCov, lAlfa, lId, "tester"));
+            Assert.Equal("<= 3,5 x", isrLimit.SaveCovenantPartnerDetail(Db, WfDb, lCov, lAlfa, "Dluh", 85041, "3.5", 85051, null, "Popis", 85061, null, null, "tester", "CZ"));
+            DataRow lCovenant = isrLimit.GetLimitCovenants(Db, lId, "CZ").Rows.Cast<DataRow>().Single();
+            Assert.Equal("<= 3,5 x", lCovenant["SHORTCUT"]);
+            Assert.Equal("C_TC_COV1", lCovenant["TYPECODE"]);
+            Assert.Equal("<= 3,5 x", isrLimit.GetCovenantPartnerRels(Db, lDoc).Rows[0]["SHORTCUT"]);
+            Assert.Equal(new[] { 85041L }, isrLimit.GetCovenantOperators(Db, 85031, "CZ").Select().Select(r => Convert.ToInt64(r["IDLIST"])));
+
+            // Removed again, nothing stays bound to the limit.
+            isrLimit.RemoveCovenantPartnerRel(Db, WfDb, lCov, lAlfa, lId, "tester");
+            isrLimit.RemoveCovenant(Db, WfDb, lCov, lDoc, "tester");
+            isrLimit.RemoveDocumentCollLimitRel(Db, WfDb, lColl, lId, 0, "tester");
+            isrLimit.RemoveCollateral(Db, WfDb, lColl, lDoc, "tester");
+            Assert.Equal(0, isrLimit.GetLimitCovenants(Db, lId, "CZ").Rows.Count + isrLimit.GetCovenants(Db, lDoc, "CZ").Rows.Count);
+            Assert.Equal(0, isrLimit.GetLimitCollateralsTbl(Db, lId).Rows.Count);
+        }
+    
+        [Fact]
+        public void LimitClonedWithItsOverviewAndCopied()
+        {
+            long lAlfa = Partner("Alfa a.s."), lBeta = Partner("Beta s.r.o.");
+            long lDoc = Overview(lAlfa, 1);
+            long lProduct = Item("C_TC_PRODUCT", "P" + NewId(), "Úvěr");
+            isrLimit lLimit = NewLimit(lDoc, lProduct, lAlfa, lBeta);
+            lLimit.IdRequestTypes = new List<long> { 123906 };
+            long lId = Save(lLimit);
+            string lLog, lListCode = "C_TC_T" + NewId();
+            Sql("INSERT INTO RM_LISTGROUP (IDLISTGROUP, CODE) VALUES (@P0, @P1)", NewId(), lListCode);
+            long[] lTypes = AttrTypes(lListCode);
+            long lGroup = isrLimit.AddAttrGroup(Db, WfDb, lTypes[0], lId, "tester", out lLog);
+            isrLimit.AddAttrGroupPartnerRel(Db, WfDb, lGroup, lAlfa, lId, null, false, "tester", out lLog);
+            isrLimit.SaveAttribute(Db, WfDb, lId, lGroup, lTypes[1], Item(lListCode, "M", "Zástava"), "Zástava", "tester", false);
+            long lColl = isrLimit.SaveCollateralDetail(Db, WfDb, lDoc, null, new Hashtable { { "NAME", "Hala" }, { "IDCOLLATERALTYPE", 85071L } }, "tester");
+            isrLimit.AddDocumentCollLimitRel(Db, WfDb, lColl, lId, 0, "tester");
+            long lCov = isrLimit.AddCovenant(Db, WfDb, lDoc, 85032, "tester");
+            isrLimit.AddCovenantPartnerRel(Db, WfDb, lCov, lBeta, lId, "tester");
+            isrLimit.SaveCovenantPartnerDetail(Db, WfDb, lCov, lBeta, "Kapitál", 85042, "100", 85052, 2L, "", 85062, null, null, "tester", "CZ");
+
+            // A new approval procedure takes a copy of the overview (as isrDocument.CloneDocument
+            // does it): the limit is the next version of itself, bound to the copies of the
+            // collateral and the covenant.
+            long lDoc2 = NewId();
+            Sql("INSERT INTO RM_DOCUMENT (IDDOCUMENT, IDDOCUMENTTYPE, IDDOCUMENTSTATETYPE, IDPARTNER, CODE, IDDOCUMENTCLONEDFROM) VALUES (@P0, 5601, 3, @P1, @P2, @P3)", lDoc2, lAlfa, "OLI/" + lDoc2, lDoc);
+            isrLimit.CloneLimitOverviewDetails(Db, lDoc2, lDoc, "tester");
+            long lId2 = new isrDocumentItem(Db, lId).CopyItemToDocument(lDoc2, 1, "tester");
+            isrLimit lVersion = new isrLimit(Db, WfDb, lId2, "CZ");
+            Assert.Equal(new isrLimit(Db, WfDb, lId, "CZ").LimitUID, lVersion.LimitUID);
+            Assert.Equal(new object[] { "Kontokorent", 1000000m, "Navýšení limitu", 2 }, new object[] { lVersion.LimitName, lVersion.New, lVersion.RequestType, lVersion.Partners.Rows.Count });
+            DataTable lGroups = isrLimit.GetAttrGroups(Db, lId2, null, "CZ");
+            Assert.Equal("Zástava", isrLimit.GetGroupAttributes(Db, Convert.ToInt64(lGroups.Rows[0]["IDCORPLIMITATTRGROUP"]), false, "CZ").Rows[0]["VALUE"]);
+            DataRow lColl2 = isrLimit.GetLimitCollateralsTbl(Db, lId2).Rows[0];
+            Assert.Equal(new object[] { "Hala", lDoc2, lColl }, new object[] { lColl2["NAME"], Convert.ToInt64(lColl2["IDDOCUMENT"]), Convert.ToInt64(lColl2["IDCLONEDFROM"]) });
+            Assert.Equal(">= 100 EUR", isrLimit.GetLimitCovenants(Db, lId2, "CZ").Rows[0]["SHORTCUT"]);
+
+            // A copy within the overview is another limit with the same terms.
+            long lCopy = lVersion.CopyLimit(1, "tester");
+            isrLimit lCopied = new isrLimit(Db, WfDb, lCopy, "CZ");
+            Assert.NotEqual(lVersion.LimitUID, lCopied.LimitUID);
+            Assert.Equal("Kontokorent - kopie", lCopied.Name);
+            Assert.Equal(Convert.ToInt64(lColl2["IDCORPLIMITCOLLATERAL"]), Convert.ToInt64(isrLimit.GetLimitCollateralsTbl(Db, lCopy).Rows[0]["IDCORPLIMITCOLLATERAL"]));
+            Assert.Equal(2, lCopied.Partners.Rows.Count);
+        }
+    
+        [Fact]
+        public void LimitDeletedWithTheLimitsRelatedToIt()
+        {
+            long lAlfa = Partner("Alfa a.s."), lBeta = Partner("Beta s.r.o.");
+            long lDoc = Overview(lAlfa, 1);
+            long lProduct = Item("C_TC_PRODUCT", "P" + NewId(), "Úvěr");
+            long lMaster = Save(NewLimit(lDoc, lProduct, lAlfa));
+            isrLimit lRelated = NewLimit(lDoc, lProduct, lBeta);
+            lRelated.IdLimitRelation = lMaster;
+            lRelated.New = -300000m;
+            long lId = Save(lRelated);
+            long lOther = Save(NewLimit(lDoc, lProduct, lAlfa));
+            Assert.True(isrLimit.ExistLimitRelations(Db, lMaster));
+
+            isrLimit.DeleteLimitWithRelations(Db, lMaster);
+
+            Assert.Equal(new[] { "CANCELED", "CANCELED", "INPROCESS" }, new[] { lMaster, lId, lOther }.Select(i => new isrLimit(Db, WfDb, i, "CZ").DocumentItemStateCode));
+            // Beta draws no other limit of the overview: its overdrawing is closed.
+            Assert.Equal(new[] { lAlfa }, Db.GetDataTable("SELECT IDPARTNER FROM ID_OVERDRAWING WHERE IDDOCUMENT = " + lDoc + " AND SYSDATE BETWEEN VALIDFROM AND VALIDTO", null).Select().Select(r => Convert.ToInt64(r[0])));
+        }
+    
+        [Fact]
+        public void ProductTemplateFillsTheLimitAndLeavesWithIt()
+        {
+            long lAlfa = Partner("Alfa a.s.");
+            long lDoc = Overview(lAlfa, 1);
+            long lProduct = Item("C_TC_PRODUCT", "P" + NewId(), "Úvěr"), lType = Item("C_TC_PRODUCT", "T" + NewId(), "Typ");
+            string lListCode = "C_TC_T" + NewId();
+            Sql("INSERT INTO RM_LISTGROUP (IDLISTGROUP, CODE) VALUES (@P0, @P1)", NewId(), lListCode);
+            long lX = Item(lListCode, "X", "Iks"), lY = Item(lListCode, "Y", "Ypsilon");
+            long[] lMandatory = AttrTypes(lListCode), lOptional = AttrTypes(lListCode);
+            Sql("INSERT INTO ID_PRODUCTATTRGROUPCOND (IDPRODUCTATTRGROUPCOND, IDLIMATTRGROUPTYPE, IDLISTPRODUCT, IDLISTPRODUCTTYPE, MANDATORY, MAXCOUNT, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, 'Y', 1, @P4, @P5)",
+                NewId(), lMandatory[0], lProduct, lType, sYesterday, Lib.sMaxDate);
+            long lTemplate = new ProductTemplate { Name = "Šablona " + NewId(), IdProduct = lProduct, IdProductType = lType }.SaveDetail(Db, false, "admin");
+            ProductTemplate.Admin_SaveGroup(Db, lTemplate, lMandatory[0], new Dictionary<string, string> { { lMandatory[1].ToString(), lX.ToString() } }, true, "admin");
+            ProductTemplate.Admin_SaveGroup(Db, lTemplate, lOptional[0], new Dictionary<string, string> { { lOptional[1].ToString(), lY.ToString() } }, false, "admin");
+            ProductTemplate.Validate(Db, lTemplate, "admin");
+
+            // The new limit gets the product's mandatory group, and the template fills it and adds
+            // its optional group, both with the template's values.
+            isrLimit lLimit = NewLimit(lDoc, lProduct, lAlfa);
+            lLimit.IdProductType = lType;
+            lLimit.IdTemplate = lTemplate;
+            long lId = Save(lLimit);
+            DataTable lGroups = isrLimit.GetAttrGroups(Db, lId, null, "CZ");
+            Assert.Equal(new[] { lMandatory[0], lOptional[0] }, lGroups.Select().Select(r => Convert.ToInt64(r["IDLIMATTRGROUPTYPE"])));
+            Assert.Equal(new[] { "Y", "N" }, lGroups.Select().Select(r => r["MANDATORY"].ToString()));
+            Assert.Equal(new[] { lX, lY }, lGroups.Select().Select(r => Convert.ToInt64(isrLimit.GetGroupAttributes(Db, Convert.ToInt64(r["IDCORPLIMITATTRGROUP"]), false, "CZ").Rows[0]["IDLIST"])));
+            Assert.Equal("Šablona", new isrLimit(Db, WfDb, lId, "CZ").Template.Substring(0, 7));
+
+            // Without the template the optional group goes; the mandatory one stays, emptied.
+            lLimit = new isrLimit(Db, WfDb, lId, "CZ");
+            Assert.Single(lLimit.Partners.Rows);
+            lLimit.IdTemplate = null;
+            Save(lLimit);
+            lGroups = isrLimit.GetAttrGroups(Db, lId, null, "CZ");
+            Assert.Equal(new[] { lMandatory[0] }, lGroups.Select().Select(r => Convert.ToInt64(r["IDLIMATTRGROUPTYPE"])));
+            Assert.Empty(isrLimit.GetGroupValidAttributes(Db, Convert.ToInt64(lGroups.Rows[0]["IDCORPLIMITATTRGROUP"]), "CZ").Rows);
+        }
+    }
+}
