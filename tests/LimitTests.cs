@@ -332,5 +332,133 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.Equal(new[] { lMandatory[0] }, lGroups.Select().Select(r => Convert.ToInt64(r["IDLIMATTRGROUPTYPE"])));
             Assert.Empty(isrLimit.GetGroupValidAttributes(Db, Convert.ToInt64(lGroups.Rows[0]["IDCORPLIMITATTRGROUP"]), "CZ").Rows);
         }
+    
+        /// <summary>The folder of the overview starts its next approval procedure.</summary>
+        private void NextProcedure(long aDoc)
+        {
+            Sql("INSERT INTO RM_APPROVALPROCEDURE (IDAPPROVALPROCEDURE, IDFOLDER, IDAPPROVALPROCEDURETYPE, CREATEDAT) VALUES (@P0, (SELECT IDFOLDER FROM RM_DOCINFOLDER WHERE IDDOCUMENT = @P1), 11101, @P2)", NewId(), aDoc, DateTime.Now.AddMinutes(-1));
+        }
+
+        [Fact]
+        public void LimitEditedInANewProcedureShowsWhatTheLastOneApproved()
+        {
+            long lAlfa = Partner("Alfa a.s."), lBeta = Partner("Beta s.r.o.");
+            long lDoc = Overview(lAlfa, 1);
+            long lProduct = Item("C_TC_PRODUCT", "P" + NewId(), "Úvěr");
+            long lId = Save(NewLimit(lDoc, lProduct, lAlfa, lBeta));
+            NextProcedure(lDoc);
+
+            // Two edits: the original amount is what the summary keeps; Beta no longer draws.
+            foreach (decimal lNew in new[] { 800000m, 700000m })
+            {
+                isrLimit lLimit = new isrLimit(Db, WfDb, lId, "CZ");
+                foreach (DataRow lRow in lLimit.Partners.Select("IDPARTNER = " + lBeta))
+                    lLimit.Partners.Rows.Remove(lRow);
+                lLimit.New = lNew;
+                lLimit.LimitName = "Kontokorent " + lNew;
+                Save(lLimit);
+            }
+            Hashtable lShifts = isrLimit.GetLimitBasicInfoShifts(Db, lId, 1, "CZ");
+            Assert.Equal("big|Velká změna - původní hodnota: " + cz.belletix.isor.Utils.Format.NumberToString(1000000m), lShifts["New"]);
+            Assert.Equal("big|Velká změna - původní hodnota: Kontokorent", lShifts["Name"]);
+            Assert.Equal("big|Velká změna:\nOdebráno: Beta s.r.o.", lShifts["DrawingClients"]);
+            Assert.Equal("none", lShifts["Currency"]);
+
+            // Back to what was approved: nothing left to show.
+            isrLimit lBack = new isrLimit(Db, WfDb, lId, "CZ");
+            DataRow lBeta2 = lBack.Partners.NewRow();
+            lBeta2["IDPARTNER"] = lBeta;
+            lBack.Partners.Rows.Add(lBeta2);
+            lBack.New = 1000000m;
+            lBack.LimitName = "Kontokorent";
+            Save(lBack);
+            lShifts = isrLimit.GetLimitBasicInfoShifts(Db, lId, 1, "CZ");
+            Assert.Equal(new[] { "none", "none", "none" }, new[] { lShifts["New"], lShifts["Name"], lShifts["DrawingClients"] });
+
+            // A limit added in the new procedure is new as a whole; its edits are not tracked.
+            long lAdded = Save(NewLimit(lDoc, lProduct, lAlfa));
+            Assert.True(isrLimit.IsNewLimitInShift(Db, lAdded, 1));
+            isrLimit lEdit = new isrLimit(Db, WfDb, lAdded, "CZ");
+            lEdit.Partners.ToString();
+            lEdit.New = 5m;
+            Save(lEdit);
+            Assert.Equal("none", isrLimit.GetLimitBasicInfoShifts(Db, lAdded, 1, "CZ")["New"]);
+        }
+    
+        [Fact]
+        public void DeviationsAndForbearanceFlagsFollowTheirPolicy()
+        {
+            long lAlfa = Partner("Alfa a.s.");
+            long lDoc = Overview(lAlfa, 1);
+            long lProduct = Item("C_TC_PRODUCT", "P" + NewId(), "Úvěr");
+            long lDev1 = Item("C_LENDPOL", "D1" + NewId(), "Odchylka 1"), lDev2 = Item("C_LENDPOL", "D2" + NewId(), "Odchylka 2");
+            long lFlag1 = Item("FBR", "F1" + NewId(), "Úleva 1"), lFlag2 = Item("FBR", "F2" + NewId(), "Úleva 2");
+            isrLimit lLimit = NewLimit(lDoc, lProduct, lAlfa);
+            lLimit.IdLendingPolicy = 85014;
+            lLimit.IdForbearance = 85021;
+            DataTable lDeviations = isrLimit.GetLendingPolicyDeviations(Db, 0, "CZ");
+            lDeviations.Rows.Add(-1, lDev1, "", "A", "a", "N", DBNull.Value);
+            lDeviations.Rows.Add(-2, lDev2, "", "B", "b", "N", DBNull.Value);
+            DataTable lFlags = isrLimit.GetForbearanceFlags(Db, 0, "CZ");
+            lFlags.Rows.Add(-1, lFlag1, "", "", "N");
+            long lId = lLimit.Save(lDeviations, lFlags, new DataTable(), null, null, null, false, 1, "tester", DateTime.Now);
+
+            // The grids as saved: one deviation removed, one edited, the flag exchanged.
+            lLimit = new isrLimit(Db, WfDb, lId, "CZ");
+            lLimit.Partners.ToString();
+            lDeviations = isrLimit.GetLendingPolicyDeviations(Db, lId, "CZ");
+            lDeviations.Rows[0]["REMOVED"] = "Y";
+            lDeviations.Rows[1]["DESCRIPTION"] = "B2";
+            lFlags = isrLimit.GetForbearanceFlags(Db, lId, "CZ");
+            lFlags.Rows[0]["IDLISTFBR"] = lFlag2;
+            lLimit.Save(lDeviations, lFlags, new DataTable(), null, null, null, false, 1, "tester", DateTime.Now);
+            DataTable lNow = isrLimit.GetLendingPolicyDeviations(Db, lId, "CZ");
+            Assert.Equal(new object[] { lDev2, "B2", lDeviations.Rows[1]["IDLPDEVIATION"] }, new object[] { Convert.ToInt64(lNow.Rows[0]["IDDEVIATION"]), lNow.Rows[0]["DESCRIPTION"], lNow.Rows[0]["IDLPDEVIATION"] });
+            Assert.Equal(1, lNow.Rows.Count);
+            Assert.Equal(new[] { lFlag2 }, isrLimit.GetForbearanceFlags(Db, lId, "CZ").Select().Select(r => Convert.ToInt64(r["IDLISTFBR"])));
+
+            // A policy that keeps no deviations and the answer "no" close them all, whatever the
+            // grids hold.
+            lLimit = new isrLimit(Db, WfDb, lId, "CZ");
+            lLimit.Partners.ToString();
+            lLimit.IdLendingPolicy = 85011;
+            lLimit.IdForbearance = 85022;
+            lLimit.Save(isrLimit.GetLendingPolicyDeviations(Db, lId, "CZ"), isrLimit.GetForbearanceFlags(Db, lId, "CZ"), new DataTable(), null, null, null, false, 1, "tester", DateTime.Now);
+            Assert.Equal(0, isrLimit.GetLendingPolicyDeviations(Db, lId, "CZ").Rows.Count + isrLimit.GetForbearanceFlags(Db, lId, "CZ").Rows.Count);
+        }
+    
+        [Fact]
+        public void CollateralChangedInANewProcedureIsShownOnTheLimit()
+        {
+            long lAlfa = Partner("Alfa a.s.");
+            long lDoc = Overview(lAlfa, 1);
+            long lId = Save(NewLimit(lDoc, Item("C_TC_PRODUCT", "P" + NewId(), "Úvěr"), lAlfa));
+            Hashtable lAttributes = new Hashtable { { "NAME", "Hala" }, { "IDCOLLATERALTYPE", 85071L }, { "VALUE", 100m }, { "HRL", 5m } };
+            long lColl = isrLimit.SaveCollateralDetail(Db, WfDb, lDoc, null, lAttributes, "tester");
+            isrLimit.AddDocumentCollLimitRel(Db, WfDb, lColl, lId, 0, "tester");
+            Assert.Equal("", isrLimit.GetLimitCollateralShiftString(Db, lId, 1));
+            NextProcedure(lDoc);
+
+            // Changed values keep what was approved (HRL is the register's and is not tracked).
+            lAttributes["NAME"] = "Hala 2";
+            lAttributes["VALUE"] = 80m;
+            lAttributes["HRL"] = 4m;
+            isrLimit.SaveCollateralDetail(Db, WfDb, lDoc, lColl, lAttributes, "tester");
+            Hashtable lShifts = isrLimit.GetCollateralDetailShifts(Db, lColl, isrLimit.GetCollateralTypeControl(Db, 85071), 1, "CZ");
+            Assert.Equal(new object[] { "big|Velká změna - původní hodnota: Hala", "none" }, new[] { lShifts["NAME"], lShifts["IDCOLLATERALTYPE"] });
+            Assert.Equal(1, isrLimit.GetShiftProperty(Db, "ID_CORPLIMITCOLLATERAL", lColl).Select("COLUMNNAME = 'VALUE' AND ORIGINALNVALUE = 100").Length);
+            Assert.Empty(isrLimit.GetShiftProperty(Db, "ID_CORPLIMITCOLLATERAL", lColl).Select("COLUMNNAME = 'HRL'"));
+            Assert.Equal("<img src=\"../images/cs-cz/i_changebig.gif\"/>", isrLimit.GetLimitCollateralShiftString(Db, lId, 1));
+
+            // A collateral added now is new as a whole; taking it off the limit again leaves no
+            // trace, taking off the approved one does.
+            long lNew = isrLimit.SaveCollateralDetail(Db, WfDb, lDoc, null, new Hashtable { { "NAME", "Byt" }, { "IDCOLLATERALTYPE", 85071L } }, "tester");
+            Assert.True(isrLimit.IsNewCollateralInShift(Db, lNew, 1));
+            isrLimit.AddDocumentCollLimitRel(Db, WfDb, lNew, lId, 0, "tester");
+            isrLimit.RemoveDocumentCollLimitRel(Db, WfDb, lNew, lId, 0, "tester");
+            isrLimit.RemoveDocumentCollLimitRel(Db, WfDb, lColl, lId, 0, "tester");
+            Assert.Equal(new[] { 12L }, isrLimit.GetShiftRelations(Db, "ID_CORPLIMITCOLLATERALREL", Db.GetLongResult("SELECT MIN(IDCORPLIMITCOLLATERALREL) FROM ID_CORPLIMITCOLLATERALREL WHERE IDDOCUMENTITEM = " + lId, null)).Select().Select(r => Convert.ToInt64(r["IDSHIFTRELTYPE"])));
+            Assert.Empty(isrLimit.GetShiftRelations(Db, "ID_CORPLIMITCOLLATERALREL", Db.GetLongResult("SELECT MAX(IDCORPLIMITCOLLATERALREL) FROM ID_CORPLIMITCOLLATERALREL WHERE IDDOCUMENTITEM = " + lId, null)).Rows);
+        }
     }
 }
