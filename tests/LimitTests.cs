@@ -136,8 +136,8 @@ namespace cz.belletix.ISRCorporateBase.Tests
         private long[] AttrTypes(string aListCode)
         {
             long lGroupType = System.Threading.Interlocked.Increment(ref sGroupType), lAttrType = NewId();
-            Sql("INSERT INTO ID_LIMATTRGROUPTYPE (IDLIMATTRGROUPTYPE, IDSUPERGROUP, GROUPNAMECZ, GROUPNAMEENG, ORDERNUM, VALIDFROM, VALIDTO) VALUES (@P0, NULL, 'Zajištění', 'Security', @P0, @P1, @P2)",
-                lGroupType, sYesterday, Lib.sMaxDate);
+            Sql("INSERT INTO ID_LIMATTRGROUPTYPE (IDLIMATTRGROUPTYPE, IDSUPERGROUP, GROUPNAMECZ, GROUPNAMEENG, ORDERNUM, VALIDFROM, VALIDTO) VALUES (@P0, @P1, 'Zajištění', 'Security', @P0, @P2, @P3)",
+                lGroupType, Item("C_TC_PRODUCT", "S" + NewId(), "Podmínky"), sYesterday, Lib.sMaxDate);
             Sql("INSERT INTO ID_LIMATTRIBUTETYPE (IDLIMATTRIBUTETYPE, IDLIMATTRGROUPTYPE, NAMECZ, NAMEENG, VALUETYPE, LISTGROUPCODE, ORDERNUM, VALIDFROM, VALIDTO) VALUES (@P0, @P1, 'Druh', 'Kind', 'LIST', @P2, 1, @P3, @P4)",
                 lAttrType, lGroupType, aListCode, sYesterday, Lib.sMaxDate);
             return new[] { lGroupType, lAttrType };
@@ -459,6 +459,55 @@ namespace cz.belletix.ISRCorporateBase.Tests
             isrLimit.RemoveDocumentCollLimitRel(Db, WfDb, lColl, lId, 0, "tester");
             Assert.Equal(new[] { 12L }, isrLimit.GetShiftRelations(Db, "ID_CORPLIMITCOLLATERALREL", Db.GetLongResult("SELECT MIN(IDCORPLIMITCOLLATERALREL) FROM ID_CORPLIMITCOLLATERALREL WHERE IDDOCUMENTITEM = " + lId, null)).Select().Select(r => Convert.ToInt64(r["IDSHIFTRELTYPE"])));
             Assert.Empty(isrLimit.GetShiftRelations(Db, "ID_CORPLIMITCOLLATERALREL", Db.GetLongResult("SELECT MAX(IDCORPLIMITCOLLATERALREL) FROM ID_CORPLIMITCOLLATERALREL WHERE IDDOCUMENTITEM = " + lId, null)).Rows);
+        }
+    
+        [Fact]
+        public void NewConditionsReplaceAnObsoleteProduct()
+        {
+            long lAlfa = Partner("Alfa a.s.");
+            long lDoc = Overview(lAlfa, 1);
+            long lOld = Item("C_TC_PRODUCT", "P" + NewId(), "Starý úvěr"), lNew = Item("C_TC_PRODUCT", "P" + NewId(), "Nový úvěr");
+            string lListCode = "C_TC_T" + NewId();
+            Sql("INSERT INTO RM_LISTGROUP (IDLISTGROUP, CODE) VALUES (@P0, @P1)", NewId(), lListCode);
+            long lX = Item(lListCode, "X", "Iks"), lY = Item(lListCode, "Y", "Ypsilon");
+            long[] lTypes = AttrTypes(lListCode);
+            Sql("INSERT INTO ID_PRODUCTSUBST (IDPRODUCTSUBST, IDPRODUCTSUBSTTYPE, IDPRODUCTOLD, IDPRODUCTNEW, VALIDFROM, VALIDTO) VALUES (@P0, 1, @P1, @P2, @P3, @P4)", NewId(), lOld, lNew, sYesterday, Lib.sMaxDate);
+            Sql("INSERT INTO ID_PRODUCTSUBSTDETAIL (IDPRODUCTSUBSTDETAIL, IDPRODUCTOLD, TAB_CODE, ENTITY, IDOLDATTRIBUTE, IDOLDLISTVALUE, IDNEWATTRIBUTE, IDNEWLISTVALUE, VALIDFROM, VALIDTO) VALUES (@P0, @P1, 'LIMITTERMS', 'ATTRIBUTE', @P2, @P3, @P2, @P4, @P5, @P6)",
+                NewId(), lOld, lTypes[1], lX, lY, sYesterday, Lib.sMaxDate);
+            Sql("INSERT INTO ID_PRODUCTSUBSTDETAIL (IDPRODUCTSUBSTDETAIL, IDPRODUCTOLD, TAB_CODE, ENTITY, IDOLDATTRIBUTE, IDNEWATTRIBUTE, VALIDFROM, VALIDTO) VALUES (@P0, @P1, 'COLLATERAL', 'COLLATERAL', 85071, 85072, @P2, @P3)",
+                NewId(), lOld, sYesterday, Lib.sMaxDate);
+            long lType = Item("C_TC_PRODUCT", "T" + NewId(), "Typ");
+            Sql("INSERT INTO ID_PRODUCTATTRGROUPCOND (IDPRODUCTATTRGROUPCOND, IDLIMATTRGROUPTYPE, IDLISTPRODUCT, IDLISTPRODUCTTYPE, MANDATORY, MAXCOUNT, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, 'N', 2, @P4, @P5)",
+                NewId(), lTypes[0], lNew, lType, sYesterday, Lib.sMaxDate);
+            isrLimit lLimit = NewLimit(lDoc, lOld, lAlfa);
+            lLimit.IdProductType = lType;
+            long lId = Save(lLimit);
+            string lLog;
+            long lGroup = isrLimit.AddAttrGroup(Db, WfDb, lTypes[0], lId, "tester", out lLog);
+            isrLimit.AddAttrGroupPartnerRel(Db, WfDb, lGroup, lAlfa, lId, null, false, "tester", out lLog);
+            isrLimit.SaveAttribute(Db, WfDb, lId, lGroup, lTypes[1], lX, "Iks", "tester", false);
+            long lColl = isrLimit.SaveCollateralDetail(Db, WfDb, lDoc, null, new Hashtable { { "NAME", "Hala" }, { "IDCOLLATERALTYPE", 85071L } }, "tester");
+            isrLimit.AddDocumentCollLimitRel(Db, WfDb, lColl, lId, 0, "tester");
+
+            lLimit = new isrLimit(Db, WfDb, lId, "CZ");
+            Assert.True(lLimit.CanNewConditions());
+            Assert.False(lLimit.ExistNewCondReport());
+            lLimit.NewConditions("tester", "CZ");
+
+            // The limit has the new product, the new value, and a copy of its collateral of the new
+            // type; the report says what changed.
+            lLimit = new isrLimit(Db, WfDb, lId, "CZ");
+            Assert.Equal(lNew, lLimit.IdProduct);
+            Assert.Equal(new[] { lGroup }, isrLimit.GetAttrGroups(Db, lId, null, "CZ").Select().Select(r => Convert.ToInt64(r["IDCORPLIMITATTRGROUP"])));
+            Assert.Equal(lY, Convert.ToInt64(isrLimit.GetGroupValidAttributes(Db, lGroup, "CZ").Rows[0]["IDLIST"]));
+            DataRow lCollateral = isrLimit.GetLimitCollateralsTbl(Db, lId).Rows.Cast<DataRow>().Single();
+            Assert.Equal(new object[] { "Hala", 85072L, lColl }, new object[] { lCollateral["NAME"], Convert.ToInt64(lCollateral["IDCOLLATERALTYPE"]), Convert.ToInt64(lCollateral["IDCLONEDFROM"]) });
+            Assert.True(lLimit.ExistNewCondReport());
+            DataTable lReport = isrLimit.GetNewCondReport(Db, lId, false);
+            Assert.Equal(2, lReport.Rows.Count);
+            Assert.Equal(new object[] { "Atributy limitu", "Nahrazení hodnoty atributu", "Iks", "Ypsilon" }, new[] { "TAB", "OPERATION", "OLD_VALUE", "NEW_VALUE" }.Select(c => lReport.Rows[0][c]));
+            Assert.Equal(new object[] { "Zajištění", "Nahrazení zajištění", "Hala", "Hala" }, new[] { "TAB", "OPERATION", "OLD_NAME", "NEW_NAME" }.Select(c => lReport.Rows[1][c]));
+            Assert.False(lLimit.CanNewConditions());
         }
     }
 }
