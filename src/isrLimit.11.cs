@@ -1,7 +1,6 @@
 using cz.belletix.db;
 using cz.belletix.isor.Frame;
 using System;
-using System.Collections.Generic;
 using System.Data;
 
 namespace cz.belletix.ISRCorporateBase

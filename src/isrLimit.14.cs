@@ -1,6 +1,4 @@
 using System;
-using System.Collections.Generic;
-using System.Linq;
 using cz.belletix.db;
 using System.Data;
 using System.Net;

@@ -1,7 +1,5 @@
 using System;
 using System.Data;
-using System.Collections.Generic;
-using System.Linq;
 using System.Text.RegularExpressions;
 
 using cz.belletix.db;

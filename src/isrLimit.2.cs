@@ -1,10 +1,4 @@
 using System;
-using System.Web;
-using System.Web.Security;
-using System.Web.UI;
-using System.Web.UI.WebControls;
-using System.Web.UI.WebControls.WebParts;
-using System.Web.UI.HtmlControls;
 using cz.belletix.ISRCorporateBase.TypedDataSets;
 using ParameterCollection = cz.belletix.db.ParameterCollection;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 
 using cz.belletix.db;
-using System.Runtime.CompilerServices;
 namespace cz.belletix.ISRCorporateBase
 {
 	public partial class isrLimit : isrDocumentItem

@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.Linq;
 
 using cz.belletix.db;
 using cz.belletix.isor.Frame;

@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using cz.belletix.db;
 using cz.belletix.isor.Frame;
-using System.Linq;
 
 namespace cz.belletix.ISRCorporateBase
 {

@@ -1,9 +1,7 @@
 using System;
 using System.Data;
 using System.Collections.Generic;
-using System.Data.OleDb;
 using cz.belletix.db;
-using cz.belletix.ISRCorporateBase;
 
 namespace cz.belletix.ISRCorporateBase
 {

@@ -4,8 +4,6 @@ using System.Reflection;
 using System.Collections.Generic;
 using cz.belletix.db;
 using log4net;
-using System.Web;
-using System.Data.SqlTypes;
 using cz.belletix.isor.Utils;
 using cz.belletix.isor.Frame;
 using RB.Isor.Common.Services;

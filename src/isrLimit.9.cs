@@ -1,12 +1,7 @@
 using System;
 using System.Data;
-using System.Data.SqlClient;
 using System.Linq;
-using System.Security.Policy;
-using System.Web;
-using Microsoft.SqlServer.Server;
 using cz.belletix.db;
-using System.Runtime.Remoting.Messaging;
 using cz.belletix.isor.Frame;
 
 

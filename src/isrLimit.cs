@@ -9,8 +9,6 @@ using cz.belletix.ISRCorporateBase.TypedDataSets;
 
 
 using System.Data;
-using System.Xml.Xsl;
-using System.Linq;
 
 namespace cz.belletix.ISRCorporateBase
 {
