@@ -8,7 +8,7 @@ CREATE PACKAGE RM_CorpLimit_pkg AS
   FUNCTION ShowLimit(aIdDocumentItem NUMBER, aIdDocument NUMBER) RETURN VARCHAR2;
   FUNCTION GetPartnerGravity(aIdPartner NUMBER, aIdDocument NUMBER) RETURN VARCHAR2;
   FUNCTION GetPartnerRequest(aIdPartner NUMBER, aIdDocument NUMBER) RETURN VARCHAR2;
-  PROCEDURE SaveCorpLimitCollPartnerValue(aIDCorpLimitCollateral NUMBER, aIDPartner NUMBER, aValue NUMBER(38,10), aUser VARCHAR2);
+  PROCEDURE SaveCorpLimitCollPartnerValue(aIDCorpLimitCollateral NUMBER(18), aIDPartner NUMBER(18), aValue NUMBER(38,10), aUser VARCHAR2);
   FUNCTION GetCollateralLimitsCZ(aIdCollateral NUMBER) RETURN VARCHAR2;
   FUNCTION GetCollateralLimitsENG(aIdCollateral NUMBER) RETURN VARCHAR2;
   PROCEDURE GetCollateralLimitsCZExt(aIdCollateral NUMBER);
@@ -71,9 +71,10 @@ CREATE PACKAGE BODY RM_CorpLimit_pkg AS
     RETURN lText;
   END;
 
+
   -- The part of a collateral of the overview that falls to a partner (held without a limit): the
   -- partner's valid value is closed a second ago and the new one is valid from now.
-  PROCEDURE SaveCorpLimitCollPartnerValue(aIDCorpLimitCollateral NUMBER, aIDPartner NUMBER, aValue NUMBER(38,10), aUser VARCHAR2) AS
+  PROCEDURE SaveCorpLimitCollPartnerValue(aIDCorpLimitCollateral NUMBER(18), aIDPartner NUMBER(18), aValue NUMBER(38,10), aUser VARCHAR2) AS
     lNow DATE;
   BEGIN
     lNow := SYSDATE;
