@@ -57,6 +57,10 @@ namespace cz.belletix.ISRCorporateBase.Tests
         {
             Sql("INSERT INTO RM_LIST (IDLIST, IDLISTGROUP, CODE, NAME, NAMEENG, NOTE, ORDERNUM, VALIDFROM, VALIDTO) SELECT @P0, IDLISTGROUP, @P1, @P2, @P3, @P4, 1, @P5, @P6 FROM RM_LISTGROUP WHERE CODE = @P7",
                 aId, aCode, aName, aNameEng ?? aName, aNote, DateTime.Now.AddDays(-1), Lib.sMaxDate, aGroup);
+            // The group's lists may be cached already (Lib.GetCachedList); the new item shows after they go.
+            foreach (System.Collections.DictionaryEntry lEntry in System.Web.HttpRuntime.Cache)
+                if (((string)lEntry.Key).StartsWith("Cache_" + aGroup + "_"))
+                    System.Web.HttpRuntime.Cache.Remove((string)lEntry.Key);
         }
 
         private void Rate(long aIdCurrency, decimal aRate, DateTime aDay)

@@ -179,15 +179,16 @@ INSERT IGNORE INTO RM_DOCITEMRELATIONSHIPTYPE (IDDOCITEMRELATIONSHIPTYPE, CODE, 
 -- The values of document items valid now.
 CREATE OR REPLACE VIEW ID_VALUE_VALID AS SELECT * FROM ID_VALUE WHERE SYSDATE BETWEEN VALIDFROM AND VALIDTO;
 
--- Collateral types and the lists the register's card fields map onto.
+-- Collateral types (in the group the limit part starts, or this one) and the lists the register's
+-- card fields map onto.
 INSERT IGNORE INTO RM_LISTGROUP (IDLISTGROUP, CODE, NAME) VALUES (87001, 'C_TC_COLLATERALTYPE', 'Typ zajištění');
 INSERT IGNORE INTO RM_LIST (IDLIST, IDLISTGROUP, CODE, NAME, NAMEENG, ORDERNUM, VALIDFROM, VALIDTO) VALUES
-  (87001, 87001, 'C_TC_COL01', 'Zástava nemovitosti', 'Real estate pledge', 1, DATE '2000-01-01', DATE '2999-12-31'),
-  (87002, 87001, 'C_TC_COL02', 'Směnka s avalem', 'Promissory note with aval', 2, DATE '2000-01-01', DATE '2999-12-31'),
-  (87003, 87001, 'C_TC_COL05', 'Ručení', 'Guarantee by a guarantor', 5, DATE '2000-01-01', DATE '2999-12-31'),
-  (87004, 87001, 'C_TC_COL07', 'Bankovní záruka', 'Bank guarantee', 7, DATE '2000-01-01', DATE '2999-12-31'),
-  (87005, 87001, 'C_TC_COL11', 'Akreditiv', 'Letter of credit', 11, DATE '2000-01-01', DATE '2999-12-31'),
-  (87006, 87001, 'C_TC_COL23', 'Ostatní zajištění', 'Other collateral', 23, DATE '2000-01-01', DATE '2999-12-31');
+  (87001, (SELECT IDLISTGROUP FROM RM_LISTGROUP WHERE CODE = 'C_TC_COLLATERALTYPE'), 'C_TC_COL01', 'Zástava nemovitosti', 'Real estate pledge', 1, DATE '2000-01-01', DATE '2999-12-31'),
+  (87002, (SELECT IDLISTGROUP FROM RM_LISTGROUP WHERE CODE = 'C_TC_COLLATERALTYPE'), 'C_TC_COL02', 'Směnka s avalem', 'Promissory note with aval', 2, DATE '2000-01-01', DATE '2999-12-31'),
+  (87003, (SELECT IDLISTGROUP FROM RM_LISTGROUP WHERE CODE = 'C_TC_COLLATERALTYPE'), 'C_TC_COL05', 'Ručení', 'Guarantee by a guarantor', 5, DATE '2000-01-01', DATE '2999-12-31'),
+  (87004, (SELECT IDLISTGROUP FROM RM_LISTGROUP WHERE CODE = 'C_TC_COLLATERALTYPE'), 'C_TC_COL07', 'Bankovní záruka', 'Bank guarantee', 7, DATE '2000-01-01', DATE '2999-12-31'),
+  (87005, (SELECT IDLISTGROUP FROM RM_LISTGROUP WHERE CODE = 'C_TC_COLLATERALTYPE'), 'C_TC_COL11', 'Akreditiv', 'Letter of credit', 11, DATE '2000-01-01', DATE '2999-12-31'),
+  (87006, (SELECT IDLISTGROUP FROM RM_LISTGROUP WHERE CODE = 'C_TC_COLLATERALTYPE'), 'C_TC_COL23', 'Ostatní zajištění', 'Other collateral', 23, DATE '2000-01-01', DATE '2999-12-31');
 INSERT IGNORE INTO RM_LISTGROUP (IDLISTGROUP, CODE, NAME) VALUES (87002, 'C_TC_COLL_LAW', 'Právo ručení');
 INSERT IGNORE INTO RM_LIST (IDLIST, IDLISTGROUP, CODE, NAME, NAMEENG, ORDERNUM, VALIDFROM, VALIDTO) VALUES
   (87011, 87002, 'C_TC_COLLW1', 'České právo', 'Czech law', 1, DATE '2000-01-01', DATE '2999-12-31'),
