@@ -20,4 +20,10 @@ BEGIN
   RETURN STR_TO_DATE(REGEXP_REPLACE(aText, '[^0-9A-Za-z]+', ' '), REGEXP_REPLACE(lFormat, '[^%0-9A-Za-z]+', ' '));
 END$$
 
+-- Oracle's TRUNC(number, digits): the number cut (not rounded) to the digits after the point.
+CREATE OR REPLACE FUNCTION TRUNC(aNumber NUMBER(38,10), aDigits NUMBER(9)) RETURN NUMBER(38,10) AS
+BEGIN
+  RETURN TRUNCATE(aNumber, aDigits);
+END$$
+
 DELIMITER ;

@@ -687,10 +687,13 @@ namespace cz.belletix.ISRCorporateBase
 				if (wData.Rows.Count > 0)
 				{
 					// The call does nothing when the only valid link already points to the same
-					// nest. Because this return happens inside the try, the commit below is
-					// skipped.
+					// nest; the transaction it opened is closed before it returns.
 					if (wData.Rows.Count == 1 && wData.Rows[0]["IDNEST"].ToString().Equals(aIdNest.ToString()))
+					{
+						if (wIsTr)
+							this.DB.CommitTransaction();
 						return;
+					}
 					wParams = new ParameterCollection(this.DB);
 					// This closes every link of the partner, not only the ones valid now. Links
 					// that already ended get VALIDTO moved to now minus one second.
@@ -779,9 +782,8 @@ namespace cz.belletix.ISRCorporateBase
 				if (name != "")
 				{
 					string mSqlString = @"SELECT IDPARTNER, (SURNAME || ' ') || FIRSTNAME1 AS NAME, IDENTIFICATIONNUMBER as IDENTNUMBER FROM RM_PARTNER ";
-					// AND binds tighter than OR, so the partner type filter applies only to the
-					// FIRSTNAME1 match. The surname match is not restricted by type.
-					mSqlString += "WHERE LOWER(SURNAME)LIKE LOWER('%' || @name || '%') OR LOWER(FIRSTNAME1) LIKE  LOWER('%' || @name || '%') " +
+					// The partner type filter applies to the surname and the first-name match alike.
+					mSqlString += "WHERE (LOWER(SURNAME)LIKE LOWER('%' || @name || '%') OR LOWER(FIRSTNAME1) LIKE  LOWER('%' || @name || '%')) " +
 						"AND(" +
 						"	 IDPARTNERTYPE = (SELECT IDPARTNERTYPE FROM RM_PARTNERTYPE WHERE CODE = 'FO') " +
 						"    OR IDPARTNERTYPE = (SELECT IDPARTNERTYPE FROM RM_PARTNERTYPE WHERE CODE = 'FOP') " +
@@ -1429,7 +1431,7 @@ namespace cz.belletix.ISRCorporateBase
 			if (aSubjectType == 1)
 				wSql = @"SELECT * FROM RM_PARTNER WHERE LTRIM(IDENTNUMBER, '0') = LTRIM(@IDENT, '0') AND IDPARTNERTYPE <> 4";
 			else	//vyhledání fyzické osoby
-				wSql = @"SELECT * FROM RM_PARTNER WHERE IDENTIFICATIONNUMBER = LTRIM(@IDENT, '0') AND IDPARTNERTYPE <> 4";
+				wSql = @"SELECT * FROM RM_PARTNER WHERE LTRIM(IDENTIFICATIONNUMBER, '0') = LTRIM(@IDENT, '0') AND IDPARTNERTYPE <> 4";
 
 			wParams.AddString("IDENT", aIdentNumber);
 			aDb.FillDataTable(wData, wSql, wParams);

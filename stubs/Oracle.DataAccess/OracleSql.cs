@@ -73,7 +73,7 @@ namespace Oracle.DataAccess.Client
                 lPlan.Returning = lReturning.Groups[2].Value.Split(',').Select(s => s.Trim().TrimStart(':')).ToList();
                 lSql = lSql.Substring(0, lReturning.Index) + " RETURNING " + lReturning.Groups[1].Value;
             }
-            lPlan.Sql = Binds(NumberToChar(DefaultArguments(lSql)));
+            lPlan.Sql = Binds(TrimSet(NumberToChar(DefaultArguments(lSql))));
             return lPlan;
         }
 
@@ -96,6 +96,33 @@ namespace Oracle.DataAccess.Client
                     lResult.Remove(lCall.Index, 7).Insert(lCall.Index, "CONCAT ");
             }
             return lResult.ToString();
+        }
+
+        /// <summary>Oracle's LTRIM and RTRIM take the set of characters to trim as a second
+        /// argument, MariaDB's do not: such a call becomes TRIM(LEADING|TRAILING set FROM text).</summary>
+        internal static string TrimSet(string aSql)
+        {
+            MatchCollection lCalls = Regex.Matches(aSql, @"\b([LR])TRIM\s*\(", RegexOptions.IgnoreCase);
+            for (int c = lCalls.Count - 1; c >= 0; c--)
+            {
+                int lStart = lCalls[c].Index + lCalls[c].Length, lDepth = 0, lComma = -1, i = lStart;
+                bool lQuoted = false;
+                for (; i < aSql.Length; i++)
+                {
+                    char lChar = aSql[i];
+                    if (lChar == '\'') lQuoted = !lQuoted;
+                    else if (lQuoted) continue;
+                    else if (lChar == '(') lDepth++;
+                    else if (lChar == ')' && lDepth-- == 0) break;
+                    else if (lChar == ',' && lDepth == 0) lComma = lComma < 0 ? i : lComma;
+                }
+                if (lComma < 0 || i >= aSql.Length)
+                    continue;
+                string lSide = char.ToUpper(lCalls[c].Groups[1].Value[0]) == 'L' ? "LEADING" : "TRAILING";
+                aSql = aSql.Substring(0, lCalls[c].Index) + "TRIM(" + lSide + " " + aSql.Substring(lComma + 1, i - lComma - 1).Trim()
+                    + " FROM " + aSql.Substring(lStart, lComma - lStart) + aSql.Substring(i);
+            }
+            return aSql;
         }
 
         /// <summary>Stored functions whose trailing parameters Oracle declares with defaults, and
