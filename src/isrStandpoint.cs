@@ -737,7 +737,7 @@ namespace cz.belletix.ISRCorporateBase
         public static void SaveCurrentInternalInstrInfo(DBLib aDb, long aIdDocument, string aInternalInstructions, bool aInternalInstrVisible, DateTime aDate, long aIdUser, long aStep)
         {
             string sSqlString = @"UPDATE RM_DOCUMENTEX SET InternalInstructions = @InternalInstructions, InternalInstrVisible = @InternalInstrVisible, 
-                                    INTERNALINSTR_STEP = @IDSTEP, INTERNALINSTR_IDUSER = @IDUSER, INTERNALINSTR_EDITDATE = @ DT
+                                    INTERNALINSTR_STEP = @IDSTEP, INTERNALINSTR_IDUSER = @IDUSER, INTERNALINSTR_EDITDATE = @DT
 								WHERE IDDOCUMENT = @IDDOC";
 
             ParameterCollection aParameters = new ParameterCollection(aDb);

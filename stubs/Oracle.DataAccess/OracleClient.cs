@@ -32,9 +32,14 @@ namespace Oracle.DataAccess.Client
 
         internal OracleTransaction Transaction { get; set; }
 
+        /// <summary>Opens the session at Oracle's isolation level, read committed (its
+        /// transactions too): a statement locks the rows it changes and no gaps between them, and
+        /// passes over rows that another session has changed and not committed yet.</summary>
         public void Open()
         {
             mConnection.Open();
+            using (MySqlCommand lCommand = new MySqlCommand("SET SESSION TRANSACTION ISOLATION LEVEL READ COMMITTED", mConnection))
+                lCommand.ExecuteNonQuery();
         }
 
         public void Close()
@@ -49,7 +54,7 @@ namespace Oracle.DataAccess.Client
 
         public OracleTransaction BeginTransaction()
         {
-            Transaction = new OracleTransaction(this, mConnection.BeginTransaction());
+            Transaction = new OracleTransaction(this, mConnection.BeginTransaction(IsolationLevel.ReadCommitted));
             return Transaction;
         }
 

@@ -274,7 +274,10 @@ namespace Oracle.DataAccess.Client
                 }
                 string lBlock = lSql.Substring(lBegin, lEnd - lBegin);
                 string lTail = lSql.Substring(lEnd);
-                lSql = lSql.Substring(0, lBegin) + RecursiveBlock(lBlock, d == 0 && lTail.Trim().Length == 0) + lTail;
+                // The rows come in hierarchy order when the block is the whole query, not a part
+                // of a UNION (whose ORDER BY could name only the union's own columns).
+                bool lWhole = d == 0 && lTail.Trim().Length == 0 && !Regex.IsMatch(lSql.Substring(0, lBegin), @"\b(UNION(\s+ALL)?|MINUS|INTERSECT)\s*$", Opt);
+                lSql = lSql.Substring(0, lBegin) + RecursiveBlock(lBlock, lWhole) + lTail;
             }
             return Regex.Replace(lSql, @"\bLEVEL\b", "LVL_", RegexOptions.IgnoreCase);
         }
