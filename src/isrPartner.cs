@@ -294,14 +294,14 @@ namespace cz.belletix.ISRCorporateBase
 			}
 		}
 		/// <summary>
-		/// Returns Code only for partners of type Delicate, and an empty string for all others.
-		/// GCC_Name uses this value as the subject id.
+		/// Returns Code, the subject directory's id, and an empty string for partners of type
+		/// Delicate. GCC_Name uses this value as the subject id.
 		/// </summary>
 		public String SubjectIdentifier
 		{
 			get
 			{
-				if (IdPartnerType == (long)IdentifierPartnerType.Delicate)
+				if (IdPartnerType != (long)IdentifierPartnerType.Delicate)
 				{
 					return this.Code;
 				}
