@@ -21,9 +21,9 @@ BEGIN
 END$$
 
 -- Oracle's TRUNC(number, digits): the number cut (not rounded) to the digits after the point.
-CREATE OR REPLACE FUNCTION TRUNC(aNumber NUMBER(38,10), aDigits NUMBER(9)) RETURN NUMBER(38,10) AS
+CREATE FUNCTION TRUNC(aValue NUMBER(38,10), aDigits NUMBER) RETURN NUMBER(38,10) AS
 BEGIN
-  RETURN TRUNCATE(aNumber, aDigits);
+  RETURN TRUNCATE(aValue, aDigits);
 END$$
 
 DELIMITER ;
