@@ -1,0 +1,544 @@
+using System;
+using System.Collections;
+using System.Configuration;
+using System.Data;
+using System.Linq;
+using cz.belletix.db;
+using Xunit;
+
+namespace cz.belletix.ISRCorporateBase.Tests
+{
+    /// <summary>Partners, the folder's review documents (approval attributes, next review,
+    /// executive summary, track record) and standpoints, as the pages run them.</summary>
+    public class PartnerReviewTests : HostTest
+    {
+        private static readonly DateTime sFrom = DateTime.Now.AddDays(-1);
+
+        private long Partner(long aType, object aType2, string aCode, string aName, string aFirstName, string aSurname, string aIc, string aRc)
+        {
+            long lId = NewId();
+            Sql("INSERT INTO RM_PARTNER (IDPARTNER, IDPARTNERTYPE, IDPARTNERTYPE2, CODE, NAME, FIRSTNAME1, SURNAME, IDENTNUMBER, IDENTIFICATIONNUMBER, CREATEDAT) VALUES (@P0, @P1, @P2, @P3, @P4, @P5, @P6, @P7, @P8, @P9)",
+                lId, aType, aType2, aCode, aName, aFirstName, aSurname, aIc, aRc, DateTime.Now);
+            return lId;
+        }
+
+        private long User(string aFirstName, string aSurname)
+        {
+            long lId = NewId();
+            Sql("INSERT INTO RM_USER (IDUSER, FIRSTNAME, SURNAME) VALUES (@P0, @P1, @P2)", lId, aFirstName, aSurname);
+            return lId;
+        }
+
+        private long ListItem(long aIdGroup, string aCode, string aName, string aNameEng)
+        {
+            long lId = NewId();
+            Sql("INSERT INTO RM_LIST (IDLIST, IDLISTGROUP, CODE, NAME, NAMEENG, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4, @P5, @P6)", lId, aIdGroup, aCode, aName, aNameEng, sFrom, Lib.sMaxDate);
+            return lId;
+        }
+
+        /// <summary>A credit folder of a new partner as the folder page creates it; its first step
+        /// gives it the next review, approval attribute, standpoint and track record documents.</summary>
+        private long Folder(out long aIdPartner, out long aIdProcedure)
+        {
+            aIdPartner = Partner(1, DBNull.Value, "SD" + NewId(), "Delta a.s.", null, null, "11223344", null);
+            long lFolder = new isrEssApprovalFolder(Db, WfDb, "CZ").Create(aIdPartner, "PRTE/001", User("Jan", "Novák"), "novak", out aIdProcedure);
+            Assert.True(lFolder > 0);
+            return lFolder;
+        }
+
+        /// <summary>A financed member of the group of the folder's procedure.</summary>
+        private void Member(long aIdFolder, long aIdProcedure, long aIdPartner, string aMain)
+        {
+            long lGroup = Db.GetLongResult("SELECT MAX(IDLMGROUP) FROM ID_LMGROUP WHERE IDAPPROVALPROCEDURE = " + aIdProcedure, null);
+            if (lGroup == long.MinValue)
+                Sql("INSERT INTO ID_LMGROUP (IDLMGROUP, GROUPNAME, IDFOLDER, IDAPPROVALPROCEDURE) VALUES (@P0, 'Skupina Delta', @P1, @P2)", lGroup = NewId(), aIdFolder, aIdProcedure);
+            Sql("INSERT INTO ID_LMGROUPMEMBER (IDLMGROUPMEMBER, IDLMGROUP, IDPARTNER, MAINPARTNER, FINANCED, OUTFROMGROUP) VALUES (@P0, @P1, @P2, @P3, 'Y', 'N')", NewId(), lGroup, aIdPartner, aMain);
+        }
+
+        private static DBLib OtherSession()
+        {
+            return new DBLib(ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).ConnectionStrings.ConnectionStrings["ISR"].ConnectionString);
+        }
+
+        [Fact]
+        public void PartnerIsSavedLoadedAndGetsItsStaff()
+        {
+            isrPartner lNew = new isrPartner(Db);
+            lNew.IdPartnerType = 1;
+            lNew.Code = "SD" + NewId();
+            lNew.Note = "nový klient";
+            long lId = lNew.Save(1, "tester");
+            Assert.True(lId > 0);
+
+            isrPartner lLoaded = new isrPartner(Db, lId);
+            Assert.Equal("PO", lLoaded.PartnerTypeCode);
+            Assert.Equal("nový klient", lLoaded.Note);
+            lLoaded.IdUserAM = 7;
+            lLoaded.IdRegion = 9;
+            Assert.Equal(lId, lLoaded.Save(1, "tester"));
+            isrPartner lAgain = new isrPartner(Db, lId);
+            Assert.Equal(7, lAgain.IdUserAM);
+            Assert.Equal(9, lAgain.IdRegion);
+            Assert.Equal(long.MinValue, lAgain.IdUserRM);
+        }
+
+        [Fact]
+        public void PartnerTakenOverWithoutExtensionGetsOneAndItsNestMovesOnce()
+        {
+            long lFirm = Partner(1, DBNull.Value, "SD" + NewId(), "Omega a.s.", null, null, "44556677", null);
+            long lRm = User("Eva", "Malá");
+            isrPartner lPartner = new isrPartner(Db, lFirm);
+            lPartner.IdUserRM = lRm;
+            Assert.Equal(lFirm, lPartner.Save(1, "tester"));
+            var lSubjects = new System.Collections.Generic.List<RB.Isor.Common.Services.Partner> { RB.Isor.Common.Services.SubjectDirectory.GetPartnerByIdPartner(Db, lFirm, "tester") };
+            PartnerEx lEx = isrPartner.AppendPartnerNestInfos(Db, lSubjects, "CZ")[0];
+            Assert.Equal("Malá Eva", lEx.UserRM);
+            Assert.Equal(long.MinValue, new isrPartner(Db, lFirm).IdUserAM);
+
+            // Saving the nest it has already opens no transaction that outlives the call.
+            long lNest = NewId(), lNest2 = NewId();
+            Sql("INSERT INTO ID_NEST (IDNEST, NAME, VALIDFROM, VALIDTO) VALUES (@P0, 'Hnízdo A', @P1, @P2)", lNest, sFrom, Lib.sMaxDate);
+            Sql("INSERT INTO ID_NEST (IDNEST, NAME, VALIDFROM, VALIDTO) VALUES (@P0, 'Hnízdo B', @P1, @P2)", lNest2, sFrom, Lib.sMaxDate);
+            lPartner.SavePartnerNest(lNest, "tester");
+            lPartner.SavePartnerNest(lNest, "tester");
+            lPartner.SavePartnerNest(lNest2, "tester");
+            long lIdNest;
+            Assert.Equal("Hnízdo B", lPartner.GetNestName(out lIdNest));
+            using (DBLib lOther = OtherSession())
+                Assert.Equal(lNest2, lOther.GetLongResult("SELECT IDNEST FROM ID_NESTPARTNER WHERE SYSDATE BETWEEN VALIDFROM AND VALIDTO AND IDPARTNER = " + lFirm, null));
+        }
+
+        [Fact]
+        public void PartnerContactIsPreferredPerType()
+        {
+            long lFirm = Partner(1, DBNull.Value, "SD" + NewId(), "Omega a.s.", null, null, "44556677", null);
+            string lSql = "INSERT INTO RM_PARTNERCONTACT (IDPARTNERCONTACT, IDPARTNER, IDPARTNERCONTACTTYPE, SD_CONTACTTYPE, VALUE, PREFFERED_ISOR, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4, @P5, @P6, @P7)";
+            Sql(lSql, NewId(), lFirm, 1, "PHONE_WORK", "111", "Y", sFrom, Lib.sMaxDate);
+            Sql(lSql, NewId(), lFirm, 1, "PHONE_MOBILE", "222", "N", sFrom, Lib.sMaxDate);
+            Sql(lSql, NewId(), lFirm, 2, "EMAIL_WORK", "a@b.cz", "Y", sFrom, Lib.sMaxDate);
+            new isrPartner(Db, lFirm).SavePrefferedContact(1, "PHONE_MOBILE", "tester");
+            DataTable lPreferred = Db.GetDataTable("SELECT VALUE FROM RM_PARTNERCONTACT WHERE PREFFERED_ISOR = 'Y' AND IDPARTNER = " + lFirm + " ORDER BY VALUE", null);
+            Assert.Equal(new object[] { "222", "a@b.cz" }, lPreferred.Rows.Cast<DataRow>().Select(r => r[0]));
+            Assert.Equal(5, isrPartner.GetPartnerTypes(Db).Rows.Count);
+            Assert.Equal("Osoba samostatně výdělečně činná", isrPartner.GetLegalForms(Db, 5).Rows[0]["NAME"]);
+        }
+
+        [Fact]
+        public void PartnersAreNamedAndFoundByNameAndIdentification()
+        {
+            string lSd = "SD" + NewId();
+            long lFirm = Partner(1, DBNull.Value, lSd, "Zeta Strojírny a.s.", null, "Zeta Strojírny a.s.", "00123456", null);
+            long lPerson = Partner(2, DBNull.Value, null, null, "Zdeněk", "Zetovský", null, "0051011234");
+            long lDelicate = Partner(4, 1, "SD" + NewId(), "Citlivá s.r.o.", null, null, "998877", null);
+            Assert.Equal("Zeta Strojírny a.s. (IČ:00123456)", isrPartner.GetPartnerNameWithIdentification(Db, lFirm));
+            Assert.Equal("Zetovský Zdeněk (RČ:0051011234)", isrPartner.GetPartnerNameWithIdentification(Db, lPerson));
+            Assert.Equal("998877", isrPartner.GetPartnerIdentification(Db, lDelicate));
+            Assert.Equal("Citlivá s.r.o.", isrPartner.GetPartnerName(Db, lDelicate));
+            Assert.Equal(lFirm, isrPartner.GetMappedPartner(Db, lSd));
+            Assert.Equal(lFirm, isrPartner.FindPartnerByIdentNumber(Db, "123456"));
+            Assert.Equal(lFirm, isrPartner.FindUnmappedPartnerByIdentNumber(Db, "123456", 1));
+            Assert.Equal(long.MinValue, isrPartner.FindUnmappedPartnerByIdentNumber(Db, "998877", 1));
+            // A birth number may start with a zero.
+            Assert.Equal(lPerson, isrPartner.FindUnmappedPartnerByIdentNumber(Db, "0051011234", 2));
+            Assert.True(isrPartner.CheckPartnerInISR("0051011234", Db));
+            Assert.Single(isrPartner.FindPartnersByIdent(Db, "00123456").Rows.Cast<DataRow>());
+            // The search by a person's name leaves out the company whose surname column holds its name.
+            DataTable lFound = isrPartner.findPartnersByName(Db, "zet");
+            Assert.Equal(new[] { lPerson, lFirm }, lFound.Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r["IDPARTNER"])));
+        }
+
+        [Fact]
+        public void PartnerGroupComesFromTheDirectory()
+        {
+            string lSd = "SD" + NewId(), lSd2 = "SD" + NewId();
+            long lFirm = Partner(1, DBNull.Value, lSd, "Kappa a.s.", null, null, "778899", null);
+            long lDelicate = Partner(4, 1, lSd2, "Citlivá s.r.o.", null, null, "998877", null);
+            long lGroup = NewId() % 1000000000;
+            Sql("INSERT INTO SD_GROUP (IDGROUP, GROUPTYPE, CODE, NAME, VALIDFROM, VALIDTO) VALUES (@P0, 'GCC', 'G1', 'Skupina Kappa', @P1, @P2)", lGroup, sFrom, Lib.sMaxDate);
+            foreach (string lMember in new[] { lSd, lSd2 })
+                Sql("INSERT INTO SD_GROUPMEMBER (IDGROUP, IDSUBJECT, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3)", lGroup, lMember, sFrom, Lib.sMaxDate);
+            Assert.Equal("Skupina Kappa", new isrPartner(Db, lFirm).GCC_Name);
+            Assert.Equal("", new isrPartner(Db, lDelicate).GCC_Name);
+            DataTable lReport = isrPartner.PartnerReport(Db, "CZ");
+            Assert.Equal("Skupina Kappa", lReport.Select("IDPARTNER = " + lFirm)[0]["GCC"]);
+            Assert.Equal("Kappa a.s.", lReport.Select("IDPARTNER = " + lFirm)[0]["PARTNERNAME"]);
+        }
+
+        [Fact]
+        public void ApprovalAttributesAreSavedAndLoaded()
+        {
+            long lPartner, lProcedure;
+            long lIdDoc = isrFolder.GetFolderDocumentId(Db, Folder(out lPartner, out lProcedure), false, "C_APPATR/001");
+            isrApprovalAttributeDoc lDoc = new isrApprovalAttributeDoc(Db, lIdDoc);
+            Assert.True(lDoc.IsLoaded);
+            lDoc.IdSector = 5;
+            lDoc.IdIndustryGroup = 15;
+            lDoc.IdNaceCode = 77;
+            lDoc.SyndicatedWith = "Banka X";
+            lDoc.LoanToOfficer = "Y";
+            lDoc.ExternalCommitment = 12.5m;
+            lDoc.ChangeRBCZ = -3.25m;
+            lDoc.NextReviewDate = DateTime.Today.AddMonths(6);
+            lDoc.ReviewAut = true;
+            lDoc.OwnershipShareholders = new string('o', 5000);
+            Assert.Equal(lIdDoc, lDoc.Save(1, "tester"));
+
+            isrApprovalAttributeDoc lLoaded = new isrApprovalAttributeDoc(Db, lIdDoc);
+            Assert.Equal(5L, Convert.ToInt64(lLoaded.IdSector));
+            Assert.Equal("Banka X", lLoaded.SyndicatedWith);
+            Assert.Equal("Y", lLoaded.LoanToOfficer);
+            Assert.Equal(12.5m, Convert.ToDecimal(lLoaded.ExternalCommitment));
+            Assert.Equal(-3.25m, lLoaded.ChangeRBCZ);
+            Assert.True(lLoaded.ReviewAut);
+            Assert.False(lLoaded.FinInGroup);
+            Assert.Equal(5000, lLoaded.OwnershipShareholders.ToString().Length);
+            // Every save clears the CZ-NACE code; the industry group then decides.
+            Assert.Null(lLoaded.IdNaceCode);
+            Assert.False(lLoaded.NewNaceCode);
+            Assert.True(isrApprovalAttributeDoc.CheckNextReviewDate(Db, lIdDoc));
+            Assert.True(isrApprovalAttributeDoc.CheckNextReviewDateWithOffset(Db, lIdDoc, 5));
+            Assert.False(isrApprovalAttributeDoc.CheckNextReviewDateWithOffset(Db, lIdDoc, 7));
+            lLoaded.NextReviewDate = DateTime.Today.AddDays(-1);
+            lLoaded.Save(1, "tester");
+            Assert.False(isrApprovalAttributeDoc.CheckNextReviewDate(Db, lIdDoc));
+            Assert.False(isrApprovalAttributeDoc.CheckNextReviewDate(Db, -1));
+        }
+
+        [Fact]
+        public void SectorsListTheirIndustriesAndNaceGroups()
+        {
+            long lSector = ListItem(84003, "S", "Průmysl", "Industry"), lIndustry = ListItem(84004, "I", "Strojírenství", "Engineering");
+            long lNace = ListItem(84002, "C28", "Výroba strojů", "Machinery"), lOld = ListItem(84004, "O", "Textil", "Textiles");
+            string lSql = "INSERT INTO ID_SECTORINDUSTRY (IDSECTORINDUSTRY, IDSECTOR, IDINDUSTRY, IDNACE, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4, @P5)";
+            Sql(lSql, NewId(), lSector, lIndustry, lNace, sFrom, Lib.sMaxDate);
+            Sql(lSql, NewId(), lSector, lOld, lNace, sFrom.AddDays(-1), sFrom);
+            Assert.Equal(new object[] { "Engineering" }, isrApprovalAttributeDoc.GetSectorIndustries(Db, lSector, "ENG").Rows.Cast<DataRow>().Select(r => r["NAME"]));
+            Assert.Equal("Výroba strojů", isrApprovalAttributeDoc.GetSectorIndustryNaces(Db, lSector, lIndustry, "CZ").Rows[0]["NAME"]);
+            Assert.Null(isrApprovalAttributeDoc.GetSectorIndustryNaces(Db, lSector, "", "CZ"));
+        }
+
+        [Fact]
+        public void NextReviewIsSavedAndLoaded()
+        {
+            long lPartner, lProcedure;
+            long lIdDoc = isrFolder.GetFolderDocumentId(Db, Folder(out lPartner, out lProcedure), false, "C_NRD/001");
+            long lRating = NewId(), lCrs = ListItem(84009, "CRS1", "Rozvíjet", "Expand");
+            Sql("INSERT INTO RM_RATINGWORLD (IDRATINGWORLD, CODE, NAME, VALIDFROM, VALIDTO) VALUES (@P0, @P0, '3B', @P1, @P2)", lRating, sFrom, Lib.sMaxDate);
+
+            isrNextReviewDoc lDoc = new isrNextReviewDoc(Db, lIdDoc, "CZ");
+            lDoc.RatingType = "CORP";
+            lDoc.IdRatingCustomer = lRating;
+            lDoc.IdReviewFrequency = 2;
+            lDoc.IdCRS = lCrs;
+            lDoc.ManuallyModified = true;
+            Assert.Equal(lIdDoc, lDoc.Save(1, "tester"));
+            isrNextReviewDoc lLoaded = new isrNextReviewDoc(Db, lIdDoc, "ENG");
+            Assert.Equal("3B", lLoaded.RatingCustomer);
+            Assert.Equal("CORP", lLoaded.RatingType);
+            Assert.Equal(2, lLoaded.IdReviewFrequency);
+            Assert.True(lLoaded.ManuallyModified);
+            Assert.Equal("Expand", lLoaded.CRS);
+            Assert.Equal(long.MinValue, lLoaded.IdRatingCollateral);
+        }
+
+        [Fact]
+        public void ClientReviewsAreKeptCheckedAndRated()
+        {
+            long lPartner, lProcedure;
+            long lFolder = Folder(out lPartner, out lProcedure);
+            Member(lFolder, lProcedure, lPartner, "Y");
+            long lIdDoc = isrFolder.GetFolderDocumentId(Db, lFolder, false, "C_NRD/001");
+            long lSegment = NewId(), lRating = NewId(), lCrs = ListItem(84009, "CRS1", "Rozvíjet", "Expand");
+            Sql("INSERT INTO RM_RATINGSEGMENT (IDRATINGSEGMENT, CODE, NAME, VALIDFROM, VALIDTO) VALUES (@P0, 'CORP', 'Corporate', @P1, @P2)", lSegment, sFrom, Lib.sMaxDate);
+            Sql("INSERT INTO RM_RATINGWORLD (IDRATINGWORLD, CODE, NAME, VALIDFROM, VALIDTO) VALUES (@P0, @P0, '3B', @P1, @P2)", lRating, sFrom, Lib.sMaxDate);
+            Assert.False(isrNextReviewDoc.CheckClientReviews(Db, lProcedure, lFolder));
+
+            isrNextReviewDoc.SaveClientReview(Db, lIdDoc, lPartner, lSegment, lRating, "2026-01-31", 1.256, null, lCrs, null, 3, "A", "NULL", null, "pozn", 1, "tester", false, "za rok");
+            DataRow lReview = isrNextReviewDoc.GetClientReview(Db, lIdDoc, lPartner, "CZ");
+            Assert.Equal("Corporate", lReview["RATINGSEGMENT"]);
+            Assert.Equal(1.25m, Convert.ToDecimal(lReview["RATINGREV_WCV"]));
+            Assert.Equal("Rozvíjet", lReview["CRS"]);
+            Assert.Equal("A", lReview["QUESTION1"]);
+            Assert.Equal(DBNull.Value, lReview["QUESTION2"]);
+            Assert.Equal("Corporate 3B", isrNextReviewDoc.GetPartnerRatingDisplay(Db, lIdDoc, lPartner));
+            Assert.False(isrNextReviewDoc.UpdateClientRating(Db, lIdDoc, lPartner, lSegment, lRating.ToString(), 1, "tester"));
+            DataRow lRow = isrNextReviewDoc.GetClientReviews(Db, lIdDoc, lProcedure, "CZ").Rows[0];
+            Assert.Equal("Delta a.s.", lRow["PARTNER"]);
+            Assert.Equal("za rok", lRow["REVIEW_DATE"]);
+            Assert.Equal(lCrs, isrNextReviewDoc.GetClientCRS(Db, lIdDoc, lProcedure, lPartner));
+            Assert.True(isrNextReviewDoc.CheckClientReviews(Db, lProcedure, lFolder));
+            // A rating is valid only in a rating group of its segment.
+            Assert.False(isrNextReviewDoc.CheckClientRatingValid(Db, lProcedure, lFolder));
+            Sql("INSERT INTO RM_RATINGWORLDINGRP (IDRATINGWORLDINGRP, IDRATINGWORLDGROUP, IDRATINGWORLD, IDRATINGSEGMENT, VALIDFROM, VALIDTO) VALUES (@P0, 3, @P1, @P2, @P3, @P4)", NewId(), lRating, lSegment, sFrom, Lib.sMaxDate);
+            Assert.True(isrNextReviewDoc.CheckClientRatingValid(Db, lProcedure, lFolder));
+
+            // Empty values keep what is stored, unless the page asks for them to be cleared.
+            isrNextReviewDoc.SaveClientReview(Db, lIdDoc, lPartner, null, null, null, "", null, null, null, null, null, null, null, null, 1, "tester", false);
+            Assert.Equal(lRating, isrNextReviewDoc.GetPartnerRating(Db, lIdDoc, lPartner));
+            isrNextReviewDoc.SaveClientReview(Db, lIdDoc, lPartner, null, null, null, "", null, null, null, null, null, null, null, null, 1, "tester", true);
+            Assert.Equal(DBNull.Value, isrNextReviewDoc.GetClientReview(Db, lIdDoc, lPartner, "CZ")["RATINGCUSTOMER"]);
+            Assert.False(isrNextReviewDoc.CheckClientReviews(Db, lProcedure, lFolder));
+
+            isrNextReviewDoc.SaveGccReview(Db, lIdDoc, 4711, lSegment, lRating, "2026-02-01", 1, "tester");
+            Assert.Equal("3B", isrNextReviewDoc.GetGccReview(Db, lIdDoc, 4711)["RATINGCUSTOMER"]);
+            Assert.True(isrNextReviewDoc.ExistGccRatings(Db, lIdDoc));
+            Assert.Equal(lRating, isrNextReviewDoc.GetWorstGccRating(Db, lIdDoc));
+            Assert.Equal("3B", isrNextReviewDoc.GetGccRatingName(Db, lIdDoc, 4711));
+        }
+
+        [Fact]
+        public void GroupReviewFrequencyFollowsItsClientProcedures()
+        {
+            long lPartner, lProcedure, lClientPartner, lClientProcedure;
+            long lIdDoc = isrFolder.GetFolderDocumentId(Db, Folder(out lPartner, out lProcedure), false, "C_NRD/001");
+            long lClientFolder = Folder(out lClientPartner, out lClientProcedure);
+            Sql("INSERT INTO RM_APFRELATIONSHIP (IDAPFRELATIONSHIP, IDAPPROVALPROCEDURE1, IDAPPROVALPROCEDURE2, IDAPRELATIONSHIPTYPE, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, 1, @P3, @P4)", NewId(), lProcedure, lClientProcedure, sFrom, Lib.sMaxDate);
+            isrNextReviewDoc lGroup = new isrNextReviewDoc(Db, lIdDoc, "CZ");
+            lGroup.IdReviewFrequency = 2;
+            lGroup.ManuallyModified = true;
+            lGroup.Save(1, "tester");
+
+            // A shorter client frequency lowers the group's and clears its manual flag ...
+            isrNextReviewDoc lClient = new isrNextReviewDoc(Db, isrFolder.GetFolderDocumentId(Db, lClientFolder, false, "C_NRD/001"), "CZ");
+            lClient.IdReviewFrequency = 1;
+            lClient.Save(1, "tester");
+            lClient.CheckGroupReviewFrequency();
+            lGroup = new isrNextReviewDoc(Db, lIdDoc, "CZ");
+            Assert.Equal(1, lGroup.IdReviewFrequency);
+            Assert.False(lGroup.ManuallyModified);
+            // ... and the group's rises to the smallest of its clients' when not set by hand.
+            lClient.IdReviewFrequency = 3;
+            lClient.Save(1, "tester");
+            lClient.CheckGroupReviewFrequency();
+            Assert.Equal(3, new isrNextReviewDoc(Db, lIdDoc, "CZ").IdReviewFrequency);
+        }
+
+        [Fact]
+        public void ExecutiveSummaryKeepsItsLongTexts()
+        {
+            isrExecutiveSummary lNew = new isrExecutiveSummary(Db, "CZ");
+            Assert.True(lNew.SetDocumentType("C_EXSUM/001"));
+            lNew.LimitApplication = true;
+            lNew.Synopsis = new string('s', 30000) + "konec";
+            lNew.ManagementStrategy = "Růst";
+            lNew.ROSCCplan = 12.75m;
+            long lId = lNew.Save(1, "tester");
+            Assert.True(lId > 0);
+
+            isrExecutiveSummary lLoaded = new isrExecutiveSummary(Db, lId, "CZ");
+            Assert.True(lLoaded.LimitApplication);
+            Assert.False(lLoaded.LimitReview);
+            Assert.Equal(30005, lLoaded.Synopsis.Length);
+            Assert.EndsWith("konec", lLoaded.Synopsis);
+            Assert.Equal("Růst", lLoaded.ManagementStrategy);
+            Assert.Equal("", lLoaded.CollateralRating);
+            Assert.Equal("", lLoaded.Department);
+            Assert.True(lLoaded.IsROSCCfilled());
+            Assert.False(lLoaded.IsRORWAfilled());
+
+            lLoaded.IdDepartment = ListItem(84008, "KORP", "Korporátní bankovnictví", "Corporate banking");
+            lLoaded.Synopsis = "krátce";
+            lLoaded.ManagementStrategy = null;
+            Assert.Equal(lId, lLoaded.Save(1, "tester"));
+            isrExecutiveSummary lAgain = new isrExecutiveSummary(Db, lId, "ENG");
+            Assert.Equal("krátce", lAgain.Synopsis);
+            Assert.Equal("", lAgain.ManagementStrategy);
+            Assert.Equal("Corporate banking", lAgain.Department);
+        }
+
+        [Fact]
+        public void TrackRecordItemsShareTheGroupsPartners()
+        {
+            long lPartner, lProcedure;
+            long lFolder = Folder(out lPartner, out lProcedure);
+            long lOther = Partner(1, DBNull.Value, "SD" + NewId(), "Beta s.r.o.", null, null, "5566", null);
+            Member(lFolder, lProcedure, lPartner, "Y");
+            Member(lFolder, lProcedure, lOther, "N");
+            long lIdDoc = isrFolder.GetFolderDocumentId(Db, lFolder, false, "C_HTR/001");
+
+            isrTrackRecordItem lItem = new isrTrackRecordItem(Db);
+            lItem.IdDocument = lIdDoc;
+            long lId = lItem.Save(1, "tester", new Hashtable { { lPartner.ToString(), true }, { lOther.ToString(), true } },
+                new[] { new isrQuestionnaire.Answer { IdTemplateQuestion = 102, IdTemplateAnswer = 1022 } });
+            Assert.True(lId > 0);
+            isrTrackRecordItem lLoaded = new isrTrackRecordItem(Db, lId);
+            Assert.Equal(2, lLoaded.GetPartnerList(true).Rows.Count);
+            // The group's main partner answers the questionnaire.
+            Assert.Equal(lPartner, Db.GetLongResult("SELECT IDPARTNER FROM RM_QUESTIONNAIRE WHERE IDQUESTIONNAIRE = " + lLoaded.mQuestionnaire.ID, null));
+            Assert.Equal("Delta a.s.,Beta s.r.o.", isrTrackRecordItem.GetItems(Db, lIdDoc).Rows[0]["PARTNERS"]);
+
+            // A second item takes Beta over; the first keeps Delta alone ...
+            isrTrackRecordItem lSecond = new isrTrackRecordItem(Db);
+            lSecond.IdDocument = lIdDoc;
+            lSecond.Save(1, "tester", new Hashtable { { lPartner.ToString(), false }, { lOther.ToString(), true } }, new isrQuestionnaire.Answer[0]);
+            DataTable lItems = isrTrackRecordItem.GetItems(Db, lIdDoc);
+            Assert.Equal("Delta a.s.", lItems.Select("IDDOCUMENTITEM = " + lId)[0]["PARTNERS"]);
+            Assert.Equal("Beta s.r.o.", lItems.Select("IDDOCUMENTITEM = " + lSecond.ID)[0]["PARTNERS"]);
+            // ... and an item left without partners is cancelled.
+            lLoaded.Save(1, "tester", new Hashtable { { lPartner.ToString(), false }, { lOther.ToString(), false } }, new isrQuestionnaire.Answer[0]);
+            Assert.Equal(new[] { lSecond.ID }, isrTrackRecordItem.GetItems(Db, lIdDoc).Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r["IDDOCUMENTITEM"])));
+        }
+
+        /// <summary>The web application's setting by which the standpoint's save splits its statement.</summary>
+        private static void SegmentLength(int aLength)
+        {
+            System.Collections.Specialized.NameValueCollection lSettings = ConfigurationManager.AppSettings;
+            typeof(System.Collections.Specialized.NameObjectCollectionBase).GetProperty("IsReadOnly", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(lSettings, false, null);
+            lSettings["DbSegmentLength"] = aLength.ToString();
+        }
+
+        [Fact]
+        public void StandpointKeepsItsLongStatement()
+        {
+            SegmentLength(1000);
+            long lPartner, lProcedure;
+            long lFolder = Folder(out lPartner, out lProcedure);
+            long lIdDoc = isrFolder.GetFolderDocumentId(Db, lFolder, false, "C_STAP/001");
+            ListItem(84012, "DATA", "Chybí data", "Missing data");
+            long lUser = User("Petr", "Riziko");
+
+            isrStandpoint lNew = new isrStandpoint(Db, WfDb, "CZ");
+            lNew.IdDocument = lIdDoc;
+            lNew.Agree = "N";
+            lNew.ReturnReason = "DATA";
+            lNew.IdApprovalProcedure = lProcedure;
+            lNew.Reason = new string('a', 2000) + new string('b', 500);
+            lNew.InternalInstructions = "interní";
+            lNew.Overruling = true;
+            long lId = lNew.Save(lUser, "riziko");
+            Assert.True(lId > 0);
+
+            isrStandpoint lLoaded = new isrStandpoint(Db, WfDb, lId, "CZ");
+            Assert.Equal(lNew.Reason, lLoaded.Reason);
+            Assert.Equal("Nesouhlasím", lLoaded.AgreeText);
+            Assert.Equal("Chybí data", lLoaded.ReturnReasonText);
+            Assert.True(lLoaded.Overruling);
+            Assert.False(lLoaded.IsSimple);
+            Assert.Equal("interní", lLoaded.InternalInstructions);
+            Assert.Equal("ST/001/01", isrStandpoint.GetStepCreatedAtCode(Db, WfDb, lId));
+            // A statement of whole segments is kept whole on a second save.
+            lLoaded.Reason = new string('c', 2000);
+            lLoaded.Save(lUser, "riziko");
+            Assert.Equal(lLoaded.Reason, new isrStandpoint(Db, WfDb, lId, "CZ").Reason);
+
+            DataRow lRow = isrStandpoint.GetStandpoints(Db, WfDb, lIdDoc, "CZ").Rows[0];
+            Assert.Equal("Riziko Petr", lRow["USERNAME"]);
+            Assert.Equal("Návrh Account Manager", lRow["STEPNAME"]);
+            Assert.Single(isrStandpoint.GetStandpoints(Db, WfDb, lIdDoc, lProcedure).Rows.Cast<DataRow>());
+            Assert.True(isrStandpoint.ExistStandpointInCurrentStepByFolder(Db, WfDb, lFolder));
+            Assert.Equal("N", isrStandpoint.GetCurrentStepResolution(Db, WfDb, lIdDoc));
+            Assert.Equal(new object[] { "N", "Y" }, isrStandpoint.GetResolutionList(Db).Rows.Cast<DataRow>().Select(r => r["CODE"]));
+            lLoaded.SaveLevelIII_Industry(true);
+            Assert.True(isrStandpoint.LevelIII_Industry(Db, lId));
+
+            isrStandpoint.RemoveStandpoint(Db, lId, "riziko");
+            Assert.Empty(isrStandpoint.GetStandpoints(Db, WfDb, lIdDoc, "CZ").Rows.Cast<DataRow>());
+            Assert.False(isrStandpoint.ExistStandpointInCurrentStep(Db, WfDb, -1));
+        }
+
+        [Fact]
+        public void StandpointDocumentKeepsItsInstructionsAndFlags()
+        {
+            long lPartner, lProcedure;
+            long lIdDoc = isrFolder.GetFolderDocumentId(Db, Folder(out lPartner, out lProcedure), false, "C_STAP/001");
+            long lUser = User("Petr", "Riziko");
+            DateTime lAt = new DateTime(2026, 4, 1, 9, 30, 0);
+            isrStandpoint.SaveCurrentInternalInstrInfo(Db, lIdDoc, "pokyny", true, lAt, lUser, 5);
+            string lText; bool lVisible;
+            isrStandpoint.LoadCurrentInternalInstrInfo(Db, lIdDoc, out lText, out lVisible);
+            Assert.Equal("pokyny", lText);
+            Assert.True(lVisible);
+            DataRow lEdition = isrStandpoint.GetCurrentInternalInstrEditions(Db, lIdDoc).Rows[0];
+            Assert.Equal("Riziko Petr", lEdition["INTERNALINSTR_USERNAME"]);
+            Assert.Equal(lAt, lEdition["INTERNALINSTR_EDITDATE"]);
+            isrStandpoint.SaveCurrentConditionEC(Db, lIdDoc, "podmínka", false);
+            isrStandpoint.LoadCurrentConditionEC(Db, lIdDoc, out lText, out lVisible);
+            Assert.Equal("podmínka", lText);
+            Assert.False(lVisible);
+            bool lOverruling;
+            isrStandpoint.SaveCurrentOverruling(Db, lIdDoc, true);
+            isrStandpoint.LoadCurrentOverruling(Db, lIdDoc, out lOverruling);
+            Assert.True(lOverruling);
+            isrStandpoint.SaveIsSimple(Db, lIdDoc, true);
+            Assert.True(isrStandpoint.LoadIsSimple(Db, lIdDoc));
+        }
+
+        [Fact]
+        public void RequestedStandpointIsAcceptedAndAnswered()
+        {
+            long lPartner, lProcedure;
+            long lFolder = Folder(out lPartner, out lProcedure);
+            isrDocument lDoc = new isrDocument(Db);
+            long lIdDoc = lDoc.CreateEmptyDocument("C_RSTA/001", "INPROCESS", lPartner, "N", 1, "tester");
+            lDoc.AddDocumentToFolder(lFolder, "tester");
+            long lAsking = User("Adam", "Obchodník"), lFirst = User("Bára", "Bílá"), lSecond = User("Cyril", "Černý");
+
+            isrReqStandpoint lRequest = new isrReqStandpoint(Db);
+            lRequest.IdDocument = lIdDoc;
+            lRequest.StandpointRequest = "Prosím o stanovisko k zajištění";
+            lRequest.RequestDate = DateTime.Now.AddMinutes(-5);
+            lRequest.IdUserRequesting = lAsking;
+            lRequest.IdApprovalProcedure = lProcedure;
+            long lId = lRequest.SaveRequest(lFirst + ", " + lSecond, lAsking, "obchodnik");
+            DataRow lRow = isrReqStandpoint.GetStandpoints(Db, lIdDoc, lProcedure).Rows[0];
+            Assert.Equal("vyžádáno od Bílá Bára, Černý Cyril", lRow["RESPONDENTUSERNAME"]);
+            Assert.Equal("Obchodník Adam", lRow["REQUESTINGUSERNAME"]);
+            Assert.Equal(lId, isrReqStandpoint.GetRequiredStandpointForUser(Db, lFolder, lSecond));
+
+            isrReqStandpoint lTaken = new isrReqStandpoint(Db, lId);
+            Assert.Equal("Prosím o stanovisko k zajištění", lTaken.StandpointRequest);
+            lTaken.IdUserRespondent = lSecond;
+            lTaken.AcceptRequest(lSecond, "cerny");
+            Assert.True(lTaken.IsUserRespondent(lSecond));
+            Assert.Equal(long.MinValue, isrReqStandpoint.GetRequiredStandpointForUser(Db, lFolder, lFirst));
+            lTaken.StandpointResponse = "Rozpracováno";
+            lTaken.SaveResponseTransit(lSecond, "cerny");
+            lRow = isrReqStandpoint.GetStandpoints(Db, lIdDoc, lProcedure).Rows[0];
+            Assert.Equal("řeší Černý Cyril", lRow["RESPONDENTUSERNAME"]);
+            Assert.Equal("", lRow["RESPONSETEXT"]);
+
+            lTaken.StandpointResponse = "Zajištění je dostatečné";
+            lTaken.ResponseDate = DateTime.Now;
+            lTaken.SaveResponse(lSecond, "cerny");
+            lRow = isrReqStandpoint.GetStandpoints(Db, lIdDoc, lProcedure).Rows[0];
+            Assert.Equal("Černý Cyril", lRow["RESPONDENTUSERNAME"]);
+            Assert.Equal("Zajištění je dostatečné", lRow["RESPONSETEXT"]);
+            Assert.False(new isrReqStandpoint(Db, lId).IsUserRespondent(lSecond));
+
+            // The respondent's paper, delivered by another channel, is the document's main analysis.
+            isrUSDoc lPaper = new isrUSDoc(Db);
+            lPaper.IdDocument = lIdDoc;
+            lPaper.Name = "Posudek zajištění";
+            lPaper.IdRequiredStandpoint = lId;
+            lPaper.IdApprovalProcedure = lProcedure;
+            long lIdPaper = lPaper.Save(null, "", "cerny", lSecond);
+            isrStructAnalysis.SetMainAnalysis(Db, lIdDoc, lIdPaper, "cerny");
+            Assert.Equal(lIdPaper, isrStructAnalysis.GetMainAnalysisIdUsDoc(Db, lIdDoc));
+            DataRow lPaperRow = isrUSDoc.GetDocumentUSDocs(Db, lIdDoc, lProcedure).Rows[0];
+            Assert.Equal(lId, Convert.ToInt64(lPaperRow["IDREQSTANDPOINT"]));
+            Assert.Equal("Y", lPaperRow["MAIN"]);
+            Assert.Equal("Ano", lPaperRow["OTHERCHANNEL"]);
+            Assert.True(new isrUSDoc(Db, lIdPaper).OtherChannel);
+        }
+
+        [Fact]
+        public void ClientStandpointKeepsAgreementAndReason()
+        {
+            long lReason = NewId();
+            Sql("INSERT INTO RM_LIST (IDLIST, IDLISTGROUP, CODE, NAME, VALIDFROM, VALIDTO) VALUES (@P0, 1024, 'PRICE', 'Cena', @P1, @P2)", lReason, sFrom, Lib.sMaxDate);
+            Sql("INSERT INTO RM_LANGUAGETEXT (OBJECTTYPE, ID0, CODELANGUAGE, VALUE, VALIDFROM, VALIDTO) VALUES ('LIST', @P0, 'CZ', 'Vysoká cena', @P1, @P2)", lReason, sFrom, Lib.sMaxDate);
+
+            isrClientStandpoint lNew = new isrClientStandpoint(Db);
+            Assert.True(lNew.SetDocumentType("C_CSTA/001"));
+            lNew.ClientAgreement = "N";
+            lNew.IdDisagreementReason = lReason;
+            long lId = lNew.Save(1, "tester");
+            isrClientStandpoint lLoaded = new isrClientStandpoint(Db, lId);
+            Assert.Equal("N", lLoaded.ClientAgreement);
+            Assert.Equal(lReason, lLoaded.IdDisagreementReason);
+            Assert.Contains("Vysoká cena", isrClientStandpoint.GetDisagreeReasons(Db, "CZ").Rows.Cast<DataRow>().Select(r => r["VALUE"]));
+            Assert.Empty(isrClientStandpoint.GetDisagreeReasons(Db, "ENG").Rows.Cast<DataRow>().Where(r => Convert.ToInt64(r["IDLIST"]) == lReason));
+            Assert.Equal("NULL", new isrClientStandpoint(Db).ClientAgreement);
+        }
+    }
+}
