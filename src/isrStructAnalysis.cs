@@ -6,6 +6,7 @@ using System.Collections;
 
 namespace cz.belletix.ISRCorporateBase
 {
+
     /// <summary>
     /// Třída mající za úkol sdružit veškeré metody tykající se strukturované analýzy (RFC)
     /// </summary>

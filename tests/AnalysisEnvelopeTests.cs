@@ -226,7 +226,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
         {
             long lAm = NewUser("obchodnik5", isrRcbAnalysisFolder.USERROLE_AM);
             isrRcbAnalysisFolder lFirst = NewAnalysis(lAm, NewPartner("Epsilon a.s."));
-            isrRcbAnalysisFolder lSecond = NewAnalysis(lAm, NewPartner("Zeta a.s."));
+            isrRcbAnalysisFolder lSecond = NewAnalysis(lAm, NewPartner("Ypsilon a.s."));
             long lEnvelope = isrEnvelope.CreateEnvelope(Db, "Skupina Epsilon", null, 102, lAm, "am");
             isrEnvelope.InsertFolderIntoEnvelope(Db, WfDb, lEnvelope, lFirst.ID, DateTime.Now, Lib.sMaxDate, "am", DateTime.Now);
 
@@ -275,7 +275,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Sql("INSERT INTO RM_AUTHPRODUCTLOANTYPE (IDAUTHPRODUCTLOANTYPE, IDLISTPRODUCT, IDLISTLOANTYPE, IDFUNCPRODGROUP) VALUES (@P0, @P1, 1, 1)", lLoanType, aProduct);
             Sql("INSERT INTO RM_DOCUMENTITEMEX (IDDOCUMENTITEM, IDAUTHPRODUCTLOANTYPE) VALUES (@P0, @P1)", lItem, lLoanType);
             Sql("INSERT INTO RM_APPROVALPROCEDURE (IDAPPROVALPROCEDURE, IDFOLDER, CREATEDAT) VALUES (@P0, @P1, SYSDATE)", lAp, lFolder);
-            Sql("INSERT INTO RM_APPRPROCDOC (IDAPPROVALPROCEDURE, IDDOCUMENT) VALUES (@P0, @P1)", lAp, lDoc);
+            Sql("INSERT INTO RM_APPRPROCDOC (IDAPPRPROCDOC, IDAPPROVALPROCEDURE, IDDOCUMENT) VALUES (@P0, @P1, @P2)", NewId(), lAp, lDoc);
             Sql("INSERT INTO RM_SALEMCONTRACT (IDSALEMCONTRACT, IDFOLDER, STATE, VALIDFROM, VALIDTO) VALUES (@P0, @P1, 'COMPLETED', DATE '2020-01-01', DATE '2999-12-31')", NewId(), lFolder);
             return lFolder;
         }

@@ -1,23 +1,8 @@
--- ISR database: the packages of the partner fusion (PartnerFusion): a document's state code, and
--- the acceptance of a fusion that moves the predecessor's live folders to the successor.
+-- ISR database: the package of the partner fusion (PartnerFusion): the acceptance of a fusion that
+-- moves the predecessor's live folders to the successor (RM_Document_pkg, which it and
+-- PartnerFusion's SQL call, is in 84_partner_pkg.sql).
 
 DELIMITER $$
-
-CREATE PACKAGE RM_Document_pkg AS
-  FUNCTION GetDocumentStateCode(aIdDocument NUMBER) RETURN VARCHAR2;
-END$$
-
-CREATE PACKAGE BODY RM_Document_pkg AS
-  -- The code of the document's state; NULL for an unknown document.
-  FUNCTION GetDocumentStateCode(aIdDocument NUMBER) RETURN VARCHAR2 AS
-    lCode VARCHAR2(50);
-  BEGIN
-    SELECT MAX(DST.CODE) INTO lCode FROM RM_DOCUMENT D
-      JOIN RM_DOCUMENTSTATETYPE DST ON (DST.IDDOCUMENTSTATETYPE = D.IDDOCUMENTSTATETYPE)
-      WHERE D.IDDOCUMENT = aIdDocument;
-    RETURN lCode;
-  END;
-END$$
 
 -- A fusion: the predecessor partner is taken over by the successor. Accepting it marks the
 -- predecessor obsolete (FUSION_ACCEPTEDAT) and moves its live folders (the current state neither

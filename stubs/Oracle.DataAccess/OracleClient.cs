@@ -32,9 +32,14 @@ namespace Oracle.DataAccess.Client
 
         internal OracleTransaction Transaction { get; set; }
 
+        /// <summary>Opens the session at Oracle's isolation level, read committed (its
+        /// transactions too): a statement locks the rows it changes and no gaps between them, and
+        /// passes over rows that another session has changed and not committed yet.</summary>
         public void Open()
         {
             mConnection.Open();
+            using (MySqlCommand lCommand = new MySqlCommand("SET SESSION TRANSACTION ISOLATION LEVEL READ COMMITTED", mConnection))
+                lCommand.ExecuteNonQuery();
         }
 
         public void Close()
@@ -49,7 +54,7 @@ namespace Oracle.DataAccess.Client
 
         public OracleTransaction BeginTransaction()
         {
-            Transaction = new OracleTransaction(this, mConnection.BeginTransaction());
+            Transaction = new OracleTransaction(this, mConnection.BeginTransaction(IsolationLevel.ReadCommitted));
             return Transaction;
         }
 
@@ -265,7 +270,15 @@ namespace Oracle.DataAccess.Client
         public override DateTime GetDateTime(int i) { return mReader.GetDateTime(i); }
         public override decimal GetDecimal(int i) { return Convert.ToDecimal(mReader.GetValue(i)); }
         public override double GetDouble(int i) { return mReader.GetDouble(i); }
-        public override Type GetFieldType(int i) { return mReader.GetFieldType(i); }
+        /// <summary>An integer column (a literal, a count) is a NUMBER, as Oracle gives it; a column
+        /// that holds only NULL (Oracle's NULL AS X, text there) comes from MariaDB as BINARY(0)
+        /// and is read as text.</summary>
+        public override Type GetFieldType(int i)
+        {
+            Type lType = mReader.GetFieldType(i);
+            if (IsInteger(lType)) return typeof(decimal);
+            return lType == typeof(byte[]) && mReader.GetColumnSchema()[i].ColumnSize == 0 ? typeof(string) : lType;
+        }
         public override float GetFloat(int i) { return mReader.GetFloat(i); }
         public override Guid GetGuid(int i) { return mReader.GetGuid(i); }
         public override short GetInt16(int i) { return mReader.GetInt16(i); }
@@ -277,7 +290,14 @@ namespace Oracle.DataAccess.Client
         public override object GetValue(int i)
         {
             object lValue = mReader.GetValue(i);
+            if (lValue != null && IsInteger(lValue.GetType())) return Convert.ToDecimal(lValue);
             return lValue is decimal ? (decimal)lValue / 1.000000000000000000000000000000000m : lValue;
+        }
+
+        private static bool IsInteger(Type aType)
+        {
+            return aType == typeof(long) || aType == typeof(int) || aType == typeof(short) || aType == typeof(sbyte)
+                || aType == typeof(ulong) || aType == typeof(uint) || aType == typeof(ushort) || aType == typeof(byte);
         }
 
         public override int GetValues(object[] v)

@@ -73,8 +73,61 @@ namespace Oracle.DataAccess.Client
                 lPlan.Returning = lReturning.Groups[2].Value.Split(',').Select(s => s.Trim().TrimStart(':')).ToList();
                 lSql = lSql.Substring(0, lReturning.Index) + " RETURNING " + lReturning.Groups[1].Value;
             }
-            lPlan.Sql = Binds(NumberToChar(DefaultArguments(lSql)));
+            lPlan.Sql = Binds(TrimSet(NumberToChar(DefaultArguments(DateArithmetic(lSql, aParameters)))));
+            if (Regex.IsMatch(lSql, @"^\s*(BEGIN|DECLARE)\b", Opt))
+                AnonymousBlock(lPlan, aParameters);
             return lPlan;
+        }
+
+        /// <summary>An anonymous PL/SQL block (MariaDB runs it in its Oracle mode): its output
+        /// binds become session variables, assigned with SET where the block assigns them
+        /// (':X := v'), and are read back after the block.</summary>
+        private static void AnonymousBlock(Plan aPlan, OracleParameterCollection aParameters)
+        {
+            aPlan.Outputs = new List<OracleParameter>();
+            aPlan.Cursors = new List<OracleParameter>();
+            StringBuilder lSet = new StringBuilder();
+            foreach (OracleParameter lPar in aParameters)
+            {
+                if (lPar.Direction == ParameterDirection.Input || lPar.OracleDbType == OracleDbType.RefCursor)
+                    continue;
+                aPlan.Outputs.Add(lPar);
+                string lName = Regex.Escape(lPar.ParameterName);
+                aPlan.Sql = OutsideLiterals(aPlan.Sql, s => Regex.Replace(Regex.Replace(s,
+                    @"(?<![\w@])@" + lName + @"(?=\s*:=)", "SET @o_" + lPar.ParameterName, RegexOptions.IgnoreCase),
+                    @"(?<![\w@])@" + lName + @"\b", "@o_" + lPar.ParameterName, RegexOptions.IgnoreCase));
+                if (lPar.Direction == ParameterDirection.InputOutput)
+                    lSet.Append("SET @o_" + lPar.ParameterName + " = @" + lPar.ParameterName + "; ");
+            }
+            if (aPlan.Outputs.Count > 0)
+                aPlan.Sql = lSet + aPlan.Sql.TrimEnd().TrimEnd(';') + "; SELECT " + string.Join(", ", aPlan.Outputs.Select(p => "@o_" + p.ParameterName));
+            else
+                aPlan.Outputs = null;
+        }
+
+        /// <summary>Oracle adds a number of days to a date, or subtracts it: a date bind followed
+        /// by + or - and a number or a bracketed expression becomes MariaDB's INTERVAL ... DAY
+        /// (MariaDB would take the date for a number).</summary>
+        internal static string DateArithmetic(string aSql, OracleParameterCollection aParameters)
+        {
+            if (aParameters == null)
+                return aSql;
+            foreach (OracleParameter lPar in aParameters)
+            {
+                if (lPar.OracleDbType != OracleDbType.Date && lPar.OracleDbType != OracleDbType.TimeStamp)
+                    continue;
+                Regex lUse = new Regex(@"(?<![:\w]):" + Regex.Escape(lPar.ParameterName) + @"\b\s*([+-])\s*(\d+(?:\.\d+)?|\()", Opt);
+                for (Match lMatch = lUse.Match(aSql); lMatch.Success; lMatch = lUse.Match(aSql, lMatch.Index + 1))
+                {
+                    int lEnd = lMatch.Index + lMatch.Length;
+                    if (lMatch.Groups[2].Value == "(")
+                        for (int lDepth = 1; lEnd < aSql.Length && lDepth > 0; lEnd++)
+                            lDepth += aSql[lEnd] == '(' ? 1 : aSql[lEnd] == ')' ? -1 : 0;
+                    string lDays = aSql.Substring(lMatch.Groups[2].Index, lEnd - lMatch.Groups[2].Index);
+                    aSql = aSql.Substring(0, lMatch.Index) + "(:" + lPar.ParameterName + " " + lMatch.Groups[1].Value + " INTERVAL " + lDays + " DAY)" + aSql.Substring(lEnd);
+                }
+            }
+            return aSql;
         }
 
         /// <summary>Oracle's one-argument TO_CHAR also takes a number, which MariaDB's does not:
@@ -98,12 +151,42 @@ namespace Oracle.DataAccess.Client
             return lResult.ToString();
         }
 
+        /// <summary>Oracle's LTRIM and RTRIM take the set of characters to trim as a second
+        /// argument, MariaDB's do not: such a call becomes TRIM(LEADING|TRAILING set FROM text).</summary>
+        internal static string TrimSet(string aSql)
+        {
+            MatchCollection lCalls = Regex.Matches(aSql, @"\b([LR])TRIM\s*\(", RegexOptions.IgnoreCase);
+            for (int c = lCalls.Count - 1; c >= 0; c--)
+            {
+                int lStart = lCalls[c].Index + lCalls[c].Length, lDepth = 0, lComma = -1, i = lStart;
+                bool lQuoted = false;
+                for (; i < aSql.Length; i++)
+                {
+                    char lChar = aSql[i];
+                    if (lChar == '\'') lQuoted = !lQuoted;
+                    else if (lQuoted) continue;
+                    else if (lChar == '(') lDepth++;
+                    else if (lChar == ')' && lDepth-- == 0) break;
+                    else if (lChar == ',' && lDepth == 0) lComma = lComma < 0 ? i : lComma;
+                }
+                if (lComma < 0 || i >= aSql.Length)
+                    continue;
+                string lSide = char.ToUpper(lCalls[c].Groups[1].Value[0]) == 'L' ? "LEADING" : "TRAILING";
+                aSql = aSql.Substring(0, lCalls[c].Index) + "TRIM(" + lSide + " " + aSql.Substring(lComma + 1, i - lComma - 1).Trim()
+                    + " FROM " + aSql.Substring(lStart, lComma - lStart) + aSql.Substring(i);
+            }
+            return aSql;
+        }
+
         /// <summary>Stored functions whose trailing parameters Oracle declares with defaults, and
         /// those defaults (null for a parameter without one); MariaDB's functions have none.</summary>
         private static readonly Dictionary<string, string[]> sDefaultArguments = new Dictionary<string, string[]>
         {
             // The workflow database's GetObjectStateCode(aId, aDate DEFAULT SYSDATE).
             { "GetObjectStateCode", new string[] { null, "SYSDATE" } },
+            // Oracle's REPLACE(aText, aSearch) removes aSearch; MariaDB's Oracle mode reads a NULL
+            // replacement as empty text.
+            { "REPLACE", new string[] { null, null, "NULL" } },
         };
 
         /// <summary>A call of such a function that leaves trailing arguments off gets their
@@ -208,11 +291,12 @@ namespace Oracle.DataAccess.Client
         }
 
         /// <summary>Oracle's ':NAME' binds become MySqlConnector's '@NAME'; a name that MariaDB
-        /// reserves and Oracle does not (LIMIT) is quoted, as Oracle SQL only uses it as a name.</summary>
+        /// reserves and Oracle does not (LIMIT, SSL, OVER where no window follows) is quoted, as Oracle
+        /// SQL only uses it as a name there.</summary>
         internal static string Binds(string aSql)
         {
             return OutsideLiterals(aSql, s => Regex.Replace(Regex.Replace(s, @"(?<![:\w]):([A-Za-z_]\w*)", "@$1"),
-                @"(?<![\w.@])LIMIT\b", "\"LIMIT\"", RegexOptions.IgnoreCase));
+                @"(?<![\w.@])(LIMIT\b|SSL\b|OVER\b(?!\s*\())", "\"$1\"", RegexOptions.IgnoreCase));
         }
 
         /// <summary>Rewrites each "SELECT ... FROM T [alias] [WHERE w] START WITH s CONNECT BY
@@ -247,7 +331,10 @@ namespace Oracle.DataAccess.Client
                 }
                 string lBlock = lSql.Substring(lBegin, lEnd - lBegin);
                 string lTail = lSql.Substring(lEnd);
-                lSql = lSql.Substring(0, lBegin) + RecursiveBlock(lBlock, d == 0 && lTail.Trim().Length == 0) + lTail;
+                // The rows come in hierarchy order when the block is the whole query, not a part
+                // of a UNION (whose ORDER BY could name only the union's own columns).
+                bool lWhole = d == 0 && lTail.Trim().Length == 0 && !Regex.IsMatch(lSql.Substring(0, lBegin), @"\b(UNION(\s+ALL)?|MINUS|INTERSECT)\s*$", Opt);
+                lSql = lSql.Substring(0, lBegin) + RecursiveBlock(lBlock, lWhole) + lTail;
             }
             return Regex.Replace(lSql, @"\bLEVEL\b", "LVL_", RegexOptions.IgnoreCase);
         }

@@ -1,0 +1,593 @@
+-- ISR database: RM_Corporate_pkg, the corporate package's routines that src's SQL calls: whether a
+-- procedure has a completed checklist, and what a clone of a document copies beside the document
+-- and its items (isrDocument, isrDocumentItem): an item's extension row (CloneDocumentItemEx, of
+-- the documents part), what hangs on a limit overview and on each of its limits. One package is
+-- made in one file, so every part's routines of it stand here.
+
+DELIMITER $$
+
+CREATE PACKAGE RM_Corporate_pkg AS
+  FUNCTION ExistCompletedChecklist(aIdApprovalProcedure NUMBER) RETURN VARCHAR2;
+  PROCEDURE CloneDocumentItemEx(aIdDocumentItemNew NUMBER, aIdDocumentItemOld NUMBER);
+  PROCEDURE CloneLimitOverview(aIdDocumentNew NUMBER, aIdDocumentOld NUMBER, aNow DATE, aUser VARCHAR2);
+  PROCEDURE CloneLimit(aIdDocumentItemNew NUMBER, aIdDocumentItemOld NUMBER, aIdDocumentNew NUMBER, aNow DATE, aUser VARCHAR2);
+  PROCEDURE CompareCS(aIdDocCurr NUMBER, aIdDocPrev NUMBER, aRetVal OUT NUMBER);
+  PROCEDURE MoveObsoleteProducts(aIdDocument NUMBER(18));
+  PROCEDURE MoveObsoleteProductTypes(aIdDocument NUMBER(18), aIsLC VARCHAR2);
+  PROCEDURE MoveToNewConditions(aIdDocumentItem NUMBER(18), aNow DATE, aUser VARCHAR2);
+  FUNCTION ExistNewCondReport(aIdDocumentItem NUMBER(18)) RETURN NUMBER;
+END$$
+
+CREATE PACKAGE BODY RM_Corporate_pkg AS
+  -- Copies the rows of aTable that aWhere selects, with all their columns (those other areas add
+  -- too): aSet (an UPDATE's SET list over the copies) changes what differs, and the key aKey
+  -- takes the next value of aSeq.
+  PROCEDURE CopyRows(aTable VARCHAR2, aKey VARCHAR2, aSeq VARCHAR2, aWhere VARCHAR2, aSet VARCHAR2) AS
+  BEGIN
+    EXECUTE IMMEDIATE 'CREATE TEMPORARY TABLE TMP_CLONE AS SELECT * FROM ' || aTable || ' WHERE ' || aWhere;
+    EXECUTE IMMEDIATE 'UPDATE TMP_CLONE SET ' || aSet || ', ' || aKey || ' = NEXTVAL(' || aSeq || ')';
+    EXECUTE IMMEDIATE 'INSERT INTO ' || aTable || ' SELECT * FROM TMP_CLONE';
+    EXECUTE IMMEDIATE 'DROP TEMPORARY TABLE TMP_CLONE';
+  END;
+
+  -- The condition "valid at aNow" and the audit columns of a copy, as SQL text.
+  FUNCTION ValidAt(aNow DATE) RETURN VARCHAR2 AS
+  BEGIN
+    RETURN QUOTE(aNow) || ' BETWEEN VALIDFROM AND VALIDTO';
+  END;
+
+  FUNCTION Created(aNow DATE, aUser VARCHAR2) RETURN VARCHAR2 AS
+  BEGIN
+    RETURN 'CREATEDBY = ' || QUOTE(aUser) || ', CREATEDAT = ' || QUOTE(aNow) || ', LASTLYEDITEDBY = NULL, LASTLYEDITEDAT = NULL';
+  END;
+
+  -- One line of the log of a move to new conditions.
+  PROCEDURE LogSubst(aIdLog NUMBER(18), aIdDetail NUMBER(18), aTab VARCHAR2, aEntity VARCHAR2, aDescr VARCHAR2,
+                     aOldAttr NUMBER(18), aOldList NUMBER(18), aNewAttr NUMBER(18), aNewList NUMBER(18)) AS
+  BEGIN
+    INSERT INTO ID_LOGSUBSTDETAIL (IDLOGSUBSTDETAIL, IDLOGPRODUCTSUBST, IDPRODUCTSUBSTDETAIL, TAB_CODE, ENTITY, DESCR,
+                                   IDOLDATTRIBUTE, IDOLDLISTVALUE, IDNEWATTRIBUTE, IDNEWLISTVALUE)
+    VALUES (ID_LOGSUBSTDETAIL_SEQ.NEXTVAL, aIdLog, aIdDetail, aTab, aEntity, aDescr, aOldAttr, aOldList, aNewAttr, aNewList);
+  END;
+
+  -- 'Y' when a checklist of the approval procedure is marked complete, else NULL.
+  FUNCTION ExistCompletedChecklist(aIdApprovalProcedure NUMBER) RETURN VARCHAR2 AS
+    lCount NUMBER(18);
+  BEGIN
+    SELECT COUNT(1) INTO lCount FROM ID_CHECKLISTCOMMENT WHERE IDAPPROVALPROCEDURE = aIdApprovalProcedure AND ISCOMPLETE = 1;
+    IF lCount > 0 THEN
+      RETURN 'Y';
+    END IF;
+    RETURN NULL;
+  END;
+
+  -- Copies the row of the table keyed by the column from the old key to the new one, every
+  -- column the table has (other parts add columns to these tables).
+  PROCEDURE CopyRow(aTable VARCHAR2, aKey VARCHAR2, aIdNew NUMBER, aIdOld NUMBER) AS
+    lColumns VARCHAR2(8000);
+  BEGIN
+    SELECT GROUP_CONCAT(COLUMN_NAME ORDER BY ORDINAL_POSITION) INTO lColumns FROM INFORMATION_SCHEMA.COLUMNS
+      WHERE TABLE_SCHEMA = DATABASE() AND UPPER(TABLE_NAME) = UPPER(aTable) AND UPPER(COLUMN_NAME) <> UPPER(aKey);
+    EXECUTE IMMEDIATE 'INSERT INTO ' || aTable || ' (' || aKey || ', ' || lColumns || ') SELECT ?, ' || lColumns
+      || ' FROM ' || aTable || ' WHERE ' || aKey || ' = ?' USING aIdNew, aIdOld;
+  END;
+
+  -- The copy of a document item takes over the extension row of the item it was copied from,
+  -- every column but the key.
+  PROCEDURE CloneDocumentItemEx(aIdDocumentItemNew NUMBER, aIdDocumentItemOld NUMBER) AS
+  BEGIN
+    CopyRow('RM_DOCUMENTITEMEX', 'IDDOCUMENTITEM', aIdDocumentItemNew, aIdDocumentItemOld);
+  END;
+
+  -- The new document of a limit overview (a new approval procedure) gets the overview's valid
+  -- collaterals, covenants, the partners' covenant details and the partners' collateral values
+  -- held without a limit, each copy pointing to its original (IDCLONEDFROM) so that the limits
+  -- cloned after it (CloneLimit) find their collaterals and covenants.
+  PROCEDURE CloneLimitOverview(aIdDocumentNew NUMBER(18), aIdDocumentOld NUMBER(18), aNow DATE, aUser VARCHAR2) AS
+  BEGIN
+    CopyRows('ID_CORPLIMITCOLLATERAL', 'IDCORPLIMITCOLLATERAL', 'ID_CORPLIMITCOLLATERAL_SEQ',
+             'IDDOCUMENT = ' || aIdDocumentOld || ' AND ' || ValidAt(aNow),
+             'IDCLONEDFROM = IDCORPLIMITCOLLATERAL, IDDOCUMENT = ' || aIdDocumentNew || ', ' || Created(aNow, aUser));
+    CopyRows('ID_CORPLIMITCOLLPARTNERREL', 'IDCORPLIMITCOLLPARTNERREL', 'ID_CORPLIMITCOLLPARTNERREL_SEQ',
+             'IDDOCUMENTITEM IS NULL AND ' || ValidAt(aNow) || ' AND IDCORPLIMITCOLLATERAL IN (SELECT IDCLONEDFROM FROM ID_CORPLIMITCOLLATERAL WHERE IDDOCUMENT = ' || aIdDocumentNew || ')',
+             'IDCORPLIMITCOLLATERAL = (SELECT C.IDCORPLIMITCOLLATERAL FROM ID_CORPLIMITCOLLATERAL C WHERE C.IDCLONEDFROM = TMP_CLONE.IDCORPLIMITCOLLATERAL AND C.IDDOCUMENT = ' || aIdDocumentNew || '), ' || Created(aNow, aUser));
+    CopyRows('ID_CORPLIMITCOVENANT', 'IDCORPLIMITCOVENANT', 'ID_CORPLIMITCOVENANT_SEQ',
+             'IDDOCUMENT = ' || aIdDocumentOld || ' AND ' || ValidAt(aNow),
+             'IDCLONEDFROM = IDCORPLIMITCOVENANT, IDDOCUMENT = ' || aIdDocumentNew || ', ' || Created(aNow, aUser));
+    CopyRows('ID_CORPLIMITPARTNERCOVENANT', 'IDCORPLIMITPARTNERCOVENANT', 'ID_CORPLIMITPARTNERCOV_SEQ',
+             ValidAt(aNow) || ' AND IDCORPLIMITCOVENANT IN (SELECT IDCLONEDFROM FROM ID_CORPLIMITCOVENANT WHERE IDDOCUMENT = ' || aIdDocumentNew || ')',
+             'IDCORPLIMITCOVENANT = (SELECT C.IDCORPLIMITCOVENANT FROM ID_CORPLIMITCOVENANT C WHERE C.IDCLONEDFROM = TMP_CLONE.IDCORPLIMITCOVENANT AND C.IDDOCUMENT = ' || aIdDocumentNew || '), ' || Created(aNow, aUser));
+  END;
+
+  -- A copy of a limit (the item aIdDocumentItemNew, already saved in aIdDocumentNew, its
+  -- properties copied) gets the limit's terms (ID_CORPLIMITPROPERTY), its valid sublimits,
+  -- partners, request types, deviations, forbearance flags and attribute groups with their values
+  -- and partners, and its relations to the collaterals and covenants of the overview. A copy in
+  -- another document is the next version of the limit and keeps its LIMIT_UID and the sublimits'
+  -- SUBLIMIT_UID; its collaterals and covenants are the overview's copies of the originals (see
+  -- CloneLimitOverview), and the groups it shares with other limits of the overview (those
+  -- without IDDOCUMENTITEM) are copied once for the new document. A copy in the same document is
+  -- another limit: it gets new UIDs and shares the originals.
+  PROCEDURE CloneLimit(aIdDocumentItemNew NUMBER(18), aIdDocumentItemOld NUMBER(18), aIdDocumentNew NUMBER(18), aNow DATE, aUser VARCHAR2) AS
+    lIdDocumentOld NUMBER(18);
+    lSame BOOLEAN;
+    lCount NUMBER(18);
+    lIdGroup NUMBER(18);
+    lNew VARCHAR2(40);
+    lOld VARCHAR2(40);
+    lSublimit VARCHAR2(400);
+    lSublimitValid VARCHAR2(400);
+    lCollateral VARCHAR2(400);
+    lCovenant VARCHAR2(400);
+  BEGIN
+    SELECT IDDOCUMENT INTO lIdDocumentOld FROM RM_DOCUMENTITEM WHERE IDDOCUMENTITEM = aIdDocumentItemOld;
+    IF lIdDocumentOld IS NULL THEN
+      SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT = 'ORA-01403: no data found (RM_DOCUMENTITEM)';
+    END IF;
+    lSame := lIdDocumentOld = aIdDocumentNew;
+    lNew := CAST(aIdDocumentItemNew AS CHAR);
+    lOld := CAST(aIdDocumentItemOld AS CHAR);
+
+    SELECT COUNT(1) INTO lCount FROM ID_CORPLIMITPROPERTY WHERE IDDOCUMENTITEM = aIdDocumentItemNew;
+    IF lCount = 0 THEN
+      CREATE TEMPORARY TABLE TMP_CLONELIMIT AS SELECT * FROM ID_CORPLIMITPROPERTY WHERE IDDOCUMENTITEM = aIdDocumentItemOld;
+      UPDATE TMP_CLONELIMIT SET IDDOCUMENTITEM = aIdDocumentItemNew;
+      IF lSame THEN
+        UPDATE TMP_CLONELIMIT SET LIMIT_UID = NEXTVAL(LIMIT_UID_SEQ);
+      END IF;
+      INSERT INTO ID_CORPLIMITPROPERTY SELECT * FROM TMP_CLONELIMIT;
+      DROP TEMPORARY TABLE TMP_CLONELIMIT;
+    END IF;
+
+    CopyRows('ID_CORPSUBLIMIT', 'IDCORPSUBLIMIT', 'ID_CORPSUBLIMIT_SEQ',
+             'IDDOCUMENTITEM = ' || lOld || ' AND ' || ValidAt(aNow),
+             'IDCLONEDFROM = IDCORPSUBLIMIT, IDDOCUMENTITEM = ' || lNew || ', ' || Created(aNow, aUser));
+    IF lSame THEN
+      UPDATE ID_CORPSUBLIMIT SET SUBLIMIT_UID = NEXTVAL(SUBLIMIT_UID_SEQ) WHERE IDDOCUMENTITEM = aIdDocumentItemNew;
+    END IF;
+    -- The copy's sublimit of a row's sublimit; rows of sublimits no longer valid are left out.
+    lSublimit := 'IDCORPSUBLIMIT = (SELECT S.IDCORPSUBLIMIT FROM ID_CORPSUBLIMIT S WHERE S.IDCLONEDFROM = TMP_CLONE.IDCORPSUBLIMIT AND S.IDDOCUMENTITEM = ' || lNew || ')';
+    lSublimitValid := '(IDCORPSUBLIMIT IS NULL OR IDCORPSUBLIMIT IN (SELECT IDCLONEDFROM FROM ID_CORPSUBLIMIT WHERE IDDOCUMENTITEM = ' || lNew || '))';
+
+    CopyRows('ID_CORPLIMITPARTNERREL', 'IDCORPLIMITPARTNERREL', 'ID_CORPLIMITPARTNERREL_SEQ',
+             'IDDOCUMENTITEM = ' || lOld || ' AND ' || ValidAt(aNow) || ' AND ' || lSublimitValid,
+             'IDCLONEDFROM = IDCORPLIMITPARTNERREL, IDDOCUMENTITEM = ' || lNew || ', ' || lSublimit || ', ' || Created(aNow, aUser));
+    CopyRows('ID_REQUESTDESCRIPTION', 'IDREQUESTDESCRIPTION', 'ID_REQUESTDESCRIPTION_SEQ',
+             'IDDOCUMENTITEM = ' || lOld || ' AND ' || ValidAt(aNow),
+             'IDDOCUMENTITEM = ' || lNew || ', ' || Created(aNow, aUser));
+    CopyRows('ID_LPDEVIATION', 'IDLPDEVIATION', 'ID_LPDEVIATION_SEQ',
+             'IDDOCUMENTITEM = ' || lOld || ' AND ' || ValidAt(aNow),
+             'IDDOCUMENTITEM = ' || lNew || ', ' || Created(aNow, aUser));
+    CopyRows('ID_FORBEARANCE', 'IDFORBEARANCE', 'ID_FORBEARANCE_SEQ',
+             'IDDOCUMENTITEM = ' || lOld || ' AND ' || ValidAt(aNow),
+             'IDDOCUMENTITEM = ' || lNew || ', ' || Created(aNow, aUser));
+
+    -- The limit's own attribute groups, numbered as the copy's groups (item id and counter).
+    CopyRows('ID_CORPLIMITATTRGROUP', 'IDCORPLIMITATTRGROUP', 'ID_CORPLIMITATTRGROUP_SEQ',
+             'IDDOCUMENTITEM = ' || lOld || ' AND ' || ValidAt(aNow),
+             'IDCLONEDFROM = IDCORPLIMITATTRGROUP, IDDOCUMENTITEM = ' || lNew || ', CODE = ' || QUOTE(lNew) || ' || SUBSTR(CODE, ' || (LENGTH(lOld) + 1) || '), ' || Created(aNow, aUser));
+    CopyRows('ID_CORPLIMITATTRIBUTE', 'IDCORPLIMITATTRIBUTE', 'ID_CORPLIMITATTRIBUTE_SEQ',
+             ValidAt(aNow) || ' AND IDCORPLIMITATTRGROUP IN (SELECT IDCLONEDFROM FROM ID_CORPLIMITATTRGROUP WHERE IDDOCUMENTITEM = ' || lNew || ')',
+             'IDCLONEDFROM = IDCORPLIMITATTRIBUTE, IDCORPLIMITATTRGROUP = (SELECT G.IDCORPLIMITATTRGROUP FROM ID_CORPLIMITATTRGROUP G WHERE G.IDCLONEDFROM = TMP_CLONE.IDCORPLIMITATTRGROUP AND G.IDDOCUMENTITEM = ' || lNew || '), ' || Created(aNow, aUser));
+    CopyRows('ID_ATTRGROUPPARTNERREL', 'IDATTRGROUPPARTNERREL', 'ID_ATTRGROUPPARTNERREL_SEQ',
+             ValidAt(aNow) || ' AND ' || lSublimitValid || ' AND IDCORPLIMITATTRGROUP IN (SELECT IDCLONEDFROM FROM ID_CORPLIMITATTRGROUP WHERE IDDOCUMENTITEM = ' || lNew || ')',
+             'IDCORPLIMITATTRGROUP = (SELECT G.IDCORPLIMITATTRGROUP FROM ID_CORPLIMITATTRGROUP G WHERE G.IDCLONEDFROM = TMP_CLONE.IDCORPLIMITATTRGROUP AND G.IDDOCUMENTITEM = ' || lNew || '), '
+             || 'IDDOCUMENTITEM = DECODE(IDDOCUMENTITEM, ' || lOld || ', ' || lNew || ', IDDOCUMENTITEM), ' || lSublimit || ', ' || Created(aNow, aUser));
+
+    -- Groups shared with other limits, reached through the limit's partner relations.
+    FOR rG IN (SELECT DISTINCT G.IDCORPLIMITATTRGROUP FROM ID_CORPLIMITATTRGROUP G
+               JOIN ID_ATTRGROUPPARTNERREL R ON R.IDCORPLIMITATTRGROUP = G.IDCORPLIMITATTRGROUP
+               WHERE G.IDDOCUMENTITEM IS NULL AND R.IDDOCUMENTITEM = aIdDocumentItemOld
+               AND aNow BETWEEN G.VALIDFROM AND G.VALIDTO AND aNow BETWEEN R.VALIDFROM AND R.VALIDTO) LOOP
+      IF lSame THEN
+        lIdGroup := rG.IDCORPLIMITATTRGROUP;
+      ELSE
+        SELECT MIN(G.IDCORPLIMITATTRGROUP) INTO lIdGroup FROM ID_CORPLIMITATTRGROUP G
+        JOIN ID_ATTRGROUPPARTNERREL R ON R.IDCORPLIMITATTRGROUP = G.IDCORPLIMITATTRGROUP
+        JOIN RM_DOCUMENTITEM DI ON DI.IDDOCUMENTITEM = R.IDDOCUMENTITEM
+        WHERE G.IDCLONEDFROM = rG.IDCORPLIMITATTRGROUP AND DI.IDDOCUMENT = aIdDocumentNew;
+        IF lIdGroup IS NULL THEN
+          CopyRows('ID_CORPLIMITATTRGROUP', 'IDCORPLIMITATTRGROUP', 'ID_CORPLIMITATTRGROUP_SEQ',
+                   'IDCORPLIMITATTRGROUP = ' || rG.IDCORPLIMITATTRGROUP,
+                   'IDCLONEDFROM = IDCORPLIMITATTRGROUP, ' || Created(aNow, aUser));
+          SELECT MAX(IDCORPLIMITATTRGROUP) INTO lIdGroup FROM ID_CORPLIMITATTRGROUP WHERE IDCLONEDFROM = rG.IDCORPLIMITATTRGROUP;
+          CopyRows('ID_CORPLIMITATTRIBUTE', 'IDCORPLIMITATTRIBUTE', 'ID_CORPLIMITATTRIBUTE_SEQ',
+                   'IDCORPLIMITATTRGROUP = ' || rG.IDCORPLIMITATTRGROUP || ' AND ' || ValidAt(aNow),
+                   'IDCLONEDFROM = IDCORPLIMITATTRIBUTE, IDCORPLIMITATTRGROUP = ' || lIdGroup || ', ' || Created(aNow, aUser));
+        END IF;
+      END IF;
+      CopyRows('ID_ATTRGROUPPARTNERREL', 'IDATTRGROUPPARTNERREL', 'ID_ATTRGROUPPARTNERREL_SEQ',
+               'IDCORPLIMITATTRGROUP = ' || rG.IDCORPLIMITATTRGROUP || ' AND IDDOCUMENTITEM = ' || lOld || ' AND ' || ValidAt(aNow),
+               'IDCORPLIMITATTRGROUP = ' || lIdGroup || ', IDDOCUMENTITEM = ' || lNew || ', ' || Created(aNow, aUser));
+    END LOOP;
+
+    -- Collaterals and covenants: the same ones in the same document, their copies in another.
+    IF lSame THEN
+      lCollateral := 'IDCORPLIMITCOLLATERAL = IDCORPLIMITCOLLATERAL';
+      lCovenant := 'IDCORPLIMITCOVENANT = IDCORPLIMITCOVENANT';
+    ELSE
+      lCollateral := 'IDCORPLIMITCOLLATERAL = (SELECT C.IDCORPLIMITCOLLATERAL FROM ID_CORPLIMITCOLLATERAL C WHERE C.IDCLONEDFROM = TMP_CLONE.IDCORPLIMITCOLLATERAL AND C.IDDOCUMENT = ' || aIdDocumentNew || ')';
+      lCovenant := 'IDCORPLIMITCOVENANT = (SELECT C.IDCORPLIMITCOVENANT FROM ID_CORPLIMITCOVENANT C WHERE C.IDCLONEDFROM = TMP_CLONE.IDCORPLIMITCOVENANT AND C.IDDOCUMENT = ' || aIdDocumentNew || ')';
+    END IF;
+    CopyRows('ID_CORPLIMITCOLLATERALREL', 'IDCORPLIMITCOLLATERALREL', 'ID_CORPLIMITCOLLATERALREL_SEQ',
+             'IDDOCUMENTITEM = ' || lOld || ' AND ' || ValidAt(aNow) || ' AND ' || lSublimitValid
+             || ' AND IDCORPLIMITCOLLATERAL IN (SELECT ' || CASE WHEN lSame THEN 'IDCORPLIMITCOLLATERAL' ELSE 'IDCLONEDFROM' END || ' FROM ID_CORPLIMITCOLLATERAL WHERE IDDOCUMENT = ' || aIdDocumentNew || ' AND ' || ValidAt(aNow) || ')',
+             'IDCLONEDFROM = IDCORPLIMITCOLLATERALREL, IDDOCUMENTITEM = ' || lNew || ', ' || lSublimit || ', ' || lCollateral || ', ' || Created(aNow, aUser));
+    CopyRows('ID_CORPLIMITCOLLPARTNERREL', 'IDCORPLIMITCOLLPARTNERREL', 'ID_CORPLIMITCOLLPARTNERREL_SEQ',
+             'IDDOCUMENTITEM = ' || lOld || ' AND ' || ValidAt(aNow) || ' AND ' || lSublimitValid
+             || ' AND (IDCORPLIMITCOLLATERAL IS NULL OR IDCORPLIMITCOLLATERAL IN (SELECT ' || CASE WHEN lSame THEN 'IDCORPLIMITCOLLATERAL' ELSE 'IDCLONEDFROM' END || ' FROM ID_CORPLIMITCOLLATERAL WHERE IDDOCUMENT = ' || aIdDocumentNew || ' AND ' || ValidAt(aNow) || '))',
+             'IDDOCUMENTITEM = ' || lNew || ', ' || lSublimit || ', ' || lCollateral || ', ' || Created(aNow, aUser));
+    CopyRows('ID_COVENANTPARTNERREL', 'IDCOVENANTPARTNERREL', 'ID_COVENANTPARTNERREL_SEQ',
+             'IDDOCUMENTITEM = ' || lOld || ' AND ' || ValidAt(aNow)
+             || ' AND IDCORPLIMITCOVENANT IN (SELECT ' || CASE WHEN lSame THEN 'IDCORPLIMITCOVENANT' ELSE 'IDCLONEDFROM' END || ' FROM ID_CORPLIMITCOVENANT WHERE IDDOCUMENT = ' || aIdDocumentNew || ' AND ' || ValidAt(aNow) || ')',
+             'IDCLONEDFROM = IDCOVENANTPARTNERREL, IDDOCUMENTITEM = ' || lNew || ', ' || lCovenant || ', ' || Created(aNow, aUser));
+  END;
+
+  -- A limit item's NEWCZK amount valid now.
+  FUNCTION LimitValue(aIdDocumentItem NUMBER) RETURN NUMBER AS
+    lValue NUMBER(38,10);
+  BEGIN
+    SELECT MAX(V.NUMERICVALUE) INTO lValue FROM ID_VALUE V
+      WHERE V.IDDOCUMENTITEM = aIdDocumentItem AND SYSDATE BETWEEN V.VALIDFROM AND V.VALIDTO
+        AND V.IDPROPERTY = (SELECT IDPROPERTY FROM ID_PROPERTY WHERE CODE = 'NEWCZK');
+    RETURN lValue;
+  END;
+
+  -- The limit item of aIdDocument with the same LIMIT_UID as aIdDocumentItem (not cancelled).
+  FUNCTION LimitIn(aIdDocumentItem NUMBER, aIdDocument NUMBER) RETURN NUMBER AS
+    lId NUMBER(18);
+  BEGIN
+    SELECT MAX(DI.IDDOCUMENTITEM) INTO lId FROM RM_DOCUMENTITEM DI
+      JOIN ID_CORPLIMITPROPERTY CP ON CP.IDDOCUMENTITEM = DI.IDDOCUMENTITEM
+      JOIN ID_CORPLIMITPROPERTY X ON X.LIMIT_UID = CP.LIMIT_UID
+      WHERE DI.IDDOCUMENT = aIdDocument AND NVL(DI.IDDOCUMENTITEMSTATETYPE, 0) <> 4 AND X.IDDOCUMENTITEM = aIdDocumentItem;
+    RETURN lId;
+  END;
+
+  -- The sublimit valid now under a limit item of aIdDocument with the same SUBLIMIT_UID.
+  FUNCTION SublimitIn(aIdCorpSublimit NUMBER, aIdDocument NUMBER) RETURN NUMBER AS
+    lId NUMBER(18);
+  BEGIN
+    SELECT MAX(S.IDCORPSUBLIMIT) INTO lId FROM ID_CORPSUBLIMIT S
+      JOIN RM_DOCUMENTITEM DI ON DI.IDDOCUMENTITEM = S.IDDOCUMENTITEM
+      JOIN ID_CORPSUBLIMIT X ON X.SUBLIMIT_UID = S.SUBLIMIT_UID
+      WHERE DI.IDDOCUMENT = aIdDocument AND NVL(DI.IDDOCUMENTITEMSTATETYPE, 0) <> 4
+        AND SYSDATE BETWEEN S.VALIDFROM AND S.VALIDTO AND X.IDCORPSUBLIMIT = aIdCorpSublimit;
+    RETURN lId;
+  END;
+
+  -- The collateral valid now in aIdDocument that aIdCollateral was cloned from, or that has the
+  -- same register code.
+  FUNCTION CollateralIn(aIdCollateral NUMBER, aIdDocument NUMBER) RETURN NUMBER AS
+    lId NUMBER(18);
+  BEGIN
+    SELECT MAX(P.IDCORPLIMITCOLLATERAL) INTO lId FROM ID_CORPLIMITCOLLATERAL P
+      JOIN ID_CORPLIMITCOLLATERAL C ON (P.IDCORPLIMITCOLLATERAL = C.IDCLONEDFROM OR P.KODZAJISTENI = C.KODZAJISTENI)
+      WHERE C.IDCORPLIMITCOLLATERAL = aIdCollateral AND P.IDDOCUMENT = aIdDocument AND SYSDATE BETWEEN P.VALIDFROM AND P.VALIDTO;
+    IF lId IS NULL THEN
+      -- the other way: a collateral of aIdDocument cloned from aIdCollateral or of its code
+      SELECT MAX(P.IDCORPLIMITCOLLATERAL) INTO lId FROM ID_CORPLIMITCOLLATERAL P
+        JOIN ID_CORPLIMITCOLLATERAL C ON (C.IDCORPLIMITCOLLATERAL = P.IDCLONEDFROM OR P.KODZAJISTENI = C.KODZAJISTENI)
+        WHERE C.IDCORPLIMITCOLLATERAL = aIdCollateral AND P.IDDOCUMENT = aIdDocument AND SYSDATE BETWEEN P.VALIDFROM AND P.VALIDTO;
+    END IF;
+    RETURN lId;
+  END;
+
+  -- True (1) when the relation of the collateral to the limit item (and sublimit, or none) is
+  -- valid now.
+  FUNCTION Related(aIdCollateral NUMBER, aIdDocumentItem NUMBER, aIdCorpSublimit NUMBER) RETURN NUMBER AS
+    lCount NUMBER(18);
+  BEGIN
+    SELECT COUNT(1) INTO lCount FROM ID_CORPLIMITCOLLATERALREL R
+      WHERE R.IDCORPLIMITCOLLATERAL = aIdCollateral AND R.IDDOCUMENTITEM = aIdDocumentItem
+        AND R.IDCORPSUBLIMIT <=> aIdCorpSublimit AND SYSDATE BETWEEN R.VALIDFROM AND R.VALIDTO;
+    RETURN CASE WHEN lCount > 0 THEN 1 ELSE 0 END;
+  END;
+
+  -- Compares the collateral sheet of the limit overview aIdDocCurr with that of the previous
+  -- approved one aIdDocPrev and writes what changed into ID_CSDIFF (its earlier rows for
+  -- aIdDocCurr are replaced):
+  -- - a limit without a predecessor (same LIMIT_UID) or whose new amount in CZK, currency,
+  --   product, product type, RCCG product, limit tree or maturity differs;
+  -- - a sublimit without a predecessor (same SUBLIMIT_UID) or whose amount, currency, product or
+  --   maturity differs;
+  -- - a collateral without a predecessor (the one it was cloned from, or of the same register
+  --   code) or whose type, value or discount differs;
+  -- - a relation of a collateral to a limit (and sublimit) that the predecessors did not have,
+  --   and one the predecessors had between a collateral and a limit that are both still there.
+  -- aRetVal is 1 when anything changed (also a previous limit with a positive amount or a previous
+  -- collateral that is gone), else 0.
+  PROCEDURE CompareCS(aIdDocCurr NUMBER, aIdDocPrev NUMBER, aRetVal OUT NUMBER) AS
+    lGone NUMBER(18);
+    lCount NUMBER(18);
+  BEGIN
+    DELETE FROM ID_CSDIFF WHERE IDDOCUMENT = aIdDocCurr;
+
+    INSERT INTO ID_CSDIFF (IDCSDIFF, IDDOCUMENT, IDDOCUMENTITEM, CREATEDAT)
+      SELECT ID_CSDIFF_SEQ.NEXTVAL, aIdDocCurr, X.IDDOCUMENTITEM, SYSDATE FROM (
+        SELECT DI.IDDOCUMENTITEM, CP.IDLIMITCURRENCY, CP.IDPRODUCT, CP.IDPRODUCTTYPE, CP.IDPRODUCTRCCG, CP.IDLIMITTREE, CP.MATURITY,
+               LimitIn(DI.IDDOCUMENTITEM, aIdDocPrev) IDPREV
+          FROM RM_DOCUMENTITEM DI JOIN ID_CORPLIMITPROPERTY CP ON CP.IDDOCUMENTITEM = DI.IDDOCUMENTITEM
+          WHERE DI.IDDOCUMENT = aIdDocCurr AND NVL(DI.IDDOCUMENTITEMSTATETYPE, 0) <> 4) X
+        LEFT JOIN ID_CORPLIMITPROPERTY P ON P.IDDOCUMENTITEM = X.IDPREV
+        WHERE X.IDPREV IS NULL OR NOT (LimitValue(X.IDDOCUMENTITEM) <=> LimitValue(X.IDPREV)) OR NOT (X.IDLIMITCURRENCY <=> P.IDLIMITCURRENCY)
+          OR NOT (X.IDPRODUCT <=> P.IDPRODUCT) OR NOT (X.IDPRODUCTTYPE <=> P.IDPRODUCTTYPE) OR NOT (X.IDPRODUCTRCCG <=> P.IDPRODUCTRCCG)
+          OR NOT (X.IDLIMITTREE <=> P.IDLIMITTREE) OR NOT (X.MATURITY <=> P.MATURITY);
+
+    INSERT INTO ID_CSDIFF (IDCSDIFF, IDDOCUMENT, IDCORPSUBLIMIT, CREATEDAT)
+      SELECT ID_CSDIFF_SEQ.NEXTVAL, aIdDocCurr, X.IDCORPSUBLIMIT, SYSDATE FROM (
+        SELECT S.*, SublimitIn(S.IDCORPSUBLIMIT, aIdDocPrev) IDPREV
+          FROM ID_CORPSUBLIMIT S JOIN RM_DOCUMENTITEM DI ON DI.IDDOCUMENTITEM = S.IDDOCUMENTITEM
+          WHERE DI.IDDOCUMENT = aIdDocCurr AND NVL(DI.IDDOCUMENTITEMSTATETYPE, 0) <> 4 AND SYSDATE BETWEEN S.VALIDFROM AND S.VALIDTO) X
+        LEFT JOIN ID_CORPSUBLIMIT P ON P.IDCORPSUBLIMIT = X.IDPREV
+        WHERE X.IDPREV IS NULL OR NOT (X.NEW <=> P.NEW) OR NOT (X.IDCURRENCY <=> P.IDCURRENCY)
+          OR NOT (X.IDSUBLIMITPRODUCT <=> P.IDSUBLIMITPRODUCT) OR NOT (X.MATURITY <=> P.MATURITY);
+
+    INSERT INTO ID_CSDIFF (IDCSDIFF, IDDOCUMENT, IDCORPLIMITCOLLATERAL, CREATEDAT)
+      SELECT ID_CSDIFF_SEQ.NEXTVAL, aIdDocCurr, X.IDCORPLIMITCOLLATERAL, SYSDATE FROM (
+        SELECT C.*, CollateralIn(C.IDCORPLIMITCOLLATERAL, aIdDocPrev) IDPREV
+          FROM ID_CORPLIMITCOLLATERAL C WHERE C.IDDOCUMENT = aIdDocCurr AND SYSDATE BETWEEN C.VALIDFROM AND C.VALIDTO) X
+        LEFT JOIN ID_CORPLIMITCOLLATERAL P ON P.IDCORPLIMITCOLLATERAL = X.IDPREV
+        WHERE X.IDPREV IS NULL OR NOT (X.IDCOLLATERALTYPE <=> P.IDCOLLATERALTYPE)
+          OR NVL(X.VALUE, 0) <> NVL(P.VALUE, 0) OR NVL(X.DISCOUNT, 0) <> NVL(P.DISCOUNT, 0);
+
+    -- relations new against the predecessors
+    INSERT INTO ID_CSDIFF (IDCSDIFF, IDDOCUMENT, IDDOCUMENTITEM, IDCORPSUBLIMIT, IDCORPLIMITCOLLATERAL, CREATEDAT)
+      SELECT ID_CSDIFF_SEQ.NEXTVAL, aIdDocCurr, R.IDDOCUMENTITEM, R.IDCORPSUBLIMIT, R.IDCORPLIMITCOLLATERAL, SYSDATE
+        FROM ID_CORPLIMITCOLLATERALREL R
+        JOIN ID_CORPLIMITCOLLATERAL C ON C.IDCORPLIMITCOLLATERAL = R.IDCORPLIMITCOLLATERAL
+        JOIN RM_DOCUMENTITEM DI ON DI.IDDOCUMENTITEM = R.IDDOCUMENTITEM
+        WHERE C.IDDOCUMENT = aIdDocCurr AND SYSDATE BETWEEN C.VALIDFROM AND C.VALIDTO AND SYSDATE BETWEEN R.VALIDFROM AND R.VALIDTO
+          AND NVL(DI.IDDOCUMENTITEMSTATETYPE, 0) <> 4
+          AND NVL(Related(CollateralIn(R.IDCORPLIMITCOLLATERAL, aIdDocPrev), LimitIn(R.IDDOCUMENTITEM, aIdDocPrev),
+                          CASE WHEN R.IDCORPSUBLIMIT IS NULL THEN NULL ELSE NVL(SublimitIn(R.IDCORPSUBLIMIT, aIdDocPrev), -1) END), 0) = 0;
+
+    -- relations the predecessors had and that are gone between items still there
+    INSERT INTO ID_CSDIFF (IDCSDIFF, IDDOCUMENT, IDDOCUMENTITEM, IDCORPSUBLIMIT, IDCORPLIMITCOLLATERAL, CREATEDAT)
+      SELECT ID_CSDIFF_SEQ.NEXTVAL, aIdDocCurr, Y.IDLIMIT, Y.IDSUBLIMIT, Y.IDCOLL, SYSDATE FROM (
+        SELECT LimitIn(R.IDDOCUMENTITEM, aIdDocCurr) IDLIMIT,
+               CASE WHEN R.IDCORPSUBLIMIT IS NULL THEN NULL ELSE SublimitIn(R.IDCORPSUBLIMIT, aIdDocCurr) END IDSUBLIMIT,
+               CollateralIn(R.IDCORPLIMITCOLLATERAL, aIdDocCurr) IDCOLL, R.IDCORPSUBLIMIT IDPREVSUBLIMIT
+          FROM ID_CORPLIMITCOLLATERALREL R
+          JOIN ID_CORPLIMITCOLLATERAL C ON C.IDCORPLIMITCOLLATERAL = R.IDCORPLIMITCOLLATERAL
+          JOIN RM_DOCUMENTITEM DI ON DI.IDDOCUMENTITEM = R.IDDOCUMENTITEM
+          WHERE C.IDDOCUMENT = aIdDocPrev AND SYSDATE BETWEEN C.VALIDFROM AND C.VALIDTO AND SYSDATE BETWEEN R.VALIDFROM AND R.VALIDTO
+            AND NVL(DI.IDDOCUMENTITEMSTATETYPE, 0) <> 4) Y
+        WHERE Y.IDLIMIT IS NOT NULL AND Y.IDCOLL IS NOT NULL AND (Y.IDPREVSUBLIMIT IS NULL OR Y.IDSUBLIMIT IS NOT NULL)
+          AND Related(Y.IDCOLL, Y.IDLIMIT, Y.IDSUBLIMIT) = 0;
+
+    -- previous limits with an amount and previous collaterals that are gone
+    SELECT COUNT(1) INTO lGone FROM RM_DOCUMENTITEM DI JOIN ID_CORPLIMITPROPERTY CP ON CP.IDDOCUMENTITEM = DI.IDDOCUMENTITEM
+      WHERE DI.IDDOCUMENT = aIdDocPrev AND NVL(DI.IDDOCUMENTITEMSTATETYPE, 0) <> 4
+        AND LimitIn(DI.IDDOCUMENTITEM, aIdDocCurr) IS NULL AND NVL(LimitValue(DI.IDDOCUMENTITEM), 0) > 0;
+    SELECT lGone + COUNT(1) INTO lGone FROM ID_CORPLIMITCOLLATERAL C
+      WHERE C.IDDOCUMENT = aIdDocPrev AND SYSDATE BETWEEN C.VALIDFROM AND C.VALIDTO
+        AND CollateralIn(C.IDCORPLIMITCOLLATERAL, aIdDocCurr) IS NULL;
+
+    SELECT COUNT(1) INTO lCount FROM ID_CSDIFF WHERE IDDOCUMENT = aIdDocCurr;
+    aRetVal := CASE WHEN lCount + lGone > 0 THEN 1 ELSE 0 END;
+  END;
+
+  -- Limits (and sublimits) of the document whose product is no longer valid take the product that
+  -- replaces it (RM_LIST_MAP); a product without a valid replacement stays.
+  PROCEDURE MoveObsoleteProducts(aIdDocument NUMBER(18)) AS
+  BEGIN
+    UPDATE ID_CORPLIMITPROPERTY CP SET IDPRODUCT = (SELECT MAX(M.IDLISTNEW) FROM RM_LIST_MAP M JOIN RM_LIST N ON N.IDLIST = M.IDLISTNEW
+                                                    WHERE M.IDLISTOLD = CP.IDPRODUCT AND SYSDATE BETWEEN N.VALIDFROM AND N.VALIDTO)
+    WHERE CP.IDDOCUMENTITEM IN (SELECT IDDOCUMENTITEM FROM RM_DOCUMENTITEM WHERE IDDOCUMENT = aIdDocument AND IDDOCUMENTITEMSTATETYPE <> 4)
+    AND CP.IDPRODUCT IN (SELECT L.IDLIST FROM RM_LIST L WHERE NOT SYSDATE BETWEEN L.VALIDFROM AND L.VALIDTO)
+    AND EXISTS (SELECT 1 FROM RM_LIST_MAP M JOIN RM_LIST N ON N.IDLIST = M.IDLISTNEW
+                WHERE M.IDLISTOLD = CP.IDPRODUCT AND SYSDATE BETWEEN N.VALIDFROM AND N.VALIDTO);
+    UPDATE ID_CORPSUBLIMIT S SET IDSUBLIMITPRODUCT = (SELECT MAX(M.IDLISTNEW) FROM RM_LIST_MAP M JOIN RM_LIST N ON N.IDLIST = M.IDLISTNEW
+                                                      WHERE M.IDLISTOLD = S.IDSUBLIMITPRODUCT AND SYSDATE BETWEEN N.VALIDFROM AND N.VALIDTO)
+    WHERE S.IDDOCUMENTITEM IN (SELECT IDDOCUMENTITEM FROM RM_DOCUMENTITEM WHERE IDDOCUMENT = aIdDocument AND IDDOCUMENTITEMSTATETYPE <> 4)
+    AND SYSDATE BETWEEN S.VALIDFROM AND S.VALIDTO
+    AND S.IDSUBLIMITPRODUCT IN (SELECT L.IDLIST FROM RM_LIST L WHERE NOT SYSDATE BETWEEN L.VALIDFROM AND L.VALIDTO)
+    AND EXISTS (SELECT 1 FROM RM_LIST_MAP M JOIN RM_LIST N ON N.IDLIST = M.IDLISTNEW
+                WHERE M.IDLISTOLD = S.IDSUBLIMITPRODUCT AND SYSDATE BETWEEN N.VALIDFROM AND N.VALIDTO);
+  END;
+
+  -- The same for the product types of the document's limits. The temporary product types of large
+  -- corporate procedures (list C_TC_PRODUCTTYPE_LC) are obsolete outside such a procedure
+  -- (aIsLC 'N').
+  PROCEDURE MoveObsoleteProductTypes(aIdDocument NUMBER(18), aIsLC VARCHAR2) AS
+  BEGIN
+    UPDATE ID_CORPLIMITPROPERTY CP SET IDPRODUCTTYPE = (SELECT MAX(M.IDLISTNEW) FROM RM_LIST_MAP M JOIN RM_LIST N ON N.IDLIST = M.IDLISTNEW
+                                                        WHERE M.IDLISTOLD = CP.IDPRODUCTTYPE AND SYSDATE BETWEEN N.VALIDFROM AND N.VALIDTO)
+    WHERE CP.IDDOCUMENTITEM IN (SELECT IDDOCUMENTITEM FROM RM_DOCUMENTITEM WHERE IDDOCUMENT = aIdDocument AND IDDOCUMENTITEMSTATETYPE <> 4)
+    AND CP.IDPRODUCTTYPE IN (SELECT L.IDLIST FROM RM_LIST L JOIN RM_LISTGROUP G ON G.IDLISTGROUP = L.IDLISTGROUP
+                             WHERE NOT SYSDATE BETWEEN L.VALIDFROM AND L.VALIDTO OR (NVL(aIsLC, 'N') <> 'Y' AND G.CODE = 'C_TC_PRODUCTTYPE_LC'))
+    AND EXISTS (SELECT 1 FROM RM_LIST_MAP M JOIN RM_LIST N ON N.IDLIST = M.IDLISTNEW
+                WHERE M.IDLISTOLD = CP.IDPRODUCTTYPE AND SYSDATE BETWEEN N.VALIDFROM AND N.VALIDTO);
+  END;
+
+  -- Moves a limit whose product a valid substitution of type 1 replaces to the new product (and
+  -- product type), and carries its terms over by the substitution's details (ID_PRODUCTSUBSTDETAIL,
+  -- by ENTITY): the basic-information values (BASICINFO_PURPOSE, _COMMITED, _LAW, _LANG), the
+  -- attribute groups (ATTRGROUP: the group of the old type is replaced by one of the new type
+  -- with the same partners, or removed), the attribute values (ATTRIBUTE: a value of the old type
+  -- (and list value) changes its value, moves to the new type unless the group holds that type
+  -- already, or is removed), the collaterals (COLLATERAL: a collateral of the old type is replaced
+  -- for this limit by a copy of the new type, COLLATTR moving its column values) and the covenants
+  -- (COVENANT: the limit's relation to a covenant of the old kind is removed). Groups the new
+  -- product does not allow are removed, those over its MAXCOUNT too, and its missing mandatory
+  -- groups are added for the limit's partners. Every step is logged (ID_LOGPRODUCTSUBST,
+  -- ID_LOGSUBSTDETAIL) for the report of new conditions.
+  PROCEDURE MoveToNewConditions(aIdDocumentItem NUMBER(18), aNow DATE, aUser VARCHAR2) AS
+    lIdDocument NUMBER(18);
+    lIdProduct NUMBER(18);
+    lIdProductType NUMBER(18);
+    lIdProductNew NUMBER(18);
+    lIdProductTypeNew NUMBER(18);
+    lIdLog NUMBER(18);
+    lIdNew NUMBER(18);
+    lCount NUMBER(18);
+    lBefore DATE;
+    lColumn VARCHAR2(50);
+    lOldColumn VARCHAR2(50);
+  BEGIN
+    lBefore := aNow - INTERVAL 1 SECOND;
+    SELECT DI.IDDOCUMENT, CP.IDPRODUCT, CP.IDPRODUCTTYPE INTO lIdDocument, lIdProduct, lIdProductType
+    FROM RM_DOCUMENTITEM DI JOIN ID_CORPLIMITPROPERTY CP ON CP.IDDOCUMENTITEM = DI.IDDOCUMENTITEM
+    WHERE DI.IDDOCUMENTITEM = aIdDocumentItem;
+    SELECT MAX(IDPRODUCTNEW), MAX(NVL(IDPRODUCTTYPENEW, lIdProductType)) INTO lIdProductNew, lIdProductTypeNew
+    FROM ID_PRODUCTSUBST WHERE IDPRODUCTOLD = lIdProduct AND IDPRODUCTSUBSTTYPE = 1 AND aNow BETWEEN VALIDFROM AND VALIDTO
+    AND (IDPRODUCTTYPEOLD IS NULL OR IDPRODUCTTYPEOLD = lIdProductType);
+    IF lIdProductNew IS NULL THEN
+      RETURN;
+    END IF;
+
+    SELECT ID_LOGPRODUCTSUBST_SEQ.NEXTVAL INTO lIdLog FROM DUAL;
+    INSERT INTO ID_LOGPRODUCTSUBST (IDLOGPRODUCTSUBST, IDDOCUMENTITEM, IDPRODUCTOLD, IDPRODUCTNEW, CREATEDBY, CREATEDAT)
+    VALUES (lIdLog, aIdDocumentItem, lIdProduct, lIdProductNew, aUser, aNow);
+    UPDATE ID_CORPLIMITPROPERTY SET IDPRODUCT = lIdProductNew, IDPRODUCTTYPE = lIdProductTypeNew WHERE IDDOCUMENTITEM = aIdDocumentItem;
+
+    FOR rD IN (SELECT * FROM ID_PRODUCTSUBSTDETAIL WHERE IDPRODUCTOLD = lIdProduct AND NVL(IDPRODUCTSUBSTTYPE, 1) = 1
+               AND aNow BETWEEN VALIDFROM AND VALIDTO ORDER BY IDPRODUCTSUBSTDETAIL) LOOP
+      IF rD.ENTITY LIKE 'BASICINFO%' THEN
+        lColumn := CASE rD.ENTITY WHEN 'BASICINFO_PURPOSE' THEN 'IDCREDITPURPOSE' WHEN 'BASICINFO_COMMITED' THEN 'IDCOMMITED'
+                                  WHEN 'BASICINFO_LAW' THEN 'IDLAW' WHEN 'BASICINFO_LANG' THEN 'IDLANGUAGE' END;
+        EXECUTE IMMEDIATE 'SELECT COUNT(1) INTO @lCount FROM ID_CORPLIMITPROPERTY WHERE IDDOCUMENTITEM = ' || aIdDocumentItem
+                          || ' AND ' || lColumn || ' = ' || rD.IDOLDLISTVALUE;
+        IF @lCount > 0 THEN
+          EXECUTE IMMEDIATE 'UPDATE ID_CORPLIMITPROPERTY SET ' || lColumn || ' = ' || rD.IDNEWLISTVALUE || ' WHERE IDDOCUMENTITEM = ' || aIdDocumentItem;
+          LogSubst(lIdLog, rD.IDPRODUCTSUBSTDETAIL, NVL(rD.TAB_CODE, 'BASICINFO'), rD.ENTITY, 'CHANGE_ATTR_VALUE', NULL, rD.IDOLDLISTVALUE, NULL, rD.IDNEWLISTVALUE);
+        END IF;
+
+      ELSIF rD.ENTITY = 'ATTRGROUP' THEN
+        FOR rG IN (SELECT G.IDCORPLIMITATTRGROUP FROM ID_CORPLIMITATTRGROUP G
+                   WHERE G.IDLIMATTRGROUPTYPE = rD.IDOLDATTRIBUTE AND aNow BETWEEN G.VALIDFROM AND G.VALIDTO
+                   AND (G.IDDOCUMENTITEM = aIdDocumentItem OR G.IDCORPLIMITATTRGROUP IN (SELECT R.IDCORPLIMITATTRGROUP FROM ID_ATTRGROUPPARTNERREL R
+                                                                                         WHERE R.IDDOCUMENTITEM = aIdDocumentItem AND aNow BETWEEN R.VALIDFROM AND R.VALIDTO))) LOOP
+          UPDATE ID_CORPLIMITATTRGROUP SET VALIDTO = lBefore, LASTLYEDITEDBY = aUser, LASTLYEDITEDAT = aNow WHERE IDCORPLIMITATTRGROUP = rG.IDCORPLIMITATTRGROUP;
+          IF rD.IDNEWATTRIBUTE IS NULL THEN
+            LogSubst(lIdLog, rD.IDPRODUCTSUBSTDETAIL, NVL(rD.TAB_CODE, 'LIMITTERMS'), 'ATTRGROUP', 'REMOVE_ATTRGROUP', rG.IDCORPLIMITATTRGROUP, NULL, NULL, NULL);
+          ELSE
+            CopyRows('ID_CORPLIMITATTRGROUP', 'IDCORPLIMITATTRGROUP', 'ID_CORPLIMITATTRGROUP_SEQ', 'IDCORPLIMITATTRGROUP = ' || rG.IDCORPLIMITATTRGROUP,
+                     'IDCLONEDFROM = IDCORPLIMITATTRGROUP, IDLIMATTRGROUPTYPE = ' || rD.IDNEWATTRIBUTE || ', IDPRODUCTTEMPLATTRGROUP = NULL, VALIDFROM = '
+                     || QUOTE(aNow) || ', VALIDTO = DATE ''2999-12-31'', ' || Created(aNow, aUser));
+            SELECT MAX(IDCORPLIMITATTRGROUP) INTO lIdNew FROM ID_CORPLIMITATTRGROUP WHERE IDCLONEDFROM = rG.IDCORPLIMITATTRGROUP;
+            CopyRows('ID_ATTRGROUPPARTNERREL', 'IDATTRGROUPPARTNERREL', 'ID_ATTRGROUPPARTNERREL_SEQ',
+                     'IDCORPLIMITATTRGROUP = ' || rG.IDCORPLIMITATTRGROUP || ' AND ' || ValidAt(aNow),
+                     'IDCORPLIMITATTRGROUP = ' || lIdNew || ', VALIDFROM = ' || QUOTE(aNow) || ', ' || Created(aNow, aUser));
+            LogSubst(lIdLog, rD.IDPRODUCTSUBSTDETAIL, NVL(rD.TAB_CODE, 'LIMITTERMS'), 'ATTRGROUP', 'SUBSTITUTE_ATTRGROUP', rG.IDCORPLIMITATTRGROUP, NULL, lIdNew, NULL);
+          END IF;
+        END LOOP;
+
+      ELSIF rD.ENTITY = 'ATTRIBUTE' THEN
+        FOR rA IN (SELECT A.IDCORPLIMITATTRIBUTE, A.IDCORPLIMITATTRGROUP, A.IDLIST FROM ID_CORPLIMITATTRIBUTE A
+                   JOIN ID_CORPLIMITATTRGROUP G ON G.IDCORPLIMITATTRGROUP = A.IDCORPLIMITATTRGROUP
+                   WHERE A.IDLIMATTRIBUTETYPE = rD.IDOLDATTRIBUTE AND (rD.IDOLDLISTVALUE IS NULL OR A.IDLIST = rD.IDOLDLISTVALUE)
+                   AND aNow BETWEEN A.VALIDFROM AND A.VALIDTO AND aNow BETWEEN G.VALIDFROM AND G.VALIDTO
+                   AND (G.IDDOCUMENTITEM = aIdDocumentItem OR G.IDCORPLIMITATTRGROUP IN (SELECT R.IDCORPLIMITATTRGROUP FROM ID_ATTRGROUPPARTNERREL R
+                                                                                         WHERE R.IDDOCUMENTITEM = aIdDocumentItem AND aNow BETWEEN R.VALIDFROM AND R.VALIDTO))) LOOP
+          UPDATE ID_CORPLIMITATTRIBUTE SET VALIDTO = lBefore, LASTLYEDITEDBY = aUser, LASTLYEDITEDAT = aNow WHERE IDCORPLIMITATTRIBUTE = rA.IDCORPLIMITATTRIBUTE;
+          IF rD.IDNEWATTRIBUTE IS NULL THEN
+            LogSubst(lIdLog, rD.IDPRODUCTSUBSTDETAIL, NVL(rD.TAB_CODE, 'LIMITTERMS'), 'ATTRIBUTE', 'REMOVE_ATTRIBUTE', rA.IDCORPLIMITATTRIBUTE, rA.IDLIST, NULL, NULL);
+          ELSE
+            SELECT COUNT(1) INTO lCount FROM ID_CORPLIMITATTRIBUTE
+            WHERE IDCORPLIMITATTRGROUP = rA.IDCORPLIMITATTRGROUP AND IDLIMATTRIBUTETYPE = rD.IDNEWATTRIBUTE
+            AND rD.IDNEWATTRIBUTE <> rD.IDOLDATTRIBUTE AND aNow BETWEEN VALIDFROM AND VALIDTO;
+            IF lCount > 0 THEN
+              LogSubst(lIdLog, rD.IDPRODUCTSUBSTDETAIL, NVL(rD.TAB_CODE, 'LIMITTERMS'), 'ATTRIBUTE', 'DONT_SUBSTITUTE_ATTRIBUTE_OCCUPIED', rA.IDCORPLIMITATTRIBUTE, rA.IDLIST, NULL, NULL);
+            ELSE
+              CopyRows('ID_CORPLIMITATTRIBUTE', 'IDCORPLIMITATTRIBUTE', 'ID_CORPLIMITATTRIBUTE_SEQ', 'IDCORPLIMITATTRIBUTE = ' || rA.IDCORPLIMITATTRIBUTE,
+                       'IDCLONEDFROM = IDCORPLIMITATTRIBUTE, IDLIMATTRIBUTETYPE = ' || rD.IDNEWATTRIBUTE
+                       || CASE WHEN rD.IDNEWLISTVALUE IS NULL THEN '' ELSE ', IDLIST = ' || rD.IDNEWLISTVALUE
+                               || ', VALUE = (SELECT NAME FROM RM_LIST WHERE IDLIST = ' || rD.IDNEWLISTVALUE || ')' END
+                       || ', FROMTEMPLATE = NULL, VALIDFROM = ' || QUOTE(aNow) || ', VALIDTO = DATE ''2999-12-31'', ' || Created(aNow, aUser));
+              SELECT MAX(IDCORPLIMITATTRIBUTE) INTO lIdNew FROM ID_CORPLIMITATTRIBUTE WHERE IDCLONEDFROM = rA.IDCORPLIMITATTRIBUTE;
+              LogSubst(lIdLog, rD.IDPRODUCTSUBSTDETAIL, NVL(rD.TAB_CODE, 'LIMITTERMS'), 'ATTRIBUTE',
+                       CASE WHEN rD.IDNEWATTRIBUTE = rD.IDOLDATTRIBUTE THEN 'CHANGE_ATTR_VALUE' ELSE 'SUBSTITUTE_ATTRIBUTE' END,
+                       rA.IDCORPLIMITATTRIBUTE, rA.IDLIST, lIdNew, NVL(rD.IDNEWLISTVALUE, rA.IDLIST));
+            END IF;
+          END IF;
+        END LOOP;
+
+      ELSIF rD.ENTITY = 'COLLATERAL' THEN
+        FOR rC IN (SELECT R.IDCORPLIMITCOLLATERALREL, C.IDCORPLIMITCOLLATERAL FROM ID_CORPLIMITCOLLATERALREL R
+                   JOIN ID_CORPLIMITCOLLATERAL C ON C.IDCORPLIMITCOLLATERAL = R.IDCORPLIMITCOLLATERAL
+                   WHERE R.IDDOCUMENTITEM = aIdDocumentItem AND C.IDCOLLATERALTYPE = rD.IDOLDATTRIBUTE
+                   AND aNow BETWEEN R.VALIDFROM AND R.VALIDTO AND aNow BETWEEN C.VALIDFROM AND C.VALIDTO) LOOP
+          UPDATE ID_CORPLIMITCOLLATERALREL SET VALIDTO = lBefore, LASTLYEDITEDBY = aUser, LASTLYEDITEDAT = aNow WHERE IDCORPLIMITCOLLATERALREL = rC.IDCORPLIMITCOLLATERALREL;
+          IF rD.IDNEWATTRIBUTE IS NULL THEN
+            LogSubst(lIdLog, rD.IDPRODUCTSUBSTDETAIL, NVL(rD.TAB_CODE, 'COLLATERAL'), 'COLLATERAL', 'REMOVE_RELATION', rC.IDCORPLIMITCOLLATERAL, NULL, NULL, NULL);
+          ELSE
+            CopyRows('ID_CORPLIMITCOLLATERAL', 'IDCORPLIMITCOLLATERAL', 'ID_CORPLIMITCOLLATERAL_SEQ', 'IDCORPLIMITCOLLATERAL = ' || rC.IDCORPLIMITCOLLATERAL,
+                     'IDCLONEDFROM = IDCORPLIMITCOLLATERAL, IDCOLLATERALTYPE = ' || rD.IDNEWATTRIBUTE || ', VALIDFROM = ' || QUOTE(aNow) || ', ' || Created(aNow, aUser));
+            SELECT MAX(IDCORPLIMITCOLLATERAL) INTO lIdNew FROM ID_CORPLIMITCOLLATERAL WHERE IDCLONEDFROM = rC.IDCORPLIMITCOLLATERAL AND IDCOLLATERALTYPE = rD.IDNEWATTRIBUTE;
+            CopyRows('ID_CORPLIMITCOLLATERALREL', 'IDCORPLIMITCOLLATERALREL', 'ID_CORPLIMITCOLLATERALREL_SEQ', 'IDCORPLIMITCOLLATERALREL = ' || rC.IDCORPLIMITCOLLATERALREL,
+                     'IDCORPLIMITCOLLATERAL = ' || lIdNew || ', VALIDFROM = ' || QUOTE(aNow) || ', VALIDTO = DATE ''2999-12-31'', ' || Created(aNow, aUser));
+            LogSubst(lIdLog, rD.IDPRODUCTSUBSTDETAIL, NVL(rD.TAB_CODE, 'COLLATERAL'), 'COLLATERAL', 'SUBSTITUTE_COLLATERAL', rC.IDCORPLIMITCOLLATERAL, NULL, lIdNew, NULL);
+            -- The column values the collateral type's controls map from the old type to the new.
+            FOR rM IN (SELECT M.IDPRODUCTSUBSTDETAIL, M.IDOLDATTRIBUTE, M.IDNEWATTRIBUTE, M.IDNEWLISTVALUE, O.COLUMNNAME OLDCOLUMN, N.COLUMNNAME NEWCOLUMN
+                       FROM ID_PRODUCTSUBSTDETAIL M
+                       JOIN ID_CORPCOLLATTRCONTROL O ON O.IDCORPCOLLATTRCONTROL = M.IDOLDATTRIBUTE AND O.IDCOLLATERALTYPE = rD.IDOLDATTRIBUTE
+                       JOIN ID_CORPCOLLATTRCONTROL N ON N.IDCORPCOLLATTRCONTROL = M.IDNEWATTRIBUTE AND N.IDCOLLATERALTYPE = rD.IDNEWATTRIBUTE
+                       WHERE M.ENTITY = 'COLLATTR' AND M.IDPRODUCTOLD = lIdProduct AND aNow BETWEEN M.VALIDFROM AND M.VALIDTO) LOOP
+              lOldColumn := rM.OLDCOLUMN;
+              lColumn := rM.NEWCOLUMN;
+              EXECUTE IMMEDIATE 'UPDATE ID_CORPLIMITCOLLATERAL SET ' || lColumn || ' = '
+                                || CASE WHEN rM.IDNEWLISTVALUE IS NULL THEN '(SELECT O.' || lOldColumn || ' FROM ID_CORPLIMITCOLLATERAL O WHERE O.IDCORPLIMITCOLLATERAL = ' || rC.IDCORPLIMITCOLLATERAL || ')'
+                                        ELSE CAST(rM.IDNEWLISTVALUE AS CHAR) END
+                                || ' WHERE IDCORPLIMITCOLLATERAL = ' || lIdNew;
+              LogSubst(lIdLog, rM.IDPRODUCTSUBSTDETAIL, NVL(rD.TAB_CODE, 'COLLATERAL'), 'COLLATTR', 'CHANGE_ATTR_VALUE', rC.IDCORPLIMITCOLLATERAL, NULL, lIdNew, NULL);
+            END LOOP;
+          END IF;
+        END LOOP;
+
+      ELSIF rD.ENTITY = 'COVENANT' THEN
+        FOR rV IN (SELECT R.IDCOVENANTPARTNERREL, C.IDCORPLIMITCOVENANT FROM ID_COVENANTPARTNERREL R
+                   JOIN ID_CORPLIMITCOVENANT C ON C.IDCORPLIMITCOVENANT = R.IDCORPLIMITCOVENANT
+                   WHERE R.IDDOCUMENTITEM = aIdDocumentItem AND C.IDCOVENANT = rD.IDOLDATTRIBUTE
+                   AND aNow BETWEEN R.VALIDFROM AND R.VALIDTO AND aNow BETWEEN C.VALIDFROM AND C.VALIDTO) LOOP
+          UPDATE ID_COVENANTPARTNERREL SET VALIDTO = lBefore, LASTLYEDITEDBY = aUser, LASTLYEDITEDAT = aNow WHERE IDCOVENANTPARTNERREL = rV.IDCOVENANTPARTNERREL;
+          LogSubst(lIdLog, rD.IDPRODUCTSUBSTDETAIL, NVL(rD.TAB_CODE, 'COVENANTS'), 'COVENANT', 'REMOVE_RELATION', rV.IDCORPLIMITCOVENANT, NULL, NULL, NULL);
+        END LOOP;
+      END IF;
+    END LOOP;
+
+    -- The limit's own groups under the new product's conditions.
+    FOR rG IN (SELECT G.IDCORPLIMITATTRGROUP, G.IDLIMATTRGROUPTYPE,
+                      (SELECT MAX(C.MAXCOUNT) FROM ID_PRODUCTATTRGROUPCOND C WHERE C.IDLIMATTRGROUPTYPE = G.IDLIMATTRGROUPTYPE
+                       AND C.IDLISTPRODUCT = lIdProductNew AND C.IDLISTPRODUCTTYPE = lIdProductTypeNew AND aNow BETWEEN C.VALIDFROM AND C.VALIDTO) MAXCOUNT
+               FROM ID_CORPLIMITATTRGROUP G WHERE G.IDDOCUMENTITEM = aIdDocumentItem AND aNow BETWEEN G.VALIDFROM AND G.VALIDTO
+               ORDER BY G.IDCORPLIMITATTRGROUP) LOOP
+      SELECT COUNT(1) INTO lCount FROM ID_CORPLIMITATTRGROUP
+      WHERE IDDOCUMENTITEM = aIdDocumentItem AND IDLIMATTRGROUPTYPE = rG.IDLIMATTRGROUPTYPE AND IDCORPLIMITATTRGROUP < rG.IDCORPLIMITATTRGROUP
+      AND aNow BETWEEN VALIDFROM AND VALIDTO;
+      IF NVL(rG.MAXCOUNT, 0) = 0 OR (rG.MAXCOUNT = 1 AND lCount > 0) THEN
+        UPDATE ID_CORPLIMITATTRGROUP SET VALIDTO = lBefore, LASTLYEDITEDBY = aUser, LASTLYEDITEDAT = aNow WHERE IDCORPLIMITATTRGROUP = rG.IDCORPLIMITATTRGROUP;
+        LogSubst(lIdLog, NULL, 'LIMITTERMS', 'ATTRGROUP', CASE WHEN NVL(rG.MAXCOUNT, 0) = 0 THEN 'REMOVE_ATTRGROUP' ELSE 'REMOVE_ATTRGROUP_MAXCOUNT' END,
+                 rG.IDCORPLIMITATTRGROUP, NULL, NULL, NULL);
+      END IF;
+    END LOOP;
+    FOR rT IN (SELECT DISTINCT C.IDLIMATTRGROUPTYPE FROM ID_PRODUCTATTRGROUPCOND C
+               WHERE C.IDLISTPRODUCT = lIdProductNew AND C.IDLISTPRODUCTTYPE = lIdProductTypeNew AND C.MANDATORY = 'Y'
+               AND C.IDLISTSUBLIMIT IS NULL AND C.IDLIMATTRGROUPTYPE < 10000 AND aNow BETWEEN C.VALIDFROM AND C.VALIDTO
+               AND NOT EXISTS (SELECT 1 FROM ID_CORPLIMITATTRGROUP G WHERE G.IDDOCUMENTITEM = aIdDocumentItem
+                               AND G.IDLIMATTRGROUPTYPE = C.IDLIMATTRGROUPTYPE AND aNow BETWEEN G.VALIDFROM AND G.VALIDTO)) LOOP
+      SELECT ID_CORPLIMITATTRGROUP_SEQ.NEXTVAL INTO lIdNew FROM DUAL;
+      SELECT MAX(CAST(CODE AS DECIMAL(38))) INTO lCount FROM ID_CORPLIMITATTRGROUP WHERE CODE LIKE aIdDocumentItem || '%';
+      INSERT INTO ID_CORPLIMITATTRGROUP (IDCORPLIMITATTRGROUP, IDDOCUMENTITEM, IDLIMATTRGROUPTYPE, CODE, MANDATORY, VALIDFROM, VALIDTO, CREATEDBY, CREATEDAT)
+      VALUES (lIdNew, aIdDocumentItem, rT.IDLIMATTRGROUPTYPE, NVL(CAST(lCount + 1 AS CHAR), aIdDocumentItem || '0001'), 'Y', aNow, DATE '2999-12-31', aUser, aNow);
+      INSERT INTO ID_ATTRGROUPPARTNERREL (IDATTRGROUPPARTNERREL, IDCORPLIMITATTRGROUP, IDPARTNER, VALIDFROM, VALIDTO, CREATEDBY, CREATEDAT)
+      SELECT ID_ATTRGROUPPARTNERREL_SEQ.NEXTVAL, lIdNew, P.IDPARTNER, aNow, DATE '2999-12-31', aUser, aNow
+      FROM (SELECT DISTINCT IDPARTNER FROM ID_CORPLIMITPARTNERREL WHERE IDDOCUMENTITEM = aIdDocumentItem AND IDCORPLIMITPARTNERRELTYPE = 1
+            AND IDCORPSUBLIMIT IS NULL AND aNow BETWEEN VALIDFROM AND VALIDTO) P;
+      LogSubst(lIdLog, NULL, 'LIMITTERMS', 'ATTRGROUP', 'ADD_ATTRGROUP_MANDATORY', NULL, NULL, lIdNew, NULL);
+    END LOOP;
+  END;
+
+  -- The number of moves to new conditions logged for any version of the limit (its LIMIT_UID).
+  FUNCTION ExistNewCondReport(aIdDocumentItem NUMBER(18)) RETURN NUMBER AS
+    lCount NUMBER(18);
+  BEGIN
+    SELECT COUNT(1) INTO lCount FROM ID_LOGPRODUCTSUBST
+    WHERE IDDOCUMENTITEM IN (SELECT IDDOCUMENTITEM FROM ID_CORPLIMITPROPERTY
+                             WHERE LIMIT_UID = (SELECT LIMIT_UID FROM ID_CORPLIMITPROPERTY WHERE IDDOCUMENTITEM = aIdDocumentItem));
+    RETURN lCount;
+  END;
+END$$
+
+DELIMITER ;
