@@ -127,11 +127,11 @@ namespace cz.belletix.ISRCorporateBase.Tests
         public void PartnersAreNamedAndFoundByNameAndIdentification()
         {
             string lSd = "SD" + NewId();
-            long lFirm = Partner(1, DBNull.Value, lSd, "Zeta Strojírny a.s.", null, "Zeta Strojírny a.s.", "00123456", null);
-            long lPerson = Partner(2, DBNull.Value, null, null, "Zdeněk", "Zetovský", null, "0051011234");
+            long lFirm = Partner(1, DBNull.Value, lSd, "Xaver Strojírny a.s.", null, "Xaver Strojírny a.s.", "00123456", null);
+            long lPerson = Partner(2, DBNull.Value, null, null, "Zdeněk", "Xaverský", null, "0051011234");
             long lDelicate = Partner(4, 1, "SD" + NewId(), "Citlivá s.r.o.", null, null, "998877", null);
-            Assert.Equal("Zeta Strojírny a.s. (IČ:00123456)", isrPartner.GetPartnerNameWithIdentification(Db, lFirm));
-            Assert.Equal("Zetovský Zdeněk (RČ:0051011234)", isrPartner.GetPartnerNameWithIdentification(Db, lPerson));
+            Assert.Equal("Xaver Strojírny a.s. (IČ:00123456)", isrPartner.GetPartnerNameWithIdentification(Db, lFirm));
+            Assert.Equal("Xaverský Zdeněk (RČ:0051011234)", isrPartner.GetPartnerNameWithIdentification(Db, lPerson));
             Assert.Equal("998877", isrPartner.GetPartnerIdentification(Db, lDelicate));
             Assert.Equal("Citlivá s.r.o.", isrPartner.GetPartnerName(Db, lDelicate));
             Assert.Equal(lFirm, isrPartner.GetMappedPartner(Db, lSd));
@@ -143,7 +143,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.True(isrPartner.CheckPartnerInISR("0051011234", Db));
             Assert.Single(isrPartner.FindPartnersByIdent(Db, "00123456").Rows.Cast<DataRow>());
             // The search by a person's name leaves out the company whose surname column holds its name.
-            DataTable lFound = isrPartner.findPartnersByName(Db, "zet");
+            DataTable lFound = isrPartner.findPartnersByName(Db, "xav");
             Assert.Equal(new[] { lPerson, lFirm }, lFound.Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r["IDPARTNER"])));
         }
 
