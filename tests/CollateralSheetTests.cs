@@ -88,8 +88,6 @@ namespace cz.belletix.ISRCorporateBase.Tests
         [Fact]
         public void CollateralSplitsAndWcvAreSavedAndReadBack()
         {
-            // The host's setting the ARL recount writes its log in segments of.
-            System.Configuration.ConfigurationManager.AppSettings.Set("DbSegmentLength", "1000");
             Case c = NewCase("Beta s.r.o.");
             Sql("INSERT INTO ID_VALUE (IDVALUE, IDPROPERTY, IDFOLDER, BOOLEANVALUE, VALIDFROM, VALIDTO) SELECT @P0, IDPROPERTY, @P1, 'Y', @P2, @P3 FROM ID_PROPERTY WHERE CODE = 'FIRSTINBUSINESS'", NewId(), c.Folder, sFrom, sTo);
 

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Specialized;
 using System.Configuration;
+using System.Reflection;
 using System.IO;
 using System.Threading;
 using System.Web;
@@ -35,7 +37,17 @@ namespace cz.belletix.ISRCorporateBase.Tests
                 }
             }
             HttpContext.Current = new HttpContext(new HttpRequest("default.aspx", "http://localhost/isr/default.aspx", ""), new HttpResponse(TextWriter.Null));
-            ConnectionStringSettingsCollection lSettings = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).ConnectionStrings.ConnectionStrings;
+            Configuration lConfiguration = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            // The application's settings, as its web configuration holds them: inside a request Mono
+            // reads the web configuration, so the host puts the App.config settings there.
+            NameValueCollection lAppSettings = ConfigurationManager.AppSettings;
+            if (lAppSettings.Get("DbSegmentLength") == null)
+            {
+                typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(lAppSettings, false, null);
+                foreach (KeyValueConfigurationElement lSetting in lConfiguration.AppSettings.Settings)
+                    lAppSettings[lSetting.Key] = lSetting.Value;
+            }
+            ConnectionStringSettingsCollection lSettings = lConfiguration.ConnectionStrings.ConnectionStrings;
             Db = new DBLib(lSettings["ISR"].ConnectionString);
             WfDb = new DBLib(lSettings["WF"].ConnectionString);
         }

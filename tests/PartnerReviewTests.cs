@@ -379,18 +379,10 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.Equal(new[] { lSecond.ID }, isrTrackRecordItem.GetItems(Db, lIdDoc).Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r["IDDOCUMENTITEM"])));
         }
 
-        /// <summary>The web application's setting by which the standpoint's save splits its statement.</summary>
-        private static void SegmentLength(int aLength)
-        {
-            System.Collections.Specialized.NameValueCollection lSettings = ConfigurationManager.AppSettings;
-            typeof(System.Collections.Specialized.NameObjectCollectionBase).GetProperty("IsReadOnly", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(lSettings, false, null);
-            lSettings["DbSegmentLength"] = aLength.ToString();
-        }
 
         [Fact]
         public void StandpointKeepsItsLongStatement()
         {
-            SegmentLength(1000);
             long lPartner, lProcedure;
             long lFolder = Folder(out lPartner, out lProcedure);
             long lIdDoc = isrFolder.GetFolderDocumentId(Db, lFolder, false, "C_STAP/001");
