@@ -20,4 +20,10 @@ BEGIN
   RETURN STR_TO_DATE(REGEXP_REPLACE(aText, '[^0-9A-Za-z]+', ' '), REGEXP_REPLACE(lFormat, '[^%0-9A-Za-z]+', ' '));
 END$$
 
+-- Oracle's TRUNC(number, digits): the number cut (not rounded) to the digits after the point.
+CREATE FUNCTION TRUNC(aValue DECIMAL(38,10), aDigits INT) RETURN DECIMAL(38,10) DETERMINISTIC AS
+BEGIN
+  RETURN TRUNCATE(aValue, aDigits);
+END$$
+
 DELIMITER ;
