@@ -69,9 +69,9 @@ namespace cz.belletix.ISRCorporateBase
         DataTable dt = new DataTable();
         ParameterCollection aParameter = new ParameterCollection(db);
         aParameter.AddDateTime("NOW", dateApprovalProcedure);
-        db.FillDataTable(dt, @"SELECT q.IDFORBERANCEQUESTIONS, q.CODE, q.QUESTION,  q.HELP, 
-							q.ISTEXTINPUT, q.AUTANSWERFROM, q.LISTGROUPCODE, q.DEFAULTVAL
-					  FROM ID_FORBERANCEQUESTIONS q 
+        db.FillDataTable(dt, @"SELECT q.IDFORBEARANCEQUESTIONS, 0 IDFORBEARANCELISTQUESTION, q.CODE, q.QUESTION,  q.HELP, 
+							q.ISTEXTINPUT, q.AUTANSWERFROM, q.LISTGROUPCODE, q.DEFAULTVAL, q.CONDITIONQUESTIONCODE
+					  FROM ID_FORBEARANCEQUESTIONS q 
                                       WHERE @NOW BETWEEN q.VALIDFROM AND q.VALIDTO 
 					  ORDER BY q.SEQNUMBER", aParameter);
         foreach (DataRow aRow in dt.Rows)
@@ -210,6 +210,7 @@ namespace cz.belletix.ISRCorporateBase
                     aParameter = new ParameterCollection(db);
                     aParameter.AddLong("IDFLQ", flq.IdForbearancelistQuestion);
 
+                    aDt3.Clear();
                     db.FillDataTable(aDt3, @"SELECT IDFORBEARANCELISTQUESTION, IDFORBEARANCELISTANSWER, IDFORBEARANCELISTPARTNER, ANSWER, ANSWERTEXT, IDSTEP
                                                    FROM ID_FORBEARANCELISTANSWER
                                                    WHERE IDFORBEARANCELISTQUESTION = @IDFLQ ", aParameter);
