@@ -60,7 +60,7 @@ namespace cz.belletix.ISRCorporateBase
                     SaveLog(aDb, "GetOportunities_Warning", "u partnera nenalezeno Siebel partyId. IdPartner: " + siebelPartner.IdPartner);
                     continue;
                 }
-                SaveLog(aDb, "GetOportunities_Call", "PartnerIdSiebel: " + siebelPartner.IdSiebel.Value + " /ProdCatNum: " + prodCatNumsList);
+                SaveLog(aDb, "GetOportunities_Call", "PartnerIdSiebel: " + siebelPartner.IdSiebel.Value + " /ProdCatNum: " + String.Join(", ", prodCatNumsList));
 
                 foreach (String prodCatNum2 in prodCatNumsList)
                 {
@@ -288,9 +288,10 @@ namespace cz.belletix.ISRCorporateBase
             try
             {
                 ms = new MemoryStream();
-                // UTF-16 is written here and decoded with UnicodeEncoding below, so the two
-                // encodings must stay the same.
-                sw = new StreamWriter(ms, Encoding.Unicode);
+                // UTF-16 is written here, without the byte order mark UploadApplication cannot
+                // read, and decoded with UnicodeEncoding below, so the two encodings must stay
+                // the same.
+                sw = new StreamWriter(ms, new UnicodeEncoding(false, false));
 
                 XmlSerializer xs = new XmlSerializer(typeof(UploadApplication));
 
