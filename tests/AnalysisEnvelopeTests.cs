@@ -179,7 +179,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             // A linked credit tool that is not sent to the analysis holds the account manager's
             // step; a cancelled link still names it.
             long lCt = SmallId();
-            Sql("INSERT INTO RM_FOLDER (IDFOLDER, IDFOLDERTYPE, IDFOLDERSTATETYPE, CODE) VALUES (@P0, 1, 2, 'CT/1')", lCt);
+            Sql("INSERT INTO RM_FOLDER (IDFOLDER, IDFOLDERTYPE, IDFOLDERSTATETYPE, CODE) VALUES (@P0, 101, 2, 'CT/1')", lCt);
             lFolder.SaveRelationCT(lCt, "am");
             Assert.False(isrRcbAnalysisFolder.IsUserActionAllowed(Db, WfDb, lFolder.ID, lAm2, "NEXT", "ST/0002/00001"));
             Assert.True(isrRcbAnalysisFolder.IsUserActionAllowed(Db, WfDb, lFolder.ID, lAm2, "AMCHANGE", "ST/0002/00001"));

@@ -31,7 +31,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             UserIdentity.Current = new UserIdentity { IdUser = c.User, ShortName = "novak", Name = "Jan Novák" };
             Sql("INSERT INTO RM_USER (IDUSER, NAME, FIRSTNAME, SURNAME) VALUES (@P0, 'Jan Novák', 'Jan', 'Novák')", c.User);
             Sql("INSERT INTO RM_PARTNER (IDPARTNER, IDPARTNERTYPE, NAME, IDENTNUMBER) VALUES (@P0, 1, @P1, '27654321')", c.Partner, aPartnerName);
-            Sql("INSERT INTO RM_FOLDER (IDFOLDER, IDFOLDERTYPE, IDFOLDERSTATETYPE, CODE, NAME) VALUES (@P0, 1, 2, @P1, 'Úvěr')", c.Folder, "AF/" + c.Folder);
+            Sql("INSERT INTO RM_FOLDER (IDFOLDER, IDFOLDERTYPE, IDFOLDERSTATETYPE, CODE, NAME) VALUES (@P0, 101, 2, @P1, 'Úvěr')", c.Folder, "AF/" + c.Folder);
             Sql("INSERT INTO RM_CURRENCYRATE (IDCURRENCYRATE, IDCURRENCY, RATE, VALIDFROM, VALIDTO) SELECT 87001, 2, 25, @P0, @P1 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM RM_CURRENCYRATE WHERE IDCURRENCYRATE = 87001)", sFrom, DateTime.Now.AddYears(1));
             NewProcedure(c, c.Ap, c.Doc, DateTime.Now.AddDays(-1));
             Sql("INSERT INTO RM_DOCUMENT (IDDOCUMENT, IDDOCUMENTTYPE, IDDOCUMENTSTATETYPE, IDPARTNER, CODE, VERSION) VALUES (@P0, 7001, 3, @P1, 'NRD', 1)", c.Nrd, c.Partner);

@@ -26,7 +26,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
         private long Folder()
         {
             long lId = NewId();
-            Sql("INSERT INTO RM_FOLDER (IDFOLDER, IDFOLDERTYPE, IDFOLDERSTATETYPE, CODE) VALUES (@P0, 1, 2, 'AF')", lId);
+            Sql("INSERT INTO RM_FOLDER (IDFOLDER, IDFOLDERTYPE, IDFOLDERSTATETYPE, CODE) VALUES (@P0, 101, 2, 'AF')", lId);
             return lId;
         }
 

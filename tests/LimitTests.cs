@@ -50,7 +50,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             long lFolder = NewId(), lDoc = NewId();
             aAlfa = Partner("Alfa a.s.");
             aProduct = Item("C_TC_PRODUCT", "Úvěr");
-            Sql("INSERT INTO RM_FOLDER (IDFOLDER, IDFOLDERTYPE, IDFOLDERSTATETYPE, CODE) VALUES (@P0, 1, 2, @P1)", lFolder, "AF/" + lFolder);
+            Sql("INSERT INTO RM_FOLDER (IDFOLDER, IDFOLDERTYPE, IDFOLDERSTATETYPE, CODE) VALUES (@P0, 101, 2, @P1)", lFolder, "AF/" + lFolder);
             Sql("INSERT INTO RM_DOCUMENT (IDDOCUMENT, IDDOCUMENTTYPE, IDDOCUMENTSTATETYPE, IDPARTNER, CODE) VALUES (@P0, 5601, 3, @P1, @P2)", lDoc, aAlfa, "OLI/" + lDoc);
             Sql("INSERT INTO RM_DOCINFOLDER (IDDOCINFOLDER, IDFOLDER, IDDOCUMENT, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4)", NewId(), lFolder, lDoc, sYesterday, Lib.sMaxDate);
             Sql("INSERT INTO ID_VALUE (IDVALUE, IDPROPERTY, IDFOLDER, BOOLEANVALUE, VALIDFROM, VALIDTO) VALUES (@P0, (SELECT IDPROPERTY FROM ID_PROPERTY WHERE CODE = 'FIRSTINBUSINESS'), @P1, 'Y', @P2, @P3)", NewId(), lFolder, sYesterday, Lib.sMaxDate);
