@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using cz.belletix.isor.Frame;
 using Xunit;
+using AF = cz.belletix.ISRCorporateBase.isrEssApprovalFolder;
 
 // The library keeps the signed-in user in one static (UserIdentity.Current) and the tests share
 // one database whose counters and workflow rows the jobs lock, so the test classes run one after
@@ -20,6 +21,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
     {
         private const long AUTHORITY_LEVEL3 = 81001;
         private readonly long mAm, mMate, mHead, mRisk, mPartner;
+        private readonly DateTime mFrom = DateTime.Now.AddDays(-1);
 
         public FolderTests()
         {
@@ -40,7 +42,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             long lId = NewId() % 1000000000;
             Sql("INSERT INTO RM_USER (IDUSER, NAME, FIRSTNAME, SURNAME) VALUES (@P0, @P1, 'Jan', @P1)", lId, aSurname);
             foreach (long lGroup in aGroups)
-                Sql("INSERT INTO RM_USERINGROUP (IDUSERINGROUP, IDUSER, IDUSERGROUP, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4)", NewId(), lId, lGroup, DateTime.Now.AddDays(-1), Lib.sMaxDate);
+                Sql("INSERT INTO RM_USERINGROUP (IDUSERINGROUP, IDUSER, IDUSERGROUP, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4)", NewId(), lId, lGroup, mFrom, Lib.sMaxDate);
             return lId;
         }
 
@@ -54,7 +56,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
         private long NewFolder(out long aIdProcedure)
         {
             long lId = new isrEssApprovalFolder(Db, WfDb, "CZ").Create(mPartner, "PRTE/001", mAm, "am", out aIdProcedure);
-            Sql("UPDATE RM_APPROVALPROCEDURE SET CREATEDAT = @P1, NAPOJENI_KZ = 'N' WHERE IDAPPROVALPROCEDURE = @P0", aIdProcedure, DateTime.Now.AddDays(-1));
+            Sql("UPDATE RM_APPROVALPROCEDURE SET CREATEDAT = @P1, NAPOJENI_KZ = 'N' WHERE IDAPPROVALPROCEDURE = @P0", aIdProcedure, mFrom);
             return lId;
         }
 
@@ -100,6 +102,22 @@ namespace cz.belletix.ISRCorporateBase.Tests
             return Db.GetLongResult("SELECT COUNT(1) FROM " + aSql, lPars);
         }
 
+        private long Doc(long aId, string aType = "C_OLI/001")
+        {
+            return isrFolder.GetFolderDocumentId(Db, aId, false, aType);
+        }
+
+        /// <summary>A limit of the partner in the RBCZ section with one more property.</summary>
+        private long Limit(long aOverview, string aProperty, object aValue)
+        {
+            long lLimit = NewId();
+            Sql("INSERT INTO RM_DOCUMENTITEM (IDDOCUMENTITEM, IDDOCUMENT, IDDOCUMENTITEMTYPE, IDDOCUMENTITEMSTATETYPE) VALUES (@P0, @P1, 100800, 1)", lLimit, aOverview);
+            Sql("INSERT INTO ID_CORPLIMITPROPERTY (IDDOCUMENTITEM, LIMIT_UID, IDLIMITCURRENCY, " + aProperty + ") VALUES (@P0, @P0, 1, @P1)", lLimit, aValue);
+            Sql("INSERT INTO ID_VALUE (IDVALUE, IDPROPERTY, IDDOCUMENTITEM, STRINGVALUE, VALIDFROM, VALIDTO) VALUES (@P0, 88, @P1, 'RBCZ', @P2, @P3)", NewId(), lLimit, mFrom, Lib.sMaxDate);
+            Sql("INSERT INTO ID_CORPLIMITPARTNERREL (IDCORPLIMITPARTNERREL, IDCORPLIMITPARTNERRELTYPE, IDPARTNER, IDDOCUMENTITEM, VALIDFROM, VALIDTO) VALUES (@P0, 1, @P1, @P2, @P3, @P4)", NewId(), mPartner, lLimit, mFrom, Lib.sMaxDate);
+            return lLimit;
+        }
+
         [Fact]
         public void ACreatedFolderLoadsWithItsProcedureDocumentsAndFirstStep()
         {
@@ -116,8 +134,8 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.Equal(lAp, lFolder.LatestIdApprovalProcedure);
             Assert.Equal("PRTE/001", Db.GetResult("SELECT T.CODE FROM RM_APPROVALPROCEDURE A JOIN RM_APPROVALPROCEDURETYPE T ON (T.IDAPPROVALPROCEDURETYPE = A.IDAPPROVALPROCEDURETYPE) WHERE A.IDAPPROVALPROCEDURE = " + lAp, null));
             Assert.Equal("ST/001/01", Active(lId));
-            Assert.True(isrEssApprovalFolder.IsFolderFirstInBusiness(Db, lId));
-            Assert.True(isrEssApprovalFolder.IsFirstApprovalProcedureInprocess(Db, lId));
+            Assert.True(AF.IsFolderFirstInBusiness(Db, lId));
+            Assert.True(AF.IsFirstApprovalProcedureInprocess(Db, lId));
             // Every document the process's rules name, in process, of the main borrower.
             DataTable lDocuments = lFolder.GetFolderDocuments(false);
             Assert.Equal(7, lDocuments.Rows.Count);
@@ -199,7 +217,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.True(isrFolder.ExistFolderNextStep(Db, WfDb, lId));
 
             // A jump over the LPAM step straight to the team head.
-            Assert.Equal(0, isrEssApprovalFolder.JumpToNextNextStep(Db, WfDb, lId, "ST/001/03", mHead, mAm, "am", "CZ", out lError));
+            Assert.Equal(0, AF.JumpToNextNextStep(Db, WfDb, lId, "ST/001/03", mHead, mAm, "am", "CZ", out lError));
             Assert.Equal("ST/001/03", Active(lId));
         }
 
@@ -215,9 +233,9 @@ namespace cz.belletix.ISRCorporateBase.Tests
             long lSecond, lOther = NewFolder(out lSecond);
             Assert.Equal(0, Folder(lOther).CloseProcess(WfDb, mAm, "am", true));
             Assert.NotEqual(DateTime.MinValue, Folder(lOther).DateClosed);
-            Assert.True(isrEssApprovalFolder.IsMainApprovalProcedureClosed(Db, lSecond));
+            Assert.True(AF.IsMainApprovalProcedureClosed(Db, lSecond));
             Assert.Equal(7, Count("ID_APPROVEDDOCUMENT WHERE IDAPPROVALPROCEDURE = @P0", lSecond));
-            Assert.Equal(isrFolder.GetFolderDocumentId(Db, lOther, false, "C_OLI/001"), isrFolder.GetApprovedDocumentId(Db, lOther, lSecond, "C_OLI/001"));
+            Assert.Equal(Doc(lOther), isrFolder.GetApprovedDocumentId(Db, lOther, lSecond, "C_OLI/001"));
         }
 
         [Fact]
@@ -236,8 +254,8 @@ namespace cz.belletix.ISRCorporateBase.Tests
 
             ToRisk(lId);
             Assert.Single(isrFolder.GetAllowedPreviousStepOwners(Db, WfDb, lId).Select("IDUSER = " + mHead));
-            Assert.True(isrEssApprovalFolder.IsUserActionAllowed(Db, WfDb, lId, mRisk, "AGREE", "ST/001/04"));
-            Assert.False(isrEssApprovalFolder.IsUserActionAllowed(Db, WfDb, lId, mAm, "NEXT", "ST/001/04"));
+            Assert.True(AF.IsUserActionAllowed(Db, WfDb, lId, mRisk, "AGREE", "ST/001/04"));
+            Assert.False(AF.IsUserActionAllowed(Db, WfDb, lId, mAm, "NEXT", "ST/001/04"));
             // The AM sees the risk step's actions marked as not his.
             DataRow lBack = Folder(lId).GetAllowedActions(mAm).Select("ACTIONCODE = 'BACK'")[0];
             Assert.EndsWith("(Uživatel nemá oprávnění akci provádět)", lBack["ACTIONNAME"].ToString());
@@ -294,16 +312,16 @@ namespace cz.belletix.ISRCorporateBase.Tests
         public void HandOversAndTheFinalApprovalSnapshotTheFolderDocuments()
         {
             long lAp, lId = NewFolder(out lAp);
-            long lLimits = isrFolder.GetFolderDocumentId(Db, lId, false, "C_OLI/001");
+            long lLimits = Doc(lId);
             ToRisk(lId);
 
-            Assert.True(isrEssApprovalFolder.IsFolderInRiscStep(Db, WfDb, lId));
-            Assert.False(isrEssApprovalFolder.IsFolderFirstInBusiness(Db, lId));
+            Assert.True(AF.IsFolderInRiscStep(Db, WfDb, lId));
+            Assert.False(AF.IsFolderFirstInBusiness(Db, lId));
             Assert.Equal(lLimits, isrFolder.GetBussinesApprovedDocumentId(Db, lId, lAp, "C_OLI/001"));
             Assert.Equal(0, Count("ID_RISCAPPROVEDDOC WHERE IDAPPROVALPROCEDURE = @P0", lAp));
 
             Assert.Equal(0, Folder(lId).MoveBackOnStep("ST/001/03", mRisk, "risk", mHead));
-            Assert.True(isrEssApprovalFolder.IsFolderInSalesStep(Db, WfDb, lId));
+            Assert.True(AF.IsFolderInSalesStep(Db, WfDb, lId));
             Assert.Equal(7, Count("ID_RISCAPPROVEDDOC WHERE IDAPPROVALPROCEDURE = @P0", lAp));
 
             bool lApproved;
@@ -321,7 +339,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             long lAp, lId = NewFolder(out lAp);
             Folder(lId).CloseProcess(WfDb, mAm, "am");
 
-            long lTalks = isrFolder.CreateSubsequentProcedure(Db, WfDb, lId, isrEssApprovalFolder.SUBPROCESSCODE_CLIENT, mAm, "am", true, mMate);
+            long lTalks = isrFolder.CreateSubsequentProcedure(Db, WfDb, lId, AF.SUBPROCESSCODE_CLIENT, mAm, "am", true, mMate);
             DataRow lProcedure = Procedure(lTalks);
             Assert.Equal(11109L, Convert.ToInt64(lProcedure["IDAPPROVALPROCEDURETYPE"]));
             Assert.Equal(lAp, Convert.ToInt64(lProcedure["IDMAINAPPROVALPROCEDURE"]));
@@ -329,7 +347,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.Equal("ST/001/09/01", Active(lId));
             Assert.Equal(mMate, Convert.ToInt64(isrFolder.GetFolderSteps(Db, WfDb, lId, false).Select("STATECODE = 'INPROCESS'")[0]["IDOWNER"]));
             // Its rule brings the client's standpoint into the folder.
-            Assert.NotEqual(long.MinValue, isrFolder.GetFolderDocumentId(Db, lId, false, "C_CSTA/001"));
+            Assert.NotEqual(long.MinValue, Doc(lId, "C_CSTA/001"));
             Assert.Equal(lAp, Folder(lId).LatestIdApprovalProcedure);
 
             // An escalation (under a Level III authority) is a subprocess of its own, made once.
@@ -347,7 +365,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             long lAp, lId = NewFolder(out lAp);
             ToSales(lId);
             Folder(lId).ApproveFolder(mAm, "am");
-            long lAttributes = isrFolder.GetFolderDocumentId(Db, lId, false, "C_APPATR/001");
+            long lAttributes = Doc(lId, "C_APPATR/001");
 
             // The business finalisation edits no documents; sent back to the AM, the approved
             // documents are cloned for editing.
@@ -355,13 +373,13 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.Equal(0, Folder(lId).MoveBackOnStep("ST/001/01", mAm, "am", mAm));
             Assert.True(Folder(lId).CanCloneFolder(mAm));
             Folder(lId).CloneFolder(mAm, "am");
-            long lClone = isrFolder.GetFolderDocumentId(Db, lId, false, "C_APPATR/001");
+            long lClone = Doc(lId, "C_APPATR/001");
             Assert.NotEqual(lAttributes, lClone);
             Assert.Equal("CANCELED", isrDocument.GetDocumentState(Db, lAttributes));
             Assert.Equal("INPROCESS", isrDocument.GetDocumentState(Db, lClone));
 
-            isrEssApprovalFolder.CreateLMGroup(Db, "Skupina Alfa", "G1", "1", lId, lAp, "am");
-            long lCopy = isrEssApprovalFolder.CopyFolder(Db, WfDb, lId, "CZ");
+            AF.CreateLMGroup(Db, "Skupina Alfa", "G1", "1", lId, lAp, "am");
+            long lCopy = AF.CopyFolder(Db, WfDb, lId, "CZ");
             Assert.NotEqual(Folder(lId).Code, Folder(lCopy).Code);
             Assert.Equal(mPartner, isrFolder.GetFolderMainBorrower(Db, lCopy));
             Assert.Equal("Skupina Alfa", isrFolder.GetFolderGroupTitle(Db, lCopy));
@@ -372,26 +390,26 @@ namespace cz.belletix.ISRCorporateBase.Tests
         public void ANewRoundClonesTheDocumentsIntoANewMainProcedure()
         {
             long lAp, lId = NewFolder(out lAp);
-            long lLimits = isrFolder.GetFolderDocumentId(Db, lId, false, "C_OLI/001");
+            long lLimits = Doc(lId);
             Folder(lId).CloseProcess(WfDb, mAm, "am", true);
             // The approval attributes name a NACE code that has expired since and maps to none.
             long lNace = NewId();
             Sql("INSERT INTO RM_LISTGROUP (IDLISTGROUP, CODE) VALUES (@P0, @P1)", lNace, "NACE" + lNace);
             Sql("INSERT INTO RM_LIST (IDLIST, IDLISTGROUP, CODE, NAME, VALIDFROM, VALIDTO) VALUES (@P0, @P0, '01.11', 'Pěstování obilovin', @P1, @P1)", lNace, DateTime.Now.AddDays(-2));
-            Sql("INSERT INTO ID_VALUE (IDVALUE, IDPROPERTY, IDDOCUMENT, NUMERICVALUE, VALIDFROM, VALIDTO) VALUES (@P0, 29, @P1, @P2, @P3, @P4)", NewId(), isrFolder.GetFolderDocumentId(Db, lId, false, "C_APPATR/001"), lNace, DateTime.Now.AddDays(-1), Lib.sMaxDate);
+            Sql("INSERT INTO ID_VALUE (IDVALUE, IDPROPERTY, IDDOCUMENT, NUMERICVALUE, VALIDFROM, VALIDTO) VALUES (@P0, 29, @P1, @P2, @P3, @P4)", NewId(), Doc(lId, "C_APPATR/001"), lNace, mFrom, Lib.sMaxDate);
 
             bool lLargeCorporate;
             Dictionary<string, object[]> lAlerts = new Dictionary<string, object[]>();
-            long lRound = isrEssApprovalFolder.ReCreateProcedure(Db, WfDb, lId, mPartner, "PRTE/001", mAm, "am", lAlerts, out lLargeCorporate);
+            long lRound = AF.ReCreateProcedure(Db, WfDb, lId, mPartner, "PRTE/001", mAm, "am", lAlerts, out lLargeCorporate);
             Assert.Equal("Pěstování obilovin", Assert.Single(lAlerts["ApprovalAttributes_Alert_NACEConvert_NA"]));
-            Assert.Null(new isrApprovalAttributeDoc(Db, isrFolder.GetFolderDocumentId(Db, lId, false, "C_APPATR/001")).IdIndustryGroup);
+            Assert.Null(new isrApprovalAttributeDoc(Db, Doc(lId, "C_APPATR/001")).IdIndustryGroup);
             Assert.False(lLargeCorporate);
-            Assert.Equal(lRound, isrEssApprovalFolder.GetLatestIdMainApprovalProcedure(Db, lId));
-            Assert.Equal(lAp, isrEssApprovalFolder.GetPreviousIdMainApprovalProcedure(Db, lId, lRound));
-            Assert.Equal(lAp, isrEssApprovalFolder.GetLastClosedIdMainApprovalProcedure(Db, lId));
-            Assert.False(isrEssApprovalFolder.IsFirstApprovalProcedure(Db, lId));
+            Assert.Equal(lRound, AF.GetLatestIdMainApprovalProcedure(Db, lId));
+            Assert.Equal(lAp, AF.GetPreviousIdMainApprovalProcedure(Db, lId, lRound));
+            Assert.Equal(lAp, AF.GetLastClosedIdMainApprovalProcedure(Db, lId));
+            Assert.False(AF.IsFirstApprovalProcedure(Db, lId));
             Assert.Equal("ST/001/01", Active(lId));
-            long lNewLimits = isrFolder.GetFolderDocumentId(Db, lId, false, "C_OLI/001");
+            long lNewLimits = Doc(lId);
             Assert.Equal(lLimits, new isrDocument(Db, lNewLimits).IdDocumentClonedFrom);
             Assert.Equal(lLimits, isrFolder.GetApprovedDocumentId(Db, lId, lAp, "C_OLI/001"));
         }
@@ -412,7 +430,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.Equal(mRisk, Convert.ToInt64(lProcedure["IDUSERCLOSEDBY"]));
             Assert.Equal("ST/001/SAL", Active(lId));
             Assert.Equal(AUTHORITY_LEVEL3, Convert.ToInt64(Folder(lId).IdApprovalAuthorityLastStep));
-            Assert.True(isrEssApprovalFolder.IsMainApprovalProcedureApproved(Db, lAp));
+            Assert.True(AF.IsMainApprovalProcedureApproved(Db, lAp));
 
             // A refusal by sales makes the procedure not approved.
             Sql("UPDATE RM_APPROVALPROCEDURE SET APPROVED_SALES = 'N' WHERE IDAPPROVALPROCEDURE = @P0", lAp);
@@ -427,15 +445,13 @@ namespace cz.belletix.ISRCorporateBase.Tests
         public void TasksAreGeneratedForTheLimitsOfTheFolder()
         {
             long lAp, lId = NewFolder(out lAp);
-            long lLimits = isrFolder.GetFolderDocumentId(Db, lId, false, "C_OLI/001");
-            long lLimit = NewId(), lFbr = NewId();
+            long lLimits = Doc(lId), lFbr = NewId();
             Sql("INSERT INTO RM_LISTGROUP (IDLISTGROUP, CODE) VALUES (@P0, @P1)", lFbr, "FBR" + lFbr);
-            Sql("INSERT INTO RM_LIST (IDLIST, IDLISTGROUP, CODE, VALIDFROM, VALIDTO) VALUES (@P0, @P0, 'FBR_Y', @P1, @P2)", lFbr, DateTime.Now.AddDays(-1), Lib.sMaxDate);
-            Sql("INSERT INTO RM_DOCUMENTITEM (IDDOCUMENTITEM, IDDOCUMENT, IDDOCUMENTITEMTYPE, IDDOCUMENTITEMSTATETYPE) VALUES (@P0, @P1, 100800, 1)", lLimit, lLimits);
-            Sql("INSERT INTO ID_CORPLIMITPROPERTY (IDDOCUMENTITEM, IDFORBEARANCE) VALUES (@P0, @P1)", lLimit, lFbr);
+            Sql("INSERT INTO RM_LIST (IDLIST, IDLISTGROUP, CODE, VALIDFROM, VALIDTO) VALUES (@P0, @P0, 'FBR_Y', @P1, @P2)", lFbr, mFrom, Lib.sMaxDate);
+            long lLimit = Limit(lLimits, "IDFORBEARANCE", lFbr);
 
-            isrEssApprovalFolder.GenerateGemTask(Db, lLimits, mAm, "am", new List<long> { lLimit });
-            isrEssApprovalFolder.GenerateForbearanceTask(Db, lLimits, mAm, "am", lId, lAp);
+            AF.GenerateGemTask(Db, lLimits, mAm, "am", new List<long> { lLimit });
+            AF.GenerateForbearanceTask(Db, lLimits, mAm, "am", lId, lAp);
             Folder(lId).GenerateDealingTask(mAm, "am");
             DataTable lTasks = Db.GetDataTable("SELECT TT.CODE, T.IDPARTNER, T.IDDOCUMENTITEM FROM RM_TASK T JOIN RM_TASKTYPE TT ON (TT.IDTASKTYPE = T.IDTASKTYPE) WHERE T.IDFOLDER = " + lId + " ORDER BY TT.CODE", null);
             Assert.Equal(new object[] { "DEALING", "FBR", "GEM" }, Array.ConvertAll(lTasks.Select(), r => r["CODE"]));
@@ -451,30 +467,30 @@ namespace cz.belletix.ISRCorporateBase.Tests
             string lNewcomer = "SD" + NewId();
             Sql("INSERT INTO RM_PARTNER (IDPARTNER, IDPARTNERTYPE, CODE, NAME, IDENTNUMBER) VALUES (@P0, 1, @P1, 'Omega s.r.o.', '99')", lLeaver, "SD" + lLeaver);
             Sql("INSERT INTO SD_SUBJECT (IDSUBJECT, IDPARTNERTYPE, NAME, IDENT) VALUES (@P0, 1, 'Beta s.r.o.', '87654321')", lNewcomer);
-            Sql("INSERT INTO SD_GROUP (IDGROUP, GROUPTYPE, CODE, NAME, VALIDFROM, VALIDTO) VALUES (@P0, 'GCC', 'G', 'Skupina Alfa', @P1, @P2)", lGroup, DateTime.Now.AddDays(-1), Lib.sMaxDate);
+            Sql("INSERT INTO SD_GROUP (IDGROUP, GROUPTYPE, CODE, NAME, VALIDFROM, VALIDTO) VALUES (@P0, 'GCC', 'G', 'Skupina Alfa', @P1, @P2)", lGroup, mFrom, Lib.sMaxDate);
             foreach (string lSubject in new[] { "SD" + mPartner, lNewcomer })
-                Sql("INSERT INTO SD_GROUPMEMBER (IDGROUP, IDSUBJECT, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3)", lGroup, lSubject, DateTime.Now.AddDays(-1), Lib.sMaxDate);
+                Sql("INSERT INTO SD_GROUPMEMBER (IDGROUP, IDSUBJECT, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3)", lGroup, lSubject, mFrom, Lib.sMaxDate);
 
-            long lLMGroup = isrEssApprovalFolder.CreateLMGroup(Db, "Stará skupina", "G", lGroup.ToString(), lId, lAp, "am");
+            long lLMGroup = AF.CreateLMGroup(Db, "Stará skupina", "G", lGroup.ToString(), lId, lAp, "am");
             RB.Isor.Common.Services.Partner lMember;
-            isrEssApprovalFolder.AddLMGroupMember(Db, lId, lLMGroup, "Alfa a.s.", "I", "PO", mPartner, "SD" + mPartner, true, true, false, mAm, "am", out lMember);
+            AF.AddLMGroupMember(Db, lId, lLMGroup, "Alfa a.s.", "I", "PO", mPartner, "SD" + mPartner, true, true, false, mAm, "am", out lMember);
             Assert.Equal("Alfa a.s.", lMember.DisplayName);
-            isrEssApprovalFolder.AddLMGroupMember(Db, lId, lLMGroup, "Omega s.r.o.", "99", "PO", lLeaver, "SD" + lLeaver, false, false, false, mAm, "am", out lMember);
+            AF.AddLMGroupMember(Db, lId, lLMGroup, "Omega s.r.o.", "99", "PO", lLeaver, "SD" + lLeaver, false, false, false, mAm, "am", out lMember);
 
             DataTable lFinanced, lUnfinanced;
             string lError;
-            Assert.True(isrEssApprovalFolder.ActualizeLMGroup(Db, lId, mAm, "am", out lFinanced, out lUnfinanced, out lError), lError);
+            Assert.True(AF.ActualizeLMGroup(Db, lId, mAm, "am", out lFinanced, out lUnfinanced, out lError), lError);
             Assert.Equal(mPartner, Convert.ToInt64(Assert.Single(lFinanced.Select())["IDPARTNER"]));
             Assert.Equal("Beta s.r.o.", Assert.Single(lUnfinanced.Select())["PARTNERNAME"]);
             // The newcomer is now a member; the leaver is out of the group.
-            Assert.Equal("Beta s.r.o.", Assert.Single(isrEssApprovalFolder.GetAPUnFinancedPartnersFromGroup(Db, lId).Select())["PARTNERNAME"]);
+            Assert.Equal("Beta s.r.o.", Assert.Single(AF.GetAPUnFinancedPartnersFromGroup(Db, lId).Select())["PARTNERNAME"]);
             Assert.Equal("CORP - Skupina Alfa", Folder(lId).Name);
 
             // A renamed directory group renames the procedure's group.
             Assert.False(isrFolder.VerifyFolderName(Db, lId, RB.Isor.Common.Services.SubjebelleTix.GetGroup(lGroup), "am"));
             Sql("UPDATE SD_GROUP SET NAME = 'Skupina Alfa Nova' WHERE IDGROUP = @P0", lGroup);
             Assert.True(isrFolder.VerifyFolderName(Db, lId, RB.Isor.Common.Services.SubjebelleTix.GetGroup(lGroup), "am"));
-            Assert.Equal("Skupina Alfa Nova", isrEssApprovalFolder.GetLMGroupName(Db, lId, lAp));
+            Assert.Equal("Skupina Alfa Nova", AF.GetLMGroupName(Db, lId, lAp));
         }
 
         [Fact]
@@ -483,32 +499,32 @@ namespace cz.belletix.ISRCorporateBase.Tests
             long lAp, lId = NewFolder(out lAp);
             long lOther = NewId();
             Sql("INSERT INTO RM_PARTNER (IDPARTNER, IDPARTNERTYPE, CODE, NAME, IDENTNUMBER) VALUES (@P0, 1, @P1, 'Aaron a.s.', '11')", lOther, "SD" + lOther);
-            long lLMGroup = isrEssApprovalFolder.CreateLMGroup(Db, "Skupina", "G", null, lId, lAp, "am");
+            long lLMGroup = AF.CreateLMGroup(Db, "Skupina", "G", null, lId, lAp, "am");
             RB.Isor.Common.Services.Partner lMember;
-            isrEssApprovalFolder.AddLMGroupMember(Db, lId, lLMGroup, "Alfa a.s.", "I", "PO", mPartner, "SD" + mPartner, true, true, false, mAm, "am", out lMember);
-            isrEssApprovalFolder.AddLMGroupMember(Db, lId, lLMGroup, "Aaron a.s.", "11", "PO", lOther, "SD" + lOther, false, false, false, mAm, "am", out lMember);
+            AF.AddLMGroupMember(Db, lId, lLMGroup, "Alfa a.s.", "I", "PO", mPartner, "SD" + mPartner, true, true, false, mAm, "am", out lMember);
+            AF.AddLMGroupMember(Db, lId, lLMGroup, "Aaron a.s.", "11", "PO", lOther, "SD" + lOther, false, false, false, mAm, "am", out lMember);
             Assert.Null(lMember);
-            Assert.Equal(1, isrEssApprovalFolder.GetLMGroupMembersCount(Db, lId, lAp));
+            Assert.Equal(1, AF.GetLMGroupMembersCount(Db, lId, lAp));
 
-            isrEssApprovalFolder.EditLMGroupMemberFinanced(Db, lId, lOther, true, mAm, "am");
-            DataTable lFinanced = isrEssApprovalFolder.GetAPFinancedPartners(Db, lAp);
+            AF.EditLMGroupMemberFinanced(Db, lId, lOther, true, mAm, "am");
+            DataTable lFinanced = AF.GetAPFinancedPartners(Db, lAp);
             Assert.Equal(new object[] { "Aaron a.s.", "Alfa a.s." }, Array.ConvertAll(lFinanced.Select(), r => r["PARTNERNAME"]));
             Assert.Equal(new object[] { "#1", "#2" }, Array.ConvertAll(lFinanced.Select(), r => r["PARTNERNUM"]));
-            Assert.Equal("#1", isrEssApprovalFolder.GetPartnerNumsForExport(Db, lAp)[lOther.ToString()]);
-            Assert.Empty(isrEssApprovalFolder.GetAPUnFinancedPartnersFromGroup(Db, lId).Rows);
+            Assert.Equal("#1", AF.GetPartnerNumsForExport(Db, lAp)[lOther.ToString()]);
+            Assert.Empty(AF.GetAPUnFinancedPartnersFromGroup(Db, lId).Rows);
             // A partner who shares no limit nor track record leaves the financed ones.
             Assert.True(Folder(lId).RemovePartnerSubFolder(lOther, mAm, "am", DateTime.Now));
-            Assert.Equal(1, isrEssApprovalFolder.GetLMGroupMembersCount(Db, lId, lAp));
-            isrEssApprovalFolder.EditLMGroupMemberFinanced(Db, lId, lOther, true, mAm, "am");
+            Assert.Equal(1, AF.GetLMGroupMembersCount(Db, lId, lAp));
+            AF.EditLMGroupMemberFinanced(Db, lId, lOther, true, mAm, "am");
             // Each financed partner has a review in the folder's next-review document.
-            Assert.Equal(2, Count("RM_DOCUMENTITEM WHERE IDDOCUMENTITEMTYPE = 100301 AND IDDOCUMENT = @P0", isrFolder.GetFolderDocumentId(Db, lId, false, "C_NRD/001")));
+            Assert.Equal(2, Count("RM_DOCUMENTITEM WHERE IDDOCUMENTITEMTYPE = 100301 AND IDDOCUMENT = @P0", Doc(lId, "C_NRD/001")));
 
-            DataTable lInfos = isrEssApprovalFolder.GetClientsInfos(Db, lId, lAp);
+            DataTable lInfos = AF.GetClientsInfos(Db, lId, lAp);
             lInfos.Rows[0]["WATCHLIST"] = "Y";
-            isrEssApprovalFolder.SaveClientsInfos(Db, lId, lAp, lInfos, "am");
+            AF.SaveClientsInfos(Db, lId, lAp, lInfos, "am");
             lInfos.Rows[0]["COLLATERAL"] = "Nemovitost";
-            isrEssApprovalFolder.SaveClientsInfos(Db, lId, lAp, lInfos, "am");
-            DataRow lInfo = isrEssApprovalFolder.GetClientsInfos(Db, lId, lAp).Rows[0];
+            AF.SaveClientsInfos(Db, lId, lAp, lInfos, "am");
+            DataRow lInfo = AF.GetClientsInfos(Db, lId, lAp).Rows[0];
             Assert.Equal("Nemovitost", lInfo["COLLATERAL"]);
             Assert.Equal("Y", lInfo["WATCHLIST"]);
             Assert.Equal(0L, Convert.ToInt64(lInfo["IDCOLOR"]));
@@ -526,7 +542,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Sql("INSERT INTO ID_CHECKLISTCOMMENT (IDCHECKLISTCOMMENT, IDFOLDER, IDAPPROVALPROCEDURE, IDCHECKLISTGROUP, ISCOMPLETE) VALUES (@P0, @P1, @P2, 0, 1)", NewId(), lId, lAp);
 
             // The procedure's gravity is the strongest of its limits' that stand.
-            long lLimits = isrFolder.GetFolderDocumentId(Db, lId, false, "C_OLI/001");
+            long lLimits = Doc(lId);
             long[] lGravities = { 81022, 81021, 81023 }, lItems = { NewId(), NewId(), NewId() };
             for (int i = 0; i < lGravities.Length; i++)
             {
@@ -535,41 +551,108 @@ namespace cz.belletix.ISRCorporateBase.Tests
                 Sql("INSERT INTO ID_CORPLIMITPROPERTY (IDDOCUMENTITEM, IDGRAVITY, IDPRODUCT) VALUES (@P0, @P1, @P0)", lLimit, lGravities[i]);
                 // Only the withdrawn limit's product has a substitute: no limit is on old conditions.
                 if (i == 1)
-                    Sql("INSERT INTO ID_PRODUCTSUBST (IDPRODUCTOLD, IDPRODUCTNEW, IDPRODUCTSUBSTTYPE, VALIDFROM, VALIDTO) VALUES (@P0, 1, 1, @P1, @P2)", lLimit, DateTime.Now.AddDays(-1), Lib.sMaxDate);
+                    Sql("INSERT INTO ID_PRODUCTSUBST (IDPRODUCTOLD, IDPRODUCTNEW, IDPRODUCTSUBSTTYPE, VALIDFROM, VALIDTO) VALUES (@P0, 1, 1, @P1, @P2)", lLimit, mFrom, Lib.sMaxDate);
             }
-            Assert.False(isrEssApprovalFolder.ExistAnyLimitWithOldConditions(Db, lLimits));
-            Sql("INSERT INTO ID_PRODUCTSUBST (IDPRODUCTOLD, IDPRODUCTNEW, IDPRODUCTSUBSTTYPE, VALIDFROM, VALIDTO) VALUES (@P0, 1, 1, @P1, @P2)", lItems[2], DateTime.Now.AddDays(-1), Lib.sMaxDate);
-            Assert.True(isrEssApprovalFolder.ExistAnyLimitWithOldConditions(Db, lLimits));
-            isrEssApprovalFolder.SetProcessGravity(Db, lId, lLimits);
-            DataRow lRound = Assert.Single(isrEssApprovalFolder.GetMainApprovalProcedures(Db, lId, "ENG").Select());
+            Assert.False(AF.ExistAnyLimitWithOldConditions(Db, lLimits));
+            Sql("INSERT INTO ID_PRODUCTSUBST (IDPRODUCTOLD, IDPRODUCTNEW, IDPRODUCTSUBSTTYPE, VALIDFROM, VALIDTO) VALUES (@P0, 1, 1, @P1, @P2)", lItems[2], mFrom, Lib.sMaxDate);
+            Assert.True(AF.ExistAnyLimitWithOldConditions(Db, lLimits));
+            AF.SetProcessGravity(Db, lId, lLimits);
+            DataRow lRound = Assert.Single(AF.GetMainApprovalProcedures(Db, lId, "ENG").Select());
             Assert.Equal("Minor change", lRound["GRAVITY"]);
             Assert.Equal(1L, Convert.ToInt64(lRound["INDENT"]));
             Assert.Equal("Y", lRound["CHECKLIST"]);
-            Assert.True(isrEssApprovalFolder.ExistChecklistInProcedure(Db, lAp));
+            Assert.True(AF.ExistChecklistInProcedure(Db, lAp));
 
-            DataTable lSteps = isrEssApprovalFolder.GetFolderSteps(Db, WfDb, lId, lAp, true);
+            DataTable lSteps = AF.GetFolderSteps(Db, WfDb, lId, lAp, true);
             DataRow lCanceled = lSteps.Select("STEPTEMPLATECODE = 'ST/001/04' AND STATECODE = 'CANCELED'")[0];
             Assert.Equal("Jan Riziko", lCanceled["CLOSEDBY"]);
             Assert.Equal("Jan Dvořák", lSteps.Select("STEPTEMPLATECODE = 'ST/001/03' AND STATECODE = 'CLOSED'")[0]["OWNERNAME"]);
             DateTime lClosedAt;
-            Assert.Equal(mHead, isrEssApprovalFolder.GetLastStepOwnerID(Db, WfDb, lId, lAp, "ST/001/03", out lClosedAt));
-            Assert.Equal(mAm, isrEssApprovalFolder.GetLastFolderAM(Db, WfDb, lId));
-            Assert.Equal(mHead, isrEssApprovalFolder.GetLastFolderTeamHead(Db, WfDb, lId));
-            Assert.Equal(mRisk, Convert.ToInt64(isrEssApprovalFolder.GetLastFolderLevelIII(Db, WfDb, lId)));
-            Assert.Equal(mHead, isrEssApprovalFolder.GetLastSalesStepOwnerID(Db, WfDb, lId, lAp));
-            Assert.Equal("ST/001/04", isrEssApprovalFolder.GetFolderLastBackStep(Db, WfDb, lId, lAp));
+            Assert.Equal(mHead, AF.GetLastStepOwnerID(Db, WfDb, lId, lAp, "ST/001/03", out lClosedAt));
+            Assert.Equal(mAm, AF.GetLastFolderAM(Db, WfDb, lId));
+            Assert.Equal(mHead, AF.GetLastFolderTeamHead(Db, WfDb, lId));
+            Assert.Equal(mRisk, Convert.ToInt64(AF.GetLastFolderLevelIII(Db, WfDb, lId)));
+            Assert.Equal(mHead, AF.GetLastSalesStepOwnerID(Db, WfDb, lId, lAp));
+            Assert.Equal("ST/001/04", AF.GetFolderLastBackStep(Db, WfDb, lId, lAp));
             Assert.Equal("SGTE/005", isrFolder.GetActiveStepGroupTemplateCode(Db, WfDb, lId));
 
             // An export of the procedure waits for its generator, seen by the requester's team.
-            isrEssApprovalFolder.SaveExportRequest(Db, lId, lAp, "UAF", "PDF", mMate);
-            Assert.Equal("Čeká na generování", Assert.Single(isrEssApprovalFolder.GetGeneratedExports(Db, lId, lAp, mAm).Select())["STATENAME"]);
-            Assert.Empty(isrEssApprovalFolder.GetGeneratedExports(Db, lId, lAp, mHead).Rows);
+            AF.SaveExportRequest(Db, lId, lAp, "UAF", "PDF", mMate);
+            Assert.Equal("Čeká na generování", Assert.Single(AF.GetGeneratedExports(Db, lId, lAp, mAm).Select())["STATENAME"]);
+            Assert.Empty(AF.GetGeneratedExports(Db, lId, lAp, mHead).Rows);
 
-            List<StepInfo> lBack = isrEssApprovalFolder.GetClosedStepsForActions(Db, WfDb, lId, false, "ST/001/04");
+            List<StepInfo> lBack = AF.GetClosedStepsForActions(Db, WfDb, lId, false, "ST/001/04");
             Assert.Equal(new[] { "ST/001/01", "ST/001/02", "ST/001/03" }, lBack.ConvertAll(s => s.StepTemplateCode).ToArray());
             // From Level III under its own authority the way leads to the business finalisation.
-            List<StepInfo> lNext = isrEssApprovalFolder.GetNextSteps(Db, WfDb, lId, "CZ", "ST/001/04", "NEXT", isrEssApprovalFolder.AUTHORITY_L3, null);
+            List<StepInfo> lNext = AF.GetNextSteps(Db, WfDb, lId, "CZ", "ST/001/04", "NEXT", AF.AUTHORITY_L3, null);
             Assert.Equal("ST/001/SAL", Assert.Single(lNext).StepTemplateCode);
+        }
+
+        [Fact]
+        public void AReopenedFolderStartsANewRoundWithItsObsoleteProductsMoved()
+        {
+            long lAp, lId = NewFolder(out lAp);
+            long lOld = NewId(), lNew = NewId();
+            Sql("INSERT INTO RM_LISTGROUP (IDLISTGROUP, CODE) VALUES (@P0, @P1)", lOld, "P" + lOld);
+            Sql("INSERT INTO RM_LIST (IDLIST, IDLISTGROUP, CODE, VALIDFROM, VALIDTO) VALUES (@P0, @P0, 'OLD', @P1, @P1), (@P2, @P0, 'NEW', @P1, @P3)", lOld, DateTime.Now.AddDays(-2), lNew, Lib.sMaxDate);
+            Sql("INSERT INTO RM_LIST_MAP (IDLISTOLD, IDLISTNEW) VALUES (@P0, @P1)", lOld, lNew);
+            Limit(Doc(lId), "IDPRODUCT", lOld);
+            Folder(lId).CloseProcess(WfDb, mAm, "am", true);
+            isrFolder.SetFolderState(Db, lId, "CLOSED", mAm, "am", true);
+            Folder(lId).IdApprovalAuthority = 81011;
+            Assert.True(Folder(lId).CanReopenFolder(mMate));
+
+            DataTable lGroup = new DataTable();
+            foreach (string lColumn in new[] { "NAME", "IDENT", "TYPE", "IDPARTNER", "IDSD", "MAIN", "FINANCED", "OUTFROMGROUP" })
+                lGroup.Columns.Add(lColumn);
+            lGroup.Rows.Add("Alfa a.s.", "I", "PO", mPartner, "SD" + mPartner, "Y", "Y", "N");
+            Assert.False(AF.ReopenFolder(Db, WfDb, lId, lGroup, "1", "G", "Skupina Alfa", mMate, "mate", "CZ", null));
+            Assert.Equal("INPROCESS", Folder(lId).StateCode);
+            Assert.Equal(mMate, isrFolder.GetFolderOwner(Db, lId));
+            // The business SAM authority is cleared for a new one.
+            Assert.Equal("", Convert.ToString(Folder(lId).IdApprovalAuthority));
+            Assert.Equal("ST/001/01", Active(lId));
+            long lRound = AF.GetLatestIdMainApprovalProcedure(Db, lId);
+            Assert.NotEqual(lAp, lRound);
+            Assert.Equal(1, AF.GetLMGroupMembersCount(Db, lId, lRound));
+            Assert.Equal(lNew, Db.GetLongResult("SELECT CP.IDPRODUCT FROM ID_CORPLIMITPROPERTY CP JOIN RM_DOCUMENTITEM DI ON (DI.IDDOCUMENTITEM = CP.IDDOCUMENTITEM) WHERE DI.IDDOCUMENT = " + Doc(lId), null));
+        }
+
+        [Fact]
+        public void TheFinalApprovalWritesTheCollateralSheetToTheRegister()
+        {
+            long lAp, lId = new isrEssApprovalFolder(Db, WfDb, "CZ").Create(mPartner, "PRTE/001", mAm, "am", out lAp);
+            long lLimits = Doc(lId), lLimit = Limit(lLimits, "IDPRODUCT", 5101), lCard = NewId(), lColl = NewId();
+            Sql("INSERT INTO KZ_ZAJISTENI (IDZAJISTENI, KODZAJISTENI, STAVZAJISTENIKOD, TYPZAJISTENI_KOD, NAZEV, NCVCZK) VALUES (@P0, @P0, 'O', '10201', 'Ručení jednatele', 800000)", lCard);
+            Sql("INSERT INTO ID_CORPLIMITCOLLATERAL (IDCORPLIMITCOLLATERAL, IDDOCUMENT, IDCOLLATERALTYPE, IDZAJISTENI, KODZAJISTENI, VALUE, VALIDFROM, VALIDTO) VALUES (@P0, @P1, 87003, @P2, @P2, 800000, @P3, @P4)", lColl, lLimits, lCard, mFrom, Lib.sMaxDate);
+            Sql("INSERT INTO ID_CORPLIMITCOLLATERALREL (IDCORPLIMITCOLLATERALREL, IDCORPLIMITCOLLATERAL, IDDOCUMENTITEM, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4)", NewId(), lColl, lLimit, mFrom, Lib.sMaxDate);
+            Sql("INSERT INTO ID_CORPLIMITCOLLPARTNERREL (IDCORPLIMITCOLLPARTNERREL, IDCORPLIMITCOLLATERAL, IDPARTNER, IDDOCUMENTITEM, VALUE, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, 700000, @P4, @P5)", NewId(), lColl, mPartner, lLimit, mFrom, Lib.sMaxDate);
+            ToRisk(lId);
+
+            Folder(lId).AproveSalesRisk("ST/001/04", "Y");
+            Folder(lId).GenerateNewSteps("ST/001/04", "NEXT", mRisk);
+            // The overview page fixes the currency mismatch valid now on the document.
+            isrLimitOverView.GetCurrencyMismatchValueByEx(Db, lLimits);
+            Folder(lId).AproveAndMoveNext(mAm, mRisk, "risk");
+            // The card's new version links the limit with the partner's part of it.
+            Assert.Equal("700000", Db.GetResult("SELECT L.HRLCZK FROM KZ_ZAJISTENI Z JOIN KZ_LIMITDLUZNIK L ON L.IDZAJISTENI = Z.IDZAJISTENI WHERE Z.AKTUALNI = 'Y' AND Z.VERZE = 2 AND L.IDLIMITU = " + lLimit, null));
+        }
+
+        [Fact]
+        public void FinancedPartnersShowGravityAndRequestsAndDrawersTheirSiebelNumber()
+        {
+            long lAp, lId = NewFolder(out lAp);
+            long lLimits = Doc(lId), lLimit = Limit(lLimits, "IDGRAVITY", 81021);
+            RB.Isor.Common.Services.Partner lMember;
+            AF.AddLMGroupMember(Db, lId, AF.CreateLMGroup(Db, "Skupina", "G", null, lId, lAp, "am"), "Alfa a.s.", "I", "PO", mPartner, "SD" + mPartner, true, true, false, mAm, "am", out lMember);
+            foreach (long lRequest in new long[] { 123906, 123901 })
+                Sql("INSERT INTO ID_REQUESTDESCRIPTION (IDREQUESTDESCRIPTION, IDDOCUMENTITEM, IDLIST, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4)", NewId(), lLimit, lRequest, mFrom, Lib.sMaxDate);
+            Sql("INSERT INTO RM_PARTNERSIEBEL (IDPARTNER, SIEBELNUMBER, VALIDFROM, VALIDTO) VALUES (@P0, '1-ALFA', @P1, @P2)", mPartner, mFrom, Lib.sMaxDate);
+
+            DataRow lFinanced = Assert.Single(AF.GetAPFinancedPartners(Db, lAp, lLimits).Select());
+            Assert.Equal("Zásadní", lFinanced["GRAVITY"]);
+            Assert.Equal("Nový limit, Navýšení limitu", lFinanced["REQUESTDESCR"]);
+            Assert.Equal("1-ALFA", Assert.Single(AF.GetSignificantDrawingPartners(Db, lAp).Select())["PARTYID"]);
         }
     }
 }
