@@ -56,7 +56,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
         private void NewProcedure(Case c, long aAp, long aDoc, DateTime aCreated)
         {
             Sql("INSERT INTO RM_APPROVALPROCEDURE (IDAPPROVALPROCEDURE, IDFOLDER, IDAPPROVALPROCEDURETYPE, CREATEDAT) VALUES (@P0, @P1, 11101, @P2)", aAp, c.Folder, aCreated);
-            Sql("INSERT INTO RM_DOCUMENT (IDDOCUMENT, IDDOCUMENTTYPE, IDDOCUMENTSTATETYPE, IDPARTNER, CODE, VERSION) VALUES (@P0, 5601, 3, @P1, 'OLI', 1)", aDoc, c.Partner);
+            Sql("INSERT INTO RM_DOCUMENT (IDDOCUMENT, IDDOCUMENTTYPE, IDDOCUMENTSTATETYPE, IDPARTNER, CODE, VERSION) VALUES (@P0, 1001, 3, @P1, 'OLI', 1)", aDoc, c.Partner);
             Sql("INSERT INTO RM_DOCUMENTEX (IDDOCUMENT, IS_NEW_CS) VALUES (@P0, 'Y')", aDoc);
             Sql("INSERT INTO RM_DOCINFOLDER (IDDOCINFOLDER, IDFOLDER, IDDOCUMENT, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4)", NewId(), c.Folder, aDoc, sFrom, sTo);
         }
@@ -134,7 +134,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             // the same card at a lower value, and a second card dropped since.
             long lPrevAp = NewId(), lPrevDoc = NewId(), lCard2 = NewId();
             NewProcedure(c, lPrevAp, lPrevDoc, DateTime.Now.AddDays(-30));
-            Sql("INSERT INTO ID_APPROVEDDOCUMENT (IDAPPROVEDDOCUMENT, IDFOLDER, IDAPPROVALPROCEDURE, IDDOCUMENT, IDDOCUMENTTYPE) VALUES (@P0, @P1, @P2, @P3, 5601)", NewId(), c.Folder, lPrevAp, lPrevDoc);
+            Sql("INSERT INTO ID_APPROVEDDOCUMENT (IDAPPROVEDDOCUMENT, IDFOLDER, IDAPPROVALPROCEDURE, IDDOCUMENT, IDDOCUMENTTYPE) VALUES (@P0, @P1, @P2, @P3, 1001)", NewId(), c.Folder, lPrevAp, lPrevDoc);
             long lPrevLimit = NewLimit(c, lPrevDoc, c.LimitUid, 1000000m);
             Relate(NewCollateral(lPrevDoc, null, c.Code, c.Card, 700000m, 10m), lPrevLimit);
             Sql("INSERT INTO KZ_ZAJISTENI (IDZAJISTENI, KODZAJISTENI, STAVZAJISTENIKOD, TYPZAJISTENI_KOD, NAZEV) VALUES (@P0, @P1, 'O', '10101', 'Zástava budovy')", lCard2, "KZ" + lCard2);
@@ -189,7 +189,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             // The card dropped from the sheet since the previous approval is still locked.
             long lPrevAp = NewId(), lPrevDoc = NewId();
             NewProcedure(c, lPrevAp, lPrevDoc, DateTime.Now.AddDays(-30));
-            Sql("INSERT INTO ID_APPROVEDDOCUMENT (IDAPPROVEDDOCUMENT, IDFOLDER, IDAPPROVALPROCEDURE, IDDOCUMENT, IDDOCUMENTTYPE) VALUES (@P0, @P1, @P2, @P3, 5601)", NewId(), c.Folder, lPrevAp, lPrevDoc);
+            Sql("INSERT INTO ID_APPROVEDDOCUMENT (IDAPPROVEDDOCUMENT, IDFOLDER, IDAPPROVALPROCEDURE, IDDOCUMENT, IDDOCUMENTTYPE) VALUES (@P0, @P1, @P2, @P3, 1001)", NewId(), c.Folder, lPrevAp, lPrevDoc);
             NewCollateral(lPrevDoc, null, c.Code, c.Card, 800000m, 10m);
             Sql("UPDATE ID_CORPLIMITCOLLATERAL SET KODZAJISTENI = NULL, IDZAJISTENI = NULL WHERE IDCORPLIMITCOLLATERAL = @P0", c.Collateral);
             lColls = isrCollateralSheetNew.GetDocumentCollaterals(Db, c.Doc);

@@ -51,7 +51,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             aAlfa = Partner("Alfa a.s.");
             aProduct = Item("C_TC_PRODUCT", "Úvěr");
             Sql("INSERT INTO RM_FOLDER (IDFOLDER, IDFOLDERTYPE, IDFOLDERSTATETYPE, CODE) VALUES (@P0, 101, 2, @P1)", lFolder, "AF/" + lFolder);
-            Sql("INSERT INTO RM_DOCUMENT (IDDOCUMENT, IDDOCUMENTTYPE, IDDOCUMENTSTATETYPE, IDPARTNER, CODE) VALUES (@P0, 5601, 3, @P1, @P2)", lDoc, aAlfa, "OLI/" + lDoc);
+            Sql("INSERT INTO RM_DOCUMENT (IDDOCUMENT, IDDOCUMENTTYPE, IDDOCUMENTSTATETYPE, IDPARTNER, CODE) VALUES (@P0, 1001, 3, @P1, @P2)", lDoc, aAlfa, "OLI/" + lDoc);
             Sql("INSERT INTO RM_DOCINFOLDER (IDDOCINFOLDER, IDFOLDER, IDDOCUMENT, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4)", NewId(), lFolder, lDoc, sYesterday, Lib.sMaxDate);
             Sql("INSERT INTO ID_VALUE (IDVALUE, IDPROPERTY, IDFOLDER, BOOLEANVALUE, VALIDFROM, VALIDTO) VALUES (@P0, (SELECT IDPROPERTY FROM ID_PROPERTY WHERE CODE = 'FIRSTINBUSINESS'), @P1, 'Y', @P2, @P3)", NewId(), lFolder, sYesterday, Lib.sMaxDate);
             Sql("INSERT INTO RM_APPROVALPROCEDURE (IDAPPROVALPROCEDURE, IDFOLDER, IDAPPROVALPROCEDURETYPE, CREATEDAT) VALUES (@P0, @P1, 11101, @P2)", NewId(), lFolder, sYesterday);
@@ -257,7 +257,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             // does it): the limit is the next version of itself, bound to the copies of the
             // collateral and the covenant.
             long lDoc2 = NewId();
-            Sql("INSERT INTO RM_DOCUMENT (IDDOCUMENT, IDDOCUMENTTYPE, IDDOCUMENTSTATETYPE, IDPARTNER, CODE, IDDOCUMENTCLONEDFROM) VALUES (@P0, 5601, 3, @P1, @P2, @P3)", lDoc2, lAlfa, "OLI/" + lDoc2, lDoc);
+            Sql("INSERT INTO RM_DOCUMENT (IDDOCUMENT, IDDOCUMENTTYPE, IDDOCUMENTSTATETYPE, IDPARTNER, CODE, IDDOCUMENTCLONEDFROM) VALUES (@P0, 1001, 3, @P1, @P2, @P3)", lDoc2, lAlfa, "OLI/" + lDoc2, lDoc);
             isrLimit.CloneLimitOverviewDetails(Db, lDoc2, lDoc, "tester");
             isrLimit lVersion = Limit(new isrDocumentItem(Db, lId).CopyItemToDocument(lDoc2, 1, "tester"));
             Assert.Equal(new object[] { new isrLimit(Db, WfDb, lId, "CZ").LimitUID, "Kontokorent", 1000000m, "Navýšení limitu", 2 },

@@ -280,11 +280,9 @@ ALTER TABLE ID_SECTORINDUSTRY
 
 -- Item types and states that a new round clones with the folder's documents and that no other
 -- file holds yet: the client review of the next-review document (id 100301, as isrNextReviewDoc
--- names it), the summary limit of the limit overview (looked up by its code C_SUMLIM), and the
--- state 3 that isrLimitOverView gives the summary limits it creates.
+-- names it) and the state 3 that isrLimitOverView gives the summary limits it creates (the summary
+-- limit's item type C_SUMLIM is in 76_overview.sql).
 INSERT IGNORE INTO RM_DOCUMENTITEMTYPE (IDDOCUMENTITEMTYPE, IDDOCUMENTTYPE, CODE, NAME) VALUES (100301, 7001, 'C_NRDCLIENT', 'Revize klienta');
-INSERT INTO RM_DOCUMENTITEMTYPE (IDDOCUMENTITEMTYPE, IDDOCUMENTTYPE, CODE, NAME)
-  SELECT 81001, 5601, 'C_SUMLIM', 'Souhrnný limit' FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM RM_DOCUMENTITEMTYPE WHERE CODE = 'C_SUMLIM');
 INSERT IGNORE INTO RM_DOCUMENTITEMSTATETYPE (IDDOCUMENTITEMSTATETYPE, CODE, NAME) VALUES (3, 'NEW', 'Nová');
 
 
