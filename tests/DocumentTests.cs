@@ -233,6 +233,39 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.Equal(-5, isrDocumentItem.GetNewestIdDocumentItem(Db, -5));
         }
 
+        [Fact]
+        public void LimitOverviewCloneCopiesItsLimitsWhichTheCommentInfoShows()
+        {
+            long lAuthor = User(83001), lPartner, lProcedure;
+            UserIdentity.Current = new UserIdentity { IdUser = (int)lAuthor, ShortName = "autor", Name = "Adam Autor" };
+            long lFolder = ApprovedFolder(lAuthor, out lPartner, out lProcedure);
+            long lOli = Db.GetLongResult("SELECT D.IDDOCUMENT FROM RM_DOCUMENT D JOIN RM_DOCINFOLDER F ON F.IDDOCUMENT = D.IDDOCUMENT WHERE F.IDFOLDER = " + lFolder + " AND D.IDDOCUMENTTYPE = 5601", null);
+            isrLimit lLimit = new isrLimit(Db, WfDb, "CZ");
+            lLimit.IdDocument = lOli; lLimit.IdDocumentItemType = 100800; lLimit.LimitSection = "RBCZ"; lLimit.LimitName = "Úvěr Gama";
+            lLimit.IdLimitCurrency = 2; lLimit.New = 1000; lLimit.New_EUR = 1000;
+            DataTable lPartners = new DataTable(), lNone = new DataTable();
+            lPartners.Columns.Add("IDPARTNER", typeof(long));
+            lPartners.Rows.Add(lPartner);
+            lLimit.Partners = lPartners;
+            long lOld = lLimit.Save(lNone, lNone, lNone, null, null, null, false, lAuthor, "autor", DateTime.Now);
+
+            long lNewDoc = new isrDocument(Db, lOli).CloneDocument(lAuthor, "autor");
+            long lNew = Db.GetLongResult("SELECT IDDOCUMENTITEM FROM RM_DOCUMENTITEM WHERE IDDOCUMENT = " + lNewDoc + " AND IDDOCUMENTITEMCLONEDFROM = " + lOld, null);
+            isrLimit lCopy = new isrLimit(Db, WfDb, lNew, "CZ");
+            Assert.Equal("Úvěr Gama", lCopy.LimitName);
+            Assert.Equal(1000m, lCopy.New);
+            Assert.Equal(1, Count("ID_CORPLIMITPARTNERREL WHERE IDDOCUMENTITEM = @P0 AND IDPARTNER = @P1", lNew, lPartner));
+
+            isrComment.CreateNewComment(Db, WfDb, lFolder, 83001L, "Riziková intervence", 83021L, lAuthor, 83001L, 83031L, null, "Kovenant.",
+                new List<long> { lPartner }, new List<long> { lNew }, null, null, null, lAuthor, "autor", "CZ", "Frame.aspx", lProcedure);
+            long lComment = Convert.ToInt64(isrComment.GetFolderComments(Db, lFolder, lProcedure, "CZ").Rows[0]["IDDOCUMENT"]);
+            string[] lInfo = isrComment.GetCommentLimitInfo(Db, lFolder, lProcedure, lComment);
+            Assert.Equal(new[] { "", "1 000 EUR", "", "" }, lInfo);
+            string[] lPartnerInfo = isrComment.GetCommentPartneInfo(Db, lFolder, lProcedure, lComment);
+            Assert.Equal("Gama a.s.(11223344)", lPartnerInfo[0]);
+            Assert.Equal("N/A", lPartnerInfo[1]);
+        }
+
         /// <summary>An approved corporate folder of a new partner, made by the author.</summary>
         private long ApprovedFolder(long aAuthor, out long aPartner, out long aProcedure)
         {
