@@ -278,5 +278,60 @@ namespace cz.belletix.ISRCorporateBase.Tests
             isrCollateralSheet.CancelCollateralSheetFoldersForAP(Db, c.Ap);
             Assert.Null(isrCollateralSheet.GetCollateralSheetFolder(Db, c.Partner, c.Ap));
         }
+            /// <summary>A collateral-sheet folder of the procedure with its content, as the sheet page makes it.</summary>
+        private int SheetFolder(Case c, long aAp, long aDoc, long aCollateral, long aLimit)
+        {
+            int lFolder = isrCollateralSheet.CreateCSFolder(Db, (int)c.Partner, aAp, 0);
+            Hashtable lLimits = new Hashtable { { aCollateral, new ArrayList { aLimit } } }, lSublimits = new Hashtable { { aCollateral, new ArrayList() } };
+            isrCollateralSheet.CreateCSFolderContent(lFolder, (int)c.Partner, (int)aDoc, isrCollateralSheetNew.GetDocumentCollaterals(Db, aDoc).Select(), lLimits, lSublimits);
+            return lFolder;
+        }
+
+        private string StepCode(int aFolder)
+        {
+            return Db.GetResult("SELECT T.CODE FROM RM_STEP S JOIN RM_STEPTYPE T ON T.IDSTEPTYPE = S.IDSTEPTYPE WHERE S.IDSTEP = " + RM.FolderDb.GetFolderCurrentStepId(cz.belletix.isor.Frame.Db.GetConnection(), aFolder), null)?.ToString();
+        }
+
+        [Fact]
+        public void OlderSheetFoldersMoveWithTheEssFolderAndAreWrittenToTheRegister()
+        {
+            Case c = NewCase("Omega a.s.");
+            var lConn = cz.belletix.isor.Frame.Db.GetConnection();
+            long lPrevAp = NewId(), lPrevDoc = NewId();
+            NewProcedure(c, lPrevAp, lPrevDoc, DateTime.Now.AddDays(-30));
+            long lPrevLimit = NewLimit(c, lPrevDoc, c.LimitUid, 1000000m), lPrevColl = NewCollateral(lPrevDoc, null, c.Code, c.Card, 700000m, 10m);
+            Relate(lPrevColl, lPrevLimit);
+            int lPrev = SheetFolder(c, lPrevAp, lPrevDoc, lPrevColl, lPrevLimit), lFolder = SheetFolder(c, c.Ap, c.Doc, c.Collateral, c.Limit);
+            Assert.Equal("TS/900/PAEC", StepCode(lFolder));
+
+            isrCollateralSheet.MoveCSFoldersNextForESSFolder(Db, lConn, c.Folder, c.User);
+            Assert.Equal("TS/901/PAEC", StepCode(lFolder));
+            Assert.Equal("TS/900/PAEC", StepCode(lPrev));
+            isrCollateralSheet.SetCSFoldersStepOwnersForESSFolder(Db, lConn, c.Folder, c.User + 1);
+            Assert.Equal(c.User + 1L, Db.GetLongResult("SELECT IDSTEPOWNER FROM RM_STEP WHERE IDSTEP = " + RM.FolderDb.GetFolderCurrentStepId(lConn, lFolder), null));
+            isrCollateralSheet.MoveCSFoldersBackForESSFolder(Db, lConn, c.Folder);
+            Assert.Equal("TS/900/PAEC", StepCode(lFolder));
+            isrCollateralSheet.MoveCSFoldersNextForESSFolder(Db, lConn, c.Folder, c.User);
+
+            isrCollateralSheet.WriteCsToKzAndGenerateCollateralTask(Db, WfDb, lConn, c.Ap, c.Folder, false, "CZ");
+            Assert.Equal("APPROVED", isrDocument.GetDocumentState(Db, Convert.ToInt64(RM.FolderDb.GetFolderValidIdDocByTypeCode(lFolder, "PAEC/003", lConn))));
+            // The new card version is linked to the sheet folder with 800 000 less 10 %.
+            DataRow lLink = Db.GetDataTable("SELECT Z.VERZE, L.IDPROCESU, L.HRLCZK FROM KZ_ZAJISTENI Z JOIN KZ_LIMITDLUZNIK L ON L.IDZAJISTENI = Z.IDZAJISTENI WHERE Z.KODZAJISTENI = '" + c.Code + "' AND Z.AKTUALNI = 'Y'", null).Rows.Cast<DataRow>().Single();
+            Assert.Equal(new object[] { 2L, (long)lFolder, 720000m }, new object[] { Convert.ToInt64(lLink["VERZE"]), Convert.ToInt64(lLink["IDPROCESU"]), lLink["HRLCZK"] });
+            // The sheet differs from the previous one (700 000), so the task is a full one.
+            Assert.Equal("N", Db.GetResult("SELECT T.REVIEWONLY FROM RM_TASK T JOIN RM_TASKTYPE TT ON TT.IDTASKTYPE = T.IDTASKTYPE WHERE TT.CODE = 'SETCOLLATERAL_AUT' AND T.IDPARTNER = " + c.Partner, null));
+        }
+            [Fact]
+        public void SheetDiscountsAreWrittenToANewVersionOfTheRegisterCard()
+        {
+            Case c = NewCase("Sigma a.s.");
+            isrCollateralSheet.UpdateDiscountsInKZ(Db, WfDb, c.Doc, "CZ");
+            DataRow lCard = Db.GetDataTable("SELECT IDZAJISTENI, VERZE, DISKONT, AKTUALIZUJEID FROM KZ_ZAJISTENI WHERE KODZAJISTENI = '" + c.Code + "' AND AKTUALNI = 'Y'", null).Rows.Cast<DataRow>().Single();
+            Assert.Equal(2L, Convert.ToInt64(lCard["VERZE"]));
+            Assert.Equal(10m, lCard["DISKONT"]);
+            Assert.Equal(DBNull.Value, lCard["AKTUALIZUJEID"]);
+            // The sheet's collateral now points at the new version.
+            Assert.Equal(Convert.ToInt64(lCard["IDZAJISTENI"]), Db.GetLongResult("SELECT IDZAJISTENI FROM ID_CORPLIMITCOLLATERAL WHERE IDCORPLIMITCOLLATERAL = " + c.Collateral, null));
+        }
     }
 }

@@ -249,18 +249,24 @@ namespace cz.belletix.ISRCorporateBase.Tests
             lLimit.Partners = lPartners;
             long lOld = lLimit.Save(lNone, lNone, lNone, null, null, null, false, lAuthor, "autor", DateTime.Now);
 
+            long lColl = NewId();
+            Sql("INSERT INTO ID_CORPLIMITCOLLATERAL (IDCORPLIMITCOLLATERAL, IDDOCUMENT, NAME, IDCOLLATERALTYPE, VALUE, ITEMORDER, VALIDFROM, VALIDTO) VALUES (@P0, @P1, 'Zástava budovy', 87003, 500, 1, @P2, @P3)", lColl, lOli, sYesterday, Lib.sMaxDate);
+            Sql("INSERT INTO ID_CORPLIMITCOLLATERALREL (IDCORPLIMITCOLLATERALREL, IDCORPLIMITCOLLATERAL, IDDOCUMENTITEM, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4)", NewId(), lColl, lOld, sYesterday, Lib.sMaxDate);
+
             long lNewDoc = new isrDocument(Db, lOli).CloneDocument(lAuthor, "autor");
             long lNew = Db.GetLongResult("SELECT IDDOCUMENTITEM FROM RM_DOCUMENTITEM WHERE IDDOCUMENT = " + lNewDoc + " AND IDDOCUMENTITEMCLONEDFROM = " + lOld, null);
             isrLimit lCopy = new isrLimit(Db, WfDb, lNew, "CZ");
             Assert.Equal("Úvěr Gama", lCopy.LimitName);
             Assert.Equal(1000m, lCopy.New);
             Assert.Equal(1, Count("ID_CORPLIMITPARTNERREL WHERE IDDOCUMENTITEM = @P0 AND IDPARTNER = @P1", lNew, lPartner));
+            // The copy is related to the overview's copy of the collateral.
+            Assert.Equal(1, Count("ID_CORPLIMITCOLLATERALREL R JOIN ID_CORPLIMITCOLLATERAL C ON C.IDCORPLIMITCOLLATERAL = R.IDCORPLIMITCOLLATERAL WHERE R.IDDOCUMENTITEM = @P0 AND C.IDDOCUMENT = @P1 AND C.IDCLONEDFROM = @P2", lNew, lNewDoc, lColl));
 
             isrComment.CreateNewComment(Db, WfDb, lFolder, 83001L, "Riziková intervence", 83021L, lAuthor, 83001L, 83031L, null, "Kovenant.",
                 new List<long> { lPartner }, new List<long> { lNew }, null, null, null, lAuthor, "autor", "CZ", "Frame.aspx", lProcedure);
             long lComment = Convert.ToInt64(isrComment.GetFolderComments(Db, lFolder, lProcedure, "CZ").Rows[0]["IDDOCUMENT"]);
             string[] lInfo = isrComment.GetCommentLimitInfo(Db, lFolder, lProcedure, lComment);
-            Assert.Equal(new[] { "", "1 000 EUR", "", "" }, lInfo);
+            Assert.Equal(new[] { "", "1 000 EUR", "", "Zástava budovy" }, lInfo);
             string[] lPartnerInfo = isrComment.GetCommentPartneInfo(Db, lFolder, lProcedure, lComment);
             Assert.Equal("Gama a.s.(11223344)", lPartnerInfo[0]);
             Assert.Equal("N/A", lPartnerInfo[1]);
