@@ -279,11 +279,17 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.Null(isrCollateralSheet.GetCollateralSheetFolder(Db, c.Partner, c.Ap));
         }
             /// <summary>A collateral-sheet folder of the procedure with its content, as the sheet page makes it.</summary>
-        private int SheetFolder(Case c, long aAp, long aDoc, long aCollateral, long aLimit)
+        private int SheetFolder(Case c, long aAp, long aDoc, long aLimit)
         {
             int lFolder = isrCollateralSheet.CreateCSFolder(Db, (int)c.Partner, aAp, 0);
-            Hashtable lLimits = new Hashtable { { aCollateral, new ArrayList { aLimit } } }, lSublimits = new Hashtable { { aCollateral, new ArrayList() } };
-            isrCollateralSheet.CreateCSFolderContent(lFolder, (int)c.Partner, (int)aDoc, isrCollateralSheetNew.GetDocumentCollaterals(Db, aDoc).Select(), lLimits, lSublimits);
+            DataRow[] lColls = isrCollateralSheetNew.GetDocumentCollaterals(Db, aDoc).Select();
+            Hashtable lLimits = new Hashtable(), lSublimits = new Hashtable();
+            foreach (DataRow lColl in lColls)
+            {
+                lLimits[Convert.ToInt64(lColl["IDCORPLIMITCOLLATERAL"])] = new ArrayList { aLimit };
+                lSublimits[Convert.ToInt64(lColl["IDCORPLIMITCOLLATERAL"])] = new ArrayList();
+            }
+            isrCollateralSheet.CreateCSFolderContent(lFolder, (int)c.Partner, (int)aDoc, lColls, lLimits, lSublimits);
             return lFolder;
         }
 
@@ -297,11 +303,18 @@ namespace cz.belletix.ISRCorporateBase.Tests
         {
             Case c = NewCase("Omega a.s.");
             var lConn = cz.belletix.isor.Frame.Db.GetConnection();
-            long lPrevAp = NewId(), lPrevDoc = NewId();
+            long lPrevAp = NewId(), lPrevDoc = NewId() % 2000000000;
             NewProcedure(c, lPrevAp, lPrevDoc, DateTime.Now.AddDays(-30));
             long lPrevLimit = NewLimit(c, lPrevDoc, c.LimitUid, 1000000m), lPrevColl = NewCollateral(lPrevDoc, null, c.Code, c.Card, 700000m, 10m);
             Relate(lPrevColl, lPrevLimit);
-            int lPrev = SheetFolder(c, lPrevAp, lPrevDoc, lPrevColl, lPrevLimit), lFolder = SheetFolder(c, c.Ap, c.Doc, c.Collateral, c.Limit);
+            // A second card on the previous sheet only, linked in the register to its limit there.
+            long lCard2 = NewId();
+            Sql("INSERT INTO KZ_ZAJISTENI (IDZAJISTENI, KODZAJISTENI, STAVZAJISTENIKOD, TYPZAJISTENI_KOD, NAZEV) VALUES (@P0, @P1, 'O', '10101', 'Zástava budovy')", lCard2, "KZ" + lCard2);
+            Relate(NewCollateral(lPrevDoc, null, "KZ" + lCard2, lCard2, 2000000m, 30m), lPrevLimit);
+            int lPrev = SheetFolder(c, lPrevAp, lPrevDoc, lPrevLimit), lFolder = SheetFolder(c, c.Ap, c.Doc, c.Limit);
+            Sql("INSERT INTO KZ_LIMITDLUZNIK (IDLIMITDLUZNIK, IDZAJISTENI, IDLIMITU, IDPARTNER, IDPROCESU, PLATNOSTOD, PLATNOSTDO) SELECT @P0, @P1, IDDOCUMENTITEM, @P2, @P3, @P4, @P5 FROM RM_DOCUMENTITEMEX WHERE IDESSCORPLIMIT = @P6",
+                NewId(), lCard2, c.Partner, lPrev, sFrom, sTo, lPrevLimit);
+            Assert.Equal(1L, Db.GetLongResult("SELECT COUNT(1) FROM KZ_LIMITDLUZNIK WHERE PLATNOSTDO > SYSDATE AND IDZAJISTENI = " + lCard2, null));
             Assert.Equal("TS/900/PAEC", StepCode(lFolder));
 
             isrCollateralSheet.MoveCSFoldersNextForESSFolder(Db, lConn, c.Folder, c.User);
@@ -318,6 +331,8 @@ namespace cz.belletix.ISRCorporateBase.Tests
             // The new card version is linked to the sheet folder with 800 000 less 10 %.
             DataRow lLink = Db.GetDataTable("SELECT Z.VERZE, L.IDPROCESU, L.HRLCZK FROM KZ_ZAJISTENI Z JOIN KZ_LIMITDLUZNIK L ON L.IDZAJISTENI = Z.IDZAJISTENI WHERE Z.KODZAJISTENI = '" + c.Code + "' AND Z.AKTUALNI = 'Y'", null).Rows.Cast<DataRow>().Single();
             Assert.Equal(new object[] { 2L, (long)lFolder, 720000m }, new object[] { Convert.ToInt64(lLink["VERZE"]), Convert.ToInt64(lLink["IDPROCESU"]), lLink["HRLCZK"] });
+            // The card dropped since loses its link to the previous sheet's limit.
+            Assert.Equal(0L, Db.GetLongResult("SELECT COUNT(1) FROM KZ_ZAJISTENI Z JOIN KZ_LIMITDLUZNIK L ON L.IDZAJISTENI = Z.IDZAJISTENI WHERE Z.KODZAJISTENI = 'KZ" + lCard2 + "' AND Z.AKTUALNI = 'Y' AND L.PLATNOSTDO > SYSDATE", null));
             // The sheet differs from the previous one (700 000), so the task is a full one.
             Assert.Equal("N", Db.GetResult("SELECT T.REVIEWONLY FROM RM_TASK T JOIN RM_TASKTYPE TT ON TT.IDTASKTYPE = T.IDTASKTYPE WHERE TT.CODE = 'SETCOLLATERAL_AUT' AND T.IDPARTNER = " + c.Partner, null));
         }
