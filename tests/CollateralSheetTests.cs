@@ -327,7 +327,10 @@ namespace cz.belletix.ISRCorporateBase.Tests
             isrCollateralSheet.MoveCSFoldersNextForESSFolder(Db, lConn, c.Folder, c.User);
 
             isrCollateralSheet.WriteCsToKzAndGenerateCollateralTask(Db, WfDb, lConn, c.Ap, c.Folder, false, "CZ");
-            Assert.Equal("APPROVED", isrDocument.GetDocumentState(Db, Convert.ToInt64(RM.FolderDb.GetFolderValidIdDocByTypeCode(lFolder, "PAEC/003", lConn))));
+            int lSheet = Convert.ToInt32(RM.FolderDb.GetFolderValidIdDocByTypeCode(lFolder, "PAEC/003", lConn));
+            Assert.Equal("APPROVED", isrDocument.GetDocumentState(Db, lSheet));
+            // A sheet compared with itself is equal.
+            Assert.False(isrCollateralSheet.CompareCSFolders(lConn, Db, WfDb, (int)c.Partner, lFolder, RM.CollEvidSheetsDb.GetIdDocumentLimits(lConn, lSheet), RM.CollEvidSheetsDb.GetIdDocumentCollaterals(lConn, lSheet), lFolder));
             // The new card version is linked to the sheet folder with 800 000 less 10 %.
             DataRow lLink = Db.GetDataTable("SELECT Z.VERZE, L.IDPROCESU, L.HRLCZK FROM KZ_ZAJISTENI Z JOIN KZ_LIMITDLUZNIK L ON L.IDZAJISTENI = Z.IDZAJISTENI WHERE Z.KODZAJISTENI = '" + c.Code + "' AND Z.AKTUALNI = 'Y'", null).Rows.Cast<DataRow>().Single();
             Assert.Equal(new object[] { 2L, (long)lFolder, 720000m }, new object[] { Convert.ToInt64(lLink["VERZE"]), Convert.ToInt64(lLink["IDPROCESU"]), lLink["HRLCZK"] });
