@@ -278,5 +278,78 @@ namespace cz.belletix.ISRCorporateBase.Tests
             isrCollateralSheet.CancelCollateralSheetFoldersForAP(Db, c.Ap);
             Assert.Null(isrCollateralSheet.GetCollateralSheetFolder(Db, c.Partner, c.Ap));
         }
+            /// <summary>A collateral-sheet folder of the procedure with its content, as the sheet page makes it.</summary>
+        private int SheetFolder(Case c, long aAp, long aDoc, long aLimit)
+        {
+            int lFolder = isrCollateralSheet.CreateCSFolder(Db, (int)c.Partner, aAp, 0);
+            DataRow[] lColls = isrCollateralSheetNew.GetDocumentCollaterals(Db, aDoc).Select();
+            Hashtable lLimits = new Hashtable(), lSublimits = new Hashtable();
+            foreach (DataRow lColl in lColls)
+            {
+                lLimits[Convert.ToInt64(lColl["IDCORPLIMITCOLLATERAL"])] = new ArrayList { aLimit };
+                lSublimits[Convert.ToInt64(lColl["IDCORPLIMITCOLLATERAL"])] = new ArrayList();
+            }
+            isrCollateralSheet.CreateCSFolderContent(lFolder, (int)c.Partner, (int)aDoc, lColls, lLimits, lSublimits);
+            return lFolder;
+        }
+
+        private string StepCode(int aFolder)
+        {
+            return Db.GetResult("SELECT T.CODE FROM RM_STEP S JOIN RM_STEPTYPE T ON T.IDSTEPTYPE = S.IDSTEPTYPE WHERE S.IDSTEP = " + RM.FolderDb.GetFolderCurrentStepId(cz.belletix.isor.Frame.Db.GetConnection(), aFolder), null)?.ToString();
+        }
+
+        [Fact]
+        public void OlderSheetFoldersMoveWithTheEssFolderAndAreWrittenToTheRegister()
+        {
+            Case c = NewCase("Omega a.s.");
+            var lConn = cz.belletix.isor.Frame.Db.GetConnection();
+            long lPrevAp = NewId(), lPrevDoc = NewId() % 2000000000;
+            NewProcedure(c, lPrevAp, lPrevDoc, DateTime.Now.AddDays(-30));
+            long lPrevLimit = NewLimit(c, lPrevDoc, c.LimitUid, 1000000m), lPrevColl = NewCollateral(lPrevDoc, null, c.Code, c.Card, 700000m, 10m);
+            Relate(lPrevColl, lPrevLimit);
+            // A second card on the previous sheet only, linked in the register to its limit there.
+            long lCard2 = NewId();
+            Sql("INSERT INTO KZ_ZAJISTENI (IDZAJISTENI, KODZAJISTENI, STAVZAJISTENIKOD, TYPZAJISTENI_KOD, NAZEV) VALUES (@P0, @P1, 'O', '10101', 'Zástava budovy')", lCard2, "KZ" + lCard2);
+            Relate(NewCollateral(lPrevDoc, null, "KZ" + lCard2, lCard2, 2000000m, 30m), lPrevLimit);
+            int lPrev = SheetFolder(c, lPrevAp, lPrevDoc, lPrevLimit), lFolder = SheetFolder(c, c.Ap, c.Doc, c.Limit);
+            Sql("INSERT INTO KZ_LIMITDLUZNIK (IDLIMITDLUZNIK, IDZAJISTENI, IDLIMITU, IDPARTNER, IDPROCESU, PLATNOSTOD, PLATNOSTDO) SELECT @P0, @P1, IDDOCUMENTITEM, @P2, @P3, @P4, @P5 FROM RM_DOCUMENTITEMEX WHERE IDESSCORPLIMIT = @P6",
+                NewId(), lCard2, c.Partner, lPrev, sFrom, sTo, lPrevLimit);
+            Assert.Equal(1L, Db.GetLongResult("SELECT COUNT(1) FROM KZ_LIMITDLUZNIK WHERE PLATNOSTDO > SYSDATE AND IDZAJISTENI = " + lCard2, null));
+            Assert.Equal("TS/900/PAEC", StepCode(lFolder));
+
+            isrCollateralSheet.MoveCSFoldersNextForESSFolder(Db, lConn, c.Folder, c.User);
+            Assert.Equal("TS/901/PAEC", StepCode(lFolder));
+            Assert.Equal("TS/900/PAEC", StepCode(lPrev));
+            isrCollateralSheet.SetCSFoldersStepOwnersForESSFolder(Db, lConn, c.Folder, c.User + 1);
+            Assert.Equal(c.User + 1L, Db.GetLongResult("SELECT IDSTEPOWNER FROM RM_STEP WHERE IDSTEP = " + RM.FolderDb.GetFolderCurrentStepId(lConn, lFolder), null));
+            isrCollateralSheet.MoveCSFoldersBackForESSFolder(Db, lConn, c.Folder);
+            Assert.Equal("TS/900/PAEC", StepCode(lFolder));
+            isrCollateralSheet.MoveCSFoldersNextForESSFolder(Db, lConn, c.Folder, c.User);
+
+            isrCollateralSheet.WriteCsToKzAndGenerateCollateralTask(Db, WfDb, lConn, c.Ap, c.Folder, false, "CZ");
+            int lSheet = Convert.ToInt32(RM.FolderDb.GetFolderValidIdDocByTypeCode(lFolder, "PAEC/003", lConn));
+            Assert.Equal("APPROVED", isrDocument.GetDocumentState(Db, lSheet));
+            // A sheet compared with itself is equal.
+            Assert.False(isrCollateralSheet.CompareCSFolders(lConn, Db, WfDb, (int)c.Partner, lFolder, RM.CollEvidSheetsDb.GetIdDocumentLimits(lConn, lSheet), RM.CollEvidSheetsDb.GetIdDocumentCollaterals(lConn, lSheet), lFolder));
+            // The new card version is linked to the sheet folder with 800 000 less 10 %.
+            DataRow lLink = Db.GetDataTable("SELECT Z.VERZE, L.IDPROCESU, L.HRLCZK FROM KZ_ZAJISTENI Z JOIN KZ_LIMITDLUZNIK L ON L.IDZAJISTENI = Z.IDZAJISTENI WHERE Z.KODZAJISTENI = '" + c.Code + "' AND Z.AKTUALNI = 'Y'", null).Rows.Cast<DataRow>().Single();
+            Assert.Equal(new object[] { 2L, (long)lFolder, 720000m }, new object[] { Convert.ToInt64(lLink["VERZE"]), Convert.ToInt64(lLink["IDPROCESU"]), lLink["HRLCZK"] });
+            // The card dropped since loses its link to the previous sheet's limit.
+            Assert.Equal(0L, Db.GetLongResult("SELECT COUNT(1) FROM KZ_ZAJISTENI Z JOIN KZ_LIMITDLUZNIK L ON L.IDZAJISTENI = Z.IDZAJISTENI WHERE Z.KODZAJISTENI = 'KZ" + lCard2 + "' AND Z.AKTUALNI = 'Y' AND L.PLATNOSTDO > SYSDATE", null));
+            // The sheet differs from the previous one (700 000), so the task is a full one.
+            Assert.Equal("N", Db.GetResult("SELECT T.REVIEWONLY FROM RM_TASK T JOIN RM_TASKTYPE TT ON TT.IDTASKTYPE = T.IDTASKTYPE WHERE TT.CODE = 'SETCOLLATERAL_AUT' AND T.IDPARTNER = " + c.Partner, null));
+        }
+            [Fact]
+        public void SheetDiscountsAreWrittenToANewVersionOfTheRegisterCard()
+        {
+            Case c = NewCase("Sigma a.s.");
+            isrCollateralSheet.UpdateDiscountsInKZ(Db, WfDb, c.Doc, "CZ");
+            DataRow lCard = Db.GetDataTable("SELECT IDZAJISTENI, VERZE, DISKONT, AKTUALIZUJEID FROM KZ_ZAJISTENI WHERE KODZAJISTENI = '" + c.Code + "' AND AKTUALNI = 'Y'", null).Rows.Cast<DataRow>().Single();
+            Assert.Equal(2L, Convert.ToInt64(lCard["VERZE"]));
+            Assert.Equal(10m, lCard["DISKONT"]);
+            Assert.Equal(DBNull.Value, lCard["AKTUALIZUJEID"]);
+            // The sheet's collateral now points at the new version.
+            Assert.Equal(Convert.ToInt64(lCard["IDZAJISTENI"]), Db.GetLongResult("SELECT IDZAJISTENI FROM ID_CORPLIMITCOLLATERAL WHERE IDCORPLIMITCOLLATERAL = " + c.Collateral, null));
+        }
     }
 }

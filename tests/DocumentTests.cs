@@ -233,6 +233,50 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.Equal(-5, isrDocumentItem.GetNewestIdDocumentItem(Db, -5));
         }
 
+        [Fact]
+        public void LimitOverviewCloneCopiesItsLimitsWhichTheCommentInfoShows()
+        {
+            long lAuthor = User(83001), lPartner, lProcedure;
+            UserIdentity.Current = new UserIdentity { IdUser = (int)lAuthor, ShortName = "autor", Name = "Adam Autor" };
+            long lFolder = ApprovedFolder(lAuthor, out lPartner, out lProcedure);
+            long lOli = Db.GetLongResult("SELECT D.IDDOCUMENT FROM RM_DOCUMENT D JOIN RM_DOCINFOLDER F ON F.IDDOCUMENT = D.IDDOCUMENT WHERE F.IDFOLDER = " + lFolder + " AND D.IDDOCUMENTTYPE = 5601", null);
+            isrLimit lLimit = new isrLimit(Db, WfDb, "CZ");
+            lLimit.IdDocument = lOli; lLimit.IdDocumentItemType = 100800; lLimit.LimitSection = "RBCZ"; lLimit.LimitName = "Úvěr Gama";
+            lLimit.IdLimitCurrency = 2; lLimit.New = 1000; lLimit.New_EUR = 1000;
+            DataTable lPartners = new DataTable(), lNone = new DataTable();
+            lPartners.Columns.Add("IDPARTNER", typeof(long));
+            lPartners.Rows.Add(lPartner);
+            lLimit.Partners = lPartners;
+            long lOld = lLimit.Save(lNone, lNone, lNone, null, null, null, false, lAuthor, "autor", DateTime.Now);
+
+            long lColl = NewId();
+            Sql("INSERT INTO ID_CORPLIMITCOLLATERAL (IDCORPLIMITCOLLATERAL, IDDOCUMENT, NAME, IDCOLLATERALTYPE, VALUE, ITEMORDER, VALIDFROM, VALIDTO) VALUES (@P0, @P1, 'Zástava budovy', 87003, 500, 1, @P2, @P3)", lColl, lOli, sYesterday, Lib.sMaxDate);
+            Sql("INSERT INTO ID_CORPLIMITCOLLATERALREL (IDCORPLIMITCOLLATERALREL, IDCORPLIMITCOLLATERAL, IDDOCUMENTITEM, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4)", NewId(), lColl, lOld, sYesterday, Lib.sMaxDate);
+
+            long lNewDoc = new isrDocument(Db, lOli).CloneDocument(lAuthor, "autor");
+            long lNew = Db.GetLongResult("SELECT IDDOCUMENTITEM FROM RM_DOCUMENTITEM WHERE IDDOCUMENT = " + lNewDoc + " AND IDDOCUMENTITEMCLONEDFROM = " + lOld, null);
+            isrLimit lCopy = new isrLimit(Db, WfDb, lNew, "CZ");
+            Assert.Equal("Úvěr Gama", lCopy.LimitName);
+            Assert.Equal(1000m, lCopy.New);
+            Assert.Equal(1, Count("ID_CORPLIMITPARTNERREL WHERE IDDOCUMENTITEM = @P0 AND IDPARTNER = @P1", lNew, lPartner));
+            // The copy is related to the overview's copy of the collateral.
+            Assert.Equal(1, Count("ID_CORPLIMITCOLLATERALREL R JOIN ID_CORPLIMITCOLLATERAL C ON C.IDCORPLIMITCOLLATERAL = R.IDCORPLIMITCOLLATERAL WHERE R.IDDOCUMENTITEM = @P0 AND C.IDDOCUMENT = @P1 AND C.IDCLONEDFROM = @P2", lNew, lNewDoc, lColl));
+
+            isrComment.CreateNewComment(Db, WfDb, lFolder, 83001L, "Riziková intervence", 83021L, lAuthor, 83001L, 83031L, null, "Kovenant.",
+                new List<long> { lPartner }, new List<long> { lNew }, null, null, null, lAuthor, "autor", "CZ", "Frame.aspx", lProcedure);
+            long lComment = Convert.ToInt64(isrComment.GetFolderComments(Db, lFolder, lProcedure, "CZ").Rows[0]["IDDOCUMENT"]);
+            string[] lInfo = isrComment.GetCommentLimitInfo(Db, lFolder, lProcedure, lComment);
+            Assert.Equal(new[] { "", "1 000 EUR", "", "Zástava budovy" }, lInfo);
+            // The partner's rating comes from the procedure's approved ratings document.
+            long lNrd = NewId(), lNrdItem = NewId(), lSegment = NewId(), lRating = NewId();
+            Sql("INSERT INTO RM_RATINGSEGMENT (IDRATINGSEGMENT, CODE, NAME, VALIDFROM, VALIDTO) VALUES (@P0, 'CORP', 'Corporate', @P1, @P2)", lSegment, sYesterday, Lib.sMaxDate);
+            Sql("INSERT INTO RM_RATINGWORLD (IDRATINGWORLD, CODE, NAME, VALIDFROM, VALIDTO) VALUES (@P0, '4', '4-', @P1, @P2)", lRating, sYesterday, Lib.sMaxDate);
+            Sql("INSERT INTO ID_APPROVEDDOCUMENT (IDAPPROVEDDOCUMENT, IDFOLDER, IDAPPROVALPROCEDURE, IDDOCUMENT, IDDOCUMENTTYPE) VALUES (@P0, @P1, @P2, @P3, 7001)", NewId(), lFolder, lProcedure, lNrd);
+            Sql("INSERT INTO RM_DOCUMENTITEM (IDDOCUMENTITEM, IDDOCUMENT, NAME) VALUES (@P0, @P1, 'Rating')", lNrdItem, lNrd);
+            Sql("INSERT INTO RM_DOCUMENTITEMEX (IDDOCUMENTITEM, IDPARTNER, IDRATINGSEGMENT, IDRATINGCUST) VALUES (@P0, @P1, @P2, @P3)", lNrdItem, lPartner, lSegment, lRating);
+            Assert.Equal(new[] { "Gama a.s.(11223344)", "N/A", "Corporate 4-" }, isrComment.GetCommentPartneInfo(Db, lFolder, lProcedure, lComment));
+        }
+
         /// <summary>An approved corporate folder of a new partner, made by the author.</summary>
         private long ApprovedFolder(long aAuthor, out long aPartner, out long aProcedure)
         {
