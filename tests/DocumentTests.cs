@@ -239,7 +239,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             long lAuthor = User(83001), lPartner, lProcedure;
             UserIdentity.Current = new UserIdentity { IdUser = (int)lAuthor, ShortName = "autor", Name = "Adam Autor" };
             long lFolder = ApprovedFolder(lAuthor, out lPartner, out lProcedure);
-            long lOli = Db.GetLongResult("SELECT D.IDDOCUMENT FROM RM_DOCUMENT D JOIN RM_DOCINFOLDER F ON F.IDDOCUMENT = D.IDDOCUMENT WHERE F.IDFOLDER = " + lFolder + " AND D.IDDOCUMENTTYPE = 5601", null);
+            long lOli = Db.GetLongResult("SELECT D.IDDOCUMENT FROM RM_DOCUMENT D JOIN RM_DOCINFOLDER F ON F.IDDOCUMENT = D.IDDOCUMENT WHERE F.IDFOLDER = " + lFolder + " AND D.IDDOCUMENTTYPE = 1001", null);
             isrLimit lLimit = new isrLimit(Db, WfDb, "CZ");
             lLimit.IdDocument = lOli; lLimit.IdDocumentItemType = 100800; lLimit.LimitSection = "RBCZ"; lLimit.LimitName = "Úvěr Gama";
             lLimit.IdLimitCurrency = 2; lLimit.New = 1000; lLimit.New_EUR = 1000;
