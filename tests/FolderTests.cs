@@ -621,21 +621,34 @@ namespace cz.belletix.ISRCorporateBase.Tests
         [Fact]
         public void TheFinalApprovalWritesTheCollateralSheetToTheRegister()
         {
-            long lAp, lId = new isrEssApprovalFolder(Db, WfDb, "CZ").Create(mPartner, "PRTE/001", mAm, "am", out lAp);
-            long lLimits = Doc(lId), lLimit = Limit(lLimits, "IDPRODUCT", 5101), lCard = NewId(), lColl = NewId();
-            Sql("INSERT INTO KZ_ZAJISTENI (IDZAJISTENI, KODZAJISTENI, STAVZAJISTENIKOD, TYPZAJISTENI_KOD, NAZEV, NCVCZK) VALUES (@P0, @P0, 'O', '10201', 'Ručení jednatele', 800000)", lCard);
-            Sql("INSERT INTO ID_CORPLIMITCOLLATERAL (IDCORPLIMITCOLLATERAL, IDDOCUMENT, IDCOLLATERALTYPE, IDZAJISTENI, KODZAJISTENI, VALUE, VALIDFROM, VALIDTO) VALUES (@P0, @P1, 87003, @P2, @P2, 800000, @P3, @P4)", lColl, lLimits, lCard, mFrom, Lib.sMaxDate);
-            Sql("INSERT INTO ID_CORPLIMITCOLLATERALREL (IDCORPLIMITCOLLATERALREL, IDCORPLIMITCOLLATERAL, IDDOCUMENTITEM, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4)", NewId(), lColl, lLimit, mFrom, Lib.sMaxDate);
-            Sql("INSERT INTO ID_CORPLIMITCOLLPARTNERREL (IDCORPLIMITCOLLPARTNERREL, IDCORPLIMITCOLLATERAL, IDPARTNER, IDDOCUMENTITEM, VALUE, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, 700000, @P4, @P5)", NewId(), lColl, mPartner, lLimit, mFrom, Lib.sMaxDate);
-            ToRisk(lId);
+            long lLimit, lId = ToFinalApprovalWithCard("O", out lLimit);
+            Folder(lId).AproveAndMoveNext(mAm, mRisk, "risk");
+            // The card's new version links the limit with the partner's part of it.
+            Assert.Equal("700000", Db.GetResult("SELECT L.HRLCZK FROM KZ_ZAJISTENI Z JOIN KZ_LIMITDLUZNIK L ON L.IDZAJISTENI = Z.IDZAJISTENI WHERE Z.AKTUALNI = 'Y' AND Z.VERZE = 2 AND L.IDLIMITU = " + lLimit, null));
 
+            // A card in a state other than O or A stops the approval and leaves the page a message.
+            lId = ToFinalApprovalWithCard("Z", out lLimit);
+            Assert.Throws<ObjectDisposedException>(() => Folder(lId).AproveAndMoveNext(mAm, mRisk, "risk"));
+            Assert.Equal("Karty zajištění je nutné aktualizovat.", System.Web.HttpContext.Current.Session["FINALAPPROVALOFPROCEDURE_ERROR"]);
+            Assert.Equal(0L, Db.GetLongResult("SELECT COUNT(*) FROM KZ_LIMITDLUZNIK WHERE IDLIMITU = " + lLimit, null));
+        }
+
+        /// <summary>A folder at the final approval whose limit has a collateral of a register card in the state.</summary>
+        private long ToFinalApprovalWithCard(string aCardState, out long aLimit)
+        {
+            long lAp, lId = new isrEssApprovalFolder(Db, WfDb, "CZ").Create(mPartner, "PRTE/001", mAm, "am", out lAp);
+            long lLimits = Doc(lId), lCard = NewId(), lColl = NewId();
+            aLimit = Limit(lLimits, "IDPRODUCT", 5101);
+            Sql("INSERT INTO KZ_ZAJISTENI (IDZAJISTENI, KODZAJISTENI, STAVZAJISTENIKOD, TYPZAJISTENI_KOD, NAZEV, NCVCZK) VALUES (@P0, @P0, @P1, '10201', 'Ručení jednatele', 800000)", lCard, aCardState);
+            Sql("INSERT INTO ID_CORPLIMITCOLLATERAL (IDCORPLIMITCOLLATERAL, IDDOCUMENT, IDCOLLATERALTYPE, IDZAJISTENI, KODZAJISTENI, VALUE, VALIDFROM, VALIDTO) VALUES (@P0, @P1, 87003, @P2, @P2, 800000, @P3, @P4)", lColl, lLimits, lCard, mFrom, Lib.sMaxDate);
+            Sql("INSERT INTO ID_CORPLIMITCOLLATERALREL (IDCORPLIMITCOLLATERALREL, IDCORPLIMITCOLLATERAL, IDDOCUMENTITEM, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4)", NewId(), lColl, aLimit, mFrom, Lib.sMaxDate);
+            Sql("INSERT INTO ID_CORPLIMITCOLLPARTNERREL (IDCORPLIMITCOLLPARTNERREL, IDCORPLIMITCOLLATERAL, IDPARTNER, IDDOCUMENTITEM, VALUE, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, 700000, @P4, @P5)", NewId(), lColl, mPartner, aLimit, mFrom, Lib.sMaxDate);
+            ToRisk(lId);
             Folder(lId).AproveSalesRisk("ST/001/04", "Y");
             Folder(lId).GenerateNewSteps("ST/001/04", "NEXT", mRisk);
             // The overview page fixes the currency mismatch valid now on the document.
             isrLimitOverView.GetCurrencyMismatchValueByEx(Db, lLimits);
-            Folder(lId).AproveAndMoveNext(mAm, mRisk, "risk");
-            // The card's new version links the limit with the partner's part of it.
-            Assert.Equal("700000", Db.GetResult("SELECT L.HRLCZK FROM KZ_ZAJISTENI Z JOIN KZ_LIMITDLUZNIK L ON L.IDZAJISTENI = Z.IDZAJISTENI WHERE Z.AKTUALNI = 'Y' AND Z.VERZE = 2 AND L.IDLIMITU = " + lLimit, null));
+            return lId;
         }
 
         [Fact]

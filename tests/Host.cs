@@ -37,6 +37,9 @@ namespace cz.belletix.ISRCorporateBase.Tests
                 }
             }
             HttpContext.Current = new HttpContext(new HttpRequest("default.aspx", "http://localhost/isr/default.aspx", ""), new HttpResponse(TextWriter.Null));
+            // The user's session, where the application leaves messages for the next page.
+            System.Web.SessionState.SessionStateUtility.AddHttpSessionStateToContext(HttpContext.Current, new System.Web.SessionState.HttpSessionStateContainer("isr",
+                new System.Web.SessionState.SessionStateItemCollection(), new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, System.Web.SessionState.SessionStateMode.InProc, false));
             Configuration lConfiguration = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             // The application's settings, as its web configuration holds them: inside a request Mono
             // reads the web configuration, so the host puts the App.config settings there.
