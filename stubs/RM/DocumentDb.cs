@@ -31,10 +31,10 @@ namespace RM
             DataTable lDocument = RmSql.Table(aConnection, "SELECT * FROM RM_DOCUMENT WHERE IDDOCUMENT = :ID", "ID", aIdDocument);
             if (lDocument.Rows.Count == 0)
                 throw new Exception("Document " + aIdDocument + " not found.");
-            OracleTransaction lTransaction = RmSql.Begin(aConnection);
-            try
+            long lIdNew = 0;
+            RmSql.InTransaction(aConnection, () =>
             {
-                long lIdNew = RmSql.NextVal(aConnection, "RM_DOCUMENT_SEQ");
+                lIdNew = RmSql.NextVal(aConnection, "RM_DOCUMENT_SEQ");
                 object lVersion = lDocument.Rows[0]["VERSION"];
                 RmSql.CopyRow(aConnection, "RM_DOCUMENT", lDocument.Rows[0], "IDDOCUMENT", lIdNew, "IDDOCUMENTCLONEDFROM", aIdDocument,
                     "VERSION", (lVersion == DBNull.Value ? 1 : Convert.ToInt32(lVersion)) + 1, "ISSUED", lNow,
@@ -74,17 +74,8 @@ namespace RM
                     "BEFORESEC", lNow.AddSeconds(-1), "U", lUser, "NOW", lNow, "ID", aIdDocument);
                 foreach (DataRow lFolder in lFolders.Rows)
                     AddToFolder(aConnection, Convert.ToInt64(lFolder["IDFOLDER"]), lIdNew, lUser, lNow);
-
-                if (lTransaction != null)
-                    lTransaction.Commit();
-                return Convert.ToInt32(lIdNew);
-            }
-            catch
-            {
-                if (lTransaction != null)
-                    lTransaction.Rollback();
-                throw;
-            }
+            });
+            return Convert.ToInt32(lIdNew);
         }
 
         /// <summary>Creates an INPROCESS document of the type in the folder.</summary>

@@ -106,8 +106,7 @@ namespace RM
         {
             Note = aNote;
             DateTime lNow = DateTime.Now;
-            OracleTransaction lTransaction = RmSql.Begin(aConnection);
-            try
+            RmSql.InTransaction(aConnection, () =>
             {
                 if (IdFolderStateType == 0)
                     IdFolderStateType = ListDb.GetIdFolderStateTypeFromCode("INPROCESS");
@@ -115,15 +114,7 @@ namespace RM
                     Update(aConnection, aIdUser, aUser, lNow);
                 else
                     Insert(aConnection, aIdUser, aUser, lNow);
-                if (lTransaction != null)
-                    lTransaction.Commit();
-            }
-            catch
-            {
-                if (lTransaction != null)
-                    lTransaction.Rollback();
-                throw;
-            }
+            });
         }
 
         private void Insert(OracleConnection aConnection, long aIdUser, string aUser, DateTime aNow)
@@ -204,21 +195,12 @@ namespace RM
                 "ID", aIdFolder, "IDSTATE", Convert.ToInt64(lIdState), "NOW", lNow);
             if (Convert.ToInt64(lCount) > 0)
                 return;
-            OracleTransaction lTransaction = RmSql.Begin(aConnection);
-            try
+            RmSql.InTransaction(aConnection, () =>
             {
                 WriteState(aConnection, aIdFolder, Convert.ToInt64(lIdState), aIdUser, aUser, lNow);
                 RmSql.Execute(aConnection, "UPDATE RM_FOLDER SET IDFOLDERSTATETYPE = :IDSTATE, IDUSERLASTLYEDITEDBY = :IDUSER, LASTLYEDITEDBY = :U, LASTLYEDITEDAT = :NOW WHERE IDFOLDER = :ID",
                     "IDSTATE", Convert.ToInt64(lIdState), "IDUSER", aIdUser, "U", aUser, "NOW", lNow, "ID", aIdFolder);
-                if (lTransaction != null)
-                    lTransaction.Commit();
-            }
-            catch
-            {
-                if (lTransaction != null)
-                    lTransaction.Rollback();
-                throw;
-            }
+            });
         }
 
         /// <summary>The id of the folder's valid, not cancelled document of the type with the

@@ -60,11 +60,23 @@ namespace RM
             return Convert.ToInt64(Scalar(aConnection, "SELECT " + aSequence + ".NEXTVAL FROM DUAL"));
         }
 
-        /// <summary>Opens a transaction on the connection unless one is open; the transaction when
-        /// this call opened it (the caller commits it), else null.</summary>
-        internal static OracleTransaction Begin(OracleConnection aConnection)
+        /// <summary>Runs the work in a transaction that this call opens, commits, and rolls back when
+        /// the work throws; when one is open on the connection already, the work joins it.</summary>
+        internal static void InTransaction(OracleConnection aConnection, Action aWork)
         {
-            return aConnection.Transaction == null ? aConnection.BeginTransaction() : null;
+            OracleTransaction lTransaction = aConnection.Transaction == null ? aConnection.BeginTransaction() : null;
+            try
+            {
+                aWork();
+                if (lTransaction != null)
+                    lTransaction.Commit();
+            }
+            catch
+            {
+                if (lTransaction != null)
+                    lTransaction.Rollback();
+                throw;
+            }
         }
 
         /// <summary>The login of the user, as the data layer writes it into CREATEDBY and

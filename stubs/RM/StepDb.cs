@@ -130,20 +130,11 @@ namespace RM
         private ActionResult Move(OracleConnection aConnection, long aIdStepType, long aIdOwner, long aIdUser, string aAction)
         {
             DateTime lNow = DateTime.Now;
-            OracleTransaction lTransaction = RmSql.Begin(aConnection);
-            try
+            RmSql.InTransaction(aConnection, () =>
             {
                 Close(aConnection, aIdUser, aAction, lNow);
                 Open(aConnection, mIdFolder, aIdStepType, aIdOwner, aIdUser, RmSql.UserName(aConnection, aIdUser), lNow);
-                if (lTransaction != null)
-                    lTransaction.Commit();
-            }
-            catch
-            {
-                if (lTransaction != null)
-                    lTransaction.Rollback();
-                throw;
-            }
+            });
             mIsClosed = true;
             CanBeClosed = "N";
             return ActionResult.OK;

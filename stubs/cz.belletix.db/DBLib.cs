@@ -45,6 +45,25 @@ namespace cz.belletix.db
             mTransaction = null;
         }
 
+        /// <summary>Runs the work in a transaction that this call opens, commits, and rolls back when
+        /// the work throws; when one is open already, the work joins it.</summary>
+        internal void InTransaction(Action aWork)
+        {
+            bool lOwn = BeginTransaction();
+            try
+            {
+                aWork();
+                if (lOwn)
+                    CommitTransaction();
+            }
+            catch
+            {
+                if (lOwn)
+                    RollbackTransaction();
+                throw;
+            }
+        }
+
         private OracleCommand CreateCommand(string aSql, ParameterCollection aParameters, CommandType aType)
         {
             OracleCommand lCommand = mConnection.CreateCommand();

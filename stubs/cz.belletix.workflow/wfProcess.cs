@@ -181,8 +181,7 @@ namespace cz.belletix.workflow.workflowbase
                     return;
             }
 
-            bool lOwn = aWfDb.BeginTransaction();
-            try
+            aWfDb.InTransaction(() =>
             {
                 wfStep lStep = new wfStep(aWfDb, lIdStep);
                 long lIdBefore = lStep.GetPreviousStepId(true);
@@ -191,15 +190,7 @@ namespace cz.belletix.workflow.workflowbase
                 wfStep.Unlink(aWfDb, lIdStep, true, true);
                 if (lIdBefore != long.MinValue && lIdAfter != long.MinValue)
                     wfStep.Link(aWfDb, lIdBefore, lIdAfter);
-                if (lOwn)
-                    aWfDb.CommitTransaction();
-            }
-            catch
-            {
-                if (lOwn)
-                    aWfDb.RollbackTransaction();
-                throw;
-            }
+            });
         }
     }
 }

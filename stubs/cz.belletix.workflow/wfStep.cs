@@ -52,13 +52,7 @@ namespace cz.belletix.workflow.workflowbase
 
         protected override void Insert(long aIdUser)
         {
-            ParameterCollection lPars = new ParameterCollection(mDb);
-            lPars.AddLong("ID", mId);
-            lPars.AddLong("IDPROCESS", IdProcess > 0 ? (object)IdProcess : null);
-            lPars.AddLong("IDST", IdStepTemplate);
-            lPars.AddLong("IDSG", IdStepGroup > 0 ? (object)IdStepGroup : null);
-            lPars.AddString("CODE", Code);
-            lPars.AddString("NAME", Name);
+            ParameterCollection lPars = StepPars();
             lPars.AddString("NAMEENG", mNameEng);
             lPars.AddLong("IDUSER", aIdUser);
             lPars.AddDateTime("NOW", Now());
@@ -68,6 +62,13 @@ namespace cz.belletix.workflow.workflowbase
 
         protected override void Update(long aIdUser)
         {
+            ParameterCollection lPars = StepPars();
+            mDb.ExecuteNonQuery("UPDATE STEP SET IDPROCESS = @IDPROCESS, IDSTEPTEMPLATE = @IDST, IDSTEPGROUP = @IDSG, CODE = @CODE, NAME = @NAME WHERE IDSTEP = @ID", lPars);
+        }
+
+        /// <summary>The step's columns that an insert and an update write alike.</summary>
+        private ParameterCollection StepPars()
+        {
             ParameterCollection lPars = new ParameterCollection(mDb);
             lPars.AddLong("ID", mId);
             lPars.AddLong("IDPROCESS", IdProcess > 0 ? (object)IdProcess : null);
@@ -75,7 +76,7 @@ namespace cz.belletix.workflow.workflowbase
             lPars.AddLong("IDSG", IdStepGroup > 0 ? (object)IdStepGroup : null);
             lPars.AddString("CODE", Code);
             lPars.AddString("NAME", Name);
-            mDb.ExecuteNonQuery("UPDATE STEP SET IDPROCESS = @IDPROCESS, IDSTEPTEMPLATE = @IDST, IDSTEPGROUP = @IDSG, CODE = @CODE, NAME = @NAME WHERE IDSTEP = @ID", lPars);
+            return lPars;
         }
 
         /// <summary>The code of the step's template.</summary>
@@ -167,20 +168,11 @@ namespace cz.belletix.workflow.workflowbase
         /// back.</summary>
         public void SetStepOwner(long aIdOwner, long aIdUser)
         {
-            bool lOwn = mDb.BeginTransaction();
-            try
+            mDb.InTransaction(() =>
             {
                 EndOwners();
                 AddStepOwner(aIdOwner, aIdUser);
-                if (lOwn)
-                    mDb.CommitTransaction();
-            }
-            catch
-            {
-                if (lOwn)
-                    mDb.RollbackTransaction();
-                throw;
-            }
+            });
         }
 
         /// <summary>The owner joins the step's owners (unless owning it already).</summary>
@@ -241,8 +233,7 @@ namespace cz.belletix.workflow.workflowbase
         {
             if (GetStateCode(mDb, mId, Now()) != "INSERT")
                 return StepActionResult.OpenStepFailed;
-            bool lOwn = mDb.BeginTransaction();
-            try
+            mDb.InTransaction(() =>
             {
                 InsertStepAction("OPEN", aIdUser);
                 SetObjectState("INPROCESS", aIdUser);
@@ -253,16 +244,8 @@ namespace cz.belletix.workflow.workflowbase
                     foreach (long lIdOwner in aIdOwners)
                         AddStepOwner(lIdOwner, aIdUser);
                 }
-                if (lOwn)
-                    mDb.CommitTransaction();
-                return StepActionResult.Success;
-            }
-            catch
-            {
-                if (lOwn)
-                    mDb.RollbackTransaction();
-                throw;
-            }
+            });
+            return StepActionResult.Success;
         }
 
         /// <summary>

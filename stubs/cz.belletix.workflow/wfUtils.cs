@@ -20,20 +20,12 @@ namespace cz.belletix.workflow.workflowbase
         /// </summary>
         public static long CreateProcess(DBLib aWfDb, string aProcessTemplateCode, RuleDescription[] aRules, long aIdUser)
         {
-            bool lOwn = aWfDb.BeginTransaction();
-            try
+            long lIdProcess = 0;
+            aWfDb.InTransaction(() =>
             {
-                long lIdProcess = wfProcess.Create(aWfDb, aProcessTemplateCode, aRules, aIdUser);
-                if (lOwn)
-                    aWfDb.CommitTransaction();
-                return lIdProcess == long.MinValue ? -1 : lIdProcess;
-            }
-            catch
-            {
-                if (lOwn)
-                    aWfDb.RollbackTransaction();
-                throw;
-            }
+                lIdProcess = wfProcess.Create(aWfDb, aProcessTemplateCode, aRules, aIdUser);
+            });
+            return lIdProcess == long.MinValue ? -1 : lIdProcess;
         }
 
         /// <summary>
@@ -49,8 +41,7 @@ namespace cz.belletix.workflow.workflowbase
             for (long lId = lIdLast; lId != long.MinValue; lId = wfStep.GetNextStepId(aWfDb, lId, true))
                 lIdLast = lId;
 
-            bool lOwn = aWfDb.BeginTransaction();
-            try
+            aWfDb.InTransaction(() =>
             {
                 // Whatever the last step still leads to was canceled.
                 if (lIdLast != long.MinValue)
@@ -68,15 +59,7 @@ namespace cz.belletix.workflow.workflowbase
                         wfStep.Link(aWfDb, lIdLast, lIdStep);
                     lIdLast = lIdStep;
                 }
-                if (lOwn)
-                    aWfDb.CommitTransaction();
-            }
-            catch
-            {
-                if (lOwn)
-                    aWfDb.RollbackTransaction();
-                throw;
-            }
+            });
         }
 
         /// <summary>

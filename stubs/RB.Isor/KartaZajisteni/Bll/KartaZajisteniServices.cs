@@ -36,7 +36,7 @@ namespace RB.Isor.KartaZajisteni.Bll
         public static void Validate(DBLib_Wrapper aDbWrapper, DBLib aDb, List<long> aIdsZajisteni, long aIdUser, Ciselnik_Uloha.Uloha aUloha, string aCodeLanguage)
         {
             DBLib lDb = aDbWrapper.DBLib;
-            Registr.InTransaction(lDb, () =>
+            lDb.InTransaction(() =>
             {
                 foreach (long lId in aIdsZajisteni)
                     Registr.Validate(lDb, lId, aIdUser);
@@ -49,7 +49,7 @@ namespace RB.Isor.KartaZajisteni.Bll
         {
             DBLib lDb = aDbWrapper.DBLib;
             List<Pair<long, long>> lPairs = new List<Pair<long, long>>();
-            Registr.InTransaction(lDb, () =>
+            lDb.InTransaction(() =>
             {
                 foreach (long lId in aIdsZajisteni)
                     lPairs.Add(new Pair<long, long>(lId, Registr.NewVersion(lDb, lId, aIdUser)));
@@ -62,7 +62,7 @@ namespace RB.Isor.KartaZajisteni.Bll
         public static void Locks(DBLib_Wrapper aDbWrapper, DBLib aDb, List<long> aIdsZajisteni, long aIdUser, Ciselnik_Uloha.Uloha aUloha)
         {
             DBLib lDb = aDbWrapper.DBLib;
-            Registr.InTransaction(lDb, () =>
+            lDb.InTransaction(() =>
             {
                 foreach (long lId in aIdsZajisteni)
                     Registr.Lock(lDb, lId, aIdUser, (long)aUloha);
@@ -74,7 +74,7 @@ namespace RB.Isor.KartaZajisteni.Bll
         public static void Unlocks(DBLib_Wrapper aDbWrapper, DBLib aDb, List<long> aIdsZajisteni, long aIdUser, Ciselnik_Uloha.Uloha aUloha)
         {
             DBLib lDb = aDbWrapper.DBLib;
-            Registr.InTransaction(lDb, () =>
+            lDb.InTransaction(() =>
             {
                 foreach (long lId in aIdsZajisteni)
                     Registr.Unlock(lDb, lId, aIdUser);
@@ -86,7 +86,7 @@ namespace RB.Isor.KartaZajisteni.Bll
         public static void Update(DBLib_Wrapper aDbWrapper, DBLib aDb, long aIdZajisteni, long aIdUser, Ciselnik_Uloha.Uloha aUloha, ZajisteniSerializable aZaj, string aCodeLanguage)
         {
             DBLib lDb = aDbWrapper.DBLib;
-            Registr.InTransaction(lDb, () => Registr.Save(lDb, aIdZajisteni, aIdUser, aZaj));
+            lDb.InTransaction(() => Registr.Save(lDb, aIdZajisteni, aIdUser, aZaj));
         }
 
         /// <summary>
@@ -98,7 +98,7 @@ namespace RB.Isor.KartaZajisteni.Bll
         {
             DBLib lDb = aDbWrapper.DBLib;
             CollLimitsRetVal lRetVal = new CollLimitsRetVal();
-            Registr.InTransaction(lDb, () =>
+            lDb.InTransaction(() =>
             {
                 foreach (CollLimitsZajisteniLimityDluzniciSimple lColl in aCollLimits)
                 {
@@ -126,7 +126,7 @@ namespace RB.Isor.KartaZajisteni.Bll
         public static void SetCollLimits(DBLib_Wrapper aDbWrapper, DBLib aDb, int aIdFolder, string aFolderCode, long aIdUser, Ciselnik_Uloha.Uloha aUloha, List<CollLimitsZajisteniLimityDluznici> aCollLimits, string aCodeLanguage)
         {
             DBLib lDb = aDbWrapper.DBLib;
-            Registr.InTransaction(lDb, () =>
+            lDb.InTransaction(() =>
             {
                 foreach (CollLimitsZajisteniLimityDluznici lColl in aCollLimits)
                 {
@@ -166,7 +166,7 @@ namespace RB.Isor.KartaZajisteni.Bll
         /// </summary>
         public static void ZapisLimituDluznikuZESS(DBLib aDbKz, DBLib aDb, long aIdUser, List<long> aIdsZajisteni, List<CollLimitsZajisteniLimityDluzniciSimple> aToDelete, List<CollLimitsZajisteniLimityDluznici> aToAdd, Dictionary<long, string> aDrawingLimits, string aCodeLanguage)
         {
-            Registr.InTransaction(aDbKz, () =>
+            aDbKz.InTransaction(() =>
             {
                 // id asked -> the version written (the same id, or the new version of a validated one)
                 Dictionary<long, long> lVersions = new Dictionary<long, long>();

@@ -27,25 +27,6 @@ namespace RB.Isor.KartaZajisteni.Bll
 
         private static readonly XmlSerializer sSerializer = new XmlSerializer(typeof(ZajisteniSerializable));
 
-        /// <summary>Runs aWork in a transaction of aDb; commits or rolls back only a transaction
-        /// this call opened.</summary>
-        internal static void InTransaction(DBLib aDb, Action aWork)
-        {
-            bool lTrans = aDb.BeginTransaction();
-            try
-            {
-                aWork();
-                if (lTrans)
-                    aDb.CommitTransaction();
-            }
-            catch
-            {
-                if (lTrans)
-                    aDb.RollbackTransaction();
-                throw;
-            }
-        }
-
         /// <summary>The row of the card version aIdZajisteni; throws when there is none.</summary>
         internal static DataRow Row(DBLib aDb, long aIdZajisteni)
         {
