@@ -124,7 +124,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.False(isrChecklist.GetQuestionAutAnswer(Db, false, false, "RM_PARTNER.IDPARTNERTYPE2", lPerson, false).Answer);
             Assert.Null(isrChecklist.GetQuestionAutAnswer(Db, false, false, "RM_PARTNER.IDPARTNERTYPE2", lUnknown, false));
             // A text answer comes even when the partner has none.
-            Assert.Null(isrChecklist.GetQuestionAutAnswer(Db, true, false, "RM_PARTNER.NAME", NewId(), false).AnswerText);
+            Assert.Equal("", isrChecklist.GetQuestionAutAnswer(Db, true, false, "RM_PARTNER.NAME", NewId(), false).AnswerText);
 
             // NOT_LC: an empty answer for a partner outside LC, none inside.
             ChecklistAnswer lNotLc = isrChecklist.GetQuestionAutAnswer(Db, false, false, "NOT_LC", lCorp, false);

@@ -339,7 +339,33 @@ namespace cz.belletix.ISRCorporateBase.Tests
             // The sheet differs from the previous one (700 000), so the task is a full one.
             Assert.Equal("N", Db.GetResult("SELECT T.REVIEWONLY FROM RM_TASK T JOIN RM_TASKTYPE TT ON TT.IDTASKTYPE = T.IDTASKTYPE WHERE TT.CODE = 'SETCOLLATERAL_AUT' AND T.IDPARTNER = " + c.Partner, null));
         }
-            [Fact]
+        private bool CanEdit(long aIdDocument, long aIdUser)
+        {
+            isrDocument lDocument = new isrDocument(Db);
+            Assert.True(lDocument.Load(aIdDocument, aIdUser));
+            return lDocument.CanEditDocument;
+        }
+
+        [Fact]
+        public void SheetDocumentsAreEditedByTheirStepsOwnerAndApprovedOnTheStep()
+        {
+            Case c = NewCase("Kappa a.s.");
+            var lConn = cz.belletix.isor.Frame.Db.GetConnection();
+            int lFolder = SheetFolder(c, c.Ap, c.Doc, c.Limit);
+            isrCollateralSheet.MoveCSFoldersNextForESSFolder(Db, lConn, c.Folder, c.User);
+            long lSheet = Convert.ToInt64(RM.FolderDb.GetFolderValidIdDocByTypeCode(lFolder, "PAEC/003", lConn)), lOther = c.User + 1;
+            Assert.True(CanEdit(lSheet, c.User));
+            Assert.False(CanEdit(lSheet, lOther));
+            isrCollateralSheet.SetCSFoldersStepOwnersForESSFolder(Db, lConn, c.Folder, lOther);
+            Assert.False(CanEdit(lSheet, c.User));
+            Assert.True(CanEdit(lSheet, lOther));
+
+            // The approval step approves its documents.
+            Assert.True(new isrDocument(Db, lSheet).ApproveDocument(lOther, "other"));
+            Assert.Equal("APPROVED", isrDocument.GetDocumentState(Db, lSheet));
+        }
+
+        [Fact]
         public void SheetDiscountsAreWrittenToANewVersionOfTheRegisterCard()
         {
             Case c = NewCase("Sigma a.s.");

@@ -256,6 +256,11 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.Single(isrFolder.GetAllowedPreviousStepOwners(Db, WfDb, lId).Select("IDUSER = " + mHead));
             Assert.True(AF.IsUserActionAllowed(Db, WfDb, lId, mRisk, "AGREE", "ST/001/04"));
             Assert.False(AF.IsUserActionAllowed(Db, WfDb, lId, mAm, "NEXT", "ST/001/04"));
+            // Level III moves the folder on only with an approval authority chosen.
+            Assert.True(AF.IsUserActionAllowed(Db, WfDb, lId, mRisk, "NEXT", "ST/001/04"));
+            Folder(lId).IdApprovalAuthority = null;
+            Assert.False(AF.IsUserActionAllowed(Db, WfDb, lId, mRisk, "NEXT", "ST/001/04"));
+            Assert.EndsWith("(Nebyla určena schvalovací autorita)", Folder(lId).GetAllowedActions(mRisk).Select("ACTIONCODE = 'NEXT'")[0]["ACTIONNAME"].ToString());
             // The AM sees the risk step's actions marked as not his.
             DataRow lBack = Folder(lId).GetAllowedActions(mAm).Select("ACTIONCODE = 'BACK'")[0];
             Assert.EndsWith("(Uživatel nemá oprávnění akci provádět)", lBack["ACTIONNAME"].ToString());
@@ -580,6 +585,9 @@ namespace cz.belletix.ISRCorporateBase.Tests
             AF.SaveExportRequest(Db, lId, lAp, "UAF", "PDF", mMate);
             Assert.Equal("Čeká na generování", Assert.Single(AF.GetGeneratedExports(Db, lId, lAp, mAm).Select())["STATENAME"]);
             Assert.Empty(AF.GetGeneratedExports(Db, lId, lAp, mHead).Rows);
+            // Not generated yet: the file is there by name, with no content.
+            string lFileName, lFileType;
+            Assert.Empty(AF.GetExportFileContent(Db, Convert.ToInt64(AF.GetGeneratedExports(Db, lId, lAp, mAm).Rows[0]["IDEXPORTUAF"]), out lFileName, out lFileType));
 
             List<StepInfo> lBack = AF.GetClosedStepsForActions(Db, WfDb, lId, false, "ST/001/04");
             Assert.Equal(new[] { "ST/001/01", "ST/001/02", "ST/001/03" }, lBack.ConvertAll(s => s.StepTemplateCode).ToArray());

@@ -411,7 +411,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Item(lOther, "C_TC_COVENANT", "C_TC_COV8", "Jiný");
             Sql("INSERT INTO ID_CORPLIMITCOVENANT (IDCORPLIMITCOVENANT, IDDOCUMENT, IDCOVENANT, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4)", lCov, mDoc, lOther, lFrom, Lib.sMaxDate);
 
-            Assert.Null(isrLimit.AddCovenantPartnerRel(Db, WfDb, lCov, mPartner, lIdLimit, "novak"));
+            Assert.Equal("", isrLimit.AddCovenantPartnerRel(Db, WfDb, lCov, mPartner, lIdLimit, "novak"));
             Assert.Equal("<= 1 500 000,5 EUR", isrLimit.SaveCovenantPartnerDetail(Db, WfDb, lCov, mPartner, "Čistý dluh", lOp, "1500000.5", lUnit, 2L, "popis", 0, new DateTime(2031, 6, 30), null, "novak", "CZ"));
             Assert.Equal("<= abc CURRENCY", isrLimit.SaveCovenantPartnerDetail(Db, WfDb, lCov, mPartner, "Dluh", lOp, "abc", lUnit, null, "popis", 0, null, "ročně", "novak", "CZ"));
             DataTable lDetail = isrLimit.GetCovenantPartnerDetail(Db, lCov, mPartner);

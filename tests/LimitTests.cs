@@ -224,7 +224,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             // A covenant of the overview binds the limit's partner; the partner's detail makes its
             // shortcut.
             long lCov = isrLimit.AddCovenant(Db, WfDb, lDoc, 85031, "tester");
-            Assert.Null(isrLimit.AddCovenantPartnerRel(Db, WfDb, lCov, lAlfa, lId, "tester"));
+            Assert.Equal("", isrLimit.AddCovenantPartnerRel(Db, WfDb, lCov, lAlfa, lId, "tester"));
             Assert.Equal("<= 3,5 x", isrLimit.SaveCovenantPartnerDetail(Db, WfDb, lCov, lAlfa, "Dluh", 85041, "3.5", 85051, null, "Popis", 85061, null, null, "tester", "CZ"));
             DataRow lCovenant = isrLimit.GetLimitCovenants(Db, lId, "CZ").Rows.Cast<DataRow>().Single();
             Assert.Equal(new object[] { "<= 3,5 x", "C_TC_COV1" }, new[] { lCovenant["SHORTCUT"], lCovenant["TYPECODE"] });

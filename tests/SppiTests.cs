@@ -148,7 +148,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
 
             Assert.Equal("Y", isrSPPI.GetSPPIRequestType(Db, lRq1));
             Assert.Equal("Y", isrSPPI.GetSPPIRequestType(Db, lRq2));
-            Assert.Null(isrSPPI.GetSPPIRequestType(Db, lRq3));
+            Assert.Equal("", isrSPPI.GetSPPIRequestType(Db, lRq3));
             Assert.Equal(new[] { 2L, 2L }, isrSPPI.GetSPPIRequestTypeAll(Db, false).Select("IDLISTREQUESTTYPE IN (" + lRq1 + "," + lRq2 + ")").Select(r => Convert.ToInt64(r["VERSION"])));
             Assert.True(isrSPPI.IsSPPIRequestTypeY(Db, new List<long> { lRq3, lRq2 }, DateTime.Now));
             Assert.False(isrSPPI.IsSPPIRequestTypeY(Db, new List<long> { lRq2 }, sYesterday.AddHours(1)));

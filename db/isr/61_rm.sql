@@ -411,6 +411,16 @@ INSERT IGNORE INTO RM_STEPSTATETYPE (IDSTEPSTATETYPE, CODE, NAME) VALUES (1, 'IN
 INSERT IGNORE INTO RM_STEPSTATETYPE (IDSTEPSTATETYPE, CODE, NAME) VALUES (2, 'CLOSED', 'Uzavřený');
 INSERT IGNORE INTO RM_STEPTYPE (IDSTEPTYPE, CODE, NAME, IDFOLDERTYPE, ORDERNUM, CANBECLOSED) VALUES (6101, 'TS/900/PAEC', 'Příprava karty zajištění', 3, 1, 'N');
 INSERT IGNORE INTO RM_STEPTYPE (IDSTEPTYPE, CODE, NAME, IDFOLDERTYPE, ORDERNUM, CANBECLOSED) VALUES (6102, 'TS/901/PAEC', 'Schválení karty zajištění', 3, 2, 'Y');
+-- The state a step of the type gives a document of the type on approval: the preparation keeps
+-- the sheet's documents in process, the approval approves them.
+CREATE TABLE RM_STEPTYPEOUTPUT (
+  IDSTEPTYPE NUMBER(18) NOT NULL,
+  IDDOCUMENTTYPE NUMBER(18) NOT NULL,
+  IDDOCUMENTSTATETYPE NUMBER(18) NOT NULL
+);
+INSERT INTO RM_STEPTYPEOUTPUT (IDSTEPTYPE, IDDOCUMENTTYPE, IDDOCUMENTSTATETYPE) VALUES
+  (6101, 6101, 3), (6101, 6102, 3), (6101, 6103, 3), (6101, 6104, 3),
+  (6102, 6101, 5), (6102, 6102, 5), (6102, 6103, 5), (6102, 6104, 5);
 
 -- The client segment a collateral-sheet folder gets, and the collateral rating of a sheet: the
 -- code of the item with the highest ORDERNUM (least covered percentage) the sheet reaches.

@@ -2,7 +2,7 @@
 // (RM_DOCUMENT, RM_DOCINFOLDER) with their state history (RM_DOCUMENTSTATE), as isrDocument writes
 // them. Approving sets the state APPROVED; cloning puts a new INPROCESS version with copies of the
 // items (RM_DOCUMENTITEM, RM_DOCUMENTITEMEX) and of their collateral-sheet relations in the place
-// of the document in its folders.
+// of the document in its folders and its steps' outputs.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -74,6 +74,12 @@ namespace RM
                     "BEFORESEC", lNow.AddSeconds(-1), "U", lUser, "NOW", lNow, "ID", aIdDocument);
                 foreach (DataRow lFolder in lFolders.Rows)
                     AddToFolder(aConnection, Convert.ToInt64(lFolder["IDFOLDER"]), lIdNew, lUser, lNow);
+                // And in the outputs of its steps.
+                RmSql.Execute(aConnection, "INSERT INTO RM_STEPOUTPUT (IDSTEPOUTPUT, IDSTEP, IDDOCUMENT, IDDOCUMENTSTATETYPE, VALIDFROM, VALIDTO, CREATEDBY, CREATEDAT) " +
+                    "SELECT RM_STEPOUTPUT_SEQ.NEXTVAL, IDSTEP, :NEWID, IDDOCUMENTSTATETYPE, :NOW, :MAXDATE, :U, :NOW FROM RM_STEPOUTPUT WHERE IDDOCUMENT = :ID AND :NOW BETWEEN VALIDFROM AND VALIDTO",
+                    "NEWID", lIdNew, "NOW", lNow, "MAXDATE", RmSql.MaxDate, "U", lUser, "ID", aIdDocument);
+                RmSql.Execute(aConnection, "UPDATE RM_STEPOUTPUT SET VALIDTO = :BEFORESEC WHERE IDDOCUMENT = :ID AND :NOW BETWEEN VALIDFROM AND VALIDTO",
+                    "BEFORESEC", lNow.AddSeconds(-1), "ID", aIdDocument, "NOW", lNow);
             });
             return Convert.ToInt32(lIdNew);
         }

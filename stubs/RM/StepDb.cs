@@ -1,6 +1,9 @@
 // Stand-in for the web application's step data layer (RM.StepDb, RM.ActionResult): the legacy
 // step process of a folder in RM_STEP. The step types of a folder type (RM_STEPTYPE.IDFOLDERTYPE)
-// follow each other in ORDERNUM order; one step is open (INPROCESS) at a time and has an owner.
+// follow each other in ORDERNUM order; one step is open (INPROCESS) at a time and has an owner
+// (also kept in time in RM_STEPOWNER). An opened step takes the folder's documents as its outputs
+// (RM_STEPOUTPUT), each with the state that its step type gives its document type on approval
+// (RM_STEPTYPEOUTPUT).
 using System;
 using System.Data;
 using Oracle.DataAccess.Client;
@@ -57,8 +60,14 @@ namespace RM
         /// <summary>Writes the step owner, recorded as edited by the user.</summary>
         public void SaveAsUser(OracleConnection aConnection, int aIdUser)
         {
-            RmSql.Execute(aConnection, "UPDATE RM_STEP SET IDSTEPOWNER = :IDOWNER, IDUSERLASTLYEDITEDBY = :IDUSER, LASTLYEDITEDBY = :U, LASTLYEDITEDAT = :NOW WHERE IDSTEP = :ID",
-                "IDOWNER", IdStepOwner > 0 ? (object)IdStepOwner : null, "IDUSER", aIdUser, "U", RmSql.UserName(aConnection, aIdUser), "NOW", DateTime.Now, "ID", mIdStep);
+            DateTime lNow = DateTime.Now;
+            string lUser = RmSql.UserName(aConnection, aIdUser);
+            RmSql.InTransaction(aConnection, () =>
+            {
+                RmSql.Execute(aConnection, "UPDATE RM_STEP SET IDSTEPOWNER = :IDOWNER, IDUSERLASTLYEDITEDBY = :IDUSER, LASTLYEDITEDBY = :U, LASTLYEDITEDAT = :NOW WHERE IDSTEP = :ID",
+                    "IDOWNER", IdStepOwner > 0 ? (object)IdStepOwner : null, "IDUSER", aIdUser, "U", lUser, "NOW", lNow, "ID", mIdStep);
+                SetOwner(aConnection, mIdStep, IdStepOwner, lUser, lNow);
+            });
         }
 
         /// <summary>Closes this open step, acting as the user, and opens the step of the next
@@ -142,10 +151,23 @@ namespace RM
 
         private void Close(OracleConnection aConnection, long aIdUser, string aAction, DateTime aNow)
         {
+            string lUser = RmSql.UserName(aConnection, aIdUser);
             RmSql.Execute(aConnection, "UPDATE RM_STEP SET CLOSED = :NOW, APPROVESTATUS = :ACTION, " +
                 "IDSTEPSTATETYPE = (SELECT IDSTEPSTATETYPE FROM RM_STEPSTATETYPE WHERE CODE = 'CLOSED'), " +
                 "IDUSERLASTLYEDITEDBY = :IDUSER, LASTLYEDITEDBY = :U, LASTLYEDITEDAT = :NOW WHERE IDSTEP = :ID AND CLOSED IS NULL",
-                "NOW", aNow, "ACTION", aAction, "IDUSER", aIdUser > 0 ? (object)aIdUser : null, "U", RmSql.UserName(aConnection, aIdUser), "ID", mIdStep);
+                "NOW", aNow, "ACTION", aAction, "IDUSER", aIdUser > 0 ? (object)aIdUser : null, "U", lUser, "ID", mIdStep);
+            SetOwner(aConnection, mIdStep, 0, lUser, aNow);
+        }
+
+        /// <summary>Ends the step's owner row valid now and, for an owner, starts his.</summary>
+        private static void SetOwner(OracleConnection aConnection, long aIdStep, long aIdOwner, string aUser, DateTime aNow)
+        {
+            RmSql.Execute(aConnection, "UPDATE RM_STEPOWNER SET VALIDTO = :BEFORESEC WHERE IDSTEP = :ID AND :NOW BETWEEN VALIDFROM AND VALIDTO",
+                "BEFORESEC", aNow.AddSeconds(-1), "ID", aIdStep, "NOW", aNow);
+            if (aIdOwner > 0)
+                RmSql.Execute(aConnection, "INSERT INTO RM_STEPOWNER (IDSTEPOWNER, IDSTEP, IDUSER, VALIDFROM, VALIDTO, CREATEDBY, CREATEDAT) " +
+                    "VALUES (RM_STEPOWNER_SEQ.NEXTVAL, :ID, :IDOWNER, :NOW, :MAXDATE, :U, :NOW)",
+                    "ID", aIdStep, "IDOWNER", aIdOwner, "NOW", aNow, "MAXDATE", RmSql.MaxDate, "U", aUser);
         }
 
         private static long Open(OracleConnection aConnection, int aIdFolder, long aIdStepType, long aIdOwner, long aIdUser, string aUser, DateTime aNow)
@@ -155,6 +177,13 @@ namespace RM
                 "SELECT :ID, ST.IDSTEPTYPE, (SELECT IDSTEPSTATETYPE FROM RM_STEPSTATETYPE WHERE CODE = 'INPROCESS'), :IDF, :IDOWNER, ST.CODE, ST.NAME, :IDUSER, :U, :NOW " +
                 "FROM RM_STEPTYPE ST WHERE ST.IDSTEPTYPE = :IDTYPE",
                 "ID", lIdStep, "IDF", aIdFolder, "IDOWNER", aIdOwner > 0 ? (object)aIdOwner : null, "IDUSER", aIdUser, "U", aUser, "NOW", aNow, "IDTYPE", aIdStepType);
+            SetOwner(aConnection, lIdStep, aIdOwner, aUser, aNow);
+            RmSql.Execute(aConnection, "INSERT INTO RM_STEPOUTPUT (IDSTEPOUTPUT, IDSTEP, IDDOCUMENT, IDDOCUMENTSTATETYPE, VALIDFROM, VALIDTO, CREATEDBY, CREATEDAT) " +
+                "SELECT RM_STEPOUTPUT_SEQ.NEXTVAL, :ID, D.IDDOCUMENT, STO.IDDOCUMENTSTATETYPE, :NOW, :MAXDATE, :U, :NOW " +
+                "FROM RM_DOCINFOLDER DIF JOIN RM_DOCUMENT D ON (D.IDDOCUMENT = DIF.IDDOCUMENT) " +
+                "LEFT JOIN RM_STEPTYPEOUTPUT STO ON (STO.IDSTEPTYPE = :IDTYPE AND STO.IDDOCUMENTTYPE = D.IDDOCUMENTTYPE) " +
+                "WHERE DIF.IDFOLDER = :IDF AND :NOW BETWEEN DIF.VALIDFROM AND DIF.VALIDTO",
+                "ID", lIdStep, "NOW", aNow, "MAXDATE", RmSql.MaxDate, "U", aUser, "IDTYPE", aIdStepType, "IDF", aIdFolder);
             return lIdStep;
         }
 

@@ -157,7 +157,7 @@ namespace RM
                     ParameterCollection lPc = new ParameterCollection(aDb);
                     lPc.AddLong("ID", aIdUser);
                     lName = aDb.GetResult("SELECT FIRSTNAME || ' ' || SURNAME FROM RM_USER WHERE IDUSER = @ID", lPc);
-                    if (lName != null)
+                    if (lName != "")
                         sDisplayNames[aIdUser] = lName;
                 }
                 return lName;

@@ -79,13 +79,13 @@ namespace cz.belletix.db
             return lCommand;
         }
 
+        /// <summary>The first column of the first row: DBNull.Value for NULL, null for no row.</summary>
         private object GetScalar(string aSql, ParameterCollection aParameters)
         {
             DataTable lTable = GetDataTable(aSql, aParameters);
             if (lTable.Rows.Count == 0 || lTable.Columns.Count == 0)
                 return null;
-            object lValue = lTable.Rows[0][0];
-            return lValue == DBNull.Value ? null : lValue;
+            return lTable.Rows[0][0];
         }
 
         public void FillDataTable(DataTable aTable, string aSql, ParameterCollection aParameters = null)
@@ -106,23 +106,23 @@ namespace cz.belletix.db
         public long GetLongResult(string aSql, ParameterCollection aParameters = null)
         {
             object lValue = GetScalar(aSql, aParameters);
-            return lValue == null ? long.MinValue : Convert.ToInt64(lValue);
+            return lValue == null || lValue == DBNull.Value ? long.MinValue : Convert.ToInt64(lValue);
         }
 
-        /// <summary>The first column of the first row as text; null for no row or NULL.</summary>
+        /// <summary>The first column of the first row as text; empty for no row or NULL.</summary>
         public string GetResult(string aSql, ParameterCollection aParameters = null)
         {
-            object lValue = GetScalar(aSql, aParameters);
-            return lValue == null ? null : Convert.ToString(lValue);
+            return Convert.ToString(GetScalar(aSql, aParameters));
         }
 
         /// <summary>The first column of the first row; -1 for no row or NULL.</summary>
         public decimal GetDecimalResult(string aSql, ParameterCollection aParameters)
         {
             object lValue = GetScalar(aSql, aParameters);
-            return lValue == null ? -1 : Convert.ToDecimal(lValue);
+            return lValue == null || lValue == DBNull.Value ? -1 : Convert.ToDecimal(lValue);
         }
 
+        /// <summary>The first column of the first row; DBNull.Value for NULL, null for no row.</summary>
         public object GetObject(string aSql, ParameterCollection aParameters)
         {
             return GetScalar(aSql, aParameters);

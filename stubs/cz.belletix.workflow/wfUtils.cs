@@ -341,7 +341,7 @@ namespace cz.belletix.workflow.workflowbase
             lPars.AddString("CODE", aStepTemplateCode);
             lPars.AddString("LANG", aLanguage);
             lPars.AddDateTime("NOW", wfObject.Now());
-            return aWfDb.GetResult("SELECT GetObjectName(IDSTEPTEMPLATE, @LANG) FROM STEPTEMPLATE WHERE CODE = @CODE AND @NOW BETWEEN VALIDFROM AND VALIDTO ORDER BY IDSTEPTEMPLATE DESC", lPars) ?? string.Empty;
+            return aWfDb.GetResult("SELECT GetObjectName(IDSTEPTEMPLATE, @LANG) FROM STEPTEMPLATE WHERE CODE = @CODE AND @NOW BETWEEN VALIDFROM AND VALIDTO ORDER BY IDSTEPTEMPLATE DESC", lPars);
         }
     }
 }

@@ -6,7 +6,7 @@ namespace RB.Isor.Common.Lists
 {
     public static class Country
     {
-        /// <summary>The name of the country with the code (e.g. "CZ"); null when none has it.</summary>
+        /// <summary>The name of the country with the code (e.g. "CZ"); empty when none has it.</summary>
         public static string GetCountryName(DBLib aDb, string aCode)
         {
             ParameterCollection lPars = new ParameterCollection(aDb);

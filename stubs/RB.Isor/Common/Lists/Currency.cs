@@ -18,7 +18,7 @@ namespace RB.Isor.Common.Lists
         /// <summary>ISO code, e.g. "CZK".</summary>
         public string Code { get; private set; }
 
-        /// <summary>The currency's code; null when no currency has the id.</summary>
+        /// <summary>The currency's code; empty when no currency has the id.</summary>
         public static string GetCurrencyCode(DBLib aDb, long aIdCurrency)
         {
             ParameterCollection lPars = new ParameterCollection(aDb);

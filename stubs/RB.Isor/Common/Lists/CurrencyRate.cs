@@ -30,7 +30,7 @@ namespace RB.Isor.Common.Lists
         private static decimal GetCurrencyRate(DBLib aDb, long aIdCurrency, DateTime aDate)
         {
             string lCode = Currency.GetCurrencyCode(aDb, aIdCurrency);
-            if (lCode == null)
+            if (lCode == "")
                 throw new ArgumentException("Unknown currency id " + aIdCurrency + ".", "aIdCurrency");
             return GetCurrencyRate(aDb, lCode, aDate);
         }

@@ -25,13 +25,13 @@ namespace RB.Isor.Integration.Common
                 ParameterCollection lPars = new ParameterCollection(lDb);
                 lPars.AddString("APPID", lApp.RBApplicationID);
                 string lIdApplication = lDb.GetResult("SELECT IDAPPLICATION FROM CRM_APPLICATION WHERE IDAPPLICATION = @APPID", lPars);
-                if (lIdApplication == null)
+                if (lIdApplication == "")
                 {
                     lPars = new ParameterCollection(lDb);
                     lPars.AddString("INTID", lApp.IntegrationId);
                     lIdApplication = lDb.GetResult("SELECT MAX(IDAPPLICATION) FROM CRM_APPLICATION WHERE INTEGRATIONID = @INTID", lPars);
                 }
-                bool lIsNew = lIdApplication == null;
+                bool lIsNew = lIdApplication == "";
                 if (lIsNew)
                     lIdApplication = "1-" + lDb.GetLongResult("SELECT CRM_APPLICATION_SEQ.NEXTVAL FROM DUAL", null);
 

@@ -15,7 +15,7 @@ namespace RB.Isor.Integration.Common
             {
                 ParameterCollection lPars = new ParameterCollection(lDb);
                 lPars.AddLong("WSID", aWsId);
-                return lDb.GetResult("SELECT AUTHNAME FROM WS_USER WHERE WSID = @WSID", lPars) ?? "";
+                return lDb.GetResult("SELECT AUTHNAME FROM WS_USER WHERE WSID = @WSID", lPars);
             }
         }
     }
