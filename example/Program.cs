@@ -84,10 +84,18 @@ namespace Example
         /// </summary>
         private static void AddSampleData(DBLib aDb)
         {
-            if (aDb.GetLongResult("SELECT COUNT(1) FROM RM_USER WHERE IDUSER = " + IdUser) == 0)
-                aDb.ExecuteNonQuery("INSERT INTO RM_USER (IDUSER, NAME, FIRSTNAME, SURNAME, SHORTNAME) VALUES (" + IdUser + ", 'Jan Novák', 'Jan', 'Novák', 'novak')", null);
-            if (aDb.GetLongResult("SELECT COUNT(1) FROM RM_PARTNER WHERE IDPARTNER = " + IdPartner) == 0)
-                aDb.ExecuteNonQuery("INSERT INTO RM_PARTNER (IDPARTNER, IDPARTNERTYPE, NAME, IDENTNUMBER) VALUES (" + IdPartner + ", 1, 'Alfa a.s.', '12345678')", null);
+            if (aDb.GetLongResult("SELECT COUNT(1) FROM RM_USER WHERE IDUSER = @ID", Id(aDb, IdUser)) == 0)
+                aDb.ExecuteNonQuery("INSERT INTO RM_USER (IDUSER, NAME, FIRSTNAME, SURNAME, SHORTNAME) VALUES (@ID, 'Jan Novák', 'Jan', 'Novák', 'novak')", Id(aDb, IdUser));
+            if (aDb.GetLongResult("SELECT COUNT(1) FROM RM_PARTNER WHERE IDPARTNER = @ID", Id(aDb, IdPartner)) == 0)
+                aDb.ExecuteNonQuery("INSERT INTO RM_PARTNER (IDPARTNER, IDPARTNERTYPE, NAME, IDENTNUMBER) VALUES (@ID, 1, 'Alfa a.s.', '12345678')", Id(aDb, IdPartner));
+        }
+
+        /// <summary>The id bound to @ID.</summary>
+        private static ParameterCollection Id(DBLib aDb, long aId)
+        {
+            ParameterCollection lPars = new ParameterCollection(aDb);
+            lPars.AddLong("ID", aId);
+            return lPars;
         }
     }
 }
