@@ -391,6 +391,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
         {
             long lAp, lId = NewFolder(out lAp);
             long lLimits = Doc(lId);
+            Limit(lLimits, "IDFORBEARANCE", Lib.GetIdListByCode(Db, "FBR_YESNO", "FBR_Y", "CZ"));
             Folder(lId).CloseProcess(WfDb, mAm, "am", true);
             // The approval attributes name a NACE code that has expired since and maps to none.
             long lNace = NewId();
@@ -411,6 +412,8 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.Equal("ST/001/01", Active(lId));
             long lNewLimits = Doc(lId);
             Assert.Equal(lLimits, new isrDocument(Db, lNewLimits).IdDocumentClonedFrom);
+            // The limits of the new round start with no forbearance.
+            Assert.Equal(Lib.GetIdListByCode(Db, "FBR_YESNO", "FBR_N", "CZ"), Db.GetLongResult("SELECT CP.IDFORBEARANCE FROM ID_CORPLIMITPROPERTY CP JOIN RM_DOCUMENTITEM DI ON (DI.IDDOCUMENTITEM = CP.IDDOCUMENTITEM) WHERE DI.IDDOCUMENT = " + lNewLimits, null));
             Assert.Equal(lLimits, isrFolder.GetApprovedDocumentId(Db, lId, lAp, "C_OLI/001"));
         }
 
@@ -445,10 +448,8 @@ namespace cz.belletix.ISRCorporateBase.Tests
         public void TasksAreGeneratedForTheLimitsOfTheFolder()
         {
             long lAp, lId = NewFolder(out lAp);
-            long lLimits = Doc(lId), lFbr = NewId();
-            Sql("INSERT INTO RM_LISTGROUP (IDLISTGROUP, CODE) VALUES (@P0, @P1)", lFbr, "FBR" + lFbr);
-            Sql("INSERT INTO RM_LIST (IDLIST, IDLISTGROUP, CODE, VALIDFROM, VALIDTO) VALUES (@P0, @P0, 'FBR_Y', @P1, @P2)", lFbr, mFrom, Lib.sMaxDate);
-            long lLimit = Limit(lLimits, "IDFORBEARANCE", lFbr);
+            long lLimits = Doc(lId);
+            long lLimit = Limit(lLimits, "IDFORBEARANCE", Lib.GetIdListByCode(Db, "FBR_YESNO", "FBR_Y", "CZ"));
 
             AF.GenerateGemTask(Db, lLimits, mAm, "am", new List<long> { lLimit });
             AF.GenerateForbearanceTask(Db, lLimits, mAm, "am", lId, lAp);

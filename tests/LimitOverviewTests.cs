@@ -196,8 +196,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             // The standard limits' EUR amounts and the adjustment, in CZK.
             Assert.Equal((1000000m + 400000m + 1000m) * 25, isrLimitOverView.GetGccLimit(Db, WfDb, mDoc, mAp, mRateDay));
             Assert.Equal("N", lOverview.IsForbearance());
-            Item(lIdAdjust + 1, "C_TC_PRODUCT", "FBR_Y", "Ano");
-            Sql("UPDATE ID_CORPLIMITPROPERTY SET IDFORBEARANCE = @P0 WHERE IDDOCUMENTITEM = @P1", lIdAdjust + 1, lIdEur);
+            Sql("UPDATE ID_CORPLIMITPROPERTY SET IDFORBEARANCE = @P0 WHERE IDDOCUMENTITEM = @P1", Lib.GetIdListByCode(Db, "FBR_YESNO", "FBR_Y", "CZ"), lIdEur);
             Assert.Equal("Y", Loaded().IsForbearance());
             Assert.Throws<IndexOutOfRangeException>(() => lOverview.GetSummaryLimit("RBIGroup", isrLimitOverView.SUMLIMIT_FX));
         }

@@ -145,7 +145,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
         public void LimitSavedWithItsTermsLoadsBack()
         {
             long lAlfa, lFrame, lDoc = Overview(out lAlfa, out lFrame), lBeta = Partner("Beta s.r.o.");
-            long lDrawing = Item("C_TC_PRODUCT", "Úvěr"), lDeviation = Item("C_LENDPOL", "Odchylka"), lFlag = Item("FBR", "Úleva");
+            long lDrawing = Item("C_TC_PRODUCT", "Úvěr"), lDeviation = Item("C_LENDPOL", "Odchylka"), lFlag = Lib.GetIdListByCode(Db, "FBR", "1", "CZ");
             Sql("INSERT INTO ID_PRODUCTCATEGORY (IDPRODUCTCATEGORY, IDPRODUCT, IDPRODUCTCATEGORYTYPE, VALIDFROM, VALIDTO) VALUES (@P0, @P1, 1, @P2, @P3)", NewId(), lFrame, sYesterday, Lib.sMaxDate);
             isrLimit lLimit = NewLimit(lDoc, lFrame, lAlfa, lBeta);
             lLimit.IdLendingPolicy = Lib.GetIdListByCode(Db, "C_LENDPOL", "C_LENDPOL_03", "CZ");
@@ -372,7 +372,10 @@ namespace cz.belletix.ISRCorporateBase.Tests
         public void DeviationsAndForbearanceFlagsFollowTheirPolicy()
         {
             long lAlfa, lProduct, lDoc = Overview(out lAlfa, out lProduct);
-            long lDev1 = Item("C_LENDPOL", "Odchylka 1"), lDev2 = Item("C_LENDPOL", "Odchylka 2"), lFlag1 = Item("FBR", "Úleva 1"), lFlag2 = Item("FBR", "Úleva 2");
+            long lDev1 = Item("C_LENDPOL", "Odchylka 1"), lDev2 = Item("C_LENDPOL", "Odchylka 2");
+            // The flags the limit page offers.
+            long[] lOffered = Ids(Lib.GetCachedList(Db, "FBR", "CZ"), "IDLIST");
+            long lFlag1 = lOffered[0], lFlag2 = lOffered[1];
             isrLimit lLimit = NewLimit(lDoc, lProduct, lAlfa);
             lLimit.IdLendingPolicy = 85014;
             lLimit.IdForbearance = 85021;
@@ -390,6 +393,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             DataRow lNow = isrLimit.GetLendingPolicyDeviations(Db, lId, "CZ").Rows.Cast<DataRow>().Single();
             Assert.Equal(new object[] { lDev2, "B2", lDeviations.Rows[1]["IDLPDEVIATION"] }, new[] { Convert.ToInt64(lNow["IDDEVIATION"]), lNow["DESCRIPTION"], lNow["IDLPDEVIATION"] });
             Assert.Equal(new[] { lFlag2 }, Ids(isrLimit.GetForbearanceFlags(Db, lId, "CZ"), "IDLISTFBR"));
+            Assert.Equal(new[] { Convert.ToInt64(Lib.GetListItemCode(Db, "FBR", lFlag2, "CZ")) }, Limit(lId).GetPoleForbearanceFlags());
 
             // A policy that keeps no deviations and the answer "no" close them all, whatever the
             // grids hold.
