@@ -179,12 +179,9 @@ INSERT IGNORE INTO RM_DOCITEMRELATIONSHIPTYPE (IDDOCITEMRELATIONSHIPTYPE, CODE, 
 -- The values of document items valid now.
 CREATE OR REPLACE VIEW ID_VALUE_VALID AS SELECT * FROM ID_VALUE WHERE SYSDATE BETWEEN VALIDFROM AND VALIDTO;
 
--- Collateral types (in the group the limit part starts, or this one) and the lists the register's
+-- The other collateral types (in the group the limit part starts) and the lists the register's
 -- card fields map onto.
-INSERT IGNORE INTO RM_LISTGROUP (IDLISTGROUP, CODE, NAME) VALUES (87001, 'C_TC_COLLATERALTYPE', 'Typ zajištění');
 INSERT IGNORE INTO RM_LIST (IDLIST, IDLISTGROUP, CODE, NAME, NAMEENG, ORDERNUM, VALIDFROM, VALIDTO) VALUES
-  (87001, (SELECT IDLISTGROUP FROM RM_LISTGROUP WHERE CODE = 'C_TC_COLLATERALTYPE'), 'C_TC_COL01', 'Zástava nemovitosti', 'Real estate pledge', 1, DATE '2000-01-01', DATE '2999-12-31'),
-  (87002, (SELECT IDLISTGROUP FROM RM_LISTGROUP WHERE CODE = 'C_TC_COLLATERALTYPE'), 'C_TC_COL02', 'Směnka s avalem', 'Promissory note with aval', 2, DATE '2000-01-01', DATE '2999-12-31'),
   (87003, (SELECT IDLISTGROUP FROM RM_LISTGROUP WHERE CODE = 'C_TC_COLLATERALTYPE'), 'C_TC_COL05', 'Ručení', 'Guarantee by a guarantor', 5, DATE '2000-01-01', DATE '2999-12-31'),
   (87004, (SELECT IDLISTGROUP FROM RM_LISTGROUP WHERE CODE = 'C_TC_COLLATERALTYPE'), 'C_TC_COL07', 'Bankovní záruka', 'Bank guarantee', 7, DATE '2000-01-01', DATE '2999-12-31'),
   (87005, (SELECT IDLISTGROUP FROM RM_LISTGROUP WHERE CODE = 'C_TC_COLLATERALTYPE'), 'C_TC_COL11', 'Akreditiv', 'Letter of credit', 11, DATE '2000-01-01', DATE '2999-12-31'),
@@ -200,16 +197,16 @@ INSERT IGNORE INTO RM_LIST (IDLIST, IDLISTGROUP, CODE, NAME, NAMEENG, ORDERNUM, 
   (87023, 87003, 'C_TC_COLGL3', 'Maximální', 'Maximum', 3, DATE '2000-01-01', DATE '2999-12-31');
 
 -- The register's card types: ručení (guarantee by a person), směnka (promissory note), bankovní
--- záruka (bank guarantee) and nemovitost (real estate), and the collateral types each maps onto.
+-- záruka (bank guarantee) and nemovitost (real estate), and the collateral types each maps onto (a
+-- real estate card maps onto none, so it takes the code's fallback, other collateral).
 INSERT INTO ID_KZTYPECODE (KZTYPECODE, KZTYPENAME, PRINTCODE) VALUES
   ('10101', 'Nemovitost', 'RE'),
   ('10201', 'Ručení', 'GUA'),
   ('10202', 'Směnka', 'PN'),
   ('10203', 'Bankovní záruka', 'BG');
 INSERT INTO ID_KZCOLLMAP (IDKZCOLLMAP, KZ_KODTYPU, IDCOLLATERALTYPE, VALIDFROM, VALIDTO) VALUES
-  (87001, '10101', 87001, DATE '2000-01-01', DATE '2999-12-31'),
   (87002, '10201', 87003, DATE '2000-01-01', DATE '2999-12-31'),
-  (87003, '10202', 87002, DATE '2000-01-01', DATE '2999-12-31'),
+  (87003, '10202', 85072, DATE '2000-01-01', DATE '2999-12-31'),
   (87004, '10202', 87003, DATE '2000-01-01', DATE '2999-12-31'),
   (87005, '10203', 87004, DATE '2000-01-01', DATE '2999-12-31');
 
