@@ -113,7 +113,8 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.Equal("Ručení jednatele", lPrint["DESCRIPTION"]);
             Assert.Equal(720000m, lPrint["ARV"]);
             Assert.Equal(600000m, lPrint["WGV"]);
-            Assert.Equal("Kontokorent", isrCollateralSheetNew.GetCollateralLimitsForPrint(cz.belletix.isor.Frame.Db.GetConnection(), c.Collateral, "ENG").Rows[0]["LIMITNAME"]);
+            DataRow lLimitPrint = isrCollateralSheetNew.GetCollateralLimitsForPrint(cz.belletix.isor.Frame.Db.GetConnection(), c.Collateral, "ENG").Rows[0];
+            Assert.Equal(new object[] { "Kontokorent", 1000000m }, new[] { lLimitPrint["LIMITNAME"], lLimitPrint["VALUE"] });
 
             var lWcv = new List<CollSheetWcvUnsecured>
             {
@@ -242,7 +243,12 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.Equal(4711L, lAttributes["SUBJECT2"]);
             Assert.Equal(87012L, lAttributes["IDLIST1"]);
             Assert.Equal(87023L, lAttributes["IDLIST3"]);
-            Assert.Equal(250000m, lAttributes["AMOUNT1"]);
+            // The collateral page saves them to the overview's collateral, the amount with them.
+            Case c = NewCase("Eta a.s.");
+            Sql("INSERT INTO ID_VALUE (IDVALUE, IDPROPERTY, IDFOLDER, BOOLEANVALUE, VALIDFROM, VALIDTO) SELECT @P0, IDPROPERTY, @P1, 'Y', @P2, @P3 FROM ID_PROPERTY WHERE CODE = 'FIRSTINBUSINESS'", NewId(), c.Folder, sFrom, sTo);
+            lAttributes.Add("IDCOLLATERALTYPE", 87003L);
+            long lColl = isrLimit.SaveCollateralDetail(Db, WfDb, c.Doc, null, lAttributes, "novak");
+            Assert.Equal(250000m, isrLimit.GetCollateralDetail(Db, lColl).Rows[0]["NUM1"]);
             Assert.Equal("Ručení jednatele za kontokorent", lAttributes["NOTE"]);
 
             // Values in CZK: the CZK value as it is, else the EUR value at the rate.
