@@ -25,13 +25,16 @@ namespace cz.belletix.ISRCorporateBase.Tests
             return lId;
         }
 
-        /// <summary>An RM_LIST item (industry or region) valid from yesterday to aValidTo.</summary>
-        private long ListItem(string aName, string aNameEng, DateTime aValidTo)
+        /// <summary>The industry (an item of the sectors' industries) with the code, as the nest page offers it.</summary>
+        private long Industry(string aCode)
         {
-            long lGroup = NewId(), lId = NewId();
-            Sql("INSERT INTO RM_LISTGROUP (IDLISTGROUP, CODE) VALUES (@P0, @P1)", lGroup, "NESTLG" + lGroup);
-            Sql("INSERT INTO RM_LIST (IDLIST, IDLISTGROUP, NAME, NAMEENG, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4, @P5)", lId, lGroup, aName, aNameEng, DateTime.Now.AddDays(-1), aValidTo);
-            return lId;
+            return Lib.GetIdListByCode(Db, isrApprovalAttributeDoc.INDUSTRY_LISTGROUPCODE, aCode, "CZ");
+        }
+
+        /// <summary>The region (C_ANA_REGION) with the code, as the nest page offers it.</summary>
+        private long Region(string aCode)
+        {
+            return Lib.GetIdListByCode(Db, "C_ANA_REGION", aCode, "CZ");
         }
 
         private long Partner(long aType, object aType2, string aName, string aFirstName, string aSurname)
@@ -47,7 +50,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
         {
             long lSenior = User("Jan", "Novák"), lRm = User("Eva", "Malá"), lCa = User("Petr", "Dvořák");
             long lFirm = Partner(1, DBNull.Value, "Alfa a.s.", null, null);
-            long lIndustry = ListItem("Strojírenství", "Engineering", Lib.sMaxDate), lRegion = ListItem("Morava", "Moravia", Lib.sMaxDate);
+            long lIndustry = Industry("IND_ENG"), lRegion = Region("MORAVA");
 
             isrNest lNest = new isrNest(Db, "CZ");
             lNest.Name = "Skupina Alfa";
@@ -76,8 +79,9 @@ namespace cz.belletix.ISRCorporateBase.Tests
         [Fact]
         public void NestIsRenamedAndFoundByName()
         {
-            long lFirst = ListItem("Chemie", "Chemistry", Lib.sMaxDate), lSecond = ListItem("Energetika", "Energy", Lib.sMaxDate);
-            long lExpired = ListItem("Textil", "Textiles", DateTime.Now.AddHours(-1));
+            long lFirst = Industry("IND_CHEM"), lSecond = Industry("IND_ENER"), lExpired = NewId();
+            Sql("INSERT INTO RM_LIST (IDLIST, IDLISTGROUP, CODE, NAME, NAMEENG, VALIDFROM, VALIDTO) SELECT @P0, IDLISTGROUP, 'IND_TEX', 'Textil', 'Textiles', @P1, @P2 FROM RM_LISTGROUP WHERE CODE = @P3",
+                lExpired, DateTime.Now.AddDays(-1), DateTime.Now.AddHours(-1), isrApprovalAttributeDoc.INDUSTRY_LISTGROUPCODE);
             long lTag = NewId();
             isrNest lNest = new isrNest(Db, "ENG");
             lNest.Name = "Beta " + lTag;
@@ -109,7 +113,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
         {
             long lSenior = User("Jan", "Starý"), lRm = User("Eva", "Nová");
             long lFirm = Partner(3, DBNull.Value, "Delta s.r.o.", null, null);
-            long lIndustry = ListItem("Stavebnictví", "Construction", Lib.sMaxDate);
+            long lIndustry = Industry("IND_CONS");
             isrNest lNest = new isrNest(Db, "CZ");
             lNest.Name = "Delta";
             long lId = lNest.Save(1, "tester");
@@ -162,7 +166,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
         [Fact]
         public void IndustryAndRegionSavesFollowTheTransaction()
         {
-            long lRegion = ListItem("Čechy", "Bohemia", Lib.sMaxDate), lOther = ListItem("Slezsko", "Silesia", Lib.sMaxDate);
+            long lRegion = Region("CECHY"), lOther = Region("SLEZSKO");
             isrNest lNest = new isrNest(Db, "CZ");
             lNest.Name = "Kappa";
             long lId = lNest.Save(1, "tester");

@@ -168,7 +168,10 @@ namespace cz.belletix.ISRCorporateBase.Tests
         public void ApprovalAttributesAreSavedAndLoaded()
         {
             long lPartner, lProcedure;
-            long lIdDoc = isrFolder.GetFolderDocumentId(Db, Folder(out lPartner, out lProcedure), false, "C_APPATR/001");
+            long lFolder = Folder(out lPartner, out lProcedure), lIdDoc = isrFolder.GetFolderDocumentId(Db, lFolder, false, "C_APPATR/001");
+            // The group page fills them from the directory: a GAMS client whose PAM is in RBCZ.
+            Sql("INSERT INTO SD_SUBJECT (IDSUBJECT, GAMSCLIENT, PAMRBCZ, PAM, GICS) SELECT CODE, 1, 1, 'Jan Novák', '999999' FROM RM_PARTNER WHERE IDPARTNER = @P0", lPartner);
+            isrEssApprovalFolder.FillApprovalAttributes(Db, lFolder, new System.Collections.Generic.List<RB.Isor.Common.Services.Partner> { RB.Isor.Common.Services.SubjectDirectory.GetPartnerByIdPartner(Db, lPartner, "tester") }, 1, "tester");
             isrApprovalAttributeDoc lDoc = new isrApprovalAttributeDoc(Db, lIdDoc);
             Assert.True(lDoc.IsLoaded);
             lDoc.IdSector = 5;
@@ -190,6 +193,8 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.Equal(12.5m, Convert.ToDecimal(lLoaded.ExternalCommitment));
             Assert.Equal(-3.25m, lLoaded.ChangeRBCZ);
             Assert.True(lLoaded.ReviewAut);
+            Assert.Equal(new object[] { "Y", "Y", "Jan Novák" }, new object[] { lDoc.GAMSClient, lDoc.PAMinRBCZ, lDoc.PAM });
+            Assert.Equal(Lib.GetIdListByCode(Db, isrApprovalAttributeDoc.PAMUNIT_LISTGROUPCODE, "RBCZ", "CZ"), Convert.ToInt64(lDoc.IdPAMUnit));
             Assert.False(lLoaded.FinInGroup);
             Assert.Equal(5000, lLoaded.OwnershipShareholders.ToString().Length);
             // Every save clears the CZ-NACE code; the industry group then decides.
@@ -207,14 +212,16 @@ namespace cz.belletix.ISRCorporateBase.Tests
         [Fact]
         public void SectorsListTheirIndustriesAndNaceGroups()
         {
-            long lSector = ListItem(84003, "S", "Průmysl", "Industry"), lIndustry = ListItem(84004, "I", "Strojírenství", "Engineering");
-            long lNace = ListItem(84002, "C28", "Výroba strojů", "Machinery"), lOld = ListItem(84004, "O", "Textil", "Textiles");
-            string lSql = "INSERT INTO ID_SECTORINDUSTRY (IDSECTORINDUSTRY, IDSECTOR, IDINDUSTRY, IDNACE, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4, @P5)";
-            Sql(lSql, NewId(), lSector, lIndustry, lNace, sFrom, Lib.sMaxDate);
-            Sql(lSql, NewId(), lSector, lOld, lNace, sFrom.AddDays(-1), sFrom);
-            Assert.Equal(new object[] { "Engineering" }, isrApprovalAttributeDoc.GetSectorIndustries(Db, lSector, "ENG").Rows.Cast<DataRow>().Select(r => r["NAME"]));
-            Assert.Equal("Výroba strojů", isrApprovalAttributeDoc.GetSectorIndustryNaces(Db, lSector, lIndustry, "CZ").Rows[0]["NAME"]);
-            Assert.Null(isrApprovalAttributeDoc.GetSectorIndustryNaces(Db, lSector, "", "CZ"));
+            // The page offers the sectors, then the chosen sector's industries, then their NACE groups.
+            DataRow lSector = Lib.GetCachedList(Db, isrApprovalAttributeDoc.SECTOR_LISTGROUPCODE, "ENG").Select("CODE = 'SEC_IND'").Single();
+            Assert.Equal("Industry", lSector["NAME"]);
+            // A link that has ended is left out.
+            Sql("INSERT INTO ID_SECTORINDUSTRY (IDSECTORINDUSTRY, IDSECTOR, IDINDUSTRY, IDNACE, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, NULL, @P3, @P4)",
+                NewId(), lSector["IDLIST"], Lib.GetIdListByCode(Db, isrApprovalAttributeDoc.INDUSTRY_LISTGROUPCODE, "IND_CONS", "CZ"), sFrom.AddDays(-1), sFrom);
+            DataTable lIndustries = isrApprovalAttributeDoc.GetSectorIndustries(Db, lSector["IDLIST"], "ENG");
+            Assert.Equal(new object[] { "Chemistry", "Engineering" }, lIndustries.Rows.Cast<DataRow>().Select(r => r["NAME"]));
+            Assert.Equal(new object[] { "Výroba strojů a zařízení" }, isrApprovalAttributeDoc.GetSectorIndustryNaces(Db, lSector["IDLIST"], lIndustries.Rows[1]["IDLIST"], "CZ").Rows.Cast<DataRow>().Select(r => r["NAME"]));
+            Assert.Null(isrApprovalAttributeDoc.GetSectorIndustryNaces(Db, lSector["IDLIST"], "", "CZ"));
         }
 
         [Fact]
@@ -336,7 +343,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.True(lLoaded.IsROSCCfilled());
             Assert.False(lLoaded.IsRORWAfilled());
 
-            lLoaded.IdDepartment = ListItem(84008, "KORP", "Korporátní bankovnictví", "Corporate banking");
+            lLoaded.IdDepartment = Lib.GetIdListByCode(Db, isrExecutiveSummary.DEPARTMENT_LISTGROUPCODE, "KORP", "CZ");
             lLoaded.Synopsis = "krátce";
             lLoaded.ManagementStrategy = null;
             Assert.Equal(lId, lLoaded.Save(1, "tester"));
@@ -386,7 +393,6 @@ namespace cz.belletix.ISRCorporateBase.Tests
             long lPartner, lProcedure;
             long lFolder = Folder(out lPartner, out lProcedure);
             long lIdDoc = isrFolder.GetFolderDocumentId(Db, lFolder, false, "C_STAP/001");
-            ListItem(84012, "DATA", "Chybí data", "Missing data");
             long lUser = User("Petr", "Riziko");
 
             isrStandpoint lNew = new isrStandpoint(Db, WfDb, "CZ");
@@ -403,7 +409,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             isrStandpoint lLoaded = new isrStandpoint(Db, WfDb, lId, "CZ");
             Assert.Equal(lNew.Reason, lLoaded.Reason);
             Assert.Equal("Nesouhlasím", lLoaded.AgreeText);
-            Assert.Equal("Chybí data", lLoaded.ReturnReasonText);
+            Assert.Equal(new[] { "Chybí podklady", "Rating nesouhlasí" }, new[] { lLoaded.ReturnReasonText, lLoaded.AnalyzeReturnReasonText });
             Assert.True(lLoaded.Overruling);
             Assert.False(lLoaded.IsSimple);
             Assert.Equal("interní", lLoaded.InternalInstructions);
@@ -420,6 +426,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.True(isrStandpoint.ExistStandpointInCurrentStepByFolder(Db, WfDb, lFolder));
             Assert.Equal("N", isrStandpoint.GetCurrentStepResolution(Db, WfDb, lIdDoc));
             Assert.Equal(new object[] { "N", "Y" }, isrStandpoint.GetResolutionList(Db).Rows.Cast<DataRow>().Select(r => r["CODE"]));
+            lNew.AnalyzeReturnReason = "ANA_RATING";
             lLoaded.SaveLevelIII_Industry(true);
             Assert.True(isrStandpoint.LevelIII_Industry(Db, lId));
 
@@ -516,9 +523,10 @@ namespace cz.belletix.ISRCorporateBase.Tests
         [Fact]
         public void ClientStandpointKeepsAgreementAndReason()
         {
-            long lReason = NewId();
-            Sql("INSERT INTO RM_LIST (IDLIST, IDLISTGROUP, CODE, NAME, VALIDFROM, VALIDTO) VALUES (@P0, 1024, 'PRICE', 'Cena', @P1, @P2)", lReason, sFrom, Lib.sMaxDate);
-            Sql("INSERT INTO RM_LANGUAGETEXT (OBJECTTYPE, ID0, CODELANGUAGE, VALUE, VALIDFROM, VALIDTO) VALUES ('LIST', @P0, 'CZ', 'Vysoká cena', @P1, @P2)", lReason, sFrom, Lib.sMaxDate);
+            // The page offers the reasons in the user's language.
+            DataRow lOffered = isrClientStandpoint.GetDisagreeReasons(Db, "CZ").Rows[0];
+            Assert.Equal("Vysoká cena", lOffered["VALUE"]);
+            long lReason = Convert.ToInt64(lOffered["IDLIST"]);
 
             isrClientStandpoint lNew = new isrClientStandpoint(Db);
             Assert.True(lNew.SetDocumentType("C_CSTA/001"));
@@ -528,8 +536,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             isrClientStandpoint lLoaded = new isrClientStandpoint(Db, lId);
             Assert.Equal("N", lLoaded.ClientAgreement);
             Assert.Equal(lReason, lLoaded.IdDisagreementReason);
-            Assert.Contains("Vysoká cena", isrClientStandpoint.GetDisagreeReasons(Db, "CZ").Rows.Cast<DataRow>().Select(r => r["VALUE"]));
-            Assert.Empty(isrClientStandpoint.GetDisagreeReasons(Db, "ENG").Rows.Cast<DataRow>().Where(r => Convert.ToInt64(r["IDLIST"]) == lReason));
+            Assert.Equal("The price is too high", isrClientStandpoint.GetDisagreeReasonText(Db, lReason, "ENG"));
             Assert.Equal("NULL", new isrClientStandpoint(Db).ClientAgreement);
         }
     }

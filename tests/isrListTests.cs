@@ -41,11 +41,11 @@ namespace cz.belletix.ISRCorporateBase.Tests
         [Fact]
         public void ListDropDownsGetTheirEmptyRow()
         {
-            Sql("INSERT INTO RM_LIST (IDLIST, IDLISTGROUP, CODE, NAME, ORDERNUM, VALIDFROM, VALIDTO) VALUES (@P0, (SELECT IDLISTGROUP FROM RM_LISTGROUP WHERE CODE = 'CorpNWU'), 'NWU1', 'PAM 1', 1, @P1, @P2)", NewId(), DateTime.Now.AddDays(-1), Lib.sMaxDate);
-            HttpCacheClear("Cache_CorpNWU_CZ");
             DataTable lUnits = isrList.PAMUnitWithEmpty(Db, "CZ");
             Assert.Equal(-1L, Convert.ToInt64(lUnits.Rows[0]["IDLIST"]));
-            Assert.Equal("NWU1", lUnits.Rows[1]["CODE"]);
+            Assert.Equal("RBCZ", lUnits.Rows[1]["CODE"]);
+            Assert.Equal("Management board", isrList.ForInfoWithEmpty(Db, "ENG").Rows[1]["NAME"]);
+            Assert.Equal("LP_COMPLIANT", isrList.LendingPolicyWithEmpty(Db, "CZ").Rows[1]["CODE"]);
         }
 
         [Fact]

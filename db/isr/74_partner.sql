@@ -199,6 +199,54 @@ INSERT IGNORE INTO RM_LIST (IDLIST, IDLISTGROUP, CODE, NAME, NAMEENG, ORDERNUM, 
 INSERT IGNORE INTO RM_LIST (IDLIST, IDLISTGROUP, CODE, NAME, NAMEENG, ORDERNUM, VALIDFROM, VALIDTO) VALUES (84102, 84011, 'N', 'Nesouhlasím', 'Disagree', 2, DATE '2000-01-01', DATE '2999-12-31');
 INSERT IGNORE INTO RM_LIST (IDLIST, IDLISTGROUP, CODE, NAME, NAMEENG, ORDERNUM, VALIDFROM, VALIDTO) VALUES (84103, 84011, 'R', 'Vráceno', 'Returned', 3, DATE '2000-01-01', DATE '2999-12-31');
 
+-- Their items: the approval attributes' choices, sectors with their industries (which a nest
+-- names too) and these with their NACE groups (ID_SECTORINDUSTRY, which GetSectorIndustries and GetSectorIndustryNaces
+-- walk), the executive summary's departments, the ČNB classification of a review, the reasons a
+-- standpoint or an analysis is returned, and the client's disagreement reasons with their texts
+-- per language (the only names GetDisagreeReasons reads).
+INSERT INTO RM_LIST (IDLIST, IDLISTGROUP, CODE, NAME, NAMEENG, ORDERNUM, VALIDFROM, VALIDTO) VALUES
+  (94201, 84001, 'NEW', 'Nový obchod', 'New business', 1, DATE '2000-01-01', DATE '2999-12-31'),
+  (94202, 84001, 'REFIN', 'Refinancování', 'Refinancing', 2, DATE '2000-01-01', DATE '2999-12-31'),
+  (94203, 84001, 'ACQ', 'Akviziční financování', 'Acquisition finance', 3, DATE '2000-01-01', DATE '2999-12-31'),
+  (94211, 84005, 'LEADER', 'Lídr trhu', 'Market leader', 1, DATE '2000-01-01', DATE '2999-12-31'),
+  (94212, 84005, 'STRONG', 'Silná pozice', 'Strong position', 2, DATE '2000-01-01', DATE '2999-12-31'),
+  (94213, 84005, 'WEAK', 'Slabá pozice', 'Weak position', 3, DATE '2000-01-01', DATE '2999-12-31'),
+  (94221, 84006, 'BOARD', 'Představenstvo', 'Management board', 1, DATE '2000-01-01', DATE '2999-12-31'),
+  (94222, 84006, 'SUPERVISORY', 'Dozorčí rada', 'Supervisory board', 2, DATE '2000-01-01', DATE '2999-12-31'),
+  (94231, 84003, 'SEC_IND', 'Průmysl', 'Industry', 1, DATE '2000-01-01', DATE '2999-12-31'),
+  (94232, 84003, 'SEC_ENE', 'Energetika a stavebnictví', 'Energy and construction', 2, DATE '2000-01-01', DATE '2999-12-31'),
+  (94241, 84004, 'IND_ENG', 'Strojírenství', 'Engineering', 1, DATE '2000-01-01', DATE '2999-12-31'),
+  (94242, 84004, 'IND_CHEM', 'Chemie', 'Chemistry', 2, DATE '2000-01-01', DATE '2999-12-31'),
+  (94243, 84004, 'IND_ENER', 'Energetika', 'Energy', 3, DATE '2000-01-01', DATE '2999-12-31'),
+  (94244, 84004, 'IND_CONS', 'Stavebnictví', 'Construction', 4, DATE '2000-01-01', DATE '2999-12-31'),
+  (94251, 84002, 'C28', 'Výroba strojů a zařízení', 'Manufacture of machinery and equipment', 1, DATE '2000-01-01', DATE '2999-12-31'),
+  (94252, 84002, 'C20', 'Výroba chemických látek', 'Manufacture of chemicals', 2, DATE '2000-01-01', DATE '2999-12-31'),
+  (94253, 84002, 'D35', 'Výroba a rozvod elektřiny, plynu a tepla', 'Electricity, gas and heat supply', 3, DATE '2000-01-01', DATE '2999-12-31'),
+  (94254, 84002, 'F41', 'Výstavba budov', 'Construction of buildings', 4, DATE '2000-01-01', DATE '2999-12-31'),
+  (94271, 84008, 'KORP', 'Korporátní bankovnictví', 'Corporate banking', 1, DATE '2000-01-01', DATE '2999-12-31'),
+  (94272, 84008, 'STRUKT', 'Strukturované financování', 'Structured finance', 2, DATE '2000-01-01', DATE '2999-12-31'),
+  (94281, 84010, 'STD', 'Standardní', 'Standard', 1, DATE '2000-01-01', DATE '2999-12-31'),
+  (94282, 84010, 'SLED', 'Sledovaná', 'Watch', 2, DATE '2000-01-01', DATE '2999-12-31'),
+  (94283, 84010, 'NESTD', 'Nestandardní', 'Substandard', 3, DATE '2000-01-01', DATE '2999-12-31'),
+  (94284, 84010, 'POCH', 'Pochybná', 'Doubtful', 4, DATE '2000-01-01', DATE '2999-12-31'),
+  (94285, 84010, 'ZTR', 'Ztrátová', 'Loss', 5, DATE '2000-01-01', DATE '2999-12-31'),
+  (94291, 84012, 'DATA', 'Chybí podklady', 'Missing documents', 1, DATE '2000-01-01', DATE '2999-12-31'),
+  (94292, 84012, 'TERMS', 'Nevhodné podmínky', 'Unsuitable terms', 2, DATE '2000-01-01', DATE '2999-12-31'),
+  (94293, 84013, 'ANA_DATA', 'Neúplná analýza', 'Incomplete analysis', 1, DATE '2000-01-01', DATE '2999-12-31'),
+  (94294, 84013, 'ANA_RATING', 'Rating nesouhlasí', 'Rating does not match', 2, DATE '2000-01-01', DATE '2999-12-31'),
+  (94311, 1024, 'PRICE', 'Cena', 'Price', 1, DATE '2000-01-01', DATE '2999-12-31'),
+  (94312, 1024, 'COLLATERAL', 'Zajištění', 'Collateral', 2, DATE '2000-01-01', DATE '2999-12-31');
+INSERT INTO ID_SECTORINDUSTRY (IDSECTORINDUSTRY, IDSECTOR, IDINDUSTRY, IDNACE, VALIDFROM, VALIDTO) VALUES
+  (94261, 94231, 94241, 94251, DATE '2000-01-01', DATE '2999-12-31'),
+  (94262, 94231, 94242, 94252, DATE '2000-01-01', DATE '2999-12-31'),
+  (94263, 94232, 94243, 94253, DATE '2000-01-01', DATE '2999-12-31'),
+  (94264, 94232, 94244, 94254, DATE '2000-01-01', DATE '2999-12-31');
+INSERT INTO RM_LANGUAGETEXT (OBJECTTYPE, ID0, CODELANGUAGE, VALUE, VALIDFROM, VALIDTO) VALUES
+  ('LIST', 94311, 'CZ', 'Vysoká cena', DATE '2000-01-01', DATE '2999-12-31'),
+  ('LIST', 94311, 'ENG', 'The price is too high', DATE '2000-01-01', DATE '2999-12-31'),
+  ('LIST', 94312, 'CZ', 'Požadované zajištění', DATE '2000-01-01', DATE '2999-12-31'),
+  ('LIST', 94312, 'ENG', 'The collateral asked for', DATE '2000-01-01', DATE '2999-12-31');
+
 -- The resolutions a standpoint may take.
 CREATE TABLE RM_STANDPOINTAGREE (
   CODE VARCHAR2(10) PRIMARY KEY,
