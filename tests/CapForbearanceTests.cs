@@ -108,9 +108,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
         [Fact]
         public void TheCapAdminVersionsACapAndListsItUnderItsRating()
         {
-            long lRating = NewId();
-            Sql("INSERT INTO RM_RATINGWORLD (IDRATINGWORLD, CODE, NAME, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P1, @P2, @P3)", lRating, "R" + lRating, sFrom, sTo);
-            Sql("INSERT INTO RM_RATINGWORLDINGRP (IDRATINGWORLDINGRP, IDRATINGWORLDGROUP, IDRATINGWORLD, VALIDFROM, VALIDTO) VALUES (@P0, 1, @P0, @P1, @P2)", lRating, sFrom, sTo);
+            long lRating = Rating.GetRatingByCode(Db, RatingSegment.Default, "1").Id;
             Func<DataRow> lListed = () => isrCap.Admin_GetList(Db).Select("IDRATINGWORLD = " + lRating).Single();
             Assert.Equal(-1L, Convert.ToInt64(lListed()["IDCAP"]));
 
@@ -130,8 +128,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
         [Fact]
         public void TheArlCountTakesCollateralsGuaranteesAndHalfTheContingenciesFromTheLimitsAndChecksTheCap()
         {
-            long lPartner = Partner("Alfa a.s."), lRating = NewId(), lIdAp;
-            Sql("INSERT INTO RM_RATINGWORLD (IDRATINGWORLD, CODE, NAME, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P1, @P2, @P3)", lRating, "R" + lRating, sFrom, sTo);
+            long lPartner = Partner("Alfa a.s."), lRating = Rating.GetRatingByCode(Db, RatingSegment.Default, "2").Id, lIdAp;
             long lFolder = Folder(out lIdAp, lPartner), lIdDoc = Doc(lFolder, "C_OLI/001");
             isrNextReviewDoc.SaveClientReview(Db, Doc(lFolder, "C_NRD/001"), lPartner, null, lRating, null, null, null, null, null, null, null, null, null, null, USER, "cap", false);
             isrApprovalAttributeDoc lAttributes = new isrApprovalAttributeDoc(Db, Doc(lFolder, "C_APPATR/001"));

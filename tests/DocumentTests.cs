@@ -268,13 +268,13 @@ namespace cz.belletix.ISRCorporateBase.Tests
             string[] lInfo = isrComment.GetCommentLimitInfo(Db, lFolder, lProcedure, lComment);
             Assert.Equal(new[] { "", "1 000 EUR", "", "Zástava budovy" }, lInfo);
             // The partner's rating comes from the procedure's approved ratings document.
-            long lNrd = NewId(), lNrdItem = NewId(), lSegment = NewId(), lRating = NewId();
-            Sql("INSERT INTO RM_RATINGSEGMENT (IDRATINGSEGMENT, CODE, NAME, VALIDFROM, VALIDTO) VALUES (@P0, 'CORP', 'Corporate', @P1, @P2)", lSegment, sYesterday, Lib.sMaxDate);
-            Sql("INSERT INTO RM_RATINGWORLD (IDRATINGWORLD, CODE, NAME, VALIDFROM, VALIDTO) VALUES (@P0, '4', '4-', @P1, @P2)", lRating, sYesterday, Lib.sMaxDate);
+            long lNrd = NewId(), lNrdItem = NewId();
+            object lSegment = RB.Isor.Common.Lists.RatingType.GetIdByCodeSafe(Db, "CORP");
+            long lRating = RB.Isor.Common.Lists.Rating.GetRatingByCode(Db, RB.Isor.Common.Lists.RatingSegment.SegmentAll, "4").Id;
             Sql("INSERT INTO ID_APPROVEDDOCUMENT (IDAPPROVEDDOCUMENT, IDFOLDER, IDAPPROVALPROCEDURE, IDDOCUMENT, IDDOCUMENTTYPE) VALUES (@P0, @P1, @P2, @P3, 7001)", NewId(), lFolder, lProcedure, lNrd);
             Sql("INSERT INTO RM_DOCUMENTITEM (IDDOCUMENTITEM, IDDOCUMENT, NAME) VALUES (@P0, @P1, 'Rating')", lNrdItem, lNrd);
             Sql("INSERT INTO RM_DOCUMENTITEMEX (IDDOCUMENTITEM, IDPARTNER, IDRATINGSEGMENT, IDRATINGCUST) VALUES (@P0, @P1, @P2, @P3)", lNrdItem, lPartner, lSegment, lRating);
-            Assert.Equal(new[] { "Gama a.s.(11223344)", "N/A", "Corporate 4-" }, isrComment.GetCommentPartneInfo(Db, lFolder, lProcedure, lComment));
+            Assert.Equal(new[] { "Gama a.s.(11223344)", "N/A", "Corporate 4" }, isrComment.GetCommentPartneInfo(Db, lFolder, lProcedure, lComment));
         }
 
         /// <summary>An approved corporate folder of a new partner, made by the author.</summary>

@@ -29,13 +29,6 @@ namespace cz.belletix.ISRCorporateBase.Tests
             return lId;
         }
 
-        private long ListItem(long aIdGroup, string aCode, string aName, string aNameEng)
-        {
-            long lId = NewId();
-            Sql("INSERT INTO RM_LIST (IDLIST, IDLISTGROUP, CODE, NAME, NAMEENG, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4, @P5, @P6)", lId, aIdGroup, aCode, aName, aNameEng, sFrom, Lib.sMaxDate);
-            return lId;
-        }
-
         /// <summary>A credit folder of a new partner as the folder page creates it; its first step
         /// gives it the next review, approval attribute, standpoint and track record documents.</summary>
         private long Folder(out long aIdPartner, out long aIdProcedure)
@@ -53,6 +46,12 @@ namespace cz.belletix.ISRCorporateBase.Tests
             if (lGroup == long.MinValue)
                 Sql("INSERT INTO ID_LMGROUP (IDLMGROUP, GROUPNAME, IDFOLDER, IDAPPROVALPROCEDURE) VALUES (@P0, 'Skupina Delta', @P1, @P2)", lGroup = NewId(), aIdFolder, aIdProcedure);
             Sql("INSERT INTO ID_LMGROUPMEMBER (IDLMGROUPMEMBER, IDLMGROUP, IDPARTNER, MAINPARTNER, FINANCED, OUTFROMGROUP) VALUES (@P0, @P1, @P2, @P3, 'Y', 'N')", NewId(), lGroup, aIdPartner, aMain);
+        }
+
+        /// <summary>The shipped rating with the code.</summary>
+        private long Rating(string aCode)
+        {
+            return RB.Isor.Common.Lists.Rating.GetRatingByCode(Db, RB.Isor.Common.Lists.RatingSegment.SegmentAll, aCode).Id;
         }
 
         private static DBLib OtherSession()
@@ -165,6 +164,26 @@ namespace cz.belletix.ISRCorporateBase.Tests
         }
 
         [Fact]
+        public void TheRatingFolderGivesThePartnersValidRating()
+        {
+            long lPartner = Partner(1, DBNull.Value, "SD" + NewId(), "Sigma a.s.", null, null, "665544", null);
+            // The rating application's folder of the partner with its rating document.
+            long lFolder = NewId(), lDoc = NewId(), lItem = NewId();
+            Sql("INSERT INTO RM_FOLDER (IDFOLDER, IDFOLDERTYPE, IDFOLDERSTATETYPE, CODE) VALUES (@P0, 4, 3, @P1)", lFolder, "RF/" + lFolder);
+            Sql("INSERT INTO RM_FOLDEREX (IDFOLDER, RATINGISVALID, VALIDFROM, VALIDTO) VALUES (@P0, 'Y', @P1, @P2)", lFolder, sFrom, Lib.sMaxDate);
+            Sql("INSERT INTO RM_PARTNERFOLDER (IDFOLDER, IDPARTNER, IDPARTNERFOLDERTYPE) VALUES (@P0, @P1, 1)", lFolder, lPartner);
+            Sql("INSERT INTO RM_DOCUMENT (IDDOCUMENT, IDDOCUMENTTYPE, IDDOCUMENTSTATETYPE, IDPARTNER) SELECT @P0, IDDOCUMENTTYPE, 5, @P1 FROM RM_DOCUMENTTYPE WHERE CODE = 'RARI/001'", lDoc, lPartner);
+            Sql("INSERT INTO RM_DOCINFOLDER (IDDOCINFOLDER, IDFOLDER, IDDOCUMENT, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4)", NewId(), lFolder, lDoc, sFrom, Lib.sMaxDate);
+            Sql("INSERT INTO RM_DOCUMENTITEM (IDDOCUMENTITEM, IDDOCUMENT, IDDOCUMENTITEMSTATETYPE, CREATEDAT) VALUES (@P0, @P1, 1, @P2)", lItem, lDoc, sFrom);
+            Sql("INSERT INTO RM_DOCUMENTITEMEX (IDDOCUMENTITEM, IDPARTNER, CORPSME, IDRATINGCUST, RATINGREV_IDCNB) VALUES (@P0, @P1, 'Corporate', @P2, @P3)",
+                lItem, lPartner, Rating("2"), Lib.GetIdListByCode(Db, "C_NRD_CNB", "STD", "CZ"));
+
+            DataRow lValid = isrPartner.GetPartnerValidRatingRI(Db, lPartner).Rows.Cast<DataRow>().Single();
+            Assert.Equal(new object[] { RB.Isor.Common.Lists.RatingType.GetIdByCodeSafe(Db, "CORP"), Rating("2") }, new object[] { Convert.ToInt64(lValid["IDRATINGSEGMENT"]), Convert.ToInt64(lValid["IDRATINGCUST"]) });
+            Assert.Equal(new object[] { "2" }, isrPartner.GetPartnerRating(Db, lPartner, "Corporate", DateTime.Now).Rows.Cast<DataRow>().Select(r => r["NAME"]));
+        }
+
+        [Fact]
         public void ApprovalAttributesAreSavedAndLoaded()
         {
             long lPartner, lProcedure;
@@ -174,6 +193,8 @@ namespace cz.belletix.ISRCorporateBase.Tests
             isrEssApprovalFolder.FillApprovalAttributes(Db, lFolder, new System.Collections.Generic.List<RB.Isor.Common.Services.Partner> { RB.Isor.Common.Services.SubjectDirectory.GetPartnerByIdPartner(Db, lPartner, "tester") }, 1, "tester");
             isrApprovalAttributeDoc lDoc = new isrApprovalAttributeDoc(Db, lIdDoc);
             Assert.True(lDoc.IsLoaded);
+            Assert.Equal(new object[] { "Y", "Y", "Jan Novák" }, new object[] { lDoc.GAMSClient, lDoc.PAMinRBCZ, lDoc.PAM });
+            Assert.Equal(Lib.GetIdListByCode(Db, isrApprovalAttributeDoc.PAMUNIT_LISTGROUPCODE, "RBCZ", "CZ"), Convert.ToInt64(lDoc.IdPAMUnit));
             lDoc.IdSector = 5;
             lDoc.IdIndustryGroup = 15;
             lDoc.IdNaceCode = 77;
@@ -193,8 +214,6 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.Equal(12.5m, Convert.ToDecimal(lLoaded.ExternalCommitment));
             Assert.Equal(-3.25m, lLoaded.ChangeRBCZ);
             Assert.True(lLoaded.ReviewAut);
-            Assert.Equal(new object[] { "Y", "Y", "Jan Novák" }, new object[] { lDoc.GAMSClient, lDoc.PAMinRBCZ, lDoc.PAM });
-            Assert.Equal(Lib.GetIdListByCode(Db, isrApprovalAttributeDoc.PAMUNIT_LISTGROUPCODE, "RBCZ", "CZ"), Convert.ToInt64(lDoc.IdPAMUnit));
             Assert.False(lLoaded.FinInGroup);
             Assert.Equal(5000, lLoaded.OwnershipShareholders.ToString().Length);
             // Every save clears the CZ-NACE code; the industry group then decides.
@@ -229,22 +248,21 @@ namespace cz.belletix.ISRCorporateBase.Tests
         {
             long lPartner, lProcedure;
             long lIdDoc = isrFolder.GetFolderDocumentId(Db, Folder(out lPartner, out lProcedure), false, "C_NRD/001");
-            long lRating = NewId(), lCrs = ListItem(84009, "CRS1", "Rozvíjet", "Expand");
-            Sql("INSERT INTO RM_RATINGWORLD (IDRATINGWORLD, CODE, NAME, VALIDFROM, VALIDTO) VALUES (@P0, @P0, '3B', @P1, @P2)", lRating, sFrom, Lib.sMaxDate);
 
             isrNextReviewDoc lDoc = new isrNextReviewDoc(Db, lIdDoc, "CZ");
             lDoc.RatingType = "CORP";
-            lDoc.IdRatingCustomer = lRating;
+            lDoc.IdRatingCustomer = Rating("3");
             lDoc.IdReviewFrequency = 2;
-            lDoc.IdCRS = lCrs;
+            lDoc.IdCRS = Lib.GetIdListByCode(Db, "C_NRD_CRS", "CRSTAT_WORK", "CZ");
+            lDoc.IdCNB = Lib.GetIdListByCode(Db, "C_NRD_CNB", "SLED", "CZ");
             lDoc.ManuallyModified = true;
             Assert.Equal(lIdDoc, lDoc.Save(1, "tester"));
             isrNextReviewDoc lLoaded = new isrNextReviewDoc(Db, lIdDoc, "ENG");
-            Assert.Equal("3B", lLoaded.RatingCustomer);
+            Assert.Equal("3", lLoaded.RatingCustomer);
             Assert.Equal("CORP", lLoaded.RatingType);
             Assert.Equal(2, lLoaded.IdReviewFrequency);
             Assert.True(lLoaded.ManuallyModified);
-            Assert.Equal("Expand", lLoaded.CRS);
+            Assert.Equal(new[] { "Workout", "Watch" }, new[] { lLoaded.CRS, lLoaded.CNB });
             Assert.Equal(long.MinValue, lLoaded.IdRatingCollateral);
         }
 
@@ -253,44 +271,53 @@ namespace cz.belletix.ISRCorporateBase.Tests
         {
             long lPartner, lProcedure;
             long lFolder = Folder(out lPartner, out lProcedure);
-            Member(lFolder, lProcedure, lPartner, "Y");
             long lIdDoc = isrFolder.GetFolderDocumentId(Db, lFolder, false, "C_NRD/001");
-            long lSegment = NewId(), lRating = NewId(), lCrs = ListItem(84009, "CRS1", "Rozvíjet", "Expand");
-            Sql("INSERT INTO RM_RATINGSEGMENT (IDRATINGSEGMENT, CODE, NAME, VALIDFROM, VALIDTO) VALUES (@P0, 'CORP', 'Corporate', @P1, @P2)", lSegment, sFrom, Lib.sMaxDate);
-            Sql("INSERT INTO RM_RATINGWORLD (IDRATINGWORLD, CODE, NAME, VALIDFROM, VALIDTO) VALUES (@P0, @P0, '3B', @P1, @P2)", lRating, sFrom, Lib.sMaxDate);
+            // The directory rates the client 3 in the corporate model; the group page adds it as
+            // financed, which takes the rating over into its review.
+            Sql("INSERT INTO SD_SUBJECT (IDSUBJECT, RATING, RATINGMODEL, CRS) SELECT CODE, '3', 'CORP', 'CRSTAT_GOOD' FROM RM_PARTNER WHERE IDPARTNER = @P0", lPartner);
+            RB.Isor.Common.Services.Partner lFromDirectory;
+            isrEssApprovalFolder.AddLMGroupMember(Db, lFolder, isrEssApprovalFolder.CreateLMGroup(Db, "Skupina Delta", "G", null, lFolder, lProcedure, "tester"),
+                "Delta a.s.", "11223344", "PO", lPartner, null, true, true, false, 1, "tester", out lFromDirectory);
+            long lSegment = Convert.ToInt64(RB.Isor.Common.Lists.RatingType.GetIdByCodeSafe(Db, "CORP")), lRating = Rating("3");
+            Assert.Equal("Corporate 3", isrNextReviewDoc.GetPartnerRatingDisplay(Db, lIdDoc, lPartner));
+            // The review lacks the monitoring frequency until the page adds it with the rest; the
+            // values the page leaves empty keep what is stored.
             Assert.False(isrNextReviewDoc.CheckClientReviews(Db, lProcedure, lFolder));
-
-            isrNextReviewDoc.SaveClientReview(Db, lIdDoc, lPartner, lSegment, lRating, "2026-01-31", 1.256, null, lCrs, null, 3, "A", "NULL", null, "pozn", 1, "tester", false, "za rok");
+            long lCrs = Lib.GetIdListByCode(Db, "C_NRD_CRS", "CRSTAT_GOOD", "CZ");
+            isrNextReviewDoc.SaveClientReview(Db, lIdDoc, lPartner, null, null, "2026-01-31", 1.256, null, null, Lib.GetIdListByCode(Db, "C_NRD_CNB", "STD", "CZ"), 3, "A", "NULL", null, "pozn", 1, "tester", false, "za rok");
+            Assert.True(isrNextReviewDoc.CheckClientReviews(Db, lProcedure, lFolder));
             DataRow lReview = isrNextReviewDoc.GetClientReview(Db, lIdDoc, lPartner, "CZ");
             Assert.Equal("Corporate", lReview["RATINGSEGMENT"]);
             Assert.Equal(1.25m, Convert.ToDecimal(lReview["RATINGREV_WCV"]));
-            Assert.Equal("Rozvíjet", lReview["CRS"]);
+            Assert.Equal("Standard", lReview["CRS"]);
             Assert.Equal("A", lReview["QUESTION1"]);
             Assert.Equal(DBNull.Value, lReview["QUESTION2"]);
-            Assert.Equal("Corporate 3B", isrNextReviewDoc.GetPartnerRatingDisplay(Db, lIdDoc, lPartner));
-            Assert.False(isrNextReviewDoc.UpdateClientRating(Db, lIdDoc, lPartner, lSegment, lRating.ToString(), 1, "tester"));
             DataRow lRow = isrNextReviewDoc.GetClientReviews(Db, lIdDoc, lProcedure, "CZ").Rows[0];
             Assert.Equal("Delta a.s.", lRow["PARTNER"]);
             Assert.Equal("za rok", lRow["REVIEW_DATE"]);
             Assert.Equal(lCrs, isrNextReviewDoc.GetClientCRS(Db, lIdDoc, lProcedure, lPartner));
-            Assert.True(isrNextReviewDoc.CheckClientReviews(Db, lProcedure, lFolder));
-            // A rating is valid only in a rating group of its segment.
-            Assert.False(isrNextReviewDoc.CheckClientRatingValid(Db, lProcedure, lFolder));
-            Sql("INSERT INTO RM_RATINGWORLDINGRP (IDRATINGWORLDINGRP, IDRATINGWORLDGROUP, IDRATINGWORLD, IDRATINGSEGMENT, VALIDFROM, VALIDTO) VALUES (@P0, 3, @P1, @P2, @P3, @P4)", NewId(), lRating, lSegment, sFrom, Lib.sMaxDate);
-            Assert.True(isrNextReviewDoc.CheckClientRatingValid(Db, lProcedure, lFolder));
 
-            // Empty values keep what is stored, unless the page asks for them to be cleared.
-            isrNextReviewDoc.SaveClientReview(Db, lIdDoc, lPartner, null, null, null, "", null, null, null, null, null, null, null, null, 1, "tester", false);
-            Assert.Equal(lRating, isrNextReviewDoc.GetPartnerRating(Db, lIdDoc, lPartner));
+            // The rating page's code: the same rating writes nothing, another one is taken.
+            Assert.False(isrNextReviewDoc.UpdateClientRating(Db, lIdDoc, lPartner, lSegment, "3", 1, "tester"));
+            Assert.True(isrNextReviewDoc.UpdateClientRating(Db, lIdDoc, lPartner, lSegment, "4", 1, "tester"));
+            Assert.Equal(Rating("4"), isrNextReviewDoc.GetPartnerRating(Db, lIdDoc, lPartner));
+            // A rating is valid only in a rating group.
+            Assert.True(isrNextReviewDoc.CheckClientRatingValid(Db, lProcedure, lFolder));
+            long lUngrouped = NewId();
+            Sql("INSERT INTO RM_RATINGWORLD (IDRATINGWORLD, CODE, NAME, VALIDFROM, VALIDTO) VALUES (@P0, @P0, 'X', @P1, @P2)", lUngrouped, sFrom, Lib.sMaxDate);
+            isrNextReviewDoc.SaveClientReview(Db, lIdDoc, lPartner, null, lUngrouped, null, "", null, null, null, null, null, null, null, null, 1, "tester", false);
+            Assert.False(isrNextReviewDoc.CheckClientRatingValid(Db, lProcedure, lFolder));
+
+            // Empty values are cleared when the page asks for it.
             isrNextReviewDoc.SaveClientReview(Db, lIdDoc, lPartner, null, null, null, "", null, null, null, null, null, null, null, null, 1, "tester", true);
             Assert.Equal(DBNull.Value, isrNextReviewDoc.GetClientReview(Db, lIdDoc, lPartner, "CZ")["RATINGCUSTOMER"]);
             Assert.False(isrNextReviewDoc.CheckClientReviews(Db, lProcedure, lFolder));
 
             isrNextReviewDoc.SaveGccReview(Db, lIdDoc, 4711, lSegment, lRating, "2026-02-01", 1, "tester");
-            Assert.Equal("3B", isrNextReviewDoc.GetGccReview(Db, lIdDoc, 4711)["RATINGCUSTOMER"]);
+            Assert.Equal("3", isrNextReviewDoc.GetGccReview(Db, lIdDoc, 4711)["RATINGCUSTOMER"]);
             Assert.True(isrNextReviewDoc.ExistGccRatings(Db, lIdDoc));
             Assert.Equal(lRating, isrNextReviewDoc.GetWorstGccRating(Db, lIdDoc));
-            Assert.Equal("3B", isrNextReviewDoc.GetGccRatingName(Db, lIdDoc, 4711));
+            Assert.Equal("3", isrNextReviewDoc.GetGccRatingName(Db, lIdDoc, 4711));
         }
 
         [Fact]
@@ -399,6 +426,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             lNew.IdDocument = lIdDoc;
             lNew.Agree = "N";
             lNew.ReturnReason = "DATA";
+            lNew.AnalyzeReturnReason = "ANA_RATING";
             lNew.IdApprovalProcedure = lProcedure;
             lNew.Reason = new string('a', 2000) + new string('b', 500);
             lNew.InternalInstructions = "interní";
@@ -426,7 +454,6 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.True(isrStandpoint.ExistStandpointInCurrentStepByFolder(Db, WfDb, lFolder));
             Assert.Equal("N", isrStandpoint.GetCurrentStepResolution(Db, WfDb, lIdDoc));
             Assert.Equal(new object[] { "N", "Y" }, isrStandpoint.GetResolutionList(Db).Rows.Cast<DataRow>().Select(r => r["CODE"]));
-            lNew.AnalyzeReturnReason = "ANA_RATING";
             lLoaded.SaveLevelIII_Industry(true);
             Assert.True(isrStandpoint.LevelIII_Industry(Db, lId));
 
