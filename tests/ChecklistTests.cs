@@ -140,9 +140,12 @@ namespace cz.belletix.ISRCorporateBase.Tests
         [Fact]
         public void ChecklistIsSavedAndLoadedBack()
         {
-            string lCode = "G" + NewId();
-            long lGroup = Group(lCode), lSection = Section("Financials", lGroup);
-            long lQ1 = Question(lGroup, lSection, 1, "Audited statements?"), lQ2 = Question(lGroup, lSection, 2, "Covenants met?");
+            // Risk's questions of the catalogue, as the page offers them, answered and saved.
+            const string lCode = "R";
+            long[] lOffered = isrChecklist.GetChecklistQuestions(Db, mFolder, false, lCode, DateTime.Now, true)
+                .Where(x => x.Group == lCode).Select(x => x.IdChecklistQuestion).ToArray();
+            Assert.Equal(2, lOffered.Length);
+            long lQ1 = lOffered[0], lQ2 = lOffered[1];
 
             Assert.True(Save(lCode, "All fine", NewId(), false,
                 Row(lQ1, "seen 2025", Answer(501, true)),

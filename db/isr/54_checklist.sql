@@ -107,5 +107,18 @@ CREATE TABLE ID_CHECKLISTCOMMENTHISTORY (
 CREATE SEQUENCE ID_CHECKLISTCOMMENTHISTORY_SEQ START WITH 100000;
 
 -- The shared checklist group, which GetChecklistAnswersCheck names by its code beside the
--- caller's own.
+-- caller's own, and the groups of sales (S) and risk (R), whose code finds the shared one too.
 INSERT INTO ID_CHECKLISTGROUP (IDCHECKLISTGROUP, CODE, NAME) VALUES (1, 'S+R', 'S+R');
+INSERT INTO ID_CHECKLISTGROUP (IDCHECKLISTGROUP, CODE, NAME) VALUES (94701, 'S', 'Obchod');
+INSERT INTO ID_CHECKLISTGROUP (IDCHECKLISTGROUP, CODE, NAME) VALUES (94702, 'R', 'Riziko');
+
+-- The question catalogue: a section of every group and one of risk's; a question is answered yes
+-- or no (CORRECTANSWER the expected one) or with a number.
+INSERT INTO ID_CHECKLISTSECTION (IDCHECKLISTSECTION, IDCHECKLISTGROUP, NAME) VALUES (94711, NULL, 'Klient');
+INSERT INTO ID_CHECKLISTSECTION (IDCHECKLISTSECTION, IDCHECKLISTGROUP, NAME) VALUES (94712, 94702, 'Zajištění');
+INSERT INTO ID_CHECKLISTQUESTION (IDCHECKLISTQUESTION, IDCHECKLISTGROUP, IDCHECKLISTSECTION, CODE, QUESTION, CORRECTANSWER, ISNUMBERINPUT, HELP, AUTANSWERFROM, SEQNUMBER, VALIDFROM, VALIDTO) VALUES
+  (94721, 94701, 94711, 'AUDIT', 'Má klient auditovanou účetní závěrku?', 1, 0, 'Za poslední uzavřený rok.', NULL, 1, DATE '2000-01-01', DATE '2999-12-31'),
+  (94722, 1, 94711, 'GROUPEXP', 'Je známa celková angažovanost skupiny klienta?', 1, 0, NULL, NULL, 2, DATE '2000-01-01', DATE '2999-12-31'),
+  (94723, 94701, 94711, 'LOANAMOUNT', 'Požadovaná výše úvěru v CZK', NULL, 1, NULL, NULL, 3, DATE '2000-01-01', DATE '2999-12-31'),
+  (94724, 94702, 94712, 'VALUATION', 'Je ocenění zajištění mladší než jeden rok?', 1, 0, NULL, NULL, 4, DATE '2000-01-01', DATE '2999-12-31'),
+  (94725, 94702, 94712, 'INSURANCE', 'Je zajištění pojištěno?', 1, 0, NULL, NULL, 5, DATE '2000-01-01', DATE '2999-12-31');
