@@ -298,7 +298,6 @@ namespace cz.belletix.ISRCorporateBase.Tests
             long lFolder = NewId(), lDoc = NewId(), lItem = NewId(), lPartner = NewId(), lState = 3, lRequest = NewId();
             long lRccg = NewId(), lType = NewId(), lTree = NewId(), lProduct = NewId(), lRccgType = NewId(), lCategory = NewId();
             DateTime lFrom = DateTime.Now.AddDays(-1);
-            Sql("UPDATE RM_RCBPARAM SET DVALUE = @P0 WHERE CODE = 'SIEBEL_GO_LIVE'", new DateTime(2019, 4, 1));
             Sql("INSERT INTO RM_APPROVALPROCEDURE (IDAPPROVALPROCEDURE, IDFOLDER, IDAPPROVALPROCEDURETYPE, CREATEDAT) VALUES (@P0, @P1, 11101, @P2)", NewId(), lFolder, lFrom);
             Sql("INSERT INTO RM_PARTNER (IDPARTNER, NAME) VALUES (@P0, 'Klient')", lPartner);
             Sql("INSERT INTO RM_DOCUMENT (IDDOCUMENT, IDDOCUMENTTYPE, IDDOCUMENTSTATETYPE, IDPARTNER) VALUES (@P0, (SELECT MIN(IDDOCUMENTTYPE) FROM RM_DOCUMENTTYPE WHERE CODE = 'C_OLI/001'), @P1, @P2)", lDoc, lState, lPartner);

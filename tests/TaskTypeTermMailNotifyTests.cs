@@ -168,20 +168,19 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Sql("INSERT INTO RM_TASKUSERTYPE (IDTASKUSERTYPE, CODE, NAME) VALUES (@P0, 'SOLVER', 'Řešitel')", NewId());
             Assert.Equal(new[] { "Autor", "Vlastník", "Nevlastník" }, TaskTypeTermMailNotify.GetListUT(Db).Rows.Cast<DataRow>().Select(r => (string)r["NAME"]).ToArray());
 
-            // Lifecycle 1 has two approved states and one counted row; lifecycle 2 none counted;
-            // lifecycle 3 has no approved state.
-            long lStepA = Add("RM_TTSTEPTEMPLATE", "Zadání", Lib.sMaxDate), lStepB = Add("RM_TTSTEPTEMPLATE", "Kontrola", Lib.sMaxDate);
-            long lStepOld = Add("RM_TTSTEPTEMPLATE", "Staré", DateTime.Now.AddHours(-1));
-            long lLc1 = Add("RM_LIFECYCLETEMPLATE", "LC1", Lib.sMaxDate), lLc2 = Add("RM_LIFECYCLETEMPLATE", "LC2", Lib.sMaxDate);
-            long lLc3 = Add("RM_LIFECYCLETEMPLATE", "LC3", Lib.sMaxDate);
+            // The type runs the shipped lifecycle (approved, none counted) and two of its own:
+            // lifecycle 1 has two approved states, one counted row and an expired step; lifecycle
+            // 3 has no approved state.
+            long lStepA = Add("RM_TTSTEPTEMPLATE", "Zadání", Lib.sMaxDate), lStepOld = Add("RM_TTSTEPTEMPLATE", "Staré", DateTime.Now.AddHours(-1));
+            long lLc1 = Add("RM_LIFECYCLETEMPLATE", "LC1", Lib.sMaxDate), lLc3 = Add("RM_LIFECYCLETEMPLATE", "LC3", Lib.sMaxDate);
             long lOtherState = NewId();
             Sql("INSERT INTO RM_LCTEMPLSTATETYPE (IDLCTEMPLSTATETYPE, CODE) VALUES (@P0, 'OPEN')", lOtherState);
-            foreach (object[] l in new[] { new object[] { lLc1, 1 }, new object[] { lLc1, 1 }, new object[] { lLc2, 1 }, new object[] { lLc3, lOtherState } })
+            foreach (object[] l in new[] { new object[] { lLc1, 1 }, new object[] { lLc1, 1 }, new object[] { lLc3, lOtherState } })
                 Sql("INSERT INTO RM_LCTEMPLSTATE VALUES (@P0, @P1, @P2)", NewId(), l[0], l[1]);
-            foreach (long[] l in new[] { new[] { lLc1, lStepA }, new[] { lLc1, lStepOld }, new[] { lLc2, lStepB }, new[] { lLc2, lStepA }, new[] { lLc3, lStepA } })
+            foreach (long[] l in new[] { new[] { lLc1, lStepA }, new[] { lLc1, lStepOld }, new[] { lLc3, lStepA } })
                 Sql("INSERT INTO RM_LCTEMPLSTEPTEMPL VALUES (@P0, @P1, @P2, @P3, @P4)", NewId(), l[0], l[1], DateTime.Now.AddDays(-1), Lib.sMaxDate);
             long lLink1 = NewId();
-            foreach (long l in new[] { lLc1, lLc2, lLc3 })
+            foreach (long l in new[] { lLc1, 6101L, lLc3 })
                 Sql("INSERT INTO RM_TASKTYPELCTEMPLATE VALUES (@P0, @P1, @P2, @P3, @P4)", l == lLc1 ? lLink1 : NewId(), lType, l, DateTime.Now.AddDays(-1), Lib.sMaxDate);
             Sql("INSERT INTO RM_TTLCTEMPLAPLT VALUES (@P0, @P1, @P2, @P3)", NewId(), lLink1, DateTime.Now.AddDays(-1), Lib.sMaxDate);
             Sql("INSERT INTO RM_TTLCTEMPLAPLT VALUES (@P0, @P1, @P2, @P3)", NewId(), lLink1, DateTime.Now.AddDays(-2), DateTime.Now.AddDays(-1));
@@ -189,7 +188,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             // The page passes the selected value of the task type list.
             DataTable lSteps = TaskTypeTermMailNotify.GetStepsForTaskType(Db, lType.ToString());
             Assert.True(lSteps.Rows[0].IsNull("IDTTSTEPTEMPLATE"));
-            Assert.Equal(new[] { "LC2 / Zadání", "LC2 / Kontrola", "LC1 / Zadání" },
+            Assert.Equal(new[] { "Zadání a řešení / Zadání", "Zadání a řešení / Řešení", "LC1 / Zadání" },
                 lSteps.Rows.Cast<DataRow>().Skip(1).Select(r => (string)r["NAME"]).ToArray());
             Assert.Equal(1, Convert.ToInt32(lSteps.Rows[3]["CNT"]));
         }

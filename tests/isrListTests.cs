@@ -29,9 +29,8 @@ namespace cz.belletix.ISRCorporateBase.Tests
         [Fact]
         public void GoLiveDatesAndCountryRating()
         {
-            Sql("UPDATE RM_RCBPARAM SET DVALUE = @P0 WHERE CODE = 'SIEBEL_GO_LIVE'", new DateTime(2019, 4, 1));
-            HttpCacheClear("DateSiebelGoLive");
             Assert.Equal(new DateTime(2019, 4, 1), isrList.GetDateSiebelGoLive(Db));
+            Assert.Equal(new DateTime(2021, 1, 1), isrList.GetDateEnhancedGoLive(Db));
 
             Sql("INSERT INTO ID_COUNTRYRATING (CODE, RATING, VALIDFROM, VALIDTO) VALUES ('SK', 'A+', @P0, @P1)", DateTime.Now.AddDays(-1), Lib.sMaxDate);
             Assert.Equal("A+", isrList.GetCountryRating(Db, "SK"));
