@@ -19,8 +19,6 @@ namespace cz.belletix.ISRCorporateBase.Tests
         public CapForbearanceTests()
         {
             Sql("INSERT IGNORE INTO RM_USER (IDUSER, NAME, FIRSTNAME, SURNAME) VALUES (@P0, 'Cap Tester', 'Cap', 'Tester')", USER);
-            Sql(@"INSERT INTO RM_CURRENCYRATE (IDCURRENCYRATE, IDCURRENCY, RATE, VALIDFROM, VALIDTO) SELECT @P0, 2, 25, @P1, @P2 FROM DUAL
-                  WHERE NOT EXISTS (SELECT 1 FROM RM_CURRENCYRATE WHERE IDCURRENCY = 2 AND SYSDATE BETWEEN VALIDFROM AND VALIDTO)", NewId(), sFrom, DateTime.Now.AddYears(1));
         }
 
         /// <summary>A partner known to the subject directory, with its Siebel party id when given.</summary>

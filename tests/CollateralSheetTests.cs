@@ -32,7 +32,6 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Sql("INSERT INTO RM_USER (IDUSER, NAME, FIRSTNAME, SURNAME) VALUES (@P0, 'Jan Novák', 'Jan', 'Novák')", c.User);
             Sql("INSERT INTO RM_PARTNER (IDPARTNER, IDPARTNERTYPE, NAME, IDENTNUMBER) VALUES (@P0, 1, @P1, '27654321')", c.Partner, aPartnerName);
             Sql("INSERT INTO RM_FOLDER (IDFOLDER, IDFOLDERTYPE, IDFOLDERSTATETYPE, CODE, NAME) VALUES (@P0, 101, 2, @P1, 'Úvěr')", c.Folder, "AF/" + c.Folder);
-            Sql("INSERT INTO RM_CURRENCYRATE (IDCURRENCYRATE, IDCURRENCY, RATE, VALIDFROM, VALIDTO) SELECT 87001, 2, 25, @P0, @P1 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM RM_CURRENCYRATE WHERE IDCURRENCYRATE = 87001)", sFrom, DateTime.Now.AddYears(1));
             NewProcedure(c, c.Ap, c.Doc, DateTime.Now.AddDays(-1));
             Sql("INSERT INTO RM_DOCUMENT (IDDOCUMENT, IDDOCUMENTTYPE, IDDOCUMENTSTATETYPE, IDPARTNER, CODE, VERSION) VALUES (@P0, 7001, 3, @P1, 'NRD', 1)", c.Nrd, c.Partner);
             Sql("INSERT INTO RM_DOCINFOLDER (IDDOCINFOLDER, IDFOLDER, IDDOCUMENT, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4)", NewId(), c.Folder, c.Nrd, sFrom, sTo);
@@ -243,13 +242,13 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.Equal(4711L, lAttributes["SUBJECT2"]);
             Assert.Equal(87012L, lAttributes["IDLIST1"]);
             Assert.Equal(87023L, lAttributes["IDLIST3"]);
+            Assert.Equal("Ručení jednatele za kontokorent", lAttributes["NOTE"]);
             // The collateral page saves them to the overview's collateral, the amount with them.
             Case c = NewCase("Eta a.s.");
             Sql("INSERT INTO ID_VALUE (IDVALUE, IDPROPERTY, IDFOLDER, BOOLEANVALUE, VALIDFROM, VALIDTO) SELECT @P0, IDPROPERTY, @P1, 'Y', @P2, @P3 FROM ID_PROPERTY WHERE CODE = 'FIRSTINBUSINESS'", NewId(), c.Folder, sFrom, sTo);
             lAttributes.Add("IDCOLLATERALTYPE", 87003L);
             long lColl = isrLimit.SaveCollateralDetail(Db, WfDb, c.Doc, null, lAttributes, "novak");
             Assert.Equal(250000m, isrLimit.GetCollateralDetail(Db, lColl).Rows[0]["NUM1"]);
-            Assert.Equal("Ručení jednatele za kontokorent", lAttributes["NOTE"]);
 
             // Values in CZK: the CZK value as it is, else the EUR value at the rate.
             Assert.Equal(25500m, isrCollateralKZ.GetCollateralValueFromKZ(lCard, 25.5m));

@@ -21,8 +21,8 @@ namespace cz.belletix.ISRCorporateBase.Tests
 
         /// <summary>
         /// A folder in its first approval procedure and first in business, holding a new limit
-        /// overview with its basic summaries; a client, two products (the second an FX one) and the
-        /// EUR (25) and USD (20) rates of a day of the test's own.
+        /// overview with its basic summaries; a client, two products (the second an FX one) and a
+        /// day of the test's own, when the shipped EUR (25) and USD (20) rates hold.
         /// </summary>
         private void Overview()
         {
@@ -40,8 +40,6 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Item(mFxProduct, "C_TC_PRODUCT", "P_FXF", "FX forward");
             Sql("INSERT INTO ID_PRODUCTCATEGORY (IDPRODUCTCATEGORY, IDPRODUCT, IDPRODUCTCATEGORYTYPE, VALIDFROM, VALIDTO) VALUES (@P0, @P1, 8, @P2, @P3)", NewId(), mFxProduct, lFrom, Lib.sMaxDate);
             mRateDay = new DateTime(2031, 1, 1).AddDays(NewId() % 7000);
-            Rate(2, 25, mRateDay);
-            Rate(3, 20, mRateDay);
             UserIdentity.Current = new UserIdentity { IdUser = (int)mUser, ShortName = "novak", Name = "Jan Novák" };
             Assert.True(isrLimitOverView.CreateBasicLimits(Db, mDoc, mUser, "novak"));
         }

@@ -405,6 +405,18 @@ namespace cz.belletix.ISRCorporateBase.Tests
         }
 
         [Fact]
+        public void AFolderRecountsItsLimitsToEurAtTheRatesInForce()
+        {
+            long lAlfa, lProduct, lDoc = Overview(out lAlfa, out lProduct);
+            isrLimit lLimit = NewLimit(lDoc, lProduct, lAlfa);
+            lLimit.IdLimitCurrency = 3;
+            long lId = Save(lLimit);
+            new isrEssApprovalFolder(Db, WfDb, isrFolder.GetIdFolderOfDocument(Db, lDoc), "CZ").RecountByCurrencyRate();
+            // 1 000 000 USD at 20 CZK, in EUR at 25 CZK.
+            Assert.Equal(800000m, Limit(lId).New_EUR);
+        }
+
+        [Fact]
         public void CollateralChangedInANewProcedureIsShownOnTheLimit()
         {
             long lAlfa, lProduct, lDoc = Overview(out lAlfa, out lProduct);
