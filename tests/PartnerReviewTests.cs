@@ -563,7 +563,6 @@ namespace cz.belletix.ISRCorporateBase.Tests
             isrClientStandpoint lLoaded = new isrClientStandpoint(Db, lId);
             Assert.Equal("N", lLoaded.ClientAgreement);
             Assert.Equal(lReason, lLoaded.IdDisagreementReason);
-            Assert.Equal("The price is too high", isrClientStandpoint.GetDisagreeReasonText(Db, lReason, "ENG"));
             Assert.Equal("NULL", new isrClientStandpoint(Db).ClientAgreement);
         }
     }

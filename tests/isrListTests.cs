@@ -10,12 +10,12 @@ namespace cz.belletix.ISRCorporateBase.Tests
         [Fact]
         public void CachedLookupsAndAllowedChecks()
         {
-            long lId = NewId();
-            Sql("INSERT INTO RM_LANGUAGETEXT (OBJECTTYPE, ID0, CODELANGUAGE, VALUE, VALIDFROM, VALIDTO) VALUES ('DOCTYPE', @P0, 'ENG', 'Limit overview', @P1, @P2)", lId, DateTime.Now.AddDays(-1), Lib.sMaxDate);
-            Assert.Equal("Limit overview", isrList.GetLanguageText(Db, "DOCTYPE", lId, "ENG"));
-            Assert.Equal(string.Empty, isrList.GetLanguageText(Db, "DOCTYPE", lId, "CZ"));
+            // The texts of a client's disagreement reason (list 1024) by object type and language.
+            Assert.Equal("The price is too high", isrList.GetLanguageText(Db, "LIST", 94311, "ENG"));
+            Assert.Equal(string.Empty, isrList.GetLanguageText(Db, "DOCTYPE", 94311, "ENG"));
             Assert.Contains("ENG", isrList.GetLanguages(Db).Select().Select(r => (string)r["CODE"]));
 
+            long lId = NewId();
             Sql("INSERT INTO ID_PRODUCTCOVENANTCOND (IDPRODUCTCOVENANTCOND, IDCOVENANTTYPE, IDLISTPRODUCTTYPE, IDLISTPRODUCT, DISALLOWED, VALIDFROM, VALIDTO) VALUES (@P0, 11, 22, @P0, 'Y', @P1, @P2)", lId, DateTime.Now.AddDays(-1), Lib.sMaxDate);
             Sql("INSERT INTO ID_PRODUCTCOLLATERALCOND (IDPRODUCTCOLLATERALCOND, IDCOLLATERALTYPE, IDLISTPRODUCTTYPE, IDLISTPRODUCT, IDLISTSUBLIMIT, DISALLOWED, VALIDFROM, VALIDTO) VALUES (@P0, 11, 22, @P0, 33, 'Y', @P1, @P2)", lId, DateTime.Now.AddDays(-1), Lib.sMaxDate);
             HttpCacheClear("DisallowedCovenants", "DisallowedCollaterals");
