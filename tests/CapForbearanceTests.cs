@@ -19,8 +19,6 @@ namespace cz.belletix.ISRCorporateBase.Tests
         public CapForbearanceTests()
         {
             Sql("INSERT IGNORE INTO RM_USER (IDUSER, NAME, FIRSTNAME, SURNAME) VALUES (@P0, 'Cap Tester', 'Cap', 'Tester')", USER);
-            Sql(@"INSERT INTO RM_CURRENCYRATE (IDCURRENCYRATE, IDCURRENCY, RATE, VALIDFROM, VALIDTO) SELECT @P0, 2, 25, @P1, @P2 FROM DUAL
-                  WHERE NOT EXISTS (SELECT 1 FROM RM_CURRENCYRATE WHERE IDCURRENCY = 2 AND SYSDATE BETWEEN VALIDFROM AND VALIDTO)", NewId(), sFrom, DateTime.Now.AddYears(1));
         }
 
         /// <summary>A partner known to the subject directory, with its Siebel party id when given.</summary>
@@ -108,9 +106,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
         [Fact]
         public void TheCapAdminVersionsACapAndListsItUnderItsRating()
         {
-            long lRating = NewId();
-            Sql("INSERT INTO RM_RATINGWORLD (IDRATINGWORLD, CODE, NAME, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P1, @P2, @P3)", lRating, "R" + lRating, sFrom, sTo);
-            Sql("INSERT INTO RM_RATINGWORLDINGRP (IDRATINGWORLDINGRP, IDRATINGWORLDGROUP, IDRATINGWORLD, VALIDFROM, VALIDTO) VALUES (@P0, 1, @P0, @P1, @P2)", lRating, sFrom, sTo);
+            long lRating = Rating.GetRatingByCode(Db, RatingSegment.Default, "1").Id;
             Func<DataRow> lListed = () => isrCap.Admin_GetList(Db).Select("IDRATINGWORLD = " + lRating).Single();
             Assert.Equal(-1L, Convert.ToInt64(lListed()["IDCAP"]));
 
@@ -130,8 +126,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
         [Fact]
         public void TheArlCountTakesCollateralsGuaranteesAndHalfTheContingenciesFromTheLimitsAndChecksTheCap()
         {
-            long lPartner = Partner("Alfa a.s."), lRating = NewId(), lIdAp;
-            Sql("INSERT INTO RM_RATINGWORLD (IDRATINGWORLD, CODE, NAME, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P1, @P2, @P3)", lRating, "R" + lRating, sFrom, sTo);
+            long lPartner = Partner("Alfa a.s."), lRating = Rating.GetRatingByCode(Db, RatingSegment.Default, "2").Id, lIdAp;
             long lFolder = Folder(out lIdAp, lPartner), lIdDoc = Doc(lFolder, "C_OLI/001");
             isrNextReviewDoc.SaveClientReview(Db, Doc(lFolder, "C_NRD/001"), lPartner, null, lRating, null, null, null, null, null, null, null, null, null, null, USER, "cap", false);
             isrApprovalAttributeDoc lAttributes = new isrApprovalAttributeDoc(Db, Doc(lFolder, "C_APPATR/001"));
@@ -153,8 +148,8 @@ namespace cz.belletix.ISRCorporateBase.Tests
                     lSub, lFrame.ID, ListItem("C_TC_SL1"), lSub == lSubA ? "Sub A" : "Sub B", sFrom, sTo);
             Sql("INSERT INTO ID_CORPLIMITCOLLPARTNERREL (IDCORPLIMITCOLLPARTNERREL, IDDOCUMENTITEM, IDCORPSUBLIMIT, IDPARTNER, VALUE, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, 5000000, @P4, @P5)", NewId(), lFrame.ID, lSubA, lPartner, sFrom, sTo);
             long lBuilding = NewId(), lGuarantee = NewId();
-            Sql("INSERT INTO ID_CORPLIMITCOLLATERAL (IDCORPLIMITCOLLATERAL, IDDOCUMENT, IDCOLLATERALTYPE, NAME, VALUE, ITEMORDER, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, 'Budova', 40000000, 1, @P3, @P4)", lBuilding, lIdDoc, ListItem("C_TC_COL02"), sFrom, sTo);
-            Sql("INSERT INTO ID_CORPLIMITCOLLATERAL (IDCORPLIMITCOLLATERAL, IDDOCUMENT, IDCOLLATERALTYPE, NAME, VALUE, ITEMORDER, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, 'Ručení', 12500000, 2, @P3, @P4)", lGuarantee, lIdDoc, ListItem("C_TC_COL01"), sFrom, sTo);
+            Sql("INSERT INTO ID_CORPLIMITCOLLATERAL (IDCORPLIMITCOLLATERAL, IDDOCUMENT, IDCOLLATERALTYPE, NAME, VALUE, ITEMORDER, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, 'Budova', 40000000, 1, @P3, @P4)", lBuilding, lIdDoc, Item("C_TC_COLLATERALTYPE", "C_TC_COL02"), sFrom, sTo);
+            Sql("INSERT INTO ID_CORPLIMITCOLLATERAL (IDCORPLIMITCOLLATERAL, IDDOCUMENT, IDCOLLATERALTYPE, NAME, VALUE, ITEMORDER, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, 'Ručení', 12500000, 2, @P3, @P4)", lGuarantee, lIdDoc, Item("C_TC_COLLATERALTYPE", "C_TC_COL01"), sFrom, sTo);
             foreach (long lColl in new[] { lBuilding, lGuarantee })
                 Sql("INSERT INTO ID_CORPLIMITCOLLATERALREL (IDCORPLIMITCOLLATERALREL, IDCORPLIMITCOLLATERAL, IDDOCUMENTITEM, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4)", NewId(), lColl, lIdA, sFrom, sTo);
             Sql("INSERT INTO ID_CORPLIMITCOLLPARTNERREL (IDCORPLIMITCOLLPARTNERREL, IDCORPLIMITCOLLATERAL, IDDOCUMENTITEM, IDPARTNER, VALUE, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, 25000000, @P4, @P5)", NewId(), lBuilding, lIdA, lPartner, sFrom, sTo);

@@ -10,12 +10,12 @@ namespace cz.belletix.ISRCorporateBase.Tests
         [Fact]
         public void CachedLookupsAndAllowedChecks()
         {
-            long lId = NewId();
-            Sql("INSERT INTO RM_LANGUAGETEXT (OBJECTTYPE, ID0, CODELANGUAGE, VALUE, VALIDFROM, VALIDTO) VALUES ('DOCTYPE', @P0, 'ENG', 'Limit overview', @P1, @P2)", lId, DateTime.Now.AddDays(-1), Lib.sMaxDate);
-            Assert.Equal("Limit overview", isrList.GetLanguageText(Db, "DOCTYPE", lId, "ENG"));
-            Assert.Equal(string.Empty, isrList.GetLanguageText(Db, "DOCTYPE", lId, "CZ"));
+            // The texts of a client's disagreement reason (list 1024) by object type and language.
+            Assert.Equal("The price is too high", isrList.GetLanguageText(Db, "LIST", 94311, "ENG"));
+            Assert.Equal(string.Empty, isrList.GetLanguageText(Db, "DOCTYPE", 94311, "ENG"));
             Assert.Contains("ENG", isrList.GetLanguages(Db).Select().Select(r => (string)r["CODE"]));
 
+            long lId = NewId();
             Sql("INSERT INTO ID_PRODUCTCOVENANTCOND (IDPRODUCTCOVENANTCOND, IDCOVENANTTYPE, IDLISTPRODUCTTYPE, IDLISTPRODUCT, DISALLOWED, VALIDFROM, VALIDTO) VALUES (@P0, 11, 22, @P0, 'Y', @P1, @P2)", lId, DateTime.Now.AddDays(-1), Lib.sMaxDate);
             Sql("INSERT INTO ID_PRODUCTCOLLATERALCOND (IDPRODUCTCOLLATERALCOND, IDCOLLATERALTYPE, IDLISTPRODUCTTYPE, IDLISTPRODUCT, IDLISTSUBLIMIT, DISALLOWED, VALIDFROM, VALIDTO) VALUES (@P0, 11, 22, @P0, 33, 'Y', @P1, @P2)", lId, DateTime.Now.AddDays(-1), Lib.sMaxDate);
             HttpCacheClear("DisallowedCovenants", "DisallowedCollaterals");
@@ -29,9 +29,8 @@ namespace cz.belletix.ISRCorporateBase.Tests
         [Fact]
         public void GoLiveDatesAndCountryRating()
         {
-            Sql("UPDATE RM_RCBPARAM SET DVALUE = @P0 WHERE CODE = 'SIEBEL_GO_LIVE'", new DateTime(2019, 4, 1));
-            HttpCacheClear("DateSiebelGoLive");
             Assert.Equal(new DateTime(2019, 4, 1), isrList.GetDateSiebelGoLive(Db));
+            Assert.Equal(new DateTime(2021, 1, 1), isrList.GetDateEnhancedGoLive(Db));
 
             Sql("INSERT INTO ID_COUNTRYRATING (CODE, RATING, VALIDFROM, VALIDTO) VALUES ('SK', 'A+', @P0, @P1)", DateTime.Now.AddDays(-1), Lib.sMaxDate);
             Assert.Equal("A+", isrList.GetCountryRating(Db, "SK"));
@@ -41,11 +40,11 @@ namespace cz.belletix.ISRCorporateBase.Tests
         [Fact]
         public void ListDropDownsGetTheirEmptyRow()
         {
-            Sql("INSERT INTO RM_LIST (IDLIST, IDLISTGROUP, CODE, NAME, ORDERNUM, VALIDFROM, VALIDTO) VALUES (@P0, (SELECT IDLISTGROUP FROM RM_LISTGROUP WHERE CODE = 'CorpNWU'), 'NWU1', 'PAM 1', 1, @P1, @P2)", NewId(), DateTime.Now.AddDays(-1), Lib.sMaxDate);
-            HttpCacheClear("Cache_CorpNWU_CZ");
             DataTable lUnits = isrList.PAMUnitWithEmpty(Db, "CZ");
             Assert.Equal(-1L, Convert.ToInt64(lUnits.Rows[0]["IDLIST"]));
-            Assert.Equal("NWU1", lUnits.Rows[1]["CODE"]);
+            Assert.Equal("RBCZ", lUnits.Rows[1]["CODE"]);
+            Assert.Equal("Management board", isrList.ForInfoWithEmpty(Db, "ENG").Rows[1]["NAME"]);
+            Assert.Equal("LP_COMPLIANT", isrList.LendingPolicyWithEmpty(Db, "CZ").Rows[1]["CODE"]);
         }
 
         [Fact]
