@@ -411,7 +411,10 @@ namespace cz.belletix.ISRCorporateBase.Tests
             isrLimit lLimit = NewLimit(lDoc, lProduct, lAlfa);
             lLimit.IdLimitCurrency = 3;
             long lId = Save(lLimit);
-            new isrEssApprovalFolder(Db, WfDb, isrFolder.GetIdFolderOfDocument(Db, lDoc), "CZ").RecountByCurrencyRate();
+            isrEssApprovalFolder lFolder = new isrEssApprovalFolder(Db, WfDb, isrFolder.GetIdFolderOfDocument(Db, lDoc), "CZ");
+            // Never recounted, it needs a recount.
+            Assert.True(lFolder.NeedsRecount);
+            lFolder.RecountByCurrencyRate();
             // 1 000 000 USD at 20 CZK, in EUR at 25 CZK.
             Assert.Equal(800000m, Limit(lId).New_EUR);
         }

@@ -15,16 +15,22 @@ namespace RB.Isor.Common.Lists
         /// <summary>The CZK price of one unit of the currency (ISO code) valid at the date.</summary>
         public static decimal GetCurrencyRate(DBLib aDb, string aCurrencyCode, DateTime aDate)
         {
-            ParameterCollection lPars = new ParameterCollection(aDb);
-            lPars.AddString("CODE", aCurrencyCode);
-            lPars.AddDateTime("RD", aDate);
-            object lRate = aDb.GetObject("SELECT CR.RATE FROM RM_CURRENCYRATE CR JOIN RM_CURRENCY C ON (C.IDCURRENCY = CR.IDCURRENCY) " +
-                "WHERE C.CODE = @CODE AND @RD BETWEEN CR.VALIDFROM AND CR.VALIDTO ORDER BY CR.VALIDFROM DESC", lPars);
+            object lRate = RateAt(aDb, aCurrencyCode, aDate);
             if (lRate != null)
                 return Convert.ToDecimal(lRate);
             if (string.Equals(aCurrencyCode, HOME_CURRENCY, StringComparison.OrdinalIgnoreCase))
                 return 1;
             throw new InvalidOperationException(string.Format("No rate of {0} is valid on {1:d}.", aCurrencyCode, aDate));
+        }
+
+        /// <summary>The rate row's RATE valid at the date; null when none is.</summary>
+        private static object RateAt(DBLib aDb, string aCurrencyCode, DateTime aDate)
+        {
+            ParameterCollection lPars = new ParameterCollection(aDb);
+            lPars.AddString("CODE", aCurrencyCode);
+            lPars.AddDateTime("RD", aDate);
+            return aDb.GetObject("SELECT CR.RATE FROM RM_CURRENCYRATE CR JOIN RM_CURRENCY C ON (C.IDCURRENCY = CR.IDCURRENCY) " +
+                "WHERE C.CODE = @CODE AND @RD BETWEEN CR.VALIDFROM AND CR.VALIDTO ORDER BY CR.VALIDFROM DESC", lPars);
         }
 
         private static decimal GetCurrencyRate(DBLib aDb, long aIdCurrency, DateTime aDate)
@@ -66,12 +72,12 @@ namespace RB.Isor.Common.Lists
         }
 
         /// <summary>True when the EUR rate valid at the second date differs from the one valid at
-        /// the first, or, with aWithUsd, the USD rate does.</summary>
+        /// the first (none valid there counts as another), or, with aWithUsd, the USD rate does.</summary>
         public static bool AreCurrencyRateEurOrUsdChanged(DBLib aDb, DateTime aFrom, DateTime aTo, bool aWithUsd)
         {
-            if (GetCurrencyRate(aDb, "EUR", aFrom) != GetCurrencyRate(aDb, "EUR", aTo))
+            if (!Equals(RateAt(aDb, "EUR", aFrom), RateAt(aDb, "EUR", aTo)))
                 return true;
-            return aWithUsd && GetCurrencyRate(aDb, "USD", aFrom) != GetCurrencyRate(aDb, "USD", aTo);
+            return aWithUsd && !Equals(RateAt(aDb, "USD", aFrom), RateAt(aDb, "USD", aTo));
         }
     }
 }
