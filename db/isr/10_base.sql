@@ -21,6 +21,35 @@ CREATE TABLE RM_LIST (
 );
 CREATE SEQUENCE RM_LIST_SEQ START WITH 100000;
 
+-- The product catalogue's code lists: the products (1031), their RCCG products, product types,
+-- limit trees and sublimit products; the section (supergroup) of a limit's attribute groups and
+-- the values of the repayment attribute. The catalogue's other tables link these items.
+INSERT INTO RM_LISTGROUP (IDLISTGROUP, CODE, NAME) VALUES
+  (1031, 'C_TC_PRODUCT', 'Produkty'),
+  (91001, 'C_TC_PRODUCTRCCG', 'RCCG produkty'),
+  (91002, 'C_TC_PRODUCTTYPE', 'Druhy produktů'),
+  (91003, 'C_TC_LIMITTREE', 'Stromy limitů'),
+  (91004, 'C_TC_SUBLIMIT', 'Produkty podlimitů'),
+  (91005, 'C_TC_ATTRSECTION', 'Sekce atributů limitu'),
+  (91006, 'C_TC_REPAYMENT', 'Splácení');
+INSERT INTO RM_LIST (IDLIST, IDLISTGROUP, CODE, NAME, NAMEENG, ORDERNUM, VALIDFROM, VALIDTO) VALUES
+  (91011, 91001, 'C_TC_RCCG_01', 'Úvěrové produkty', 'Credit products', 1, DATE '2000-01-01', DATE '2999-12-31'),
+  (91012, 91001, 'C_TC_RCCG_02', 'Treasury produkty', 'Treasury products', 2, DATE '2000-01-01', DATE '2999-12-31'),
+  (91021, 91002, 'C_TC_PT_01', 'Provozní financování', 'Working capital', 1, DATE '2000-01-01', DATE '2999-12-31'),
+  (91022, 91002, 'C_TC_PT_02', 'Deriváty', 'Derivatives', 2, DATE '2000-01-01', DATE '2999-12-31'),
+  (91031, 91003, 'C_TC_LT_001', 'Rozvahové úvěry', 'On-balance loans', 1, DATE '2000-01-01', DATE '2999-12-31'),
+  (91032, 91003, 'C_TC_LT_002', 'Treasury', 'Treasury', 2, DATE '2000-01-01', DATE '2999-12-31'),
+  (91041, 1031, 'C_TC_P_OVD', 'Kontokorent', 'Overdraft', 1, DATE '2000-01-01', DATE '2999-12-31'),
+  (91042, 1031, 'C_TC_P_TL', 'Termínovaný úvěr', 'Term loan', 2, DATE '2000-01-01', DATE '2999-12-31'),
+  (91043, 1031, 'C_TC_P_FRAME', 'Rámcová smlouva', 'Frame agreement', 3, DATE '2000-01-01', DATE '2999-12-31'),
+  (91044, 1031, 'C_TC_P_FXF', 'FX forward', 'FX forward', 4, DATE '2000-01-01', DATE '2999-12-31'),
+  (91045, 1031, 'C_TC_P_GCC', 'Strop GCC', 'GCC ceiling', 5, DATE '2000-01-01', DATE '2999-12-31'),
+  (91051, 91004, 'C_TC_SL1', 'Kontokorent', 'Overdraft', 1, DATE '2000-01-01', DATE '2999-12-31'),
+  (91052, 91004, 'C_TC_SL2', 'Bankovní záruka', 'Bank guarantee', 2, DATE '2000-01-01', DATE '2999-12-31'),
+  (91061, 91005, 'C_TC_AS_TERMS', 'Podmínky', 'Terms', 1, DATE '2000-01-01', DATE '2999-12-31'),
+  (91071, 91006, 'C_TC_REP_BULLET', 'Jednorázově', 'Bullet', 1, DATE '2000-01-01', DATE '2999-12-31'),
+  (91072, 91006, 'C_TC_REP_MONTHLY', 'Měsíčně', 'Monthly', 2, DATE '2000-01-01', DATE '2999-12-31');
+
 CREATE TABLE RM_COUNTRY (
   IDCOUNTRY NUMBER(18) PRIMARY KEY,
   CODE VARCHAR2(10) NOT NULL,

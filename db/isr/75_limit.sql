@@ -101,6 +101,10 @@ CREATE TABLE ID_PRODUCTSUBLIMIT (
   VALIDFROM DATE NOT NULL,
   VALIDTO DATE NOT NULL
 );
+-- The frame agreement of the catalogue (10_base.sql) draws as an overdraft or a bank guarantee.
+INSERT INTO ID_PRODUCTSUBLIMIT (IDPRODUCTSUBLIMIT, IDPRODUCTRCCG, IDPRODUCTTYPE, IDLIMITTREE, IDPRODUCT, IDSUBLIMIT, VALIDFROM, VALIDTO) VALUES
+  (91231, 91011, 91021, 91031, 91043, 91051, DATE '2000-01-01', DATE '2999-12-31'),
+  (91232, 91011, 91021, 91031, 91043, 91052, DATE '2000-01-01', DATE '2999-12-31');
 
 -- Collaterals of a limit overview document. The columns beyond the fixed ones are named by the
 -- attribute controls of the collateral type (ID_CORPCOLLATTRCONTROL.COLUMNNAME), which the pages
