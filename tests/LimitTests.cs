@@ -13,8 +13,16 @@ namespace cz.belletix.ISRCorporateBase.Tests
     {
         private static readonly DateTime sYesterday = DateTime.Now.AddDays(-1);
 
-        /// <summary>A limit's own attribute group types have ids below 10000.</summary>
-        private static long sGroupType = 1000 + DateTime.Now.Ticks / 10000000 % 800 * 10;
+        /// <summary>The shipped catalogue: products, the working-capital product type, the frame's
+        /// sublimit products, the section of the attribute groups, and the tenor group (2001) with its
+        /// maturity date and its repayment attribute (values bullet and monthly).</summary>
+        private const long OVERDRAFT = 91041, FRAME = 91043, WORKING_CAPITAL = 91021, SUB_OVERDRAFT = 91051, SUB_GUARANTEE = 91052,
+            TERMS = 91061, MATURITY_DATE = 91201, BULLET = 91071, MONTHLY = 91072;
+        private static readonly long[] TENOR = { 2001, 91202 };
+
+        /// <summary>A limit's own attribute group types have ids below 10000 (the catalogue's 2001 and
+        /// 3005 stay clear).</summary>
+        private static long sGroupType = 5000 + DateTime.Now.Ticks / 10000000 % 400 * 10;
 
         public LimitTests()
         {
@@ -44,12 +52,12 @@ namespace cz.belletix.ISRCorporateBase.Tests
         }
 
         /// <summary>A credit folder of Alfa with its limit overview document (C_OLI/001) in its
-        /// first approval procedure, and a product.</summary>
+        /// first approval procedure, and the overdraft product.</summary>
         private long Overview(out long aAlfa, out long aProduct)
         {
             long lFolder = NewId(), lDoc = NewId();
             aAlfa = Partner("Alfa a.s.");
-            aProduct = Item("C_TC_PRODUCT", "Úvěr");
+            aProduct = OVERDRAFT;
             Sql("INSERT INTO RM_FOLDER (IDFOLDER, IDFOLDERTYPE, IDFOLDERSTATETYPE, CODE) VALUES (@P0, 101, 2, @P1)", lFolder, "AF/" + lFolder);
             Sql("INSERT INTO RM_DOCUMENT (IDDOCUMENT, IDDOCUMENTTYPE, IDDOCUMENTSTATETYPE, IDPARTNER, CODE) VALUES (@P0, 1001, 3, @P1, @P2)", lDoc, aAlfa, "OLI/" + lDoc);
             Sql("INSERT INTO RM_DOCINFOLDER (IDDOCINFOLDER, IDFOLDER, IDDOCUMENT, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4)", NewId(), lFolder, lDoc, sYesterday, Lib.sMaxDate);
@@ -118,7 +126,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
         {
             long lGroupType = System.Threading.Interlocked.Increment(ref sGroupType), lAttrType = NewId();
             Sql("INSERT INTO ID_LIMATTRGROUPTYPE (IDLIMATTRGROUPTYPE, IDSUPERGROUP, GROUPNAMECZ, GROUPNAMEENG, ORDERNUM, VALIDFROM, VALIDTO) VALUES (@P0, @P1, 'Zajištění', 'Security', @P0, @P2, @P3)",
-                lGroupType, Item("C_TC_PRODUCT", "Podmínky"), sYesterday, Lib.sMaxDate);
+                lGroupType, TERMS, sYesterday, Lib.sMaxDate);
             Sql("INSERT INTO ID_LIMATTRIBUTETYPE (IDLIMATTRIBUTETYPE, IDLIMATTRGROUPTYPE, NAMECZ, NAMEENG, VALUETYPE, LISTGROUPCODE, ORDERNUM, VALIDFROM, VALIDTO) VALUES (@P0, @P1, 'Druh', 'Kind', 'LIST', @P2, 1, @P3, @P4)",
                 lAttrType, lGroupType, aListCode, sYesterday, Lib.sMaxDate);
             return new[] { lGroupType, lAttrType };
@@ -144,10 +152,9 @@ namespace cz.belletix.ISRCorporateBase.Tests
         [Fact]
         public void LimitSavedWithItsTermsLoadsBack()
         {
-            long lAlfa, lFrame, lDoc = Overview(out lAlfa, out lFrame), lBeta = Partner("Beta s.r.o.");
-            long lDrawing = Item("C_TC_PRODUCT", "Úvěr"), lDeviation = Item("C_LENDPOL", "Odchylka"), lFlag = Item("FBR", "Úleva");
-            Sql("INSERT INTO ID_PRODUCTCATEGORY (IDPRODUCTCATEGORY, IDPRODUCT, IDPRODUCTCATEGORYTYPE, VALIDFROM, VALIDTO) VALUES (@P0, @P1, 1, @P2, @P3)", NewId(), lFrame, sYesterday, Lib.sMaxDate);
-            isrLimit lLimit = NewLimit(lDoc, lFrame, lAlfa, lBeta);
+            long lAlfa, lProduct, lDoc = Overview(out lAlfa, out lProduct), lBeta = Partner("Beta s.r.o.");
+            long lDeviation = Item("C_LENDPOL", "Odchylka"), lFlag = Item("FBR", "Úleva");
+            isrLimit lLimit = NewLimit(lDoc, FRAME, lAlfa, lBeta);
             lLimit.IdLendingPolicy = Lib.GetIdListByCode(Db, "C_LENDPOL", "C_LENDPOL_03", "CZ");
             lLimit.IdForbearance = Lib.GetIdListByCode(Db, "FBR_YESNO", "FBR_Y", "CZ");
             lLimit.IdRequestTypes = new List<long> { 123901 };
@@ -157,8 +164,9 @@ namespace cz.belletix.ISRCorporateBase.Tests
                 Rows(isrLimit.GetLendingPolicyDeviations(Db, 0, "CZ"), new object[] { "IDLPDEVIATION", -1, "IDDEVIATION", lDeviation, "DESCRIPTION", "Popis", "REMOVED", "N" }),
                 Rows(isrLimit.GetForbearanceFlags(Db, 0, "CZ"), new object[] { "IDFORBEARANCE", -1, "IDLISTFBR", lFlag, "REMOVED", "N" }),
                 Rows(isrLimit.GetSignedPartners(Db, 0), new object[] { "IDPARTNER", lBeta }),
-                Rows(isrLimit.GetDrawingProducts(Db, 0, "CZ"), new object[] { "CODE", "P1", "IDSUBLIMITPRODUCT", lDrawing, "ORDERNUM", 1, "NAME", "Čerpání", "IDCURRENCY", 2, "NEW", 400000m }),
-                Rows(isrLimit.GetDrawingPartnerRels(Db, 0), new object[] { "IDPARTNER", lAlfa, "SUBLIMITCODE", "P1" }));
+                Rows(isrLimit.GetDrawingProducts(Db, 0, "CZ"), new object[] { "CODE", "P1", "IDSUBLIMITPRODUCT", SUB_OVERDRAFT, "ORDERNUM", 1, "NAME", "Čerpání", "IDCURRENCY", 2, "NEW", 400000m },
+                    new object[] { "CODE", "P2", "IDSUBLIMITPRODUCT", SUB_GUARANTEE, "ORDERNUM", 2, "NAME", "Záruky", "IDCURRENCY", 2, "NEW", 300000m }),
+                Rows(isrLimit.GetDrawingPartnerRels(Db, 0), new object[] { "IDPARTNER", lAlfa, "SUBLIMITCODE", "P1" }, new object[] { "IDPARTNER", lBeta, "SUBLIMITCODE", "P2" }));
 
             isrLimit lBack = new isrLimit(Db, WfDb, lId, "CZ");
             Assert.Equal(new object[] { "Kontokorent", 1000000m, "EUR", "Nový limit" }, new object[] { lBack.LimitName, lBack.New, lBack.LimitCurrency, lBack.RequestType });
@@ -166,9 +174,10 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.Equal("Popis", isrLimit.GetLendingPolicyDeviations(Db, lId, "CZ").Rows[0]["DESCRIPTION"]);
             Assert.Equal(new[] { lFlag }, Ids(isrLimit.GetForbearanceFlags(Db, lId, "CZ"), "IDLISTFBR"));
             Assert.Equal(new[] { lBeta }, Ids(isrLimit.GetSignedPartners(Db, lId), "IDPARTNER"));
+            // The frame keeps both its sublimits, each with its drawing partner.
             DataTable lDrawings = isrLimit.GetDrawingProducts(Db, lId, "CZ");
-            Assert.Equal(400000m, Convert.ToDecimal(lDrawings.Rows[0]["NEW"]));
-            Assert.Equal(new[] { lAlfa }, Ids(isrLimit.GetSublimitDrawings(Db, Convert.ToInt64(lDrawings.Rows[0]["IDCORPSUBLIMIT"])), "IDPARTNER"));
+            Assert.Equal(new[] { 400000m, 300000m }, lDrawings.Select().Select(r => Convert.ToDecimal(r["NEW"])));
+            Assert.Equal(new[] { lAlfa, lBeta }, lDrawings.Select().Select(r => Ids(isrLimit.GetSublimitDrawings(Db, Convert.ToInt64(r["IDCORPSUBLIMIT"])), "IDPARTNER").Single()));
         }
 
         [Fact]
@@ -176,29 +185,54 @@ namespace cz.belletix.ISRCorporateBase.Tests
         {
             long lAlfa, lProduct, lDoc = Overview(out lAlfa, out lProduct);
             long lId = Save(NewLimit(lDoc, lProduct, lAlfa));
-            string lListCode = ListGroup();
-            long lMortgage = Item(lListCode, "Zástava"), lGuarantee = Item(lListCode, "Ručení");
-            long[] lTypes = AttrTypes(lListCode);
+            string lListCode = "C_TC_REPAYMENT";
 
             // In the first procedure the group and its value are simply there.
-            long lGroup = Group(lId, lTypes, lAlfa, lMortgage, "Zástava");
-            object lAttr = isrLimit.GetGroupAttributes(Db, lGroup, false, "CZ").Rows[0]["IDCORPLIMITATTRIBUTE"];
+            long lGroup = Group(lId, TENOR, lAlfa, BULLET, "Jednorázově");
+            object lAttr = isrLimit.GetGroupAttributes(Db, lGroup, false, "CZ").Select("IDLIMATTRIBUTETYPE = " + TENOR[1])[0]["IDCORPLIMITATTRIBUTE"];
             Assert.Equal("", isrLimit.GetAttributeShiftString(Db, lAttr, "LIST", lListCode, 1, "CZ"));
 
             // A new approval procedure: the change keeps the value the first procedure approved,
             // a group added now is marked new.
             NextProcedure(lDoc);
-            isrLimit.SaveAttribute(Db, WfDb, lId, lGroup, lTypes[1], lGuarantee, "Ručení", "tester", false);
-            Assert.Equal("<img src=\"../images/cs-cz/i_changebig.gif\" title=\"Velká změna - původní hodnota: Zástava\" />",
+            isrLimit.SaveAttribute(Db, WfDb, lId, lGroup, TENOR[1], MONTHLY, "Měsíčně", "tester", false);
+            Assert.Equal("<img src=\"../images/cs-cz/i_changebig.gif\" title=\"Velká změna - původní hodnota: Jednorázově\" />",
                 WebUtility.HtmlDecode(isrLimit.GetAttributeShiftString(Db, lAttr, "LIST", lListCode, 1, "CZ")));
             string lLog;
-            long lNewGroup = isrLimit.AddAttrGroup(Db, WfDb, lTypes[0], lId, "tester", out lLog);
+            long lNewGroup = isrLimit.AddAttrGroup(Db, WfDb, TENOR[0], lId, "tester", out lLog);
             Assert.Contains("i_changebig.gif", isrLimit.GetAttrGroupShiftString(Db, lNewGroup, 1));
 
             // Back to the approved value, and the added group removed again: nothing is left to show.
-            isrLimit.SaveAttribute(Db, WfDb, lId, lGroup, lTypes[1], lMortgage, "Zástava", "tester", false);
+            isrLimit.SaveAttribute(Db, WfDb, lId, lGroup, TENOR[1], BULLET, "Jednorázově", "tester", false);
             isrLimit.RemoveAttrGroup(Db, WfDb, lNewGroup, lId, "tester");
             Assert.Equal("", isrLimit.GetAttributeShiftString(Db, lAttr, "LIST", lListCode, 1, "CZ") + isrLimit.GetAttrGroupShiftString(Db, lNewGroup, 1));
+        }
+
+        [Fact]
+        public void TheProductOffersItsAttributeGroupsAndTheTenorDateIsTheMaturity()
+        {
+            long lAlfa, lProduct, lDoc = Overview(out lAlfa, out lProduct);
+            isrLimit lLimit = NewLimit(lDoc, lProduct, lAlfa);
+            lLimit.IdProductType = WORKING_CAPITAL;
+            long lId = Save(lLimit);
+            Func<long[]> lOffered = () => Ids(isrLimit.GetAttrGroupForAdd(Db, lProduct, WORKING_CAPITAL, null, lId, null, lAlfa, TERMS, "CZ"), "IDLIMATTRGROUPTYPE");
+            Assert.Equal(new[] { TENOR[0], 3005L }, lOffered());
+
+            // The tenor group, once there, is not offered again and shows its attributes.
+            long lGroup = Group(lId, TENOR, lAlfa, BULLET, "Jednorázově");
+            Assert.Equal(new[] { 3005L }, lOffered());
+            Assert.Equal(new[] { "Datum splatnosti", "Splácení" }, isrLimit.GetGroupAttributes(Db, lGroup, false, true, "CZ").Select().Select(r => r["NAME"].ToString()));
+            // A frame agreement's tenor has no repayment.
+            isrLimit lFrame = NewLimit(lDoc, FRAME, lAlfa);
+            lFrame.IdProductType = WORKING_CAPITAL;
+            Assert.Equal("Y", isrLimit.GetGroupAttributesForNew(Db, TENOR[0], Save(lFrame, aSublimits: isrLimit.GetDrawingProducts(Db, 0, "CZ"), aRels: isrLimit.GetDrawingPartnerRels(Db, 0)), "CZ").Select("IDLIMATTRIBUTETYPE = " + TENOR[1])[0]["DISALLOWED"]);
+
+            // Its date (1 January two years ahead) is the limit's maturity and the overview's
+            // longest tenor in months.
+            DateTime lDate = new DateTime(DateTime.Today.Year + 2, 1, 1);
+            isrLimit.SaveAttribute(Db, WfDb, lId, lGroup, MATURITY_DATE, null, lDate.ToString("dd.MM.yyyy"), "tester", false);
+            Assert.Equal(lDate, Limit(lId).Maturity);
+            Assert.Equal(25 - DateTime.Today.Month, isrLimitOverView.GetMaxToner(Db, lDoc));
         }
 
         [Fact]
@@ -246,8 +280,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             isrLimit lLimit = NewLimit(lDoc, lProduct, lAlfa, lBeta);
             lLimit.IdRequestTypes = new List<long> { 123906 };
             long lId = Save(lLimit);
-            string lListCode = ListGroup();
-            Group(lId, AttrTypes(lListCode), lAlfa, Item(lListCode, "Zástava"), "Zástava");
+            Group(lId, TENOR, lAlfa, BULLET, "Jednorázově");
             long lColl = Collateral(lDoc, lId, "Hala");
             long lCov = isrLimit.AddCovenant(Db, WfDb, lDoc, 85032, "tester");
             isrLimit.AddCovenantPartnerRel(Db, WfDb, lCov, lBeta, lId, "tester");
@@ -263,7 +296,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.Equal(new object[] { new isrLimit(Db, WfDb, lId, "CZ").LimitUID, "Kontokorent", 1000000m, "Navýšení limitu", 2 },
                 new object[] { lVersion.LimitUID, lVersion.LimitName, lVersion.New, lVersion.RequestType, lVersion.Partners.Rows.Count });
             long lGroup2 = Ids(isrLimit.GetAttrGroups(Db, lVersion.ID, null, "CZ"), "IDCORPLIMITATTRGROUP").Single();
-            Assert.Equal("Zástava", isrLimit.GetGroupAttributes(Db, lGroup2, false, "CZ").Rows[0]["VALUE"]);
+            Assert.Equal("Jednorázově", isrLimit.GetGroupAttributes(Db, lGroup2, false, "CZ").Select("IDLIMATTRIBUTETYPE = " + TENOR[1])[0]["VALUE"]);
             DataRow lColl2 = isrLimit.GetLimitCollateralsTbl(Db, lVersion.ID).Rows[0];
             Assert.Equal(new object[] { "Hala", lDoc2, lColl }, new object[] { lColl2["NAME"], Convert.ToInt64(lColl2["IDDOCUMENT"]), Convert.ToInt64(lColl2["IDCLONEDFROM"]) });
             Assert.Equal(">= 100 EUR", isrLimit.GetLimitCovenants(Db, lVersion.ID, "CZ").Rows[0]["SHORTCUT"]);
@@ -431,7 +464,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
         [Fact]
         public void NewConditionsReplaceAnObsoleteProduct()
         {
-            long lAlfa, lOld, lDoc = Overview(out lAlfa, out lOld), lNew = Item("C_TC_PRODUCT", "Nový úvěr"), lType = Item("C_TC_PRODUCT", "Typ");
+            long lAlfa, lProduct, lDoc = Overview(out lAlfa, out lProduct), lOld = Item("C_TC_PRODUCT", "Starý úvěr"), lNew = Item("C_TC_PRODUCT", "Nový úvěr"), lType = Item("C_TC_PRODUCT", "Typ");
             string lListCode = ListGroup();
             long lX = Item(lListCode, "Iks"), lY = Item(lListCode, "Ypsilon");
             long[] lTypes = AttrTypes(lListCode);
