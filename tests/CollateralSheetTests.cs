@@ -15,7 +15,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
         /// <summary>An approval folder (APPROVALFILE_CORP) as the credit pages leave it: the
         /// signed-in user, the partner, the folder with its main approval procedure and that
         /// procedure's limit overview (C_OLI/001, new collateral sheet) and ratings document
-        /// (C_NRD/001), one limit of the RBCZ section for the partner (1 000 000 CZK) and one
+        /// (C_NRD/001), one overdraft limit (the shipped product) of the RBCZ section for the partner (1 000 000 CZK) and one
         /// collateral related to it (800 000 CZK, register card in state O).</summary>
         private class Case
         {
@@ -42,9 +42,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             long lGroup = NewId();
             Sql("INSERT INTO ID_LMGROUP (IDLMGROUP, IDFOLDER, IDAPPROVALPROCEDURE) VALUES (@P0, @P1, @P2)", lGroup, c.Folder, c.Ap);
             Sql("INSERT INTO ID_LMGROUPMEMBER (IDLMGROUPMEMBER, IDLMGROUP, IDPARTNER, MAINPARTNER, FINANCED) VALUES (@P0, @P1, @P2, 'Y', 'Y')", NewId(), lGroup, c.Partner);
-            c.Product = NewId();
-            Sql("INSERT INTO RM_LISTGROUP (IDLISTGROUP, CODE, NAME) VALUES (@P0, @P1, 'Produkty')", c.Product, "P" + c.Product);
-            Sql("INSERT INTO RM_LIST (IDLIST, IDLISTGROUP, CODE, NAME, NAMEENG, VALIDFROM, VALIDTO) VALUES (@P0, @P0, 'KTK', 'Kontokorent', 'Overdraft', @P1, @P2)", c.Product, sFrom, sTo);
+            c.Product = 91041;
             c.LimitUid = NewId();
             c.Limit = NewLimit(c, c.Doc, c.LimitUid, 1000000m);
             Sql("INSERT INTO KZ_ZAJISTENI (IDZAJISTENI, KODZAJISTENI, STAVZAJISTENIKOD, TYPZAJISTENI_KOD, NAZEV, NCVCZK) VALUES (@P0, @P1, 'O', '10201', 'Ručení jednatele', 800000)", c.Card, c.Code);

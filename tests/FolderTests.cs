@@ -623,8 +623,9 @@ namespace cz.belletix.ISRCorporateBase.Tests
         {
             long lLimit, lId = ToFinalApprovalWithCard("O", out lLimit);
             Folder(lId).AproveAndMoveNext(mAm, mRisk, "risk");
-            // The card's new version links the limit with the partner's part of it.
-            Assert.Equal("700000", Db.GetResult("SELECT L.HRLCZK FROM KZ_ZAJISTENI Z JOIN KZ_LIMITDLUZNIK L ON L.IDZAJISTENI = Z.IDZAJISTENI WHERE Z.AKTUALNI = 'Y' AND Z.VERZE = 2 AND L.IDLIMITU = " + lLimit, null));
+            // The card's new version links the limit, of its product, and its debtor with the partner's part of it.
+            DataRow lLink = Db.GetDataTable("SELECT L.LIMITIDPRODUKTU, L.IDPARTNER, L.HRLCZK FROM KZ_ZAJISTENI Z JOIN KZ_LIMITDLUZNIK L ON L.IDZAJISTENI = Z.IDZAJISTENI WHERE Z.AKTUALNI = 'Y' AND Z.VERZE = 2 AND L.IDLIMITU = " + lLimit, null).Rows[0];
+            Assert.Equal(new[] { 91041m, mPartner, 700000m }, new[] { Convert.ToDecimal(lLink[0]), Convert.ToDecimal(lLink[1]), Convert.ToDecimal(lLink[2]) });
 
             // A card in a state other than O or A stops the approval and leaves the page a message.
             lId = ToFinalApprovalWithCard("Z", out lLimit);
@@ -633,12 +634,12 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.Equal(0L, Db.GetLongResult("SELECT COUNT(*) FROM KZ_LIMITDLUZNIK WHERE IDLIMITU = " + lLimit, null));
         }
 
-        /// <summary>A folder at the final approval whose limit has a collateral of a register card in the state.</summary>
+        /// <summary>A folder at the final approval whose overdraft limit has a collateral of a register card in the state.</summary>
         private long ToFinalApprovalWithCard(string aCardState, out long aLimit)
         {
             long lAp, lId = new isrEssApprovalFolder(Db, WfDb, "CZ").Create(mPartner, "PRTE/001", mAm, "am", out lAp);
             long lLimits = Doc(lId), lCard = NewId(), lColl = NewId();
-            aLimit = Limit(lLimits, "IDPRODUCT", 5101);
+            aLimit = Limit(lLimits, "IDPRODUCT", 91041);
             Sql("INSERT INTO KZ_ZAJISTENI (IDZAJISTENI, KODZAJISTENI, STAVZAJISTENIKOD, TYPZAJISTENI_KOD, NAZEV, NCVCZK) VALUES (@P0, @P0, @P1, '10201', 'Ručení jednatele', 800000)", lCard, aCardState);
             Sql("INSERT INTO ID_CORPLIMITCOLLATERAL (IDCORPLIMITCOLLATERAL, IDDOCUMENT, IDCOLLATERALTYPE, IDZAJISTENI, KODZAJISTENI, VALUE, VALIDFROM, VALIDTO) VALUES (@P0, @P1, 87003, @P2, @P2, 800000, @P3, @P4)", lColl, lLimits, lCard, mFrom, Lib.sMaxDate);
             Sql("INSERT INTO ID_CORPLIMITCOLLATERALREL (IDCORPLIMITCOLLATERALREL, IDCORPLIMITCOLLATERAL, IDDOCUMENTITEM, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4)", NewId(), lColl, aLimit, mFrom, Lib.sMaxDate);

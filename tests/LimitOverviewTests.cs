@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using cz.belletix.isor.Frame;
 using Xunit;
 
@@ -21,12 +22,12 @@ namespace cz.belletix.ISRCorporateBase.Tests
 
         /// <summary>
         /// A folder in its first approval procedure and first in business, holding a new limit
-        /// overview with its basic summaries; a client, two products (the second an FX one) and the
-        /// EUR (25) and USD (20) rates of a day of the test's own.
+        /// overview with its basic summaries; a client, two of the shipped products (the overdraft and
+        /// the FX forward) and the EUR (25) and USD (20) rates of a day of the test's own.
         /// </summary>
         private void Overview()
         {
-            mUser = NewId(); mPartner = NewId(); mFolder = NewId(); mAp = NewId(); mDoc = NewId(); mProduct = NewId(); mFxProduct = NewId();
+            mUser = NewId(); mPartner = NewId(); mFolder = NewId(); mAp = NewId(); mDoc = NewId(); mProduct = 91041; mFxProduct = 91044;
             DateTime lFrom = DateTime.Now.AddDays(-1);
             Sql("INSERT INTO RM_USER (IDUSER, NAME, FIRSTNAME, SURNAME, SHORTNAME) VALUES (@P0, 'Jan Novák', 'Jan', 'Novák', 'novak')", mUser);
             Sql("INSERT INTO RM_PARTNER (IDPARTNER, IDPARTNERTYPE, NAME, IDENTNUMBER) VALUES (@P0, 1, 'Alfa a.s.', '12345678')", mPartner);
@@ -36,9 +37,6 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Sql("INSERT INTO RM_DOCUMENT (IDDOCUMENT, IDDOCUMENTTYPE, IDDOCUMENTSTATETYPE, IDPARTNER, CODE) VALUES (@P0, 1001, 3, @P1, 'OLI/1')", mDoc, mPartner);
             Sql("INSERT INTO RM_DOCUMENTEX (IDDOCUMENT, FIRSTVERSINSTEP) VALUES (@P0, 'Y')", mDoc);
             Sql("INSERT INTO RM_DOCINFOLDER (IDDOCINFOLDER, IDFOLDER, IDDOCUMENT, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4)", NewId(), mFolder, mDoc, lFrom, Lib.sMaxDate);
-            Item(mProduct, "C_TC_PRODUCT", "P_OVD", "Kontokorent", "Overdraft");
-            Item(mFxProduct, "C_TC_PRODUCT", "P_FXF", "FX forward");
-            Sql("INSERT INTO ID_PRODUCTCATEGORY (IDPRODUCTCATEGORY, IDPRODUCT, IDPRODUCTCATEGORYTYPE, VALIDFROM, VALIDTO) VALUES (@P0, @P1, 8, @P2, @P3)", NewId(), mFxProduct, lFrom, Lib.sMaxDate);
             mRateDay = new DateTime(2031, 1, 1).AddDays(NewId() % 7000);
             Rate(2, 25, mRateDay);
             Rate(3, 20, mRateDay);
@@ -186,6 +184,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             isrLimitOverView lOverview = Loaded();
             Assert.Equal(2, lOverview.GetStandardLimits("RBCZ").Rows.Count);
             Assert.Equal(2, lOverview.GetStandardLimits().Rows.Count);
+            Assert.Equal(new[] { "Kontokorent", "FX forward" }, isrLimitOverView.GetRBCZLimits(Db, mDoc, "CZ").Select().Select(r => r["PRODUCT"].ToString()));
             Assert.Equal(new[] { "FX", "Internal", "Risk" }, Codes(lOverview.GetSummaryLimits("RBCZ")));
             Assert.Single(lOverview.GetNWUStandardLimits(NWU_PRAGUE).Rows);
             Assert.Equal("Praha (NWU_PRG)", lOverview.GetFilledNWUList().Rows[0]["NWU"]);
@@ -337,10 +336,8 @@ namespace cz.belletix.ISRCorporateBase.Tests
             long lId2 = SaveLimit("RBCZ", mFxProduct, 3, 500000m, 400000m);
             long lId3 = SaveLimit("RBCZ", mProduct, 2, 200000m, 200000m);
             Sql("UPDATE ID_CORPLIMITPROPERTY SET IDLIMITRELATION = @P0 WHERE IDDOCUMENTITEM = @P1", lId1, lId3);
-            // A group credit ceiling product stands for the group.
-            long lGcc = NewId();
-            Item(lGcc, "C_TC_PRODUCT", "P_GCC", "Strop GCC", "GCC ceiling");
-            Sql("INSERT INTO ID_PRODUCTCATEGORY (IDPRODUCTCATEGORY, IDPRODUCT, IDPRODUCTCATEGORYTYPE, VALIDFROM, VALIDTO) VALUES (@P0, @P1, 6, @P2, @P3)", NewId(), lGcc, DateTime.Now.AddDays(-1), Lib.sMaxDate);
+            // The shipped group credit ceiling product stands for the group.
+            long lGcc = 91045;
             Sql("INSERT INTO ID_LMGROUP (IDLMGROUP, IDFOLDER, IDAPPROVALPROCEDURE, GROUPNAME) VALUES (@P0, @P1, @P2, 'Skupina Alfa')", NewId(), mFolder, mAp);
             SaveLimit("RBCZ", lGcc, 2, 9000000m, 9000000m);
             DataTable lExport = isrLimitOverView.GetAllLimitsForExport(Db, WfDb, mDoc, 0, mFolder, mAp, "ENG");
