@@ -13,7 +13,10 @@ namespace cz.belletix.ISRCorporateBase.Tests
     /// </summary>
     public class CapForbearanceTests : HostTest
     {
-        private const long USER = 88000, PRODUCTS = 1031;
+        private const long USER = 88000;
+        /// <summary>The shipped catalogue's products, each with its RCCG product, product type and limit tree.</summary>
+        private static readonly long[] OVERDRAFT = { 91011, 91021, 91031, 91041 }, GUARANTEE = { 91011, 91021, 91033, 91046 },
+            FRAME = { 91011, 91021, 91031, 91043 }, FX_FORWARD = { 91012, 91022, 91032, 91044 };
         private static readonly DateTime sFrom = new DateTime(2000, 1, 1), sTo = new DateTime(2999, 12, 31);
 
         public CapForbearanceTests()
@@ -53,15 +56,8 @@ namespace cz.belletix.ISRCorporateBase.Tests
             return isrFolder.GetFolderDocumentId(Db, aIdFolder, false, aType);
         }
 
-        private long ListItem(string aCode)
-        {
-            long lId = NewId();
-            Sql("INSERT INTO RM_LIST (IDLIST, IDLISTGROUP, CODE, NAME, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P2, @P3, @P4)", lId, PRODUCTS, aCode, sFrom, sTo);
-            return lId;
-        }
-
-        /// <summary>An RBCZ limit in EUR of the partner, saved as the limit page saves it.</summary>
-        private isrLimit Limit(long aIdFolder, long aIdPartner, string aName, decimal aNew, long aIdTree = 0, long aIdProduct = 0, long aIdForbearance = 0, string aIdOportunity = null)
+        /// <summary>An RBCZ limit in EUR of the partner, of the product (the overdraft when not given), saved as the limit page saves it.</summary>
+        private isrLimit Limit(long aIdFolder, long aIdPartner, string aName, decimal aNew, long[] aProduct = null, long aIdForbearance = 0, string aIdOportunity = null)
         {
             isrLimit lLimit = new isrLimit(Db, WfDb, "CZ");
             lLimit.IdDocument = Doc(aIdFolder, "C_OLI/001");
@@ -70,10 +66,11 @@ namespace cz.belletix.ISRCorporateBase.Tests
             lLimit.LimitName = aName;
             lLimit.IdLimitCurrency = 2;
             lLimit.New = lLimit.New_EUR = lLimit.Change = aNew;
-            lLimit.IdProductRCCG = ListItem("C_TC_RCCG_01");
-            lLimit.IdProductType = ListItem("T");
-            lLimit.IdLimitTree = aIdTree > 0 ? aIdTree : ListItem("C_TC_LT_001");
-            lLimit.IdProduct = aIdProduct > 0 ? aIdProduct : ListItem("P");
+            aProduct = aProduct ?? OVERDRAFT;
+            lLimit.IdProductRCCG = aProduct[0];
+            lLimit.IdProductType = aProduct[1];
+            lLimit.IdLimitTree = aProduct[2];
+            lLimit.IdProduct = aProduct[3];
             if (aIdForbearance > 0)
                 lLimit.IdForbearance = aIdForbearance;
             if (aIdOportunity != null)
@@ -83,7 +80,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             lPartners.Rows.Add(aIdPartner);
             lLimit.Partners = lPartners;
             DataTable lNone = new DataTable();
-            long lId = lLimit.Save(lNone, lNone, lNone, null, null, null, false, USER, "cap", DateTime.Now);
+            long lId = lLimit.Save(lNone, lNone, lNone, isrLimit.GetDrawingProducts(Db, 0, "CZ"), isrLimit.GetDrawingPartnerRels(Db, 0), null, false, USER, "cap", DateTime.Now);
             return new isrLimit(Db, WfDb, lId, "CZ");
         }
 
@@ -140,21 +137,19 @@ namespace cz.belletix.ISRCorporateBase.Tests
             isrCap.Admin_SaveDetail(Db, -1, lRating, 9, 2, 9, 3, "admin");
 
             long lIdA = Limit(lFolder, lPartner, "Kontokorent", 2000000).ID;
-            Limit(lFolder, lPartner, "Záruky", 800000, ListItem("C_TC_LT_009"));
-            isrLimit lLeftOut = Limit(lFolder, lPartner, "Derivát", 500000);
-            Sql("INSERT INTO ID_ARLCOEFLIMIT (IDARLCOEFLIMIT, IDPRODUCTRCCG, IDPRODUCTTYPE, IDLIMITTREE, IDPRODUCT, COEFICIENT, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4, 0, @P5, @P6)",
-                NewId(), lLeftOut.IdProductRCCG, lLeftOut.IdProductType, lLeftOut.IdLimitTree, lLeftOut.IdProduct, sFrom, sTo);
+            Limit(lFolder, lPartner, "Záruky", 800000, GUARANTEE);
+            // The FX forward's ARL coefficient is 0.
+            Limit(lFolder, lPartner, "Derivát", 500000, FX_FORWARD);
             // A frame counts per sublimit: the partners' amounts booked on it, else the sublimit's own amount.
-            isrLimit lFrame = Limit(lFolder, lPartner, "Rámec", 5000000);
-            Sql("INSERT INTO ID_PRODUCTCATEGORY (IDPRODUCTCATEGORY, IDPRODUCT, IDPRODUCTCATEGORYTYPE, VALIDFROM, VALIDTO) VALUES (@P0, @P1, 1, @P2, @P3)", NewId(), lFrame.IdProduct, sFrom, sTo);
+            isrLimit lFrame = Limit(lFolder, lPartner, "Rámec", 5000000, FRAME);
             long lSubA = NewId(), lSubB = NewId();
             foreach (long lSub in new[] { lSubA, lSubB })
                 Sql("INSERT INTO ID_CORPSUBLIMIT (IDCORPSUBLIMIT, IDDOCUMENTITEM, IDSUBLIMITPRODUCT, NAME, IDCURRENCY, NEW, ORDERNUM, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, 2, 700000, 1, @P4, @P5)",
-                    lSub, lFrame.ID, ListItem("C_TC_SL1"), lSub == lSubA ? "Sub A" : "Sub B", sFrom, sTo);
+                    lSub, lFrame.ID, 91051, lSub == lSubA ? "Sub A" : "Sub B", sFrom, sTo);
             Sql("INSERT INTO ID_CORPLIMITCOLLPARTNERREL (IDCORPLIMITCOLLPARTNERREL, IDDOCUMENTITEM, IDCORPSUBLIMIT, IDPARTNER, VALUE, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, 5000000, @P4, @P5)", NewId(), lFrame.ID, lSubA, lPartner, sFrom, sTo);
             long lBuilding = NewId(), lGuarantee = NewId();
-            Sql("INSERT INTO ID_CORPLIMITCOLLATERAL (IDCORPLIMITCOLLATERAL, IDDOCUMENT, IDCOLLATERALTYPE, NAME, VALUE, ITEMORDER, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, 'Budova', 40000000, 1, @P3, @P4)", lBuilding, lIdDoc, ListItem("C_TC_COL02"), sFrom, sTo);
-            Sql("INSERT INTO ID_CORPLIMITCOLLATERAL (IDCORPLIMITCOLLATERAL, IDDOCUMENT, IDCOLLATERALTYPE, NAME, VALUE, ITEMORDER, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, 'Ručení', 12500000, 2, @P3, @P4)", lGuarantee, lIdDoc, ListItem("C_TC_COL01"), sFrom, sTo);
+            Sql("INSERT INTO ID_CORPLIMITCOLLATERAL (IDCORPLIMITCOLLATERAL, IDDOCUMENT, IDCOLLATERALTYPE, NAME, VALUE, ITEMORDER, VALIDFROM, VALIDTO) VALUES (@P0, @P1, 85072, 'Budova', 40000000, 1, @P2, @P3)", lBuilding, lIdDoc, sFrom, sTo);
+            Sql("INSERT INTO ID_CORPLIMITCOLLATERAL (IDCORPLIMITCOLLATERAL, IDDOCUMENT, IDCOLLATERALTYPE, NAME, VALUE, ITEMORDER, VALIDFROM, VALIDTO) VALUES (@P0, @P1, 85071, 'Ručení', 12500000, 2, @P2, @P3)", lGuarantee, lIdDoc, sFrom, sTo);
             foreach (long lColl in new[] { lBuilding, lGuarantee })
                 Sql("INSERT INTO ID_CORPLIMITCOLLATERALREL (IDCORPLIMITCOLLATERALREL, IDCORPLIMITCOLLATERAL, IDDOCUMENTITEM, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4)", NewId(), lColl, lIdA, sFrom, sTo);
             Sql("INSERT INTO ID_CORPLIMITCOLLPARTNERREL (IDCORPLIMITCOLLPARTNERREL, IDCORPLIMITCOLLATERAL, IDDOCUMENTITEM, IDPARTNER, VALUE, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, 25000000, @P4, @P5)", NewId(), lBuilding, lIdA, lPartner, sFrom, sTo);
@@ -292,10 +287,9 @@ namespace cz.belletix.ISRCorporateBase.Tests
         [Fact]
         public void CrmOpportunitiesAreOfferedUntilALimitTakesThemAndTheLimitIsUploadedToCrmOpenThenWon()
         {
-            long lIdSiebel = NewId(), lPartner = Partner("Alfa a.s.", lIdSiebel), lProduct = ListItem("P"), lCategory = NewId(), lIdAp;
-            string lProdCatNum = "PC-" + lCategory;
-            Sql("INSERT INTO ID_OCRMPRODUCTCATEGORY (IDOCRMPRODUCTCATEGORY, SIEBELSUBTABID, NAME) VALUES (@P0, @P1, 'Kontokorent')", lCategory, lProdCatNum);
-            Sql("INSERT INTO ID_ISOROCRMPRODCATREL (IDISOROCRMPRODCATREL, IDOCRMPRODUCTCATEGORY, IDLISTPRODUCT, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4)", NewId(), lCategory, lProduct, sFrom, sTo);
+            // The overdraft is the shipped CRM product category CORP_OVD.
+            long lIdSiebel = NewId(), lPartner = Partner("Alfa a.s.", lIdSiebel), lProduct = OVERDRAFT[3], lIdAp;
+            string lProdCatNum = "CORP_OVD";
             foreach (string lOp in new[] { "A", "B" })
                 Sql("INSERT INTO CRM_OPPORTUNITY (IDOPPORTUNITY, NAME, PARTYID, PRODCATNUM) VALUES (@P0, @P1, @P2, @P3)", lOp + lIdSiebel, "Příležitost " + lOp, lIdSiebel, lProdCatNum);
             Sql("INSERT INTO CRM_OPPORTUNITY (IDOPPORTUNITY, NAME, PARTYID, PRODCATNUM) VALUES (@P0, 'Jiný produkt', @P1, 'PC-OTHER')", "C" + lIdSiebel, lIdSiebel);
@@ -310,7 +304,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.Equal(new[] { "A" + lIdSiebel + " " + lProdCatNum + " Alfa a.s.", "B" + lIdSiebel + " " + lProdCatNum + " Alfa a.s." }, lOffered());
 
             long lFolder = Folder(out lIdAp, lPartner);
-            isrLimit lLimit = Limit(lFolder, lPartner, "Kontokorentní úvěr na financování provozu", 1000000, aIdProduct: lProduct, aIdOportunity: "A" + lIdSiebel);
+            isrLimit lLimit = Limit(lFolder, lPartner, "Kontokorentní úvěr na financování provozu", 1000000, aIdOportunity: "A" + lIdSiebel);
             Assert.Equal(new[] { "B" + lIdSiebel + " " + lProdCatNum + " Alfa a.s." }, lOffered());
 
             // The upload is queued for the ESS processor, which hands its parameters to UploadApplication.
@@ -339,7 +333,8 @@ namespace cz.belletix.ISRCorporateBase.Tests
         [Fact]
         public void CrmCallsNeedTheSiebelPartyAndTheProductCategoryAndTheAccountPlanGivesItsLatestYear()
         {
-            long lPartner = Partner("Bez Siebelu s.r.o."), lProduct = ListItem("P"), lIdAp;
+            // A product no CRM category maps.
+            long lPartner = Partner("Bez Siebelu s.r.o."), lProduct = NewId(), lIdAp;
             DataTable lPartners = new DataTable();
             lPartners.Columns.Add("IDPARTNER", typeof(long));
             lPartners.Rows.Add(lPartner);

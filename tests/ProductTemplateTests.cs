@@ -296,7 +296,8 @@ namespace cz.belletix.ISRCorporateBase.Tests
         public void AFolderNeedsOpportunitiesForNewLimitsAfterTheSiebelGoLive()
         {
             long lFolder = NewId(), lDoc = NewId(), lItem = NewId(), lPartner = NewId(), lState = 3, lRequest = NewId();
-            long lRccg = NewId(), lType = NewId(), lTree = NewId(), lProduct = NewId(), lRccgType = NewId(), lCategory = NewId();
+            // The shipped overdraft, whose RCCG product, type and limit tree make the opportunity mandatory.
+            long lRccg = 91011, lType = 91021, lTree = 91031, lProduct = 91041;
             DateTime lFrom = DateTime.Now.AddDays(-1);
             Sql("UPDATE RM_RCBPARAM SET DVALUE = @P0 WHERE CODE = 'SIEBEL_GO_LIVE'", new DateTime(2019, 4, 1));
             Sql("INSERT INTO RM_APPROVALPROCEDURE (IDAPPROVALPROCEDURE, IDFOLDER, IDAPPROVALPROCEDURETYPE, CREATEDAT) VALUES (@P0, @P1, 11101, @P2)", NewId(), lFolder, lFrom);
@@ -307,9 +308,6 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Sql("INSERT INTO ID_VALUE (IDVALUE, IDPROPERTY, IDDOCUMENTITEM, STRINGVALUE, VALIDFROM, VALIDTO) VALUES (@P0, (SELECT IDPROPERTY FROM ID_PROPERTY WHERE CODE = 'LIMITSECTION'), @P1, 'RBCZ', @P2, @P3)", NewId(), lItem, lFrom, Lib.sMaxDate);
             Sql("INSERT INTO ID_CORPLIMITPROPERTY (IDDOCUMENTITEM, IDPRODUCTRCCG, IDPRODUCTTYPE, IDLIMITTREE, IDPRODUCT, STRF) VALUES (@P0, @P1, @P2, @P3, @P4, 'N')", lItem, lRccg, lType, lTree, lProduct);
             Sql("INSERT INTO ID_REQUESTDESCRIPTION (IDREQUESTDESCRIPTION, IDDOCUMENTITEM, IDLIST, VALIDFROM, VALIDTO) VALUES (@P0, @P1, 123901, @P2, @P3)", lRequest, lItem, lFrom, Lib.sMaxDate);
-            Sql("INSERT INTO ID_RCCGPRODUCTTYPE (IDRCCGPRODUCTTYPE, IDPRODUCTRCCG, IDPRODUCTTYPE) VALUES (@P0, @P1, @P2)", lRccgType, lRccg, lType);
-            Sql("INSERT INTO ID_LIMITTREECATEGORY (IDLIMITTREECATEGORY, IDLISTLIMITTREE, IDLISTPRODUCT, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4)", lCategory, lTree, lProduct, lFrom, Lib.sMaxDate);
-            Sql("INSERT INTO ID_RCCGPRODUCTLIMITTREE (IDRCCGPRODUCTLIMITTREE, IDRCCGPRODUCTTYPE, IDLIMITTREECATEGORY, MANDATORY) VALUES (@P0, @P1, @P2, 1)", NewId(), lRccgType, lCategory);
 
             // A new limit whose product makes the opportunity mandatory lacks it.
             Assert.False(Siebel.HasFolderValidOpportunities(Db, lFolder));
@@ -326,15 +324,12 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Sql("UPDATE RM_APPROVALPROCEDURE SET CREATEDAT = @P0 WHERE IDFOLDER = @P1", new DateTime(2019, 1, 1), lFolder);
             Assert.True(Siebel.HasFolderValidOpportunities(Db, lFolder));
 
-            // Only the categories linked to the product now give their sub-table ids.
-            string lCat = "INSERT INTO ID_OCRMPRODUCTCATEGORY (IDOCRMPRODUCTCATEGORY, SIEBELSUBTABID) VALUES (@P0, @P1)";
-            string lRel = "INSERT INTO ID_ISOROCRMPRODCATREL (IDISOROCRMPRODCATREL, IDOCRMPRODUCTCATEGORY, IDLISTPRODUCT, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4)";
-            long lCat1 = NewId(), lCat2 = NewId();
-            Sql(lCat, lCat1, "SUB-" + lCat1);
-            Sql(lCat, lCat2, "SUB-" + lCat2);
-            Sql(lRel, NewId(), lCat1, lProduct, lFrom, Lib.sMaxDate);
-            Sql(lRel, NewId(), lCat2, lProduct, lFrom.AddDays(-9), lFrom);
-            Assert.Equal(new[] { "SUB-" + lCat1 }, Siebel.GetSiebelSubtableId(Db, lProduct));
+            // Only the categories linked to the product now give their sub-table ids: the shipped
+            // CORP_OVD, not one whose link has ended.
+            long lCat = NewId();
+            Sql("INSERT INTO ID_OCRMPRODUCTCATEGORY (IDOCRMPRODUCTCATEGORY, SIEBELSUBTABID) VALUES (@P0, @P1)", lCat, "SUB-" + lCat);
+            Sql("INSERT INTO ID_ISOROCRMPRODCATREL (IDISOROCRMPRODCATREL, IDOCRMPRODUCTCATEGORY, IDLISTPRODUCT, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4)", NewId(), lCat, lProduct, lFrom.AddDays(-9), lFrom);
+            Assert.Equal(new[] { "CORP_OVD" }, Siebel.GetSiebelSubtableId(Db, lProduct));
             Assert.Empty(Siebel.GetSiebelSubtableId(Db, NewId()));
         }
     }

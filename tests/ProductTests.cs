@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using Xunit;
@@ -66,9 +67,8 @@ namespace cz.belletix.ISRCorporateBase.Tests
         [Fact]
         public void AttributeIsSavedOnAProductAndLoadedBack()
         {
-            long lProduct = NewProduct("Kontokorent"), lValueType = NewId(), lApproval = NewId();
-            Sql("INSERT INTO RM_PRODUCTATTRIBUTETYPE (IDPRODUCTATTRIBUTETYPE, CODE, NAME) VALUES (@P0, 'NUM', 'Číslo')", lValueType);
-            Sql("INSERT INTO RM_PRODUCTATTRAPPROVAL (IDPRODUCTATTRAPPROVAL, CODE, NAME) VALUES (@P0, 'RISK', 'Schvaluje riziko')", lApproval);
+            // The shipped value type "Číslo" and approval mode "Schvaluje riziko".
+            long lProduct = NewProduct("Kontokorent"), lValueType = 91121, lApproval = 91122;
 
             isrProductAttribute lNew = new isrProductAttribute(lProduct, Db);
             lNew.Name = "Úroková sazba";
@@ -146,8 +146,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
         [Fact]
         public void ValueTypeBelongsToValueAttributesOnly()
         {
-            long lProduct = NewProduct("Leasing"), lValueType = NewId();
-            Sql("INSERT INTO RM_PRODUCTATTRIBUTETYPE (IDPRODUCTATTRIBUTETYPE, CODE, NAME) VALUES (@P0, 'TXT', 'Text')", lValueType);
+            long lProduct = NewProduct("Leasing"), lValueType = 91121;
             isrProductAttribute lChoice = new isrProductAttribute(lProduct, Db);
             lChoice.Name = "Četnost";
             lChoice.IdEntryType = 2;
@@ -160,7 +159,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             lValue.IdValueType = lValueType;
             lValue.Save(1, "tester");
             DataRow lRow = new isrProduct(Db, lProduct).GetProductAttributes().Rows[0];
-            Assert.Equal("Text", lRow["VALUETYPE"]);
+            Assert.Equal("Číslo", lRow["VALUETYPE"]);
 
             // A product of another loan type is no corporate loan product; a missing attribute does not load.
             isrProduct lOther = new isrProduct(Db, NewProduct("Spotřebitelský úvěr", NewId()));
@@ -198,25 +197,36 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.Equal(1, isrProductAttribute.GetAttributeOptionValues(Db, lYearly).Rows.Count);
         }
 
-        [Fact]
-        public void SearchLeavesOutWhatIsAlreadyLinked()
+        private static long[] Ids(DataTable aTable, string aColumn = "IDPRODUCT")
         {
+            return aTable.Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r[aColumn])).ToArray();
+        }
+
+        [Fact]
+        public void SearchFindsTheCatalogueAndLeavesOutWhatIsAlreadyLinked()
+        {
+            // The shipped products are corporate loan products (ids of their loan type links); one
+            // of another loan type is not found.
+            const long OVERDRAFT = 91111, TERM_LOAN = 91112;
+            Assert.Superset(new HashSet<long> { OVERDRAFT, TERM_LOAN, 91113, 91114, 91115, 91116 }, new HashSet<long>(Ids(isrProduct.SearchProduct(Db, "*"))));
+            Assert.Equal(new[] { TERM_LOAN }, Ids(isrProduct.SearchProduct(Db, "termínovaný ÚVĚR*")));
             string lTag = "Q" + NewId();
-            long lP1 = NewProduct(lTag + " Úvěr provozní"), lP2 = NewProduct(lTag + " úvěr investiční");
             NewProduct(lTag + " Úvěr spotřebitelský", NewId());
+            Assert.Empty(isrProduct.SearchProduct(Db, lTag + "*").Rows);
+
             long lAttribute = NewAttribute(lTag + " Zajištění");
             isrProductAttribute lPage = new isrProductAttribute(Db, lAttribute);
-            Assert.True(lPage.AddAtributeToProduct(lP1, "tester"));
-            Assert.False(lPage.AddAtributeToProduct(lP1, "tester"));
-
-            Assert.Equal(2, isrProduct.SearchProduct(Db, lTag.ToLower() + " ÚVĚR*").Rows.Count);
-            Assert.Equal(new[] { lP2 }, isrProduct.SearchProductExtraneousToAttribute(Db, lTag + "*", lAttribute).Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r["IDPRODUCT"])));
+            Assert.True(lPage.AddAtributeToProduct(OVERDRAFT, "tester"));
+            Assert.False(lPage.AddAtributeToProduct(OVERDRAFT, "tester"));
+            long[] lOthers = Ids(isrProduct.SearchProductExtraneousToAttribute(Db, "*", lAttribute));
+            Assert.DoesNotContain(OVERDRAFT, lOthers);
+            Assert.Contains(TERM_LOAN, lOthers);
             Assert.Equal(1, isrProductAttribute.SearchAttributes(Db, lTag + "*").Rows.Count);
-            Assert.Equal(0, isrProductAttribute.SearchAttributesExtraneousToProduct(Db, lTag + "*", lP1).Rows.Count);
-            Assert.Equal(1, isrProductAttribute.SearchAttributesExtraneousToProduct(Db, lTag + "*", lP2).Rows.Count);
+            Assert.Equal(0, isrProductAttribute.SearchAttributesExtraneousToProduct(Db, lTag + "*", OVERDRAFT).Rows.Count);
+            Assert.Equal(1, isrProductAttribute.SearchAttributesExtraneousToProduct(Db, lTag + "*", TERM_LOAN).Rows.Count);
 
-            Assert.True(lPage.RemoveAttributeFromProduct(lP1, "tester"));
-            Assert.Equal(2, isrProduct.SearchProductExtraneousToAttribute(Db, lTag + "*", lAttribute).Rows.Count);
+            Assert.True(lPage.RemoveAttributeFromProduct(OVERDRAFT, "tester"));
+            Assert.Contains(OVERDRAFT, Ids(isrProduct.SearchProductExtraneousToAttribute(Db, "*", lAttribute)));
             Assert.Equal(0, lPage.GetAttributeAssignedProducts().Rows.Count);
         }
     }

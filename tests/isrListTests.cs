@@ -16,14 +16,14 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.Equal(string.Empty, isrList.GetLanguageText(Db, "DOCTYPE", lId, "CZ"));
             Assert.Contains("ENG", isrList.GetLanguages(Db).Select().Select(r => (string)r["CODE"]));
 
-            Sql("INSERT INTO ID_PRODUCTCOVENANTCOND (IDPRODUCTCOVENANTCOND, IDCOVENANTTYPE, IDLISTPRODUCTTYPE, IDLISTPRODUCT, DISALLOWED, VALIDFROM, VALIDTO) VALUES (@P0, 11, 22, @P0, 'Y', @P1, @P2)", lId, DateTime.Now.AddDays(-1), Lib.sMaxDate);
-            Sql("INSERT INTO ID_PRODUCTCOLLATERALCOND (IDPRODUCTCOLLATERALCOND, IDCOLLATERALTYPE, IDLISTPRODUCTTYPE, IDLISTPRODUCT, IDLISTSUBLIMIT, DISALLOWED, VALIDFROM, VALIDTO) VALUES (@P0, 11, 22, @P0, 33, 'Y', @P1, @P2)", lId, DateTime.Now.AddDays(-1), Lib.sMaxDate);
-            HttpCacheClear("DisallowedCovenants", "DisallowedCollaterals");
-            Assert.False(isrList.IsCovenantAllowed(Db, 11, lId, 22));
-            Assert.True(isrList.IsCovenantAllowed(Db, 12, lId, 22));
-            Assert.False(isrList.IsCollateralAllowed(Db, 11, lId, 22, null));
-            Assert.False(isrList.IsCollateralAllowed(Db, 11, lId, 22, 33L));
-            Assert.True(isrList.IsCollateralAllowed(Db, 11, lId, 22, 34L));
+            // The shipped FX forward (derivatives) takes no covenant C_TC_COV1 and no collateral
+            // C_TC_COL01; that condition names no sublimit, so a check for a sublimit passes.
+            const long FX_FORWARD = 91044, DERIVATIVES = 91022;
+            Assert.False(isrList.IsCovenantAllowed(Db, 85031, FX_FORWARD, DERIVATIVES));
+            Assert.True(isrList.IsCovenantAllowed(Db, 85032, FX_FORWARD, DERIVATIVES));
+            Assert.False(isrList.IsCollateralAllowed(Db, 85071, FX_FORWARD, DERIVATIVES, null));
+            Assert.True(isrList.IsCollateralAllowed(Db, 85071, FX_FORWARD, DERIVATIVES, 91051L));
+            Assert.True(isrList.IsCollateralAllowed(Db, 85072, FX_FORWARD, DERIVATIVES, null));
         }
 
         [Fact]
