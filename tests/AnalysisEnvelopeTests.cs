@@ -280,13 +280,6 @@ namespace cz.belletix.ISRCorporateBase.Tests
             return lFolder;
         }
 
-        private long NewProduct()
-        {
-            long lId = NewId();
-            Sql("INSERT INTO RM_LIST (IDLIST, IDLISTGROUP, CODE, NAME, VALIDFROM, VALIDTO) VALUES (@P0, 1031, 'P', 'Úvěr', DATE '2000-01-01', DATE '2999-12-31')", lId);
-            return lId;
-        }
-
         private string Contract(long aIdFolder)
         {
             return Db.GetResult("SELECT STATE FROM RM_SALEMCONTRACT WHERE IDFOLDER = " + aIdFolder + " AND SYSDATE BETWEEN VALIDFROM AND VALIDTO", null);
@@ -312,7 +305,8 @@ namespace cz.belletix.ISRCorporateBase.Tests
             long lPredecessor = NewPartner("Předchůdce a.s."), lSuccessor = NewGroupedSuccessor("F" + NewId(), out lSister);
             isrRcbAnalysisFolder lLive = NewAnalysis(lAm, lPredecessor), lClosed = NewAnalysis(lAm, lPredecessor);
             lClosed.SetFolderState("CLOSED", lAm, "am", true);
-            long lBoth = NewProduct(), lOwn = NewProduct();
+            // Two of the shipped products: the overdraft and the term loan.
+            long lBoth = 91041, lOwn = 91042;
             NewDmFolder(lSuccessor, lBoth);
             long lDmBoth = NewDmFolder(lPredecessor, lBoth), lDmOwn = NewDmFolder(lPredecessor, lOwn);
 

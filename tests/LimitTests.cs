@@ -329,7 +329,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
         [Fact]
         public void ProductTemplateFillsTheLimitAndLeavesWithIt()
         {
-            long lAlfa, lProduct, lDoc = Overview(out lAlfa, out lProduct), lType = Item("C_TC_PRODUCT", "Typ");
+            long lAlfa, lProduct, lDoc = Overview(out lAlfa, out lProduct), lType = Item("C_TC_PRODUCTTYPE", "Typ");
             string lListCode = ListGroup();
             long lX = Item(lListCode, "Iks"), lY = Item(lListCode, "Ypsilon");
             long[] lMandatory = AttrTypes(lListCode), lOptional = AttrTypes(lListCode);
@@ -464,7 +464,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
         [Fact]
         public void NewConditionsReplaceAnObsoleteProduct()
         {
-            long lAlfa, lProduct, lDoc = Overview(out lAlfa, out lProduct), lOld = Item("C_TC_PRODUCT", "Starý úvěr"), lNew = Item("C_TC_PRODUCT", "Nový úvěr"), lType = Item("C_TC_PRODUCT", "Typ");
+            long lAlfa, lProduct, lDoc = Overview(out lAlfa, out lProduct), lOld = Item("C_TC_PRODUCT", "Starý úvěr"), lNew = Item("C_TC_PRODUCT", "Nový úvěr"), lType = Item("C_TC_PRODUCTTYPE", "Typ");
             string lListCode = ListGroup();
             long lX = Item(lListCode, "Iks"), lY = Item(lListCode, "Ypsilon");
             long[] lTypes = AttrTypes(lListCode);
