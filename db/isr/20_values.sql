@@ -8,6 +8,11 @@ CREATE TABLE ID_PROPERTY (
   VALIDTO DATE NOT NULL
 );
 
+-- The index by document is IGNORED: the executive summary writes its long texts on the frame's own
+-- connection while the document's other values wait uncommitted in the DBLib transaction. Oracle's
+-- statements pass over rows that another session has inserted and not committed; MariaDB's
+-- read-committed statements do so only when they scan the table itself, not a secondary index, so
+-- the optimizer leaves this one aside.
 CREATE TABLE ID_VALUE (
   IDVALUE NUMBER(18) PRIMARY KEY,
   IDPROPERTY NUMBER(18) NOT NULL REFERENCES ID_PROPERTY (IDPROPERTY),
@@ -25,7 +30,7 @@ CREATE TABLE ID_VALUE (
   VALIDFROM DATE NOT NULL,
   VALIDTO DATE NOT NULL,
   KEY ID_VALUE_FOLDER (IDFOLDER),
-  KEY ID_VALUE_DOCUMENT (IDDOCUMENT),
+  KEY ID_VALUE_DOCUMENT (IDDOCUMENT) IGNORED,
   KEY ID_VALUE_DOCUMENTITEM (IDDOCUMENTITEM)
 );
 CREATE SEQUENCE ID_VALUE_SEQ;
