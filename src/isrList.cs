@@ -98,10 +98,11 @@ namespace cz.belletix.ISRCorporateBase
 
         /// <summary>
         /// Inserts a placeholder at position 0 with IDLIST -1 and empty name and code. It works on
-        /// the given table, so the list must already have IDLIST, NAME and CODE columns.
+        /// a copy of the given table, so the list must already have IDLIST, NAME and CODE columns.
         /// </summary>
         private static DataTable AddEmptyListRow(DataTable aList)
         {
+            aList = aList.Copy();
             DataRow lRow = aList.NewRow();
             lRow["IDLIST"] = -1;
             lRow["NAME"] = "";
@@ -113,8 +114,8 @@ namespace cz.belletix.ISRCorporateBase
 
         public static DataTable ForInfoWithEmpty(DBLib aDb, string aLanguage)
         {
-            // The empty row is added to the table returned by GetCachedList. Whether that table is
-            // shared through the cache depends on GetCachedList.
+            // The empty row is added to a copy of the table returned by GetCachedList, which the
+            // cache shares.
             return AddEmptyListRow(ForInfo(aDb, aLanguage));
         }
         public static DataTable ForInfo(DBLib aDb, string aLanguage)

@@ -335,8 +335,14 @@ namespace cz.belletix.ISRCorporateBase.Tests
             // A sheet compared with itself is equal.
             Assert.False(isrCollateralSheet.CompareCSFolders(lConn, Db, WfDb, (int)c.Partner, lFolder, RM.CollEvidSheetsDb.GetIdDocumentLimits(lConn, lSheet), RM.CollEvidSheetsDb.GetIdDocumentCollaterals(lConn, lSheet), lFolder));
             // The new card version is linked to the sheet folder with 800 000 less 10 %.
-            DataRow lLink = Db.GetDataTable("SELECT Z.VERZE, L.IDPROCESU, L.HRLCZK FROM KZ_ZAJISTENI Z JOIN KZ_LIMITDLUZNIK L ON L.IDZAJISTENI = Z.IDZAJISTENI WHERE Z.KODZAJISTENI = '" + c.Code + "' AND Z.AKTUALNI = 'Y'", null).Rows.Cast<DataRow>().Single();
+            DataRow lLink = Db.GetDataTable("SELECT Z.IDZAJISTENI, Z.VERZE, L.IDPROCESU, L.HRLCZK FROM KZ_ZAJISTENI Z JOIN KZ_LIMITDLUZNIK L ON L.IDZAJISTENI = Z.IDZAJISTENI WHERE Z.KODZAJISTENI = '" + c.Code + "' AND Z.AKTUALNI = 'Y'", null).Rows.Cast<DataRow>().Single();
             Assert.Equal(new object[] { 2L, (long)lFolder, 720000m }, new object[] { Convert.ToInt64(lLink["VERZE"]), Convert.ToInt64(lLink["IDPROCESU"]), lLink["HRLCZK"] });
+            // The ESS folder's HRL on the card: the sheet folder's link and a link of its limit
+            // overview (50 000) count; an expired link and another folder's link do not.
+            long lVersion = Convert.ToInt64(lLink["IDZAJISTENI"]);
+            foreach (object[] lOther in new[] { new object[] { c.Doc, "OLI", 50000m, sTo }, new object[] { c.Doc, "OLI", 30000m, DateTime.Now.AddDays(-1) }, new object[] { NewId(), "BF/1", 10000m, sTo } })
+                Sql("INSERT INTO KZ_LIMITDLUZNIK (IDLIMITDLUZNIK, IDZAJISTENI, IDPROCESU, KODPROCESU, HRLCZK, PLATNOSTOD, PLATNOSTDO) VALUES (@P0, @P1, @P2, @P3, @P4, @P5, @P6)", NewId(), lVersion, lOther[0], lOther[1], lOther[2], sFrom, lOther[3]);
+            Assert.Equal(770000m, isrCollateralSheet.GetHrlCorrectionFromKZForESSFolder(Db, c.Folder, RB.Isor.KartaZajisteni.Bll.KartaZajisteniServices.GetDetailExternalByIdZajisteni(RB.Isor.KartaZajisteni.Bll.ObjectFactory.DbLibWrapper, Db, lVersion, true, "CZ")));
             // The card dropped since loses its link to the previous sheet's limit.
             Assert.Equal(0L, Db.GetLongResult("SELECT COUNT(1) FROM KZ_ZAJISTENI Z JOIN KZ_LIMITDLUZNIK L ON L.IDZAJISTENI = Z.IDZAJISTENI WHERE Z.KODZAJISTENI = 'KZ" + lCard2 + "' AND Z.AKTUALNI = 'Y' AND L.PLATNOSTDO > SYSDATE", null));
             // The sheet differs from the previous one (700 000), so the task is a full one.

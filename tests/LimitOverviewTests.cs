@@ -445,9 +445,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             long lId1 = SaveLimit("RBCZ", mProduct, 2, 1000000m, 1000000m);
             long lId2 = SaveLimit("RBCZ", mFxProduct, 3, 500000m, 400000m);
             DateTime lFrom = DateTime.Now.AddDays(-1);
-            long lSerious = NewId(), lMinor = NewId(), lRequest = NewId(), lGroup = NewId();
-            Item(lSerious, "C_TC_PRODUCT", "C_TC_GRAVITY_S", "Významná");
-            Item(lMinor, "C_TC_PRODUCT", "C_TC_GRAVITY_MCH", "Menší");
+            long lSerious = 81021, lMinor = 81022, lRequest = NewId(), lGroup = NewId();
             Item(lRequest, "C_TC_REQUESTTYPE", "RQ_UP", "Navýšení");
             Sql("UPDATE ID_CORPLIMITPROPERTY SET IDGRAVITY = @P0 WHERE IDDOCUMENTITEM = @P1", lMinor, lId1);
             Sql("UPDATE ID_CORPLIMITPROPERTY SET IDGRAVITY = @P0 WHERE IDDOCUMENTITEM = @P1", lSerious, lId2);
@@ -456,10 +454,10 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Sql("INSERT INTO ID_LMGROUPMEMBER (IDLMGROUPMEMBER, IDLMGROUP, IDPARTNER, MAINPARTNER, FINANCED) VALUES (@P0, @P1, @P2, 'Y', 'Y')", NewId(), lGroup, mPartner);
 
             DataRow lPartner = isrEssApprovalFolder.GetAPFinancedPartners(Db, mAp, mDoc).Rows[0];
-            Assert.Equal(new object[] { "Významná", "Navýšení" }, new[] { lPartner["GRAVITY"], lPartner["REQUESTDESCR"] });
+            Assert.Equal(new object[] { "Zásadní", "Navýšení" }, new[] { lPartner["GRAVITY"], lPartner["REQUESTDESCR"] });
             // A cancelled limit no longer counts.
             new isrLimit(Db, WfDb, lId2, "CZ").SetDocItemState("CANCELED", mUser, "novak", true);
-            Assert.Equal("Menší", isrEssApprovalFolder.GetAPFinancedPartners(Db, mAp, mDoc).Rows[0]["GRAVITY"]);
+            Assert.Equal("Drobná změna", isrEssApprovalFolder.GetAPFinancedPartners(Db, mAp, mDoc).Rows[0]["GRAVITY"]);
         }
     }
 }

@@ -17,7 +17,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
         /// sublimit products, the section of the attribute groups, and the tenor group (2001) with its
         /// maturity date and its repayment attribute (values bullet and monthly).</summary>
         private const long OVERDRAFT = 91041, FRAME = 91043, WORKING_CAPITAL = 91021, SUB_OVERDRAFT = 91051, SUB_GUARANTEE = 91052,
-            TERMS = 91061, MATURITY_DATE = 91201, BULLET = 91071, MONTHLY = 91072;
+            TERM_LOAN = 91042, TERMS = 91061, MATURITY_DATE = 91201, BULLET = 91071, MONTHLY = 91072;
         private static readonly long[] TENOR = { 2001, 91202 };
 
         /// <summary>A limit's own attribute group types have ids below 10000 (the catalogue's 2001 and
@@ -368,10 +368,12 @@ namespace cz.belletix.ISRCorporateBase.Tests
             long lId = Save(NewLimit(lDoc, lProduct, lAlfa, lBeta));
             NextProcedure(lDoc);
 
-            // Two edits: the original amount is what the summary keeps; Beta no longer draws.
+            // Two edits: the original amount is what the summary keeps; Beta no longer draws; the
+            // overdraft becomes a term loan.
             foreach (decimal lNew in new[] { 800000m, 700000m })
             {
                 isrLimit lLimit = Limit(lId);
+                lLimit.IdProduct = TERM_LOAN;
                 foreach (DataRow lRow in lLimit.Partners.Select("IDPARTNER = " + lBeta))
                     lLimit.Partners.Rows.Remove(lRow);
                 lLimit.New = lNew;
@@ -381,6 +383,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Hashtable lShifts = isrLimit.GetLimitBasicInfoShifts(Db, lId, 1, "CZ");
             Assert.Equal("big|Velká změna - původní hodnota: " + cz.belletix.isor.Utils.Format.NumberToString(1000000m), lShifts["New"]);
             Assert.Equal("big|Velká změna - původní hodnota: Kontokorent", lShifts["Name"]);
+            Assert.Equal("big|Velká změna - původní hodnota: Kontokorent", lShifts["Product"]);
             Assert.Equal("big|Velká změna:\nOdebráno: Beta s.r.o.", lShifts["DrawingClients"]);
             Assert.Equal("none", lShifts["Currency"]);
 
@@ -389,9 +392,10 @@ namespace cz.belletix.ISRCorporateBase.Tests
             lBack.Partners.Rows.Add(lBeta);
             lBack.New = 1000000m;
             lBack.LimitName = "Kontokorent";
+            lBack.IdProduct = OVERDRAFT;
             Save(lBack);
             lShifts = isrLimit.GetLimitBasicInfoShifts(Db, lId, 1, "CZ");
-            Assert.Equal(new[] { "none", "none", "none" }, new[] { lShifts["New"], lShifts["Name"], lShifts["DrawingClients"] });
+            Assert.Equal(new[] { "none", "none", "none", "none" }, new[] { lShifts["New"], lShifts["Name"], lShifts["DrawingClients"], lShifts["Product"] });
 
             // A limit added in the new procedure is new as a whole; its edits are not tracked.
             isrLimit lAdded = Limit(Save(NewLimit(lDoc, lProduct, lAlfa)));
@@ -483,7 +487,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
         [Fact]
         public void NewConditionsReplaceAnObsoleteProduct()
         {
-            long lAlfa, lProduct, lDoc = Overview(out lAlfa, out lProduct), lOld = Item("C_TC_PRODUCT", "Starý úvěr"), lNew = Item("C_TC_PRODUCT", "Nový úvěr"), lType = Item("C_TC_PRODUCTTYPE", "Typ");
+            long lAlfa, lProduct, lDoc = Overview(out lAlfa, out lProduct), lOld = Item("C_TC_PG_1", "Starý úvěr"), lNew = Item("C_TC_PG_1", "Nový úvěr"), lType = Item("C_TC_PRODUCTTYPE", "Typ");
             string lListCode = ListGroup();
             long lX = Item(lListCode, "Iks"), lY = Item(lListCode, "Ypsilon");
             long[] lTypes = AttrTypes(lListCode);

@@ -44,6 +44,10 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.Equal("RBCZ", lUnits.Rows[1]["CODE"]);
             Assert.Equal("Management board", isrList.ForInfoWithEmpty(Db, "ENG").Rows[1]["NAME"]);
             Assert.Equal("LP_COMPLIANT", isrList.LendingPolicyWithEmpty(Db, "CZ").Rows[1]["CODE"]);
+            // Each page gets its own empty row; the shared list keeps none.
+            foreach (int lPage in new[] { 1, 2 })
+                Assert.Single(isrList.ForInfoWithEmpty(Db, "CZ").Select("IDLIST = -1"));
+            Assert.Empty(isrList.ForInfo(Db, "CZ").Select("IDLIST = -1"));
         }
 
         [Fact]

@@ -25,7 +25,7 @@ CREATE SEQUENCE RM_LIST_SEQ START WITH 100000;
 -- limit trees and sublimit products; the section (supergroup) of a limit's attribute groups and
 -- the values of the repayment attribute. The catalogue's other tables link these items.
 INSERT INTO RM_LISTGROUP (IDLISTGROUP, CODE, NAME) VALUES
-  (1031, 'C_TC_PRODUCT', 'Produkty'),
+  (1031, 'C_TC_PG_1', 'Produkty'),
   (91001, 'C_TC_PRODUCTRCCG', 'RCCG produkty'),
   (91002, 'C_TC_PRODUCTTYPE', 'Druhy produktů'),
   (91003, 'C_TC_LIMITTREE', 'Stromy limitů'),

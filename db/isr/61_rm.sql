@@ -4,7 +4,7 @@
 -- fulfilment terms; the legacy step process (RM_STEP) of a folder type; the rows looked up by code
 -- or fixed id.
 
--- Folder types; CODEPREFIX starts the folder code ("CS/2024/05/000001").
+-- Folder types; CODEPREFIX starts the folder code ("BF/2024/05/000001").
 CREATE TABLE RM_FOLDERTYPE (
   IDFOLDERTYPE NUMBER(18) PRIMARY KEY,
   CODE VARCHAR2(50) NOT NULL,
@@ -332,7 +332,7 @@ CREATE TABLE RM_RESOURCETEXT (
 -- Rows looked up by code or by fixed id.
 INSERT INTO RM_FOLDERTYPE (IDFOLDERTYPE, CODE, NAME, CODEPREFIX) VALUES (101, 'APPROVALFILE_CORP', 'Schvalovací spis', 'AF');
 INSERT INTO RM_FOLDERTYPE (IDFOLDERTYPE, CODE, NAME, CODEPREFIX) VALUES (102, 'ANALYSISFILE_CORP', 'Analýza', 'BF');
-INSERT INTO RM_FOLDERTYPE (IDFOLDERTYPE, CODE, NAME, CODEPREFIX) VALUES (3, 'COLLATERALFILE', 'Karta zajištění', 'CS');
+INSERT INTO RM_FOLDERTYPE (IDFOLDERTYPE, CODE, NAME, CODEPREFIX) VALUES (3, 'COLLATERALFILE', 'Karta zajištění', 'BF');
 INSERT INTO RM_FOLDERTYPE (IDFOLDERTYPE, CODE, NAME, CODEPREFIX) VALUES (4, 'RATINGFILE', 'Ratingový spis', 'RF');
 INSERT INTO RM_FOLDERTYPE (IDFOLDERTYPE, CODE, NAME, CODEPREFIX) VALUES (5, 'DMFILE', 'Spis DM', 'DM');
 -- The rating folder's document with the client's rating (the rating application fills it).
