@@ -454,7 +454,8 @@ namespace cz.belletix.ISRCorporateBase.Tests
         {
             long lAp, lId = NewFolder(out lAp);
             long lLimits = Doc(lId);
-            long lLimit = Limit(lLimits, "IDFORBEARANCE", Lib.GetIdListByCode(Db, "FBR_YESNO", "FBR_Y", "CZ"));
+            long lLimit = Limit(lLimits, "IDFORBEARANCE", Lib.GetIdListByCode(Db, "FBR_YESNO", "FBR_Y", "CZ")), lIdent = NewId();
+            Sql("INSERT INTO ID_VALUE (IDVALUE, IDPROPERTY, IDDOCUMENTITEM, NUMERICVALUE, VALIDFROM, VALIDTO) VALUES (@P0, 89, @P1, @P2, @P3, @P4)", NewId(), lLimit, lIdent, mFrom, Lib.sMaxDate);
 
             AF.GenerateGemTask(Db, lLimits, mAm, "am", new List<long> { lLimit });
             AF.GenerateForbearanceTask(Db, lLimits, mAm, "am", lId, lAp);
@@ -463,6 +464,26 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.Equal(new object[] { "DEALING", "FBR", "GEM" }, Array.ConvertAll(lTasks.Select(), r => r["CODE"]));
             Assert.All(lTasks.Select(), r => Assert.Equal(mPartner, Convert.ToInt64(r["IDPARTNER"])));
             Assert.Equal(lLimit, Convert.ToInt64(lTasks.Rows[2]["IDDOCUMENTITEM"]));
+            // The limit's tasks are counted by the limit and by its LIMIT_IDENT.
+            Assert.Equal(new long[] { 1, 2 }, new[] { isrLimit.GetConnectedTaskCount(Db, lLimit, "GEM"), isrLimit.GetConnectedTaskCount(Db, lLimit, null) });
+            Assert.Equal(new long[] { 1, 0 }, new[] { isrLimit.GetUniqConnectedTaskCount(Db, lIdent, "FBR"), isrLimit.GetUniqConnectedTaskCount(Db, lIdent, "NONE") });
+        }
+
+        [Fact]
+        public void ALimitLeftUnchangedInARoundIsRecordedAsNoChange()
+        {
+            long lAp, lId = NewFolder(out lAp);
+            long lLimit = Limit(Doc(lId), "LIMITNAME", "Kontokorent");
+            isrLimit.SetLimitChanged(Db, lLimit, false);
+
+            Assert.Null(Folder(lId).ExistsLimitsRequestType());
+            Assert.True(isrLimit.IsRequestTypesNoChange(Db, lLimit));
+            Assert.Equal(81023L, Db.GetLongResult("SELECT IDGRAVITY FROM ID_CORPLIMITPROPERTY WHERE IDDOCUMENTITEM = " + lLimit, null));
+
+            // A changed limit with no request type is named.
+            long lChanged = Limit(Doc(lId), "LIMITNAME", "Úvěr");
+            isrLimit.SetLimitChanged(Db, lChanged, true);
+            Assert.Equal("Úvěr", Folder(lId).ExistsLimitsRequestType());
         }
 
         [Fact]

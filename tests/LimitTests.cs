@@ -17,7 +17,8 @@ namespace cz.belletix.ISRCorporateBase.Tests
         /// sublimit products, the section of the attribute groups, and the tenor group (2001) with its
         /// maturity date and its repayment attribute (values bullet and monthly).</summary>
         private const long OVERDRAFT = 91041, FRAME = 91043, WORKING_CAPITAL = 91021, SUB_OVERDRAFT = 91051, SUB_GUARANTEE = 91052,
-            TERM_LOAN = 91042, TERMS = 91061, MATURITY_DATE = 91201, BULLET = 91071, MONTHLY = 91072;
+            TERM_LOAN = 91042, TERMS = 91061, MATURITY_DATE = 91201, BULLET = 91071, MONTHLY = 91072,
+            WORKING_CAPITAL_PURPOSE = 97131, INVESTMENT_PURPOSE = 97132, ON_BALANCE_TREE = 91031;
         private static readonly long[] TENOR = { 2001, 91202 };
 
         /// <summary>A limit's own attribute group types have ids below 10000 (the catalogue's 2001 and
@@ -365,15 +366,18 @@ namespace cz.belletix.ISRCorporateBase.Tests
         public void LimitEditedInANewProcedureShowsWhatTheLastOneApproved()
         {
             long lAlfa, lProduct, lDoc = Overview(out lAlfa, out lProduct), lBeta = Partner("Beta s.r.o.");
-            long lId = Save(NewLimit(lDoc, lProduct, lAlfa, lBeta));
+            isrLimit lFirst = NewLimit(lDoc, lProduct, lAlfa, lBeta);
+            lFirst.IdCreditPurpose = WORKING_CAPITAL_PURPOSE;
+            long lId = Save(lFirst);
             NextProcedure(lDoc);
 
             // Two edits: the original amount is what the summary keeps; Beta no longer draws; the
-            // overdraft becomes a term loan.
+            // overdraft becomes a term loan for an investment.
             foreach (decimal lNew in new[] { 800000m, 700000m })
             {
                 isrLimit lLimit = Limit(lId);
                 lLimit.IdProduct = TERM_LOAN;
+                lLimit.IdCreditPurpose = INVESTMENT_PURPOSE;
                 foreach (DataRow lRow in lLimit.Partners.Select("IDPARTNER = " + lBeta))
                     lLimit.Partners.Rows.Remove(lRow);
                 lLimit.New = lNew;
@@ -384,6 +388,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.Equal("big|Velká změna - původní hodnota: " + cz.belletix.isor.Utils.Format.NumberToString(1000000m), lShifts["New"]);
             Assert.Equal("big|Velká změna - původní hodnota: Kontokorent", lShifts["Name"]);
             Assert.Equal("big|Velká změna - původní hodnota: Kontokorent", lShifts["Product"]);
+            Assert.Equal("big|Velká změna - původní hodnota: Provozní financování", lShifts["CreditPurpose"]);
             Assert.Equal("big|Velká změna:\nOdebráno: Beta s.r.o.", lShifts["DrawingClients"]);
             Assert.Equal("none", lShifts["Currency"]);
 
@@ -393,9 +398,10 @@ namespace cz.belletix.ISRCorporateBase.Tests
             lBack.New = 1000000m;
             lBack.LimitName = "Kontokorent";
             lBack.IdProduct = OVERDRAFT;
+            lBack.IdCreditPurpose = WORKING_CAPITAL_PURPOSE;
             Save(lBack);
             lShifts = isrLimit.GetLimitBasicInfoShifts(Db, lId, 1, "CZ");
-            Assert.Equal(new[] { "none", "none", "none", "none" }, new[] { lShifts["New"], lShifts["Name"], lShifts["DrawingClients"], lShifts["Product"] });
+            Assert.Equal(new[] { "none", "none", "none", "none", "none" }, new[] { lShifts["New"], lShifts["Name"], lShifts["DrawingClients"], lShifts["Product"], lShifts["CreditPurpose"] });
 
             // A limit added in the new procedure is new as a whole; its edits are not tracked.
             isrLimit lAdded = Limit(Save(NewLimit(lDoc, lProduct, lAlfa)));
@@ -403,6 +409,34 @@ namespace cz.belletix.ISRCorporateBase.Tests
             lAdded.New = 5m;
             Save(lAdded);
             Assert.Equal("none", isrLimit.GetLimitBasicInfoShifts(Db, lAdded.ID, 1, "CZ")["New"]);
+        }
+
+        [Fact]
+        public void TheAppendixTypeIsSavedAndACopyForAChangedAppendixFixesIt()
+        {
+            long lAlfa, lProduct, lDoc = Overview(out lAlfa, out lProduct), lDoc2 = NewId();
+            isrLimit lLimit = Limit(Save(NewLimit(lDoc, lProduct, lAlfa)));
+            lLimit.SaveAppendixType(isrLimit.LIMIT_APPTYPE_APPENDIX);
+            Assert.Equal(isrLimit.LIMIT_APPTYPE_APPENDIX, isrLimit.GetAppendixTypeByLimitId(Db, lLimit.ID));
+            isrLimitOverView lOverview = new isrLimitOverView(Db, lDoc, "CZ");
+            Assert.True(lOverview.GetLimits(false));
+            DataRow lRow = lOverview.GetStandardLimits().Select("IDDOCUMENTITEM = " + lLimit.ID)[0];
+            Assert.Equal(new object[] { "LIM_APPENDIX", "Dodatek" }, new[] { lRow["APPTYPE_CODE"], lRow["APPTYPE_NAME"] });
+
+            Sql("INSERT INTO RM_DOCUMENT (IDDOCUMENT, IDDOCUMENTTYPE, IDDOCUMENTSTATETYPE, IDPARTNER, CODE, IDDOCUMENTCLONEDFROM) VALUES (@P0, 1001, 3, @P1, @P2, @P3)", lDoc2, lAlfa, "OLI/" + lDoc2, lDoc);
+            long lCopy = new isrDocumentItem(Db, lLimit.ID).CopyItemToDocument(lDoc2, 1, "tester", true);
+            Assert.Equal(isrLimit.LIMIT_APPTYPE_APPENDIXFIXED, isrLimit.GetAppendixTypeByLimitId(Db, lCopy));
+            Assert.Equal(isrLimit.LIMIT_APPTYPE_APPENDIX, isrLimit.GetAppendixTypeByLimitId(Db, lLimit.ID));
+
+            isrLimit.SetAppendixTypeByLimitId(Db, lLimit.ID, isrLimit.LIMIT_APPTYPE_CHANGEDATA);
+            Assert.Equal(isrLimit.LIMIT_APPTYPE_CHANGEDATA, isrLimit.GetAppendixTypeByLimitId(Db, lLimit.ID));
+        }
+
+        [Fact]
+        public void AProductIsInItsCategoryInEveryLimitTree()
+        {
+            Assert.True(isrLimit.IsProductInCategory(Db, FRAME, ON_BALANCE_TREE, "FRAME"));
+            Assert.False(isrLimit.IsProductInCategory(Db, OVERDRAFT, ON_BALANCE_TREE, "FRAME"));
         }
 
         [Fact]

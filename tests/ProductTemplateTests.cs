@@ -315,7 +315,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Sql("UPDATE ID_CORPLIMITPROPERTY SET IDOPORTUNITY = NULL, STRF = 'Y' WHERE IDDOCUMENTITEM = @P0", lItem);
             Assert.True(Siebel.HasFolderValidOpportunities(Db, lFolder));
             Sql("UPDATE ID_CORPLIMITPROPERTY SET STRF = 'N' WHERE IDDOCUMENTITEM = @P0", lItem);
-            Sql("UPDATE ID_REQUESTDESCRIPTION SET IDLIST = @P0 WHERE IDREQUESTDESCRIPTION = @P1", Item(1239, "C_TC_RQ19", "Prodloužení"), lRequest);
+            Sql("UPDATE ID_REQUESTDESCRIPTION SET IDLIST = @P0 WHERE IDREQUESTDESCRIPTION = @P1", 123919L, lRequest);
             Assert.True(Siebel.HasFolderValidOpportunities(Db, lFolder));
             Sql("UPDATE ID_REQUESTDESCRIPTION SET IDLIST = 123906 WHERE IDREQUESTDESCRIPTION = @P0", lRequest);
             Assert.False(Siebel.HasFolderValidOpportunities(Db, lFolder));

@@ -19,6 +19,50 @@ INSERT INTO RM_LIST (IDLIST, IDLISTGROUP, CODE, NAME, NAMEENG, ORDERNUM, VALIDFR
 INSERT INTO RM_LIST (IDLIST, IDLISTGROUP, CODE, NAME, NAMEENG, ORDERNUM, VALIDFROM, VALIDTO) VALUES (94012, 85003, '2', 'Prodloužení splatnosti', 'Maturity extension', 2, DATE '2000-01-01', DATE '2999-12-31');
 INSERT INTO RM_LIST (IDLIST, IDLISTGROUP, CODE, NAME, NAMEENG, ORDERNUM, VALIDFROM, VALIDTO) VALUES (94013, 85003, '3', 'Snížení úrokové sazby', 'Interest rate reduction', 3, DATE '2000-01-01', DATE '2999-12-31');
 
+-- A limit's own code lists: its appendix type (the codes of isrLimit.LIMIT_APPTYPE_*; a copy
+-- for a changed appendix fixes LIM_APPENDIX), committed, variable, credit purpose and its
+-- specifications, the fee maturities, law, language and bank system.
+INSERT INTO RM_LISTGROUP (IDLISTGROUP, CODE, NAME) VALUES
+  (97001, 'C_TC_AG7000002', 'Typ dodatku limitu'),
+  (97002, 'C_TC_COMMITED', 'Závazný / Nezávazný'),
+  (97003, 'C_TC_VARIABLE', 'Pevný / Variabilní'),
+  (97004, 'C_TC_PURPOSE', 'Účel úvěru'),
+  (97005, 'C_TC_WCFINSPEC', 'Specifikace provozního financování'),
+  (97006, 'C_TC_SPECFIN', 'Specializované financování'),
+  (97007, 'C_TC_REFINPREL', 'Vztah refinancovaného věřitele'),
+  (97008, 'C_TC_FEEMATURITY', 'Splatnost poplatku'),
+  (97009, 'C_LAW', 'Právo'),
+  (97010, 'C_LANG', 'Jazyk'),
+  (97011, 'MIDAS_TS', 'Bankovní systém');
+INSERT INTO RM_LIST (IDLIST, IDLISTGROUP, CODE, NAME, NAMEENG, ORDERNUM, VALIDFROM, VALIDTO) VALUES
+  (97101, 97001, 'LIM_APP_CHNG', 'Změna údajů', 'Data change', 1, DATE '2000-01-01', DATE '2999-12-31'),
+  (97102, 97001, 'LIM_APPENDIX', 'Dodatek', 'Appendix', 2, DATE '2000-01-01', DATE '2999-12-31'),
+  (97103, 97001, 'LIM_APPENDIXFIXED', 'Dodatek fixovaný', 'Fixed appendix', 3, DATE '2000-01-01', DATE '2999-12-31'),
+  (97111, 97002, 'C_TC_COM_Y', 'Závazný', 'Committed', 1, DATE '2000-01-01', DATE '2999-12-31'),
+  (97112, 97002, 'C_TC_COM_N', 'Nezávazný', 'Uncommitted', 2, DATE '2000-01-01', DATE '2999-12-31'),
+  (97121, 97003, 'C_TC_VAR_FIX', 'Pevný', 'Fixed', 1, DATE '2000-01-01', DATE '2999-12-31'),
+  (97122, 97003, 'C_TC_VAR_VAR', 'Variabilní', 'Variable', 2, DATE '2000-01-01', DATE '2999-12-31'),
+  (97131, 97004, 'C_TC_PURP_WC', 'Provozní financování', 'Working capital', 1, DATE '2000-01-01', DATE '2999-12-31'),
+  (97132, 97004, 'C_TC_PURP_INV', 'Investiční úvěr', 'Investment', 2, DATE '2000-01-01', DATE '2999-12-31'),
+  (97133, 97004, 'C_TC_PURP_REF', 'Refinancování', 'Refinancing', 3, DATE '2000-01-01', DATE '2999-12-31'),
+  (97141, 97005, 'C_TC_WCF_STOCK', 'Financování zásob', 'Inventory financing', 1, DATE '2000-01-01', DATE '2999-12-31'),
+  (97142, 97005, 'C_TC_WCF_REC', 'Financování pohledávek', 'Receivables financing', 2, DATE '2000-01-01', DATE '2999-12-31'),
+  (97151, 97006, 'C_TC_SF_PROJ', 'Projektové financování', 'Project finance', 1, DATE '2000-01-01', DATE '2999-12-31'),
+  (97152, 97006, 'C_TC_SF_RE', 'Financování nemovitostí', 'Real estate finance', 2, DATE '2000-01-01', DATE '2999-12-31'),
+  (97161, 97007, 'C_TC_RP_GROUP', 'Ve skupině', 'Intra-group', 1, DATE '2000-01-01', DATE '2999-12-31'),
+  (97162, 97007, 'C_TC_RP_THIRD', 'Třetí strana', 'Third party', 2, DATE '2000-01-01', DATE '2999-12-31'),
+  (97171, 97008, 'C_TC_FM_ONCE', 'Jednorázově', 'One-off', 1, DATE '2000-01-01', DATE '2999-12-31'),
+  (97172, 97008, 'C_TC_FM_MONTH', 'Měsíčně', 'Monthly', 2, DATE '2000-01-01', DATE '2999-12-31'),
+  (97173, 97008, 'C_TC_FM_YEAR', 'Ročně', 'Annually', 3, DATE '2000-01-01', DATE '2999-12-31'),
+  (97181, 97009, 'C_LAW_CZ', 'České', 'Czech', 1, DATE '2000-01-01', DATE '2999-12-31'),
+  (97182, 97009, 'C_LAW_EN', 'Anglické', 'English', 2, DATE '2000-01-01', DATE '2999-12-31'),
+  (97183, 97009, 'C_LAW_OTHER', 'Jiné', 'Other', 3, DATE '2000-01-01', DATE '2999-12-31'),
+  (97191, 97010, 'C_LANG_CZ', 'Čeština', 'Czech', 1, DATE '2000-01-01', DATE '2999-12-31'),
+  (97192, 97010, 'C_LANG_EN', 'Angličtina', 'English', 2, DATE '2000-01-01', DATE '2999-12-31'),
+  (97193, 97010, 'C_LANG_OTHER', 'Jiný', 'Other', 3, DATE '2000-01-01', DATE '2999-12-31'),
+  (97201, 97011, 'MIDAS', 'Midas', 'Midas', 1, DATE '2000-01-01', DATE '2999-12-31'),
+  (97202, 97011, 'TS', 'Treasury systém', 'Treasury system', 2, DATE '2000-01-01', DATE '2999-12-31');
+
 -- Partner relation types of a limit: 1 the drawing partners (DRAW), 2 the partners who sign
 -- (SIGN).
 CREATE TABLE ID_CORPLIMITPARTNERRELTYPE (

@@ -161,7 +161,7 @@ CREATE PACKAGE BODY RM_Task_pkg AS
   END;
 
   -- A task of the type for the limit item, for the main borrower of the folder the item's
-  -- document is in now.
+  -- document is in now; the task keeps the limit item and the limit's LIMIT_IDENT.
   PROCEDURE GenerateLimitTask(aTaskTypeCode VARCHAR2, aIdLimit NUMBER, aIdUser NUMBER, aUser VARCHAR2, aIdTask OUT NUMBER, aIdStep OUT NUMBER, aResult OUT NUMBER) AS
     lIdFolder NUMBER(18);
     lIdPartner NUMBER(18);
@@ -172,6 +172,8 @@ CREATE PACKAGE BODY RM_Task_pkg AS
       JOIN RM_PARTNERFOLDERTYPE PFT ON (PFT.IDPARTNERFOLDERTYPE = PF.IDPARTNERFOLDERTYPE)
       WHERE PF.IDFOLDER = lIdFolder AND PFT.CODE = 'MAINBORROWER';
     GenerateTask(aTaskTypeCode, lIdPartner, lIdFolder, aIdLimit, 'N', NULL, aIdUser, aUser, SYSDATE, aIdTask, aIdStep, aResult);
+    UPDATE RM_TASK SET IDLIMIT = aIdLimit, LIMIT_IDENT = (SELECT MAX(V.NUMERICVALUE) FROM ID_VALUE V JOIN ID_PROPERTY P ON (P.IDPROPERTY = V.IDPROPERTY)
+      WHERE V.IDDOCUMENTITEM = aIdLimit AND P.CODE = 'LIMIT_IDENT' AND SYSDATE BETWEEN V.VALIDFROM AND V.VALIDTO) WHERE IDTASK = aIdTask;
   END;
 
   PROCEDURE GenerateGemTask(aIdLimit NUMBER, aIdUser NUMBER, aUser VARCHAR2, aIdTask OUT NUMBER, aIdStep OUT NUMBER, aResult OUT NUMBER) AS
