@@ -66,12 +66,12 @@ namespace cz.belletix.ISRCorporateBase
         }
 
         /// <summary>
-        /// The key appends the procedure id and the flag to the folder key with no separator.
-        /// Example: folder 5, procedure 12, true gives "folderStepsFolderId512True".
+        /// The key appends the procedure id and the flag to the folder key, separated by underscores.
+        /// Example: folder 5, procedure 12, true gives "folderStepsFolderId5_12_True".
         /// </summary>
         public static DataTable GetFolderSteps(long folderId, long idApprovalProcedure, bool includeObsolete, Func<DataTable> acquire)
         {
-            string providedKey = String.Format("{0}{1}{2}", getKey(folderSteps, folderId), idApprovalProcedure, includeObsolete);
+            string providedKey = String.Format("{0}_{1}_{2}", getKey(folderSteps, folderId), idApprovalProcedure, includeObsolete);
             return Get(providedKey, TimeSpan.FromMinutes(15), acquire);
         }
         public static void ClearFolderSteps(long folderId)
@@ -97,12 +97,12 @@ namespace cz.belletix.ISRCorporateBase
         }
 
         /// <summary>
-        /// The key ignores folderDocumentId, so different documents of the same folder and
-        /// procedure share one cached table.
+        /// The key includes folderDocumentId, so each document of the same folder and
+        /// procedure has its own cached table.
         /// </summary>
         public static DataTable GetFolderDocumentStandpoints(long folderId, long folderDocumentId, long idApprovalProcedure, Func<DataTable> acquire)
         {
-            string providedKey = String.Format("{0}{1}", getKey(folderDocumentStandpoints, folderId), idApprovalProcedure);
+            string providedKey = String.Format("{0}_{1}_{2}", getKey(folderDocumentStandpoints, folderId), folderDocumentId, idApprovalProcedure);
             return Get(providedKey, TimeSpan.FromMinutes(15), acquire);
         }
         public static void ClearFolderDocumentStandpoints(long folderId)
@@ -111,11 +111,11 @@ namespace cz.belletix.ISRCorporateBase
         }
 
         /// <summary>
-        /// As with standpoints, folderDocumentId is not part of the key.
+        /// As with standpoints, folderDocumentId is part of the key.
         /// </summary>
         public static DataTable GetFolderDocumentReqStandpoints(long folderId, long folderDocumentId, long idApprovalProcedure, Func<DataTable> acquire)
         {
-            string providedKey = String.Format("{0}{1}", getKey(folderDocumentReqStandpoints, folderId), idApprovalProcedure);
+            string providedKey = String.Format("{0}_{1}_{2}", getKey(folderDocumentReqStandpoints, folderId), folderDocumentId, idApprovalProcedure);
             return Get(providedKey, TimeSpan.FromMinutes(15), acquire);
         }
         public static void ClearFolderDocumentReqStandpoints(long folderId)
@@ -125,7 +125,7 @@ namespace cz.belletix.ISRCorporateBase
 
         public static DataTable GetFolderPostponedStatesInfo(long folderId, long idApprovalProcedure, Func<DataTable> acquire)
         {
-            string providedKey = String.Format("{0}{1}", getKey(folderPostponedStatesInfo, folderId), idApprovalProcedure);
+            string providedKey = String.Format("{0}_{1}", getKey(folderPostponedStatesInfo, folderId), idApprovalProcedure);
             return Get(providedKey, TimeSpan.FromMinutes(15), acquire);
         }
         public static void ClearFolderPostponedStatesInfo(long folderId)
@@ -138,20 +138,18 @@ namespace cz.belletix.ISRCorporateBase
         /// </summary>
         public static DataTable GetFolderDocumentUsDocs(long folderId, long folderDocumentId, long idApprovalProcedure, Func<DataTable> acquire)
         {
-            string providedKey = String.Format("{0}{1}{2}", getKey(folderDocumentUsDocs, folderId), folderDocumentId, idApprovalProcedure);
+            string providedKey = String.Format("{0}_{1}_{2}", getKey(folderDocumentUsDocs, folderId), folderDocumentId, idApprovalProcedure);
             return Get(providedKey, TimeSpan.FromMinutes(15), acquire);
         }
         public static void ClearFolderDocumentUsDocs(long folderId, long folderDocumentId)
         {
-            // Because there is no separator, the document-id prefix also matches ids that begin
-            // with the same digits, for example 7 also matches 70 and 712.
-            string cacheKey = String.Format("{0}{1}", getKey(folderDocumentUsDocs, folderId), folderDocumentId);
+            string cacheKey = String.Format("{0}_{1}_", getKey(folderDocumentUsDocs, folderId), folderDocumentId);
             ClearItems(key => key.StartsWith(cacheKey));
         }
 
         public static DataTable GetFolderAnalyses(long folderId, long idApprovalProcedure, Func<DataTable> acquire)
         {
-            string providedKey = String.Format("{0}{1}", getKey(folderAnalyses, folderId), idApprovalProcedure);
+            string providedKey = String.Format("{0}_{1}", getKey(folderAnalyses, folderId), idApprovalProcedure);
             return Get(providedKey, TimeSpan.FromMinutes(15), acquire);
         }
         public static void ClearFolderAnalyses(long folderId)
@@ -161,7 +159,7 @@ namespace cz.belletix.ISRCorporateBase
 
         public static DataTable GetFolderComments(long folderId, long idApprovalProcedure, string codeLanguage, Func<DataTable> acquire)
         {
-            string providedKey = String.Format("{0}{1}{2}", getKey(folderComments, folderId), idApprovalProcedure, codeLanguage);
+            string providedKey = String.Format("{0}_{1}_{2}", getKey(folderComments, folderId), idApprovalProcedure, codeLanguage);
             return Get(providedKey, TimeSpan.FromMinutes(15), acquire);
         }
         public static void ClearFolderComments(long folderId)
@@ -175,7 +173,7 @@ namespace cz.belletix.ISRCorporateBase
         /// </summary>
         public static DataTable GetFolderGeneratedExports(long folderId, long idApprovalProcedure, int idUser, Func<DataTable> acquire)
         {
-            string providedKey = String.Format("{0}{1}{2}", getKey(folderGeneratedExports, folderId), idApprovalProcedure, idUser);
+            string providedKey = String.Format("{0}_{1}_{2}", getKey(folderGeneratedExports, folderId), idApprovalProcedure, idUser);
             return Get(providedKey, TimeSpan.FromMinutes(15), acquire);
         }
         public static void ClearFolderGeneratedExports(long folderId)
@@ -184,7 +182,7 @@ namespace cz.belletix.ISRCorporateBase
         }
         public static bool IsMainApprovalProcedureApproved(long folderId, long idApprovalProcedure, Func<bool> acquire)
         {
-            string providedKey = String.Format("{0}{1}", getKey(folderIsMainApprovalProcedureApproved, folderId), idApprovalProcedure);
+            string providedKey = String.Format("{0}_{1}", getKey(folderIsMainApprovalProcedureApproved, folderId), idApprovalProcedure);
             return Get(providedKey, TimeSpan.FromMinutes(15), acquire);
         }
         public static void ClearIsMainApprovalProcedureApproved(long folderId)

@@ -31,6 +31,16 @@ namespace cz.belletix.ISRCorporateBase.Tests
         }
 
         [Fact]
+        public void EntriesOfOtherFoldersDocumentsAndProceduresAreKeptApart()
+        {
+            // Folder 1 with procedure 23 and folder 12 with procedure 3 write the same digits.
+            long lFolder = NewId(), lOther = lFolder * 10 + 2, lDoc = NewId();
+            System.Func<DataTable> lLoad = () => new DataTable();
+            Assert.NotSame(AppFolderCache.GetFolderComments(lFolder, 23, "CZ", lLoad), AppFolderCache.GetFolderComments(lOther, 3, "CZ", lLoad));
+            Assert.NotSame(AppFolderCache.GetFolderDocumentStandpoints(lFolder, lDoc, 5, lLoad), AppFolderCache.GetFolderDocumentStandpoints(lFolder, lDoc + 1, 5, lLoad));
+        }
+
+        [Fact]
         public void FlagsAreClearedAloneOrForEveryFolder()
         {
             long lFolder = NewId(), lOther = NewId();
