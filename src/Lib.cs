@@ -324,11 +324,11 @@ namespace cz.belletix.ISRCorporateBase
             DataTable dt = (DataTable)HttpContext.Current.Cache.Get("Cache_Countries_we");
             if (dt == null)
             {
-                // Works on a copy so blanking the first country's name does not alter the shared
+                // Works on a copy so adding the empty row does not alter the shared
                 // cached country table.
                 dt = GetCachedCountries(aDb).Copy();
-                // Throws if the country table is empty, because there is no first row to blank.
-                dt.Rows[0]["NAME"] = "";
+                // The blank row sits first so a bound drop-down opens with no selection.
+                dt.Rows.InsertAt(dt.NewRow(), 0);
                 HttpContext.Current.Cache.Add("Cache_Countries_we", dt, null, DateTime.Now.AddMinutes(30), System.Web.Caching.Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.Normal, null);
             }
             return dt;

@@ -96,6 +96,10 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Sql("INSERT INTO RM_COUNTRY (IDCOUNTRY, CODE, NAME, ORDERNUM) VALUES (@P0, @P1, 'Česko', 1)", lCountry, lCountryCode);
             Sql("INSERT INTO RM_BANK (IDBANK, CODE, NAME, VALIDFROM, VALIDTO) VALUES (@P0, @P1, 'Banka', @P2, @P3)", lBank, lBankCode, DateTime.Now.AddDays(-1), Lib.sMaxDate);
             Assert.Equal("Česko", Lib.GetCountryName(Db, lCountry));
+            // The list for a drop-down opens with an empty choice above every country.
+            DataTable lWithEmpty = Lib.GetCachedCountriesWithEmpty(Db);
+            Assert.Equal("", lWithEmpty.Rows[0]["NAME"].ToString());
+            Assert.Equal(Lib.GetCachedCountries(Db).Rows.Count + 1, lWithEmpty.Rows.Count);
             Assert.Equal(lCountry, Lib.GetIdCountryByCode(Db, lCountryCode));
             Assert.Equal(lBankCode + " (Banka)", Lib.GetBankItemCodeCombi(Db, lBank));
             Assert.Equal(lBank.ToString(), Lib.GetBankIdByCode(Db, lBankCode));
