@@ -52,31 +52,43 @@ namespace cz.belletix.ISRCorporateBase
             DataTable dt = new DataTable();
             aDb.FillDataTable(dt, sql, pc);
 
-            foreach (DataRow r in dt.Rows)
+            int nCancelled = 0;
+            try
             {
-                // The contract is cancelled before the fusion procedure runs, and it goes through
-                // Db.GetConnection() rather than aDb. Folders whose product the successor lacks
-                // get their contract set back to COMPLETED only after the commit below.
-                RM.SALEMDb.SetContract(Db.GetConnection(), Convert.ToInt32(r["IDFOLDER"]), "CANCELED", (int)aIdUser, ref bRel);
-                // SUCC_EXIST = 'Y' means the successor already has a completed folder for that
-                // product, so the predecessor's folder is cancelled as well.
-                if (r["SUCC_EXIST"].ToString() == "Y")
-                    isrFolder.SetFolderState(aDb, Convert.ToInt32(r["IDFOLDER"]), "CANCELED", aIdUser, aUser, true);
+                foreach (DataRow r in dt.Rows)
+                {
+                    // The contract is cancelled before the fusion procedure runs, and it goes through
+                    // Db.GetConnection() rather than aDb. Folders whose product the successor lacks
+                    // get their contract set back to COMPLETED only after the commit below.
+                    RM.SALEMDb.SetContract(Db.GetConnection(), Convert.ToInt32(r["IDFOLDER"]), "CANCELED", (int)aIdUser, ref bRel);
+                    nCancelled++;
+                    // SUCC_EXIST = 'Y' means the successor already has a completed folder for that
+                    // product, so the predecessor's folder is cancelled as well.
+                    if (r["SUCC_EXIST"].ToString() == "Y")
+                        isrFolder.SetFolderState(aDb, Convert.ToInt32(r["IDFOLDER"]), "CANCELED", aIdUser, aUser, true);
+                }
+
+                pc = new ParameterCollection(aDb);
+                pc.AddLong("aIdPredecessor", aIdPredecessor);
+                pc.AddLong("aIdSuccessor", aIdSuccessor);
+                pc.AddLong("aIdGroup", aIdGroup);
+                pc.AddLong("aIdUser", aIdUser);
+                pc.AddString("aUser", aUser);
+                pc.AddDateTime("aNow", DateTime.Now);
+
+                aDb.ExecuteProcedure("RM_PartnerFusion_pkg.FusionAcceptance", pc);
+
+                // Anything written through aDb before this point, including the group built by
+                // GetSuccessorGroup, is committed here.
+                aDb.CommitTransaction();
             }
-
-            pc = new ParameterCollection(aDb);
-            pc.AddLong("aIdPredecessor", aIdPredecessor);
-            pc.AddLong("aIdSuccessor", aIdSuccessor);
-            pc.AddLong("aIdGroup", aIdGroup);
-            pc.AddLong("aIdUser", aIdUser);
-            pc.AddString("aUser", aUser);
-            pc.AddDateTime("aNow", DateTime.Now);
-
-            aDb.ExecuteProcedure("RM_PartnerFusion_pkg.FusionAcceptance", pc);
-
-            // Anything written through aDb before this point, including the group built by
-            // GetSuccessorGroup, is committed here.
-            aDb.CommitTransaction();
+            catch
+            {
+                // If the fusion does not complete, the contracts cancelled above are set back to COMPLETED.
+                for (int i = 0; i < nCancelled; i++)
+                    RM.SALEMDb.SetContract(Db.GetConnection(), Convert.ToInt32(dt.Rows[i]["IDFOLDER"]), "COMPLETED", (int)aIdUser, ref bRel);
+                throw;
+            }
 
             foreach (DataRow r in dt.Rows)
             {
