@@ -998,10 +998,9 @@ namespace cz.belletix.ISRCorporateBase
                 {
                     this.SaveProperty(TRANSACTIONTYPE_ID_CODE, mIdTransactionType, TRANSACTIONTYPE_ID_TYPE);
                     this.SaveProperty(SYNDICATEDWITH_CODE, mSyndicatedWith, SYNDICATEDWITH_TYPE);
-                    // This always writes null for the CZ-NACE code and ignores mIdNaceCode, so
-                    // every save clears any code set through IdNaceCode. After a reload,
-                    // NewNaceCode then depends only on the industry group.
-                    this.SaveProperty(NACECODE_ID_CODE, null, NACECODE_ID_TYPE);
+                    // The CZ-NACE code is written from mIdNaceCode, so a code set through
+                    // IdNaceCode is kept and NewNaceCode reflects it after a reload.
+                    this.SaveProperty(NACECODE_ID_CODE, mIdNaceCode, NACECODE_ID_TYPE);
                     this.SaveProperty(SECTOR_NEW_ID_CODE, mIdSectorNew, SECTOR_NEW_ID_TYPE);
                     this.SaveProperty(INDUSTRY_NEW_ID_CODE, mIdIndustryNew, INDUSTRY_NEW_ID_TYPE);
                     this.SaveProperty(INDUSTRYGROUP_ID_CODE, mIdIndustryGroup, INDUSTRYGROUP_ID_TYPE);

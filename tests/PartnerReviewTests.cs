@@ -216,9 +216,8 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.True(lLoaded.ReviewAut);
             Assert.False(lLoaded.FinInGroup);
             Assert.Equal(5000, lLoaded.OwnershipShareholders.ToString().Length);
-            // Every save clears the CZ-NACE code; the industry group then decides.
-            Assert.Null(lLoaded.IdNaceCode);
-            Assert.False(lLoaded.NewNaceCode);
+            Assert.Equal(77L, Convert.ToInt64(lLoaded.IdNaceCode));
+            Assert.True(lLoaded.NewNaceCode);
             Assert.True(isrApprovalAttributeDoc.CheckNextReviewDate(Db, lIdDoc));
             Assert.True(isrApprovalAttributeDoc.CheckNextReviewDateWithOffset(Db, lIdDoc, 5));
             Assert.False(isrApprovalAttributeDoc.CheckNextReviewDateWithOffset(Db, lIdDoc, 7));
