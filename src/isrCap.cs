@@ -293,14 +293,15 @@ namespace cz.belletix.ISRCorporateBase
 
 						decimal limitVal = CurrencyRate.GetCZKInEUR(aDb, aDb.GetDecimalResult(sql, parameters), DateTime.Now) * Util.ConvertToDecimalDef(di["COEFICIENT"], 1);
 						// When the converted sum comes out negative, the sublimit's own amount in
-						// its currency is used instead, again weighted by the coefficient.
+						// its currency is used instead, again weighted by the coefficient; a frame
+						// without a sublimit counts 0.
 						if (limitVal < 0)
 						{
-							limitVal = CurrencyRate.GetAmountInEUR(aDb, Util.ConvertToDecimalDef(di["SUBLIMITVALUE"], 0), Convert.ToInt64(di["SUBLIMITCURRENCY"]), DateTime.Now) * Util.ConvertToDecimalDef(di["COEFICIENT"], 1);
+							limitVal = di["SUBLIMITCURRENCY"] == DBNull.Value ? 0 : CurrencyRate.GetAmountInEUR(aDb, Util.ConvertToDecimalDef(di["SUBLIMITVALUE"], 0), Convert.ToInt64(di["SUBLIMITCURRENCY"]), DateTime.Now) * Util.ConvertToDecimalDef(di["COEFICIENT"], 1);
 						}
 
 						lc = new LimitCovered(Convert.ToInt64(di["IDDOCUMENTITEM"].ToString())
-								, Convert.ToInt64(di["IDCORPSUBLIMIT"].ToString())
+								, di["IDCORPSUBLIMIT"] == DBNull.Value ? (long?)null : Convert.ToInt64(di["IDCORPSUBLIMIT"].ToString())
 								, di["LIMITNAME"].ToString() + " " + di["NAME"].ToString()
 								, di["RCCGCODE"].ToString()
 								, di["LIMITTREE"].ToString()
@@ -679,7 +680,8 @@ namespace cz.belletix.ISRCorporateBase
 
 					// The rows are read again after the insert to pick up the generated IDARL
 					// values. Passing false prevents a second cap lookup and insert.
-					return GetARLLimits(aDb, aIdDocument, aIdFolder, aIdApprovalProcedure, false, aUser, out aMissingRatingList);
+					bool rereadMissingRatingList;
+					return GetARLLimits(aDb, aIdDocument, aIdFolder, aIdApprovalProcedure, false, aUser, out rereadMissingRatingList);
 				}
 				else if (rl)
 				{
