@@ -529,15 +529,7 @@ namespace cz.belletix.ISRCorporateBase
                 foreach (DataRow dr in dtCollSheetsCS.Rows)
                 {
                     int idFolderCS = Convert.ToInt32(dr["IdFolder"]);
-                    int idFolderStepCS = -1;
-                    try
-                    {
-                        idFolderStepCS = FolderDb.GetFolderCurrentStepId(conn, idFolderCS);
-                    }
-                    catch
-                    {
-                        return;
-                    }
+                    int idFolderStepCS = FolderDb.GetFolderCurrentStepId(conn, idFolderCS);
 
 
                     StepDb StepCS = new StepDb(idFolderStepCS);
@@ -1295,7 +1287,7 @@ namespace cz.belletix.ISRCorporateBase
                     // Predecessors are matched by limit_uid for whole limits and by sublimit_uid
                     // for sublimits, within the previous limit document, skipping cancelled items.
                     // With several candidates, the most recently created one is used. The uid
-                    // column must hold a number.
+                    // column must hold a number; an empty uid matches none.
                     if (aIdFolderPrev != null)
                     {
                         long? lPredIdDoc = null;
@@ -1311,7 +1303,7 @@ namespace cz.belletix.ISRCorporateBase
 									WHERE d.iddocument = " + idDocumentLimitsPrev.ToString() + @"
 									AND e.idcorpsublimit IS NULL 
 									AND dst.code <> 'CANCELED'
-									AND i.limit_uid = " + dr["limit_uid"].ToString() + @"
+									AND i.limit_uid = " + (dr["limit_uid"].ToString().Trim() != string.Empty ? dr["limit_uid"].ToString() : "NULL") + @"
 									ORDER BY ics.createdat DESC";
                         if (!string.IsNullOrEmpty(lIdesssublim))
                         {
@@ -1323,7 +1315,7 @@ namespace cz.belletix.ISRCorporateBase
 									LEFT JOIN rm_documentitemstatetype dst ON dst.iddocumentitemstatetype = ics.iddocumentitemstatetype
 									WHERE d.iddocument = " + idDocumentLimitsPrev.ToString() + @"
 									AND dst.code <> 'CANCELED'
-									AND s.sublimit_uid = " + dr["sublimit_uid"].ToString() + @"
+									AND s.sublimit_uid = " + (dr["sublimit_uid"].ToString().Trim() != string.Empty ? dr["sublimit_uid"].ToString() : "NULL") + @"
 									ORDER BY ics.createdat DESC";
                             lStr = " (sub)";
                         }
