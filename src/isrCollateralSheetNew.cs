@@ -1522,7 +1522,7 @@ namespace cz.belletix.ISRCorporateBase
 				}
 			}
 
-			DataTable vLimTbl = GetLimitProductList(aDB, aIdDocument, null);
+			DataTable vLimTbl = GetLimitProductList(aDB, aIdDocument, DateTime.Now);
 
 			DataTable vRelation = null;
 			bool[][] relations = GetLimitCollateralRelations(aDB, vLimTbl, vColls);
@@ -1719,7 +1719,7 @@ namespace cz.belletix.ISRCorporateBase
 
 		/// <summary>
 		/// Builds one register link row for a limit. Both the amount and HodnotaCZK take
-		/// LIMITVALUE_CURR, which is in the limit's own currency, not in CZK. Any failure is
+		/// LIMITVALUE_CZK, so the row must come from a list built with a rate date. Any failure is
 		/// rethrown with the document item ID added.
 		/// </summary>
 		public static LimitDluznik FillLimitDluznik(DataRow drLimit, long idZaj, long idPartner, long idProcess, string processCode, double valueCZK, double valueEUR)
@@ -1736,7 +1736,7 @@ namespace cz.belletix.ISRCorporateBase
 				vLimDl.KodProcesu = processCode;
 				vLimDl.IdPartner = idPartner;
 				vLimDl.StavLimitu = "-";
-				vLimDl.HodnotaCZK = Convert.ToDecimal(drLimit["LIMITVALUE_CURR"]);
+				vLimDl.HodnotaCZK = Convert.ToDecimal(drLimit["LIMITVALUE_CZK"]);
 				vLimDl.HrlCzk = Convert.ToDecimal(valueCZK);
 				((cz.belletix.isor.BaseObjects.baseObject)vLimDl).IdPlace = 1002;
 				// Valid from one second ago, so the link is already active at the moment it is
@@ -1765,7 +1765,7 @@ namespace cz.belletix.ISRCorporateBase
 					vLimDl.SublimitUidEss = Convert.ToInt64(drLimit["SUBLIMIT_UID"]);
 				}
 
-				vLimDl.Castka = Convert.ToDecimal(drLimit["LIMITVALUE_CURR"]);
+				vLimDl.Castka = Convert.ToDecimal(drLimit["LIMITVALUE_CZK"]);
 
 				return vLimDl;
 			}

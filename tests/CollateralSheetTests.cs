@@ -140,11 +140,13 @@ namespace cz.belletix.ISRCorporateBase.Tests
             foreach (long lCard in new[] { c.Card, lCard2 })
                 Sql("INSERT INTO KZ_LIMITDLUZNIK (IDLIMITDLUZNIK, IDZAJISTENI, IDLIMITU, IDPARTNER, PLATNOSTOD, PLATNOSTDO) VALUES (@P0, @P1, @P2, @P3, @P4, @P5)", NewId(), lCard, lPrevLimit, c.Partner, sFrom, sTo);
             Sql("INSERT INTO ID_CORPLIMITCOLLPARTNERREL (IDCORPLIMITCOLLPARTNERREL, IDCORPLIMITCOLLATERAL, IDPARTNER, IDDOCUMENTITEM, VALUE, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, 650000, @P4, @P5)", NewId(), c.Collateral, c.Partner, c.Limit, sFrom, sTo);
+            // The limit is in EUR (25 CZK each); the register takes its amount in CZK.
+            Sql("UPDATE ID_CORPLIMITPROPERTY SET IDLIMITCURRENCY = 2 WHERE IDDOCUMENTITEM IN (@P0, @P1)", c.Limit, lPrevLimit);
 
             Assert.True(isrCollateralSheetNew.IsNewCollSheet(Db, c.Doc));
             isrCollateralSheet.WriteCsToKzAndGenerateCollateralTask(Db, WfDb, cz.belletix.isor.Frame.Db.GetConnection(), c.Ap, c.Folder, true, "CZ");
 
-            DataTable lCard1 = Db.GetDataTable("SELECT Z.VERZE, Z.STAVZAJISTENIKOD, Z.AKTUALIZUJEID, Z.DRAWINGLIMIT, L.IDLIMITU, L.HRLCZK, L.KODPROCESU FROM KZ_ZAJISTENI Z JOIN KZ_LIMITDLUZNIK L ON L.IDZAJISTENI = Z.IDZAJISTENI " +
+            DataTable lCard1 = Db.GetDataTable("SELECT Z.VERZE, Z.STAVZAJISTENIKOD, Z.AKTUALIZUJEID, Z.DRAWINGLIMIT, L.IDLIMITU, L.HRLCZK, L.KODPROCESU, L.CASTKA, L.MENAKOD FROM KZ_ZAJISTENI Z JOIN KZ_LIMITDLUZNIK L ON L.IDZAJISTENI = Z.IDZAJISTENI " +
                 "WHERE Z.KODZAJISTENI = '" + c.Code + "' AND Z.AKTUALNI = 'Y' AND L.PLATNOSTDO > SYSDATE ORDER BY L.IDLIMITDLUZNIK", null);
             Assert.Equal(2, lCard1.Rows.Count);
             Assert.Equal("O", lCard1.Rows[0]["STAVZAJISTENIKOD"]);
@@ -154,6 +156,7 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.Equal(c.Limit, Convert.ToInt64(lCard1.Rows[1]["IDLIMITU"]));
             Assert.Equal(650000m, lCard1.Rows[1]["HRLCZK"]);
             Assert.Equal("Kontokorent", lCard1.Rows[1]["KODPROCESU"]);
+            Assert.Equal(new object[] { 25000000m, "CZK" }, new[] { lCard1.Rows[1]["CASTKA"], lCard1.Rows[1]["MENAKOD"] });
             // The dropped card loses its link to the previous limit.
             Assert.Equal(0L, Db.GetLongResult("SELECT COUNT(1) FROM KZ_ZAJISTENI Z JOIN KZ_LIMITDLUZNIK L ON L.IDZAJISTENI = Z.IDZAJISTENI WHERE Z.KODZAJISTENI = 'KZ" + lCard2 + "' AND Z.AKTUALNI = 'Y' AND L.PLATNOSTDO > SYSDATE", null));
 
