@@ -1211,21 +1211,28 @@ namespace cz.belletix.ISRCorporateBase
 					aWfDb.CommitTransaction();
 				}
 			}
-			catch (Exception)
+			catch (Exception e1)
 			{
 				// Each rollback has its own try, so a failure rolling back one database does not
-				// skip the other. Both rollbacks run even when this call did not start the
+				// skip the other. Each rollback runs only when this call started that
 				// transaction.
 				try
 				{
-					aDb.RollbackTransaction();
+					if (startedTrans)
+					{
+						aDb.RollbackTransaction();
+					}
 				}
 				catch { }
 				try
 				{
-					aWfDb.RollbackTransaction();
+					if (startedTransWf)
+					{
+						aWfDb.RollbackTransaction();
+					}
 				}
 				catch { }
+				throw new Exception(e1.Message, e1);
 			}
 
 			// EMAIL NOTIFIKACE     ---------------------------------------------------------------------------------------
