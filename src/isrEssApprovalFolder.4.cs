@@ -133,12 +133,16 @@ namespace cz.belletix.ISRCorporateBase
 					aDb.CommitTransaction();
 				}
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				log.Error(ex);
+
 				if (tran)
 				{
 					aDb.RollbackTransaction();	
 				}
+
+				throw;
 			}
 		}
 
