@@ -682,11 +682,10 @@ namespace cz.belletix.ISRCorporateBase
 				}
 				// PAM and GICS collapse to "MSMTCH" as soon as two partners differ. For example,
 				// PAM values A, A, B give "MSMTCH", which is saved as empty. A partner with an
-				// empty or null value resets the comparison, and a null p.Pam after a non-empty
-				// value throws at Equals.
+				// empty or null value resets the comparison.
 				if (pam == "")
 				{
-					pam = p.Pam;
+					pam = p.Pam ?? "";
 				}
 				else if (!pam.Equals(p.Pam))
 				{
@@ -694,7 +693,7 @@ namespace cz.belletix.ISRCorporateBase
 				}
 				if (gics == "")
 				{
-					gics = p.Gics;
+					gics = p.Gics ?? "";
 				}
 				else if (!gics.Equals(p.Gics))
 				{
