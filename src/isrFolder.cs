@@ -781,8 +781,8 @@ namespace cz.belletix.ISRCorporateBase
 				parC.AddLong("IDPARTNER", aIdPartner);
 				long resOthers = DB.GetLongResult(mSqlString, parC);
 
-				// When the link exists, no commit runs here. That is only harmless because nothing
-				// was written.
+				// When the link exists, nothing is written and the transaction is committed after
+				// this block.
 				if (resOthers == 0)
 				{
 					mSqlString = "INSERT INTO RM_PARTNERFOLDER (IDFOLDER, IDPARTNER, IDPARTNERFOLDERTYPE, CREATEDBY, CREATEDAT) " +
@@ -800,6 +800,11 @@ namespace cz.belletix.ISRCorporateBase
 					}
 					return true;
 				}
+
+				if (result == true)
+				{
+					DB.CommitTransaction();
+				}
 			}
 			catch (Exception exc)
 			{
@@ -816,10 +821,10 @@ namespace cz.belletix.ISRCorporateBase
 						log.Error(exc2);
 					}
 
-					// The exception is rethrown only if this call owned the transaction. Inside an
-					// outer transaction the error is logged and the method returns false.
-					throw;
 				}
+
+				// The exception is rethrown whether or not this call owned the transaction.
+				throw;
 			}
 			return false;
 		}
@@ -1146,8 +1151,8 @@ namespace cz.belletix.ISRCorporateBase
 		{
 			// Both databases open a transaction. The main database commits first and the workflow
 			// database second, so a failure between the two commits leaves them out of step.
-			aWfDb.BeginTransaction();
-			aDb.BeginTransaction();
+			bool resultWf = aWfDb.BeginTransaction();
+			bool result = aDb.BeginTransaction();
 
 			try
 			{
@@ -1163,14 +1168,26 @@ namespace cz.belletix.ISRCorporateBase
 				SetFolderUser(aDb, aIdFolder, aIdNextOwner, "OWNER", true, aUser);
 				SetActiveStepOwner(aDb, aWfDb, aIdFolder, aIdNextOwner);
 				isrCollateralSheet.SetCSFoldersStepOwnersForESSFolder(aDb, Db.GetConnection(), aIdFolder, aIdNextOwner);
-				aDb.CommitTransaction();
-				aWfDb.CommitTransaction();
+				if (result == true)
+				{
+					aDb.CommitTransaction();
+				}
+				if (resultWf == true)
+				{
+					aWfDb.CommitTransaction();
+				}
 			}
 			catch (Exception exc)
 			{
 				log.Error(exc);
-				aDb.RollbackTransaction();
-				aWfDb.RollbackTransaction();
+				if (result == true)
+				{
+					aDb.RollbackTransaction();
+				}
+				if (resultWf == true)
+				{
+					aWfDb.RollbackTransaction();
+				}
 				throw new Exception("ChangeCurrentOwner failed: " + exc.Message, exc);
 			}
 		}
