@@ -458,6 +458,8 @@ namespace cz.belletix.ISRCorporateBase
             // non-numeric or DBNull value throws here.
             foreach (DataRow row in aGroupsWithDeleted.Rows)
                 grIdsDeleted += (grIdsDeleted.Length > 0 ? ", " : "") + Convert.ToInt64(row["IDCORPLIMITATTRGROUP"]).ToString();
+            if (grIdsDeleted.Length == 0)
+                grIdsDeleted = "NULL";
 
             // The group name column is chosen by language. "CZ" gives the Czech name and any other
             // value gives the English one.
@@ -553,14 +555,12 @@ namespace cz.belletix.ISRCorporateBase
             // A big removal on a deleted group forces changeBig even when the live groups have no
             // type 1 shift.
             changeBig = changeBigDel ? true : changeBig;
-            // The result is true only when the live groups carry a type 3 shift and either a
-            // deleted group carries one or the user is in the sales group. Because picSalesDel
-            // already implies picSales, this reduces to picSales && changeSales, so a deleted-only
-            // sales shift does not set it.
-            picSales = !picSalesDel && !picSales ? false : changeSales;
-            // This applies the same rule to the risk side. The result is picRisc && changeRisc,
-            // where changeRisc comes only from the live groups in aGroups.
-            picRisc = !picRiscDel && !picRisc ? false : changeRisc;
+            // The result is true when a deleted group carries a type 3 shift this user sees, or
+            // when the live groups carry one and the user is in the sales group.
+            picSales = picSalesDel || (picSales && changeSales);
+            // This applies the same rule to the risk side, combining the deleted-group result
+            // with changeRisc from the live groups in aGroups.
+            picRisc = picRiscDel || (picRisc && changeRisc);
 
             if (changeBig)
             {
