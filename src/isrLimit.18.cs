@@ -391,10 +391,10 @@ namespace cz.belletix.ISRCorporateBase {
 				shifts = true;
 				foreach (DataRow row in dtShiftAttrGroups.Rows) {
 					// A pending addition is undone by removing it from the current view. Matching
-					// is by group type, so only the first group of that type is removed.
+					// is by group id, so only the added group itself is removed.
 					if (Convert.ToInt64(row["IDSHIFTRELTYPE"]) == isrLimit.SHIFTRELTYPE_ADDED) {
 						// delete from base table
-						DataRow[] existing = aLimitAttrGroups.Select("IDLIMATTRGROUPTYPE = " + row["IDLIMATTRGROUPTYPE"].ToString());
+						DataRow[] existing = aLimitAttrGroups.Select("IDCORPLIMITATTRGROUP = " + row["IDCORPLIMITATTRGROUP"].ToString());
 						if (existing.Length > 0) {
 							aLimitAttrGroups.Rows.Remove(existing[0]);
 						}
