@@ -350,7 +350,7 @@ namespace cz.belletix.ISRCorporateBase
                         {
                             lDefValue = ldr_["DEFAULTVALUE"].ToString();
                         }
-                        else if (!lDefValue.Equals(ldr_["DEFAULTVALUE"].ToString()))
+                        else if (ldr_["DEFAULTVALUE"].ToString() != "" && !lDefValue.Equals(ldr_["DEFAULTVALUE"].ToString()))
                         {
                             // "XXXX" marks that two conditions gave different non-empty default
                             // values; it is turned into an empty default below. Example: "A", "A"
