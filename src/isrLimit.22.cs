@@ -256,7 +256,7 @@ namespace cz.belletix.ISRCorporateBase
         {
 		    string lSql = "SELECT CODE FROM ID_CORPLIMITATTRGROUP WHERE CODE LIKE @CODE ORDER BY CODE DESC";
 		    ParameterCollection lPars = new ParameterCollection(aDb);
-		    lPars.AddString("CODE", aIdDocumentItem + "%");
+		    lPars.AddString("CODE", aIdDocumentItem + "____");
             DataTable lCodes = new DataTable();
 		    aDb.FillDataTable(lCodes, lSql, lPars);
 		    // No existing codes means the counter starts at 0001.
@@ -307,7 +307,7 @@ namespace cz.belletix.ISRCorporateBase
 			lPars = new ParameterCollection(aDb);
 			lPars.AddLong("ID", aIdAttrGroup);
 			lPars.AddDateTime("NOW", DateTime.Now);
-			bool existPartner = aDb.GetLongResult(lSql, lPars) > 1;
+			bool existPartner = aDb.GetLongResult(lSql, lPars) > 0;
 
 			long lDocumentOid = isrDocument.GetIdDocumentOfItem(aDb, aIdDocumentItem);
 			long lFolderOid = isrFolder.GetIdFolderOfDocument(aDb, lDocumentOid);

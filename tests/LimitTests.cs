@@ -205,8 +205,10 @@ namespace cz.belletix.ISRCorporateBase.Tests
 
             // Back to the approved value, and the added group removed again: nothing is left to show.
             isrLimit.SaveAttribute(Db, WfDb, lId, lGroup, TENOR[1], BULLET, "Jednorázově", "tester", false);
-            isrLimit.RemoveAttrGroup(Db, WfDb, lNewGroup, lId, "tester");
+            Assert.False(isrLimit.RemoveAttrGroup(Db, WfDb, lNewGroup, lId, "tester"));
             Assert.Equal("", isrLimit.GetAttributeShiftString(Db, lAttr, "LIST", lListCode, 1, "CZ") + isrLimit.GetAttrGroupShiftString(Db, lNewGroup, 1));
+            // A group that still has its partner reports it.
+            Assert.True(isrLimit.RemoveAttrGroup(Db, WfDb, lGroup, lId, "tester"));
         }
 
         [Fact]
