@@ -139,9 +139,8 @@ namespace cz.belletix.ISRCorporateBase
                 // first matching id is read.
                 sql = @"SELECT AG.IDCORPLIMITATTRGROUP FROM ID_CORPLIMITATTRGROUP AG JOIN ID_CORPLIMITATTRGROUP AGN ON (AG.IDDOCUMENTITEM = AGN.IDDOCUMENTITEM AND AG.IDLIMATTRGROUPTYPE = AGN.IDLIMATTRGROUPTYPE) JOIN ID_ATTRGROUPPARTNERREL REL ON (REL.IDCORPLIMITATTRGROUP = AG.IDCORPLIMITATTRGROUP) WHERE AG.MANDATORY = 'Y' AND REL.IDPARTNER = @IDP AND AGN.IDCORPLIMITATTRGROUP = @IDAGN AND @NOW BETWEEN AG.VALIDFROM AND AG.VALIDTO AND @NOW BETWEEN REL.VALIDFROM AND REL.VALIDTO ";
                 parameters = new ParameterCollection(aDb);
-                // This filter is added for any non-empty sub-limit, including zero, whereas the
-                // insert above stores zero as null. With zero this query therefore finds no match.
-                if (aIdCorpSubLimit != null && aIdCorpSubLimit.ToString() != string.Empty)
+                // As in the insert above, a zero sub-limit stands for none.
+                if (aIdCorpSubLimit != null && aIdCorpSubLimit.ToString() != string.Empty && Convert.ToInt64(aIdCorpSubLimit) > 0)
                 {
                     sql += " AND REL.IDCORPSUBLIMIT = @IDSL";
                     parameters.AddLong("IDSL", aIdCorpSubLimit);
@@ -313,7 +312,7 @@ namespace cz.belletix.ISRCorporateBase
             parameters.AddLong("IDP", aIdPartner);
             parameters.AddDateTime("NOW", DateTime.Now);
 
-            if (aIdCorpSubLimit != null && aIdCorpSubLimit.ToString() != string.Empty)
+            if (aIdCorpSubLimit != null && aIdCorpSubLimit.ToString() != string.Empty && Convert.ToInt64(aIdCorpSubLimit) > 0)
             {
                 sql += " AND IDCORPSUBLIMIT = @IDSUB ";
                 parameters.AddLong("IDSUB", Convert.ToInt64(aIdCorpSubLimit));
@@ -340,7 +339,7 @@ namespace cz.belletix.ISRCorporateBase
                 parameters.AddDateTime("BEFORSEC", DateTime.Now.AddSeconds(-1));
                 parameters.AddDateTime("NOW", DateTime.Now);
 
-                if (aIdCorpSubLimit != null && aIdCorpSubLimit.ToString() != string.Empty)
+                if (aIdCorpSubLimit != null && aIdCorpSubLimit.ToString() != string.Empty && Convert.ToInt64(aIdCorpSubLimit) > 0)
                 {
                     update += " AND IDCORPSUBLIMIT = @IDSUB ";
                     parameters.AddLong("IDSUB", Convert.ToInt64(aIdCorpSubLimit));
