@@ -180,9 +180,8 @@ namespace cz.belletix.ISRCorporateBase {
 
         /// <summary>
         /// Returns true when any attribute group type that the current product marks mandatory has
-        /// more than one valid group. The count is not restricted to this document item, so groups
-        /// of other items with the same type also count. A product with no mandatory types returns
-        /// false.
+        /// more than one valid group. The count covers only groups of this document item. A
+        /// product with no mandatory types returns false.
         /// </summary>
         public bool ExistMultipleMandatoryAttrGroups() {
             ParameterCollection pc = new ParameterCollection(DB);
@@ -192,11 +191,12 @@ namespace cz.belletix.ISRCorporateBase {
             pc.AddDateTime("NOW", DateTime.Now);
             DataTable groups = new DataTable();
             DB.FillDataTable(groups, sql, pc);
-            sql = "SELECT COUNT(1) FROM ID_CORPLIMITATTRGROUP G WHERE G.IDLIMATTRGROUPTYPE = @IDGT AND @NOW BETWEEN G.VALIDFROM AND G.VALIDTO";
+            sql = "SELECT COUNT(1) FROM ID_CORPLIMITATTRGROUP G WHERE G.IDLIMATTRGROUPTYPE = @IDGT AND G.IDDOCUMENTITEM = @IDDI AND @NOW BETWEEN G.VALIDFROM AND G.VALIDTO";
 
             foreach (DataRow row in groups.Rows) {
                 pc = new ParameterCollection(DB);
                 pc.AddLong("IDGT", row["IDLIMATTRGROUPTYPE"]);
+                pc.AddLong("IDDI", mID);
                 pc.AddDateTime("NOW", DateTime.Now);
                 // More than one valid group of a mandatory type counts as a duplicate; one or zero
                 // does not.

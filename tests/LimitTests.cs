@@ -354,6 +354,11 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.Equal(new[] { "Y", "N" }, lGroups.Select().Select(r => r["MANDATORY"].ToString()));
             Assert.Equal(new[] { lX, lY }, Ids(lGroups, "IDCORPLIMITATTRGROUP").Select(g => Ids(isrLimit.GetGroupAttributes(Db, g, false, "CZ"), "IDLIST").Single()));
             Assert.StartsWith("Šablona", new isrLimit(Db, WfDb, lId, "CZ").Template);
+            // Another limit of the product gets its own mandatory group; each limit still has one.
+            isrLimit lOther = NewLimit(lDoc, lProduct, lAlfa);
+            lOther.IdProductType = lType;
+            Save(lOther);
+            Assert.False(Limit(lId).ExistMultipleMandatoryAttrGroups());
 
             // Without the template the optional group goes; the mandatory one stays, emptied.
             lLimit = Limit(lId);
