@@ -187,7 +187,7 @@ namespace cz.belletix.ISRCorporateBase
 			lPars.AddDateTime("NOW", DateTime.Now);
 			DB.ExecuteNonQuery(lSQL, lPars);
 
-			string lSQLCount = @"SELECT COUNT(1) FROM ID_PRODUCTATTRGROUPCOND WHERE IDLISTPRODUCT = @IDP AND IDLISTPRODUCTTYPE = @IDPT AND IDLISTSUBLIMIT = @IDSL AND MANDATORY = 'Y' AND @NOW BETWEEN VALIDFROM AND VALIDTO";
+			string lSQLCount = @"SELECT COUNT(1) FROM ID_PRODUCTATTRGROUPCOND WHERE IDLISTPRODUCT = @IDP AND IDLISTPRODUCTTYPE = @IDPT AND IDLISTSUBLIMIT = @IDSL AND IDLIMATTRGROUPTYPE = @IDGT AND MANDATORY = 'Y' AND @NOW BETWEEN VALIDFROM AND VALIDTO";
 			// Unlike the non-frame variant, this select returns IDCORPSUBLIMIT, so existing links
 			// can be matched per partner and sublimit together.
 			lSQL = @"SELECT G.IDCORPLIMITATTRGROUP, PR.IDPARTNER, PR.IDCORPSUBLIMIT FROM ID_CORPLIMITATTRGROUP G JOIN ID_ATTRGROUPPARTNERREL PR ON (PR.IDCORPLIMITATTRGROUP = G.IDCORPLIMITATTRGROUP) WHERE G.IDLIMATTRGROUPTYPE = @IDGT AND G.IDDOCUMENTITEM = @IDDI AND @NOW BETWEEN PR.VALIDFROM AND PR.VALIDTO AND @NOW BETWEEN G.VALIDFROM AND G.VALIDTO";
@@ -232,6 +232,7 @@ namespace cz.belletix.ISRCorporateBase
 						lPars.AddLong("IDP", IdProduct);
 						lPars.AddLong("IDPT", IdProductType);
 						lPars.AddLong("IDSL", lDRP["IDSUBLIMITPRODUCT"]);
+						lPars.AddLong("IDGT", lDRG["IDLIMATTRGROUPTYPE"]);
 						lPars.AddDateTime("NOW", DateTime.Now);
 						// Only sublimits whose product has a current mandatory rule get links. A
 						// count of 0 skips the sublimit entirely.
