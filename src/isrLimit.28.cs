@@ -199,9 +199,9 @@ namespace cz.belletix.ISRCorporateBase
             {
                 try
                 {
-                    // List lookups always read ORIGINALNVALUE, whatever aValueType says. An empty
+                    // The presence check reads the column chosen by aValueType. An empty
                     // or null original value therefore yields an empty string, not a lookup.
-                    if (aShift[0]["ORIGINALNVALUE"] != DBNull.Value && aShift[0]["ORIGINALNVALUE"] != null && !string.IsNullOrEmpty(aShift[0]["ORIGINALNVALUE"].ToString()))
+                    if (aShift[0]["ORIGINAL" + aValueType + "VALUE"] != DBNull.Value && aShift[0]["ORIGINAL" + aValueType + "VALUE"] != null && !string.IsNullOrEmpty(aShift[0]["ORIGINAL" + aValueType + "VALUE"].ToString()))
                     {
                         switch (aListCode.ToString())
                         {
@@ -215,8 +215,7 @@ namespace cz.belletix.ISRCorporateBase
                                 str += isrPartner.GetPartnerName(aDb, aShift[0]["ORIGINALNVALUE"]);
                                 break;
                             case "COUNTRY":
-                                // COUNTRY is the only lookup case that reads the column chosen by
-                                // aValueType.
+                                // COUNTRY reads the column chosen by aValueType.
                                 str += Lib.GetCountryName(aDb, aShift[0]["ORIGINAL" + aValueType + "VALUE"]);
                                 break;
                             case "RATING":
@@ -224,12 +223,12 @@ namespace cz.belletix.ISRCorporateBase
                                 str += Rating.GetRatingById(aDb, RatingSegment.Default, Convert.ToInt64(aShift[0]["ORIGINALNVALUE"])).Name;
                                 break;
                             case "YESNO":
-                                str += isrList.GetYesNoValue(aShift[0]["ORIGINALNVALUE"].ToString(), aLanguage);
+                                str += isrList.GetYesNoValue(aShift[0]["ORIGINAL" + aValueType + "VALUE"].ToString(), aLanguage);
                                 break;
                             default:
                                 // Any list code not matched above is treated as a code-list name
                                 // and passed on with the language.
-                                str += Lib.GetListItemName(aDb, aListCode.ToString(), aShift[0]["ORIGINALNVALUE"], aLanguage);
+                                str += Lib.GetListItemName(aDb, aListCode.ToString(), aShift[0]["ORIGINAL" + aValueType + "VALUE"], aLanguage);
                                 break;
                         }
                     }
