@@ -215,8 +215,9 @@ namespace cz.belletix.ISRCorporateBase
 
                 aDB.ExecuteNonQuery(uSql, uParameters);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                throw new Exception("SetAppendixTypeByLimitId:" + e.Message, e);
             }
         }
 
