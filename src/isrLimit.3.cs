@@ -791,6 +791,10 @@ namespace cz.belletix.ISRCorporateBase
                 {
                   // The filter is built by text from the partner id, so the id must be numeric for
                   // DataTable.Select to parse it.
+                  if (string.IsNullOrEmpty(row["IDPARTNER"].ToString()))
+                  {
+                    continue;
+                  }
                   DataRow[] select = existingPartners.Select("IDPARTNER = " + row["IDPARTNER"]);
                   if (select.Length == 0 && !string.IsNullOrEmpty(row["IDPARTNER"].ToString()))
                   {
