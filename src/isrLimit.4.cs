@@ -88,7 +88,7 @@ namespace cz.belletix.ISRCorporateBase
 					// When the new value equals the stored original, the field is back where it
 					// started, so the shift row is removed instead of kept.
 					if ((origSavedValueIsFloat && origSavedValue.Equals(newFloatValue))
-						|| (!origSavedValueIsFloat && rows[0]["ORIGINAL" + aValueType + "VALUE"].ToString().Equals(aNewValue.ToString())))
+						|| (!origSavedValueIsFloat && rows[0]["ORIGINAL" + aValueType + "VALUE"].ToString().Equals((aNewValue ?? string.Empty).ToString())))
 						RemoveShiftProperty(DB, aTableName, aColumnName, aIdObject, 1, aUser);
 					else
 					{
@@ -119,7 +119,7 @@ namespace cz.belletix.ISRCorporateBase
 					{ origSavedValueIsFloat = true; }
 
 					if ((origSavedValueIsFloat && origSavedValue.Equals(newFloatValue))
-						|| (!origSavedValueIsFloat && rows[0]["ORIGINAL" + aValueType + "VALUE"].ToString().Equals(aNewValue.ToString())))
+						|| (!origSavedValueIsFloat && rows[0]["ORIGINAL" + aValueType + "VALUE"].ToString().Equals((aNewValue ?? string.Empty).ToString())))
 						RemoveShiftProperty(DB, aTableName, aColumnName, aIdObject, aSmallShiftType, aUser);
 					else
 					{
