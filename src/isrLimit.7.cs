@@ -97,8 +97,8 @@ namespace cz.belletix.ISRCorporateBase
 
             // Group sections (RZBG/RBIG) aggregate across the whole document. Their INTERNAL and
             // FX sums take group-section individual limits plus the non-group summary limits of
-            // the same type, combined with UNION. Note that UNION also drops rows that are fully
-            // identical.
+            // the same type, combined with UNION ALL. Note that UNION ALL also keeps rows that are
+            // fully identical.
             if (aLimitSection == LIMITSECTION_RZBG || aLimitSection == LIMITSECTION_RBIG)
             {
                 switch (aLimitType)
@@ -106,7 +106,7 @@ namespace cz.belletix.ISRCorporateBase
                     case SUMMARY_LIMITTYPE_INTERNAL:
                         string tSql1 = "AND DIT.CODE = 'C_LIM' AND VLS.STRINGVALUE = '" + aLimitSection + "' AND CPC.IDPRODUCTCATEGORYTYPE IS NULL AND P.NAME NOT LIKE '%GCC%'";
                         string tSql2 = "AND DIT.CODE IN ('C_SUMLIM','C_NWUSUMLIM') AND VLS.STRINGVALUE NOT IN ('RZBGroup', 'RBIGroup') AND VLT.NUMERICVALUE = (SELECT IDLIST FROM RM_LIST WHERE IDLISTGROUP = 1008 AND CODE = 'Internal' AND @NOW BETWEEN VALIDFROM AND VALIDTO)";
-                        aDb.FillDataTable(tDSLimits, tSql + tSql1 + " UNION " + tSql + tSql2, tPars);
+                        aDb.FillDataTable(tDSLimits, tSql + tSql1 + " UNION ALL " + tSql + tSql2, tPars);
                         SumLimit(aDb, tIdSumLimit, tDSLimits, aDateForRate, tIsManuallySet);
                         // A change to the group INTERNAL or FX sum must flow into the group RISK
                         // sum. RISK itself recurses no further, which ends the chain.
@@ -115,7 +115,7 @@ namespace cz.belletix.ISRCorporateBase
                     case SUMMARY_LIMITTYPE_FX:
                         tSql1 = "AND DIT.CODE = 'C_LIM' AND VLS.STRINGVALUE = '" + aLimitSection + "' AND CPC.IDPRODUCTCATEGORYTYPE IS NOT NULL AND P.NAME NOT LIKE '%GCC%'";
                         tSql2 = "AND DIT.CODE IN ('C_SUMLIM','C_NWUSUMLIM') AND VLS.STRINGVALUE NOT IN ('RZBGroup', 'RBIGroup') AND VLT.NUMERICVALUE = (SELECT IDLIST FROM RM_LIST WHERE IDLISTGROUP = 1008 AND CODE = 'FX' AND @NOW BETWEEN VALIDFROM AND VALIDTO)";
-                        aDb.FillDataTable(tDSLimits, tSql + tSql1 + " UNION " + tSql + tSql2, tPars);
+                        aDb.FillDataTable(tDSLimits, tSql + tSql1 + " UNION ALL " + tSql + tSql2, tPars);
                         SumLimit(aDb, tIdSumLimit, tDSLimits, aDateForRate, tIsManuallySet);
                         RecountSummaryLimit(aDb, aIdDocument, aLimitSection, SUMMARY_LIMITTYPE_RISK, null, aDateForRate);
                         break;
