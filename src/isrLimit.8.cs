@@ -218,14 +218,14 @@ namespace cz.belletix.ISRCorporateBase
         {
             ParameterCollection _params = new ParameterCollection(aDb);
             // This retires the partner's live shift records of the given shift type that point at
-            // its current live SIGN link. The one-second-back VALIDTO hides them from later reads
+            // any of its SIGN links for the item. The one-second-back VALIDTO hides them from later reads
             // at the same moment.
             string _sql = @"UPDATE ID_SHIFTRELATION SET VALIDTO = @BEFORSEC, LASTLYEDITEDBY = @U, LASTLYEDITEDAT = @NOW
 								WHERE TABLENAME = 'ID_CORPLIMITPARTNERREL'
 								AND ID0 IN (SELECT CLPR.IDCORPLIMITPARTNERREL 
 										 FROM ID_CORPLIMITPARTNERREL CLPR
 										 JOIN ID_CORPLIMITPARTNERRELTYPE CLPRT ON CLPRT.IDCORPLIMITPARTNERRELTYPE = CLPR.IDCORPLIMITPARTNERRELTYPE AND CLPRT.CODE = 'SIGN'
-										 WHERE CLPR.IDDOCUMENTITEM = @IDDI AND CLPR.IDPARTNER = @IDP AND @NOW BETWEEN CLPR.VALIDFROM AND CLPR.VALIDTO
+										 WHERE CLPR.IDDOCUMENTITEM = @IDDI AND CLPR.IDPARTNER = @IDP
 										)
 								AND IDSHIFTTYPE = @IDSHIFTTYPE AND @NOW BETWEEN VALIDFROM AND VALIDTO";
             _params.AddLong("IDDI", aIdDocumentItem);
