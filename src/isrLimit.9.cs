@@ -71,11 +71,11 @@ namespace cz.belletix.ISRCorporateBase
 				{
 					//...byl vlozen novy produkt
 					bExistsChange = true;
-					// Both ref flags are assigned, not OR-ed, so after the loop they hold the
-					// result of the last inserted or edited row. They are only ever true for LC
+					// Both ref flags are OR-ed, so after the loop they are true when any
+					// inserted or edited row set them. They are only ever set true for LC
 					// limits.
-					changeMaturity = aIsLC && !(dr["MATURITY"] == System.DBNull.Value);
-					changeAvailability = aIsLC && !(dr["AVAILABILITY"] == System.DBNull.Value);
+					changeMaturity = changeMaturity || (aIsLC && !(dr["MATURITY"] == System.DBNull.Value));
+					changeAvailability = changeAvailability || (aIsLC && !(dr["AVAILABILITY"] == System.DBNull.Value));
 					// The id is read from the sequence first so it can be written back into the
 					// caller's row and used for the shift relation.
 					sSql = "SELECT ID_CORPSUBLIMIT_SEQ.NEXTVAL FROM DUAL";
@@ -198,8 +198,8 @@ namespace cz.belletix.ISRCorporateBase
 					{
 						// Compared as strings, so any difference in value or null state counts as
 						// a change.
-						changeMaturity = aIsLC && !drs[0]["MATURITY"].ToString().Equals(dr["MATURITY"].ToString());
-						changeAvailability = aIsLC && !drs[0]["AVAILABILITY"].ToString().Equals(dr["AVAILABILITY"].ToString());
+						changeMaturity = changeMaturity || (aIsLC && !drs[0]["MATURITY"].ToString().Equals(dr["MATURITY"].ToString()));
+						changeAvailability = changeAvailability || (aIsLC && !drs[0]["AVAILABILITY"].ToString().Equals(dr["AVAILABILITY"].ToString()));
 						sSqlU = @"UPDATE ID_CORPSUBLIMIT SET NAME = @N, NEW = @NEWLIM, EXISTING = @EXILIM, OUTSTAND = @OUTLIM, IDCURRENCY = @IDCURR, ORDERNUM = @ONUM,
 										AVAILABILITY = @AVA, MATURITY = @MAT, IDSPPISTATE = @IDSPPISTATE , LASTLYEDITEDBY = @U, LASTLYEDITEDAT = @NOW WHERE IDCORPSUBLIMIT = @IDSLIM";
 						parameters = new ParameterCollection(aDb);
