@@ -838,7 +838,7 @@ namespace cz.belletix.ISRCorporateBase
                     {
                         dbParams = new ParameterCollection((DBLib)DB);
                         dbParams.AddLong("ID", idf);
-                        dbParams.AddLong("IDOP", this.IdOportunity);
+                        dbParams.AddString("IDOP", this.IdOportunity);
                         // The lookup expects at most one matching clone per step. Only the item
                         // returned here is followed.
                         long lf = DB.GetLongResult(@"SELECT DI.IDDOCUMENTITEM FROM RM_DOCUMENTITEM DI
