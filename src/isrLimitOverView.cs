@@ -403,7 +403,8 @@ namespace cz.belletix.ISRCorporateBase
 				"JOIN RM_DOCUMENTITEMSTATETYPE DIST ON (DIST.IDDOCUMENTITEMSTATETYPE = DI.IDDOCUMENTITEMSTATETYPE) " +
 				"JOIN ID_VALUE V ON (V.IDDOCUMENTITEM = DI.IDDOCUMENTITEM) " +
                 "JOIN ID_PROPERTY P ON (P.IDPROPERTY = V.IDPROPERTY) " +
-				"WHERE DI.IDDOCUMENT = @IDDOC AND DIST.CODE <> 'CANCELED' AND P.CODE = 'IDNWU' AND V.NUMERICVALUE = @IDNWU)";
+				"WHERE DI.IDDOCUMENT = @IDDOC AND DIST.CODE <> 'CANCELED' AND P.CODE = 'IDNWU' AND V.NUMERICVALUE = @IDNWU) " +
+				"AND @NOW BETWEEN VALIDFROM AND VALIDTO";
 
 			pc.AddDateTime("BEFORESEC", DateTime.Now.AddSeconds(-1));
 			pc.AddString("U", aUser);
@@ -2155,7 +2156,7 @@ namespace cz.belletix.ISRCorporateBase
 		static public DataTable GetODrawings(DBLib aDb, long aIdDocument)
 		{
 			string sql = "SELECT D.IDPARTNER, DECODE(P.IDPARTNERTYPE, 1, P.NAME, 3, P.NAME, 4, DECODE(P.IDPARTNERTYPE2, 1, P.NAME, 3, P.NAME, " +
-						"P.SURNAME || ' ' || P.FIRSTNAME1), P.NAME, P.SURNAME || ' ' || P.FIRSTNAME1) PARTNERNAME, " +
+						"P.SURNAME || ' ' || P.FIRSTNAME1), P.SURNAME || ' ' || P.FIRSTNAME1) PARTNERNAME, " +
 						"DECODE(P.IDPARTNERTYPE, 1, P.IDENTNUMBER, 3, P.IDENTNUMBER, 4, DECODE(P.IDPARTNERTYPE2, 1, P.IDENTNUMBER, 3, " +
 						"P.IDENTNUMBER, P.IDENTIFICATIONNUMBER), P.IDENTIFICATIONNUMBER) PARTNERIDENT FROM ID_OVERDRAWING D JOIN RM_PARTNER P ON (P.IDPARTNER = D.IDPARTNER) " +
 						"WHERE D.IDDOCUMENT = @IDDOC AND D.IDPARTNER IS NOT NULL AND @NOW BETWEEN D.VALIDFROM AND D.VALIDTO ORDER BY PARTNERNAME";
@@ -2484,7 +2485,7 @@ namespace cz.belletix.ISRCorporateBase
                                 string dtprev = drPrev[0]["REQUESTTYPE"].ToString();
                                 if (string.IsNullOrEmpty(dtprev))
                                 {
-                                    dtprev = isrLimit.GetRequestTypesString(aDb, Convert.ToInt64(drPrev[0]["IDDOCUMENTITEM"]), aLanguage);
+                                    dtprev = isrLimit.GetRequestTypesString(aDb, Convert.ToInt64(drPrev[0]["IDDOCUMENTITEM"]), aLanguage).Replace("\"", "");
                                 }
                                 if (!description.Equals(dtprev))
                                 {
