@@ -194,7 +194,7 @@ namespace cz.belletix.ISRCorporateBase
         {
             get
             {
-                // For a general attribute the relation columns were loaded as NULL, so null is
+                // For a general attribute the relation columns hold no product data, so null is
                 // returned instead of reading them.
                 if (!IsSpecificProductAttribute)
                 {
@@ -557,6 +557,9 @@ namespace cz.belletix.ISRCorporateBase
 
             CallSaveEvent(this);
 
+            Int64 idBeforeSave = mID;
+            bool idForcedBeforeSave = mIsIDForced;
+
             try
             {
                 // Commits only when BeginTransaction returned true, so a transaction opened by the
@@ -783,6 +786,9 @@ namespace cz.belletix.ISRCorporateBase
                     DB.RollbackTransaction();
                 }
                 catch { }
+
+                mID = idBeforeSave;
+                mIsIDForced = idForcedBeforeSave;
 
                 mLastError = e;
 
