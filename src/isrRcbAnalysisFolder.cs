@@ -1335,7 +1335,7 @@ namespace cz.belletix.ISRCorporateBase
 		/// <summary>
 		/// Requires a deadline of today or later, numeric gross income and GCC limit, and an
 		/// integer max tenor. A deadline at midnight today passes. A null gross income, limit or
-		/// tenor throws from ToString instead of returning false.
+		/// tenor returns false.
 		/// </summary>
 		public static bool CheckAnalysisDeadline(DBLib aDb, DBLib aWfDb, long aIdFolder)
 		{
@@ -1353,17 +1353,17 @@ namespace cz.belletix.ISRCorporateBase
 				return false;
 			}
 
-			if (!Format.IsValidNumber(f.GetGrossIncome().ToString()))
+			if (f.GetGrossIncome() == null || !Format.IsValidNumber(f.GetGrossIncome().ToString()))
 			{
 				return false;
 			}
 
-			if (!Format.IsValidNumber(f.GetGccLimit().ToString()))
+			if (f.GetGccLimit() == null || !Format.IsValidNumber(f.GetGccLimit().ToString()))
 			{
 				return false;
 			}
 
-			if (!Format.IsValidInteger(f.GetMaxTenor().ToString()))
+			if (f.GetMaxTenor() == null || !Format.IsValidInteger(f.GetMaxTenor().ToString()))
 			{
 				return false;
 			}

@@ -156,6 +156,8 @@ namespace cz.belletix.ISRCorporateBase.Tests
 
             // The deadline must not have passed and the figures must be there.
             Assert.False(isrRcbAnalysisFolder.CheckAnalysisDeadline(Db, WfDb, lFolder.ID));
+            lFolder.SaveDeadline(DateTime.Today);
+            Assert.False(isrRcbAnalysisFolder.CheckAnalysisDeadline(Db, WfDb, lFolder.ID));
             lFolder.SaveDeadline(DateTime.Today.AddDays(-1));
             lFolder.SaveGrossIncome(1500000.5m);
             lFolder.SaveGccLimit(2000000m);
