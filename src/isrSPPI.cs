@@ -289,9 +289,8 @@ namespace cz.belletix.ISRCorporateBase
         {
             DateTime lNow = DateTime.Now;
             DataTable lTable = new DataTable();
-            // Without a sublimit the search does not filter on IDCORPSUBLIMIT, so it can match an
-            // answer belonging to any sublimit of the item and update that row instead of
-            // inserting the limit's own answer.
+            // Without a sublimit the search matches only the limit's own answer (IDCORPSUBLIMIT
+            // is null), so answers of the item's sublimits are left untouched.
             String lSql = @"SELECT IDSPPIANSWER
                                   FROM ID_SPPIANSWER
                                   WHERE @NOW BETWEEN VALIDFROM AND VALIDTO AND IDDOCUMENTITEM = @IDDI AND IDSPPIQUESTION = @IDQ";
@@ -303,6 +302,10 @@ namespace cz.belletix.ISRCorporateBase
             {
                 lSql += " AND IDCORPSUBLIMIT = @IDSL";
                 npc.AddLong("IDSL", (long)aIdSublimit);
+            }
+            else
+            {
+                lSql += " AND IDCORPSUBLIMIT IS NULL";
             }
             // The lookup runs outside the try block, so a database error here throws to the caller
             // instead of returning false.
@@ -1061,9 +1064,11 @@ namespace cz.belletix.ISRCorporateBase
 
             foreach (DataRow dr in lTable.Rows)
             {
-                // Every limit row is run through the product-template lookup; only when some
-                // matching template has product type code 'R' does the request-type and state
-                // check below apply to it.
+                // Every limit row with product values is run through the product-template lookup;
+                // only when some matching template has product type code 'R' does the request-type
+                // and state check below apply to it.
+                if (dr["IDPRODUCTRCCG"] == DBNull.Value || dr["IDPRODUCTTYPE"] == DBNull.Value || dr["IDLIMITTREE"] == DBNull.Value || dr["IDPRODUCT"] == DBNull.Value)
+                    continue;
                 DataTable lPrTs = GetSPPIProductType(aDb, Convert.ToInt64(dr["IDPRODUCTRCCG"]), Convert.ToInt64(dr["IDPRODUCTTYPE"]), Convert.ToInt64(dr["IDLIMITTREE"]), Convert.ToInt64(dr["IDPRODUCT"]), aDateSeek);
                 if (lPrTs.Rows.Count > 0 && lPrTs.Select("CODE='R'").Length > 0)
                 {

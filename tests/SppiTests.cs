@@ -82,6 +82,8 @@ namespace cz.belletix.ISRCorporateBase.Tests
         public void AnswersPerLimitAndSublimit()
         {
             long lQ = Question("Q", 1), lItem = NewId(), lSub = NewId();
+            // The sublimit answers first; the limit's own answer is stored beside it.
+            Assert.True(isrSPPI.SaveSPPIQuestionAnswer(Db, lItem, lQ, lSub, 1, "tester"));
             Assert.True(isrSPPI.SaveSPPIQuestionAnswer(Db, lItem, lQ, null, 1, "tester"));
             Assert.True(isrSPPI.SaveSPPIQuestionAnswer(Db, lItem, lQ, null, 0, "tester"));
             Assert.True(isrSPPI.SaveSPPIQuestionAnswer(Db, lItem, lQ, lSub, -1, "tester"));
