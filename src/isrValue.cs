@@ -226,7 +226,7 @@ namespace cz.belletix.ISRCorporateBase
         mSqlString += ", VALIDFROM, VALIDTO" + sqlValues + ", @VALIDFROM, @VALIDTO)";
         prs.AddDateTime("VALIDFROM", DT_NOW);
         prs.AddDateTime("VALIDTO", Lib.sMaxDate);
-        mIsIDForced = false;
+        mIsIDForced = true;
       }
       //2. CREATE UPDATE SQL
       else
@@ -255,6 +255,7 @@ namespace cz.belletix.ISRCorporateBase
         mDB.ExecuteNonQuery(mSqlString, prs);
         mIsChanged = false;
         if (bLocalTrans) DB.CommitTransaction();
+        mIsIDForced = false;
         return base.ID;
       }
       catch (Exception e)
