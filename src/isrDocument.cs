@@ -307,6 +307,8 @@ namespace cz.belletix.ISRCorporateBase
 				return 0;
 			else
 				CallSaveEvent(this);
+			long lIdBeforeSave = mID;
+			bool lIdForcedBeforeSave = mIsIDForced;
 			try
 			{
 				bool bTran = DB.IsTransactionOpen;
@@ -413,6 +415,9 @@ namespace cz.belletix.ISRCorporateBase
 			{
 				try{DB.RollbackTransaction();}
 				catch{}
+				// The rolled-back insert leaves no row, so a retry inserts again.
+				mID = lIdBeforeSave;
+				mIsIDForced = lIdForcedBeforeSave;
 				mLastError = e;
 				// Errors are not rethrown. mLastError keeps the exception, and the return value is
 				// the jmsException RetId, or Int64.MinValue for any other exception.
