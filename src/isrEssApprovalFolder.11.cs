@@ -202,7 +202,6 @@ namespace cz.belletix.ISRCorporateBase
                         if (!lNextSteps.Exists(s => s.StepTemplateCode == STEPTEMPLATECODE_NADRIZENY_AM)) lNextSteps.Add(new StepInfo(STEPTEMPLATECODE_NADRIZENY_AM, wfUtils.GetStepTemplateName(aWfDb, STEPTEMPLATECODE_NADRIZENY_AM, aLanguage), GetStepTemplateOrder(STEPTEMPLATECODE_NADRIZENY_AM)));
                     }
 
-                    //bug #100103
                     if (lNextSteps.Count == 0)
                     {
                         switch (activeStep)

@@ -641,13 +641,13 @@ namespace cz.belletix.ISRCorporateBase
 			approvalAttributeDoc.ClearNaceCode();
 
 			long idCollateralSheetDocument = GetFolderDocumentId(DB, Convert.ToInt64(ID), false, "C_OLI/001");
-			//kontrola a vytvareni gem kola (CAR-13446)
+			//kontrola a vytvareni gem kola
 			GenerateGemTask(DB, idCollateralSheetDocument, UserIdentity.Current.IdUser, UserIdentity.Current.ShortName, null);
 
-			//kontrola a vytvareni forbearance kola (CAR-21951)
+			//kontrola a vytvareni forbearance kola
 			GenerateForbearanceTask(DB, idCollateralSheetDocument, UserIdentity.Current.IdUser, UserIdentity.Current.ShortName, ID, lastIdMainApprovalProcedure);
 
-			//kontrola a vytvareni dealingu (CAR-8396)
+			//kontrola a vytvareni dealingu
 			if (GenerateDealingTasks && ExistAnyChangedFxLimit())
 				GenerateDealingTask(aIdUser, aUser);
 
@@ -660,7 +660,7 @@ namespace cz.belletix.ISRCorporateBase
 				bool isNewCollSheet = isrCollateralSheetNew.IsNewCollSheet(DB, idCollateralSheetDocument);
 				DataTable dt = isrCollateralSheetNew.GetDocumentCollaterals(DB, idCollateralSheetDocument);
 				//Zjištění zda napojení na karty zajištění jsou platné
-				// Z C_COLL i M_COLL extenduji takže je můžu brát jedny verze karet pro Novou i Starou KZ (CAR-3857)
+				// Z C_COLL i M_COLL extenduji takže je můžu brát jedny verze karet pro Novou i Starou KZ
                 if (!isrCollateralSheet.CheckActualVersionsKZ(DB, dt, idCollateralSheetDocument, mLanguage))
                 {
                     HttpContext.Current.Session.Add("FINALAPPROVALOFPROCEDURE_ERROR", RmUtil.GetString("ErrorMsg_UpdateKZRequired"));

@@ -1680,7 +1680,7 @@ namespace cz.belletix.ISRCorporateBase
 		/// </summary>
 		public static void NewAnalysisVersion(DBLib aDb, DBLib aWfDb, isrRcbAnalysisFolder folder, long aIdUser, string aUser)
 		{
-			// [CZ-1015] Nova verze analýzy, reset simulace (nově jsou hodnoty vždy v ISRu)
+			// Nova verze analýzy, reset simulace (nově jsou hodnoty vždy v ISRu)
 			isrDocument doc = new isrDocument(aDb, folder.IdCAExtDoc);
 			doc.CloneDocument(aIdUser, aUser);
 			AnalysisEventBll.NewVersion(folder.ID, doc.ID, folder.AnalysisProcess, aIdUser, aUser);
