@@ -514,7 +514,7 @@ namespace cz.belletix.ISRCorporateBase {
 								  JOIN RM_LIST FBR ON FBR.IDLIST = F.IDLISTFBR
 								  WHERE F.IDDOCUMENTITEM = @IDDI
 								  AND @NOW BETWEEN F.VALIDFROM AND F.VALIDTO";
-			ParameterCollection wPar = new ParameterCollection((DBLib)DB);
+			ParameterCollection wPar = new ParameterCollection(DB);
 			wPar.AddLong("IDDI", ID);
 			wPar.AddDateTime("NOW", DateTime.Now);
 			DataTable wTable = new DataTable();

@@ -309,7 +309,7 @@ namespace cz.belletix.ISRCorporateBase
             {
                 // Names are looked up in the user's language and joined with ";". For example, two
                 // request types give "NameA;NameB", and an empty list gives an empty string.
-                return string.Join(";", IdRequestTypes.ConvertAll(l => Lib.GetListItemName((DBLib)DB, "C_TC_REQUESTTYPE", l, mLanguage)).ToArray());
+                return string.Join(";", IdRequestTypes.ConvertAll(l => Lib.GetListItemName(DB, "C_TC_REQUESTTYPE", l, mLanguage)).ToArray());
             }
         }
         private string RequestTypeCZ
@@ -317,7 +317,7 @@ namespace cz.belletix.ISRCorporateBase
             get
             {
                 // Same as RequestType, but always in Czech, whatever mLanguage is.
-                return string.Join(";", IdRequestTypes.ConvertAll(l => Lib.GetListItemName((DBLib)DB, "C_TC_REQUESTTYPE", l, "CZ")).ToArray());
+                return string.Join(";", IdRequestTypes.ConvertAll(l => Lib.GetListItemName(DB, "C_TC_REQUESTTYPE", l, "CZ")).ToArray());
 
             }
         }
@@ -828,7 +828,7 @@ namespace cz.belletix.ISRCorporateBase
                 // store to database
                 while (true)
                 {
-                    ParameterCollection dbParams = new ParameterCollection((DBLib)DB);
+                    ParameterCollection dbParams = new ParameterCollection(DB);
                     dbParams.AddLong("ID", idf);
                     dbParams.AddString("ST", value);
                     // The update runs before the lookup, so the current item is written even when
@@ -836,7 +836,7 @@ namespace cz.belletix.ISRCorporateBase
                     DB.ExecuteNonQuery("UPDATE ID_CORPLIMITPROPERTY SET LASTCRMSTATUS = @ST WHERE IDDOCUMENTITEM = @ID", dbParams);
                     try
                     {
-                        dbParams = new ParameterCollection((DBLib)DB);
+                        dbParams = new ParameterCollection(DB);
                         dbParams.AddLong("ID", idf);
                         dbParams.AddString("IDOP", this.IdOportunity);
                         // The lookup expects at most one matching clone per step. Only the item
