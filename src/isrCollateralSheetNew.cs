@@ -1067,7 +1067,7 @@ namespace cz.belletix.ISRCorporateBase
 					// The shift history is written only for limits that already existed before, in
 					// the previous approval procedure or in the in-business step group. The old
 					// COLLATERAL value is read before the update so it can be recorded.
-					bool vIsUpdateShiftPrevAP = vIsNotFirstApprovalProcedure && !isrLimit.IsNewLimitInShift(db, actValue.IdObject, 1);
+					bool vIsUpdateShiftPrevAP = vIsNotFirstApprovalProcedure && !isrLimit.IsNewLimitInShift(db, actValue.IdObject, isrLimit.SHIFTTYPE_BIG);
 					bool vIsUpdateShiftInstanceInBusiness = vIsNotFirstInbusiness && !isrLimit.IsNewLimitInShift(db, actValue.IdObject, vIdStepGroupTemplateToUpdateShift);
 
 					if (vIsUpdateShiftPrevAP||  vIsUpdateShiftInstanceInBusiness)

@@ -24,7 +24,7 @@ namespace cz.belletix.ISRCorporateBase {
 			// Shift type 1 tracking applies only after the first approval procedure, and only if
 			// the limit was not newly created in shift type 1. Changes to a limit created in the
 			// current shift are not tracked as shifts.
-			bool wInSaa = (!isrEssApprovalFolder.IsFirstApprovalProcedure(aDb, wIdFolder)) && !IsNewLimitInShift(aDb, aIdDocumentItem, 1);
+			bool wInSaa = (!isrEssApprovalFolder.IsFirstApprovalProcedure(aDb, wIdFolder)) && !IsNewLimitInShift(aDb, aIdDocumentItem, SHIFTTYPE_BIG);
 			bool wInBusiness = !isrEssApprovalFolder.IsFolderFirstInBusiness(aDb, wIdFolder);
 			if (wInBusiness)
 			{
@@ -33,11 +33,11 @@ namespace cz.belletix.ISRCorporateBase {
 				wInGroup = isrFolder.GetActiveStepGroupTemplateCode(aDb, aWfDb, wIdFolder) == "SGTE/005";
 				if (wInGroup)
 				{
-					wIdShiftType = 3;
+					wIdShiftType = SHIFTTYPE_RISC;
 				}
 				else
 				{
-					wIdShiftType = 2;
+					wIdShiftType = SHIFTTYPE_ACC;
 				}
 				// Business tracking is switched off again if the limit is new within the chosen
 				// shift type. This mirrors the rule for wInSaa.
@@ -89,14 +89,14 @@ namespace cz.belletix.ISRCorporateBase {
 						if (wShiftRelInSaa.Length == 0)
 						{
 							/*nova relace vznikla pod jinou komisi*/
-							SaveShiftRelation(aDb, wIdDocument, "ID_CORPLIMITPARTNERREL", Convert.ToInt64(wRow["IDCORPLIMITPARTNERREL"]), 1, SHIFTRELTYPE_REMOVED, UserIdentity.Current.ShortName);
+							SaveShiftRelation(aDb, wIdDocument, "ID_CORPLIMITPARTNERREL", Convert.ToInt64(wRow["IDCORPLIMITPARTNERREL"]), SHIFTTYPE_BIG, SHIFTRELTYPE_REMOVED, UserIdentity.Current.ShortName);
 						}
 						else
 						{
 							if (Convert.ToInt64(wShiftRelInSaa[0]["IDSHIFTRELTYPE"]) == SHIFTRELTYPE_ADDED)
 							{
 								//pokud je pridana a ted se removla smaze se k ni zaznam ve shiftrelation
-								RemoveShiftRelation(aDb, "ID_CORPLIMITPARTNERREL", Convert.ToInt64(wRow["IDCORPLIMITPARTNERREL"]), 1, SHIFTRELTYPE_ADDED, UserIdentity.Current.ShortName);
+								RemoveShiftRelation(aDb, "ID_CORPLIMITPARTNERREL", Convert.ToInt64(wRow["IDCORPLIMITPARTNERREL"]), SHIFTTYPE_BIG, SHIFTRELTYPE_ADDED, UserIdentity.Current.ShortName);
 							}
 						}
 					}
@@ -169,7 +169,7 @@ namespace cz.belletix.ISRCorporateBase {
 						if (wShiftRelInSaa.Length == 0)
 						{
 							//pokud nebyla ve schuzce, kde se vytvarela pridame
-							SaveShiftRelation(aDb, wIdDocument, "ID_CORPLIMITPARTNERREL", wIdCorpLimitPartnerRel, 1, SHIFTRELTYPE_ADDED, UserIdentity.Current.ShortName);
+							SaveShiftRelation(aDb, wIdDocument, "ID_CORPLIMITPARTNERREL", wIdCorpLimitPartnerRel, SHIFTTYPE_BIG, SHIFTRELTYPE_ADDED, UserIdentity.Current.ShortName);
 						}
 						else
 						{
@@ -177,7 +177,7 @@ namespace cz.belletix.ISRCorporateBase {
 							if (Convert.ToInt64(wShiftRelInSaa[0]["IDSHIFTRELTYPE"]) == SHIFTRELTYPE_REMOVED)
 							{
 								//y datasetu se smazou removed a kdyz wIdShiftType az last se pripadne removnou ty removed
-								RemoveShiftRelation(aDb, "ID_CORPLIMITPARTNERREL", Convert.ToInt64(wShiftRelInSaa[0]["IDCORPLIMITPARTNERREL"]), 1, SHIFTRELTYPE_REMOVED, UserIdentity.Current.ShortName);
+								RemoveShiftRelation(aDb, "ID_CORPLIMITPARTNERREL", Convert.ToInt64(wShiftRelInSaa[0]["IDCORPLIMITPARTNERREL"]), SHIFTTYPE_BIG, SHIFTRELTYPE_REMOVED, UserIdentity.Current.ShortName);
 							}
 						}
 					}

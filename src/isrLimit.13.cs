@@ -194,9 +194,9 @@ namespace cz.belletix.ISRCorporateBase {
                     // "SGTE/005", otherwise type 2.
                     isSpecialDepartmentLimitAdding = isrFolder.GetActiveStepGroupTemplateCode(aDb, aWfDb, idFolder) == "SGTE/005";
                     if (isSpecialDepartmentLimitAdding) {
-                        shiftType = 3;
+                        shiftType = SHIFTTYPE_RISC;
                     } else {
-                        shiftType = 2;
+                        shiftType = SHIFTTYPE_ACC;
                     }
                     // When the limit itself is new in that shift, no separate link history is
                     // written for it.
@@ -220,10 +220,10 @@ namespace cz.belletix.ISRCorporateBase {
                     // removing and re-adding within one shift leaves no trace. Only rows[0] is
                     // inspected.
                     if (rows.Length == 0) {
-                        isrLimit.SaveShiftRelation(aDb, idDocument, "ID_CORPLIMITCOLLATERALREL", idSql, 1, isrLimit.SHIFTRELTYPE_ADDED, UserIdentity.Current.ShortName);
+                        isrLimit.SaveShiftRelation(aDb, idDocument, "ID_CORPLIMITCOLLATERALREL", idSql, isrLimit.SHIFTTYPE_BIG, isrLimit.SHIFTRELTYPE_ADDED, UserIdentity.Current.ShortName);
                     } else {
                         if (Convert.ToInt64(rows[0]["IDSHIFTRELTYPE"]) == isrLimit.SHIFTRELTYPE_REMOVED) {
-                            isrLimit.RemoveShiftRelation(aDb, "ID_CORPLIMITCOLLATERALREL", Convert.ToInt64(rows[0]["IDCORPLIMITCOLLATERALREL"]), 1, isrLimit.SHIFTRELTYPE_REMOVED, UserIdentity.Current.ShortName);
+                            isrLimit.RemoveShiftRelation(aDb, "ID_CORPLIMITCOLLATERALREL", Convert.ToInt64(rows[0]["IDCORPLIMITCOLLATERALREL"]), isrLimit.SHIFTTYPE_BIG, isrLimit.SHIFTRELTYPE_REMOVED, UserIdentity.Current.ShortName);
                         }
                     }
                 }
@@ -443,9 +443,9 @@ namespace cz.belletix.ISRCorporateBase {
                     if (isFin4) {
                         isSpecialDepartmentLimitAdding = isrFolder.GetActiveStepGroupTemplateCode(aDb, aWfDb, idFolder) == "SGTE/005";
                         if (isSpecialDepartmentLimitAdding) {
-                            shiftType = 3;
+                            shiftType = SHIFTTYPE_RISC;
                         } else {
-                            shiftType = 2;
+                            shiftType = SHIFTTYPE_ACC;
                         }
                         isFin4 = isFin4 && !isrLimit.IsNewLimitInShift(aDb, aIdDocumentItem, shiftType);
                     }
@@ -464,10 +464,10 @@ namespace cz.belletix.ISRCorporateBase {
                         // written. If the last record is an addition, that record is ended, so a
                         // link added and removed within one shift leaves no trace.
                         if (rows.Length == 0) {
-                            AddShiftRemoveCollateralRel(aDb, idDocument, idRel, 1, UserIdentity.Current.ShortName);
+                            AddShiftRemoveCollateralRel(aDb, idDocument, idRel, SHIFTTYPE_BIG, UserIdentity.Current.ShortName);
                         } else {
                             if (Convert.ToInt64(rows[0]["IDSHIFTRELTYPE"]) == SHIFTRELTYPE_ADDED) {
-                                RemoveShiftRelation(aDb, "ID_CORPLIMITCOLLATERALREL", Convert.ToInt64(rows[0]["IDCORPLIMITCOLLATERALREL"]), 1, SHIFTRELTYPE_ADDED, UserIdentity.Current.ShortName);
+                                RemoveShiftRelation(aDb, "ID_CORPLIMITCOLLATERALREL", Convert.ToInt64(rows[0]["IDCORPLIMITCOLLATERALREL"]), SHIFTTYPE_BIG, SHIFTRELTYPE_ADDED, UserIdentity.Current.ShortName);
                             }
                         }
                     }

@@ -62,11 +62,11 @@ namespace cz.belletix.ISRCorporateBase
                     // REMOVED relation is saved for the approval review.
                     if (lShifRows.Length == 0)
                     {
-                        SaveShiftRelation(aDb, aIdDocument, "ID_CORPLIMITCOLLATERAL", aIdCollateral, 1, SHIFTRELTYPE_REMOVED, Frame.UserIdentity.Current.ShortName);
+                        SaveShiftRelation(aDb, aIdDocument, "ID_CORPLIMITCOLLATERAL", aIdCollateral, SHIFTTYPE_BIG, SHIFTRELTYPE_REMOVED, Frame.UserIdentity.Current.ShortName);
                     }
                     else if (Convert.ToInt64(lShifRows[0]["IDSHIFTRELTYPE"]) == SHIFTRELTYPE_ADDED)
                     {
-                        RemoveShiftRelation(aDb, "ID_CORPLIMITCOLLATERAL", aIdCollateral, 1, SHIFTRELTYPE_ADDED, Frame.UserIdentity.Current.ShortName);
+                        RemoveShiftRelation(aDb, "ID_CORPLIMITCOLLATERAL", aIdCollateral, SHIFTTYPE_BIG, SHIFTRELTYPE_ADDED, Frame.UserIdentity.Current.ShortName);
                     }
                 }
 
@@ -78,11 +78,11 @@ namespace cz.belletix.ISRCorporateBase
                     //pokud se nejedna o analytiku ale realitu tak dam jeste schvalovaciho na realitu
                     if (isrFolder.GetActiveStepGroupTemplateCode(aDb, aWfDb, lIdFolder) == "SGTE/005")
                     {
-                        lIdShiftType = 3;
+                        lIdShiftType = SHIFTTYPE_RISC;
                     }
                     else //pokud se jedna o analytiku nebo realitu tak typicky schvalovaci
                     {
-                        lIdShiftType = 2;
+                        lIdShiftType = SHIFTTYPE_ACC;
                     }
                     //na typickem schvalovacim na zacatku
                     lShifRows = lTmShift.Select("IDSHIFTTYPE = " + lIdShiftType);
@@ -185,7 +185,7 @@ namespace cz.belletix.ISRCorporateBase
                 // Business shifts are skipped for a collateral already marked as new in shift type
                 // 1. Its addition is what the reviewer sees, so property changes on it are not
                 // tracked separately.
-                bool lIsBusiness = !isrEssApprovalFolder.IsFirstApprovalProcedure(aDb, lIdFolder) && !IsNewCollateralInShift(aDb, Convert.ToInt64(aIdCollateral), 1);
+                bool lIsBusiness = !isrEssApprovalFolder.IsFirstApprovalProcedure(aDb, lIdFolder) && !IsNewCollateralInShift(aDb, Convert.ToInt64(aIdCollateral), SHIFTTYPE_BIG);
                 bool lIsApproval = !isrEssApprovalFolder.IsFolderFirstInBusiness(aDb, lIdFolder);
                 long lIdShiftType = 0;
 
@@ -193,11 +193,11 @@ namespace cz.belletix.ISRCorporateBase
                 {
                     if (isrFolder.GetActiveStepGroupTemplateCode(aDb, aWfDb, lIdFolder) == "SGTE/005")
                     {
-                        lIdShiftType = 3;
+                        lIdShiftType = SHIFTTYPE_RISC;
                     }
                     else
                     {
-                        lIdShiftType = 2;
+                        lIdShiftType = SHIFTTYPE_ACC;
                     }
 
                     // The same skip applies to approval shifts, checked against the shift type
@@ -248,7 +248,7 @@ namespace cz.belletix.ISRCorporateBase
 
                 if (lIsBusiness)
                 {
-                    SaveShiftRelation(aDb, aIdDocument, "ID_CORPLIMITCOLLATERAL", lIdCollateral, 1, SHIFTRELTYPE_ADDED, aUser);
+                    SaveShiftRelation(aDb, aIdDocument, "ID_CORPLIMITCOLLATERAL", lIdCollateral, SHIFTTYPE_BIG, SHIFTRELTYPE_ADDED, aUser);
                 }
 
                 if (lIsApproval)
@@ -389,18 +389,18 @@ namespace cz.belletix.ISRCorporateBase
                     if (lShiftRows.Length == 0)
                     {
                         //do db ulozim puvodni hodnotu
-                        SaveShiftProperty(aDb, aIdDocument, aTableName, aColumnName, aIdObject, 1, aValueType, aSavedValue, Frame.UserIdentity.Current.ShortName);
+                        SaveShiftProperty(aDb, aIdDocument, aTableName, aColumnName, aIdObject, SHIFTTYPE_BIG, aValueType, aSavedValue, Frame.UserIdentity.Current.ShortName);
                     }
                     else if ((lIsAmbNumber && float.Parse(lShiftRows[0]["ORIGINAL" + aValueType + "VALUE"].ToString()).Equals((float)lNwAmb)) || (!lIsAmbNumber && lShiftRows[0]["ORIGINAL" + aValueType + "VALUE"].ToString().Equals(aNewValue.ToString())))
                     {
-                        RemoveShiftProperty(aDb, aTableName, aColumnName, aIdObject, 1, Frame.UserIdentity.Current.ShortName);
+                        RemoveShiftProperty(aDb, aTableName, aColumnName, aIdObject, SHIFTTYPE_BIG, Frame.UserIdentity.Current.ShortName);
                     }
                     else // Aktualizuji data pokud neni nova hodnota rovne t√©, jake sou v originale
                     {
                         //zkusim le stejne mazat, jestli v casticich tomu to nebude vadit
-                        RemoveShiftProperty(aDb, aTableName, aColumnName, aIdObject, 1, Frame.UserIdentity.Current.ShortName);
+                        RemoveShiftProperty(aDb, aTableName, aColumnName, aIdObject, SHIFTTYPE_BIG, Frame.UserIdentity.Current.ShortName);
                         //do db ulozim puvodni hodnotu
-                        SaveShiftProperty(aDb, aIdDocument, aTableName, aColumnName, aIdObject, 1, aValueType, lShiftRows[0]["ORIGINAL" + aValueType + "VALUE"], Frame.UserIdentity.Current.ShortName);
+                        SaveShiftProperty(aDb, aIdDocument, aTableName, aColumnName, aIdObject, SHIFTTYPE_BIG, aValueType, lShiftRows[0]["ORIGINAL" + aValueType + "VALUE"], Frame.UserIdentity.Current.ShortName);
                     }
                 }
 

@@ -121,7 +121,7 @@ namespace cz.belletix.ISRCorporateBase
 			long lDocumentOid = isrDocument.GetIdDocumentOfItem(aDb, aIdDocumentItem);
 			long lFolderOid = isrFolder.GetIdFolderOfDocument(aDb, lDocumentOid);
 			// sjednoceni PRINTIS
-			bool lIsCpsLimit = !(isrEssApprovalFolder.IsFirstApprovalProcedure(aDb, lFolderOid) || IsNewLimitInShift(aDb, aIdDocumentItem, 1));
+			bool lIsCpsLimit = !(isrEssApprovalFolder.IsFirstApprovalProcedure(aDb, lFolderOid) || IsNewLimitInShift(aDb, aIdDocumentItem, SHIFTTYPE_BIG));
 			// Any folder that is not first in business also gets a small change record in shift 2
 			// or 3.
 			bool lIsNotInBusiness = !isrEssApprovalFolder.IsFolderFirstInBusiness(aDb, lFolderOid);
@@ -129,7 +129,7 @@ namespace cz.belletix.ISRCorporateBase
             aLog += String.Format("||{0} {1}", DateTime.Now.ToString("HH:mm:ss.ffffff"), "getting doc");
             if (lIsCpsLimit)
 			{
-				SaveShiftRelation(aDb, lDocumentOid, "ID_CORPLIMITATTRGROUP", lNewOid, 1, SHIFTRELTYPE_ADDED, aUser);
+				SaveShiftRelation(aDb, lDocumentOid, "ID_CORPLIMITATTRGROUP", lNewOid, SHIFTTYPE_BIG, SHIFTRELTYPE_ADDED, aUser);
                 aLog += String.Format("||{0} {1}", DateTime.Now.ToString("HH:mm:ss.ffffff"), "writed big");
             }
             if (lIsNotInBusiness)
@@ -142,11 +142,11 @@ namespace cz.belletix.ISRCorporateBase
 				// template, including an empty result, uses shift 2.
 				if (aStepGroupTemplateCode == "SGTE/005") // pokud je prave hotovo
 				{
-					lSmallChangeShift = 3;
+					lSmallChangeShift = SHIFTTYPE_RISC;
 				}
 				else
 				{
-					lSmallChangeShift = 2;
+					lSmallChangeShift = SHIFTTYPE_ACC;
 				}
 				// No relation is written when the whole limit is already new in that shift,
 				// because the group comes with the limit.
@@ -214,12 +214,12 @@ namespace cz.belletix.ISRCorporateBase
 			long lDocumentOid = isrDocument.GetIdDocumentOfItem(aDb, aIdDocumentItem);
 			long lFolderOid = isrFolder.GetIdFolderOfDocument(aDb, lDocumentOid);
 			// synchronizace PRINTIS
-			bool lIsCpsLimit = !(isrEssApprovalFolder.IsFirstApprovalProcedure(aDb, lFolderOid) || IsNewLimitInShift(aDb, aIdDocumentItem, 1));
+			bool lIsCpsLimit = !(isrEssApprovalFolder.IsFirstApprovalProcedure(aDb, lFolderOid) || IsNewLimitInShift(aDb, aIdDocumentItem, SHIFTTYPE_BIG));
 			bool lIsNotInBusiness = !isrEssApprovalFolder.IsFolderFirstInBusiness(aDb, lFolderOid);
 
 			if (lIsCpsLimit)
 			{
-				SaveShiftRelation(aDb, lDocumentOid, "ID_CORPLIMITATTRGROUP", lNewOid, 1, SHIFTRELTYPE_ADDED, aUser);
+				SaveShiftRelation(aDb, lDocumentOid, "ID_CORPLIMITATTRGROUP", lNewOid, SHIFTTYPE_BIG, SHIFTRELTYPE_ADDED, aUser);
 			}
 			if (lIsNotInBusiness)
 			{
@@ -228,11 +228,11 @@ namespace cz.belletix.ISRCorporateBase
 				string aStepGroupTemplateCode = isrFolder.GetActiveStepGroupTemplateCode(aDb, aWfDb, lFolderOid);
 				if (aStepGroupTemplateCode == "SGTE/005") // pokud je prave hotovo
 				{
-					lSmallChangeShift = 3;
+					lSmallChangeShift = SHIFTTYPE_RISC;
 				}
 				else
 				{
-					lSmallChangeShift = 2;
+					lSmallChangeShift = SHIFTTYPE_ACC;
 				}
 				if (!IsNewLimitInShift(aDb, aIdDocumentItem, lSmallChangeShift))
 				{
@@ -312,7 +312,7 @@ namespace cz.belletix.ISRCorporateBase
 			long lDocumentOid = isrDocument.GetIdDocumentOfItem(aDb, aIdDocumentItem);
 			long lFolderOid = isrFolder.GetIdFolderOfDocument(aDb, lDocumentOid);
 			// Budoucí hloubková KA a Obecný korporátní sjednocení PRINTIS
-			bool lIsCpsLimit = !(isrEssApprovalFolder.IsFirstApprovalProcedure(aDb, lFolderOid) || IsNewLimitInShift(aDb, aIdDocumentItem, 1));
+			bool lIsCpsLimit = !(isrEssApprovalFolder.IsFirstApprovalProcedure(aDb, lFolderOid) || IsNewLimitInShift(aDb, aIdDocumentItem, SHIFTTYPE_BIG));
 			bool lIsNotInBusiness = !isrEssApprovalFolder.IsFolderFirstInBusiness(aDb, lFolderOid);
 			long lSmallChangeShift = 0;
 
@@ -327,7 +327,7 @@ namespace cz.belletix.ISRCorporateBase
 					// If the group has no relation in shift 1 yet, the removal is recorded there.
 					if (lBigShiftRow.Length == 0)
 					{
-						SaveShiftRelation(aDb, lDocumentOid, "ID_CORPLIMITATTRGROUP", aIdAttrGroup, 1, SHIFTRELTYPE_REMOVED, UserIdentity.Current.ShortName);
+						SaveShiftRelation(aDb, lDocumentOid, "ID_CORPLIMITATTRGROUP", aIdAttrGroup, SHIFTTYPE_BIG, SHIFTRELTYPE_REMOVED, UserIdentity.Current.ShortName);
 					}
 					else
 					{
@@ -336,7 +336,7 @@ namespace cz.belletix.ISRCorporateBase
 						// shift.
 						if (Convert.ToInt64(lBigShiftRow[0]["IDSHIFTRELTYPE"]) == SHIFTRELTYPE_ADDED)
 						{
-							RemoveShiftRelation(aDb, "ID_CORPLIMITATTRGROUP", aIdAttrGroup, 1, SHIFTRELTYPE_ADDED, UserIdentity.Current.ShortName);
+							RemoveShiftRelation(aDb, "ID_CORPLIMITATTRGROUP", aIdAttrGroup, SHIFTTYPE_BIG, SHIFTRELTYPE_ADDED, UserIdentity.Current.ShortName);
 						}
 					}
 				}
@@ -346,11 +346,11 @@ namespace cz.belletix.ISRCorporateBase
 					string aStepGroupTemplateCode = isrFolder.GetActiveStepGroupTemplateCode(aDb, aWfDb, lFolderOid);
 					if (aStepGroupTemplateCode == "SGTE/005") // pokud je prave hotovo
 					{
-						lSmallChangeShift = 3;
+						lSmallChangeShift = SHIFTTYPE_RISC;
 					}
 					else
 					{
-						lSmallChangeShift = 2;
+						lSmallChangeShift = SHIFTTYPE_ACC;
 					}
 					if (!IsNewLimitInShift(aDb, aIdDocumentItem, lSmallChangeShift))
 					{

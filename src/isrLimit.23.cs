@@ -64,7 +64,7 @@ namespace cz.belletix.ISRCorporateBase
             // A big shift (suffix 1) is recorded only outside the first approval procedure. It is
             // also skipped when the limit or the attribute group was itself created in that shift,
             // because a new object already shows as added as a whole.
-            bool bigShift = !isrEssApprovalFolder.IsFirstApprovalProcedure(aDb, idFolder) && !IsNewLimitInShift(aDb, aIdDocumentItem, 1) && !IsNewAttrGroupInShift(aDb, aIdAttrGroup, 1);
+            bool bigShift = !isrEssApprovalFolder.IsFirstApprovalProcedure(aDb, idFolder) && !IsNewLimitInShift(aDb, aIdDocumentItem, SHIFTTYPE_BIG) && !IsNewAttrGroupInShift(aDb, aIdAttrGroup, SHIFTTYPE_BIG);
             bool smallShift = !isrEssApprovalFolder.IsFolderFirstInBusiness(aDb, idFolder);
 
             aLog += string.Format("||{0} {1}", DateTime.Now.ToString("HH:mm:ss.ffffff"), "getting doc");
@@ -105,11 +105,11 @@ namespace cz.belletix.ISRCorporateBase
                     {
                         // The relation is recorded under the id of the new row, which came from
                         // the sequence before the insert.
-                        SaveShiftRelation(aDb, idDocument, "ID_ATTRGROUPPARTNERREL", result, 1, SHIFTRELTYPE_ADDED, UserIdentity.Current.ShortName);
+                        SaveShiftRelation(aDb, idDocument, "ID_ATTRGROUPPARTNERREL", result, SHIFTTYPE_BIG, SHIFTRELTYPE_ADDED, UserIdentity.Current.ShortName);
                     }
                     else if (Convert.ToInt64(drShift[0]["IDSHIFTRELTYPE"]) == SHIFTRELTYPE_REMOVED)
                     {
-                        RemoveShiftRelation(aDb, "ID_ATTRGROUPPARTNERREL", Convert.ToInt64(drShift[0]["IDATTRGROUPPARTNERREL"]), 1, SHIFTRELTYPE_REMOVED, UserIdentity.Current.ShortName);
+                        RemoveShiftRelation(aDb, "ID_ATTRGROUPPARTNERREL", Convert.ToInt64(drShift[0]["IDATTRGROUPPARTNERREL"]), SHIFTTYPE_BIG, SHIFTRELTYPE_REMOVED, UserIdentity.Current.ShortName);
                     }
                     aLog += string.Format("||{0} {1}", DateTime.Now.ToString("HH:mm:ss.ffffff"), "writed big");
                 }
@@ -209,7 +209,7 @@ namespace cz.belletix.ISRCorporateBase
             long idDocument = isrDocument.GetIdDocumentOfItem(aDb, aIdDocumentItem);
             long idFolder = isrFolder.GetIdFolderOfDocument(aDb, idDocument);
 
-            bool bigShift = !isrEssApprovalFolder.IsFirstApprovalProcedure(aDb, idFolder) && !IsNewLimitInShift(aDb, aIdDocumentItem, 1) && !IsNewAttrGroupInShift(aDb, aIdAttrGroup, 1);
+            bool bigShift = !isrEssApprovalFolder.IsFirstApprovalProcedure(aDb, idFolder) && !IsNewLimitInShift(aDb, aIdDocumentItem, SHIFTTYPE_BIG) && !IsNewAttrGroupInShift(aDb, aIdAttrGroup, SHIFTTYPE_BIG);
             bool smallShift = !isrEssApprovalFolder.IsFolderFirstInBusiness(aDb, idFolder);
 
             if (bigShift || smallShift)
@@ -239,11 +239,11 @@ namespace cz.belletix.ISRCorporateBase
                     DataRow[] drShift = dtShifts.Select("IDPARTNER = " + aIdPartner.ToString() + " AND IDDOCUMENTITEM = " + aIdDocumentItem.ToString() + " AND IDSHIFTTYPE = 1");
                     if (drShift.Length == 0)
                     {
-                        SaveShiftRelation(aDb, idDocument, "ID_ATTRGROUPPARTNERREL", result, 1, SHIFTRELTYPE_ADDED, UserIdentity.Current.ShortName);
+                        SaveShiftRelation(aDb, idDocument, "ID_ATTRGROUPPARTNERREL", result, SHIFTTYPE_BIG, SHIFTRELTYPE_ADDED, UserIdentity.Current.ShortName);
                     }
                     else if (Convert.ToInt64(drShift[0]["IDSHIFTRELTYPE"]) == SHIFTRELTYPE_REMOVED)
                     {
-                        RemoveShiftRelation(aDb, "ID_ATTRGROUPPARTNERREL", Convert.ToInt64(drShift[0]["IDATTRGROUPPARTNERREL"]), 1, SHIFTRELTYPE_REMOVED, UserIdentity.Current.ShortName);
+                        RemoveShiftRelation(aDb, "ID_ATTRGROUPPARTNERREL", Convert.ToInt64(drShift[0]["IDATTRGROUPPARTNERREL"]), SHIFTTYPE_BIG, SHIFTRELTYPE_REMOVED, UserIdentity.Current.ShortName);
                     }
                 }
 
@@ -356,7 +356,7 @@ namespace cz.belletix.ISRCorporateBase
                 long idDocument = isrDocument.GetIdDocumentOfItem(aDb, aIdDocumentItem);
                 long idFolder = isrFolder.GetIdFolderOfDocument(aDb, idDocument);
 
-                bool bigShift = !isrEssApprovalFolder.IsFirstApprovalProcedure(aDb, idFolder) && !IsNewLimitInShift(aDb, aIdDocumentItem, 1) && !IsNewAttrGroupInShift(aDb, aIdAttrGroup, 1);
+                bool bigShift = !isrEssApprovalFolder.IsFirstApprovalProcedure(aDb, idFolder) && !IsNewLimitInShift(aDb, aIdDocumentItem, SHIFTTYPE_BIG) && !IsNewAttrGroupInShift(aDb, aIdAttrGroup, SHIFTTYPE_BIG);
                 bool smallShift = !isrEssApprovalFolder.IsFolderFirstInBusiness(aDb, idFolder);
 
                 if (bigShift || smallShift)
@@ -387,11 +387,11 @@ namespace cz.belletix.ISRCorporateBase
                             // Mirror of the add logic. With no record the removal is stored under
                             // the id of the link being closed. An earlier added record in the same
                             // shift is cancelled rather than paired with a removal.
-                            SaveShiftRelation(aDb, idDocument, "ID_ATTRGROUPPARTNERREL", result, 1, SHIFTRELTYPE_REMOVED, UserIdentity.Current.ShortName);
+                            SaveShiftRelation(aDb, idDocument, "ID_ATTRGROUPPARTNERREL", result, SHIFTTYPE_BIG, SHIFTRELTYPE_REMOVED, UserIdentity.Current.ShortName);
                         }
                         else if (Convert.ToInt64(drShift[0]["IDSHIFTRELTYPE"]) == SHIFTRELTYPE_ADDED)
                         {
-                            RemoveShiftRelation(aDb, "ID_ATTRGROUPPARTNERREL", Convert.ToInt64(drShift[0]["IDATTRGROUPPARTNERREL"]), 1, SHIFTRELTYPE_ADDED, UserIdentity.Current.ShortName);
+                            RemoveShiftRelation(aDb, "ID_ATTRGROUPPARTNERREL", Convert.ToInt64(drShift[0]["IDATTRGROUPPARTNERREL"]), SHIFTTYPE_BIG, SHIFTRELTYPE_ADDED, UserIdentity.Current.ShortName);
                         }
                     }
 
@@ -470,7 +470,7 @@ namespace cz.belletix.ISRCorporateBase
                 long idDocument = isrDocument.GetIdDocumentOfItem(aDb, aIdDocumentItem);
                 long idFolder = isrFolder.GetIdFolderOfDocument(aDb, idDocument);
 
-                bool bigShift = !isrEssApprovalFolder.IsFirstApprovalProcedure(aDb, idFolder) && !IsNewLimitInShift(aDb, aIdDocumentItem, 1) && !IsNewAttrGroupInShift(aDb, aIdAttrGroup, 1);
+                bool bigShift = !isrEssApprovalFolder.IsFirstApprovalProcedure(aDb, idFolder) && !IsNewLimitInShift(aDb, aIdDocumentItem, SHIFTTYPE_BIG) && !IsNewAttrGroupInShift(aDb, aIdAttrGroup, SHIFTTYPE_BIG);
                 bool smallShift = !isrEssApprovalFolder.IsFolderFirstInBusiness(aDb, idFolder);
 
                 if (bigShift || smallShift)
@@ -498,11 +498,11 @@ namespace cz.belletix.ISRCorporateBase
                         DataRow[] drShift = dtShifts.Select("IDPARTNER = " + aIdPartner.ToString() + " AND IDDOCUMENTITEM = " + aIdDocumentItem.ToString() + " AND IDSHIFTTYPE = 1");
                         if (drShift.Length == 0)
                         {
-                            SaveShiftRelation(aDb, idDocument, "ID_ATTRGROUPPARTNERREL", result, 1, SHIFTRELTYPE_REMOVED, UserIdentity.Current.ShortName);
+                            SaveShiftRelation(aDb, idDocument, "ID_ATTRGROUPPARTNERREL", result, SHIFTTYPE_BIG, SHIFTRELTYPE_REMOVED, UserIdentity.Current.ShortName);
                         }
                         else if (Convert.ToInt64(drShift[0]["IDSHIFTRELTYPE"]) == SHIFTRELTYPE_ADDED)
                         {
-                            RemoveShiftRelation(aDb, "ID_ATTRGROUPPARTNERREL", Convert.ToInt64(drShift[0]["IDATTRGROUPPARTNERREL"]), 1, SHIFTRELTYPE_ADDED, UserIdentity.Current.ShortName);
+                            RemoveShiftRelation(aDb, "ID_ATTRGROUPPARTNERREL", Convert.ToInt64(drShift[0]["IDATTRGROUPPARTNERREL"]), SHIFTTYPE_BIG, SHIFTRELTYPE_ADDED, UserIdentity.Current.ShortName);
                         }
                     }
 

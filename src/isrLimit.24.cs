@@ -80,15 +80,15 @@ namespace cz.belletix.ISRCorporateBase
                 // First change in this shift: the value from before the change is stored as the
                 // original.
                 if (tRws.Length == 0)
-                    SaveShiftAttribute(aDb, aIdDocument, aIdAttrGroup, aIdAttributeType, 1, aSavedIdList, aSavedValue, UserIdentity.Current.ShortName);
+                    SaveShiftAttribute(aDb, aIdDocument, aIdAttrGroup, aIdAttributeType, SHIFTTYPE_BIG, aSavedIdList, aSavedValue, UserIdentity.Current.ShortName);
                 else if (tRws[0]["ORIGINALVALUE"].ToString().Equals(Convert.ToString(aNewValue)))
-                    RemoveShiftAttribute(aDb, aIdAttrGroup, aIdAttributeType, 1, UserIdentity.Current.ShortName);
+                    RemoveShiftAttribute(aDb, aIdAttrGroup, aIdAttributeType, SHIFTTYPE_BIG, UserIdentity.Current.ShortName);
                 else
                 {
                     // Any other case rewrites the record with the original already stored. For
                     // example, A to B stores A. A later B to C still keeps A, not B.
-                    RemoveShiftAttribute(aDb, aIdAttrGroup, aIdAttributeType, 1, UserIdentity.Current.ShortName);
-                    SaveShiftAttribute(aDb, aIdDocument, aIdAttrGroup, aIdAttributeType, 1, tRws[0]["ORIGINALIDLIST"], tRws[0]["ORIGINALVALUE"],
+                    RemoveShiftAttribute(aDb, aIdAttrGroup, aIdAttributeType, SHIFTTYPE_BIG, UserIdentity.Current.ShortName);
+                    SaveShiftAttribute(aDb, aIdDocument, aIdAttrGroup, aIdAttributeType, SHIFTTYPE_BIG, tRws[0]["ORIGINALIDLIST"], tRws[0]["ORIGINALVALUE"],
                                         UserIdentity.Current.ShortName);
                 }
             }

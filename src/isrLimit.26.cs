@@ -358,7 +358,7 @@ namespace cz.belletix.ISRCorporateBase
 				//save shiftrelation tag for correct visibility report generating
 				if (lFirstApproval)
 				{
-					SaveShiftRelation(aDb, lDocId, "RM_DOCUMENTITEM", System.Convert.ToInt64(lId), 1, SHIFTRELTYPE_REMOVED, aUser);
+					SaveShiftRelation(aDb, lDocId, "RM_DOCUMENTITEM", System.Convert.ToInt64(lId), SHIFTTYPE_BIG, SHIFTRELTYPE_REMOVED, aUser);
 				}
 				if (lSecondApproval)
 				{

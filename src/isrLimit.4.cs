@@ -76,7 +76,7 @@ namespace cz.belletix.ISRCorporateBase
 				if (rows.Length == 0)
 				{
 					if (aSavedValue != null && aSavedValue != DBNull.Value)
-						SaveShiftProperty(DB, IdDocument, aTableName, aColumnName, aIdObject, 1, aValueType, aSavedValue, aUser);
+						SaveShiftProperty(DB, IdDocument, aTableName, aColumnName, aIdObject, SHIFTTYPE_BIG, aValueType, aSavedValue, aUser);
 				}
 				else
 				{
@@ -89,14 +89,14 @@ namespace cz.belletix.ISRCorporateBase
 					// started, so the shift row is removed instead of kept.
 					if ((origSavedValueIsFloat && origSavedValue.Equals(newFloatValue))
 						|| (!origSavedValueIsFloat && rows[0]["ORIGINAL" + aValueType + "VALUE"].ToString().Equals((aNewValue ?? string.Empty).ToString())))
-						RemoveShiftProperty(DB, aTableName, aColumnName, aIdObject, 1, aUser);
+						RemoveShiftProperty(DB, aTableName, aColumnName, aIdObject, SHIFTTYPE_BIG, aUser);
 					else
 					{
 						// Stary shift musi byt smazan a je nahrazen novym
-						RemoveShiftProperty(DB, aTableName, aColumnName, aIdObject, 1, aUser);
+						RemoveShiftProperty(DB, aTableName, aColumnName, aIdObject, SHIFTTYPE_BIG, aUser);
 						// The replacement row carries the original value from the old row, not
 						// aSavedValue, so the first value survives any number of edits in between.
-						SaveShiftProperty(DB, IdDocument, aTableName, aColumnName, aIdObject, 1, aValueType, rows[0]["ORIGINAL" + aValueType + "VALUE"], aUser);
+						SaveShiftProperty(DB, IdDocument, aTableName, aColumnName, aIdObject, SHIFTTYPE_BIG, aValueType, rows[0]["ORIGINAL" + aValueType + "VALUE"], aUser);
 					}
 				}
 			}

@@ -454,7 +454,7 @@ namespace cz.belletix.ISRCorporateBase
 					// 1, and a small shift uses the caller's aSmallShiftType.
 					if (aBigShift)
 					{
-						SaveShiftRelation(DB, IdDocument, "ID_CORPLIMITATTRGROUP", idAttrGroup, 1, SHIFTRELTYPE_ADDED, user);
+						SaveShiftRelation(DB, IdDocument, "ID_CORPLIMITATTRGROUP", idAttrGroup, SHIFTTYPE_BIG, SHIFTRELTYPE_ADDED, user);
 					}
 					if (aSmallShift)
 					{

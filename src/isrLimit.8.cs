@@ -70,7 +70,7 @@ namespace cz.belletix.ISRCorporateBase
             // Shift type 1 is tracked only when the folder is not in its first approval procedure
             // and the limit was not itself added in shift type 1. A limit that is new in the shift
             // already shows as new, so its signers are not tracked one by one.
-            bool _approvalProcedure = !isrEssApprovalFolder.IsFirstApprovalProcedure(aDb, _idFolder) && !isrLimit.IsNewLimitInShift(aDb, aIdDocumentItem, 1);
+            bool _approvalProcedure = !isrEssApprovalFolder.IsFirstApprovalProcedure(aDb, _idFolder) && !isrLimit.IsNewLimitInShift(aDb, aIdDocumentItem, SHIFTTYPE_BIG);
             // This flag is the negation of IsFolderFirstInBusiness, and the shift type is then
             // chosen from the folder's active step group.
             bool _firstInBusiness = !isrEssApprovalFolder.IsFolderFirstInBusiness(aDb, _idFolder);
@@ -82,7 +82,7 @@ namespace cz.belletix.ISRCorporateBase
                     // template selects type 2. Tracking is switched off again if the limit is new
                     // in that shift type.
                     isRFS = isrFolder.GetActiveStepGroupTemplateCode(aDb, aWfDb, _idFolder) == "SGTE/005";
-                    if(isRFS) { _shiftType = 3; } else { _shiftType = 2;  }
+                    if(isRFS) { _shiftType = SHIFTTYPE_RISC; } else { _shiftType = SHIFTTYPE_ACC;  }
                     _firstInBusiness = _firstInBusiness && !isrLimit.IsNewLimitInShift(aDb, aIdDocumentItem, _shiftType);
                 }
 
@@ -107,11 +107,11 @@ namespace cz.belletix.ISRCorporateBase
                                 // SaveShiftAddSignedPartner finds the link by its live SIGN row.
                                 // The link inserted above must therefore already exist, or ID0
                                 // would be null.
-                                SaveShiftAddSignedPartner(aDb, _idDoc, aIdDocumentItem, Convert.ToInt64(_rLS["IDPARTNER"]), 1, SHIFTRELTYPE_ADDED, cz.belletix.isor.Frame.UserIdentity.Current.ShortName);
+                                SaveShiftAddSignedPartner(aDb, _idDoc, aIdDocumentItem, Convert.ToInt64(_rLS["IDPARTNER"]), SHIFTTYPE_BIG, SHIFTRELTYPE_ADDED, cz.belletix.isor.Frame.UserIdentity.Current.ShortName);
                             }
                             else if (Convert.ToInt64(_shiftsSignedPartnersLimit.Select("IDPARTNER = " + _rLS["IDPARTNER"].ToString() + " AND IDSHIFTTYPE = 1")[0]["IDSHIFTRELTYPE"]) != SHIFTRELTYPE_ADDED)
                             {
-                                RemoveShiftAddSignedPartner(aDb, aIdDocumentItem, Convert.ToInt64(_rLS["IDPARTNER"]), 1, cz.belletix.isor.Frame.UserIdentity.Current.ShortName);
+                                RemoveShiftAddSignedPartner(aDb, aIdDocumentItem, Convert.ToInt64(_rLS["IDPARTNER"]), SHIFTTYPE_BIG, cz.belletix.isor.Frame.UserIdentity.Current.ShortName);
                             }
                         }
                         if (_firstInBusiness)
@@ -145,11 +145,11 @@ namespace cz.belletix.ISRCorporateBase
                             // no trace.
                             if (_shiftsSignedPartnersLimit.Select("IDPARTNER = " + _rLS["IDPARTNER"].ToString() + " AND IDSHIFTTYPE = 1").Length == 0)
                             {
-                                SaveShiftRelation(aDb, _idDoc, "ID_CORPLIMITPARTNERREL", Convert.ToInt64(_rLS["IDCORPLIMITPARTNERREL"]), 1, SHIFTRELTYPE_REMOVED, cz.belletix.isor.Frame.UserIdentity.Current.ShortName);
+                                SaveShiftRelation(aDb, _idDoc, "ID_CORPLIMITPARTNERREL", Convert.ToInt64(_rLS["IDCORPLIMITPARTNERREL"]), SHIFTTYPE_BIG, SHIFTRELTYPE_REMOVED, cz.belletix.isor.Frame.UserIdentity.Current.ShortName);
                             }
                             else if (Convert.ToInt64(_shiftsSignedPartnersLimit.Select("IDPARTNER = " + _rLS["IDPARTNER"].ToString() + " AND IDSHIFTTYPE = 1")[0]["IDSHIFTRELTYPE"]) == SHIFTRELTYPE_ADDED)
                             {
-                                RemoveShiftRelation(aDb, "ID_CORPLIMITPARTNERREL", Convert.ToInt64(_rLS["IDCORPLIMITPARTNERREL"]), 1, SHIFTRELTYPE_ADDED, cz.belletix.isor.Frame.UserIdentity.Current.ShortName);
+                                RemoveShiftRelation(aDb, "ID_CORPLIMITPARTNERREL", Convert.ToInt64(_rLS["IDCORPLIMITPARTNERREL"]), SHIFTTYPE_BIG, SHIFTRELTYPE_ADDED, cz.belletix.isor.Frame.UserIdentity.Current.ShortName);
                             }
                         }
                         if (_firstInBusiness)

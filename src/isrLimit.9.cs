@@ -38,7 +38,7 @@ namespace cz.belletix.ISRCorporateBase
 			// Changes are tracked back to the first approval round (shift type 1) only after the
 			// first approval procedure has run, and only when the item is not already a new limit
 			// in that shift.
-			bMoveBack2010 = !isrEssApprovalFolder.IsFirstApprovalProcedure(aDb, idFolder) && !IsNewLimitInShift(aDb, aIdDocumentItem, 1);
+			bMoveBack2010 = !isrEssApprovalFolder.IsFirstApprovalProcedure(aDb, idFolder) && !IsNewLimitInShift(aDb, aIdDocumentItem, SHIFTTYPE_BIG);
 
 			// Forward tracking applies only when the folder is not the first in Business. It is
 			// also skipped when the item is already a new limit in the target shift type.
@@ -47,11 +47,11 @@ namespace cz.belletix.ISRCorporateBase
 				bool includeCo1 = isrFolder.GetActiveStepGroupTemplateCode(aDb, aWfDb, idFolder) == "SGTE/005";
 				if (includeCo1) {
 					//Pokud jsme di Businessu na CO1, posuvame k SO
-					lShiftTypeNext = 3;
+					lShiftTypeNext = SHIFTTYPE_RISC;
 				}
 				else {
 					//Poustime k Underwritingu - tedy i do E2E schvalovani...
-					lShiftTypeNext = 2;
+					lShiftTypeNext = SHIFTTYPE_ACC;
 				}
                 //Kdyz jsme spustili schvalovaci proces, nesmi byt posun z posledniho schvalovani - tedy z Businessu
                 bMoveNext = bMoveNext && !IsNewLimitInShift(aDb, aIdDocumentItem, lShiftTypeNext); 
@@ -159,11 +159,11 @@ namespace cz.belletix.ISRCorporateBase
 							drs = dtShiftsSL.Select("IDSUBLIMITPRODUCT = " + dr["IDSUBLIMITPRODUCT"].ToString() + " AND IDSHIFTRELTYPE = 12 AND IDSHIFTTYPE = 1");
 							if (drs.Length == 0)
 							{
-								SaveShiftRelation(aDb, idDocument, "ID_CORPSUBLIMIT", lIdSublimit, 1, SHIFTRELTYPE_ADDED, UserIdentity.Current.ShortName);
+								SaveShiftRelation(aDb, idDocument, "ID_CORPSUBLIMIT", lIdSublimit, SHIFTTYPE_BIG, SHIFTRELTYPE_ADDED, UserIdentity.Current.ShortName);
 							}
 							else if (Convert.ToInt64(drs[0]["IDSHIFTRELTYPE"]) != SHIFTRELTYPE_ADDED)
 							{
-								RemoveShiftAddSublimit(aDb, aIdDocumentItem, Convert.ToInt64(dr["IDSUBLIMITPRODUCT"]), 1, UserIdentity.Current.ShortName);
+								RemoveShiftAddSublimit(aDb, aIdDocumentItem, Convert.ToInt64(dr["IDSUBLIMITPRODUCT"]), SHIFTTYPE_BIG, UserIdentity.Current.ShortName);
 							}
 						}
 						if (bMoveNext)
@@ -323,11 +323,11 @@ namespace cz.belletix.ISRCorporateBase
 						drs = dtShiftsSL.Select("IDCORPSUBLIMIT = " + row["IDCORPSUBLIMIT"].ToString()+ " AND IDSHIFTTYPE = 1");
 						if (drs.Length == 0)
 						{
-							SaveShiftRelation(aDb, idDocument, "ID_CORPSUBLIMIT", Convert.ToInt64(row["IDCORPSUBLIMIT"]), 1, SHIFTRELTYPE_REMOVED, UserIdentity.Current.ShortName);
+							SaveShiftRelation(aDb, idDocument, "ID_CORPSUBLIMIT", Convert.ToInt64(row["IDCORPSUBLIMIT"]), SHIFTTYPE_BIG, SHIFTRELTYPE_REMOVED, UserIdentity.Current.ShortName);
 						}
 						else if (Convert.ToInt64(drs[0]["IDSHIFTRELTYPE"]) == SHIFTRELTYPE_ADDED)
 						{
-							RemoveShiftRelation(aDb, "ID_CORPSUBLIMIT", Convert.ToInt64(row["IDCORPSUBLIMIT"]), 1, SHIFTRELTYPE_ADDED, UserIdentity.Current.ShortName);
+							RemoveShiftRelation(aDb, "ID_CORPSUBLIMIT", Convert.ToInt64(row["IDCORPSUBLIMIT"]), SHIFTTYPE_BIG, SHIFTRELTYPE_ADDED, UserIdentity.Current.ShortName);
 						}
 					}
 					if (bMoveNext)

@@ -57,7 +57,7 @@ namespace cz.belletix.ISRCorporateBase
             // Shift type 1 is used only outside the first approval procedure, and only when the
             // limit item itself was not added in shift type 1. For a limit that is new in that
             // shift, the whole item already counts as added.
-            bool essCurrentApproval = !isrEssApprovalFolder.IsFirstApprovalProcedure(aDb, idFolder) && !(IsNewLimitInShift(aDb, aIdDocumentItem, 1));
+            bool essCurrentApproval = !isrEssApprovalFolder.IsFirstApprovalProcedure(aDb, idFolder) && !(IsNewLimitInShift(aDb, aIdDocumentItem, SHIFTTYPE_BIG));
             bool essBuggyBusiness = !isrEssApprovalFolder.IsFolderFirstInBusiness(aDb, idFolder);
             if (essCurrentApproval || essBuggyBusiness)
             {
@@ -92,12 +92,12 @@ namespace cz.belletix.ISRCorporateBase
                     {
                         // If no shift relation exists yet for this partner and covenant, the
                         // addition is recorded against the new relation id.
-                        SaveShiftRelation(aDb, idDocument, "ID_COVENANTPARTNERREL", idCovenantPartnerRel, 1, SHIFTRELTYPE_ADDED, UserIdentity.Current.ShortName);
+                        SaveShiftRelation(aDb, idDocument, "ID_COVENANTPARTNERREL", idCovenantPartnerRel, SHIFTTYPE_BIG, SHIFTRELTYPE_ADDED, UserIdentity.Current.ShortName);
                     }
                     else
                     if (Convert.ToInt64(drShifts[0]["IDSHIFTRELTYPE"]) == SHIFTRELTYPE_REMOVED)
                     {
-                        RemoveShiftRelation(aDb, "ID_COVENANTPARTNERREL", Convert.ToInt64(drShifts[0]["IDCOVENANTPARTNERREL"]), 1, SHIFTRELTYPE_REMOVED, UserIdentity.Current.ShortName);
+                        RemoveShiftRelation(aDb, "ID_COVENANTPARTNERREL", Convert.ToInt64(drShifts[0]["IDCOVENANTPARTNERREL"]), SHIFTTYPE_BIG, SHIFTRELTYPE_REMOVED, UserIdentity.Current.ShortName);
                     }
                 }
                 if (essBuggyBusiness)
@@ -159,7 +159,7 @@ namespace cz.belletix.ISRCorporateBase
             long shiftIdType = 0;
             long idDocument = isrDocument.GetIdDocumentOfItem(aDb, aIdDocumentItem);
             long idFolder = isrFolder.GetIdFolderOfDocument(aDb, idDocument);
-            bool essCurrentApproval = !isrEssApprovalFolder.IsFirstApprovalProcedure(aDb, idFolder) && !(IsNewLimitInShift(aDb, aIdDocumentItem, 1));
+            bool essCurrentApproval = !isrEssApprovalFolder.IsFirstApprovalProcedure(aDb, idFolder) && !(IsNewLimitInShift(aDb, aIdDocumentItem, SHIFTTYPE_BIG));
             bool essBuggyBusiness = !isrEssApprovalFolder.IsFolderFirstInBusiness(aDb, idFolder);
             if (essCurrentApproval || essBuggyBusiness)
             {
@@ -186,12 +186,12 @@ namespace cz.belletix.ISRCorporateBase
                     {
                         // A missing shift record means the relation existed before the shift
                         // began, so the removal is recorded against the closed relation id.
-                        SaveShiftRelation(aDb, idDocument, "ID_COVENANTPARTNERREL", idCovenantPartnerRel, 1, SHIFTRELTYPE_REMOVED, UserIdentity.Current.ShortName);
+                        SaveShiftRelation(aDb, idDocument, "ID_COVENANTPARTNERREL", idCovenantPartnerRel, SHIFTTYPE_BIG, SHIFTRELTYPE_REMOVED, UserIdentity.Current.ShortName);
                     }
                     else
                     if (Convert.ToInt64(drShifts[0]["IDSHIFTRELTYPE"]) == SHIFTRELTYPE_ADDED)
                     {
-                        RemoveShiftRelation(aDb, "ID_COVENANTPARTNERREL", Convert.ToInt64(drShifts[0]["IDCOVENANTPARTNERREL"]), 1, SHIFTRELTYPE_ADDED, UserIdentity.Current.ShortName);
+                        RemoveShiftRelation(aDb, "ID_COVENANTPARTNERREL", Convert.ToInt64(drShifts[0]["IDCOVENANTPARTNERREL"]), SHIFTTYPE_BIG, SHIFTRELTYPE_ADDED, UserIdentity.Current.ShortName);
                     }
                 }
                 if (essBuggyBusiness)
@@ -391,7 +391,7 @@ namespace cz.belletix.ISRCorporateBase
                 long idDocument = aDb.GetLongResult(sql, null);
                 long idFolder = isrFolder.GetIdFolderOfDocument(aDb, idDocument);
                 bool isEssApproval = false;
-                bool essCurrentApproval = !isrEssApprovalFolder.IsFirstApprovalProcedure(aDb, idFolder) && !(IsNewCovenantInShift(aDb, aIdCovenant, 1));
+                bool essCurrentApproval = !isrEssApprovalFolder.IsFirstApprovalProcedure(aDb, idFolder) && !(IsNewCovenantInShift(aDb, aIdCovenant, SHIFTTYPE_BIG));
                 bool essBuggyBusiness = !isrEssApprovalFolder.IsFolderFirstInBusiness(aDb, idFolder);
                 long shiftIdType = 0;
                 if (essBuggyBusiness)
