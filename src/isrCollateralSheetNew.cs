@@ -197,11 +197,11 @@ namespace cz.belletix.ISRCorporateBase
 					vLimitProductList.LastOrDefault()["PARTNERVALUE_CZK_T"] = Math.Min(Util.ConvertToDecimalDef(vLimitProductList.LastOrDefault()["PARTNERVALUE_CZK_T"], 0), Util.ConvertToDecimalDef(vLimitProductList.FirstOrDefault()["SUBLIMITVALUE_CZK_T"], 0) - vSum);
 				});
 
-				// Despite its name, this list holds every distinct limit, including limits with
-				// sublimits. So this pass runs after the sublimit pass and has the final say on
-				// the last row of each limit.
-				List<long> vLimitsWoSublimits = dt.Rows.Cast<DataRow>().Select(x => long.Parse(x["IDDOCUMENTITEM"].ToString())).Distinct().ToList();
-				vLimitsWoSublimits.ForEach(s =>
+				// This list holds every distinct limit, including limits with sublimits. So this
+				// pass runs after the sublimit pass and has the final say on the last row of each
+				// limit.
+				List<long> vAllLimits = dt.Rows.Cast<DataRow>().Select(x => long.Parse(x["IDDOCUMENTITEM"].ToString())).Distinct().ToList();
+				vAllLimits.ForEach(s =>
 				{
 					List<DataRow> vLimitProductList = dt.Rows.Cast<DataRow>().Where(x => long.Parse(x["IDDOCUMENTITEM"].ToString()) == s).ToList();
 					decimal vSum = vLimitProductList.Take(vLimitProductList.Count() - 1).Sum(x => Util.ConvertToDecimalDef(x["PARTNERVALUE_CZK_T"], 0));
