@@ -796,7 +796,7 @@ namespace cz.belletix.ISRCorporateBase
                     continue;
                   }
                   DataRow[] select = existingPartners.Select("IDPARTNER = " + row["IDPARTNER"]);
-                  if (select.Length == 0 && !string.IsNullOrEmpty(row["IDPARTNER"].ToString()))
+                  if (select.Length == 0)
                   {
                     ParameterCollection pars2 = new ParameterCollection(DB);
                     pars2.AddLong("IDDI", result);
