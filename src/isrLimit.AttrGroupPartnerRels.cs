@@ -13,6 +13,15 @@ namespace cz.belletix.ISRCorporateBase
     public partial class isrLimit : isrDocumentItem
     {
         /// <summary>
+        /// A sub-limit id counts only when it is a positive number; null, empty or zero stands for
+        /// the whole limit. A non-numeric string makes Convert.ToInt64 throw.
+        /// </summary>
+        private static bool IsSubLimitGiven(object aIdCorpSubLimit)
+        {
+            return aIdCorpSubLimit != null && aIdCorpSubLimit.ToString() != string.Empty && Convert.ToInt64(aIdCorpSubLimit) > 0;
+        }
+
+        /// <summary>
         /// Prida vazbu skupina - partner
         /// </summary>
         public static void AddAttrGroupPartnerRel(DBLib aDb, DBLib aWfDb, long aIdAttrGroup, long aIdPartner, long aIdDocumentItem, object aIdCorpSubLimit, bool aCheckMandatory, string aUser, out string aLog)
@@ -28,10 +37,8 @@ namespace cz.belletix.ISRCorporateBase
 
             string insert;
             ParameterCollection parameters = new ParameterCollection(aDb);
-            // The sub-limit column is filled only for a positive numeric id. Null, empty or zero
-            // leaves it null so the link belongs to the whole limit. A non-numeric string makes
-            // Convert.ToInt64 throw.
-            if (aIdCorpSubLimit != null && aIdCorpSubLimit.ToString() != string.Empty && Convert.ToInt64(aIdCorpSubLimit) > 0)
+            // Without a sub-limit the column stays null, so the link belongs to the whole limit.
+            if (IsSubLimitGiven(aIdCorpSubLimit))
             {
                 insert = @"INSERT INTO ID_ATTRGROUPPARTNERREL (IDATTRGROUPPARTNERREL, IDCORPLIMITATTRGROUP, IDPARTNER, IDCORPSUBLIMIT, VALIDFROM, VALIDTO, CREATEDBY, CREATEDAT) 
 							VALUES (@ID, @IDAG, @IDP, @IDSLIM, @NOW, @MAXDATE, @U, @NOW)";
@@ -140,7 +147,7 @@ namespace cz.belletix.ISRCorporateBase
                 sql = @"SELECT AG.IDCORPLIMITATTRGROUP FROM ID_CORPLIMITATTRGROUP AG JOIN ID_CORPLIMITATTRGROUP AGN ON (AG.IDDOCUMENTITEM = AGN.IDDOCUMENTITEM AND AG.IDLIMATTRGROUPTYPE = AGN.IDLIMATTRGROUPTYPE) JOIN ID_ATTRGROUPPARTNERREL REL ON (REL.IDCORPLIMITATTRGROUP = AG.IDCORPLIMITATTRGROUP) WHERE AG.MANDATORY = 'Y' AND REL.IDPARTNER = @IDP AND AGN.IDCORPLIMITATTRGROUP = @IDAGN AND @NOW BETWEEN AG.VALIDFROM AND AG.VALIDTO AND @NOW BETWEEN REL.VALIDFROM AND REL.VALIDTO ";
                 parameters = new ParameterCollection(aDb);
                 // As in the insert above, a zero sub-limit stands for none.
-                if (aIdCorpSubLimit != null && aIdCorpSubLimit.ToString() != string.Empty && Convert.ToInt64(aIdCorpSubLimit) > 0)
+                if (IsSubLimitGiven(aIdCorpSubLimit))
                 {
                     sql += " AND REL.IDCORPSUBLIMIT = @IDSL";
                     parameters.AddLong("IDSL", aIdCorpSubLimit);
@@ -312,7 +319,7 @@ namespace cz.belletix.ISRCorporateBase
             parameters.AddLong("IDP", aIdPartner);
             parameters.AddDateTime("NOW", DateTime.Now);
 
-            if (aIdCorpSubLimit != null && aIdCorpSubLimit.ToString() != string.Empty && Convert.ToInt64(aIdCorpSubLimit) > 0)
+            if (IsSubLimitGiven(aIdCorpSubLimit))
             {
                 sql += " AND IDCORPSUBLIMIT = @IDSUB ";
                 parameters.AddLong("IDSUB", Convert.ToInt64(aIdCorpSubLimit));
@@ -339,7 +346,7 @@ namespace cz.belletix.ISRCorporateBase
                 parameters.AddDateTime("BEFORSEC", DateTime.Now.AddSeconds(-1));
                 parameters.AddDateTime("NOW", DateTime.Now);
 
-                if (aIdCorpSubLimit != null && aIdCorpSubLimit.ToString() != string.Empty && Convert.ToInt64(aIdCorpSubLimit) > 0)
+                if (IsSubLimitGiven(aIdCorpSubLimit))
                 {
                     update += " AND IDCORPSUBLIMIT = @IDSUB ";
                     parameters.AddLong("IDSUB", Convert.ToInt64(aIdCorpSubLimit));
