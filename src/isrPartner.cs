@@ -524,15 +524,15 @@ namespace cz.belletix.ISRCorporateBase
 										LEFT OUTER JOIN RM_LEGALFORM L ON (P.IDLEGALFORM = L.IDLEGALFORM)
 										LEFT OUTER JOIN RM_PARTNEREX PE ON (P.IDPARTNER = PE.IDPARTNER)
 										LEFT OUTER JOIN RM_COUNTRY PEC ON (PE.IDBORNCOUNTRY = PEC.IDCOUNTRY)										
-										LEFT OUTER JOIN RM_PARTNERBANKREL PR ON (P.IDPARTNER = PR.IDPARTNER)
+										LEFT OUTER JOIN RM_PARTNERBANKREL PR ON (PR.IDPARTNERBANKREL = (SELECT MAX(IDPARTNERBANKREL) FROM RM_PARTNERBANKREL WHERE IDPARTNER = P.IDPARTNER))
 										LEFT OUTER JOIN RM_PARTNERBANKRELTYPE PRT ON (PR.IDPARTNERBANKRELTYPE = PRT.IDPARTNERBANKRELTYPE)
 										WHERE P.IDPARTNER = @ID";
 			ParameterCollection wParams = new ParameterCollection(this.DB);
 			wParams.AddLong("ID", aID);
 			this.DB.FillDataTable(DS.tblIsrPartner, mSqlString, wParams);
 			ReplaceDBNulls(this.DS);
-			// The load succeeds only when exactly one row comes back. The bank-relation join can
-			// produce more than one row for the same partner.
+			// The load succeeds only when exactly one row comes back. Of several bank relations
+			// the newest is joined.
 			if (this.DS.tblIsrPartner.Rows.Count != 1)
 				return false;
 			return true;
@@ -547,10 +547,9 @@ namespace cz.belletix.ISRCorporateBase
 		public Int64 Save(Int64 aIdUser, string aUser)
 		{
 			Int64 wIdPartner;
+			bool wIsTr = this.DB.BeginTransaction();
 			try
 			{
-				bool wIsTr = this.DB.BeginTransaction();
-
 				// A positive IDPARTNER means the row was already loaded from the database. In that
 				// case only the RM_PARTNEREX columns are updated, and the RM_PARTNER columns
 				// edited through the setters are not written here.
@@ -572,9 +571,6 @@ namespace cz.belletix.ISRCorporateBase
 						mSqlString = "INSERT INTO RM_PARTNEREX (IDPARTNER) VALUES (@ID)";
 						wParams.AddLong("ID", DR.IDPARTNER);
 						this.DB.ExecuteNonQuery(mSqlString, wParams);
-						// The insert is committed right away, inside the caller's transaction as
-						// well.
-						this.DB.CommitTransaction();
 					}
 
 
@@ -660,6 +656,8 @@ namespace cz.belletix.ISRCorporateBase
 			}
 			catch (Exception)
 			{
+				if (wIsTr)
+					this.DB.RollbackTransaction();
 				return 0;
 			}
 			return wIdPartner;
@@ -695,9 +693,9 @@ namespace cz.belletix.ISRCorporateBase
 						return;
 					}
 					wParams = new ParameterCollection(this.DB);
-					// This closes every link of the partner, not only the ones valid now. Links
-					// that already ended get VALIDTO moved to now minus one second.
-					mSqlString = "UPDATE ID_NESTPARTNER SET VALIDTO = @BEFORESEC, LASTLYEDITEDAT = @NOW, LASTLYEDITEDBY = @U WHERE IDPARTNER = @ID";
+					// This closes the links of the partner valid now; links that already ended keep
+					// their VALIDTO.
+					mSqlString = "UPDATE ID_NESTPARTNER SET VALIDTO = @BEFORESEC, LASTLYEDITEDAT = @NOW, LASTLYEDITEDBY = @U WHERE IDPARTNER = @ID AND @NOW BETWEEN VALIDFROM AND VALIDTO";
 					wParams.AddDateTime("BEFORESEC", System.DateTime.Now.AddSeconds(-1));
 					wParams.AddLong("ID", DR.IDPARTNER);
 					wParams.AddString("U", aUser);
@@ -721,7 +719,9 @@ namespace cz.belletix.ISRCorporateBase
 			}
 			catch (Exception)
 			{
-				this.DB.RollbackTransaction();
+				if (wIsTr)
+					this.DB.RollbackTransaction();
+				throw;
 			}
 		}
 
