@@ -309,9 +309,10 @@ namespace cz.belletix.ISRCorporateBase
 				CallSaveEvent(this);
 			long lIdBeforeSave = mID;
 			bool lIdForcedBeforeSave = mIsIDForced;
+			bool bTran = false;
 			try
 			{
-				bool bTran = DB.IsTransactionOpen;
+				bTran = DB.IsTransactionOpen;
 				if(!bTran)
 					DB.BeginTransaction();
 				cz.belletix.db.ParameterCollection pars = new cz.belletix.db.ParameterCollection(DB);
@@ -413,8 +414,9 @@ namespace cz.belletix.ISRCorporateBase
 			}
 			catch(Exception e)
 			{
-				try{DB.RollbackTransaction();}
-				catch{}
+				if(!bTran)
+					try{DB.RollbackTransaction();}
+					catch{}
 				// The rolled-back insert leaves no row, so a retry inserts again.
 				mID = lIdBeforeSave;
 				mIsIDForced = lIdForcedBeforeSave;
@@ -597,9 +599,10 @@ namespace cz.belletix.ISRCorporateBase
 			DR.MANUALLYCREATED = aManuallyCreated;
 			DR.IDPARTNER = aIdPartnerOwner;
 
-			// Saved with aSaveAlways, so the row is written even without changes. The result is
-			// not checked, so failures show only in mLastError and ID.
-			this.Save(aDocumentStateCode, aIdUser, aUser, true);
+			// Saved with aSaveAlways, so the row is written even without changes. A failed save
+			// throws its error.
+			if(this.Save(aDocumentStateCode, aIdUser, aUser, true) <= 0)
+				throw mLastError;
 
 			string doctypeCode = aDocumentTypeCode;
 			switch(doctypeCode)
@@ -650,7 +653,8 @@ namespace cz.belletix.ISRCorporateBase
 				long oldIdDoc = this.ID;
 				// The old document is cancelled first, while mID still holds its ID. Save picks
 				// UPDATE or INSERT by mID, so this call must come before mID is reset below.
-				this.Save("CANCELED", aIdUser, aUser, true);
+				if(this.Save("CANCELED", aIdUser, aUser, true) <= 0)
+					throw mLastError;
 
 				// 2. "novy" dokument se stava komponentou isrDocument
 				this.mID = 0;
@@ -662,7 +666,8 @@ namespace cz.belletix.ISRCorporateBase
 				LogActionRegion = "Save new document as INPROCESS";
 				// aCreateEx is false, so Save inserts no RM_DOCUMENTEX row. The row copied from
 				// the old document in the next step is the only one this method adds.
-				this.Save("INPROCESS", aIdUser, aUser, true, false);
+				if(this.Save("INPROCESS", aIdUser, aUser, true, false) <= 0)
+					throw mLastError;
 
 				// 4. naklonuji hodnoty vlsatnosti Documentu do noveho zaznamu v RM_DOCUMENTEX
 				LogActionRegion = "Copying DocumentEx";
@@ -800,7 +805,8 @@ namespace cz.belletix.ISRCorporateBase
 
 				// 3. ulozim novy dokument
 				LogActionRegion = "Save new document as INPROCESS";
-				this.Save("INPROCESS", aIdUser, aUser, true, false);
+				if(this.Save("INPROCESS", aIdUser, aUser, true, false) <= 0)
+					throw mLastError;
 
 				// 4. naklonuji hodnoty vlsatnosti Documentu do noveho zaznamu v RM_DOCUMENTEX
 				LogActionRegion = "Copying DocumentEx";
@@ -945,9 +951,11 @@ namespace cz.belletix.ISRCorporateBase
 			}
 			catch(Exception e)
 			{
-				try{DB.RollbackTransaction();}
-				catch{}
+				if(!bTran)
+					try{DB.RollbackTransaction();}
+					catch{}
 				mLastError = e;
+				throw;
 			}
 		}
 		public void RemoveDocumentFromFolder(long aIdFolder, string aUser)
@@ -973,9 +981,11 @@ namespace cz.belletix.ISRCorporateBase
 			}
 			catch(Exception e)
 			{
-				try{DB.RollbackTransaction();}
-				catch{}
+				if(!bTran)
+					try{DB.RollbackTransaction();}
+					catch{}
 				mLastError = e;
+				throw;
 			}
 		}
 
@@ -1325,13 +1335,14 @@ namespace cz.belletix.ISRCorporateBase
 
 		protected void SaveDocumentValues()
 		{
+			bool bTran = false;
 			try
 			{
-				bool bTran = DB.IsTransactionOpen;
+				bTran = DB.IsTransactionOpen;
 				if(!bTran)
 					DB.BeginTransaction();
 				// Every value is saved inside one transaction. On error the exception goes to
-				// mLastError and is not rethrown.
+				// mLastError and is rethrown.
 				foreach(isrValue val in mProperties.Values)
 				{
 					val.Save(true);
@@ -1341,9 +1352,11 @@ namespace cz.belletix.ISRCorporateBase
 			}
 			catch(Exception e)
 			{
-				try{DB.RollbackTransaction();}
-				catch{}
+				if(!bTran)
+					try{DB.RollbackTransaction();}
+					catch{}
 				mLastError = e;
+				throw;
 			}
 		}
 		protected override string MyEntityColumn()
