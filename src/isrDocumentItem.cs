@@ -398,7 +398,8 @@ namespace cz.belletix.ISRCorporateBase {
 					DR.LASTLYEDITEDBY = aUser;
 					DR.LASTLYEDITEDAT = lTimeStamp;
 
-					mSqlString = "UPDATE " + Entity + @" SET NAME = @N, NOTE = @NOTE, 
+					mSqlString = "UPDATE " + Entity + @" SET NAME = @N, NOTE = @NOTE, CODE = @CODE, ORDERNUM = @ORDERNUM, 
+								IDDOCUMENT = @IDDOCUMENT, IDDOCUMENTITEMTYPE = @IDDITYPE, 
 								IDDOCUMENTITEMSTATETYPE = @IDDISTATETYPE, ISSUED = @ISSUED, 
 								IDUSEREDITEDBY = @IDUSER, LASTLYEDITEDBY = @U, 
 								LASTLYEDITEDAT = @NOW 
@@ -410,6 +411,10 @@ namespace cz.belletix.ISRCorporateBase {
 					lQPars.AddLong("ID", ID);
 					lQPars.AddString("N", Name);
 					lQPars.AddString("NOTE", Note);
+					lQPars.AddString("CODE", Code);
+					lQPars.AddLong("ORDERNUM", OrderNum);
+					lQPars.AddLong("IDDOCUMENT", IdDocument);
+					lQPars.AddLong("IDDITYPE", IdDocumentItemType);
 					lQPars.AddLong("IDDISTATETYPE", IdDocumentItemStateType);
 					lQPars.AddDateTime("ISSUED", Issued);
 					lQPars.AddDateTime("NOW", DateTime.Now);
