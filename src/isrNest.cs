@@ -629,7 +629,7 @@ namespace cz.belletix.ISRCorporateBase
                 {
                     mSqlString = "UPDATE ID_NESTINDUSTRY " +
                                     "SET VALIDTO = @BEFORESEC, LASTLYEDITEDBY = @U, LASTLYEDITEDAT = @NOW " +
-                                    "WHERE IDINDUSTRY = @REMOVED AND IDNEST = @IDNEST";
+                                    "WHERE IDINDUSTRY = @REMOVED AND IDNEST = @IDNEST AND @NOW BETWEEN VALIDFROM AND VALIDTO";
 
                     foreach (DataRow dr in aRemovedIndustries.Rows)
                     {
@@ -696,7 +696,7 @@ namespace cz.belletix.ISRCorporateBase
                 {
                     mSqlString = "UPDATE ID_NESTREGION " +
                                     "SET VALIDTO = @BEFORESEC, LASTLYEDITEDBY = @U, LASTLYEDITEDAT = @NOW " +
-                                    "WHERE IDREGION = @REMOVED AND IDNEST = @IDNEST";
+                                    "WHERE IDREGION = @REMOVED AND IDNEST = @IDNEST AND @NOW BETWEEN VALIDFROM AND VALIDTO";
 
                     foreach (DataRow dr in aRemovedRegions.Rows)
                     {
