@@ -509,6 +509,7 @@ namespace cz.belletix.ISRCorporateBase
             ParameterCollection pc;
             string sql;
             int counter = 0;
+            List<long> filesToDelete = new List<long>();
 
             bool localTransaction = aDb.BeginTransaction();
             try
@@ -554,16 +555,19 @@ namespace cz.belletix.ISRCorporateBase
 
                     // The count covers all documents, so a file shared through DuplicateAttachment
                     // survives until its last attachment is retired. Ids of zero or less are never
-                    // deleted. The id is cast to int for FileStore.
+                    // deleted. The file store is outside the transaction, so files are deleted
+                    // only after the commit. The id is cast to int for FileStore.
                     if (attachCountTest == 0 && idFilestore > 0)
                     {
-                        FileStore.DeleteFile((int)idFilestore);
+                        filesToDelete.Add(idFilestore);
                     }
                 }
                 if (localTransaction)
                 {
                     aDb.CommitTransaction();
                 }
+                foreach (long idFile in filesToDelete)
+                    FileStore.DeleteFile((int)idFile);
                 return counter;
             }
             catch (Exception ex)
@@ -590,6 +594,7 @@ namespace cz.belletix.ISRCorporateBase
             ParameterCollection pc;
             string sql;
             int counter = 0;
+            List<long> filesToDelete = new List<long>();
 
             bool localTransaction = aDb.BeginTransaction();
             try
@@ -645,7 +650,7 @@ namespace cz.belletix.ISRCorporateBase
 
                     if (attachCountTest == 0 && idFilestore > 0)
                     {
-                        FileStore.DeleteFile((int)idFilestore);
+                        filesToDelete.Add(idFilestore);
                     }
 
                 }
@@ -653,6 +658,8 @@ namespace cz.belletix.ISRCorporateBase
                 {
                     aDb.CommitTransaction();
                 }
+                foreach (long idFile in filesToDelete)
+                    FileStore.DeleteFile((int)idFile);
                 return counter;
             }
             catch (Exception ex)
