@@ -91,7 +91,7 @@ namespace cz.belletix.ISRCorporateBase
         {
             get
             {
-                if (mIdStep == null)
+                if (mIdStep == null || mIdStep == DBNull.Value)
                 {
                     return long.MinValue;
                 }
@@ -413,7 +413,7 @@ namespace cz.belletix.ISRCorporateBase
                 // The loop always runs at least once, so an empty statement still writes an empty
                 // first piece and replaces any earlier text.
                 int iIndex = 0;
-                string sReason = mReason.ToString();
+                string sReason = Reason;
                 string sReasonPart = string.Empty;
                 do
                 {
