@@ -1437,7 +1437,7 @@ namespace cz.belletix.ISRCorporateBase
 			if (dtLastFolderOwners.Rows.Count > 0)
 			{
 				// cyklus pres refapp foldery zavedeny od posledniho
-				for (int i = (dtLastFolderOwners.Rows.Count - 1); i >= 0; i--)
+				for (int i = 0; i < dtLastFolderOwners.Rows.Count; i++)
 				{
 					// posledni refapp folder privedl ownery v systemu       
 					if (Convert.ToInt64(dtLastFolderOwners.Rows[i]["IDUSER"]) > 0 && aUsers.Select("IDUSER IN (" + dtLastFolderOwners.Rows[i]["IDUSER"].ToString() + ")").Length > 0)
