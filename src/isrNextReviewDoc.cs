@@ -364,9 +364,9 @@ namespace cz.belletix.ISRCorporateBase
                 try
                 {
                     appProject = Convert.ToInt64(docPath.Rows[0]["IDAPPROVALPROCEDURE1"]);
-                    docFreq = Convert.ToInt64(docPath.Rows[0]["IDMONITORINGFREQ"]);
-                    modifiedRating = Convert.ToString(docPath.Rows[0]["MODIFIEDRATING"]);
                     thisDocument = Convert.ToInt64(docPath.Rows[0]["IDDOCUMENT"]);
+                    modifiedRating = Convert.ToString(docPath.Rows[0]["MODIFIEDRATING"]);
+                    docFreq = Convert.ToInt64(docPath.Rows[0]["IDMONITORINGFREQ"]);
                 }
                 catch { }
             }
