@@ -64,6 +64,12 @@ namespace cz.belletix.ISRCorporateBase.Tests
             isrDocument lDoc = new isrDocument(Db);
             long lId = lDoc.CreateEmptyDocument("C_HTR/001", "INPROCESS", long.MinValue, "Y", lUser, "malae");
             lDoc.AddDocumentToFolder(lFolder, "malae");
+            // Taking it out of a folder it is not in fails, and the caller's transaction stays open.
+            long lOther = Folder();
+            Assert.True(Db.BeginTransaction());
+            Assert.ThrowsAny<Exception>(() => lDoc.RemoveDocumentFromFolder(lOther, "malae"));
+            Assert.True(Db.IsTransactionOpen);
+            Db.RollbackTransaction();
             // The code is the type's code up to '/', the year, the month and a counter.
             Assert.StartsWith("C_HTR/" + DateTime.Now.Year + "/" + DateTime.Now.Month + "/", lDoc.Code);
             Assert.Equal(1, Count("RM_DOCINFOLDER WHERE IDFOLDER = @P0 AND IDDOCUMENT = @P1", lFolder, lId));
@@ -190,11 +196,14 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Assert.Equal(1, new isrDocument(Db, lDoc.ID).GetDocumentItems().Rows.Cast<DataRow>().Count(r => Convert.ToInt64(r["IDDOCUMENTITEM"]) == lId));
 
             lLoaded.Note = "doplněno";
+            lLoaded.OrderNum = 9;
+            lLoaded.Code = "OBRAT/2025";
             Assert.Equal(lId, lLoaded.Save(8, "editor"));
             Assert.Equal(0, lLoaded.Save(8, "editor"));
             Assert.Equal(lId, lLoaded.Save("CANCELED", 8, "editor"));
             isrDocumentItem lBack = new isrDocumentItem(Db, lId);
             Assert.Equal("doplněno", lBack.Note);
+            Assert.Equal(new object[] { 9, "OBRAT/2025" }, new object[] { lBack.OrderNum, lBack.Code });
             Assert.Equal("CANCELED", lBack.DocumentItemStateCode);
             Assert.Equal("editor", lBack.LastlyEditedBy);
             Assert.Equal(1, Count("RM_DOCUMENTITEMSTATE WHERE IDDOCUMENTITEM = @P0 AND IDDOCUMENTITEMSTATETYPE = 4 AND @P1 BETWEEN VALIDFROM AND VALIDTO", lId, DateTime.Now));
@@ -302,6 +311,8 @@ namespace cz.belletix.ISRCorporateBase.Tests
             long lFolder = ApprovedFolder(lAuthor, out lPartner, out lProcedure), lLimit = NewId();
             Sql("INSERT INTO ID_CORPLIMITPROPERTY (IDDOCUMENTITEM, LIMITNAME) VALUES (@P0, 'Kontokorent')", lLimit);
             Assert.Contains(isrComment.GetUserCommentTypes(Db, lAuthor, "CZ").Rows.Cast<DataRow>(), r => r["CODE"].ToString() == isrComment.COMMENTTYPE_RISCINTERVENT);
+            // Of the folder's owners over time, the last is preselected.
+            Sql("INSERT INTO RM_FOLDERUSER (IDFOLDERUSER, IDFOLDER, IDUSER, IDFOLDERUSERTYPE, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, 2, @P3, @P4)", NewId(), lFolder, User(83001), sYesterday.AddDays(-9), sYesterday);
             DataTable lFirstUsers = isrComment.GetCommentTypeFirstUsers(Db, lFolder, 83001);
             Assert.Equal("Y", lFirstUsers.Select("IDUSER = " + lAuthor)[0]["SELECTED"]);
 

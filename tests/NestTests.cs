@@ -132,7 +132,16 @@ namespace cz.belletix.ISRCorporateBase.Tests
 
             lNest.SaveNestPartners(null, Rows("IDPARTNER", new object[] { lFirm }), 1, "tester");
             Assert.Empty(lNest.DtNestPartners);
+            // A link closed earlier keeps its end when the industry or region leaves again.
+            long lRegion = Region("CECHY");
+            lNest.SaveNestRegions(Rows("IDLIST", new object[] { lRegion }), null, "tester");
+            DateTime lEnded = DateTime.Today.AddDays(-7);
+            Sql("INSERT INTO ID_NESTINDUSTRY (IDNESTINDUSTRY, IDNEST, IDINDUSTRY, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4)", NewId(), lId, lIndustry, lEnded.AddDays(-7), lEnded);
+            Sql("INSERT INTO ID_NESTREGION (IDNESTREGION, IDNEST, IDREGION, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4)", NewId(), lId, lRegion, lEnded.AddDays(-7), lEnded);
             lNest.SaveNestIndustries(null, Rows("IDLIST", new object[] { lIndustry }), "tester");
+            lNest.SaveNestRegions(null, Rows("IDLIST", new object[] { lRegion }), "tester");
+            Assert.Equal(lEnded, Db.GetDataTable("SELECT MIN(VALIDTO) FROM ID_NESTINDUSTRY WHERE IDNEST = " + lId, null).Rows[0][0]);
+            Assert.Equal(lEnded, Db.GetDataTable("SELECT MIN(VALIDTO) FROM ID_NESTREGION WHERE IDNEST = " + lId, null).Rows[0][0]);
 
             isrNest lLoaded = new isrNest(Db, lId, "CZ");
             Assert.Empty(lLoaded.DtNestUsers);

@@ -86,8 +86,17 @@ namespace cz.belletix.ISRCorporateBase.Tests
         {
             long lFirm = Partner(1, DBNull.Value, "SD" + NewId(), "Omega a.s.", null, null, "44556677", null);
             long lRm = User("Eva", "Malá");
+            // Two bank relations: the partner still loads.
+            Sql("INSERT INTO RM_PARTNERBANKREL (IDPARTNERBANKREL, IDPARTNER, IDPARTNERBANKRELTYPE) VALUES (@P0, @P1, 1)", NewId(), lFirm);
+            Sql("INSERT INTO RM_PARTNERBANKREL (IDPARTNERBANKREL, IDPARTNER, IDPARTNERBANKRELTYPE) VALUES (@P0, @P1, 1)", NewId(), lFirm);
             isrPartner lPartner = new isrPartner(Db, lFirm);
+            Assert.True(lPartner.Load(lFirm));
             lPartner.IdUserRM = lRm;
+            // Inside the caller's transaction the caller's rollback undoes the whole save.
+            Assert.True(Db.BeginTransaction());
+            Assert.Equal(lFirm, lPartner.Save(1, "tester"));
+            Db.RollbackTransaction();
+            Assert.Equal(0L, Db.GetLongResult("SELECT COUNT(*) FROM RM_PARTNEREX WHERE IDPARTNER = " + lFirm, null));
             Assert.Equal(lFirm, lPartner.Save(1, "tester"));
             var lSubjects = new System.Collections.Generic.List<RB.Isor.Common.Services.Partner> { RB.Isor.Common.Services.SubjectDirectory.GetPartnerByIdPartner(Db, lFirm, "tester") };
             PartnerEx lEx = isrPartner.AppendPartnerNestInfos(Db, lSubjects, "CZ")[0];
@@ -98,9 +107,17 @@ namespace cz.belletix.ISRCorporateBase.Tests
             long lNest = NewId(), lNest2 = NewId();
             Sql("INSERT INTO ID_NEST (IDNEST, NAME, VALIDFROM, VALIDTO) VALUES (@P0, 'Hnízdo A', @P1, @P2)", lNest, sFrom, Lib.sMaxDate);
             Sql("INSERT INTO ID_NEST (IDNEST, NAME, VALIDFROM, VALIDTO) VALUES (@P0, 'Hnízdo B', @P1, @P2)", lNest2, sFrom, Lib.sMaxDate);
+            DateTime lEnded = DateTime.Today.AddDays(-7);
+            Sql("INSERT INTO ID_NESTPARTNER (IDNESTPARTNER, IDNEST, IDPARTNER, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, @P3, @P4)", NewId(), lNest2, lFirm, lEnded.AddDays(-7), lEnded);
             lPartner.SavePartnerNest(lNest, "tester");
             lPartner.SavePartnerNest(lNest, "tester");
             lPartner.SavePartnerNest(lNest2, "tester");
+            Assert.Equal(lEnded, Db.GetDataTable("SELECT MIN(VALIDTO) FROM ID_NESTPARTNER WHERE IDPARTNER = " + lFirm, null).Rows[0][0]);
+            // A nest that is not stored fails, and the caller's transaction stays the caller's.
+            Assert.True(Db.BeginTransaction());
+            Assert.ThrowsAny<Exception>(() => lPartner.SavePartnerNest(NewId(), "tester"));
+            Assert.True(Db.IsTransactionOpen);
+            Db.RollbackTransaction();
             long lIdNest;
             Assert.Equal("Hnízdo B", lPartner.GetNestName(out lIdNest));
             using (DBLib lOther = OtherSession())
@@ -326,13 +343,19 @@ namespace cz.belletix.ISRCorporateBase.Tests
             long lIdDoc = isrFolder.GetFolderDocumentId(Db, Folder(out lPartner, out lProcedure), false, "C_NRD/001");
             long lClientFolder = Folder(out lClientPartner, out lClientProcedure);
             Sql("INSERT INTO RM_APFRELATIONSHIP (IDAPFRELATIONSHIP, IDAPPROVALPROCEDURE1, IDAPPROVALPROCEDURE2, IDAPRELATIONSHIPTYPE, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, 1, @P3, @P4)", NewId(), lProcedure, lClientProcedure, sFrom, Lib.sMaxDate);
+            // A group with no frequency yet takes its client's.
+            isrNextReviewDoc lClient = new isrNextReviewDoc(Db, isrFolder.GetFolderDocumentId(Db, lClientFolder, false, "C_NRD/001"), "CZ");
+            lClient.IdReviewFrequency = 3;
+            lClient.Save(1, "tester");
+            Sql("UPDATE RM_DOCUMENTEX SET IDMONITORINGFREQ = NULL WHERE IDDOCUMENT = @P0", lIdDoc);
+            lClient.CheckGroupReviewFrequency();
+            Assert.Equal(3, new isrNextReviewDoc(Db, lIdDoc, "CZ").IdReviewFrequency);
             isrNextReviewDoc lGroup = new isrNextReviewDoc(Db, lIdDoc, "CZ");
             lGroup.IdReviewFrequency = 2;
             lGroup.ManuallyModified = true;
             lGroup.Save(1, "tester");
 
             // A shorter client frequency lowers the group's and clears its manual flag ...
-            isrNextReviewDoc lClient = new isrNextReviewDoc(Db, isrFolder.GetFolderDocumentId(Db, lClientFolder, false, "C_NRD/001"), "CZ");
             lClient.IdReviewFrequency = 1;
             lClient.Save(1, "tester");
             lClient.CheckGroupReviewFrequency();
@@ -458,6 +481,15 @@ namespace cz.belletix.ISRCorporateBase.Tests
 
             isrStandpoint.RemoveStandpoint(Db, lId, "riziko");
             Assert.Empty(isrStandpoint.GetStandpoints(Db, WfDb, lIdDoc, "CZ").Rows.Cast<DataRow>());
+            // An opinion saved without a statement, with no step noted.
+            isrStandpoint lBare = new isrStandpoint(Db, WfDb, "CZ");
+            lBare.IdDocument = lIdDoc;
+            lBare.Agree = "Y";
+            long lBareId = lBare.Save(lUser, "riziko");
+            Sql("UPDATE RM_DOCUMENTITEMEX SET IDSTEPCREATEDAT = NULL WHERE IDDOCUMENTITEM = @P0", lBareId);
+            isrStandpoint lBareLoaded = new isrStandpoint(Db, WfDb, lBareId, "CZ");
+            Assert.Equal("", lBareLoaded.Reason);
+            Assert.Equal(long.MinValue, lBareLoaded.IdStepCreatedAt);
             Assert.False(isrStandpoint.ExistStandpointInCurrentStep(Db, WfDb, -1));
         }
 
