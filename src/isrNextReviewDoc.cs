@@ -365,8 +365,8 @@ namespace cz.belletix.ISRCorporateBase
                 {
                     appProject = Convert.ToInt64(docPath.Rows[0]["IDAPPROVALPROCEDURE1"]);
                     thisDocument = Convert.ToInt64(docPath.Rows[0]["IDDOCUMENT"]);
-                    modifiedRating = Convert.ToString(docPath.Rows[0]["MODIFIEDRATING"]);
                     docFreq = Convert.ToInt64(docPath.Rows[0]["IDMONITORINGFREQ"]);
+                    modifiedRating = Convert.ToString(docPath.Rows[0]["MODIFIEDRATING"]);
                 }
                 catch { }
             }
