@@ -906,7 +906,7 @@ namespace cz.belletix.ISRCorporateBase
 								(rm.surname || ' ' || rm.firstname) AS USERRM,(ca.surname || ' ' || ca.firstname) AS USERCA, 
 								(am.surname || ' ' ||am.firstname) AS USERAM, n.idindustry, n.idregion, li." + (aLanguage == "CZ" ? "NAME" : "NAMEENG") + @" AS INDUSTRY, lr." + (aLanguage == "CZ" ? "NAME" : "NAMEENG") + @" AS REGION 
 								 FROM rm_partner p 
-								 LEFT OUTER JOIN id_nestpartner np ON(np.idpartner = p.idpartner) 
+								 LEFT OUTER JOIN id_nestpartner np ON(np.idpartner = p.idpartner AND @NOW BETWEEN np.validfrom AND np.validto) 
 								 LEFT OUTER JOIN id_nest  n ON (n.idnest = np.idnest) 
 								 LEFT OUTER JOIN rm_partnerex x ON(x.idpartner = p.idpartner) 
 								 LEFT OUTER JOIN rm_user rm ON(rm.iduser = x.iduserrm) 
@@ -915,6 +915,7 @@ namespace cz.belletix.ISRCorporateBase
 								 LEFT OUTER JOIN rm_list li ON (li.idlist = n.idindustry) 
 								 LEFT OUTER JOIN rm_list lr ON(lr.idlist = n.idregion) 
 								ORDER BY PARTNERNAME ";
+			mParamsSelect.AddDateTime("NOW", DateTime.Now);
 
 			aDB.FillDataTable(dtOut, mSqlSelect, mParamsSelect);
 			foreach (DataRow wItem in dtOut.Rows)
