@@ -101,6 +101,12 @@ namespace cz.belletix.ISRCorporateBase.Tests
             string lFirst = lDoc.GenNewDocCode(new DateTime(2031, 4, 1)), lSecond = lDoc.GenNewDocCode(new DateTime(2031, 4, 1));
             Assert.Matches(@"^C_HTR/2031/4/\d{6}$", lFirst);
             Assert.Equal(int.Parse(lFirst.Substring(13)) + 1, int.Parse(lSecond.Substring(13)));
+
+            // Moved to another folder, the document is owned by that folder's owner.
+            lDoc.RemoveDocumentFromFolder(lFolder, "malae");
+            lDoc.AddDocumentToFolder(lOther, "malae");
+            Sql("INSERT INTO RM_FOLDERUSER (IDFOLDERUSER, IDFOLDER, IDUSER, IDFOLDERUSERTYPE, VALIDFROM, VALIDTO) VALUES (@P0, @P1, @P2, 2, @P3, @P4)", NewId(), lOther, lUser, sYesterday, Lib.sMaxDate);
+            Assert.True(isrDocument.IsDocumentOwner(Db, lId, lUser));
         }
 
         [Fact]

@@ -120,6 +120,8 @@ namespace cz.belletix.ISRCorporateBase.Tests
             Db.RollbackTransaction();
             long lIdNest;
             Assert.Equal("Hnízdo B", lPartner.GetNestName(out lIdNest));
+            // The report shows the partner once, in its current nest.
+            Assert.Equal(new object[] { "Hnízdo B" }, isrPartner.PartnerReport(Db, "CZ").Select("IDPARTNER = " + lFirm).Select(r => r["NEST"]));
             using (DBLib lOther = OtherSession())
                 Assert.Equal(lNest2, lOther.GetLongResult("SELECT IDNEST FROM ID_NESTPARTNER WHERE SYSDATE BETWEEN VALIDFROM AND VALIDTO AND IDPARTNER = " + lFirm, null));
         }
