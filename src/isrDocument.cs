@@ -417,7 +417,8 @@ namespace cz.belletix.ISRCorporateBase
 				if(!bTran)
 					try{DB.RollbackTransaction();}
 					catch{}
-				// The rolled-back insert leaves no row, so a retry inserts again.
+				// The insert is rolled back, here or by the caller that owns the transaction, so a
+				// retry inserts again.
 				mID = lIdBeforeSave;
 				mIsIDForced = lIdForcedBeforeSave;
 				mLastError = e;
